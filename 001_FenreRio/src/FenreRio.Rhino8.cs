@@ -1,0 +1,35 @@
+using Rhino;
+using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+using Rhino.Collections;
+using Rhino.Geometry;
+using netDxf.Entities;
+using IxdeTo;
+using Parts = IxdeTo.Parts;
+using PartItem = IxdeTo.Parts.PartItem;
+using FenreRio.UX;
+using FenreRio.Commands;
+using JPattern.POM;
+
+
+namespace FenreRio
+{
+    /// <summary>
+    /// Whether an action adds, replaces or deletes items.
+    /// </summary>
+    internal enum OperationMode
+    {
+        Add,
+        Replace,
+        Delete
+    }
+    /// <summary>
+    /// How grips are handled: split or interpolate.
+    /// </summary>
+    internal enum GripStyle
+    {
+        Split,
+        Interpolate
+    }
+}
