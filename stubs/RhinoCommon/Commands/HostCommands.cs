@@ -1,0 +1,237 @@
+// Stand-in of the CAD host's library (RhinoCommon): the host's own commands that the plug-ins run through
+// RhinoApp.RunScript (Open, Import, Save, Undo, Redo, selection commands, RebuildCrvNonUniform, CurveBoolean).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Clipper2Lib;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Input;
+using Rhino.Input.Custom;
+
+namespace Rhino.Commands
+{
+  internal static class HostCommands
+  {
+    static readonly string[] s_names =
+    {
+      "Open", "Import", "Undo", "Redo", "SelAll", "SelNone", "Delete", "Save", "SaveAs", "New", "Exit", "Escape", "Cancel",
+      "SelShortCrv", "SelDupAll", "SelDup", "RebuildCrvNonUniform", "CurveBoolean",
+    };
+
+    static readonly string[] s_undoable = { "Import", "Delete", "RebuildCrvNonUniform", "CurveBoolean" };
+    internal static bool IsUndoable(string name) => s_undoable.Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+
+    internal static bool Exists(string name) => s_names.Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Runs a host command (its answers come from the script's tokens).</summary>
+    internal static Result Run(string name, RhinoDoc doc)
+    {
+      string token;
+      switch (name.ToLowerInvariant())
+      {
+        case "open":
+          return ScriptRunner.NextToken(out token) && RhinoDoc.OpenFile(token) ? Result.Success : Result.Failure;
+        case "import":
+          return doc != null && ScriptRunner.NextToken(out token) && doc.Import(token) ? Result.Success : Result.Failure;
+        case "save":
+        case "saveas":
+        {
+          if (doc == null) return Result.Failure;
+          string path = name.Equals("save", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(doc.Path) ? doc.Path : ScriptRunner.NextToken(out token) ? token : null;
+          return path != null && doc.Write3dmFile(path, new FileIO.FileWriteOptions { UpdateDocumentPath = true }) ? Result.Success : Result.Failure;
+        }
+        case "new":
+          RhinoDoc.ActiveDoc?.Dispose();
+          RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
+          RhinoDoc.RaiseNewDocument(RhinoDoc.ActiveDoc);
+          return Result.Success;
+        case "undo":
+          return doc != null && doc.Undo() ? Result.Success : Result.Nothing;
+        case "redo":
+          return doc != null && doc.Redo() ? Result.Success : Result.Nothing;
+        case "selall":
+          if (doc == null) return Result.Failure;
+          foreach (var o in doc.Objects.ToList()) o.Select(true);
+          return Result.Success;
+        case "selnone":
+          doc?.Objects.UnselectAll();
+          return Result.Success;
+        case "delete":
+        {
+          if (doc == null) return Result.Failure;
+          int n = doc.Objects.GetSelectedObjects(false, false).ToList().Count(o => doc.Objects.Delete(o, false));
+          return n > 0 ? Result.Success : Result.Nothing;
+        }
+        case "exit":
+          RhinoApp.Exit();
+          return Result.Success;
+        case "escape":
+        case "cancel":
+          RhinoApp.RaiseEscapeKeyPressed();
+          return Result.Cancel;
+        case "selshortcrv":
+          return doc == null ? Result.Failure : SelShortCrv(doc);
+        case "seldupall":
+        case "seldup":
+          return doc == null ? Result.Failure : SelDup(doc);
+        case "rebuildcrvnonuniform":
+          return doc == null ? Result.Failure : RebuildNonUniform(doc);
+        case "curveboolean":
+          return doc == null ? Result.Failure : CurveBoolean(doc);
+      }
+      return Result.UnknownCommand;
+    }
+
+    /// <summary>Selects the curves shorter than the given length (Enter: the model tolerance).</summary>
+    static Result SelShortCrv(RhinoDoc doc)
+    {
+      double limit = doc.ModelAbsoluteTolerance;
+      using (var gn = new GetNumber())
+      {
+        gn.SetCommandPrompt("Select curves shorter than");
+        gn.AcceptNothing(true);
+        gn.SetLowerLimit(0, false);
+        var r = gn.Get();
+        if (r == GetResult.Number) limit = gn.Number();
+        else if (r != GetResult.Nothing) return Result.Cancel;
+      }
+      int n = 0;
+      foreach (var o in doc.Objects.ToList())
+        if (o.Geometry is Curve c && o.IsSelectable() && c.GetLength() < limit && o.Select(true) > 0) n++;
+      RhinoApp.WriteLine(n + " curve" + (n == 1 ? "" : "s") + " added to selection.");
+      return n > 0 ? Result.Success : Result.Nothing;
+    }
+
+    /// <summary>Selects objects whose geometry repeats an earlier object's (the first of each set stays unselected).</summary>
+    static Result SelDup(RhinoDoc doc)
+    {
+      var objects = doc.Objects.Where(o => o.IsSelectable() && o.Geometry != null).OrderBy(o => o.RuntimeSerialNumber).ToList();
+      var kept = new List<RhinoObject>();
+      int n = 0;
+      foreach (var o in objects)
+      {
+        if (kept.Any(k => GeometryBase.GeometryEquals(k.Geometry, o.Geometry))) { if (o.Select(true) > 0) n++; }
+        else kept.Add(o);
+      }
+      RhinoApp.WriteLine(n + " duplicate object" + (n == 1 ? "" : "s") + " selected.");
+      return n > 0 ? Result.Success : Result.Nothing;
+    }
+
+    /// <summary>Reads "Name=Value" options until Enter or the end of the script.</summary>
+    static Dictionary<string, string> ReadOptions(IEnumerable<string> known)
+    {
+      var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+      while (ScriptRunner.PeekToken(out string token))
+      {
+        string t = ScriptRunner.StripPrefix(token);
+        int eq = t.IndexOf('=');
+        string key = eq >= 0 ? t.Substring(0, eq) : t;
+        if (!known.Any(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase))) break;
+        ScriptRunner.NextToken(out _);
+        result[key] = eq >= 0 ? ScriptRunner.StripPrefix(t.Substring(eq + 1)) : "";
+      }
+      return result;
+    }
+
+    static bool IsYes(string v) => v != null && (v.Equals("Yes", StringComparison.OrdinalIgnoreCase) || v.Equals("True", StringComparison.OrdinalIgnoreCase) || v.Equals("On", StringComparison.OrdinalIgnoreCase));
+
+    static List<RhinoObject> SelectedOrPicked(RhinoDoc doc, ObjectType filter, int min)
+    {
+      var selected = doc.Objects.GetSelectedObjects(false, false).Where(o => (o.ObjectType & filter) != 0).ToList();
+      if (selected.Count >= min) return selected;
+      using (var go = new GetObject())
+      {
+        go.SetCommandPrompt("Select curves");
+        go.GeometryFilter = filter;
+        go.EnableUnselectObjectsOnExit(false);
+        if (go.GetMultiple(min, 0) != GetResult.Object) return null;
+        return go.Objects().Select(r => r.Object()).Where(o => o != null).ToList();
+      }
+    }
+
+    /// <summary>Rebuilds the selected curves as NURBS curves fitted within the tolerance; DeleteInput=Yes replaces them.</summary>
+    static Result RebuildNonUniform(RhinoDoc doc)
+    {
+      var options = ReadOptions(new[] { "DeleteInput", "RequestedTolerance", "MaxPointCount", "Quarters", "ReturnPoints", "Degree", "Enter" });
+      var curves = SelectedOrPicked(doc, ObjectType.Curve, 1);
+      if (curves == null || curves.Count == 0) return Result.Cancel;
+      double tol = options.TryGetValue("RequestedTolerance", out string t) && double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : doc.ModelAbsoluteTolerance;
+      int degree = options.TryGetValue("Degree", out string d) && int.TryParse(d, out int dv) ? dv : 3;
+      bool deleteInput = !options.TryGetValue("DeleteInput", out string del) || IsYes(del);
+      int done = 0;
+      doc.Objects.UnselectAll();
+      foreach (var obj in curves)
+      {
+        var c = obj.Geometry as Curve;
+        var fitted = c?.Fit(degree, tol, doc.ModelAngleToleranceRadians) ?? c?.ToNurbsCurve();
+        if (fitted == null) continue;
+        if (deleteInput) { if (doc.Objects.Replace(obj.Id, fitted)) { doc.Objects.Select(obj.Id); done++; } }
+        else { var id = doc.Objects.AddCurve(fitted, obj.Attributes); if (id != Guid.Empty) { doc.Objects.Select(id); done++; } }
+      }
+      return done > 0 ? Result.Success : Result.Failure;
+    }
+
+    /// <summary>
+    /// The regions the selected closed planar curves make (every non-empty overlap pattern), added as closed
+    /// polyline curves and left selected (Output=Curves, CombineRegions=No; "All" takes every region).
+    /// </summary>
+    static Result CurveBoolean(RhinoDoc doc)
+    {
+      var options = ReadOptions(new[] { "Output", "DeleteInput", "CombineRegions", "AllRegions", "All" });
+      var input = SelectedOrPicked(doc, ObjectType.Curve, 1);
+      if (input == null || input.Count == 0) return Result.Cancel;
+      ReadOptions(new[] { "All", "AllRegions", "Enter" });
+      double tol = Math.Max(doc.ModelAbsoluteTolerance, 1e-6);
+      var polygons = new List<PathsD>();
+      foreach (var obj in input)
+      {
+        var c = obj.Geometry as Curve;
+        if (c == null || !c.IsClosed) continue;
+        var pl = c.ToPolyline(tol, doc.ModelAngleToleranceRadians, 0, 0);
+        if (pl == null) continue;
+        var path = new PathD();
+        for (int i = 0; i < pl.PointCount; i++) { var p = pl.Point(i); path.Add(new PointD(p.X, p.Y)); }
+        if (path.Count >= 3) polygons.Add(new PathsD { path });
+      }
+      if (polygons.Count == 0) return Result.Nothing;
+      int precision = Math.Max(2, Math.Min(8, (int)Math.Ceiling(-Math.Log10(tol)) + 1));
+      var regions = new List<PathsD>();
+      var covered = new PathsD();
+      foreach (var poly in polygons)
+      {
+        var next = new List<PathsD>();
+        foreach (var r in regions)
+        {
+          var inside = Clipper.Intersect(r, poly, FillRule.NonZero, precision);
+          var outside = Clipper.Difference(r, poly, FillRule.NonZero, precision);
+          if (Area(inside) > tol * tol) next.Add(inside);
+          if (Area(outside) > tol * tol) next.Add(outside);
+        }
+        var fresh = Clipper.Difference(poly, covered, FillRule.NonZero, precision);
+        if (Area(fresh) > tol * tol) next.Add(fresh);
+        covered = Clipper.Union(covered, poly, FillRule.NonZero, precision);
+        regions = next;
+      }
+      bool deleteInput = options.TryGetValue("DeleteInput", out string del) && (IsYes(del) || del.Equals("All", StringComparison.OrdinalIgnoreCase) || del.Equals("Used", StringComparison.OrdinalIgnoreCase));
+      doc.Objects.UnselectAll();
+      int n = 0;
+      var attrs = input[0].Attributes.Duplicate();
+      attrs.ObjectId = Guid.Empty;
+      foreach (var region in regions)
+        foreach (var path in region)
+        {
+          if (Math.Abs(Clipper.Area(path)) <= tol * tol) continue;
+          var pts = path.Select(p => new Point3d(p.x, p.y, 0)).ToList();
+          pts.Add(pts[0]);
+          var id = doc.Objects.AddCurve(new PolylineCurve(pts), attrs);
+          if (id != Guid.Empty) { doc.Objects.Select(id); n++; }
+        }
+      if (deleteInput) foreach (var o in input) doc.Objects.Delete(o, true);
+      RhinoApp.WriteLine(n + " region curve" + (n == 1 ? "" : "s") + " added.");
+      return n > 0 ? Result.Success : Result.Nothing;
+    }
+
+    static double Area(PathsD paths) => Math.Abs(paths.Sum(p => Clipper.Area(p)));
+  }
+}

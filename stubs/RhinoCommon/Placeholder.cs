@@ -1,0 +1,2 @@
+// Stand-in of the CAD host's library (RhinoCommon): see README.
+namespace Rhino { }
