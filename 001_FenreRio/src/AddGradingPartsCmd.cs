@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using JPattern.Grading;
 using IxdeTo.Parts;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Commands;
 using IxdeTo;
 using Rhino.Geometry;
-using static FenreRio.PlugInUtility;
 
 namespace FenreRio
 {

@@ -14,7 +14,7 @@ using IxdeTo.Grade;
 namespace FenreRio
 {
     [Guid("bddc7c1b-b07d-4409-a307-a4c581020b25")]
-    public class AnchorBaseLineCmd : IxdeTo.Grade.GenericGradeCommand
+    public class AnchorBaseLineCmd : GenericGradeCommand
     {
         static AnchorBaseLineCmd _instance;
 
@@ -272,7 +272,7 @@ namespace FenreRio
         {
             Rhino.Input.Custom.OptionDouble scaleAmount = new Rhino.Input.Custom.OptionDouble(1);
             var items = new List<GradeAnchorPoint>();
-            AnchorMode mode = AnchorMode.Proportional;
+            AnchorMode mode = AnchorMode.AnchorXY;
 
             using (var gn = new GetNumber())
             {
@@ -282,7 +282,7 @@ namespace FenreRio
 
                 // ScaleAmount is applied per point at entry, so changing it later affects only the
                 // points typed after the change.
-                int enumIndex = gn.AddOptionEnumList<AnchorMode>("Mode", AnchorMode.Proportional);
+                int enumIndex = gn.AddOptionEnumList<AnchorMode>("Mode", AnchorMode.AnchorXY);
                 GetResult res = GetResult.Option;
                 while (res != GetResult.Nothing)
                 {

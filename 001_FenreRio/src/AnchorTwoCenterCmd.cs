@@ -282,12 +282,12 @@ namespace FenreRio
             var fstCenterName = fstCenter;
             var sndCenterName = sndCenter;
             int indx = 0;
-            AnchorMode mode = AnchorMode.Scale;
+            AnchorMode mode = AnchorMode.AnchorXY;
             using (GetNumber getNum = new GetNumber())
             {
                 getNum.AcceptString(true);
                 getNum.AddOptionInteger("Index", ref indxOpt);
-                int idxMode = getNum.AddOptionEnumList("Mode", AnchorMode.Scale);
+                int idxMode = getNum.AddOptionEnumList("Mode", AnchorMode.AnchorXY);
                 getNum.AddOptionDouble("ScaleAmount", ref scaleOpt);
                 getNum.AcceptNothing(true);
                 var res = GetResult.Option;

@@ -37,7 +37,7 @@ namespace FenreRio
       {
         var node = NodeRegistry.Get(doc, rhObj.Id);
         if (node == null)
-          node = rhObj.GetMultiObjectNode();
+          node = MultiObjectUserData.GetMultiObjectNode(rhObj);
 
         // Base curves take the layer colour; other nodes get their own default colour, and objects
         // outside any node have their name cleared.

@@ -11,10 +11,9 @@ namespace FenreRio
     /// <summary>
     /// Only these semantics are switched to layer colour, and exclusions win over inclusions.
     /// </summary>
-    private readonly NodeSemantic m_includeSemantic = NodeSemantic.BaseCurve | NodeSemantic.Cage | NodeSemantic.CageMorph
-      | NodeSemantic.CageSurface | NodeSemantic.Curve | NodeSemantic.Surface | NodeSemantic.SplitCrv | NodeSemantic.HandleLine | NodeSemantic.CageEdge;
+    private readonly NodeSemantic m_includeSemantic = NodeSemantic.BaseCurve;
 
-    private readonly NodeSemantic m_excludeSemantic = NodeSemantic.UnorderedSubdivisions | NodeSemantic.Measure;
+    private readonly NodeSemantic m_excludeSemantic = NodeSemantic.Invalid;
 
     public AssignLayerColorCmd()
     {

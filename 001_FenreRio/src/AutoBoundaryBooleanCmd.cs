@@ -33,7 +33,7 @@ namespace FenreRio
 	/// </summary>
 	protected override Result SafeRun(RhinoDoc doc, RunMode mode)
 	{
-	    var semantics = NodeSemantic.Regular | NodeSemantic.Boundary | NodeSemantic.Constrained;
+	    var semantics = NodeSemantic.ChainCurve | NodeSemantic.CutBoundary | NodeSemantic.ChainCurve;
 	    List<CurveObject> inputObjects = new List<CurveObject>();
 	    using (var locker = NodeLocker.TheseSemantics(doc, semantics))
 	    {

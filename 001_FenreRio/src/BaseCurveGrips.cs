@@ -121,7 +121,7 @@ namespace FenreRio
 		
 		protected virtual void AddGrip(BaseCurveGrip grip)
 		{
-			AddCustomGrip(grip);
+			base.AddGrip(grip);
 			m_grips.Add(grip);
 		}
 
@@ -314,7 +314,7 @@ namespace FenreRio
 							e.Display.DrawCurve(refCrv, previewColor);
 					break;
 
-				case BaseCurveNode.EditStyle.Curve:
+				case BaseCurveNode.EditStyle.EditPointsWithPreview:
 					var curves = BaseCurveNode.GeneratePreview(ReferenceCurves);
 					foreach (var pc in curves)
 						if (pc != null)

@@ -23,6 +23,16 @@ namespace FenreRio
 		static BatchExportDataCmd _instance;
 		
 		const string SelectedFilterKey = "selected-filter-index";
+
+		/// <summary>
+		/// Values of the marker type setting: the normal (square) marker, and the line marker drawn
+		/// to the right side of its curve.
+		/// </summary>
+		static class Marker
+		{
+			public const int Normal = (int)MarkerNode.ShapeType.Square;
+			public const int ToRightSide = (int)MarkerNode.ShapeType.Line;
+		}
 		
 		public BatchExportDataCmd()
 		{
@@ -73,7 +83,7 @@ namespace FenreRio
 			
 			if (mode == RunMode.Interactive)
 			{
-				using (SaveFileDialog dialog = new SaveFileDialog())
+				using (System.Windows.Forms.SaveFileDialog dialog = new System.Windows.Forms.SaveFileDialog())
 				{
 					StringBuilder builder = new StringBuilder();
 					dialog.FileName = Path.GetFileNameWithoutExtension(doc.Name);

@@ -93,15 +93,15 @@ namespace FenreRio
             switch (name)
             {
                 case NotchVShape:
-                    return NotchNode.ShapeType.VShape;
+                    return NotchNode.ShapeType.V;
                 case NotchUShape:
-                    return NotchNode.ShapeType.UShape;
+                    return NotchNode.ShapeType.U;
                 case NotchSquareShape:
                     return NotchNode.ShapeType.Square;
                 case NotchArcShape:
-                    return NotchNode.ShapeType.Arc;
+                    return NotchNode.ShapeType.Arc1;
                 default:
-                    return NotchNode.ShapeType.VShape;
+                    return NotchNode.ShapeType.V;
             }
         }
         #endregion User-set fields
@@ -369,7 +369,7 @@ namespace FenreRio
 
             private StabNode CreateStabs(PatternNode parentNode)
             {
-                StabNode stab = StabNode.Create(parentNode, MultiObjectNode.Sort.EvenDispersed);
+                StabNode stab = StabNode.Create(parentNode, MultiObjectNode.Sort.Number);
                 stab.ObjectCount = m_template.StabNum;
                 stab.Flip = m_template.StabFlip;
                 stab.OffsetValue = m_template.StabOffset;
@@ -380,7 +380,7 @@ namespace FenreRio
 
             private NotchNode CreateIsectNotch(PatternNode parentNode)
             {
-                NotchNode notch = NotchNode.Create(parentNode, NotchNode.Sort.Border);
+                NotchNode notch = NotchNode.Create(parentNode, NotchNode.Sort.Intersection);
                 notch.Shape = NotchNameToShape(m_template.IsectNotchShape);
                 notch.Flip = m_template.IsectNotchFlip;
                 notch.Height = m_template.IsectNotchHeight;
@@ -854,10 +854,10 @@ namespace FenreRio
                         markerGeometry,
                         50,
                         50,
-                        out markerDistances,
-                        out markerDistEnds,
-                        out double testO,
-                        out double testIRadius);
+                        ref markerDistances,
+                        ref markerDistEnds,
+                        out List<double> testO,
+                        out List<double> testIRadius);
 
                     for (int i = 0; i < markerDistances.Count; ++i)
                     {

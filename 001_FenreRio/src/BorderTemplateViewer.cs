@@ -72,12 +72,12 @@ namespace FenreRio
           m_stabCurves = GetStabCurves();
           break;
 
-        case NodeSemantic.IsectNotch:
+        case NodeSemantic.Notch:
           m_isectNotchCurves = GetIsectNotchCurves();
           m_distNotchCurve = GetDistNotchCurve();
           break;
 
-        case NodeSemantic.Smooth:
+        case NodeSemantic.CornerSmooth:
           m_smoothCurves = GetSmoothCurves();
           break;
 
@@ -189,7 +189,7 @@ namespace FenreRio
           CapFlip = true,
           BaselineOffset = m_template.MarkerOffset,
           OffsetFlip = m_template.MarkerFlip,
-          Shape = IxdeTo.MarkerNode.ShapeType.Chevron
+          Shape = IxdeTo.MarkerNode.ShapeType.Square
         };
 
         var resultsA = new List<double>();
@@ -200,8 +200,8 @@ namespace FenreRio
         return MarkerNode.CreateEqualGeometries(m_previewBaseCurve, totalMarkers, appData, 50, 50,
           ref resultsA,
           ref resultsB,
-          ref resultsC,
-          ref resultsD
+          out resultsC,
+          out resultsD
         );
       
     }
@@ -292,7 +292,7 @@ namespace FenreRio
       if (distA == 0 || distB == 0)
         return null;
 
-      var sort = (m_template.SmoothShape == "Radius") ? SmoothCornerNode.Sort.RADIUS : SmoothCornerNode.Sort.CHAMFER;
+      var sort = (m_template.SmoothShape == "Radius") ? SmoothCornerNode.Sort.Radius : SmoothCornerNode.Sort.Chamfer;
       var baseCurve = (m_marginCurve == null) ? m_previewBaseCurve : m_marginCurve;
 
       // Each neighbour is crossed by the margin near one end of its domain. A flipped margin lies

@@ -41,7 +41,7 @@ namespace FenreRio
     protected override Result SafeRun(RhinoDoc doc, RunMode mode)
     {
       // Nodes with these semantics are locked so that they cannot be picked as inputs.
-      NodeSemantic ns = NodeSemantic.Boundary | NodeSemantic.Blend | NodeSemantic.Cheek | NodeSemantic.Chain | NodeSemantic.Cut | NodeSemantic.Notch | NodeSemantic.Intersection | NodeSemantic.Join;
+      NodeSemantic ns = NodeSemantic.CutBoundary | NodeSemantic.CornerSmooth | NodeSemantic.Cheek | NodeSemantic.ChainCurve | NodeSemantic.SimpleCut | NodeSemantic.Notch | NodeSemantic.Intersection | NodeSemantic.ChainCurve;
       List<CurveObject> curveObjectList = new List<CurveObject>();
       using (NodeLocker.TheseSemantics(doc, ns))
       {

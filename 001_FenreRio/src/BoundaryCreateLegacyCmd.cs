@@ -64,7 +64,7 @@ namespace FenreRio
       nodeLocker.Dispose();
 
       System.Guid firstId = default, lastId = default;
-      if (!core.RetrieveFirstAndLast(ref firstId, ref lastId))
+      if (!core.RetrieveFirstAndLast(out firstId, out lastId))
       {
         RhinoApp.WriteLine(I18n.Tr("Cannot close boundary"));
         return Result.Failure;

@@ -192,7 +192,7 @@ namespace FenreRio
                 var dupMirror = patternMirror.DuplicateNode() as MirrorNode;
                 // The edited copy of each mirror hangs off the new axis; the original mirror stays
                 // in place for chains not moved.
-                dupMirror.ReplaceAncestorWithoutEvaluation(mirror, mirrorAxis, DependantNode.ReplacementType.Default);
+                dupMirror.ReplaceAncestorWithoutEvaluation(mirror, mirrorAxis, DependantNode.ReplacementType.Simple);
                 if (dupMirror.EvaluateNode())
                 {
                     // Maps old mirror id to new so dependants can be reattached to the new mirror.
@@ -204,7 +204,7 @@ namespace FenreRio
                 {
                     // Chains are rewired silently, even to a copy that failed to evaluate; they
                     // are evaluated together after dependants are handled.
-                    patternChain.ReplaceAncestorWithoutEvaluation(patternMirror, dupMirror, DependantNode.ReplacementType.Silent);
+                    patternChain.ReplaceAncestorWithoutEvaluation(patternMirror, dupMirror, DependantNode.ReplacementType.MirrorAxisChange);
                 }
             }
 
@@ -269,7 +269,7 @@ namespace FenreRio
                     if (remappingMirrors.ContainsKey(ancestor.RhinoId))
                     {
                         var newAncestor = NodeRegistry.Get(doc, remappingMirrors[ancestor.RhinoId]);
-                        dupNode.ReplaceAncestorWithoutEvaluation(ancestor, newAncestor, DependantNode.ReplacementType.Silent);
+                        dupNode.ReplaceAncestorWithoutEvaluation(ancestor, newAncestor, DependantNode.ReplacementType.MirrorAxisChange);
                     }
                 }
 

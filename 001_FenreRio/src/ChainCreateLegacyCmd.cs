@@ -97,7 +97,7 @@ public class ChainCreateLegacyCmd : ExceptionSafeCommand
             double selection = go.SelectionParam;
 
             // don't allow non-planar curves
-            if(GeometryUtility.AlertIfNonPlanar(new List<PatternNode>{chainNode, node}, log: false))
+            if(GeometryUtility.AlertIfNonPlanar(new List<PatternNode>{chainNode, node}, false))
               continue;
 
             // Up-node types never become links. A second pick of the same one is ignored and
@@ -134,7 +134,7 @@ public class ChainCreateLegacyCmd : ExceptionSafeCommand
             }
             else // otherwise, add it to the chain
             {
-              if(!chainCore.PushLink(doc, chainNode!, node.RhinoId, selection, pickParam, ref preLastReversed, ref thisReversed))
+              if(!chainCore.PushLink(doc, chainNode!, node.RhinoId, selection, pickParam, out preLastReversed, out thisReversed))
               {
                 RhinoApp.WriteLine(I18n.Tr("Cannot push last object to chain"));
               }
@@ -253,7 +253,7 @@ public class ChainCreateLegacyCmd : ExceptionSafeCommand
           if(smoothSwitch.CurrentValue)
             previewUpNodes.UnionWith(FindAllSmooth(doc, chainCore));
 
-          preview.CurveToDraw = ChainCurveNode.FromChainCore<ChainCurveNode>(doc, chainCore, new List<DependantNode>(previewUpNodes)).CreateGeometry(include:ChainCurveNode.Include.Points);
+          preview.CurveToDraw = ChainCurveNode.FromChainCore<ChainCurveNode>(doc, chainCore, new List<DependantNode>(previewUpNodes)).CreateGeometry(upNodesToInclude:ChainCurveNode.Include.Nothing);
           doc.Views.Redraw();
           get = getOption.Get();
         }

@@ -57,7 +57,7 @@ public class ChainEditCmd : NodeEditCommand
 
       // The preview is given the untrimmed geometry so the user can see the candidate curves
       // beyond the current trims.
-      untrimmedPreview.CurveToDraw = node.CreateGeometry(untrimmedPreview.PointsToDraw, include: ChainCurveNode.Include.Points);
+      untrimmedPreview.CurveToDraw = node.CreateGeometry(untrimmedPreview.PointsToDraw, upNodesToInclude: ChainCurveNode.Include.Nothing);
       doc.Views.Redraw();
 
       using(var go = new CustomGetObject(doc, mode))

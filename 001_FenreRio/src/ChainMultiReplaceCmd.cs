@@ -132,7 +132,7 @@ public class ChainMultiReplaceCmd : NodeEditCommand
         if(linkIndex >= 0)
         {
           ChainCore.Link link = core.Links[linkIndex];
-          Curve curve = go.GetNode(create:true).GetCachedCurve();
+          Curve curve = go.GetNode(acquire:true).GetCachedCurve();
           // The constrain parameters can come back in either order, so they are sorted before
           // trimming.
           link.GetConstrainParam(doc, out double p0, out double p1);

@@ -135,7 +135,7 @@ namespace FenreRio
         // ancestors' dependent lists, so the graph stays consistent.
         for (int i = 0; i < depNodes.Count; i++)
         {
-          depNodes[i].ReplaceAncestorNode(oldAncestor, newAncestor, DependantNode.ReplacementType.Replace);
+          depNodes[i].ReplaceAncestorNode(oldAncestor, newAncestor, DependantNode.ReplacementType.Simple);
           oldAncestor.RemoveDependent(depNodes[i]);
           newAncestor.AddDependent(depNodes[i]);
         }

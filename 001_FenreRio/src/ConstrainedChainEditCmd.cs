@@ -144,7 +144,7 @@ namespace FenreRio
 
             // Geometry is rebuilt from the hints just read, so the intersections below are
             // computed on the edited chain.
-            target = chainNode.CreateGeometry(null, "", false, ChainCurveNode.Include.Beforehand);
+            target = chainNode.CreateGeometry(null, "", false, ChainCurveNode.Include.Nothing);
 
             // Now it's about processing this guide curve and
             // creating the appropriate upnodes and constraints.

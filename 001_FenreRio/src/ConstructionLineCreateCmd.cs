@@ -82,7 +82,7 @@ namespace FenreRio
             {
                 // The node is created here so RunAsMacro fills in this node instead of building
                 // its own defaults.
-                ConstructionLineNode node = ConstructionLineNode.Create(baseNode, ConstructionLineNode.Sort.AutoLength);
+                ConstructionLineNode node = ConstructionLineNode.Create(baseNode, ConstructionLineNode.Sort.Distance);
                 if (!RunAsMacro(doc, baseNode, ref node))
                 {
                     Utility.DeleteNodeAndReturnFailure(node, doc);
@@ -119,7 +119,7 @@ namespace FenreRio
             if (node == null)
             {
                 // Prepare the default options.
-                node = ConstructionLineNode.Create(baseNode, ConstructionLineNode.Sort.AutoLength);
+                node = ConstructionLineNode.Create(baseNode, ConstructionLineNode.Sort.Distance);
                 node.Length = 10;
                 node.Angle = 90;
                 node.DistanceFromStart = 0;
@@ -169,7 +169,7 @@ namespace FenreRio
 
 
                 // Depending on the kind that has been chosen, retrieve the distance, the percentage or the intersecting object.
-                if (sort == ConstructionLineNode.Sort.AutoLength)
+                if (sort == ConstructionLineNode.Sort.Distance)
                 {
                     using (GetOption go2 = new GetOption())
                     {

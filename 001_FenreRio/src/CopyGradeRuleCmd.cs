@@ -50,7 +50,7 @@ namespace FenreRio
                     if (go.Get() != GetResult.Object)
                         return Result.Cancel;
                    
-                    baseCurveFrom = go.GetNode(forceObjectRef: true) as BaseCurveNode;
+                    baseCurveFrom = go.GetNode(true) as BaseCurveNode;
                     if (baseCurveFrom == null)
                     {
                         RhinoApp.WriteLine(I18n.Tr("Selected object isn't a base curve"));
@@ -68,7 +68,7 @@ namespace FenreRio
                     if (go.Get() != GetResult.Object)
                         return Result.Cancel;
                     
-                    baseCurveTo = go.GetNode(forceObjectRef: true) as BaseCurveNode;
+                    baseCurveTo = go.GetNode(true) as BaseCurveNode;
                     if (baseCurveTo == null)
                     {
                         RhinoApp.WriteLine(I18n.Tr("Selected object isn't a base curve"));

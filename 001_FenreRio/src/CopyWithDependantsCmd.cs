@@ -199,7 +199,7 @@ namespace FenreRio
               break;
             }
             if (!newNode.ReplaceAncestorWithoutEvaluation(ancestor, oldToNewMapping[ancestor],
-              DependantNode.ReplacementType.PointsAreEqual))
+              DependantNode.ReplacementType.Simple))
             {
               Logger.Error("Cannot replace some ancestor");
               stopProcessing = true;

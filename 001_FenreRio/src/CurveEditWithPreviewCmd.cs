@@ -183,7 +183,7 @@ namespace FenreRio
         if (!IsValidDoc(e))
           return;
         base.PreDrawObjects(e);
-        if (m_ghostStyle == BaseCurveNode.GhostStyle.None)
+        if (m_ghostStyle == BaseCurveNode.GhostStyle.NoGhost)
           return;
 
         Color previewColor = NodeSettings.PreviewColor;
@@ -214,7 +214,7 @@ namespace FenreRio
           e.Display.DrawPoint(selectedCurve.PointAtStart, PointStyle.RoundSimple, 3, previewColor);
           // With the Arrows style the ghost's end direction is marked, showing the original curve
           // orientation.
-          if (m_ghostStyle == BaseCurveNode.GhostStyle.Arrows)
+          if (m_ghostStyle == BaseCurveNode.GhostStyle.GhostAndArrow)
           {
             e.Display.DrawArrowHead(selectedCurve.PointAtEnd, selectedCurve.TangentAtEnd, previewColor, 0.0, 1.8);
           }

@@ -76,7 +76,7 @@ namespace FenreRio
             // Now we make the decoration.
             DecorationNode node = DecorationNode.Create(
                 chainNode,
-                Settings.GetEnumValue("kind", MultiObjectNode.Sort.AllInstances),
+                Settings.GetEnumValue("kind", MultiObjectNode.Sort.Distance),
                 patternIds);
             // If the decoration fails, the chain made for it is removed too, so no orphan chain
             // remains.

@@ -76,7 +76,7 @@ namespace FenreRio
 			if (mode == RunMode.Interactive)
 			{
 				// Ask the user to edit the construction line
-				using (var edl = new FenreRio.UX.DepConstructionDialog(doc, constructionNodes)) {
+				using (var edl = new global::FenreRio.UX.DepConstructionDialog(doc, constructionNodes)) {
 					// Unselect to see preview
 					foreach (Rhino.DocObjects.CurveObject curveObject in curvesObject) {
 						curveObject.Select(false);

@@ -54,7 +54,7 @@ namespace FenreRio
                 {
                     return Result.Failure;
                 }
-                using (var dialog = new FenreRio.UX.ImportDxfForm(filepath))
+                using (var dialog = new global::FenreRio.UX.ImportDxfForm(filepath))
                 {
                     if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                     {

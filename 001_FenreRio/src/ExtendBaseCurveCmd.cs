@@ -1,6 +1,5 @@
 using Eto.Forms;
 using IxdeTo;
-using FenreRio.Rhino8.Utils;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -80,7 +79,7 @@ namespace FenreRio
 
                 // Only base-curve nodes may be reshaped. A node is created for the object if none
                 // exists yet.
-                if (!(getObj.GetNode(createIfMissing: true) is BaseCurveNode))
+                if (!(getObj.GetNode(true) is BaseCurveNode))
                 {
                     RhinoApp.WriteLine("You cannot extend a dependant entity");
                     return Result.Failure;

@@ -7,10 +7,8 @@ using Rhino.Geometry;
 using netDxf.Entities;
 using IxdeTo;
 using Parts = IxdeTo.Parts;
-using PartItem = IxdeTo.Parts.PartItem;
 using FenreRio.UX;
 using FenreRio.Commands;
-using JPattern.POM;
 
 
 namespace FenreRio

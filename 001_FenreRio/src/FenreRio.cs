@@ -61,7 +61,7 @@ namespace FenreRio
 			}
 			try
 			{
-            	I18n.ReadTranslation(ApplicationSettings.AppearanceSettings.LanguageIdentifier);
+            	I18n.ReadTranslation(Rhino.ApplicationSettings.AppearanceSettings.LanguageIdentifier);
 				// Loading stops only when the licence has expired and the validation grace period
 				// is also used up.
 				if (RhinoApp.LicenseExpires && RhinoApp.DaysUntilExpiration <= 0 && 

@@ -2,8 +2,7 @@ namespace FenreRio
 {
     using IxdeTo;
     using IxdeTo.Grade;
-    using JPattern.Rhinoceros;
-    using FenreRio.UX;
+    using global::FenreRio.UX;
     using Rhino;
     using Rhino.Commands;
     using Rhino.FileIO;

@@ -40,7 +40,7 @@ namespace FenreRio
         protected internal abstract Result Exec(RhinoDoc doc, RunMode mode);
         protected GradeProcessor m_processor;
 
-        protected void CenterHideShowRedraw(RhinoDoc doc, bool showHide)
+        protected void CenterHideShowRedraw(RhinoDoc doc, bool showHide = false)
         {
             GradeProcessor.ShowDuringAssignment = showHide;
             doc.Views.Redraw();

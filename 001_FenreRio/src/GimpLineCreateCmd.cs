@@ -133,7 +133,7 @@ namespace FenreRio
 			if (mode == RunMode.Interactive)
 			{
 				// Create dialog
-				using (var gd = new FenreRio.UX.GimpDialog(gimpNode)) {
+				using (var gd = new global::FenreRio.UX.GimpDialog(gimpNode)) {
 					EtoUtils.ShowSemiModalEto(gd, doc);
 					// The result is read from the dialog after it closes; anything other than Ok
 					// deletes the new node.

@@ -79,7 +79,7 @@ namespace FenreRio
 				curveObject.Select(false);
 				
 				// Create dialog
-				using (var gd = new FenreRio.UX.GimpDialog(gimpNode)) {
+				using (var gd = new global::FenreRio.UX.GimpDialog(gimpNode)) {
 					EtoUtils.ShowSemiModalEto(gd, doc);
 					if (gd.DialogResult != Eto.Forms.DialogResult.Ok) {
 						// Recover Undo

@@ -124,7 +124,7 @@ namespace FenreRio
                     Rhino.UI.Dialogs.ShowMessage(I18n.Tr("All curves assigned to the selected center are hidden."), I18n.Tr("Warning"),
                         Rhino.UI.ShowMessageButton.OK, Rhino.UI.ShowMessageIcon.Information);
                     break;
-                case GradeProcessor.AssignedCurvesVisibility.SomeHidden:
+                case GradeProcessor.AssignedCurvesVisibility.PartiallyHidden:
                     Rhino.UI.Dialogs.ShowMessage(I18n.Tr("Some curves assigned to the selected center are hidden."), I18n.Tr("Warning"),
                         Rhino.UI.ShowMessageButton.OK, Rhino.UI.ShowMessageIcon.Information);
                     break;

@@ -91,7 +91,7 @@ namespace FenreRio
             location.ClosestPoint(position, out t, 0.1);
             var distance = location.GetLength(new Interval(location.Domain.T0, t));
 
-            var node = ConstructionLineNode.Create(selectedCurve, ConstructionLineNode.Sort.Length);
+            var node = ConstructionLineNode.Create(selectedCurve, ConstructionLineNode.Sort.Distance);
             node.DistanceFromStart = distance;
            
             // A construction line that fails to evaluate is disconnected and never registered.

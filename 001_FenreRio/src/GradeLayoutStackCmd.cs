@@ -46,7 +46,7 @@ namespace FenreRio
       }
 
       System.Drawing.Color foreColor =
-        Utility.GetForeColorFromBack(ApplicationSettings.AppearanceSettings.ViewportBackgroundColor);
+        Utility.GetForeColorFromBack(Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor);
       // Stays zero if either point pick is not completed, so the layout is left as it is, yet an
       // undo entry is still registered and the command reports success.
       Vector3d translation = new Vector3d();

@@ -1,7 +1,8 @@
 namespace FenreRio;
 
 using IxdeTo.Grade;
-using FenreRio.UX;
+using IxdeTo;
+using global::FenreRio.UX;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;

@@ -1,8 +1,6 @@
 using IxdeTo;
-using JPattern.Geom;
 using IxdeTo.Grade;
 using IxdeTo.Parts;
-using JPatternRhinoUI;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
@@ -611,7 +609,7 @@ namespace FenreRio
             }
         }
 
-        public void AddPart(string partname, List<string> sizes, bool showGenerating)
+        public void AddPart(string partname, List<string> sizes, bool showGenerating = false)
         {
             // Adding a part name that is already pinned throws, as SortedList keys must be unique.
             m_vizInfo.Add(partname, new PartVizItem { Sizes = sizes, ShowGenerating = showGenerating });

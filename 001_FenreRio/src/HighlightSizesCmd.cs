@@ -6,6 +6,7 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
+using IxdeTo.Grade;
 
 using System.Collections.Generic;
 using System.IO;
@@ -49,7 +50,7 @@ public class HighlightSizesCmd : GenericGradeCommand
 
     var proc = GradeProcessor.FromDoc(doc);
     var pinData = pinned.GetPinnedCurvesPerSizes();
-    var foreColor = GetForeColorFromBack(ApplicationSettings.AppearanceSettings.ViewportBackgroundColor);
+    var foreColor = GetForeColorFromBack(Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor);
 
     // Pin base curves.
     if (!pinData.ContainsKey(proc!.Table.SampleSizeName))

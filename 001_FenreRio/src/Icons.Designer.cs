@@ -1906,6 +1906,15 @@ namespace FenreRio {
         }
         
         /// <summary>
+        ///   The zalmedex-official bitmap as an Eto window icon.
+        /// </summary>
+        internal static Eto.Drawing.Icon zalmedex_official_eto {
+            get {
+                return new Eto.Drawing.Icon(1f, IxdeTo.EtoUtils.ToEto(zalmedex_official));
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Icon similar to (Icon).
         /// </summary>
         internal static System.Drawing.Icon NodeProperties {

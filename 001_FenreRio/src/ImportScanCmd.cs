@@ -10,11 +10,8 @@ using Rhino.Input.Custom;
 using Rhino.UI;
 using System;
 using System.IO;
-using System.Reflection.Metadata;
 using System.Runtime.InteropServices;
-using FenreRio.Rhino8.Utils;
 using FenreRio.UX;
-using JPattern.UX;
 
 namespace FenreRio
 {

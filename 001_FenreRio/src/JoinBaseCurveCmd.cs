@@ -244,7 +244,7 @@ namespace FenreRio
 
           if (oldNode != kvp.Value)
           {
-            if (!dep.ReplaceAncestorWithoutEvaluation(oldNode, kvp.Value, DependantNode.ReplacementType.Standard))
+            if (!dep.ReplaceAncestorWithoutEvaluation(oldNode, kvp.Value, DependantNode.ReplacementType.Join))
             {
               RhinoApp.WriteLine(I18n.Tr("Join can't be done"));
               // If any dependent refuses the new ancestor, every node snapshotted so far is

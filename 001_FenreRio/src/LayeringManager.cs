@@ -166,7 +166,7 @@ namespace FenreRio
                 s_currentMaterialWay = m_materialWays[currentWayName];
             }
 
-            var layerableParts = m_partManager.GetPatternParts(PartManager.VisibleState.VisibleAny);
+            var layerableParts = m_partManager.GetPatternParts(PartManager.VisibleState.Visible);
 
             // Sorted by order key, so parts with a stored order come first in that order. Parts
             // without one follow, numbered upward from 1000 or from just after the last stored

@@ -1,6 +1,8 @@
 namespace FenreRio;
 
-using FenreRio.UX;
+using IxdeTo;
+using IxdeTo.Grade;
+using global::FenreRio.UX;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;

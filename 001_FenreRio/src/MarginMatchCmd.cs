@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using IxdeTo;
-using JPattern.CurveNode;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -574,7 +573,7 @@ namespace FenreRio
 
              // Dependacy replacement
              var replaceErrors = new List<DependantNode>();
-             const DependantNode.ReplacementType replacementPolicy = DependantNode.ReplacementType.AncestorKeepTransformation;
+             const DependantNode.ReplacementType replacementPolicy = DependantNode.ReplacementType.Transform;
              // Copied first, because replacing ancestors changes marginNode.Dependant while it is
              // being iterated.
              var dependantGuids = new List<Guid>(marginNode.Dependant);

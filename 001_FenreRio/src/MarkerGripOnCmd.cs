@@ -45,7 +45,7 @@ namespace FenreRio
 
         for (int i = 0; i < go.ObjectCount; i++)
         {
-          var node = go.GetNodeAt(i, restoreCurve: true);
+          var node = go.GetNodeAt(i, true);
           // Objects that do not resolve to a marker node are dropped silently; an all-non-marker
           // selection ends as a cancel below.
           if (node != null && node is MarkerNode)

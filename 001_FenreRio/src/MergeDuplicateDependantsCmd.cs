@@ -146,7 +146,7 @@ namespace FenreRio {
               continue;
             }
             FillUndoSnapshot(dependant);
-            if (!dependant.ReplaceAncestorNode(nextDependant, fstDependant, DependantNode.ReplacementType.ADD))
+            if (!dependant.ReplaceAncestorNode(nextDependant, fstDependant, DependantNode.ReplacementType.Simple))
               allParentsReplaced = false;
             FillRedoSnapshot(dependant);
           }

@@ -39,7 +39,7 @@ namespace FenreRio
           return Result.Cancel;
 
         // Nodes are restored to their curves and any non-mirror nodes are skipped.
-        foreach (var node in go.GetNodes(restoreCurve: true))
+        foreach (var node in go.GetNodes(true))
         {
           if (node is MirrorNode obj)
             selectedMirrors.Add(obj);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using IxdeTo;
-using JPattern.EProperty;
 using FenreRio.UX;
 
 using Rhino;

@@ -12,7 +12,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using IxdeTo.Grade;
 using FenreRio.UX;
-using FenreRio.UX.Controls;
 using Rhino.UI;
 using System.IO;
 

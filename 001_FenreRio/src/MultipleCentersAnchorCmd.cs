@@ -264,7 +264,7 @@ namespace FenreRio
             {
                 using (var go = new GetOption())
                 {
-                    var idx = go.AddOptionEnumList("Mode", AnchorMode.AUTO);
+                    var idx = go.AddOptionEnumList("Mode", AnchorMode.AnchorXY);
                     if (go.Get() == GetResult.Option && go.OptionIndex() == idx)
                     {
                         var anchorMode = go.GetSelectedEnumValue<AnchorMode>();

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Rhino.UI;
 
 namespace FenreRio
 {
@@ -64,7 +65,7 @@ namespace FenreRio
             var options = new PartThumbnailOptions(
               m_defaultPartPreviewSize,
               -1,
-              PartThumbnailOptions.Mark.Heavy
+              PartThumbnailOptions.Mark.Printboxes
               );
 
             var p = m_part?.GetThumbnailFast(options);
@@ -189,7 +190,7 @@ namespace FenreRio
       base.FillForm();
 
       // Fill the parts grid
-      var parts = m_partManager.GetPatternParts(PartManager.VisibleState.Shown);
+      var parts = m_partManager.GetPatternParts(PartManager.VisibleState.Visible);
       m_partsDataStore.Clear();
       foreach (var part in parts)
       {
@@ -398,7 +399,7 @@ namespace FenreRio
         {
           // Runs off the UI thread; err is shared through the closure and read after the dialog
           // closes.
-          transformDict = nester.NestParts(ref err, totalIterations, tokenSource, dialog.ProgressBar);
+          transformDict = nester.NestParts(out err, totalIterations, tokenSource, dialog.ProgressBar);
         },
         token);
 
@@ -444,7 +445,7 @@ namespace FenreRio
         {
           // The nest curve is fetched for the selected size so the outline matches the graded part
           // that was nested.
-          IxdeTo.NestingUtils.GetNestCurve(m_partManager, pair.Key.Name, selectedSizeCode, ref curve);
+          IxdeTo.NestingUtils.GetNestCurve(m_partManager, pair.Key.Name, selectedSizeCode, out curve);
           // A copy is transformed so the curve returned by the lookup is not changed.
           var c = curve.DuplicateCurve();
           c.Transform(pair.Value);
@@ -488,7 +489,7 @@ namespace FenreRio
       var filter = exporter.Identifier;
       var extension = exporter.FileExtension;
       var defaultName = fileName + "_NestedParts" + extension;
-      using (var dlg = new SaveFileDialog())
+      using (var dlg = new Eto.Forms.SaveFileDialog())
       {
         dlg.Filters.Add(new FileFilter(filter, extension));
         dlg.Title = I18n.Tr("Please choose where to save the nesting");

@@ -5,7 +5,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
 using FenreRio.UX;
-using JPattern.EProperty;
 
 
 namespace FenreRio

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using FenreRio.UX;
 using IxdeTo;
-using JPattern.EProperty;
 
 using Rhino;
 using Rhino.Commands;
@@ -64,14 +63,14 @@ namespace FenreRio
 
             // This notch is only a template: it is configured here and by the dialog, then
             // duplicated for each point along the chain.
-            NotchNode notch = NotchNode.Create(chain, NotchNode.Sort.Normal);
+            NotchNode notch = NotchNode.Create(chain, NotchNode.Sort.Distance);
 
             notch.Width = Settings.GetDouble(NotchCreateCmd.WidthKey, 2.0);
             notch.Height = Settings.GetDouble(NotchCreateCmd.HeightKey, 2.0);
             notch.SmoothRadius = Settings.GetDouble(NotchCreateCmd.RadiusKey, 0.0);
-            notch.Shape = Settings.GetEnumValue(NotchCreateCmd.ShapeKey, NotchNode.ShapeType.Line);
+            notch.Shape = Settings.GetEnumValue(NotchCreateCmd.ShapeKey, NotchNode.ShapeType.V);
             notch.Flip = Settings.GetBool(NotchCreateCmd.FlipKey, false);
-            notch.Kind = NotchNode.Sort.Normal;
+            notch.Kind = NotchNode.Sort.Distance;
             // The notch style comes from the single-notch command's settings, but the kind is
             // always Normal and IsNormal is always false here.
             notch.IsNormal = false;

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using FenreRio.UX;
 using IxdeTo;
-using JPattern.EProperty;
 
 using Rhino;
 using Rhino.Commands;
@@ -61,13 +60,13 @@ namespace FenreRio
             }
 
             var baseNode = NodeRegistry.AcquireNode(doc, rhNotchBase);
-            NotchNode notchNode = NotchNode.Create(baseNode, NotchNode.Sort.Normal);
+            NotchNode notchNode = NotchNode.Create(baseNode, NotchNode.Sort.Distance);
 
             notchNode.Width    = Settings.GetDouble(WidthKey,   2.0);
             notchNode.Height   = Settings.GetDouble(HeightKey,  2.0);
             notchNode.SmoothRadius  = Settings.GetDouble(RadiusKey,  0.0);
-            notchNode.Kind     = Settings.GetEnumValue(SortKey,   NotchNode.Sort.Normal);
-            notchNode.Shape    = Settings.GetEnumValue(ShapeKey,  NotchNode.ShapeType.Line);
+            notchNode.Kind     = Settings.GetEnumValue(SortKey,   NotchNode.Sort.Distance);
+            notchNode.Shape    = Settings.GetEnumValue(ShapeKey,  NotchNode.ShapeType.V);
             notchNode.Flip     = Settings.GetBool(FlipKey,   false);
             notchNode.IsNormal = Settings.GetBool(NormalKey, false);
 
@@ -196,7 +195,7 @@ namespace FenreRio
 
                 // A Normal notch is placed by distance along its base, while any other kind needs
                 // an intersecting object.
-                if (sort == NotchNode.Sort.Normal)
+                if (sort == NotchNode.Sort.Distance)
                 {
                     OptionDouble distOpt = new OptionDouble(notchNode.ActualDistance);
                     OptionToggle hookedOpt = new OptionToggle(true, "FromEnd", "FromStart");
@@ -300,13 +299,13 @@ namespace FenreRio
                     var oldParam = NodeRegistry.AcquireNode(doc, targetObj);
                     var newParam = NodeRegistry.AcquireNode(doc, isectObj);
 
-                    node.ReplaceAncestorWithoutEvaluation(oldParam, newParam, DependantNode.ReplacementType.Both);
+                    node.ReplaceAncestorWithoutEvaluation(oldParam, newParam, DependantNode.ReplacementType.Simple);
 
                     isectObj = targetObj;
                 }
 
                 node.IntersectingObject = isectObj.Id;
-                node.Kind = NotchNode.Sort.Shared;
+                node.Kind = NotchNode.Sort.Intersection;
             }
         }
     }

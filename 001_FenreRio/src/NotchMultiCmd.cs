@@ -81,13 +81,13 @@ namespace FenreRio
 
 			// This first notch is both the template for all others and the first notch actually
 			// placed.
-			NotchNode notch = NotchNode.Create(baseNode, NotchNode.Sort.FarFromNodes);
+			NotchNode notch = NotchNode.Create(baseNode, NotchNode.Sort.Distance);
 
 			notch.Width = Settings.GetDouble(WidthKey, 2.0);
 			notch.Height = Settings.GetDouble(HeightKey, 2.0);
 			notch.SmoothRadius = Settings.GetDouble(RadiusKey, 0.0);
-			notch.Kind = Settings.GetEnumValue(SortKey, NotchNode.Sort.FarFromNodes);
-			notch.Shape = Settings.GetEnumValue(ShapeKey, NotchNode.ShapeType.Cut);
+			notch.Kind = Settings.GetEnumValue(SortKey, NotchNode.Sort.Distance);
+			notch.Shape = Settings.GetEnumValue(ShapeKey, NotchNode.ShapeType.V);
 			notch.Flip = Settings.GetBool(FlipKey, false);
 
 			if (mode == RunMode.Interactive)
@@ -128,11 +128,11 @@ namespace FenreRio
 				if (createdNotches.Count == 0)
 				{
 					notchNode = notch;
-					notchNode.Kind = NotchNode.Sort.FarFromNodes;
+					notchNode.Kind = NotchNode.Sort.Distance;
 				}
 				else
 				{
-					notchNode = NotchNode.Create(baseNode, NotchNode.Sort.FarFromNodes);
+					notchNode = NotchNode.Create(baseNode, NotchNode.Sort.Distance);
 					notchNode.Width = notch.Width;
 					notchNode.Height = notch.Height;
 					notchNode.SmoothRadius = notch.SmoothRadius;
@@ -185,7 +185,7 @@ namespace FenreRio
 				if (createdNotches.Count == 0)
 				{
 					notchNode = notch;
-					notchNode.Kind = NotchNode.Sort.IntersectsByLength;
+					notchNode.Kind = NotchNode.Sort.Intersection;
 
 					if (notchNode.ParentObjectId != val.BaseId)
 					{
@@ -194,7 +194,7 @@ namespace FenreRio
 				}
 				else
 				{
-					notchNode = NotchNode.Create(varBaseNode, NotchNode.Sort.IntersectsByLength);
+					notchNode = NotchNode.Create(varBaseNode, NotchNode.Sort.Intersection);
 					notchNode.Width = notch.Width;
 					notchNode.Height = notch.Height;
 					notchNode.SmoothRadius = notch.SmoothRadius;
@@ -333,14 +333,14 @@ namespace FenreRio
 			// Flip starts as No regardless of the notch's current flip.
 			var flip = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
 
-			var shape = NotchNode.ShapeType.Cut;
+			var shape = NotchNode.ShapeType.V;
 
 			var parentCurve = firstNotch.GetParentGeometry();
 
 			using (var gp = new GetPoint())
 			{
 				gp.AcceptNothing(true);
-				int shapeIndex = gp.AddOptionEnumList("Shape", NotchNode.ShapeType.Cut);
+				int shapeIndex = gp.AddOptionEnumList("Shape", NotchNode.ShapeType.V);
 				gp.AddOptionDouble("Width", ref w);
 				gp.AddOptionDouble("Height", ref h);
 				gp.AddOptionDouble("Radius", ref r);
@@ -386,7 +386,7 @@ namespace FenreRio
 			using (var gs = new CustomGetObject(doc, RunMode.Script))
 			{
 				gs.SetCommandPrompt(I18n.Tr("Please select the intersecting curves to use to create the notches"));
-				int shapeIndex = gs.AddOptionEnumList("Shape", NotchNode.ShapeType.Cut);
+				int shapeIndex = gs.AddOptionEnumList("Shape", NotchNode.ShapeType.V);
 				gs.AddOptionDouble("Width", ref w);
 				gs.AddOptionDouble("Height", ref h);
 				gs.AddOptionDouble("Radius", ref r);

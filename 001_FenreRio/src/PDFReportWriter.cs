@@ -92,7 +92,7 @@ namespace FenreRio
                         case MultiObjectNode _:
                             // A multi-object node yields several curves; each valid one is drawn
                             // on its own with the same pen.
-                            Curve[] curvesAccurate = (node as MultiObjectNode).GetMultiCachedCurve("");
+                            var curvesAccurate = (node as MultiObjectNode).GetMultiCachedCurve("");
                             foreach (Curve curve in curvesAccurate)
                             {
                                 if (curve != null && curve.IsValid)

@@ -4,6 +4,7 @@ using IxdeTo.Parts;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
+using Rhino.Input.Custom;
 
 namespace FenreRio;
 

@@ -9,6 +9,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects.Tables;
 using Rhino.Input;
+using Rhino.Input.Custom;
 
 namespace FenreRio;
 

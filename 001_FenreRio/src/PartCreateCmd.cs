@@ -71,7 +71,7 @@ namespace FenreRio
       // string.
       var newPartName = partManager.NextAvailablePartName;
       var selectedMaterial = MaterialManager.GetDefaultMaterial().Name;
-      var selectedSemantic = PatternPart.Semantic.Normal;
+      var selectedSemantic = PatternPart.Semantic.Upper;
 
       if (mode == RunMode.Scripted)
       {

@@ -79,7 +79,7 @@ namespace FenreRio
             // no command line option, use the panel
             if (mode == RunMode.Interactive)
             {
-                using (FenreRio.UX.AutoPartDialog dial = new FenreRio.UX.AutoPartDialog(part))
+                using (global::FenreRio.UX.AutoPartDialog dial = new global::FenreRio.UX.AutoPartDialog(part))
                 {
                     var oDial = IxdeTo.EtoUtils.ShowSemiModalEto(dial, doc, null);
                     if (!oDial)

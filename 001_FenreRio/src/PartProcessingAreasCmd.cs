@@ -16,7 +16,7 @@ namespace FenreRio
       PartManager pManager = PartManager.AcquireFromDoc(doc);
       // Parts count whatever their visibility; the dialog only opens when at least one part
       // exists.
-      if (pManager.GetPatternParts(PartManager.VisibleState.Any).Count == 0)
+      if (pManager.GetPatternParts(PartManager.VisibleState.All).Count == 0)
       {
         RhinoApp.WriteLine(I18n.Tr("No pattern parts detected in the document."));
         return Result.Cancel;

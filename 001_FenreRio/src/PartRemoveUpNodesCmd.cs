@@ -34,7 +34,7 @@ namespace FenreRio
       // The count covers every part, including parts with no chain-up nodes, and is only used in
       // the confirmation message.
       int entityCount = 0;
-      foreach (PatternPart part in manager.GetPatternParts(PartManager.VisibleState.Any))
+      foreach (PatternPart part in manager.GetPatternParts(PartManager.VisibleState.All))
       {
         parts.Add(part, new List<PatternNode>());
         foreach (PatternNode node in part.Nodes)

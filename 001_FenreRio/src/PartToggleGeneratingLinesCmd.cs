@@ -58,9 +58,9 @@ namespace FenreRio
     {
       PartManager manager = PartManager.AcquireFromDoc(doc);
       manager.ShowGeneratingLines = show;
-      foreach (PatternPart part in manager.GetPatternParts(PartManager.VisibleState.Shown))
+      foreach (PatternPart part in manager.GetPatternParts(PartManager.VisibleState.Visible))
       {
-        foreach (var node in part.OwnedGenLines(manager, PartManager.VisibleState.Shown))
+        foreach (var node in part.OwnedGenLines(manager, PartManager.VisibleState.Visible))
         {
           var obj = IxdeTo.Utility.FindObject(doc, node.RhinoId);
           // Generating lines that are currently selected keep their visibility, so they do not

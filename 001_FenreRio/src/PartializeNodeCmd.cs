@@ -14,6 +14,12 @@ using IxdeTo.Parts;
 
 namespace FenreRio
 {
+  public enum PartializationMode
+  {
+    Add,
+    Remove
+  }
+
   [Guid("a8c3a5c2-ba49-4e03-9f17-346cd7c52aff")]
   public class PartializeNodeCmd : NodeEditCommand
   {
@@ -29,7 +35,11 @@ namespace FenreRio
       _instance = this;
     }
 
-    public PartializeNodeCmd(int thickness)
+    /// <summary>
+    /// For commands built on this one, which give their mode through their overrides; the single
+    /// instance stays the partialize command itself.
+    /// </summary>
+    protected PartializeNodeCmd(PartializationMode mode)
     {
 
     }

@@ -8,7 +8,7 @@ namespace FenreRio
     /// <summary>
     /// Reads in the same order and layout that PatternWriter writes.
     /// </summary>
-    class PatternReader : IInputArchive
+    class PatternReader : IInputArchive, IDisposable
     {
         private BinaryReader m_reader;
 

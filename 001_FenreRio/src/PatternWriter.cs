@@ -10,7 +10,7 @@ namespace FenreRio
     /// Binary format: arrays are an Int32 count followed by the items, and Guids are 16 raw bytes.
     /// PatternReader must read in the same order.
     /// </summary>
-    class PatternWriter : IOutputArchive
+    class PatternWriter : IOutputArchive, IDisposable
     {
         private BinaryWriter m_writer;
 

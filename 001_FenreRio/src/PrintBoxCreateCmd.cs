@@ -12,7 +12,7 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
-using DocUtility = JPattern.Utility;
+using DocUtility = IxdeTo.Utility;
 using Result = Rhino.Commands.Result;
 namespace FenreRio
 {
@@ -53,7 +53,7 @@ namespace FenreRio
       PatternNode boundaryNode;
       // Only boundary nodes stay selectable while picking; the lock is released before any dialog
       // or point prompt.
-      using (NodeLocker.AllExceptSemantic(doc, NodeSemantic.Boundary))
+      using (NodeLocker.AllExceptSemantic(doc, NodeSemantic.CutBoundary))
       {
         using (var go = new CustomGetObject(doc, mode))
         {
@@ -68,7 +68,7 @@ namespace FenreRio
         }
       }
 
-      if (!boundaryNode.SupportSemantic(NodeSemantic.Boundary))
+      if (!boundaryNode.SupportSemantic(NodeSemantic.CutBoundary))
       {
         RhinoApp.WriteLine(I18n.Tr("Selected object is not a boundary"));
         return Result.Cancel;

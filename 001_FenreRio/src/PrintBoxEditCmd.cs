@@ -7,7 +7,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Input;
-using DocUtility = JPattern.Utility;
+using DocUtility = IxdeTo.Utility;
 
 namespace FenreRio
 {

@@ -8,7 +8,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using DocUtility = JPattern.Utility;
+using DocUtility = IxdeTo.Utility;
 using Result = Rhino.Commands.Result;
 namespace FenreRio
 {

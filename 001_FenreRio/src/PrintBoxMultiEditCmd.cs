@@ -9,7 +9,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using DocUtility = JPattern.Utility;
+using DocUtility = IxdeTo.Utility;
 
 namespace FenreRio
 {

@@ -84,7 +84,7 @@ static class RTFReportWriter {
 			.AppendLine(I18n.Tr("Report"));
 
 		// Thumbnails of first layout
-		var patternPartList = partMan.GetPatternPartsBySemantic(PatternPart.Semantic.PrimaryPart);
+		var patternPartList = partMan.GetPatternPartsBySemantic(PatternPart.Semantic.Upper);
 
 		if (patternPartList.Count != 0) {
 
@@ -403,7 +403,7 @@ static class RTFReportWriter {
 
 					if (infoToExport.Contains(ProcessingsKey)) {
 
-						var processings = part.GetProcApplications(ProcessingSemantic.Limitation);
+						var processings = part.GetProcApplications(ProcessingSemantic.QualityArea);
 
 						if (processings.Count > 0) {
 
@@ -431,7 +431,7 @@ static class RTFReportWriter {
 
 						string group = null;
 
-						if (part.IsGradingLikeGroup(ref group))
+						if (part.IsGradingLikeGroup(out group))
 							info.AppendLine(group);
 						else
 							info.AppendLine("-");
@@ -473,14 +473,14 @@ static class RTFReportWriter {
 
 		var opts = new PartThumbnailOptions(pixelWidth,
 											-1,
-											PartThumbnailOptions.Mark.NoMarks,
+											PartThumbnailOptions.Mark.None,
 											false,
 											false,
 											null,
 											false) {
 			BackgroundColor = Color.White,
 			AdaptColor = true,
-			Marks = PartThumbnailOptions.Mark.NoMarks,
+			Marks = PartThumbnailOptions.Mark.None,
 			DrawProcessings = drawproc
 		};
 

@@ -105,7 +105,7 @@ namespace FenreRio
       List<Guid> activeRanges = new List<Guid>();
       foreach (ChainCurveNode chain in chains)
       {
-        var dependantsOfChain = chain.GetDependants<DependantNode>(recurse: true);
+        var dependantsOfChain = chain.GetDependants<DependantNode>(true);
         foreach (DependantNode dependant in dependantsOfChain)
         {
           activeRanges.Add(dependant.RhinoId);
@@ -141,9 +141,9 @@ namespace FenreRio
       FillUndoSnapshot(fromNode);
       FillUndoSnapshot(toNode);
 
-      var dependants2 = new List<DependantNode>(fromNode.GetDependants<NotchNode>(recurse: true));
-      dependants2.AddRange(fromNode.GetDependants<SmoothCornerNode>(recurse: true));
-      dependants2.AddRange(fromNode.GetDependants<SizeCodeNode>(recurse: true));
+      var dependants2 = new List<DependantNode>(fromNode.GetDependants<NotchNode>(true));
+      dependants2.AddRange(fromNode.GetDependants<SmoothCornerNode>(true));
+      dependants2.AddRange(fromNode.GetDependants<SizeCodeNode>(true));
 
       List<PatternNode> nodesToReevaluate = new List<PatternNode>(dependants2.Count);
 
@@ -155,7 +155,7 @@ namespace FenreRio
           {
             // Cloning nodes is only really necessary for Notches, but we do it too for SmoothCorners and SizeCodes...
             // ...just to be safe.
-            if (notch.GetDependants<ChainCurveNode>(recurse: false).Count > 1)
+            if (notch.GetDependants<ChainCurveNode>(false).Count > 1)
             {
               chain.PushHint(notch.RhinoId, 0);
               DependantNode duplicate = notch.DuplicateNode();
@@ -165,7 +165,7 @@ namespace FenreRio
 
               if (duplicate.EvaluateNode())
               {
-                NodeRegistry.RegisterNode(duplicate, doRecord: true);
+                NodeRegistry.RegisterNode(duplicate, true);
                 chain.PushHint(duplicate.RhinoId, 0);
               }
               else {

@@ -125,7 +125,7 @@ namespace FenreRio
           // A HashSet is used because dependants reached through several paths must be snapshotted
           // only once.
           HashSet<DependantNode> dependants = new HashSet<DependantNode>();
-          dependants.UnionWith(baseNode.GetDependants<DependantNode>(recurse: true));
+          dependants.UnionWith(baseNode.GetDependants<DependantNode>(true));
           foreach (DependantNode depNode in dependants)
           {
             FillUndoSnapshot(depNode);

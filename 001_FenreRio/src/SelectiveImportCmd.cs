@@ -167,7 +167,7 @@ namespace FenreRio
                 {
                     // Scripted runs take every visible part of the source file; no per-part choice
                     // is offered.
-                    foreach (PatternPart p in partManager.GetPatternParts(PartManager.VisibleState.AllVisible))
+                    foreach (PatternPart p in partManager.GetPatternParts(PartManager.VisibleState.Visible))
                     {
                         importConfig.PartNames.Add(p.Name);
                     }
@@ -202,7 +202,7 @@ namespace FenreRio
             }
 
             List<PatternPart> parts = new List<PatternPart>();
-            foreach (PatternPart p in partManager.GetPatternParts(PartManager.VisibleState.AllVisible))
+            foreach (PatternPart p in partManager.GetPatternParts(PartManager.VisibleState.Visible))
             {
                 if (importConfig.PartNames.Contains(p.Name))
                     parts.Add(p);

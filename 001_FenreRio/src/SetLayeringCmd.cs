@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using IxdeTo;
 using IxdeTo.Exchange;
 using IxdeTo.Parts;
-using JPattern.Rhino;
 using FenreRio.UX;
 using Rhino;
 using Rhino.Commands;

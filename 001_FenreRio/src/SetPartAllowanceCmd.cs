@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using IxdeTo;
 using IxdeTo.Parts;
-using JPattern.Rhino;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;

@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
 using IxdeTo.Parts;
-using JPattern.Properties;
 using FenreRio.UX;
 using Rhino;
 using Rhino.Collections;

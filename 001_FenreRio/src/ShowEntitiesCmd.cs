@@ -86,7 +86,7 @@ namespace FenreRio
                     var semantic = node.GetNodeSemantic();
                     // A node is taken only if it shares no bit with "out" and at least one bit
                     // with "in"; with "in" at 0 nothing matches.
-                    if ((semantic & _out) == NodeSemantic.None && (semantic & _in) != NodeSemantic.None)
+                    if ((semantic & _out) == NodeSemantic.Invalid && (semantic & _in) != NodeSemantic.Invalid)
                     {
                         nodes.Add(node);
                     }
@@ -153,7 +153,7 @@ namespace FenreRio
                 {
                     // Text is locked while the panel is picking anything but Plant, so it cannot
                     // be picked.
-                    isLock = (panel.IsPicking() && !panel.IncludePickSemantics().HasFlag(NodeSemantic.Plant));
+                    isLock = (panel.IsPicking() && !panel.IncludePickSemantics().HasFlag(NodeSemantic.Annotation));
                 }
 
                 foreach (RhinoObject rhinoObject in allTexts)

@@ -158,7 +158,7 @@ namespace FenreRio
                     if (pinCurveOption.CurrentValue)
                     {
                         pinConduit.Enabled = true;
-                        List<PatternPart> visParts = pm.GetPatternParts(PartManager.VisibleState.VisibleOnly);
+                        List<PatternPart> visParts = pm.GetPatternParts(PartManager.VisibleState.Visible);
                         List<PatternPart> partsFilled = new List<PatternPart>();
                         foreach (PatternPart pp in visParts)
                         {

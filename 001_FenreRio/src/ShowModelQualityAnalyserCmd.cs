@@ -4,7 +4,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
 using System.IO;
-using Utility = JPattern.Utility;
+using Utility = IxdeTo.Utility;
 
 namespace FenreRio
 {

@@ -1,5 +1,5 @@
 using IxdeTo;
-using JPattern.Rhino;
+using IxdeTo.Parts;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;

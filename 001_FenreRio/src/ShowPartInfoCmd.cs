@@ -1,7 +1,6 @@
 using IxdeTo;
 using IxdeTo.Grade;
 using IxdeTo.Parts;
-using JPattern.Rhino;
 using FenreRio.UX;
 using Rhino;
 using Rhino.Commands;

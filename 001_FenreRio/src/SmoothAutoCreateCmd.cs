@@ -95,7 +95,7 @@ namespace FenreRio
         {
             // The chain must resolve its start point to a member node, otherwise no corner lookup
             // can succeed.
-            System.Diagnostics.Debug.Assert(chain.GetNodeForPoint(chain.Curve.PointAt(0.0), out var u) != null);
+            System.Diagnostics.Debug.Assert(chain.GetNodeForPoint(chain.GetCachedCurve().PointAt(0.0), out var u) != null);
 
             var curve = chain.GetCachedCurve();
 

@@ -81,7 +81,7 @@ namespace FenreRio
             RhinoObject curveB = null;
             double paramA = RhinoMath.UnsetValue;
             double paramB = RhinoMath.UnsetValue;
-            SmoothCornerNode.Sort kind = SmoothCornerNode.Sort.Fillet;
+            SmoothCornerNode.Sort kind = SmoothCornerNode.Sort.Radius;
             double distA = 1.0;
             double distB = 1.0;
             // Falls back to 1.0, 1.0 and Fillet when a stored value is missing or cannot be read,
@@ -90,7 +90,7 @@ namespace FenreRio
             {
                 distA = Settings.GetDouble(DistanceAKey, 1.0);
                 distB = Settings.GetDouble(DistanceBKey, 1.0);
-                kind = Settings.GetEnumValue<SmoothCornerNode.Sort>(KindKey, SmoothCornerNode.Sort.Fillet);
+                kind = Settings.GetEnumValue<SmoothCornerNode.Sort>(KindKey, SmoothCornerNode.Sort.Radius);
             }
             catch(Exception)
             {
@@ -292,7 +292,7 @@ namespace FenreRio
             var smoothNodes = new List<SmoothCornerNode>();
             var smoothCurveList = new System.Collections.Generic.List<Curve>(); // used to preview the curves while selecting
 
-            Guid id = Utility.GetIdFromDoc(doc);
+            uint id = Utility.GetIdFromDoc(doc);
             RhinoObject curveB = null;
             GetResult getResult = GetResult.Point;
             // Each accepted point adds one corner, then the loop asks again. Enter (accepted as
@@ -363,7 +363,7 @@ namespace FenreRio
                             {
                                 kind = gp.GetSelectedEnumValue<SmoothCornerNode.Sort>();
                             }
-                            if (kind == SmoothCornerNode.Sort.Fillet)
+                            if (kind == SmoothCornerNode.Sort.Radius)
                             {
                                 gp.ClearCommandOptions();
                                 gp.AddOptionEnumList<SmoothCornerNode.Sort>("SmoothingType", kind);
@@ -384,12 +384,12 @@ namespace FenreRio
                         // computed size to every node in this call.
                         if (toggle.CurrentValue == true)
                         {
-                            if (kind == SmoothCornerNode.Sort.Fillet)
+                            if (kind == SmoothCornerNode.Sort.Radius)
                             {
                                 // A fillet is symmetric, so both distances get the same computed
                                 // radius.
                                 distB = distA = CalculateMaximumRadius(doc, smoothNodes, chainNode);
-                                kind = SmoothCornerNode.Sort.Fillet;
+                                kind = SmoothCornerNode.Sort.Radius;
                             }
                             else
                             {
@@ -580,7 +580,7 @@ namespace FenreRio
             // this index is only used to check if user has changed an option
             var optIdxSort = go.AddOptionEnumList<SmoothCornerNode.Sort>("SmoothingType", kind);
 
-            if (kind == SmoothCornerNode.Sort.Fillet)
+            if (kind == SmoothCornerNode.Sort.Radius)
             {
                 go.AddOptionDouble("Radius", ref optionA);
             }
@@ -601,7 +601,7 @@ namespace FenreRio
                     // because this change only may affect other options
                     kind = go.GetSelectedEnumValue<SmoothCornerNode.Sort>();
                 }
-                if (kind == SmoothCornerNode.Sort.Fillet)
+                if (kind == SmoothCornerNode.Sort.Radius)
                 {
                     go.ClearCommandOptions();
                     go.AddOptionEnumList<SmoothCornerNode.Sort>("SmoothingType", kind);
@@ -644,7 +644,7 @@ namespace FenreRio
                 foreach (var smooth in smoothNodes)
                 {
                     // The same radius is passed for both sides because a fillet is symmetric.
-                    var curve = smooth.CreateGeometry(SmoothCornerNode.Sort.Fillet, ResultRadius, ResultRadius, "");
+                    var curve = smooth.CreateGeometry(SmoothCornerNode.Sort.Radius, ResultRadius, ResultRadius, "");
                     if (curve != null)
                     {
                         smoothCurveList.Add(curve);

@@ -151,9 +151,9 @@ namespace FenreRio
         {
             if (restore)
             {
-                foreach (var (id, curve) in m_backupCurves)
+                foreach (var pair in m_backupCurves)
                 {
-                    doc.Objects.Replace(id, curve);
+                    doc.Objects.Replace(pair.Key, pair.Value);
                 }
                 if (m_copied)
                 {
@@ -202,7 +202,7 @@ namespace FenreRio
 
             using (var go = new CustomGetObject(doc, mode))
             {
-                go.SetCommandPrompt("Select the curves to spring".Tr());
+                go.SetCommandPrompt(I18n.Tr("Select the curves to spring"));
 
                 // At least one object must be picked, with no upper limit. Option results just
                 // show the prompt again.
@@ -227,7 +227,7 @@ namespace FenreRio
                 using (var go = new GetObject())
                 {
                     go.GeometryFilter = ObjectType.Grip;
-                    go.SetCommandPrompt("Select which points should not move".Tr());
+                    go.SetCommandPrompt(I18n.Tr("Select which points should not move"));
                     if (go.GetMultiple(1, 0) != GetResult.Object)
                         return;
 
@@ -474,13 +474,13 @@ namespace FenreRio
                 {
                 case 0:
                     togGripIndex = gp.AddOption("ToggleLockedGrips");
-                    gp.SetCommandPrompt("Pick rotation center".Tr());
+                    gp.SetCommandPrompt(I18n.Tr("Pick rotation center"));
                     break;
                 case 1:
-                    gp.SetCommandPrompt("Pick first rotation point".Tr());
+                    gp.SetCommandPrompt(I18n.Tr("Pick first rotation point"));
                     break;
                 case 2:
-                    gp.SetCommandPrompt("Pick second rotation point".Tr());
+                    gp.SetCommandPrompt(I18n.Tr("Pick second rotation point"));
                     break;
                 }
 
@@ -609,7 +609,7 @@ namespace FenreRio
         {
             using (var go = new GetObject())
             {
-                go.SetCommandPrompt("Select grips to toggle".Tr() + ". " + "Press Enter to finish".Tr());
+                go.SetCommandPrompt(I18n.Tr("Select grips to toggle") + ". " + I18n.Tr("Press Enter to finish"));
                 go.GeometryFilter = ObjectType.Grip;
                 go.DisablePreSelect();
                 go.AcceptNothing(true);

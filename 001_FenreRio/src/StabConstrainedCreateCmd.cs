@@ -54,7 +54,7 @@ namespace FenreRio
 
             // The stab kind falls back to ByDistance when no kind has been stored yet.
             StabNode stabNode = StabNode.Create(chainNode,
-                Settings.GetEnumValue(StabCreateCmd.KindKey, MultiObjectNode.Sort.ByDistance));
+                Settings.GetEnumValue(StabCreateCmd.KindKey, MultiObjectNode.Sort.Distance));
 
             // If stab settings are cancelled or evaluation fails, the already registered chain is
             // deleted as well, so no orphan chain stays in the document.

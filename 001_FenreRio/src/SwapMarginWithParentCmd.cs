@@ -109,7 +109,7 @@ namespace FenreRio
           var depId = dependants[i];
           var dep = NodeRegistry.Get<DependantNode>(doc, depId);
           FillUndoSnapshot(dep);
-          if(!dep.ReplaceAncestorWithoutEvaluation(marginNode, newAncestor, DependantNode.ReplacementType.Default))
+          if(!dep.ReplaceAncestorWithoutEvaluation(marginNode, newAncestor, DependantNode.ReplacementType.Simple))
           {
             RhinoApp.WriteLine(I18n.Tr("Failed to move some dependants of parent curve"));
           }
@@ -120,7 +120,7 @@ namespace FenreRio
         marginNode.Flip = !marginNode.Flip;        
         marginNode.SetPartialization(newCrvDup.Domain.T0, newCrvDup.Domain.T1);
 
-        if (!marginNode.ReplaceAncestorNode(ancestor, newAncestor, DependantNode.ReplacementType.NotChild))
+        if (!marginNode.ReplaceAncestorNode(ancestor, newAncestor, DependantNode.ReplacementType.Simple))
         {
           RhinoApp.WriteLine(I18n.Tr("Failed to swap selected margin with parent line"));
           return Result.Failure;
@@ -135,7 +135,7 @@ namespace FenreRio
             continue;
           var dep = NodeRegistry.Get<DependantNode>(doc, depId);
           FillUndoSnapshot(dep);
-          if (!dep.ReplaceAncestorWithoutEvaluation(ancestor, marginNode, DependantNode.ReplacementType.Default))
+          if (!dep.ReplaceAncestorWithoutEvaluation(ancestor, marginNode, DependantNode.ReplacementType.Simple))
           {
             RhinoApp.WriteLine(I18n.Tr("Failed to move some dependants of parent curve"));
           }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using IxdeTo;
 using FenreRio.UX;
-using JPattern.Rhino;
 using Rhino;
 using Rhino.Commands;
 using Rhino.UI;

@@ -184,7 +184,7 @@ namespace FenreRio {
                 // Macro runs report every part except fabric parts, and every available property,
                 // with the default three columns and one-page paging.
                 foreach (var p in parts) {
-                    if (p.PartSemantic != PatternPart.Semantic.Fabric) {
+                    if (p.PartSemantic != PatternPart.Semantic.Upper) {
                         partSelect.Add(p.Name);
                     }
                 }
@@ -315,7 +315,7 @@ namespace FenreRio {
                 }
             }
 
-            var success = PDFOnePagePartsWriter.Write(filename, doc, config);
+            var success = PDFReportWriter.Write(filename, doc, config);
             if (success) {
                 RhinoApp.WriteLine(I18n.Tr("PDF parts page saved to ") + filename);
                 return Result.Success;
@@ -361,7 +361,7 @@ namespace FenreRio {
         /// </summary>
         List<PatternPart> GetSortedParts(PartManager partMan) {
             var normalParts = partMan.GetPatternParts(PartManager.VisibleState.Visible);
-            var fabricParts = partMan.GetPatternPartsBySemantic(PatternPart.Semantic.Fabric);
+            var fabricParts = partMan.GetPatternPartsBySemantic(PatternPart.Semantic.Upper);
 
             var sorted = new List<PatternPart>();
 

@@ -227,7 +227,7 @@ public static class XLSTechPackWriter
       Marks = PartThumbnailOptions.Mark.None,
       Monochrome = false,
       DrawProcessings = true,
-      BackgroundColor = ApplicationSettings.AppearanceSettings.ViewportBackgroundColor
+      BackgroundColor = Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor
     };
 
     var bmp = part.GetThumbnailSmooth(opt);
@@ -250,7 +250,7 @@ public static class XLSTechPackWriter
     if (ProcessingsColIdx != -1)
     {
       // A HashSet lists a processing applied several times only once.
-      var procApplications = part.GetProcApplications(ProcessingSemantic.Cost);
+      var procApplications = part.GetProcApplications(ProcessingSemantic.Processing);
       if (procApplications.Count > 0)
       {
         HashSet<string> procNames = new HashSet<string>();

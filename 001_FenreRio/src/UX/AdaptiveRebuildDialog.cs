@@ -205,10 +205,10 @@ namespace FenreRio.UX
             m_angleUpDown = EtoUtils.CreateNumericUpDown(2, 0.1);
             m_angleUpDown.Width = m_numUpDownWidth;
 
-            m_pointUpDown = EtoUtils.CreateNumericUpDown(precision: 0, incrementSingle: 1);
+            m_pointUpDown = EtoUtils.CreateNumericUpDown(0, 1);
             m_pointUpDown.Width = m_numUpDownWidth;
 
-            m_degreeUpDown = EtoUtils.CreateNumericUpDown(precision: 0, incrementSingle: 1);
+            m_degreeUpDown = EtoUtils.CreateNumericUpDown(0, 1);
             m_degreeUpDown.Width = m_numUpDownWidth;
 
             // Create controls

@@ -1,8 +1,8 @@
 using IxdeTo;
-using JPattern.UX;
 using Eto.Drawing;
 using Eto.Forms;
-using I18N = JPattern.I18n;
+using Rhino.UI;
+using I18N = IxdeTo.I18n;
 
 namespace FenreRio.UX
 {

@@ -1,6 +1,6 @@
 using IxdeTo.Grade;
 using Eto.Forms;
-using I18N = JPattern.I18n;
+using I18N = IxdeTo.I18n;
 using System.Linq;
 using System.Collections.Generic;
 using Eto.Drawing;

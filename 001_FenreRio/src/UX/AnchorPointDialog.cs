@@ -87,12 +87,12 @@ namespace FenreRio.UX
             {
                 // A node without anchor points counts as scaling both axes. Each axis box ends up
                 // checked if any node's first point uses that axis.
-                int mode = n.AnchorPoints.Count > 0 ? (int)(n.AnchorPoints[0].Mode) : (int)AnchorMode.SCALE_BOTH;
-                if ((mode & (int)AnchorMode.SCALE_X) != 0)
+                int mode = n.AnchorPoints.Count > 0 ? (int)(n.AnchorPoints[0].Mode) : (int)AnchorMode.AnchorXY;
+                if ((mode & (int)AnchorMode.AnchorX) != 0)
                 {
                     m_scaleXChk.Checked = true;
                 }
-                if ((mode & (int)AnchorMode.SCALE_Y) != 0)
+                if ((mode & (int)AnchorMode.AnchorY) != 0)
                 {
                     m_scaleYChk.Checked = true;
                 }
@@ -289,8 +289,8 @@ namespace FenreRio.UX
                 var pt = m_anchorPoints[m_ptIndex];
                 m_scaleAmountSlider.Value = Convert.ToInt32(pt.ScaleAmount * 100);
                 m_scaleStepper.Value = m_scaleAmountSlider.Value;
-                m_scaleXChk.Checked = ((int)pt.Mode & (int)AnchorMode.SCALE_X) != 0;
-                m_scaleYChk.Checked = ((int)pt.Mode & (int)AnchorMode.SCALE_Y) != 0;
+                m_scaleXChk.Checked = ((int)pt.Mode & (int)AnchorMode.AnchorX) != 0;
+                m_scaleYChk.Checked = ((int)pt.Mode & (int)AnchorMode.AnchorY) != 0;
             }
             m_inhibitEvent = false;
         }
@@ -311,13 +311,13 @@ namespace FenreRio.UX
                 // Xor
                 if (m_scaleXChk.Checked == true && m_scaleYChk.Checked != true)
                 {
-                    return AnchorMode.SCALE_X;
+                    return AnchorMode.AnchorX;
                 }
                 else if (m_scaleXChk.Checked != true && m_scaleYChk.Checked == true)
                 {
-                    return AnchorMode.SCALE_Y;
+                    return AnchorMode.AnchorY;
                 }
-                return AnchorMode.SCALE_BOTH;
+                return AnchorMode.AnchorXY;
             }
         }
 

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
+using Rhino.UI;
 using UIUtils = IxdeTo.Utility;
 
 namespace FenreRio.UX
@@ -72,15 +73,15 @@ namespace FenreRio.UX
             if (scaleXChk.Checked == true)
             {
                 if (scaleYChk.Checked == true)
-                    return AnchorMode.XY;
+                    return AnchorMode.AnchorXY;
                 else
-                    return AnchorMode.X;
+                    return AnchorMode.AnchorX;
             }
 
             if (scaleYChk.Checked == true)
-                return AnchorMode.Y;
+                return AnchorMode.AnchorY;
 
-            return AnchorMode.XY;
+            return AnchorMode.AnchorXY;
         }
         
         #endregion

@@ -161,24 +161,22 @@ namespace FenreRio.UX
 
       m_okBtn = new Button { Text = "OK" };
       var groupContent = new TableLayout(
-        new TableRow
-        {
+        new TableRow(
           m_widthIcon,
           m_widthStepper,
           m_rowIcon,
           m_rowStepper,
           m_textIcon,
-          m_textStepper,
-        },
-        new TableRow
-        {
+          m_textStepper
+        ),
+        new TableRow(
           m_heightIcon,
           m_heightStepper.NonStretchableInRow(),
           m_logoIcon,
           m_logoStepper.NonStretchableInRow(),
           m_positionIcon,
-          new TableCell(m_positionBtn, false),
-        })
+          new TableCell(m_positionBtn, false)
+        ))
       {
         Spacing = new Eto.Drawing.Size(4, 4),
         Padding = 4,

@@ -1,7 +1,6 @@
 using Eto.Forms;
 using IxdeTo;
 using IxdeTo.Utils;
-using JPattern.UX;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

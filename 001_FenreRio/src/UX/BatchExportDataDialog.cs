@@ -9,6 +9,7 @@ using IxdeTo.Parts;
 using IxdeTo.PostProcess;
 using Rhino;
 using Rhino.UI.Controls;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {

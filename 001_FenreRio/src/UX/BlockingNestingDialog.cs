@@ -1,6 +1,5 @@
 using Eto.Forms;
 using IxdeTo;
-using JPattern.Parallelism;
 
 namespace FenreRio.UX
 {

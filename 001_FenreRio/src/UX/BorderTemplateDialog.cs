@@ -6,7 +6,8 @@ using Eto.Forms;
 using IxdeTo;
 using Rhino;
 using Rhino.Commands;
-using Utility = JPattern.Utility;
+using Rhino.UI;
+using Utility = IxdeTo.Utility;
 
 namespace FenreRio.UX;
 
@@ -382,11 +383,11 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
         m_hasBeenEdited = true;
 
         // Update the nodes that depend on the margin
-        m_viewer.UpdateComponent(NodeSemantic.MarginManager);
+        m_viewer.UpdateComponent(NodeSemantic.Margin);
         // Intersection notches and corner shapes depend on the margin, so they are refreshed with
         // it.
-        m_viewer.UpdateComponent(NodeSemantic.IsectNotchManager);
-        m_viewer.UpdateComponent(NodeSemantic.SmoothManager);
+        m_viewer.UpdateComponent(NodeSemantic.Notch);
+        m_viewer.UpdateComponent(NodeSemantic.CornerSmooth);
 
         UpdatePreview();
     }
@@ -416,7 +417,7 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
             return;
 
         m_hasBeenEdited = true;
-        m_viewer.UpdateComponent(NodeSemantic.MarkerManager);
+        m_viewer.UpdateComponent(NodeSemantic.Marker);
 
         UpdatePreview();
     }
@@ -446,7 +447,7 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
             return;
 
         m_hasBeenEdited = true;
-        m_viewer.UpdateComponent(NodeSemantic.StabManager);
+        m_viewer.UpdateComponent(NodeSemantic.Stab);
 
         UpdatePreview();
     }
@@ -478,7 +479,7 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
             return;
 
         m_hasBeenEdited = true;
-        m_viewer.UpdateComponent(NodeSemantic.IsectNotchManager);
+        m_viewer.UpdateComponent(NodeSemantic.Notch);
 
         UpdatePreview();
     }
@@ -509,7 +510,7 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
             return;
 
         m_hasBeenEdited = true;
-        m_viewer.UpdateComponent(NodeSemantic.IsectNotchManager);
+        m_viewer.UpdateComponent(NodeSemantic.Notch);
 
         UpdatePreview();
     }
@@ -579,7 +580,7 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
             return;
 
         m_hasBeenEdited = true;
-        m_viewer.UpdateComponent(NodeSemantic.SmoothManager);
+        m_viewer.UpdateComponent(NodeSemantic.CornerSmooth);
 
         UpdatePreview();
     }
@@ -701,7 +702,7 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
     {
         string filePath = "";
 
-        using (var dlg = new OpenFileDialog())
+        using (var dlg = new Eto.Forms.OpenFileDialog())
         {
             dlg.Filters.Add(new FileFilter("Border template file (*.brd)", ".brd"));
             if (dlg.ShowDialog(this) != DialogResult.Ok)

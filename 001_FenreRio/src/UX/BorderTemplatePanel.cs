@@ -1,13 +1,12 @@
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
-using JPattern.UX;
 using Rhino;
 using Rhino.UI.Controls;
-using Rhino.UI.StandardCommandControls;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {

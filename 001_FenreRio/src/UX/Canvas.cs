@@ -7,6 +7,8 @@ using Eto.Forms;
 using IxdeTo;
 using Rhino;
 using Rhino.Geometry;
+using Rhino.UI;
+using Point = Eto.Drawing.Point;
 
 namespace FenreRio.UX
 {

@@ -312,7 +312,7 @@ public class CanvasModel
     /// Maps the world bbox into a centred square on the canvas, flipping Y; e.g. a 100x50 bbox on a
     /// 400x300 canvas gives scale 300/100=3, offsetY -25 and squareOffsetX 50.
     /// </summary>
-    public void SetModelTransforms(int canvasWidth, int canvasHeight, BoundingBox worldBbox)
+    public void SetModelTransforms(float canvasWidth, float canvasHeight, BoundingBox worldBbox)
     {
         // Encapsulate the drawing area (the bbox of world points) to a square,
         // as the canvas width/height may not be the same

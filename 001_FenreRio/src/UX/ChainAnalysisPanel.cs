@@ -209,7 +209,7 @@ namespace FenreRio.UX
       }
 
       var chainCurveSetNodes =
-        NodeRegistry.GetAllBySemantic(m_doc, NodeSemantic.ChainCurveSet, NodeSemantic.None);
+        NodeRegistry.GetAllBySemantic(m_doc, NodeSemantic.ChainCurve, NodeSemantic.Invalid);
       foreach (var chainCurveSetNode in chainCurveSetNodes)
       {
         m_brokenNodes.Add(chainCurveSetNode as DependantNode);
@@ -533,7 +533,7 @@ namespace FenreRio.UX
       // m_isolateBtn
       // 
       m_isolateBtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-      m_isolateBtn.Image = FenreRio.Icons.ic_isolate_object;
+      m_isolateBtn.Image = global::FenreRio.Icons.ic_isolate_object;
       m_isolateBtn.Location = new Point(148, 234);
       m_isolateBtn.Name = "m_isolateBtn";
       m_isolateBtn.Size = new Size(34, 34);
@@ -543,7 +543,7 @@ namespace FenreRio.UX
       // m_refreshBtn
       // 
       m_refreshBtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-      m_refreshBtn.Image = FenreRio.Icons.ic_refresh_color_table_24;
+      m_refreshBtn.Image = global::FenreRio.Icons.ic_refresh_color_table_24;
       m_refreshBtn.Location = new Point(108, 234);
       m_refreshBtn.Name = "m_refreshBtn";
       m_refreshBtn.Size = new Size(34, 34);

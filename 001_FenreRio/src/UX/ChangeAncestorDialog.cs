@@ -137,7 +137,7 @@ namespace FenreRio.UX
           {
             // Each dependant swaps its ancestor link and the dependency lists of both ancestors
             // are updated, keeping the links consistent in both directions.
-            m_depnodes[i].ReplaceAncestorNode(oldAnc, newAnc, DependantNode.ReplacementType.COMMON_GENERATING);
+            m_depnodes[i].ReplaceAncestorNode(oldAnc, newAnc, DependantNode.ReplacementType.Simple);
             oldAnc.RemoveDependent(m_depnodes[i]);
             newAnc.AddDependent(m_depnodes[i]);
           }

@@ -4,6 +4,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
 using Rhino.DocObjects;
+using Rhino.UI;
 using Point3d = Rhino.Geometry.Point3d;
 using RhinoDoc = Rhino.RhinoDoc;
 using Guid = System.Guid;
@@ -186,7 +187,7 @@ namespace FenreRio.UX
             // The preview asks the node for geometry that includes both ends. defPts is filled by
             // that call and then drawn as control points. No curve means no chain is drawn, but
             // the constraint curves below are still drawn.
-            var crv = m_node.CreateGeometry(defPts, "", false, ChainCurveNode.Include.Both);
+            var crv = m_node.CreateGeometry(defPts, "", false, ChainCurveNode.Include.All);
             if (crv != null)
             {
                 evt.Display.DrawCurve(crv, previewColor, Utility.ScalePixels(3));

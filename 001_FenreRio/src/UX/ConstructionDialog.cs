@@ -1,8 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
-using JPattern.Utility;
-using FenreRio.GUI;
 using FenreRio.UX;
 using Rhino;
 using Rhino.Commands;
@@ -19,11 +17,6 @@ using System.ComponentModel.Design;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
-using Utility;
-using Utility.Rhino.Extensions;
-using Utility.UI;
-using Utility.UI.Widget;
-using static FenreRio.Utility.DistanceOrPercentRadioBtnWithUpDown;
 namespace FenreRio.UX
 {
     /// <summary>
@@ -200,7 +193,7 @@ namespace FenreRio.UX
                     ConstructionLineNode nod = Nodes[0] as ConstructionLineNode;
                     switch (nod.Kind)
                     {
-                        case ConstructionLineNode.Sort.DistanceFromStart:
+                        case ConstructionLineNode.Sort.Distance:
                             m_distanceUpDown.Enabled = true;
                             m_distanceRadioBtn.Checked = true;
                             m_distancePercUpDown.Enabled = false;
@@ -210,7 +203,7 @@ namespace FenreRio.UX
                             m_distanceUpDown.Value = Math.Min(nod.DistanceFromStart - m_referenceLength, curveLength);
                             m_distancePercUpDown.Value = m_distanceUpDown.Value * 100.0 / (m_targetCurve.GetLength());
                             break;
-                        case ConstructionLineNode.Sort.PercentageFromStart:
+                        case ConstructionLineNode.Sort.Percentage:
                             m_distanceUpDown.Enabled = true;
                             m_distanceRadioBtn.Checked = true;
                             m_distancePercUpDown.Enabled = false;
@@ -299,10 +292,10 @@ namespace FenreRio.UX
             {
                 if (Nodes.Count == 0)
                 {
-                    ConstructionLineNode.Sort sort = ConstructionLineNode.Sort.DistanceFromStart;
+                    ConstructionLineNode.Sort sort = ConstructionLineNode.Sort.Distance;
                     if (m_distancePercRadioBtn.Checked)
                     {
-                        sort = ConstructionLineNode.Sort.PercentageFromStart;
+                        sort = ConstructionLineNode.Sort.Percentage;
                     }
                     Nodes.Add(ConstructionLineNode.Create(m_parentNode, sort));
                 }
@@ -424,14 +417,14 @@ namespace FenreRio.UX
                 {
                     // Kind is reset first so that only the radio state decides between distance
                     // and percentage, even when the radio buttons are disabled.
-                    node.Kind = ConstructionLineNode.Sort.DistanceFromStart;//change Sort of the construction line always from distance from start or vice verse even if the radio buttons are disabled
+                    node.Kind = ConstructionLineNode.Sort.Distance;//change Sort of the construction line always from distance from start or vice verse even if the radio buttons are disabled
                     // The mirrored stepper is updated below. Inhibiting events stops that update
                     // from calling back into OnPreview and this method.
                     m_inhibitEvents = true;
 
                     if (m_distanceRadioBtn.Checked)
                     {
-                        node.Kind = ConstructionLineNode.Sort.DistanceFromStart;
+                        node.Kind = ConstructionLineNode.Sort.Distance;
                         SetNodeValueFromUpDown(m_distanceUpDown, node);
                         // The other stepper is kept in step with the one being edited, in
                         // curve-relative units.
@@ -439,7 +432,7 @@ namespace FenreRio.UX
                     }
                     else
                     {
-                        node.Kind = ConstructionLineNode.Sort.PercentageFromStart;
+                        node.Kind = ConstructionLineNode.Sort.Percentage;
                         SetNodeValueFromUpDown(m_distancePercUpDown, node);
                         // The percentage is recomputed from the wrapped absolute distance, so it
                         // includes the reference offset and the wrap.
@@ -517,7 +510,7 @@ namespace FenreRio.UX
                     // without a check.
                     List<double> dists = node0.GetDistanceFromIntersection(intersectingBase, m_targetCurve, "", out CurveIntersections isects, 0);
                     node0.DistanceFromStart = 0;
-                    node0.Kind = ConstructionLineNode.Sort.DistanceFromStart;
+                    node0.Kind = ConstructionLineNode.Sort.Distance;
                     node0.IntersectingObject = Guid.Empty;
                     node0.IntersectionHint = 0;
                     m_distanceUpDown.Value = dists[0] + (double)m_distanceUpDown.Value;
@@ -558,7 +551,7 @@ namespace FenreRio.UX
                             // parameterised.
                             Interval dom = new Interval(m_targetCurve.Domain.Min, par);
                             double vartlen = m_targetCurve.GetLength(dom);
-                            ConstructionLineNode node = m_editing ? node0 : ConstructionLineNode.Create(m_parentNode, ConstructionLineNode.Sort.DistanceFromStart);
+                            ConstructionLineNode node = m_editing ? node0 : ConstructionLineNode.Create(m_parentNode, ConstructionLineNode.Sort.Distance);
                             node.Length = (double)m_lengthValueUpDown.Value;
                             node.Angle = (double)m_angleValueUpDown.Value;
                             node.DistanceFromStart = vartlen;
@@ -701,12 +694,12 @@ namespace FenreRio.UX
                     double dist = m_referenceLength;
                     // With one node, or while editing, the existing node is reused. node0 was
                     // taken before the pick, so it must not be null here.
-                    ConstructionLineNode node = m_editing || (Nodes.Count == 1) ? node0 : ConstructionLineNode.Create(m_parentNode, ConstructionLineNode.Sort.DistanceFromStart);
+                    ConstructionLineNode node = m_editing || (Nodes.Count == 1) ? node0 : ConstructionLineNode.Create(m_parentNode, ConstructionLineNode.Sort.Distance);
                     // The reference applies only to distance-based lines, so an intersection node
                     // is converted first.
                     if (node.Kind == ConstructionLineNode.Sort.Intersection)
                     {
-                        node.Kind = ConstructionLineNode.Sort.DistanceFromStart;
+                        node.Kind = ConstructionLineNode.Sort.Distance;
                         node.IntersectingObject = Guid.Empty;
                         node.IntersectionHint = 0;
                         m_intersectingObj = Guid.Empty;

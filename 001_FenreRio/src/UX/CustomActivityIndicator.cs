@@ -5,6 +5,7 @@ using Rhino;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {

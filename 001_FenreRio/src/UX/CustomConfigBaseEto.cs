@@ -1,8 +1,6 @@
 using Eto.Drawing;
 using IxdeTo;
 using IxdeTo.PostProcess;
-using JPattern.UX;
-using JPattern.UX.Widgets.JPanel;
 using Rhino;
 using System;
 using System.Collections.Generic;
@@ -104,7 +102,7 @@ namespace FenreRio.UX
         protected void SaveAndClose<T>(string selectedConfigName) where T : ExportConfig, new ()
         {
             T selectedConfig = ExportConfManager.GetConfigByName<T>(selectedConfigName);
-            if (selectedConfig == null || selectedConfig.DefinedBy == ExportConfig.DefinitionType.System)
+            if (selectedConfig == null || selectedConfig.DefinedBy == ExportConfig.DefinitionType.Application)
             {
                 // Use a new configuration when overwriting a built-in configuration system is forbidden
                 selectedConfig = new T();

@@ -4,6 +4,7 @@ using Eto.Forms;
 using IxdeTo;
 using IxdeTo.PostProcess;
 using Rhino.PlugIns;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {
@@ -149,13 +150,13 @@ namespace FenreRio.UX
 
       switch (c.MarkersExportStyle)
       {
-        case ExportConfManager.DieConfig.MarkerExportStyle.None:
+        case ExportConfManager.DieConfig.MarkerExportStyle.NoMarkers:
           m_markersCombo.SelectedKey = k_noMarkerKey;
           break;
-        case ExportConfManager.DieConfig.MarkerExportStyle.Cut:
+        case ExportConfManager.DieConfig.MarkerExportStyle.MarkersAsCuts:
           m_markersCombo.SelectedKey = k_cutMarkerKey;
           break;
-        case ExportConfManager.DieConfig.MarkerExportStyle.Line:
+        case ExportConfManager.DieConfig.MarkerExportStyle.MarkersAsSigns:
         default:
           m_markersCombo.SelectedKey = k_drawMarkerKey;
          break;
@@ -164,15 +165,15 @@ namespace FenreRio.UX
       // The switch above already set the combo; this chain repeats that and additionally maps
       // every other style, such as LineAndCut, to the draw-and-cut entry, so its result is what
       // the combo shows.
-      if (c.MarkersExportStyle == ExportConfManager.DieConfig.MarkerExportStyle.None)
+      if (c.MarkersExportStyle == ExportConfManager.DieConfig.MarkerExportStyle.NoMarkers)
       {
         m_markersCombo.SelectedKey = k_noMarkerKey;
       }
-      else if (c.MarkersExportStyle == ExportConfManager.DieConfig.MarkerExportStyle.Cut)
+      else if (c.MarkersExportStyle == ExportConfManager.DieConfig.MarkerExportStyle.MarkersAsCuts)
       {
         m_markersCombo.SelectedKey = k_cutMarkerKey;
       }
-      else if (c.MarkersExportStyle == ExportConfManager.DieConfig.MarkerExportStyle.Line)
+      else if (c.MarkersExportStyle == ExportConfManager.DieConfig.MarkerExportStyle.MarkersAsSigns)
       {
         m_markersCombo.SelectedKey = k_drawMarkerKey;
       }
@@ -206,19 +207,19 @@ namespace FenreRio.UX
 
       if (m_markersCombo.SelectedKey == k_noMarkerKey)
       {
-        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.None;
+        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.NoMarkers;
       }
       else if (m_markersCombo.SelectedKey == k_cutMarkerKey)
       {
-        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.Cut;
+        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.MarkersAsCuts;
       }
       else if (m_markersCombo.SelectedKey == k_drawMarkerKey)
       {
-        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.Line;
+        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.MarkersAsSigns;
       }
       else
       {
-        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.LineAndCut;
+        cfg.MarkersExportStyle = ExportConfManager.DieConfig.MarkerExportStyle.MarkersAsBoth;
       }
     }
 

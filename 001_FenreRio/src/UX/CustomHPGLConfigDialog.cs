@@ -1,8 +1,7 @@
 using Eto.Forms;
 using IxdeTo;
-using JPattern.EntityData.Jobs;
-using JPattern.EntityData.Jobs.Conditions;
-using IxdeTo.PostProcess.ExportConfManager;
+using IxdeTo.PostProcess;
+using static IxdeTo.PostProcess.ExportConfManager;
 using Rhino;
 using Rhino.UI;
 using System;

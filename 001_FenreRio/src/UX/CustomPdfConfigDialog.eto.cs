@@ -4,6 +4,7 @@ using IxdeTo;
 using IxdeTo.PostProcess;
 using Rhino;
 using System;
+using Rhino.UI;
 using static IxdeTo.PostProcess.ExportConfManager;
 
 namespace FenreRio.UX
@@ -217,7 +218,7 @@ namespace FenreRio.UX
             conf.TableFontSize = (int)m_tableSizeStepper.Value;
             conf.PartNameSize = (int)m_partNameStepper.Value;
             conf.ScaleFactor = m_scaleStepper.Value;
-            conf.PageFont = m_selectedFont.ToSystemDrawing();
+            conf.PageFont = IxdeTo.EtoUtils.ToSystemDrawing(m_selectedFont);
             conf.FreeTextsAsLines = m_freeTxtAsLinesChk.Checked ?? false;
             conf.FreeTextWidth = (float)m_freeTxtWidthStepper.Value;
             conf.UseEntityColors = m_useEntityColorsChk.Checked ?? false;

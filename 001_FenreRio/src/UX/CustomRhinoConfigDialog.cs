@@ -4,6 +4,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
 using IxdeTo.PostProcess;
+using Rhino.UI;
 using static IxdeTo.PostProcess.ExportConfManager;
 
 namespace FenreRio.UX

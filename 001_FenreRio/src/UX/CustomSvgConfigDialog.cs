@@ -1,4 +1,3 @@
-using JPattern.Annotation;
 using IxdeTo.PostProcess;
 using System;
 using System.Collections.Generic;

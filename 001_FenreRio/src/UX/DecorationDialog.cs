@@ -153,12 +153,12 @@ namespace FenreRio.UX
       {
         switch (m_node.Kind)
         {
-          case DecorationNode.Sort.DISTANCE:
+          case DecorationNode.Sort.Distance:
             m_radioDistance.Checked = true;
             m_distanceBetweenDecUpDown.Enabled = true;
             m_numberOfDecUpDown.Enabled = false;
             break;
-          case DecorationNode.Sort.NUMBER:
+          case DecorationNode.Sort.Number:
             m_radioNumber.Checked = true;
             m_distanceBetweenDecUpDown.Enabled = false;
             m_numberOfDecUpDown.Enabled = true;
@@ -421,9 +421,9 @@ namespace FenreRio.UX
       m_node.OffsetValue = m_offsetValueUpDown.Value;
       // In intersection mode Kind keeps its last value.
       if (m_radioDistance.Checked)
-        m_node.Kind = DecorationNode.Sort.DISTANCE;
+        m_node.Kind = DecorationNode.Sort.Distance;
       if (m_radioNumber.Checked)
-        m_node.Kind = DecorationNode.Sort.NUMBER;
+        m_node.Kind = DecorationNode.Sort.Number;
       m_node.HalfStartEndDistance = m_halfStartEndChk.Checked.GetValueOrDefault();
     }
     private void OnOkButtonClick(object sender, EventArgs e)

@@ -26,7 +26,7 @@ namespace FenreRio.UX
             Resizable = true;
             Topmost = true;
 
-            Command.EndCommand += OnEndCommand;
+            Rhino.Commands.Command.EndCommand += OnEndCommand;
             m_treeView.SelectedItemChanged += SelectedCurvePreview;
             m_cancelBtn.Click += OnCancel;
             m_okBtn.Click += OnOk;
@@ -211,7 +211,7 @@ namespace FenreRio.UX
                         //  instead of silently deleting the container part
                         if(pm.Get(partName) is PatternPart part)
                         {
-                            if(part.PartSemantic == PatternPart.Semantic.GUIDELINE)
+                            if(part.PartSemantic == PatternPart.Semantic.Shell)
                             {
                                 flag = true;
                                 break;

@@ -4,8 +4,6 @@ using System.Drawing;
 using Rhino;
 using Rhino.Display;
 using IxdeTo;
-using JPattern.Geometry;
-using JPattern.Grading;
 using Eto.Drawing;
 using Eto.Forms;
 

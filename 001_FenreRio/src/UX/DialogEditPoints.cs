@@ -128,7 +128,7 @@ namespace FenreRio.UX
             {
                 BackgroundColor = Colors.DarkRed;
                 m_nodeLbl.TextColor = Colors.White;
-                m_nodeLbl.Font = new Font(m_nodeLbl.Font.Typeface.Family.Name, m_nodeLbl.Font.Size, Eto.Drawing.FontStyle.Bold);
+                m_nodeLbl.Font = new Eto.Drawing.Font(m_nodeLbl.Font.Typeface.Family.Name, m_nodeLbl.Font.Size, Eto.Drawing.FontStyle.Bold);
                 m_nodeLbl.Text = "INVALID NODE!!!!! " + nodeInfo;
             }
             else

@@ -1,11 +1,13 @@
 using Eto.Drawing;
 using IxdeTo;
-using JPattern.Logging;
 using IxdeTo.Parts;
+using FenreRio.Commands;
+using Rhino.Display;
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Point = Eto.Drawing.Point;
 #pragma warning disable IDE1006 // Naming Styles
 
 namespace FenreRio.UX;
@@ -358,4 +360,828 @@ public class GripDrawable : CanvasDrawable
     }
 }
 
+
+/// <summary>
+/// Rectangle stored as four screen-space corners in order 0,1,2,3 going round; corner 0 always
+/// equals Origin, and only corners 0 and 2 get edit grips.
+/// </summary>
+public class RectDrawable : EditableDrawable
+{
+    public override PointF Origin
+    {
+        get => base.Origin;
+        set
+        {
+            // Corner 0 is kept equal to Origin here, so moving the origin moves only the first
+            // corner; the other three stay put until SetTopRightCorner or UpdatePoints
+            // rebuilds them.
+            base.Origin = value;
+            Corners[0] = value;
+        }
+    }
+
+    private bool m_selected = false;
+    public override bool Selected
+    {
+        get => m_selected;
+        set
+        {
+            // Deselecting also clears the selection of every grip, so a grip chosen earlier
+            // does not stay highlighted once the shape loses selection.
+            if (!value)
+            {
+                //update grips state
+                foreach (GripDrawable gripDrawable in Grips.Values)
+                {
+                    gripDrawable.Selected = false;
+                }
+            }
+            m_selected = value;
+        }
+    }
+
+    public PointF[] Corners { get; set; } = new PointF[4];
+
+    public RectDrawable() : base(CanvasDrawable.GetNextId())
+    {
+    }
+    internal RectDrawable(int id) : base(id) { }
+    /// <summary>
+    /// The rotation argument is not used here; the rectangle is built axis-aligned from Origin
+    /// at (0,0). For example w=10, h=4 gives corners (0,0), (10,0), (10,4), (0,4).
+    /// </summary>
+    internal RectDrawable(int id, int w, int h, double rotation = 0) : base(id)
+    {
+        Origin = new Point(0, 0);
+        Corners = new PointF[]
+        {
+            Origin,
+            new PointF(w, 0),
+            new PointF(w, h),
+            new PointF(0, h)
+        };
+    }
+
+    /// <summary>
+    /// Despite the name, x and y are the width and height measured from Origin, not a position.
+    /// Corners 1 to 3 are rebuilt axis-aligned, so any rotation on the corners is lost.
+    /// </summary>
+    public void SetTopRightCorner(float x, float y)
+    {
+        Corners[1] = new PointF(Origin.X + x, Origin.Y);
+        Corners[2] = new PointF(Origin.X + x, Origin.Y + y);
+        Corners[3] = new PointF(Origin.X, Origin.Y + y);
+    }
+
+    public override void Draw(Graphics g, Color selectionColor, Transform? trans = null, float? scaledLineWidth = null)
+    {
+        var color = Selected ? selectionColor : DrawColor;
+        var fillColor = GetFillColor(color);
+        var path = GraphicsPath.Create();
+        path.FillMode = FillMode.Alternate;
+        for (int i = 0; i < 4; i++)
+        {
+            // With a transform, the transformed corners are written back into Corners, so
+            // every Draw call with a transform moves the stored shape for good. Calling it
+            // twice applies the transform twice.
+            if (trans != null)
+            {
+                var transformed = new Point2d(Corners[i].X, Corners[i].Y);
+                transformed.Transform(trans.Value);
+                Corners[i] = new PointF((float)transformed.X, (float)transformed.Y);
+            }
+            var cornerIndex = i;
+            // The modulo closes the outline: when i is 3 the edge runs from corner 3 back to
+            // corner 0.
+            var nextIndex = (i + 1) % 4;
+            path.AddLine(Corners[cornerIndex], Corners[nextIndex]);
+        }
+        g.FillPath(fillColor, path);
+        var strokeColor = GetStrokeColor(color);
+        var pen = new Pen(strokeColor, 0.2f);
+        g.AntiAlias = true;
+        // The outline is stroked with the colour only, so it uses the default pen width; the
+        // 0.2 pen and scaledLineWidth do not affect the rectangle's edge.
+        g.DrawPolygon(strokeColor, new PointF[]
+        {
+            Corners[0],
+            Corners[1],
+            Corners[2],
+            Corners[3],
+        });
+
+        if (Selected)
+        {
+            // Grips are refreshed on every draw of a selected shape, so they follow corners
+            // that changed during this call.
+            UpdateGrips();
+            foreach (var grip in Grips.Values)
+                if (grip.Active)
+                    grip.Draw(g, selectionColor, trans, scaledLineWidth);
+        }
+    }
+
+    public override void DrawFromGeo(Graphics g, Color selectionColor, Transform xform, double scaleW2C)
+    {
+        // Start is the top-left of the world bounding box: min X with max Y, since Min.Y plus
+        // the diagonal's Y gives Max.Y.
+        var bbox = WorldGeometry.GetBoundingBox(false);
+        var start = bbox.Min;
+        start.Y += bbox.Diagonal.Y;
+
+        // This assumes WorldGeometry is a PolylineCurve with at least four points, as
+        // ComputeWorldGeometry builds; any other curve type makes curve null here.
+        var curve = WorldGeometry as PolylineCurve;
+        var xformedStart = new Point3d(start);
+        xformedStart.Transform(xform);
+        Origin = new PointF((float)xformedStart.X, (float)xformedStart.Y);
+        for (int j = 0; j < 4; j++)
+        {
+            var pt = curve.Point(j);
+            pt.Transform(xform);
+            Corners[j] = new PointF((float)pt.X, (float)pt.Y);
+        }
+
+        var scaledLineWidth = (float)(LineWidth * scaleW2C);
+        // No transform is passed because the corners were already mapped to screen space
+        // above.
+        Draw(g, selectionColor, null, scaledLineWidth);
+    }
+
+    /// <summary>
+    /// The mask paints the shape in a colour made from its Id, so reading a pixel back gives
+    /// the Id of the shape under the cursor. Antialiasing is not turned off here as it is for
+    /// the other shapes.
+    /// </summary>
+    public override void DrawMask(Graphics g, Transform? trans, double scaleW2C = 1)
+    {
+        Color color = Color.FromArgb(Id);
+        var path = GraphicsPath.Create();
+        path.FillMode = FillMode.Alternate;
+        for (int i = 0; i < 4; i++)
+        {
+            // As in Draw, a transform given here is written back into Corners permanently.
+            if (trans != null)
+            {
+                var transformed = new Point2d(Corners[i].X, Corners[i].Y);
+                transformed.Transform(trans.Value);
+                Corners[i] = new PointF((float)transformed.X, (float)transformed.Y);
+            }
+            var cornerIndex = i;
+            var nextIndex = (i + 1) % 4;
+            path.AddLine(Corners[cornerIndex], Corners[nextIndex]);
+        }
+        g.FillPath(color, path);
+
+        if (Selected)
+        {
+            UpdateGrips();
+            foreach (var grip in Grips.Values)
+                if (grip.Active)
+                    grip.DrawMask(g, trans, scaleW2C);
+        }
+    }
+
+    public override BoundingBox GetBoundingBox()
+    {
+        var points = new List<Point3d>()
+        {
+            new Point3d(Corners[0].X,Corners[0].Y,0),
+            new Point3d(Corners[1].X,Corners[1].Y,0),
+            new Point3d(Corners[2].X,Corners[2].Y,0),
+            new Point3d(Corners[3].X,Corners[3].Y,0)
+        };
+        return new BoundingBox(points);
+    }
+    /// <summary>
+    /// The first point is added again at the end so the polyline is closed, giving five points
+    /// for four corners.
+    /// </summary>
+    public override void ComputeWorldGeometry(Transform xform)
+    {
+        var worldPoints = new List<Point3d>();
+        for (int i = 0; i < 4; i++)
+        {
+            var corner = Corners[i];
+            var wp = new Point3d(corner.X, corner.Y, 0);
+            wp.Transform(xform);
+            worldPoints.Add(wp);
+        }
+        // add closing point to make WorldGeometry
+        worldPoints.Add(worldPoints[0]);
+        var curve = new PolylineCurve(worldPoints);
+        WorldGeometry = curve;
+    }
+    public override void Dispose()
+    {
+        // Releases this Id so it can be given out again.
+        s_usedIds.Remove(this.Id);
+    }
+
+    public override void OnAttributeUpdated(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // Only Processing senders are handled; any other sender and any other property name
+        // are ignored.
+        if (!(sender is Processing proc)) return;
+        var propName = e.PropertyName;
+        switch (propName)
+        {
+            case nameof(Processing.Color):
+                DrawColor = proc.Color.ToEto();
+                break;
+            case nameof(Processing.LineWidth):
+                LineWidth = proc.LineWidth;
+                break;
+        }
+    }
+    /// <summary>
+    /// Only corners 0 and 2 get grips, keyed by corner index, so Grips holds keys 0 and 2 and
+    /// never 1 or 3.
+    /// </summary>
+    public override void UpdateGrips()
+    {
+        if (Grips.Count == 0)
+        {
+            var topLeft = new GripDrawable
+            {
+                Owner = this,
+                OwnerPointIndex = 0,
+                Origin = Corners[0],
+                Active = true
+            };
+            Grips.Add(0, topLeft);
+            var bottomRight = new GripDrawable
+            {
+                Owner = this,
+                OwnerPointIndex = 2,
+                Origin = Corners[2],
+                Active = true
+            };
+            Grips.Add(2, bottomRight);
+        }
+        else
+        {
+            var topLeft = Grips[0];
+            topLeft.Origin = Corners[0];
+            topLeft.Active = true;
+            var bottomRight = Grips[2];
+            bottomRight.Origin = Corners[2];
+            bottomRight.Active = true;
+        }
+    }
+    /// <summary>
+    /// Rectangle corners can never be removed; this always reports failure.
+    /// </summary>
+    public override bool RemovePointAt(int index)
+    {
+        return false;
+    }
+    /// <summary>
+    /// index must be 0 to 3; a value outside that range throws. Moving corner 0 also moves
+    /// Origin and so the rotation centre.
+    /// </summary>
+    public override void UpdatePoints(int index, Point p)
+    {
+        Corners[index] = p;
+        if (index == 0)
+            Origin = p;
+
+        var rotationCenter = new Point3d(Origin.X, Origin.Y, 0);
+        // The corners are rotated by Rotation about the origin to line the rectangle up with
+        // the axes, fixed there, then rotated back by the same angle.
+        var rotation = Transform.Rotation(Rotation, rotationCenter);
+        var revRotation = Transform.Rotation(-Rotation, rotationCenter);
+        var rotatedPoints = new Point2d[4];
+        for (int i = 0; i < 4; i++)
+        {
+            rotatedPoints[i] = new Point2d(Corners[i].X, Corners[i].Y);
+            rotatedPoints[i].Transform(rotation);
+        }
+
+        // Corners 1 and 3 are rebuilt from the two opposite corners 0 and 2 in the aligned
+        // frame, so the shape stays a rectangle whichever grip was dragged.
+        rotatedPoints[1].X = rotatedPoints[2].X;
+        rotatedPoints[1].Y = rotatedPoints[0].Y;
+        rotatedPoints[3].X = rotatedPoints[0].X;
+        rotatedPoints[3].Y = rotatedPoints[2].Y;
+
+        for (int i = 0; i < 4; i++)
+        {
+            rotatedPoints[i].Transform(revRotation);
+            Corners[i] = new PointF((float)rotatedPoints[i].X, (float)rotatedPoints[i].Y);
+        }
+    }
+}
+
+/// <summary>
+/// Open polyline through m_points in screen space; Origin tracks the bounding-box minimum after
+/// points are added or removed.
+/// </summary>
+public class PolylineDrawable : EditableDrawable
+{
+    private bool m_selected = false;
+    public override bool Selected
+    {
+        get => m_selected;
+        set
+        {
+            if (!value)
+            {
+                //update grips state
+                foreach (GripDrawable gripDrawable in Grips.Values)
+                {
+                    gripDrawable.Selected = false;
+                }
+            }
+            m_selected = value;
+        }
+    }
+    protected List<PointF> m_points = new List<PointF>();
+
+    public PolylineDrawable() : base(CanvasDrawable.GetNextId())
+    {
+    }
+    internal PolylineDrawable(int id) : base(id) { }
+    internal PolylineDrawable(int id, List<PointF> points) : base(id)
+    {
+        m_points = new List<PointF>(points);
+    }
+
+    public override void Draw(Graphics g, Color selectionColor, Transform? trans = null, float? scaledLineWidth = null)
+    {
+        // Fewer than two points give no segment, so nothing is drawn, and selection grips are
+        // not drawn either.
+        if (m_points.Count < 2) return;
+        var color = Selected ? selectionColor : DrawColor;
+        var strokeColor = GetStrokeColor(color);
+        var pen = new Pen(strokeColor, scaledLineWidth ?? LineWidth);
+        pen.LineCap = PenLineCap.Round;
+        pen.LineJoin = PenLineJoin.Round;
+        // Points are copied so that, unlike the rectangle, a transform never changes the
+        // stored points.
+        var pointsCopy = new List<PointF>(m_points);
+        if (trans != null)
+        {
+            pointsCopy.Clear();
+            foreach (var p in m_points)
+            {
+                var transformed = new Point3d(p.X, p.Y, 0);
+                transformed.Transform(trans.Value);
+                pointsCopy.Add(new PointF((float)transformed.X, (float)transformed.Y));
+            }
+        }
+        var path = GraphicsPath.Create();
+        path.FillMode = FillMode.Alternate;
+        path.AddLines(pointsCopy);
+        g.AntiAlias = true;
+        g.DrawPath(pen, path);
+
+        if (Selected)
+        {
+            UpdateGrips();
+            foreach (var grip in Grips.Values)
+                if (grip.Active)
+                    grip.Draw(g, selectionColor, trans, scaledLineWidth);
+        }
+    }
+
+    public override void DrawFromGeo(Graphics g, Color selectionColor, Transform xform, double scaleW2C)
+    {
+        // Top-left of the world bounding box (min X, max Y). AddPoint below then sets Origin
+        // to the screen bounding-box minimum, replacing this value.
+        var bbox = WorldGeometry.GetBoundingBox(false);
+        var start = bbox.Min;
+        start.Y += bbox.Diagonal.Y;
+        // Assumes WorldGeometry is a PolylineCurve; any other type makes curve null here.
+        var curve = WorldGeometry as PolylineCurve;
+        var xformedStart = new Point3d(start);
+        xformedStart.Transform(xform);
+        Origin = new PointF((float)xformedStart.X, (float)xformedStart.Y);
+        m_points.Clear();
+        for (int j = 0; j < curve.PointCount; j++)
+        {
+            var pt = curve.Point(j);
+            pt.Transform(xform);
+            AddPoint((float)pt.X, (float)pt.Y);
+        }
+
+        var scaledLineWidth = (float)(LineWidth * scaleW2C);
+        Draw(g, selectionColor, null, scaledLineWidth);
+    }
+
+    public override void DrawMask(Graphics g, Transform? trans, double scaleW2C = 1)
+    {
+        if (m_points.Count < 2) return;
+        Color color = Color.FromArgb(Id);
+        // Line width is scaled from world to canvas so the mask stroke matches the visible
+        // stroke.
+        var lw = (float)(LineWidth * scaleW2C);
+        var pen = new Pen(color, lw);
+        var pointsCopy = new List<PointF>(m_points);
+        if (trans != null)
+        {
+            pointsCopy.Clear();
+            foreach (var p in m_points)
+            {
+                var transformed = new Point3d(p.X, p.Y, 0);
+                transformed.Transform(trans.Value);
+                pointsCopy.Add(new PointF((float)transformed.X, (float)transformed.Y));
+            }
+        }
+        var path = GraphicsPath.Create();
+        path.FillMode = FillMode.Alternate;
+        path.AddLines(pointsCopy);
+        // Antialiasing is off so edge pixels keep the exact Id colour and no blended colour is
+        // read back as another Id.
+        g.AntiAlias = false;
+        g.DrawPath(pen, path);
+
+        if (Selected)
+        {
+            UpdateGrips();
+            foreach (var grip in Grips.Values)
+                if (grip.Active)
+                    grip.DrawMask(g, trans, scaleW2C);
+        }
+    }
+
+    public override BoundingBox GetBoundingBox()
+    {
+        var points = new List<Point3d>();
+        foreach (var point in m_points)
+            points.Add(new Point3d(point.X, point.Y, 0));
+        return new BoundingBox(points);
+    }
+    public override void ComputeWorldGeometry(Transform xform)
+    {
+        var worldPoints = new List<Point3d>();
+        for (int i = 0; i < this.PointCount; i++)
+        {
+            var corner = GetPoint(i);
+            if (corner != null)
+            {
+                var wp = new Point3d(corner.Value.X, corner.Value.Y, 0);
+                wp.Transform(xform);
+                worldPoints.Add(wp);
+            }
+        }
+        var curve = new PolylineCurve(worldPoints);
+        WorldGeometry = curve;
+    }
+    public override void Dispose()
+    {
+        s_usedIds.Remove(this.Id);
+    }
+    public void AddPoint(float x, float y)
+    {
+        m_points.Add(new PointF(x, y));
+        var bbox = GetBoundingBox();
+        // Origin is the bounding-box minimum corner, recomputed on every added point.
+        Origin = new PointF((float)bbox.Min.X, (float)bbox.Min.Y);
+    }
+    public override bool RemovePointAt(int index)
+    {
+        if (index < 0 || index >= m_points.Count) return false;
+        else
+        {
+            m_points.RemoveAt(index);
+            //update origin
+            var bbox = GetBoundingBox();
+            Origin = new PointF((float)bbox.Min.X, (float)bbox.Min.Y);
+            return true;
+        }
+    }
+    public void PopLastPoint()
+    {
+        // Unlike RemovePointAt, this does not update Origin.
+        if (m_points.Count == 0) return;
+        m_points.RemoveAt(m_points.Count - 1);
+    }
+    public int PointCount => m_points.Count;
+    public PointF? GetPoint(int i)
+    {
+        // A negative index is not checked and throws instead of returning null.
+        if (i >= m_points.Count) return null;
+        return m_points[i];
+    }
+    public override void UpdateGrips()
+    {
+        // Grips are created only while the dictionary is empty. The update branch indexes
+        // Grips[i] directly, so a point added after the grips exist throws, and grips for
+        // removed points stay behind.
+        if (Grips.Count == 0)
+        {
+            for (int i = 0; i < m_points.Count; i++)
+            {
+                var grip = new GripDrawable
+                {
+                    Owner = this,
+                    OwnerPointIndex = i,
+                    Origin = m_points[i],
+                    Active = true
+                };
+                Grips.Add(i, grip);
+            }
+        }
+        else
+        {
+            for (int i = 0; i < m_points.Count; i++)
+            {
+                Grips[i].Origin = m_points[i];
+                Grips[i].Active = true;
+            }
+        }
+    }
+
+    public override void UpdatePoints(int index, Point p)
+    {
+        // Origin and grips are not updated here; grips pick up the new point on the next
+        // UpdateGrips.
+        m_points[index] = p;
+    }
+
+    public override void OnAttributeUpdated(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (!(sender is Processing proc)) return;
+        var propName = e.PropertyName;
+        switch (propName)
+        {
+            case nameof(Processing.Color):
+                DrawColor = proc.Color.ToEto();
+                break;
+            case nameof(Processing.LineWidth):
+                LineWidth = proc.LineWidth;
+                break;
+        }
+    }
+}
+
+/// <summary>
+/// Smooth curve through the interpolation points. On screen it is drawn as a cardinal spline,
+/// while the world geometry is a degree-3 curve built from the same points used as control
+/// points.
+/// </summary>
+public class CurveDrawable : EditableDrawable
+{
+    private bool m_selected = false;
+    public override bool Selected
+    {
+        get => m_selected;
+        set
+        {
+            if (!value)
+            {
+                //update grips state
+                foreach (GripDrawable gripDrawable in Grips.Values)
+                {
+                    gripDrawable.Selected = false;
+                }
+            }
+            m_selected = value;
+        }
+    }
+
+    protected List<PointF> m_interpolationPoints = new List<PointF>();
+
+    public CurveDrawable() : base(CanvasDrawable.GetNextId())
+    {
+    }
+    internal CurveDrawable(int id) : base(id) { }
+    internal CurveDrawable(int id, List<PointF> points) : base(id)
+    {
+        m_interpolationPoints = new List<PointF>(points);
+    }
+    public override void Draw(Graphics g, Color selectionColor, Transform? trans = null, float? scaledLineWidth = null)
+    {
+        if (m_interpolationPoints.Count < 2) return;
+        var color = Selected ? selectionColor : DrawColor;
+        var strokeColor = GetStrokeColor(color);
+        var pen = new Pen(strokeColor, scaledLineWidth ?? LineWidth);
+        pen.LineCap = PenLineCap.Round;
+        pen.LineJoin = PenLineJoin.Round;
+        var pointCopies = new List<Rhino.Geometry.Point3d>();
+        foreach (var p in m_interpolationPoints)
+        {
+            var point = new Rhino.Geometry.Point3d(p.X, p.Y, 0);
+            if (trans != null)
+                point.Transform(trans.Value);
+
+            pointCopies.Add(point);
+        }
+
+        g.AntiAlias = true;
+        // Always false after the guard above, because there is one copy for each point.
+        if (pointCopies.Count < 2) return;
+
+        var pts = new PointF[pointCopies.Count];
+        for (int i = 0; i < pointCopies.Count; i++)
+        {
+            var ptnurbs = pointCopies[i];
+            pts[i] = new PointF((float)ptnurbs.X, (float)ptnurbs.Y);
+        }
+
+        var path = GraphicsPath.Create();
+        // AddCurve draws a spline that passes through every point.
+        path.AddCurve(pts);
+        g.DrawPath(pen, path);
+
+        if (Selected)
+        {
+            UpdateGrips();
+            foreach (var grip in Grips.Values)
+                if (grip.Active)
+                    grip.Draw(g, selectionColor, trans, scaledLineWidth);
+        }
+    }
+
+    public override void DrawFromGeo(Graphics g, Color selectionColor, Transform xform, double scaleW2C)
+    {
+        var bbox = WorldGeometry.GetBoundingBox(false);
+        var start = bbox.Min;
+        start.Y += bbox.Diagonal.Y;
+        // World geometry may be a NurbsCurve, whose control points are read back, or a
+        // LineCurve, whose two end points are used. For any other type the point list is left
+        // empty and Draw draws nothing.
+        var nurbs = WorldGeometry as NurbsCurve;
+        var line = WorldGeometry as LineCurve;
+        var xformedStart = new Point3d(start);
+        xformedStart.Transform(xform);
+        Origin = new PointF((float)xformedStart.X, (float)xformedStart.Y);
+        m_interpolationPoints.Clear();
+        if (nurbs != null)
+        {
+            foreach (var c in nurbs.Points)
+            {
+                var toDrawPt = new Point3d(c.Location);
+                toDrawPt.Transform(xform);
+                AddPoint((float)toDrawPt.X, (float)toDrawPt.Y);
+            }
+        }
+        else if (line != null)
+        {
+            var pt = line.PointAtStart;
+            pt.Transform(xform);
+            AddPoint((float)pt.X, (float)pt.Y);
+            pt = line.PointAtEnd;
+            pt.Transform(xform);
+            AddPoint((float)pt.X, (float)pt.Y);
+        }
+
+        var scaledLineWidth = (float)(LineWidth * scaleW2C);
+        Draw(g, selectionColor, null, scaledLineWidth);
+    }
+
+    public override void DrawMask(Graphics g, Transform? trans, double scaleW2C = 1)
+    {
+        if (m_interpolationPoints.Count < 2) return;
+        Color color = Color.FromArgb(Id);
+        var lw = (float)(LineWidth * scaleW2C);
+
+        var pen = new Pen(color, lw);
+        var pointCopies = new List<PointF>(m_interpolationPoints);
+        if (trans != null)
+        {
+            pointCopies.Clear();
+            foreach (var p in m_interpolationPoints)
+            {
+                var point = new Rhino.Geometry.Point3d(p.X, p.Y, 0);
+                point.Transform(trans.Value);
+                pointCopies.Add(new PointF((float)point.X, (float)point.Y));
+            }
+        }
+        g.AntiAlias = false;
+        var path = GraphicsPath.Create();
+        path.AddCurve(pointCopies.ToArray());
+        g.DrawPath(pen, path);
+
+        if (Selected)
+        {
+            UpdateGrips();
+            foreach (var grip in Grips.Values)
+                if (grip.Active)
+                    grip.DrawMask(g, trans, lw);
+        }
+    }
+
+    public override BoundingBox GetBoundingBox()
+    {
+        var points = new List<Point3d>();
+        foreach (var point in m_interpolationPoints)
+            points.Add(new Point3d(point.X, point.Y, 0));
+        // With two points or fewer the box comes from the points alone, because there is
+        // nothing to interpolate.
+        if (points.Count <= 2) return new BoundingBox(points);
+        // Fits a degree-3 curve through the points so the box takes in any overshoot between
+        // points; the exact box is requested.
+        var curve = MathHelper.CreateInterpolatedCurve(points, 3, CurveKnotStyle.Uniform);
+        return curve.GetBoundingBox(true);
+    }
+    public override void ComputeWorldGeometry(Transform xform)
+    {
+        var worldPoints = new List<Point3d>();
+        for (int i = 0; i < this.PointCount; i++)
+        {
+            var corner = GetPoint(i);
+            if (corner != null)
+            {
+                var wp = new Point3d(corner.Value.X, corner.Value.Y, 0);
+                wp.Transform(xform);
+                worldPoints.Add(wp);
+            }
+        }
+        // Points become control points, so the world curve does not pass through the inner
+        // points, unlike the screen spline. Reading nurbs.Points back in DrawFromGeo returns
+        // the same points.
+        var curve = Curve.CreateControlPointCurve(worldPoints, 3);
+        WorldGeometry = curve;
+    }
+    public override void Dispose()
+    {
+        s_usedIds.Remove(this.Id);
+    }
+
+    public override void OnAttributeUpdated(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (!(sender is Processing proc)) return;
+        var propName = e.PropertyName;
+        switch (propName)
+        {
+            case nameof(Processing.Color):
+                DrawColor = proc.Color.ToEto();
+                break;
+            case nameof(Processing.LineWidth):
+                LineWidth = proc.LineWidth;
+                break;
+        }
+    }
+
+    public void AddPoint(float x, float y)
+    {
+        m_interpolationPoints.Add(new PointF(x, y));
+        var bbox = GetBoundingBox();
+        Origin = new PointF((float)bbox.Min.X, (float)bbox.Min.Y);
+    }
+
+    public override bool RemovePointAt(int index)
+    {
+        if (index < 0 || index >= m_interpolationPoints.Count) return false;
+        else
+        {
+            m_interpolationPoints.RemoveAt(index);
+            //update origin
+            var bbox = GetBoundingBox();
+            Origin = new PointF((float)bbox.Min.X, (float)bbox.Min.Y);
+
+            return true;
+        }        
+    }
+    public void PopLastPoint()
+    {
+        if (m_interpolationPoints.Count == 0) return;
+        m_interpolationPoints.RemoveAt(m_interpolationPoints.Count - 1);
+    }
+    public int PointCount => m_interpolationPoints.Count;
+    public PointF? GetPoint(int i)
+    {
+        if (i >= m_interpolationPoints.Count) return null;
+        return m_interpolationPoints[i];
+    }
+    public override void UpdateGrips()
+    {
+        if (Grips.Count == 0)
+        {
+            for (int i = 0; i < m_interpolationPoints.Count; i++)
+            {
+                var grip = new GripDrawable
+                {
+                    Owner = this,
+                    OwnerPointIndex = i,
+                    Origin = m_interpolationPoints[i],
+                    Active = true
+                };
+                Grips.Add(i, grip);
+            }
+        }
+        else
+        {
+            // Unlike the polyline, missing keys are skipped, so points added after the grips
+            // were made get no grip until Grips is emptied.
+            for (int i = 0; i < m_interpolationPoints.Count; i++)
+            {
+                if (Grips.ContainsKey(i))
+                {
+                    Grips[i].Origin = m_interpolationPoints[i];
+                    Grips[i].Active = true;
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// index must be an existing point index; anything else throws. Origin is not updated.
+    /// </summary>
+    public override void UpdatePoints(int index, Point p)
+    {
+        m_interpolationPoints[index] = p;
+    }
+}
 #pragma warning restore IDE1006 // Naming Styles

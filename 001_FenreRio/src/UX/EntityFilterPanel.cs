@@ -7,8 +7,9 @@ using IxdeTo;
 using IxdeTo.Parts;
 using Eto.Forms;
 using Eto.Drawing;
-using NodeSemantic = JPattern.NodeSemantic;
-using I18n = JPattern.I18n;
+using Rhino.UI;
+using NodeSemantic = IxdeTo.NodeSemantic;
+using I18n = IxdeTo.I18n;
 
 namespace FenreRio.UX
 {
@@ -146,30 +147,30 @@ namespace FenreRio.UX
             // semantics, and IsText adds texts.
             m_pickAllBtn.Tag = m_showAllBtn.Tag = new FilteringItem
             {
-                In = NodeSemantic.BaseCurve | NodeSemantic.Center | NodeSemantic.Constraint | NodeSemantic.Hatch,
+                In = NodeSemantic.BaseCurve | NodeSemantic.GradeCenter | NodeSemantic.Constraint | NodeSemantic.Hatch,
                 IsText = true
             };
             SetSemantic(NodeType.BaseCurve, NodeSemantic.BaseCurve, NodeSemantic.Mirror | NodeSemantic.Transform);
-            SetSemantic(NodeType.Boundary, NodeSemantic.Boundary);
-            SetSemantic(NodeType.Chain, NodeSemantic.Chain, NodeSemantic.Mirror | NodeSemantic.Transform);
+            SetSemantic(NodeType.Boundary, NodeSemantic.CutBoundary);
+            SetSemantic(NodeType.Chain, NodeSemantic.ChainCurve, NodeSemantic.Mirror | NodeSemantic.Transform);
             SetSemantic(NodeType.Margin, NodeSemantic.Margin, NodeSemantic.Mirror | NodeSemantic.Transform);
             // Mirror and transform rows exclude nodes that also carry boundary, stab or marker
             // semantics. Most other rows exclude mirror and transform nodes.
-            SetSemantic(NodeType.Mirror, NodeSemantic.Mirror, NodeSemantic.Boundary | NodeSemantic.Stab | NodeSemantic.Marker);
-            SetSemantic(NodeType.Transform, NodeSemantic.Transform, NodeSemantic.Boundary | NodeSemantic.Stab | NodeSemantic.Marker);
+            SetSemantic(NodeType.Mirror, NodeSemantic.Mirror, NodeSemantic.CutBoundary | NodeSemantic.Stab | NodeSemantic.Marker);
+            SetSemantic(NodeType.Transform, NodeSemantic.Transform, NodeSemantic.CutBoundary | NodeSemantic.Stab | NodeSemantic.Marker);
             SetSemantic(NodeType.Construction, NodeSemantic.Construction, NodeSemantic.Mirror | NodeSemantic.Transform);
-            SetSemantic(NodeType.Average, NodeSemantic.Average, NodeSemantic.Mirror | NodeSemantic.Transform);
+            SetSemantic(NodeType.Average, NodeSemantic.AverageCurve, NodeSemantic.Mirror | NodeSemantic.Transform);
             SetSemantic(NodeType.Decoration, NodeSemantic.Decoration);
             SetSemantic(NodeType.Gimp, NodeSemantic.Gimp, NodeSemantic.Mirror | NodeSemantic.Transform);
             SetSemantic(NodeType.Marker, NodeSemantic.Marker);
             SetSemantic(NodeType.Notch, NodeSemantic.Notch, NodeSemantic.Mirror | NodeSemantic.Transform);
             SetSemantic(NodeType.Stab, NodeSemantic.Stab);
-            SetSemantic(NodeType.Smooth, NodeSemantic.Smooth, NodeSemantic.Mirror | NodeSemantic.Transform);
+            SetSemantic(NodeType.Smooth, NodeSemantic.CornerSmooth, NodeSemantic.Mirror | NodeSemantic.Transform);
             SetSemantic(NodeType.Annotation, NodeSemantic.Annotation, NodeSemantic.Mirror | NodeSemantic.Transform);
-            SetSemantic(NodeType.Printbox, NodeSemantic.Printbox, NodeSemantic.Mirror | NodeSemantic.Transform);
+            SetSemantic(NodeType.Printbox, NodeSemantic.PrintBox, NodeSemantic.Mirror | NodeSemantic.Transform);
             // The Text row selects by the IsText flag alone. Its In and Out are None.
-            SetSemantic(NodeType.Text, NodeSemantic.None, NodeSemantic.None, isText: true);
-            SetSemantic(NodeType.Center, NodeSemantic.Center);
+            SetSemantic(NodeType.Text, NodeSemantic.Invalid, NodeSemantic.Invalid, isText: true);
+            SetSemantic(NodeType.Center, NodeSemantic.GradeCenter);
             SetSemantic(NodeType.Hatch, NodeSemantic.Hatch);
         }
 
@@ -198,7 +199,7 @@ namespace FenreRio.UX
             SetTooltip(NodeType.Hatch, I18n.Tr("Show or hide hatches"), I18n.Tr("Pick hatches"));
         }
 
-        void SetSemantic(NodeType nodeType, NodeSemantic inSemantic, NodeSemantic outSemantic = NodeSemantic.None, bool isText = false)
+        void SetSemantic(NodeType nodeType, NodeSemantic inSemantic, NodeSemantic outSemantic = NodeSemantic.Invalid, bool isText = false)
         {
             m_buttons[nodeType].Item1.Tag = new FilteringItem { In = inSemantic, Out = outSemantic, IsText = isText };
             m_buttons[nodeType].Item2.Tag = new FilteringItem { In = inSemantic, Out = outSemantic, IsText = isText };
@@ -464,9 +465,9 @@ namespace FenreRio.UX
                 // A kind that excludes this semantic only gets the locked icon. A kind that
                 // includes it becomes checked. Events are not suppressed here, so that checked
                 // change goes through SpecialSelect and may run the lock command.
-                if ((semantic & filter.Out) != NodeSemantic.None)
+                if ((semantic & filter.Out) != NodeSemantic.Invalid)
                     button.Image = Icons.ic_pannel_lock_on.ToEto();
-                else if ((semantic & filter.In) != NodeSemantic.None )
+                else if ((semantic & filter.In) != NodeSemantic.Invalid )
                     button.Checked = true;
             }
             ResumeLayout();
@@ -497,7 +498,7 @@ namespace FenreRio.UX
 
         internal NodeSemantic IncludePickSemantics()
         {
-            NodeSemantic semantic = NodeSemantic.None;
+            NodeSemantic semantic = NodeSemantic.Invalid;
             foreach (var pair in m_buttons)
             {
                 var button = pair.Value.Item2;
@@ -588,7 +589,7 @@ namespace FenreRio.UX
                     var semantic = nodeSemantic.Item2;
                     // A node counts for a row when it has one of the row's In semantics and none
                     // of its Out semantics.
-                    if ((filterItem.Out & semantic) == NodeSemantic.None && (filterItem.In & semantic) != NodeSemantic.None)
+                    if ((filterItem.Out & semantic) == NodeSemantic.Invalid && (filterItem.In & semantic) != NodeSemantic.Invalid)
                     {
                         ++nodes;
                         if (nodeSemantic.Item1.IsVisible)

@@ -5,11 +5,11 @@ using Rhino;
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
-using JPattern.UX;
 using IxdeTo.Parts;
 using IxdeTo.Grade;
 using IxdeTo.PostProcess;
 using Rhino.Runtime;
+using Rhino.UI;
 
 namespace FenreRio.UX;
 

@@ -665,7 +665,7 @@ namespace FenreRio.UX
         ScaleHeight = true
       });
       tableLayout6.Rows.Add((TableRow) tableLayout5);
-      ((Control) this).Content = (Control) tableLayout6;
+      this.Content = (Control) tableLayout6;
     }
 
     public class SizeGrid : GridView
@@ -753,7 +753,7 @@ namespace FenreRio.UX
               target.Length = source.Length;
             else
               target.Width = source.Width;
-            ((Grid) this).ReloadData(rowIndex);
+            this.ReloadData(rowIndex);
           }
         }
         this.m_isediting = false;

@@ -231,13 +231,13 @@ namespace FenreRio.UX
                 Padding = IxdeTo.EtoUtils.DialogPadding,
                 Spacing = new Size(IxdeTo.EtoUtils.ControlSpacing, IxdeTo.EtoUtils.ControlSpacing),
                 Rows = {
-                    IxdeTo.EtoUtils.Horizontal(IxdeTo.EtoUtils.ControlSpacing, null, m_addBtn, m_deleteBtn),
+                    TableLayout.Horizontal(IxdeTo.EtoUtils.ControlSpacing, null, m_addBtn, m_deleteBtn),
                     new TableRow()
                     {
-                        Cells = { TableLayout.AutoSized(m_fittingsGrid, true) },
+                        Cells = { TableLayout.AutoSized(m_fittingsGrid, centered: true) },
                         ScaleHeight = true
                     },
-                    IxdeTo.EtoUtils.Horizontal(IxdeTo.EtoUtils.ControlSpacing, null, m_cancelBtn, m_okBtn)
+                    TableLayout.Horizontal(IxdeTo.EtoUtils.ControlSpacing, null, m_cancelBtn, m_okBtn)
                 }
             };
         }

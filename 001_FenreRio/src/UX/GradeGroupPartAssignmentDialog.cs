@@ -101,7 +101,7 @@ namespace FenreRio.UX
 
             // Only parts in the VisibleAndSpecial state get a row, so other parts never appear in
             // the assignments.
-            foreach (var part in m_partMan.GetPatternParts(PartManager.VisibleState.VisibleAndSpecial)) {
+            foreach (var part in m_partMan.GetPatternParts(PartManager.VisibleState.Visible)) {
                
                 Bitmap partIcon =  EtoUtils.ToEto(part.GetThumbnailFast(thumbnailOptions));
                 // The out argument overwrites this initial value, and the call's return value is

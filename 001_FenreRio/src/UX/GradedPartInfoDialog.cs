@@ -9,7 +9,6 @@ using IxdeTo.Grade;
 using IxdeTo.Parts;
 using System.Collections.Generic;
 using System.Linq;
-using JPattern.LayoutManagement;
 
 namespace FenreRio.UX
 {

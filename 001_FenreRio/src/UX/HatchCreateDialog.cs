@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Rhino.UI;
 using static IxdeTo.HatchNode;
 
 namespace FenreRio.UX
@@ -217,7 +218,7 @@ namespace FenreRio.UX
             m_partListView.ClearDataStore();
 
             int partIconSize = NodeSettings.PartIconSize;
-            var parts = m_partManager.GetPatternParts(PartManager.VisibleState.Any);
+            var parts = m_partManager.GetPatternParts(PartManager.VisibleState.All);
             foreach (var part in parts)
             {
                 // Parts with neither an external boundary nor any boundary have nothing a fill

@@ -1,3 +1,4 @@
+using IxdeTo;
 using IxdeTo.Grade;
 
 namespace FenreRio.UX

@@ -8,7 +8,6 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Commands;
 using Rhino.UI;
-using JPattern.RhinoUtil;
 
 namespace FenreRio.UX
 {

@@ -6,6 +6,7 @@ using IxdeTo;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
+using Rhino.UI;
 
 
 

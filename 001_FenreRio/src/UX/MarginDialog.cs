@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
-using FenreRio.Geometry;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;

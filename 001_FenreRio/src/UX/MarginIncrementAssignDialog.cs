@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using IxdeTo;
 using IxdeTo.Grade;
 using System;
-using JPattern.RuleEngine;
 
 namespace FenreRio.UX
 {

@@ -5,7 +5,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.Commands;
 using IxdeTo;
-using JPattern.Rhinoceros;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,10 +61,10 @@ namespace FenreRio.UX
             Shown += (s, e) => {
                 switch (m_node.Shape)
                 {
-                    case MarkerNode.ShapeType.Type1: m_shapeRadio1.Checked = true; break;
-                    case MarkerNode.ShapeType.Type2: m_shapeRadio2.Checked = true; break;
-                    case MarkerNode.ShapeType.Type3: m_shapeRadio3.Checked = true; break;
-                    case MarkerNode.ShapeType.Type4: m_shapeRadio4.Checked = true; break;
+                    case MarkerNode.ShapeType.Square: m_shapeRadio1.Checked = true; break;
+                    case MarkerNode.ShapeType.Rounded: m_shapeRadio2.Checked = true; break;
+                    case MarkerNode.ShapeType.RoundedNoCap: m_shapeRadio3.Checked = true; break;
+                    case MarkerNode.ShapeType.Line: m_shapeRadio4.Checked = true; break;
                 }
             };
             m_heightStepper.ValueChanged += (s, e) => {
@@ -183,10 +182,10 @@ namespace FenreRio.UX
             m_node.MarkerHeight = m_heightStepper.Value;
             m_node.BaselineOffset = m_offsetStepper.Value;
             m_node.CapSize = m_widthStepper.Value;
-            if (m_shapeRadio1.Checked) m_node.Shape = MarkerNode.ShapeType.Type1;
-            if (m_shapeRadio2.Checked) m_node.Shape = MarkerNode.ShapeType.Type2;
-            if (m_shapeRadio3.Checked) m_node.Shape = MarkerNode.ShapeType.Type3;
-            if (m_shapeRadio4.Checked) m_node.Shape = MarkerNode.ShapeType.Type4;
+            if (m_shapeRadio1.Checked) m_node.Shape = MarkerNode.ShapeType.Square;
+            if (m_shapeRadio2.Checked) m_node.Shape = MarkerNode.ShapeType.Rounded;
+            if (m_shapeRadio3.Checked) m_node.Shape = MarkerNode.ShapeType.RoundedNoCap;
+            if (m_shapeRadio4.Checked) m_node.Shape = MarkerNode.ShapeType.Line;
         }
 
         /// <summary>

@@ -435,7 +435,7 @@ namespace FenreRio.UX
                 //Compute Mid point
                 Point3d midPoint = Point3d.Unset;
                 double midParam = 0;
-                if (m_markersData[i].ComputeMidParam(m_parentCurve, ref midParam, ref midPoint))
+                if (m_markersData[i].ComputeMidParam(m_parentCurve, out midParam, out midPoint))
                     m_midPoints.Add(midPoint);
             }
         }
@@ -500,7 +500,7 @@ namespace FenreRio.UX
                         double midParam = 0;
                         Point3d midPoint = Point3d.Unset;
 
-                        if (data.ComputeMidParam(m_parentCurve, ref midParam, ref midPoint))
+                        if (data.ComputeMidParam(m_parentCurve, out midParam, out midPoint))
                         {
                             double startLength = m_parentCurve.GetLength(new Interval(m_parentCurve.Domain.Min, data.StartParam));
                             double endLength = m_parentCurve.GetLength(new Interval(m_parentCurve.Domain.Min, data.EndParam));

@@ -1,4 +1,3 @@
-using FenreRio.Pattern;
 using Rhino.Geometry;
 using System;
 using static FenreRio.UX.MarkerHandle;

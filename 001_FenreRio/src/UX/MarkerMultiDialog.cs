@@ -394,16 +394,16 @@ namespace FenreRio.UX
 
             switch (m_referenceNode.Shape)
             {
-                case MarkerNode.ShapeType.Shape_1:
+                case MarkerNode.ShapeType.Square:
                     m_markerRadio1.Checked = true;
                     break;
-                case MarkerNode.ShapeType.Shape_2:
+                case MarkerNode.ShapeType.Rounded:
                     m_markerRadio2.Checked = true;
                     break;
-                case MarkerNode.ShapeType.Shape_3:
+                case MarkerNode.ShapeType.RoundedNoCap:
                     m_markerRadio3.Checked = true;
                     break;
-                case MarkerNode.ShapeType.Shape_4:
+                case MarkerNode.ShapeType.Line:
                     m_markerRadio4.Checked = true;
                     break;
             }
@@ -498,13 +498,13 @@ namespace FenreRio.UX
         {
             // Shape_1 is the fallback when no radio is checked; later checks win if several are
             // somehow checked.
-            MarkerNode.ShapeType shape = MarkerNode.ShapeType.Shape_1;
+            MarkerNode.ShapeType shape = MarkerNode.ShapeType.Square;
             if (m_markerRadio2.Checked)
-                shape = MarkerNode.ShapeType.Shape_2;
+                shape = MarkerNode.ShapeType.Rounded;
             if (m_markerRadio3.Checked)
-                shape = MarkerNode.ShapeType.Shape_3;
+                shape = MarkerNode.ShapeType.RoundedNoCap;
             if (m_markerRadio4.Checked)
-                shape = MarkerNode.ShapeType.Shape_4;
+                shape = MarkerNode.ShapeType.Line;
 
             foreach (MarkerGroupHelper group in m_markersManager.AllGroups)
             {
@@ -575,7 +575,7 @@ namespace FenreRio.UX
                                 if (m_baseCurve.ClosestPoint(drawArgs.CurrentPoint, out double newParam))
                                 {
                                     geoData = firstGroup.EditMarkerPosition(editingHandle.MarkerId, editingHandle.HandleType,
-                                        newParam, checkCollision: false, dynamicPreview: true);
+                                        newParam, false, true);
                                 }
                             }
                             else if (newMarkerStartPnt != Point3d.Unset)
@@ -646,7 +646,7 @@ namespace FenreRio.UX
                                         if (m_baseCurve.ClosestPoint(gp.Point(), out double newParam))
                                         {
                                             firstGroup.EditMarkerPosition(editingHandle.MarkerId, editingHandle.HandleType, newParam,
-                                                checkCollision: true, dynamicPreview: false);
+                                                true, false);
                                         }
                                         // Released even when the closest-point lookup fails, in
                                         // which case the marker keeps its old position.

@@ -7,6 +7,7 @@ using Rhino.Geometry;
 using Rhino.Input.Custom;
 using System;
 using System.Linq;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {

@@ -1234,7 +1234,7 @@ namespace FenreRio.UX
             // Fill in other broken chains
             foreach (PatternNode node in NodeRegistry.GetAllBySemantic(m_doc,
                                                                        NodeSemantic.Temporary,
-                                                                       NodeSemantic.None))
+                                                                       NodeSemantic.Invalid))
             {
                 DependantNode brokenChain = node as DependantNode;
                 if (brokenChain != null)
@@ -1254,7 +1254,7 @@ namespace FenreRio.UX
                 {
                     foreach (var kvp in chainNode.GetCreationErrors())
                     {
-                        if (kvp.Key == ChainErrorReporter.ErrorType.MasterSizeMismatch &&
+                        if (kvp.Key == ChainErrorReporter.ErrorType.GradingIssue &&
                                                !string.IsNullOrEmpty(kvp.Value.Size))
                         {
                             // For a master size mismatch the chain is rebuilt at the reported

@@ -13,6 +13,7 @@ using Rhino.ApplicationSettings;
 using System.Collections.Generic;
 using Rhino.Display;
 using System.Drawing;
+using IxdeTo;
 using IxdeTo.Grade;
 
 namespace FenreRio.UX
@@ -52,15 +53,15 @@ namespace FenreRio.UX
         if (m_scaleXChk.Checked == true)
         {
           if (m_scaleYChk.Checked == true)
-            return AnchorMode.XY;
+            return AnchorMode.AnchorXY;
           else
-            return AnchorMode.X;
+            return AnchorMode.AnchorX;
         }
         if (m_scaleYChk.Checked == true)
-          return AnchorMode.Y;
+          return AnchorMode.AnchorY;
 
         // With neither box checked the mode is XY, the same as with both checked.
-        return AnchorMode.XY;
+        return AnchorMode.AnchorXY;
       }
     }
 
@@ -153,8 +154,8 @@ namespace FenreRio.UX
       // reads Keys[0], so it needs at least one anchor.
       m_scaleSlider.Value = (int)(m_anchorList.Keys[0].ScaleAmount * 100.0);
       m_scaleStepper.Value = m_scaleSlider.Value;
-      m_scaleXChk.Checked = ((m_anchorList.Keys[0].Mode & AnchorMode.X) != 0);
-      m_scaleYChk.Checked = ((m_anchorList.Keys[0].Mode & AnchorMode.Y) != 0);
+      m_scaleXChk.Checked = ((m_anchorList.Keys[0].Mode & AnchorMode.AnchorX) != 0);
+      m_scaleYChk.Checked = ((m_anchorList.Keys[0].Mode & AnchorMode.AnchorY) != 0);
 
       m_inhibitEvents = false;
 
@@ -196,8 +197,8 @@ namespace FenreRio.UX
 
       // Update checkboxes
       m_inhibitEvents = true;
-      m_scaleXChk.Checked = (m_anchorList.Keys[index].Mode & AnchorMode.X) != 0;
-      m_scaleYChk.Checked = (m_anchorList.Keys[index].Mode & AnchorMode.Y) != 0;
+      m_scaleXChk.Checked = (m_anchorList.Keys[index].Mode & AnchorMode.AnchorX) != 0;
+      m_scaleYChk.Checked = (m_anchorList.Keys[index].Mode & AnchorMode.AnchorY) != 0;
       m_inhibitEvents = false;
 
       // Only redraws when the slider kept the same value; otherwise setting the slider raised

@@ -5,6 +5,7 @@ using Rhino;
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {

@@ -244,10 +244,10 @@ namespace FenreRio.UX
                 case NotchNode.ShapeType.U:
                     m_radioU.Checked = true;
                     break;
-                case NotchNode.ShapeType.S:
+                case NotchNode.ShapeType.Square:
                     m_radioS.Checked = true;
                     break;
-                case NotchNode.ShapeType.A1:
+                case NotchNode.ShapeType.Arc1:
                     m_radioA1.Checked = true;
                     break;
             }
@@ -281,8 +281,8 @@ namespace FenreRio.UX
             // If no shape radio is checked, the node keeps its previous shape.
             if (m_radioV.Checked) m_node.Shape = NotchNode.ShapeType.V;
             if (m_radioU.Checked) m_node.Shape = NotchNode.ShapeType.U;
-            if (m_radioS.Checked) m_node.Shape = NotchNode.ShapeType.S;
-            if (m_radioA1.Checked) m_node.Shape = NotchNode.ShapeType.A1;
+            if (m_radioS.Checked) m_node.Shape = NotchNode.ShapeType.Square;
+            if (m_radioA1.Checked) m_node.Shape = NotchNode.ShapeType.Arc1;
 
             Distance = m_distanceBetweenNotchStepper.Value;
             Count = (int)m_numberOfNotchStepper.Value;
@@ -376,7 +376,7 @@ namespace FenreRio.UX
 
             // For an intersect notch, flipping swaps base and intersect curves. The parent
             // geometry changes, so the target curve must be fetched again before the next preview.
-            if (m_node.Kind == NotchNode.Sort.Intersect)
+            if (m_node.Kind == NotchNode.Sort.Intersection)
             {
                 m_node.SwapBaseAndIntersect();
                 m_targetCurve = m_node.GetParentGeometry();

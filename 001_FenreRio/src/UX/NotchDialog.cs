@@ -9,7 +9,8 @@ using rd = Rhino.Display;
 using ri = Rhino.Input;
 using ruc = Rhino.UI.Controls;
 using IxdeTo;
-using Icons = JPattern.UX.PlugInIcons;
+using Rhino.UI;
+using Icons = FenreRio.Icons;
 
 namespace FenreRio.UX
 {
@@ -195,8 +196,8 @@ namespace FenreRio.UX
 			{
 				case NotchNode.ShapeType.V: m_radioV.Checked = true; break;
 				case NotchNode.ShapeType.U: m_radioU.Checked = true; break;
-				case NotchNode.ShapeType.S: m_radioS.Checked = true; break;
-				case NotchNode.ShapeType.A1: m_radioA1.Checked = true; break;
+				case NotchNode.ShapeType.Square: m_radioS.Checked = true; break;
+				case NotchNode.ShapeType.Arc1: m_radioA1.Checked = true; break;
 			}
 		}
 
@@ -221,9 +222,9 @@ namespace FenreRio.UX
 			// The kind follows from whether an intersecting object is set: Empty means a
 			// distance-based Ratio notch.
 			if (m_intersectingObj == Guid.Empty)
-				m_node.Kind = NotchNode.Sort.Ratio;
+				m_node.Kind = NotchNode.Sort.Distance;
 			else
-				m_node.Kind = NotchNode.Sort.Intersect;
+				m_node.Kind = NotchNode.Sort.Intersection;
 
 			double distanceVal = (double)m_distanceStepper.Value;
 			// A NaN distance leaves the stored distance as it is.
@@ -246,9 +247,9 @@ namespace FenreRio.UX
 			if (m_radioU.Checked)
 				m_node.Shape = NotchNode.ShapeType.U;
 			if (m_radioS.Checked)
-				m_node.Shape = NotchNode.ShapeType.S;
+				m_node.Shape = NotchNode.ShapeType.Square;
 			if (m_radioA1.Checked)
-				m_node.Shape = NotchNode.ShapeType.A1;
+				m_node.Shape = NotchNode.ShapeType.Arc1;
 
 			return oldShape != m_node.Shape;
 		}
@@ -288,7 +289,7 @@ namespace FenreRio.UX
 					m_distanceStepper.MaxValue = l;
 
 				var d = NotchNode.GetActualDistance(m_targetCurve, pickedPoint, m_node.DistanceFromStart);
-				m_node.Kind = NotchNode.Sort.Ratio;
+				m_node.Kind = NotchNode.Sort.Distance;
 				m_node.ActualDistance = d;
 				m_distanceStepper.Value = d;
 				m_intersectingObj = System.Guid.Empty;
@@ -328,7 +329,7 @@ namespace FenreRio.UX
 						OnPreview();
 					}
 				}
-				m_node.Kind = NotchNode.Sort.Intersect;
+				m_node.Kind = NotchNode.Sort.Intersection;
 			});
 		}
 
@@ -366,7 +367,7 @@ namespace FenreRio.UX
 
 		protected virtual void OnFlipClicked(object? sender, EventArgs evt)
 		{
-			if (m_node.Kind == NotchNode.Sort.Intersect)
+			if (m_node.Kind == NotchNode.Sort.Intersection)
 			{
 				// In intersection mode, flipping swaps the base and intersecting curves, so the
 				// target curve and intersecting id are re-read from the node.

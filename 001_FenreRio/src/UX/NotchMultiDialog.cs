@@ -44,7 +44,7 @@ namespace FenreRio.UX
             m_notchList = notchList;
             foreach (NotchNode notch in notchList)
             {
-                if (notch.Kind == NotchNode.Sort.ByDistance)
+                if (notch.Kind == NotchNode.Sort.Distance)
                 {
                     DistanceList.Add(notch.ActualDistance);
                     DistanceFlipList.Add(notch.Flip);
@@ -146,7 +146,7 @@ namespace FenreRio.UX
                             {
                                 var interval = curveGeo.Domain;
                                 interval.T1 = t;
-                                m_node.Kind = NotchNode.Sort.ByDistance;
+                                m_node.Kind = NotchNode.Sort.Distance;
                                 m_node.DistanceFromStart = true;
                                 currentList.Push(curveGeo.GetLength(interval));
                             }
@@ -364,14 +364,14 @@ namespace FenreRio.UX
                 notch.Height = m_node.Height;
                 notch.SmoothRadius = m_node.SmoothRadius;
 
-                if (m_node.Kind == NotchNode.Sort.ByIntersection)
+                if (m_node.Kind == NotchNode.Sort.Intersection)
                 {
                     notch.IsNormal = m_node.IsNormal;
                 }
 
                 // This indexes DistanceFlipList by position in m_notchList, so the two must line
                 // up one to one when every notch is distance-based.
-                if (IntersectsList.Count == 0 && notch.Kind == NotchNode.Sort.ByDistance)
+                if (IntersectsList.Count == 0 && notch.Kind == NotchNode.Sort.Distance)
                 {
                     notch.Flip = DistanceFlipList[i];
                 }

@@ -27,7 +27,7 @@ namespace FenreRio.UX
 
         private void InitializeComponent()
         {
-            this.m_partListView = new FenreRio.UX.PartPanelListView();
+            this.m_partListView = new global::FenreRio.UX.PartPanelListView();
             this.m_selectAllBtn = new System.Windows.Forms.Button();
             this.m_printBoxesChk = new System.Windows.Forms.CheckBox();
             this.m_reassessBtn = new System.Windows.Forms.Button();
@@ -62,7 +62,7 @@ namespace FenreRio.UX
                 System.Windows.Forms.AnchorStyles.Top
                 | System.Windows.Forms.AnchorStyles.Right);
             this.m_selectAllBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_selectAllBtn.Image = global::FenreRio.UX.Icons.ic_select_unused_16;
+            this.m_selectAllBtn.Image = global::FenreRio.Icons.ic_select_unused_16;
             this.m_selectAllBtn.Location = new System.Drawing.Point(236, 5);
             this.m_selectAllBtn.Name = "m_selectAllBtn";
             this.m_selectAllBtn.Size = new System.Drawing.Size(23, 23);
@@ -70,7 +70,7 @@ namespace FenreRio.UX
             this.m_selectAllBtn.UseVisualStyleBackColor = true;
 
             // m_printBoxesChk
-            this.m_printBoxesChk.Image = global::FenreRio.UX.Icons.ic_print_box_16;
+            this.m_printBoxesChk.Image = global::FenreRio.Icons.ic_print_box_16;
             this.m_printBoxesChk.Location = new System.Drawing.Point(133, 4);
             this.m_printBoxesChk.Name = "m_printBoxesChk";
             this.m_printBoxesChk.Size = new System.Drawing.Size(41, 26);
@@ -82,7 +82,7 @@ namespace FenreRio.UX
                 System.Windows.Forms.AnchorStyles.Top
                 | System.Windows.Forms.AnchorStyles.Right);
             this.m_reassessBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_reassessBtn.Image = global::FenreRio.UX.Icons.ic_part_assessment_16;
+            this.m_reassessBtn.Image = global::FenreRio.Icons.ic_part_assessment_16;
             this.m_reassessBtn.Location = new System.Drawing.Point(257, 5);
             this.m_reassessBtn.Name = "m_reassessBtn";
             this.m_reassessBtn.Size = new System.Drawing.Size(23, 23);
@@ -94,7 +94,7 @@ namespace FenreRio.UX
                 System.Windows.Forms.AnchorStyles.Top
                 | System.Windows.Forms.AnchorStyles.Right);
             this.m_filterColumnBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_filterColumnBtn.Image = global::FenreRio.UX.Icons.ic_pannel_filter;
+            this.m_filterColumnBtn.Image = global::FenreRio.Icons.ic_pannel_filter;
             this.m_filterColumnBtn.Location = new System.Drawing.Point(299, 5);
             this.m_filterColumnBtn.Name = "m_filterColumnBtn";
             this.m_filterColumnBtn.Size = new System.Drawing.Size(23, 23);
@@ -103,7 +103,7 @@ namespace FenreRio.UX
 
             // m_showMasterBtn
             this.m_showMasterBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_showMasterBtn.Image = global::FenreRio.UX.Icons.ic_master_show_16;
+            this.m_showMasterBtn.Image = global::FenreRio.Icons.ic_master_show_16;
             this.m_showMasterBtn.Location = new System.Drawing.Point(65, 5);
             this.m_showMasterBtn.Name = "m_showMasterBtn";
             this.m_showMasterBtn.Size = new System.Drawing.Size(23, 23);
@@ -111,7 +111,7 @@ namespace FenreRio.UX
             this.m_showMasterBtn.UseVisualStyleBackColor = true;
 
             // m_generatingLineChk
-            this.m_generatingLineChk.Image = global::FenreRio.UX.Icons.ic_part_edit_selective_16;
+            this.m_generatingLineChk.Image = global::FenreRio.Icons.ic_part_edit_selective_16;
             this.m_generatingLineChk.Location = new System.Drawing.Point(92, 4);
             this.m_generatingLineChk.Name = "m_generatingLineChk";
             this.m_generatingLineChk.Size = new System.Drawing.Size(41, 26);
@@ -120,7 +120,7 @@ namespace FenreRio.UX
 
             // m_newPartBtn
             this.m_newPartBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_newPartBtn.Image = global::FenreRio.UX.Icons.ic_pannel_new;
+            this.m_newPartBtn.Image = global::FenreRio.Icons.ic_pannel_new;
             this.m_newPartBtn.Location = new System.Drawing.Point(2, 5);
             this.m_newPartBtn.Name = "m_newPartBtn";
             this.m_newPartBtn.Size = new System.Drawing.Size(23, 23);
@@ -132,7 +132,7 @@ namespace FenreRio.UX
                 System.Windows.Forms.AnchorStyles.Top
                 | System.Windows.Forms.AnchorStyles.Right);
             this.m_toggleViewBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_toggleViewBtn.Image = global::FenreRio.UX.Icons.ic_pannel_view_mode_mosaic;
+            this.m_toggleViewBtn.Image = global::FenreRio.Icons.ic_pannel_view_mode_mosaic;
             this.m_toggleViewBtn.Location = new System.Drawing.Point(320, 5);
             this.m_toggleViewBtn.Name = "m_toggleViewBtn";
             this.m_toggleViewBtn.Size = new System.Drawing.Size(23, 23);
@@ -141,7 +141,7 @@ namespace FenreRio.UX
 
             // m_upBtn
             this.m_upBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_upBtn.Image = global::FenreRio.UX.Icons.ic_pannel_bring_forward;
+            this.m_upBtn.Image = global::FenreRio.Icons.ic_pannel_bring_forward;
             this.m_upBtn.Location = new System.Drawing.Point(44, 5);
             this.m_upBtn.Name = "m_upBtn";
             this.m_upBtn.Size = new System.Drawing.Size(23, 23);
@@ -150,7 +150,7 @@ namespace FenreRio.UX
 
             // m_downBtn
             this.m_downBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_downBtn.Image = global::FenreRio.UX.Icons.ic_pannel_bring_backward;
+            this.m_downBtn.Image = global::FenreRio.Icons.ic_pannel_bring_backward;
             this.m_downBtn.Location = new System.Drawing.Point(23, 5);
             this.m_downBtn.Name = "m_downBtn";
             this.m_downBtn.Size = new System.Drawing.Size(23, 23);
@@ -162,7 +162,7 @@ namespace FenreRio.UX
                 System.Windows.Forms.AnchorStyles.Top
                 | System.Windows.Forms.AnchorStyles.Right);
             this.m_deletePartBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_deletePartBtn.Image = global::FenreRio.UX.Icons.ic_pannel_delet;
+            this.m_deletePartBtn.Image = global::FenreRio.Icons.ic_pannel_delet;
             this.m_deletePartBtn.Location = new System.Drawing.Point(278, 5);
             this.m_deletePartBtn.Name = "m_deletePartBtn";
             this.m_deletePartBtn.Size = new System.Drawing.Size(23, 23);
@@ -174,7 +174,7 @@ namespace FenreRio.UX
                 System.Windows.Forms.AnchorStyles.Top
                 | System.Windows.Forms.AnchorStyles.Right);
             this.m_findBtn.FlatAppearance.BorderColor = System.Drawing.SystemColors.Control;
-            this.m_findBtn.Image = global::FenreRio.UX.Icons.ic_find_16;
+            this.m_findBtn.Image = global::FenreRio.Icons.ic_find_16;
             this.m_findBtn.Location = new System.Drawing.Point(215, 5);
             this.m_findBtn.Name = "m_findBtn";
             this.m_findBtn.Size = new System.Drawing.Size(23, 23);

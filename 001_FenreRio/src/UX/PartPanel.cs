@@ -16,7 +16,8 @@ using IxdeTo;
 using IxdeTo.Grade;
 using IxdeTo.Parts;
 
-using Utility = JPattern.Utility;
+using Utility = IxdeTo.Utility;
+using Font = System.Drawing.Font;
 
 namespace FenreRio.UX
 {
@@ -331,10 +332,9 @@ namespace FenreRio.UX
             var imgList = new ImageList() { ImageSize = new Size(size,size)};
             foreach (var part in manager) {
                 var options = new PartThumbnailOptions(
-                    size, -1, PartThumbnailOptions.Mark.None, 
-                    isVisible: false, useEfficientToggle:false, backgroundColor:null, drawInitialLayout: false);
+                    size, -1, PartThumbnailOptions.Mark.None);
 
-                options.Marks = PartThumbnailOptions.Mark.Annotation;
+                options.Marks = PartThumbnailOptions.Mark.Printboxes;
                 imgList.Images.Add(part.GetThumbnailFast(options));
             }
             return imgList;
@@ -850,9 +850,8 @@ namespace FenreRio.UX
                 }
 
                 var options = new PartThumbnailOptions(
-                    Utility.ScalePixels(NodeSettings.PartIconSize), -1, PartThumbnailOptions.Mark.None, 
-                    isVisible: false, useEfficientToggle:false, backgroundColor:null, drawInitialLayout: false);
-                options.Marks = PartThumbnailOptions.Mark.Annotation;
+                    Utility.ScalePixels(NodeSettings.PartIconSize), -1, PartThumbnailOptions.Mark.None);
+                options.Marks = PartThumbnailOptions.Mark.Printboxes;
                 // Draws the tick over a copy of the thumbnail, inset 5 px on each side, so the
                 // thumbnail's own image is left unchanged.
                 var img2 = new Bitmap(part.GetThumbnailFast(options));
@@ -890,9 +889,8 @@ namespace FenreRio.UX
                 }
 
                 var options = new PartThumbnailOptions(
-                    Utility.ScalePixels(NodeSettings.PartIconSize), -1, PartThumbnailOptions.Mark.None, 
-                    isVisible: false, useEfficientToggle:false, backgroundColor:null, drawInitialLayout: false);
-                options.Marks = PartThumbnailOptions.Mark.Annotation;
+                    Utility.ScalePixels(NodeSettings.PartIconSize), -1, PartThumbnailOptions.Mark.None);
+                options.Marks = PartThumbnailOptions.Mark.Printboxes;
                 var img = part.GetThumbnailFast(options);
                 if (item.Index > -1)
                     m_partListView.SmallImageList.Images[item.Index] = img;

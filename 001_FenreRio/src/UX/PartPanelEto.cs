@@ -291,7 +291,7 @@ public class PartPanelEto : Panel, IPartPanel
 		{
 			var thumbnailOpts = new PartThumbnailOptions(
 				NodeSettings.PartIconSize, -1, PartThumbnailOptions.Mark.None, false, false, null);
-			thumbnailOpts.Marks = PartThumbnailOptions.Mark.CurveIndex;
+			thumbnailOpts.Marks = PartThumbnailOptions.Mark.Printboxes;
 			var thumbnailImage = part.GetThumbnailFast(thumbnailOpts);
 
 			var item = new PartItem(part.IsVisible, part.Name, EtoUtils.ToEto(thumbnailImage), part.Name
@@ -578,7 +578,7 @@ public class PartPanelEto : Panel, IPartPanel
 			var part = mgr.Get(partName) as PatternPart;
 			// Assess is offered unless the first selected part is a master PatternPart. A name
 			// that is not a PatternPart also shows it.
-			if (part is null || part.PartSemantic != PatternPart.Semantic.Master)
+			if (part is null || part.PartSemantic != PatternPart.Semantic.Shell)
 			{
 				canCombine = true;
 			}

@@ -1,7 +1,6 @@
 using Eto.Forms;
 using IxdeTo;
 using IxdeTo.Parts;
-using JPattern.UX.HTML;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;
@@ -16,6 +15,7 @@ using IxdeTo;
 using IxdeTo.Parts;
 using System.Linq;
 using System.Collections.ObjectModel;
+using Rhino.UI;
 using DialogResult = Eto.Forms.DialogResult;
 
 namespace FenreRio.UX
@@ -509,16 +509,16 @@ namespace FenreRio.UX
 
 
             m_rotateBtn.Image = UXUtils.GetEtoBitmap("ic_object_rotate_24");
-            m_rotateBtn.ImagePosition = ButtonImagePosition.Over;
+            m_rotateBtn.ImagePosition = ButtonImagePosition.Overlay;
 
             m_translateBtn.Image = UXUtils.GetEtoBitmap("ic_object_move_24");
-            m_translateBtn.ImagePosition = ButtonImagePosition.Over;
+            m_translateBtn.ImagePosition = ButtonImagePosition.Overlay;
 
             m_resetBtn.Image = UXUtils.GetEtoBitmap("ic_delete_24");
-            m_resetBtn.ImagePosition = ButtonImagePosition.Over;
+            m_resetBtn.ImagePosition = ButtonImagePosition.Overlay;
 
             m_pinCurrentBtn.Image = UXUtils.GetEtoBitmap("ic_pin_transform_curves_24");
-            m_pinCurrentBtn.ImagePosition = ButtonImagePosition.Over;
+            m_pinCurrentBtn.ImagePosition = ButtonImagePosition.Overlay;
 
             Func<ObservableCollection<ImageListItem>, int, Control> genFunc = (coll, index) =>
             {

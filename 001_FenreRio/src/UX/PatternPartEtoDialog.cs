@@ -12,6 +12,7 @@ using Rhino.Input.Custom;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Rhino.UI;
 using Material = IxdeTo.Exchange.Material;
 
 
@@ -100,7 +101,7 @@ namespace FenreRio.UX
 			// grading applies.
 			if(m_semantic == PatternPart.Semantic.Upper || m_semantic == PatternPart.Semantic.Sole)
 			{
-				if(part.HasMixedSemantic()) m_semantic = PatternPart.Semantic.Mixed;
+				if(part.HasMixedSemantic()) m_semantic = PatternPart.Semantic.Anything;
 			}
 			
 			m_part = part;
@@ -358,7 +359,7 @@ namespace FenreRio.UX
 				case PatternPart.Semantic.Shell:
 					m_semanticCombo.SelectedIndex = m_shellIdx;
 					break;
-				case PatternPart.Semantic.Mixed:
+				case PatternPart.Semantic.Anything:
 					m_semanticCombo.SelectedIndex = m_anythingIdx;
 					break;
 			}
@@ -473,7 +474,7 @@ namespace FenreRio.UX
 			else if(m_semanticCombo.SelectedIndex == m_shellIdx)
 				m_semantic = PatternPart.Semantic.Shell;
 			else if(m_semanticCombo.SelectedIndex == m_anythingIdx)
-				m_semantic = PatternPart.Semantic.Mixed;
+				m_semantic = PatternPart.Semantic.Anything;
 
 			if(overriding)
 			{

@@ -2,13 +2,14 @@ using IxdeTo;
 using IxdeTo.Grade;
 using Eto.Drawing;
 using Eto.Forms;
-using Icons = JPattern.Properties.Resources;
+using Icons = FenreRio.Icons;
 using Rhino;
 using Rhino.FileIO;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {

@@ -7,6 +7,7 @@ using IxdeTo;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {
@@ -42,14 +43,14 @@ namespace FenreRio.UX
             // event is relied on for them.
             RhinoDoc.DeselectAllObjects += delegate { CleanUp(); };
             RhinoDoc.EndOpenDocument += delegate { CleanUp(); };
-            Command.BeginCommand += (s, e) =>
+            Rhino.Commands.Command.BeginCommand += (s, e) =>
             {
                 if (!s_skipCommands.Contains(e.CommandEnglishName))
                 {
                     m_inCmd = true;
                 }
             };
-            Command.EndCommand += (s, e) => { m_inCmd = false; };
+            Rhino.Commands.Command.EndCommand += (s, e) => { m_inCmd = false; };
             Utility.ForwardRhinoShortcuts(this);
             m_flipBtn.Click += OnFlipClicked;
             m_flipBtn.Enabled = false;

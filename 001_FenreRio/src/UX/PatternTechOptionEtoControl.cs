@@ -559,6 +559,28 @@ private readonly int k_halfPadding = 2;          // Half of standard padding val
         }
     }
 
+    /// <summary>
+    /// Stores newValue under key when it differs from the current setting, then runs the refresh
+    /// action. Returns whether the setting changed. Colours are compared by their ARGB value only.
+    /// </summary>
+    private bool UpdateSettingAndRefreshUI<T>(T current, string key, T newValue, Action refresh = null)
+    {
+        if (current is System.Drawing.Color oldColor && newValue is System.Drawing.Color newColor
+            ? oldColor.ToArgb() == newColor.ToArgb()
+            : EqualityComparer<T>.Default.Equals(current, newValue))
+            return false;
+
+        switch (newValue)
+        {
+            case int number: NodeSettings.SetNumber(key, number); break;
+            case double number: NodeSettings.SetNumber(key, number); break;
+            case System.Drawing.Color color: NodeSettings.SetColor(key, color); break;
+            case SizeCodeNode.SizeCodeCharData data: NodeSettings.SetSizeCode(key, data); break;
+        }
+        refresh?.Invoke();
+        return true;
+    }
+
     // Restore options
     void RestoreSettings()
     {

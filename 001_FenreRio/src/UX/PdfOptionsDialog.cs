@@ -2,7 +2,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
 using IxdeTo.Parts;
-using IxdeTo.PostProcess.PdfReporter;
+using static IxdeTo.PostProcess.PdfReporter;
 using PdfSharp;
 using Rhino;
 using System;
@@ -288,13 +288,13 @@ namespace FenreRio.UX
       switch (m_zoomCombo.SelectedIndex)
       {
         case 0:
-          m_options.ViewOpt = ViewMode.FitPage;
+          m_options.ViewOpt = ViewMode.FitToPage;
           break;
         case 1:
-          m_options.ViewOpt = ViewMode.Zoom;
+          m_options.ViewOpt = ViewMode.UniformScale;
           break;
         case 2:
-          m_options.ViewOpt = ViewMode.None;
+          m_options.ViewOpt = ViewMode.FullScale;
           break;
       }
 

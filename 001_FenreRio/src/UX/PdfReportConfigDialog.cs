@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
-using JPattern.Custom.Curve;
 using IxdeTo.Parts;
 using PdfSharp;
 using PdfSharp.Drawing;
@@ -327,7 +326,7 @@ namespace FenreRio.UX
 
 			PdfPage page = new PdfPage();
 			page.Size = PageSize.A3;
-			page.Orientation = PageOrientation.Landscape;
+			page.Orientation = PdfSharp.PageOrientation.Landscape;
 
 			bool fit = true;
 			foreach (var item in m_partsListBox.CheckedItems)

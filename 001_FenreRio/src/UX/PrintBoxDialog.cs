@@ -18,6 +18,7 @@ using Rhino.ApplicationSettings;
 using IxdeTo;
 using IxdeTo.Parts;
 using IxdeTo.Grade;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {
@@ -189,7 +190,7 @@ namespace FenreRio.UX
 
       PatternNodePushButton((snd, args) =>
       {
-        var oldAnchorPoint = m_node.GetAnchorPoint(reset:false);
+        var oldAnchorPoint = m_node.GetAnchorPoint();
         // The box's current end position is the old anchor point plus the stored offset; the new
         // offset is measured back from the picked anchor so the box stays where it is and only the
         // anchor moves.
@@ -244,12 +245,12 @@ namespace FenreRio.UX
           gp.DynamicDraw += (obj, evt) =>
           {
             var curPt = evt.CurrentPoint;
-            var translation = new Vector3d(curPt - m_node.GetAnchorPoint(reset:false));
+            var translation = new Vector3d(curPt - m_node.GetAnchorPoint());
             var previewColor = IxdeTo.NodeSettings.PreviewColor;
             // The first preview uses rotation 0, so the stored rotation is not shown while placing
             // the box.
             var curve = m_node.CreateGeometry(m_anchorPtParam, translation, 0);
-            evt.Display.DrawPoint(m_node.GetAnchorPoint(reset:false), previewColor);
+            evt.Display.DrawPoint(m_node.GetAnchorPoint(), previewColor);
             evt.Display.DrawCurve(curve, previewColor);
           };
           if (gp.Get() != GetResult.Point)
@@ -260,7 +261,7 @@ namespace FenreRio.UX
         }
         // The offset is fixed from the first pick so the rotation step turns the box about a
         // stationary position.
-        currentDistance = new Vector3d(pickPoint - m_node.GetAnchorPoint(reset:false));
+        currentDistance = new Vector3d(pickPoint - m_node.GetAnchorPoint());
         using (var gp1 = new GetPoint())
         {
           gp1.SetBasePoint(pickPoint, true);
@@ -274,7 +275,7 @@ namespace FenreRio.UX
             var angle = Vector3d.VectorAngle(Vector3d.XAxis, refVec, Plane.WorldXY);
             var curve = m_node.CreateGeometry(m_anchorPtParam, currentDistance, angle);
             var previewColor = IxdeTo.NodeSettings.PreviewColor;
-            evt.Display.DrawPoint(m_node.GetAnchorPoint(reset:false), previewColor);
+            evt.Display.DrawPoint(m_node.GetAnchorPoint(), previewColor);
             evt.Display.DrawCurve(curve, previewColor);
           };
           if (gp1.Get() != GetResult.Point)

@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
-using JPattern.Data;
 using Rhino;
 using Rhino.DocObjects;
 using System;

@@ -21,11 +21,7 @@ using Rhino.ApplicationSettings;
 using IxdeTo.Parts;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using JPattern.Nodes;
 using System.IO;
-using JPattern.UX;
-using JPattern.Resources.Localization;
-using FenreRio.UX.Parts;
 using PdfSharp;
 using static IxdeTo.PostProcess.PdfReporter;
 
@@ -93,7 +89,7 @@ namespace FenreRio.UX
           // The thumbnail is built lazily on first read, with the part name marked on it.
           if (m_image == null)
           {
-            PartThumbnailOptions options = new PartThumbnailOptions(m_defaultPartPreviewSize, -1, PartThumbnailOptions.Mark.PartName);
+            PartThumbnailOptions options = new PartThumbnailOptions(m_defaultPartPreviewSize, -1, PartThumbnailOptions.Mark.Processings);
 
             SysDraw.Bitmap img = m_part?.GetThumbnailFast(options);
             if (img != null)
@@ -938,7 +934,7 @@ namespace FenreRio.UX
       // With no part, a blank model sized to the canvas is returned and not stored, so nothing is
       // keyed by a missing name.
       if (part == null)
-        return new CanvasModel((float)m_canvas.Width, (float)m_canvas.Height);
+        return new CanvasModel(m_canvas.Width, m_canvas.Height);
 
       // model already stored??
       CanvasModel model;
@@ -955,7 +951,7 @@ namespace FenreRio.UX
       {
         // not there, encoding in canvas coords
 
-        model = new CanvasModel((float)m_canvas.Width, (float)m_canvas.Height);
+        model = new CanvasModel(m_canvas.Width, m_canvas.Height);
         m_partModels.Add(part.Name, model);
         BoundingBox bbox = m_usedBBox.IsValid ? m_patternBBox : part.GetBoundingBox();
 
@@ -1011,7 +1007,7 @@ namespace FenreRio.UX
 
           // Only checked parts that already carry Area applications are offered to the options
           // dialog; an empty list stops here with a message.
-          if (p != null && p.GetProcApplications(ProcessingSemantic.Area).Count > 0)
+          if (p != null && p.GetProcApplications(ProcessingSemantic.Processing).Count > 0)
           {
             procAppliedParts.Add(p);
           }
@@ -1255,7 +1251,7 @@ namespace FenreRio.UX
 
     private void OnProcessingAdd(object sender, EventArgs e)
     {
-      Processing proc = ProcessingManager.CreateProcessing(I18n.Tr("New processing"), Colors.Black.ToSystemDrawing(), ProcessingSemantic.Area);
+      Processing proc = ProcessingManager.CreateProcessing(I18n.Tr("New processing"), Colors.Black.ToSystemDrawing(), ProcessingSemantic.Processing);
       m_processingPaletteSource.Add(proc);
       SetListBoxDataStore();
       // Going to -1 first forces a selection change even if the new row index was already

@@ -89,7 +89,7 @@ namespace FenreRio.UX {
                 var part = partList[i];
 
                 // exclude group parts
-                if (part.PartSemantic == PatternPart.Semantic.LogicalGroup) continue;
+                if (part.PartSemantic == PatternPart.Semantic.Shell) continue;
 
                 // Every listed part is pre-added, so the list is complete even if the user never
                 // toggles a checkbox.

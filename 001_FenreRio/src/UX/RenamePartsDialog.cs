@@ -5,6 +5,7 @@ using IxdeTo.Parts;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {

@@ -5,7 +5,6 @@ using System.Runtime.ExceptionServices;
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
-using JPattern.Exceptions;
 using IxdeTo.Grade;
 using Rhino;
 using Rhino.Commands;

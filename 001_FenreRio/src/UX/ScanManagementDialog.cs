@@ -190,7 +190,7 @@ namespace FenreRio.UX
             Action<object, EventArgs> action = delegate (object s, EventArgs e)
             {
                 layer = m_imageScanManager.CreateOrReplaceLayer(layerToReplace);
-                imageMesh = m_imageScanManager.CreateMeshFromImage(filename, layer, ref material);
+                imageMesh = m_imageScanManager.CreateMeshFromImage(filename, layer, out material);
                 BoundingBox bbox = imageMesh.GetBoundingBox(false);
 
                 Point3d anchorPnt1 = Point3d.Unset;
@@ -208,7 +208,7 @@ namespace FenreRio.UX
                     conduit.Toggle(true);
                     m_doc.Views.Redraw();
 
-                    remappingData = new ImageScanRemappingData();
+                    remappingData = new ImageScanRemappingData(new Vector3d());
 
                     showPreview = false;
                     using (var gp = new GetPoint())

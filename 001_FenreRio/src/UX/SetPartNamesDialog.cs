@@ -5,7 +5,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo;
 using IxdeTo.Parts;
-using netDxf.Collections;
+using System.Collections.ObjectModel;
 
 namespace FenreRio.UX;
 

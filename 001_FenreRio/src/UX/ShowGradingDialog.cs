@@ -18,7 +18,7 @@ using Rhino.Input;
 using Rhino.DocObjects;
 using Rhino.Input.Custom;
 using RhInput = Rhino.Input;
-using t = JPattern.I18n;
+using t = IxdeTo.I18n;
 using Color = System.Drawing.Color;
 using Size = Eto.Drawing.Size;
 

@@ -5,6 +5,7 @@ using IxdeTo;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
+using Rhino.UI;
 
 namespace FenreRio.UX;
 

@@ -250,7 +250,7 @@ namespace FenreRio.UX
 
             // An arc corner uses one distance on both sides. Both steppers take curve A's
             // distance, clamped to whichever maximum it reaches first.
-            if (m_node.SmoothType == SmoothCornerNode.Sort.Smooth) {
+            if (m_node.SmoothType == SmoothCornerNode.Sort.Radius) {
                 m_radiusTypeRadioBtn.Checked = true;
                 if (m_node.CurveADistance >= m_distanceAStepper.MaxValue) {
                     m_distanceAStepper.Value = m_distanceAStepper.MaxValue;
@@ -523,7 +523,7 @@ namespace FenreRio.UX
         {
             SmoothCornerNode.Sort type;
             if (m_radiusTypeRadioBtn.Checked) {
-                type = SmoothCornerNode.Sort.Smooth;
+                type = SmoothCornerNode.Sort.Radius;
             }
             else {
                 type = SmoothCornerNode.Sort.Chamfer;
@@ -564,7 +564,7 @@ namespace FenreRio.UX
         void OkClicked(object sender = null, EventArgs e = null)
         {
             if (m_radiusTypeRadioBtn.Checked) {
-                m_node.SmoothType = SmoothCornerNode.Sort.Smooth;
+                m_node.SmoothType = SmoothCornerNode.Sort.Radius;
             }
             else {
                 m_node.SmoothType = SmoothCornerNode.Sort.Chamfer;

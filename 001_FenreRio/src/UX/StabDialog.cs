@@ -5,6 +5,7 @@ using Eto.Forms;
 using Eto.Drawing;
 using Rhino.Geometry;
 using IxdeTo;
+using Rhino.UI;
 
 namespace FenreRio.UX
 {
@@ -184,9 +185,9 @@ namespace FenreRio.UX
       m_offsetStepper.Value = Math.Abs(m_node.OffsetValue);
       switch (m_node.Kind)
       {
-        case IxdeTo.MultiObjectNode.Sort.DistanceBasedStab:
+        case IxdeTo.MultiObjectNode.Sort.Distance:
           m_distanceRadio.Checked = true; m_numberRadio.Checked = false; break;
-        case IxdeTo.MultiObjectNode.Sort.NumberBasedStab:
+        case IxdeTo.MultiObjectNode.Sort.Number:
           m_numberRadio.Checked = true; m_distanceRadio.Checked = false; break;
       }
       m_halfStartEndChk.Checked = m_node.HalfStartEndDistance;
@@ -330,9 +331,9 @@ namespace FenreRio.UX
       m_node.Radius = (double)m_diameterStepper.Value * 0.5;
       m_node.OffsetValue = m_offsetStepper.Value;
       if (m_distanceRadio.Checked == true)
-        m_node.Kind = IxdeTo.MultiObjectNode.Sort.DistanceBasedStab;
+        m_node.Kind = IxdeTo.MultiObjectNode.Sort.Distance;
       if (m_numberRadio.Checked == true)
-        m_node.Kind = IxdeTo.MultiObjectNode.Sort.NumberBasedStab;
+        m_node.Kind = IxdeTo.MultiObjectNode.Sort.Number;
       m_node.HalfStartEndDistance = m_halfStartEndChk.Checked == true;
     }
     void OnOkButtonClick(object sender, EventArgs e)

@@ -3,6 +3,7 @@ using Eto.Forms;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
+using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using System;
@@ -463,7 +464,7 @@ namespace FenreRio.UX
                       double t = 0;
                       nodeToUndo =
                         ((ChainCurveNode)boundary).GetBaseCurveNodeForPoint(
-                          pts[0], ref t);
+                          pts[0], out t);
                     }
 
                     if (snapshots.Find(x => x.Node.RhinoId == nodeToUndo.RhinoId) == null)
@@ -510,8 +511,8 @@ namespace FenreRio.UX
 
       // Parts that were hidden before the dialog showed them are hidden again when the selection
       // changes.
-      foreach (PatternPart part in m_partsToHide)
-        part.IsVisible = false;
+      foreach (PatternPart hiddenPart in m_partsToHide)
+        hiddenPart.IsVisible = false;
       m_partsToHide.Clear();
       // When there is no selection refrech UI and returns.
       if (m_partsListBox.SelectedIndices.Count == 0)

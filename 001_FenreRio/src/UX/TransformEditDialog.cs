@@ -101,7 +101,7 @@ namespace FenreRio.UX
       {
         // Cancelling or failing any step closes the whole dialog with Cancel.
         Result result = TransformUtils.ApplyScale(m_doc, m_transformData, ref m_nodes);
-        if(result == Result.Cancel || result == Result.Failure)
+        if(result == Rhino.Commands.Result.Cancel || result == Rhino.Commands.Result.Failure)
         {
           DialogResult = DialogResult.Cancel;
           Close();
@@ -113,7 +113,7 @@ namespace FenreRio.UX
       PatternNodePushButton(delegate (object s, EventArgs evt)
       {
         Result result = TransformUtils.ApplyTranslation(m_doc, m_transformData, ref m_nodes);
-        if(result == Result.Cancel || result == Result.Failure)
+        if(result == Rhino.Commands.Result.Cancel || result == Rhino.Commands.Result.Failure)
         {
           DialogResult = DialogResult.Cancel;
           Close();
@@ -125,7 +125,7 @@ namespace FenreRio.UX
       PatternNodePushButton(delegate (object s, EventArgs evt)
       {
         Result result = TransformUtils.ApplyRotations(m_doc, m_transformData, m_nodes);
-        if(result == Result.Cancel || result == Result.Failure)
+        if(result == Rhino.Commands.Result.Cancel || result == Rhino.Commands.Result.Failure)
         {
           DialogResult = DialogResult.Cancel;
           Close();

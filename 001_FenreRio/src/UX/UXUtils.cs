@@ -12,7 +12,6 @@ using Rhino.Display;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using IxdeTo;
-using static IxdeTo.Style;
 
 namespace FenreRio.UX
 {

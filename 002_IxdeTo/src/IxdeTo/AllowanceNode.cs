@@ -220,7 +220,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.Derived | NodeSemantic.CutBoundary;
+            return NodeSemantic.Allowance | NodeSemantic.CutBoundary;
         }
 
         public override GeometryUnion CreateGeometryForSemantic (GeometrySemantic semantic, string size)

@@ -16,7 +16,7 @@ namespace IxdeTo
     {
         Guid m_id;
 
-        public AncestorRef(Guid id, PatternNode outerThis) 
+        public AncestorRef(Guid id, PatternNode outerThis = null) 
         {
             m_id = id;
             // A null owner only stores the id, so nothing is registered in the dependency graph.

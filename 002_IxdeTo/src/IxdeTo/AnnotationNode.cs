@@ -7,8 +7,6 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Runtime;
 using System.Drawing;
-using Tortenix.Ulms;
-using Tortenix.Ulms.Resources;
 using Utility = IxdeTo.Utility;
 using IxdeTo.Parts;
 
@@ -493,7 +491,7 @@ namespace IxdeTo
 
     public override NodeSemantic GetNodeSemantic ()
     {
-      return NodeSemantic.patternable | NodeSemantic.instanceNode;
+      return NodeSemantic.Annotation;
     }
   }
 }

@@ -7,7 +7,6 @@ using Rhino.Geometry;
 using Utility = IxdeTo.Utility;
 using Rhino.DocObjects.Custom;
 using Rhino.FileIO;
-using Tortenix.Ulms.Resources;
 using System.Drawing;
 
 namespace IxdeTo
@@ -326,7 +325,7 @@ namespace IxdeTo
 
     public override NodeSemantic GetNodeSemantic ()
     {
-      return NodeSemantic.patternable | NodeSemantic.canHaveChildren;
+      return NodeSemantic.AverageCurve;
     }
   }
 }

@@ -6,8 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using JPattern.Elements;
-using JPattern.Geometry;
 using IxdeTo.Grade;
 using IxdeTo.Parts;
 

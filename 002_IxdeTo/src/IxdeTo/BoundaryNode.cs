@@ -770,7 +770,7 @@ namespace IxdeTo
     /// Need to be called after all modifications of the size code make this node valid again!
     /// </summary>
     /// <returns></returns>
-    public List<Curve> GetAllCutCurves(string size)
+    public List<Curve> GetAllCutCurves(string size = "")
     {
       var ret = new List<Curve>();
       if (m_cuttingStarts == null)
@@ -789,7 +789,7 @@ namespace IxdeTo
 
     #region Geometry Creation
 
-    public override NodeSemantic GetNodeSemantic() { return NodeSemantic.Boundary; }
+    public override NodeSemantic GetNodeSemantic() { return NodeSemantic.CutBoundary; }
 
     public override GeometryUnion CreateGeometryForSemantic(GeometrySemantic semantic, string size)
     {
@@ -804,7 +804,7 @@ namespace IxdeTo
 
       var option = Include.All;
       if (semantic == GeometrySemantic.CutBoundaryNoSizeCodes)
-        option &= ~Include.Sizecodes;
+        option &= ~Include.SizeCode;
       else if (semantic == GeometrySemantic.CutBoundaryPure)
         option = Include.Nothing;
 

@@ -615,7 +615,7 @@ namespace IxdeTo
         /// hints, after which the links are rebuilt. Clicking the same span twice therefore undoes
         /// the first click.
         /// </summary>
-        public void PushHint(Guid objId, double selectionParam)
+        public void PushHint(Guid objId, double selectionParam = 0)
         {
             // Check to prevent circular dependacies.
             // With this first level is avoided a lot of troubles what about
@@ -2209,7 +2209,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemanticExt.ChainCurve;
+            return NodeSemantic.ChainCurve;
         }
     }
 }

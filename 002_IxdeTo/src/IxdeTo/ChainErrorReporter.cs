@@ -20,7 +20,8 @@ namespace IxdeTo
             JoinIssue,
             StartConstraintInvalid,
             EndConstraintInvalid,
-            GradingIssue
+            GradingIssue,
+            ChainTooSmall
         }
 
         /// <summary>

@@ -577,7 +577,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.JoiningChain;
+            return NodeSemantic.ChainCurve;
         }
     }
 }

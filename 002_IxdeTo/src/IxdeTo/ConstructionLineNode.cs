@@ -275,7 +275,7 @@ namespace IxdeTo
         /// </summary>
         /// <param name="archive"></param>
         /// <param name="version"></param>
-        protected internal override void Write(IO.IOutputArchive archive, uint version)
+        protected internal override void Write(IOutputArchive archive, uint version)
         {
             // Field order must mirror Read exactly. Each version gate appends fields at the end,
             // so files written with an older version still read back correctly.
@@ -306,7 +306,7 @@ namespace IxdeTo
         /// </summary>
         /// <param name="archive"></param>
         /// <param name="version"></param>
-        protected internal override void Read(IO.IInputArchive archive, uint version)
+        protected internal override void Read(IInputArchive archive, uint version)
         {
             base.Read(archive, version);
             Length = archive.ReadDouble();
@@ -726,12 +726,12 @@ namespace IxdeTo
         }
 
         /// <summary>
-        /// Overriden - returns <see cref="NodeSemantic.CONSTRUCTION_LINE_NODE"/>
+        /// Overriden - returns <see cref="NodeSemantic.Construction"/>
         /// </summary>
         /// <returns></returns>
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.CONSTRUCTION_LINE_NODE;
+            return NodeSemantic.Construction;
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace IxdeTo
         private static bool s_toggleSmooth = false;
 
         /// <summary>Initializes an instance of this class in the given document.</summary>
-        public CustomGetObject(Rhino.RhinoDoc doc, RunMode mode)
+        public CustomGetObject(Rhino.RhinoDoc doc, RunMode mode = RunMode.Interactive)
         {
             m_doc = doc;
             m_getter.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;

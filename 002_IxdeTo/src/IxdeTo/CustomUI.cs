@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using YamlDotNet.Serialization;
 using Rhino;
-using JPattern.IO;
 
 namespace IxdeTo
 {

@@ -294,7 +294,7 @@ namespace IxdeTo
         /// </summary>
         /// <param name="archive"></param>
         /// <param name="version"></param>
-        protected internal override void Write(IO.IOutputArchive archive, uint version)
+        protected internal override void Write(IOutputArchive archive, uint version)
         {
             base.Write(archive, version);
 
@@ -314,7 +314,7 @@ namespace IxdeTo
         /// </summary>
         /// <param name="archive"></param>
         /// <param name="version"></param>
-        protected internal override void Read(IO.IInputArchive archive, uint version)
+        protected internal override void Read(IInputArchive archive, uint version)
         {
             base.Read(archive, version);
             ScaleX = archive.ReadDouble();
@@ -506,13 +506,13 @@ namespace IxdeTo
         }
 
         /// <summary>
-        /// Overriden. Returns the union between <see cref="NodeSemantic.MULTI_DECO_NODE"/> and
+        /// Overriden. Returns the union between <see cref="NodeSemantic.Decoration"/> and
         /// the node semantic of the pattern (only if one pattern has been passed).
         /// </summary>
         /// <returns></returns>
         public override NodeSemantic GetNodeSemantic()
         {
-            NodeSemantic res = NodeSemantic.MULTI_DECO_NODE;
+            NodeSemantic res = NodeSemantic.Decoration;
             // The pattern's semantic is merged in only when there is a single pattern. With
             // several patterns the node reports just MULTI_DECO_NODE.
             if (m_patternGeometries.Count == 1)

@@ -306,7 +306,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.DependantLine | NodeSemantic.GeometryTransferable | NodeSemantic.SpecificBehaviour | NodeSemantic.InteractModify;
+            return NodeSemantic.DependantLine | NodeSemantic.Construction;
         }
 
         protected override void OnUndo()

@@ -263,6 +263,27 @@ namespace IxdeTo
             return ancestors;
         }
 
+        /// <summary>
+        /// Every ancestor up the chain (ancestors of ancestors too), each once.
+        /// </summary>
+        public HashSet<PatternNode> GetAllAncestors()
+        {
+            var all = new HashSet<PatternNode>();
+            var queue = new Queue<PatternNode>(GatherAncestors());
+            while (queue.Count > 0)
+            {
+                PatternNode ancestor = queue.Dequeue();
+                if (!all.Add(ancestor))
+                    continue;
+                if (ancestor is DependantNode dep)
+                {
+                    foreach (PatternNode next in dep.GatherAncestors())
+                        queue.Enqueue(next);
+                }
+            }
+            return all;
+        }
+
         protected virtual void OnUndo() { }
         protected virtual void OnRedo() { }
 
@@ -270,7 +291,8 @@ namespace IxdeTo
         {
             Simple,
             Join,
-            MirrorAxisChange
+            MirrorAxisChange,
+            Transform
         }
         /// <summary>
         /// Replaces the passed ancestor with a new one. It does all the connections needed to keep this node alive.

@@ -126,7 +126,7 @@ namespace IxdeTo
 
             public static Version FromVersionString(string versionStr)
             {
-                var split = versionStr.Split(".");
+                var split = versionStr.Split('.');
                 if (split.Length != 3)
                 {
                     RhinoApp.WriteLine("Zalmedex Docs version file format unknown");

@@ -1,7 +1,7 @@
+using Eto;
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo.Grade;
-using JPattern.YamlDotNet;
 using Rhino.UI;
 using System;
 using System.Collections.Generic;
@@ -346,7 +346,7 @@ namespace IxdeTo
             return new Font(font.FontFamily.Name, font.SizeInPoints, newStyle, newDecoration);
         }
 
-        public static Rectangle ToEto(SD.Rectangle rect)
+        public static Rectangle ToEto(this SD.Rectangle rect)
         {
             return new Rectangle(rect.X, rect.Y, rect.Width, rect.Height);
         }
@@ -364,6 +364,14 @@ namespace IxdeTo
             return stretchySpace;
         }
 
+        /// <summary>
+        /// The same padding on every side.
+        /// </summary>
+        public static Padding EtoPadding(this int padding)
+        {
+            return new Padding(padding);
+        }
+
         public static TableLayout NonStretchableInRowHoriz(this Control control)
         {
             return TableLayout.Horizontal(null, control, null);
@@ -375,7 +383,7 @@ namespace IxdeTo
         /// Custom masked text provide to use in custom Numeric upDown (CustomEtoNumericStepper)
         /// Inherit from Eto.Forms.NumericMaskedTextProvider so we can customize Validate method.
         /// </summary>
-        public class SizeMaskedTextProvider : NumericMaskedTextProvider
+        public class SizeMaskedTextProvider : NumericMaskedTextProvider<double>
         {
             public SizeMaskedTextProvider() : base()
             {

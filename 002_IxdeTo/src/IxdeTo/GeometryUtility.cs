@@ -1,8 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using ZalmedexCommand;
-using ZalmedexCore;
-using ZalmedexDesign;
 using IxdeTo;
 using Rhino;
 using Rhino.Geometry;
@@ -15,6 +12,11 @@ namespace IxdeTo
 {
     public static class GeometryUtility
     {
+        /// <summary>
+        /// A curve parameter that stands for no bound (the host's unset value).
+        /// </summary>
+        public static readonly double LowestParameterValue = RhinoMath.UnsetValue;
+
         /// <summary>
         /// Bends a curve by transforming the part before rotateEnd, keeping the part after
         /// fixedEnd, and bridging the gap with a curvature-continuous blend. Both parameters are in
@@ -76,7 +78,7 @@ namespace IxdeTo
             return crossProduct.Z > 0 ? cos : -cos;
         }
 
-        public static PolylineCurve CurveToPolyline(Curve curve)
+        public static PolylineCurve CurveToPolyline(this Curve curve)
         {
             // If the polyline conversion fails, the fallback samples about one point per unit of
             // curve length.
@@ -185,7 +187,7 @@ namespace IxdeTo
         /// Parameter at the given arc length from the start. An unreachable length clamps to Max or
         /// Min depending on clipToMax.
         /// </summary>
-        public static double GetLengthParameter(Curve crv, double length, bool clipToMax)
+        public static double GetLengthParameter(Curve crv, double length, bool clipToMax = false)
         {
             if (!crv.LengthParameter(length, out var t) || !crv.Domain.IncludesParameter(t))
             {
@@ -285,7 +287,7 @@ namespace IxdeTo
         /// Any null in the input gives an empty array rather than an exception. A single curve is
         /// returned as a copy, so callers never share the input instance.
         /// </summary>
-        public static Curve[] JoinCurves(List<Curve> curves, double tolerance = 0.01, bool keepDirection = false)
+        public static Curve[] JoinCurves(this List<Curve> curves, double tolerance = 0.01, bool keepDirection = false)
         {
             if (curves.Count == 0) return new Curve[0];
             foreach (var curve in curves)
@@ -661,7 +663,7 @@ namespace IxdeTo
         /// <summary>
         /// Returns null for closed curves. A zero-length curve becomes a line pushed apart along X.
         /// </summary>
-        public static Curve ExtendCurveBothSides(Curve crv, double amount)
+        public static Curve ExtendCurveBothSides(this Curve crv, double amount)
         {
             if (crv.IsClosed) return null;
             if (crv.IsLinear())

@@ -626,7 +626,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.CPGimpCl;
+            return NodeSemantic.Gimp;
         }
 
         public override NodePropertyCollection GetNodeProperties()

@@ -16,7 +16,6 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 
-using Utility = Utility;
 
 /// <summary>
 /// Hatch filling a boundary's outline, optionally with inner boundaries, stabs and markers cut out

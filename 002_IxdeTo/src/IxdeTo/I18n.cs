@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using ZalmedexCore;
-using ZalmedexDesign;
 using JalriMex;
 using System.Windows.Forms;
 using IxdeTo;

@@ -731,7 +731,7 @@ namespace IxdeTo
                         // Reversing the bytes also reverses the channel order inside each pixel,
                         // so PDF RGB data ends up in the BGR order that Format24bppRgb stores in
                         // memory.
-                        array = array.Reverse().ToArray();
+                        array = Enumerable.Reverse(array).ToArray();
 
                     }
                     else if (filter == "/CCITTFaxDecode")
@@ -868,6 +868,6 @@ namespace IxdeTo
             return true;
         }
 
-        public Dictionary<Layer, ParamsLayer> ParamsForLayer = new();
+        public Dictionary<Layer, ImageScanManagerWin.ParamsLayer> ParamsForLayer = new();
     }
 }

@@ -392,7 +392,7 @@ namespace IxdeTo
                     }
                     // Raw samples are reversed here and the bitmap is turned 180 degrees below to
                     // undo it.
-                    data = data.Reverse().ToArray();
+                    data = Enumerable.Reverse(data).ToArray();
                 }
                 else if (filter == "/CCITTFaxDecode")
                 {

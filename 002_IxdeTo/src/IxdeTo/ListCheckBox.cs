@@ -57,7 +57,7 @@ namespace IxdeTo
         /// The check argument is the initial checked state; the other arguments go to SizeGridItem
         /// unchanged.
         /// </summary>
-        public SizeCheckBoxListItem(Grade.SizeItem sizeItem, bool isSample, int index, bool check) : base(sizeItem, isSample, index)
+        public SizeCheckBoxListItem(SizeItem sizeItem, bool isSample, int index, bool check) : base(sizeItem, isSample, index)
         {
             Checked = check;
         }

@@ -915,7 +915,7 @@ namespace IxdeTo
                 // false, and both become percentages of the new length.
                 double newNormStart = MathHelper.ReparametrizeDistance(oldDistFromStart, oldCurve, newCurve, join, true);
                 m_percentageFromStart = newNormStart / newCurveLength;
-                double newNormEnd = MathHelper.ReparametrizeDistance(oldDistFromEnd, oldCurve, newCurve, join, reverse: false);
+                double newNormEnd = MathHelper.ReparametrizeDistance(oldDistFromEnd, oldCurve, newCurve, join, fromStart: false);
                 m_percentageFromEnd = newNormEnd / newCurveLength;
                 
                 //Check wether "sense" of the marker is preserved
@@ -991,7 +991,7 @@ namespace IxdeTo
             return mark;
         }
 
-        public bool ShouldBeHighlighted(RhinoDoc doc)
+        public bool ShouldBeHighlighted(RhinoDoc doc = null)
         {
             if (IsVisible)
             {
@@ -1014,7 +1014,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.IsMarker | NodeSemantic.IsCurve;
+            return NodeSemantic.Marker;
         }
 
         public override GeometryUnion CreateGeometryForSemantic(GeometrySemantic semantic, string size)

@@ -24,7 +24,7 @@ namespace IxdeTo
         /// HalfPi and right for ThreeHalfPi, so the offset direction always lies in the plane. The
         /// result is unitized, so callers scale it by the offset distance themselves.
         /// </summary>
-        public static Vector3d GetOffsetVector(Curve curve, double t, bool flip)
+        public static Vector3d GetOffsetVector(Curve curve, double t, bool flip = false)
         {
             var tangent = curve.TangentAt(t);
             tangent.Z = 0;
@@ -402,7 +402,7 @@ namespace IxdeTo
             return extendedCrv.Length != 0 ? extendedCrv[0] : crv;
         }
 
-        public static Curve CreateInterpolatedCurve(List<Point3d> pts, int degree,
+        public static Curve CreateInterpolatedCurve(List<Point3d> pts, int degree = 3,
             CurveKnotStyle knotStyle = CurveKnotStyle.Uniform)
         {
             if (pts.Count < 2)

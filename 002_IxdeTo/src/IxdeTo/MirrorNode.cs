@@ -1,4 +1,3 @@
-using JPattern.UI;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -6,8 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Eto.Drawing;
-using LayerNode = JPattern.LayerNode;
-using NotchNode = JPattern.NotchNode;
+using NotchNode = IxdeTo.NotchNode;
 #if (RHINO_Mac)
 using Eto.Mac.Drawing;
 #elif (RHINO_Win)
@@ -415,7 +413,7 @@ namespace IxdeTo
 
     public override NodeSemantic GetNodeSemantic()
     {
-      NodeSemantic sem = NodeSemantic.Mirror | NodeSemantic.Partial;
+      NodeSemantic sem = NodeSemantic.Mirror;
 
       PatternNode parent = NodeRegistry.Get(DocId, ParentObjectId);
       if (parent == null)

@@ -1,4 +1,3 @@
-using JPattern.UI;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

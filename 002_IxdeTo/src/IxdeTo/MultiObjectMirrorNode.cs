@@ -223,7 +223,7 @@ namespace IxdeTo
 
     public override NodeSemantic GetNodeSemantic()
     {
-      NodeSemantic sem = NodeSemantic.Mirror | NodeSemantic.Partial;
+      NodeSemantic sem = NodeSemantic.Mirror;
 
       PatternNode parent = NodeRegistry.Get(DocId, ParentObjectId);
       if (parent == null)

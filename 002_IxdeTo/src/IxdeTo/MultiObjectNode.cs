@@ -224,7 +224,7 @@ namespace IxdeTo
       return GetPureMultiCacheCurve(targetSize, true);
     }
 
-    protected internal List<Curve> GetPureMultiCacheCurve(string targetSize, bool translate)
+    protected internal List<Curve> GetPureMultiCacheCurve(string targetSize, bool translate = false)
     {
       // The base-size list is rebuilt lazily from the document objects. Undo and redo empty it,
       // which forces a rebuild here.

@@ -228,10 +228,7 @@ public class MultiObjectTransfomNode : MultiObjectNode, ITransformLike
 
 	public override NodeSemantic GetNodeSemantic()
 	{
-		var added = NodeSemantic.DependentYes |
-                    NodeSemantic.TranslationNoRestriction | 
-					NodeSemantic.TransformedYes | 
-					NodeSemantic.DependentTransformedYes;
+		var added = NodeSemantic.Transform;
 		var parentNode = NodeRegistry.Get(DocId, ParentObjectId);
 		if (parentNode == null)
 			return added;

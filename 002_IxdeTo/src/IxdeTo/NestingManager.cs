@@ -2,7 +2,6 @@ using DeepNestLib;
 using Eto.Drawing;
 using Eto.Forms;
 using IxdeTo.Parts;
-using IxdeTo.Utilities;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;

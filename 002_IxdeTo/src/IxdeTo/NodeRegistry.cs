@@ -4,7 +4,6 @@ using System;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using JPattern.Kernel;
 using IxdeTo.Parts;
 using System.IO;
 using netDxf;
@@ -12,19 +11,13 @@ using Rhino.FileIO;
 using System.Drawing;
 using Rhino.UI;
 using Eto;
-using Pattern.Data.Objects;
-using Pattern;
 using System.Collections;
 using Eto.Forms;
 using IxdeTo.Grade;
-using JPattern.Annotations;
-using JPattern.Marker;
 using JalriMex;
-using JPattern.Dates;
 using Rhino.UI.Gumball;
 using Rhino.UI.Controls;
 using netDxf.Entities;
-using Spreadsheet;
 
 namespace IxdeTo
 {
@@ -449,7 +442,7 @@ namespace IxdeTo
             return GetAllActive(docid, typeof(T));
         }
 
-        public static List<PatternNode> GetAllActive<T>(RhinoDoc doc) where T : PatternNode
+        public static List<PatternNode> GetAllActive<T>(this RhinoDoc doc) where T : PatternNode
         {
             return GetAllActive(Utility.GetIdFromDoc(doc), typeof(T));
         }

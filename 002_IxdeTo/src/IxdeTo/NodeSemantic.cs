@@ -42,10 +42,18 @@ namespace IxdeTo
         Allowance = 1 << 20,
         Hatch = 1 << 21,
         /// <summary>
-        /// Bit 22 is the highest in use; shifts of 32 or more would need a long literal, since 1
+        /// Bit 27 is the highest in use; shifts of 32 or more would need a long literal, since 1
         /// &lt;&lt; n is an int.
         /// </summary>
-        SimpleCut = 1 << 22
+        SimpleCut = 1 << 22,
+        SizeCode = 1 << 23,
+        /// <summary>
+        /// Semantics that callers test or lock but that no node reports.
+        /// </summary>
+        Cheek = 1 << 24,
+        Intersection = 1 << 25,
+        Constraint = 1 << 26,
+        Temporary = 1 << 27
     }
 
 

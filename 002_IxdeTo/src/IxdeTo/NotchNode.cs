@@ -649,7 +649,7 @@ namespace IxdeTo
             return 0;
         }
 
-        public static double GetActualDistance(Curve targetCurve, double t, bool fromStart)
+        public static double GetActualDistance(Curve targetCurve, double t, bool fromStart = true)
         {
             Interval domain = targetCurve.Domain;
             if (fromStart)
@@ -661,7 +661,7 @@ namespace IxdeTo
         /// <summary>
         /// Only the base size seeds the cache; graded sizes read from it.
         /// </summary>
-        internal void UpdateCachedDistance(Curve targetCurve, string size)
+        internal void UpdateCachedDistance(Curve targetCurve, string size = "")
         {
             if (String.IsNullOrEmpty(size))
             {
@@ -1194,7 +1194,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.Normal | NodeSemantic.Notch;
+            return NodeSemantic.Notch;
         }
 
         public override NodePropertyCollection GetNodeProperties()

@@ -145,7 +145,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.PartialView | NodeSemantic.BaseComposite | NodeSemantic.Visible;
+            return NodeSemantic.VirtualView;
         }
 
         public override void SetVisibility(bool isVisible)

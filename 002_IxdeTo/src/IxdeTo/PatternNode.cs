@@ -408,7 +408,15 @@ namespace IxdeTo
             return GetPureCachedCurve(targetSize, true);
         }
 
-        internal protected Curve GetPureCachedCurve(string targetSize, bool applyStacking)
+        /// <summary>
+        /// A copy of the cached curve, which the caller may change freely.
+        /// </summary>
+        public Curve GetCachedCurveClone(string targetSize = "")
+        {
+            return GetCachedCurve(targetSize)?.DuplicateCurve();
+        }
+
+        internal protected Curve GetPureCachedCurve(string targetSize, bool applyStacking = false)
         {
             // The main curve is loaded lazily from the document object. It stays null if the
             // object is missing or is not a curve.
@@ -474,7 +482,7 @@ namespace IxdeTo
         /// <summary>
         /// if targetSize is empty, you should use CacheMainCurve instead.
         /// </summary>
-        protected void CacheCurve(Curve crv, string targetSize)
+        protected void CacheCurve(Curve crv, string targetSize = "")
         {
             if (string.IsNullOrEmpty(targetSize))
             {
@@ -775,7 +783,7 @@ namespace IxdeTo
 
         public bool SupportSemantic(NodeSemantic semantic)
         {
-            return (GetNodeSemantic() & semantic) != NodeSemantic.None;
+            return (GetNodeSemantic() & semantic) != NodeSemantic.Invalid;
         }
 
         public virtual bool SetPartialization(double startParam, double endParam)

@@ -11,7 +11,6 @@ using System;
 
 using SimpleJSON;
 
-using JPattern.UI.Controls;
 
 namespace IxdeTo
 {
@@ -20,10 +19,6 @@ namespace IxdeTo
     /// <returns>Settings for the new node.</returns>
     public delegate NodeUserData CreateNodeDataDelegate(PatternNode node);
 
-    /// <summary>
-    /// Takes the current object id and a referenced object id.
-    /// </summary>
-    public delegate MultiObjectUserData CreateMultiObjectDataDelegate(Guid currId, Guid refId);
     public interface IDeleteCheck
     {
         void DisableChecking();
@@ -45,6 +40,6 @@ namespace IxdeTo
         /// </summary>
         /// <param name="progress">Progress value (0-100)</param>
         /// <param name="absolute">True if value should be set absolute, false for relative to current</param>
-        void ReportProgress(int progress, bool absolute);
+        void ReportProgress(int progress, bool absolute = false);
     }
 }

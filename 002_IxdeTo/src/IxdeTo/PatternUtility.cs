@@ -187,7 +187,7 @@ namespace IxdeTo
       }
       Dictionary<PatternNode, int> indexDict = new Dictionary<PatternNode, int>(nodes.Count);
       int indicesUsed = 0;
-      Guid docId = nodes[0].DocId;
+      uint docId = nodes[0].DocId;
       // Compute indexes, starting in breadth-first order
       List<PatternNode> searchQueue = new List<PatternNode>(nodes);
       for(int i = 0; i < nodes.Count; ++i)
@@ -233,7 +233,7 @@ namespace IxdeTo
       if (node == null)
       {
         // A null node is logged and treated as having no dependants.
-        Logger.Warning("Checking dependancies on a null node", Utils.GetCurrentSourceFile(), Utils.GetCurrentLineNumber());
+        Logger.Warning("Checking dependancies on a null node", Utility.CurrentSourceFilePath, Utility.CurrentLineNumber);
         return false;
       }
       // Direct dependants are checked first; the grade processor is only consulted when there are
@@ -277,7 +277,7 @@ namespace IxdeTo
         // the input.
         if (mapIdToRef.ContainsKey(ancestorId))
         {
-          Logger.Warning("Duplicate ancestor id found sorting ancestors", Utils.GetCurrentSourceFile(), Utils.GetCurrentLineNumber());
+          Logger.Warning("Duplicate ancestor id found sorting ancestors", Utility.CurrentSourceFilePath, Utility.CurrentLineNumber);
           continue;
         }
         mapIdToRef.Add(ancestorId, refItem);
@@ -287,7 +287,7 @@ namespace IxdeTo
       int initElems = searchQueue.Count;
       // refs is non-empty here, but if every ref was a duplicate after the first this still has
       // one entry.
-      Guid docId = searchQueue[0].DocId;
+      uint docId = searchQueue[0].DocId;
       for (int i = 0; i < initElems; ++i)
       {
         searchQueue.AddRange(searchQueue[i].GetDependants<DependantNode>(true));

@@ -87,4 +87,12 @@ namespace IxdeTo
         }
         #endregion
     }
+
+    /// <summary>
+    /// Marks a node property whose value the node writes to and reads from the archive.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class PersistentAttribute : Attribute
+    {
+    }
 }

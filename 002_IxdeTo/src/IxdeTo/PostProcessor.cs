@@ -4,6 +4,7 @@ using System.Linq;
 
 using IxdeTo.Parts;
 using IxdeTo.PostProcess;
+using IxdeTo.Exchange;
 
 namespace IxdeTo
 {
@@ -82,7 +83,7 @@ namespace IxdeTo
       exp = new CrpExporter();
       s_exporters.Add(exp.Identifier, exp);
 
-      exp = new PostProcess.AiExporter();
+      exp = new AiExporter();
       s_exporters.Add(exp.Identifier, exp);
     }
 

@@ -2,7 +2,6 @@ using IxdeTo.Grade;
 using IxdeTo.Parts;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using SFA.DataStructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -511,7 +510,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.PrintBox | NodeSemantic.Leaf | NodeSemantic.Closed;
+            return NodeSemantic.PrintBox;
         }       
 
     }

@@ -22,7 +22,7 @@ namespace IxdeTo
                                         m_embed, m_showPercent);
         }
 
-        public void ReportProgress(int progress, bool absolute)
+        public void ReportProgress(int progress, bool absolute = false)
         {
             StatusBar.UpdateProgressMeter(progress, absolute);
         }

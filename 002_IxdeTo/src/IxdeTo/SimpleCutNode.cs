@@ -188,7 +188,7 @@ namespace IxdeTo
 
         public override NodeSemantic GetNodeSemantic()
         {
-            return NodeSemantic.SimpleCut | NodeSemantic.Internal | NodeSemantic.Open;
+            return NodeSemantic.SimpleCut;
         }
         protected override DependantNode CloneNode()
         {

@@ -170,7 +170,7 @@ namespace IxdeTo
 		/// Grading: the distance to the size code is re-expressed as a NORMALIZED fraction (0..1) so
 		/// the size code stays at the same relative position on the graded boundary.
 		/// </summary>
-		public Curve CreateGeometry(Curve target, string size, bool? flipParam = null)
+		public Curve CreateGeometry(Curve target, string size = "", bool? flipParam = null)
 		{
 			Curve theCurve = GetSupportAndCheckFlags(target, size, out var gradedDistance, out var targetLength);
 			bool flip = flipParam ?? this.Flip;
@@ -493,7 +493,7 @@ namespace IxdeTo
 				var boundNode = NodeRegistry.Get<ChainCurveNode>(this.DocId, BoundaryId);
 				if (boundNode != null && boundNode.IsValid)
 				{
-					Curve boundCurve = boundNode.CreateGeometry(null, size, true, ChainCurveNode.Include.Pure);
+					Curve boundCurve = boundNode.CreateGeometry(null, size, true, ChainCurveNode.Include.Nothing);
 					if (!boundCurve.ClosestPoint(deltaPoint, out var boundParameter))
 					{
 						return theCurve;

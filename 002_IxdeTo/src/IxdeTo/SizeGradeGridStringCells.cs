@@ -163,7 +163,7 @@ namespace IxdeTo
 	/// </summary>
 	public class SizeGridItem : GridItem
 	{
-		protected IxdeTo.Grade.SizeItem m_size;
+		protected IxdeTo.SizeItem m_size;
 		protected string m_name;
 		public bool IsSampleSize;
 		protected int m_index;
@@ -173,7 +173,7 @@ namespace IxdeTo
 		/// Odd indexes are grey and even ones white, for example 0 is white and 1 is grey.
 		/// </summary>
 		public Eto.Drawing.Color RowColor => m_index % 2 != 0 ? Eto.Drawing.Colors.LightGrey : Eto.Drawing.Colors.White;
-		public SizeGridItem(IxdeTo.Grade.SizeItem size, bool isSampleSize, int index)
+		public SizeGridItem(IxdeTo.SizeItem size, bool isSampleSize, int index)
 		{
 			m_size = size;
 			IsSampleSize = isSampleSize;

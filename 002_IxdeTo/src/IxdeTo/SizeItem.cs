@@ -3,6 +3,7 @@ using System.Linq;
 using System.Drawing;
 using SimpleJSON;
 using Rhino.Geometry;
+using IxdeTo.Grade;
 
 namespace IxdeTo
 {

@@ -887,7 +887,7 @@ namespace IxdeTo
 
     public override NodeSemantic GetNodeSemantic()
     {
-      return NodeSemantic.SmoothCorner;
+      return NodeSemantic.CornerSmooth;
     }
 
     public override NodePropertyCollection GetNodeProperties()

@@ -468,7 +468,7 @@ namespace IxdeTo
 
     public override NodeSemantic GetNodeSemantic()
     {
-      const NodeSemantic transform = NodeSemantic.VectorTransform;
+      const NodeSemantic transform = NodeSemantic.Transform;
       PatternNode? parentNode = NodeRegistry.Get(DocId, ParentObjectId);
       if (parentNode == null)
         return transform;

@@ -5,6 +5,14 @@ namespace IxdeTo
 {
     public static class TranslationExtensions
     {
+        /// <summary>
+        /// The text translated, as <see cref="I18n.Tr"/> does it.
+        /// </summary>
+        public static string Tr(this string text)
+        {
+            return I18n.Tr(text);
+        }
+
         public static string ToInvariantString(this double num)
         {
             return num.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -552,9 +552,9 @@ namespace IxdeTo
                     actualIsectFound = false;
 
                     // use closest endpoint
-                    if (line.ClosestPoint(parentCurve.PointAtStart, limitToInfinite: true)
+                    if (line.ClosestPoint(parentCurve.PointAtStart, limitToFiniteSegment: false)
                         .DistanceTo(parentCurve.PointAtStart) <
-                        line.ClosestPoint(parentCurve.PointAtEnd, limitToInfinite: true)
+                        line.ClosestPoint(parentCurve.PointAtEnd, limitToFiniteSegment: false)
                         .DistanceTo(parentCurve.PointAtEnd))
                     {
                         parameter = parentCurve.Domain.Min;

@@ -116,6 +116,7 @@ namespace IxdeTo
                 {"constrained_chain", new ConstrainedChainYamlVisitor(doc)},
                 {"construction_line", new ConstructionYamlVisitor(doc)},
                 {"gimp_line", new GimpYamlVisitor(doc)},
+                {"hatch", new HatchYamlVisitor(doc)},
                 {"margin", new MarginYamlVisitor(doc)},
                 {"marker", new MarkerYamlVisitor(doc)},
                 {"mirrored_line", new MirrorYamlVisitor(doc)},
@@ -341,11 +342,11 @@ namespace IxdeTo
             var node = yaml as YamlSequenceNode;
             if (node == null)
             {
-                return Point3d.Unset;
+                return new ControlPoint(Point3d.Unset);
             }
             if(node.Children.Count!=4)
             {
-                return Point3d.Unset;
+                return new ControlPoint(Point3d.Unset);
             }
             double x = node[0].ToDouble(System.Double.NaN);
             double y = node[1].ToDouble(System.Double.NaN);

@@ -121,22 +121,4 @@ namespace IxdeTo
 			return indices;
 		}
 	}
-
-	/// <summary>
-	/// Modified version of the <see cref="GridCellMouseEventArgs"/> since we
-	/// need to get info about the clicked row and the item reference inside
-	/// also, it needs a reference to it's host grid
-	/// </summary>
-	public class ZalmedexGridItemCheckedChangedEventArgs : EventArgs
-	{
-		public ZalmedexCheckBoxGrid<ICheckable> Grid { get; }
-		public int ClickedRow { get; }
-		public ICheckable Item { get; }
-		public ZalmedexGridItemCheckedChangedEventArgs(ZalmedexCheckBoxGrid<ICheckable> grid, int clickedRow, ICheckable item)
-		{
-			Grid = grid;
-			ClickedRow = clickedRow;
-			Item = item;
-		}
-	}
 }

@@ -56,6 +56,24 @@ namespace IxdeTo
         }
     }
 
+    /// <summary>
+    /// Modified version of the <see cref="GridCellMouseEventArgs"/> since we
+    /// need to get info about the clicked row and the item reference inside
+    /// also, it needs a reference to it's host grid
+    /// </summary>
+    public class ZalmedexGridItemCheckedChangedEventArgs : EventArgs
+    {
+        public ZalmedexCheckBoxGrid<ICheckable> Grid { get; }
+        public int ClickedRow { get; }
+        public ICheckable Item { get; }
+        public ZalmedexGridItemCheckedChangedEventArgs(ZalmedexCheckBoxGrid<ICheckable> grid, int clickedRow, ICheckable item)
+        {
+            Grid = grid;
+            ClickedRow = clickedRow;
+            Item = item;
+        }
+    }
+
     public class ZalmedexCheckBoxGrid<T> : GridView<T> where T : class, ICheckable, INotifyPropertyChanged
     {
         private ZalmedexCheckBoxGridItemCollection<T> m_items;
@@ -63,6 +81,24 @@ namespace IxdeTo
         private bool m_inhibitEvents;
 
         public event EventHandler<ZalmedexGridItemCheckedChangedEventArgs>? ItemChecked;
+
+        /// <summary>
+        /// A check box column and a column showing the items' property textProperty; the
+        /// selectAll box (may be null) checks or unchecks every item.
+        /// </summary>
+        public ZalmedexCheckBoxGrid(string textProperty, CheckBox? selectAll)
+        {
+            m_items = new ZalmedexCheckBoxGridItemCollection<T>(this);
+            DataStore = m_items;
+            Columns.Add(new GridColumn { DataCell = new ZalmedexEnableCheckBoxCell(this), Editable = false, Sortable = false, Resizable = false, Width = 20 });
+            Columns.Add(new GridColumn { DataCell = new TextBoxCell(textProperty), Editable = false, Sortable = false });
+            CellClick += OnCellClick;
+            m_selectAllChk = selectAll!;
+            if (m_selectAllChk != null)
+            {
+                m_selectAllChk.CheckedChanged += OnSelectAllCheckedChanged;
+            }
+        }
 
         /// <summary>
         /// True when the grid has no items, because the loop never runs.

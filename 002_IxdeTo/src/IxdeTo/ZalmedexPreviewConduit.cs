@@ -1,5 +1,4 @@
 using IxdeTo.Grade;
-using JPattern.IO.YamlConverters;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;

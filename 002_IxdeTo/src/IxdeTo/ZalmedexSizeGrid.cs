@@ -53,7 +53,7 @@ namespace IxdeTo
 
         public bool Enabled { get; set; } = true;
 
-        public ZalmedexCheckBoxGridSizeItem(ZalmedexCheckBoxGrid<ICheckable> grid, SizeItem size, bool isSampleSize, int index) : base(size, isSampleSize, index)
+        public ZalmedexCheckBoxGridSizeItem(ZalmedexCheckBoxGrid<ICheckable> grid, SizeItem size, bool isSampleSize, int index = 0) : base(size, isSampleSize, index)
         {
             Grid = grid;
         }

@@ -84,7 +84,7 @@ namespace IxdeTo
     }
 
     // inherited from DependantNode
-    protected override void Write(IOutputArchive archive, UInt32 version)
+    protected internal override void Write(IOutputArchive archive, UInt32 version)
     {
       // Field order here must match Read: base data, next intersection id, then extremity.
       base.Write(archive, version);
@@ -94,7 +94,7 @@ namespace IxdeTo
     }
 
     // inherited from DependantNode
-    protected override void Read(IInputArchive archive, UInt32 version)
+    protected internal override void Read(IInputArchive archive, UInt32 version)
     {
       base.Read(archive, version);
       // id of the second intersecetion
@@ -370,7 +370,7 @@ namespace IxdeTo
     /// <summary>
     /// Generates a name for this node
     /// </summary>
-    protected override string GenerateName()
+    protected internal override string GenerateName()
     {
       if (ProgressiveId == -1)
         SetProgressiveId();
@@ -390,7 +390,7 @@ namespace IxdeTo
     /// <summary>
     /// Updates specific ancestors
     /// </summary>
-    protected override bool UpdateAncestors(Dictionary<Guid, Guid> substitutedIds)
+    protected internal override bool UpdateAncestors(Dictionary<Guid, Guid> substitutedIds)
     {
       bool retVal = false;
       if (substitutedIds.ContainsKey(this.ParentObjectId))
@@ -461,7 +461,7 @@ namespace IxdeTo
     /// <summary>
     /// Provides a list of additional preview items
     /// </summary>
-    protected override bool FillWithPreview(ref Dictionary<Guid, Rhino.Geometry.Curve> previewList)
+    protected internal override bool FillWithPreview(ref Dictionary<Guid, Rhino.Geometry.Curve> previewList)
     {
       return true;
     }
@@ -471,7 +471,7 @@ namespace IxdeTo
     /// </summary>
     public override NodeSemantic GetNodeSemantic()
     {
-      return NodeSemantic.ModifyBoundary | NodeSemantic.ConstructionLine;
+      return NodeSemantic.DependantLine | NodeSemantic.Construction;
     }
   }
 }

@@ -12,7 +12,7 @@ namespace JPatternImport
 {
 
     [Guid("69ff95e2-b2c2-41f2-8e4f-be597c887fd0")]
-    public class ImportShoe : Command
+    public class ImportShoe : Rhino.Commands.Command
     {
         static private ImportShoe _instance;
 
@@ -35,7 +35,7 @@ namespace JPatternImport
         {
             RhinoApp.WriteLine("The {0} command will import 'shoe' file.", EnglishName);
 
-            OpenFileDialog dialog = new OpenFileDialog();
+            Eto.Forms.OpenFileDialog dialog = new Eto.Forms.OpenFileDialog();
             dialog.Filters.Add(new FileFilter("Shoe files (*.shoe)", ".shoe"));
             DialogResult result = dialog.ShowDialog(RhinoEtoApp.MainWindow);
 

@@ -9,7 +9,7 @@ namespace JPatternImport
 {
 
     [Guid("05ee371f-01c1-4912-bead-043f105f9409")]
-    public class ImporterPatternCommand : Command
+    public class ImporterPatternCommand : Rhino.Commands.Command
     {
         public ImporterPatternCommand()
         { Instance = this; }
@@ -34,7 +34,7 @@ namespace JPatternImport
 
             try
             {
-                using (OpenFileDialog dialog = new OpenFileDialog())
+                using (Eto.Forms.OpenFileDialog dialog = new Eto.Forms.OpenFileDialog())
                 {
                     dialog.Filters.Add(new FileFilter("Pattern files (*.pat)", ".pat"));
                     DialogResult result = dialog.ShowDialog(RhinoEtoApp.MainWindow);

@@ -147,7 +147,8 @@ namespace JPatternImport
         Transformation = 13,//Transformation interface
         Offset = 14, //Offset class
         Rotation = 15, //Rotation class
-        Construction = 16 //Construction class
+        Construction = 16, //Construction class
+        ZIP = 17 //Zip class
     }
 
 

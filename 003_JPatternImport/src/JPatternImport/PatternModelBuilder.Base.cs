@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IxdeTo;
-using JPattern.DZ;
 using IxdeTo.Grade;
 using IxdeTo.Parts;
 
@@ -727,7 +726,7 @@ namespace JPatternImport
                 foreach (var isect in isects)
                 {
                     if (RhinoMath.EpsilonEquals(isect.ParameterA, fromCurve.Domain.T0, margin) &&
-                        extreme == EndExtenderNode.EExtremity.Beginning)
+                        extreme == EndExtenderNode.EExtremity.Start)
                         return fromNode;
 
                     if (RhinoMath.EpsilonEquals(isect.ParameterA, fromCurve.Domain.T1, margin) &&
@@ -1528,14 +1527,14 @@ namespace JPatternImport
                     nodeToBeExtended = m_patternModel.GetNode(otherIsectLine.LineRef);
                     targetNode = m_patternModel.GetNode(isectLine.LineRef);
                     intrsLine = otherIsectLine;
-                    guessedExtreme = IsGoingForward(otherIsectLine) ? EndExtenderNode.EExtremity.Beginning : EndExtenderNode.EExtremity.End;
+                    guessedExtreme = IsGoingForward(otherIsectLine) ? EndExtenderNode.EExtremity.Start : EndExtenderNode.EExtremity.End;
                 }
                 else if (projType == IntersectLine.EProjectionType.Extend1 || projTypeCamps1)
                 {
                     nodeToBeExtended = m_patternModel.GetNode(isectLine.LineRef);
                     targetNode = m_patternModel.GetNode(otherIsectLine.LineRef);
                     intrsLine = isectLine;
-                    guessedExtreme = IsGoingForward(isectLine) ? EndExtenderNode.EExtremity.End : EndExtenderNode.EExtremity.Beginning;
+                    guessedExtreme = IsGoingForward(isectLine) ? EndExtenderNode.EExtremity.End : EndExtenderNode.EExtremity.Start;
                 }
                 else continue;
                 if (nodeToBeExtended == null || targetNode == null) continue;
@@ -1647,7 +1646,7 @@ namespace JPatternImport
                 if (lineFromNode is NotchNode)
                 {
                     EndExtenderNode.EExtremity ext = EndExtenderNode.FindNearestExtremity(lineFromNode, lineToNode, false);
-                    if (ext == EndExtenderNode.EExtremity.Beginning)
+                    if (ext == EndExtenderNode.EExtremity.Start)
                     {
                         lineToCrv.ClosestPoint(lineFromCrv.PointAtStart, out var param);
                         return new JIntersectionEvent(lineFromCrv.Domain.T0, param);
@@ -1661,7 +1660,7 @@ namespace JPatternImport
                 else if (lineToNode is NotchNode)
                 {
                     EndExtenderNode.EExtremity ext = EndExtenderNode.FindNearestExtremity(lineToNode, lineFromNode, false);
-                    if (ext == EndExtenderNode.EExtremity.Beginning)
+                    if (ext == EndExtenderNode.EExtremity.Start)
                     {
                         lineFromCrv.ClosestPoint(lineToCrv.PointAtStart, out var param);
                         return new JIntersectionEvent(param, lineToCrv.Domain.T0);
@@ -1860,7 +1859,7 @@ namespace JPatternImport
                     }
                 }
 
-                smoothNode.SmoothType = isSmoothCorner ? SmoothCornerNode.Sort.Fillet : SmoothCornerNode.Sort.Chamfer;
+                smoothNode.SmoothType = isSmoothCorner ? SmoothCornerNode.Sort.Radius : SmoothCornerNode.Sort.Chamfer;
 
                 if (smoothNode.EvaluateNode())
                 {
@@ -1998,8 +1997,8 @@ namespace JPatternImport
                 else
                 {
                     // After the first hint, the node adds hints in legacy mode. It collects
-                    // intersections it rejects into isectsNotValid and may update firstLineSign.
-                    var poppedHint = node.PushHintLegacyMode(rhinoObj, paramHint, boundRhinoObj, isectsNotValid, ref firstLineSign);
+                    // intersections it rejects into isectsNotValid.
+                    var poppedHint = node.PushHintLegacyMode(rhinoObj, paramHint, boundRhinoObj, isectsNotValid, out Curve _);
                     if (poppedHint == null)
                         m_debugLog += $"\nNo hint has been added pushing, lineRef={currIsectLine.LineRef}";
                 }
@@ -3023,7 +3022,7 @@ namespace JPatternImport
             if (childNode != null)
             {
 
-                ConstructionLineNode chilNode = ConstructionLineNode.Create(childNode, ConstructionLineNode.Sort.XQuote);
+                ConstructionLineNode chilNode = ConstructionLineNode.Create(childNode, ConstructionLineNode.Sort.Distance);
 
                 Curve childCurve = childNode.GetCachedCurve("");
                 // A mirrored parent turns the angle by 180 degrees. The result is brought into [0,
@@ -3038,7 +3037,7 @@ namespace JPatternImport
 
                 if (lineNode is PatternNode intrsLine)
                 {
-                    chilNode.Kind = ConstructionLineNode.Sort.Line;
+                    chilNode.Kind = ConstructionLineNode.Sort.Intersection;
                     chilNode.IntersectingObject = intrsLine.RhinoId;
                     CurveIntersections isects;
                     Curve lineCurve = intrsLine.GetCachedCurve("");
@@ -3053,7 +3052,7 @@ namespace JPatternImport
                             Logger.Error("Intersection for construction line not found (no extension). LineRefs: " + construction.LineRef + "," + construction.LineRef2);
                             childCurve.ClosestPoint(
                                     lineCurve.PointAtStart, out var param);
-                            chilNode.Kind = ConstructionLineNode.Sort.XQuote;
+                            chilNode.Kind = ConstructionLineNode.Sort.Distance;
                             chilNode.DistanceFromStart =
                                     childCurve.GetLength(new Interval(childCurve.Domain.Min, param));
                         }
@@ -3080,7 +3079,7 @@ namespace JPatternImport
                     {
                         Logger.Error("Construction line intersectionUsed value " + construction.IntersectUsed + " not recognized!");
                         childNode.GetCachedCurve("").ClosestPoint(lineNode.GetCachedCurve("").PointAtStart, out var param);
-                        chilNode.Kind = ConstructionLineNode.Sort.XQuote;
+                        chilNode.Kind = ConstructionLineNode.Sort.Distance;
                         chilNode.DistanceFromStart =
                                 childNode.GetCachedCurve("").GetLength(
                                     new Interval(childNode.GetCachedCurve("").Domain.Min, param));
@@ -3125,7 +3124,7 @@ namespace JPatternImport
             node.Flip = flip;
             if (flip)
             {
-                node.Kind = MultiObjectNode.Sort.ObjectCount;
+                node.Kind = MultiObjectNode.Sort.Number;
             }
             else
             {
@@ -3187,11 +3186,11 @@ namespace JPatternImport
             if (node != null)
             {
                 double length = node.GetCachedCurve("").GetLength();
-                var notchNode = NotchNode.Create(node, NotchNode.Sort.Length);
+                var notchNode = NotchNode.Create(node, NotchNode.Sort.Distance);
                 bool mirror = IsMirrorCurve(node);
                 if (nodeAux != null)
                 {
-                    notchNode.Kind = NotchNode.Sort.Line;
+                    notchNode.Kind = NotchNode.Sort.Intersection;
                     bool mirrorAux = nodeAux is MirrorNode;
                     notchNode.IntersectingObject = nodeAux.RhinoId;
                     // A notch against a non-mirror line is flipped by default. Reversed
@@ -3213,7 +3212,7 @@ namespace JPatternImport
                         {
                             Logger.Error("Intersection for notch not found (no extension). LineRefs: " + notch.LineRef + "," + notch.LineRef2);
                             node1Crv.ClosestPoint(node2Crv.PointAtStart, out var param);
-                            notchNode.Kind = NotchNode.Sort.Length;
+                            notchNode.Kind = NotchNode.Sort.Distance;
                             notchNode.DistanceFromStart = true;
                             notchNode.ActualDistance = node1Crv.GetLength(new Interval(node1Crv.Domain.Min, param));
                         }
@@ -3250,7 +3249,7 @@ namespace JPatternImport
                         {
                             Logger.Error("Notch intersectionUsed value " + notch.IntersectUsed + " not recognized!");
                             node1Crv.ClosestPoint(node2Crv.PointAtStart, out var param);
-                            notchNode.Kind = NotchNode.Sort.Length;
+                            notchNode.Kind = NotchNode.Sort.Distance;
                             notchNode.DistanceFromStart = true;
                             notchNode.ActualDistance = node1Crv.GetLength(new Interval(node1Crv.Domain.Min, param));
                         }
@@ -3278,13 +3277,13 @@ namespace JPatternImport
                 switch (shape)
                 {
                     case Notch.EShape.V:
-                        notchNode.Shape = NotchNode.ShapeType.VShape;
+                        notchNode.Shape = NotchNode.ShapeType.V;
                         break;
                     case Notch.EShape.Tab:
-                        notchNode.Shape = NotchNode.ShapeType.TabShape;
+                        notchNode.Shape = NotchNode.ShapeType.Square;
                         break;
                     case Notch.EShape.U:
-                        notchNode.Shape = NotchNode.ShapeType.UShape;
+                        notchNode.Shape = NotchNode.ShapeType.U;
                         break;
                     case Notch.EShape.Arc1:
                         notchNode.Shape = NotchNode.ShapeType.Arc1;
@@ -3424,7 +3423,7 @@ namespace JPatternImport
                     // separation distance.
                     if (stabSet.Separation == 0)
                     {
-                        stabNode = StabNode.Create(node, MultiObjectNode.Sort.ObjectCount);
+                        stabNode = StabNode.Create(node, MultiObjectNode.Sort.Number);
                         stabNode.ObjectCount = stabSet.QuantityOnLine;
                     }
                     else

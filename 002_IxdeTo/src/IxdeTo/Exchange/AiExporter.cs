@@ -3,6 +3,7 @@ using Rhino.DocObjects;
 using Rhino.FileIO;
 using SimpleJSON;
 using System.Collections.Generic;
+using IxdeTo.PostProcess;
 
 namespace IxdeTo.Exchange
 {

@@ -7,6 +7,7 @@ using System.IO;
 using System.Text;
 using WelroNor;
 using DeepNestLib;
+using IxdeTo.PostProcess;
 
 namespace IxdeTo.Exchange
 {
@@ -47,7 +48,7 @@ namespace IxdeTo.Exchange
             List<SvgPoint> myRect = new List<SvgPoint>();
             Guid nodeGuid = Guid.Empty;
             var polyLine = part.GetPolylineBoundaryRep(ref nodeGuid, size,
-                    ChainCurveNode.Include.Native | (useSizeCodes? ChainCurveNode.Include.SizeCode : 0));
+                    ChainCurveNode.Include.Nothing | (useSizeCodes? ChainCurveNode.Include.SizeCode : 0));
 
             if (polyLine == null)
                 return null;

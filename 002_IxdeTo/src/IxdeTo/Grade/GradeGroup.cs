@@ -6,7 +6,6 @@ using Rhino.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
-using JPattern.UI;
 
 namespace IxdeTo.Grade
 {

@@ -10,7 +10,6 @@ using Rhino.Geometry;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using Rhino.UI.Controls;
-using JPattern.Grading;
 using IxdeTo.Parts;
 
 namespace IxdeTo.Grade
@@ -649,7 +648,7 @@ namespace IxdeTo.Grade
       var centers = m_centersIdsDict[node.RhinoId];
       foreach (var center in centers)
       {
-        center.UpdatePosition(doc, this, pushGrading: false);
+        center.UpdatePosition(doc, this, isUndoRedo: false);
       }
 
       return true;

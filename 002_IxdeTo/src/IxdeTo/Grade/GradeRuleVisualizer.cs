@@ -166,7 +166,7 @@ namespace IxdeTo.Grade
         private static void DrawLikeMargin(GradeLikeMarginRule gradeLikeMargin, BaseCurveNode node, DisplayPipeline display, Color masterCrvColor)
         {
             Color cenColor = Color.Cyan;
-            int masterCurveId = gradeLikeMargin.MasterCurveId;
+            System.Guid masterCurveId = gradeLikeMargin.MasterCurveId;
             PatternNode master = NodeRegistry.Get(node.DocId, masterCurveId);
             if (master == null)
             {
@@ -207,7 +207,7 @@ namespace IxdeTo.Grade
         private static void DrawLockDistance(LockDistanceAnchorRule lockDistanceRule, BaseCurveNode node, DisplayPipeline display, Color masterCrvColor)
         {
             Color cenColor = Color.DarkCyan;
-            int masterCurveId = lockDistanceRule.LockingId;
+            System.Guid masterCurveId = lockDistanceRule.LockingId;
             PatternNode master = NodeRegistry.Get(node.DocId, masterCurveId);
             if (master == null)
             {

@@ -305,7 +305,7 @@ namespace IxdeTo.Parts
             {
                 foreach (PatternPart part in manager.GetActiveParts())
                 {
-                    List<PatternNode> genLines = part.GetGeneratingLines(false);
+                    HashSet<PatternNode> genLines = part.GetGeneratingLines(false);
                     if (genLines.Contains(node))
                         return false;
                 }

@@ -4,13 +4,11 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using DeepNestLib;
-using Zalmedex;
 using WelroNor;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
-using TranslationExtensions;
 using Math = System.Math;
 
 namespace IxdeTo.Parts

@@ -8,7 +8,6 @@ using WelroNor;
 using Rhino;
 using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
-using TranslationExtensions;
 using Math = System.Math;
 
 namespace IxdeTo.Parts
@@ -28,7 +27,7 @@ namespace IxdeTo.Parts
             m_mirrored = mirrored;
             m_externalAllowance = externalAllowance;
             m_internalAllowance = internalAllowance;
-            m_mode = mirrored ? CostingPersistency.PlacementMode.Mirrored : CostingPersistency.PlacementMode.Translated;
+            m_mode = mirrored ? CostingPersistency.PlacementMode.Mirrored : CostingPersistency.PlacementMode.NoTransform;
             LoadCurve(doc);
         }
 

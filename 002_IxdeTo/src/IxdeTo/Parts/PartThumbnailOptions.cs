@@ -44,7 +44,7 @@ namespace IxdeTo.Parts
 			DrawProcessings = false;
             // Read from the application settings at construction, so later changes to the viewport
             // color do not reach this instance.
-            BackgroundColor = ApplicationSettings.AppearanceSettings.ViewportBackgroundColor;
+            BackgroundColor = Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor;
 		}
 
 		public PartThumbnailOptions(
@@ -64,7 +64,7 @@ namespace IxdeTo.Parts
 			DrawProcessings = drawProc;
             // A null bgColor falls back to the current viewport background, the same default as
             // the parameterless constructor.
-            BackgroundColor = bgColor.HasValue? bgColor.Value : ApplicationSettings.AppearanceSettings.ViewportBackgroundColor;
+            BackgroundColor = bgColor.HasValue? bgColor.Value : Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor;
 		}
 
     }

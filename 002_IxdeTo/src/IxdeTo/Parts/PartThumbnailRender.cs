@@ -199,7 +199,7 @@ namespace IxdeTo.Parts
 			}
 
             // Add annotations
-            List<Guid> annotationIds = patternPart.GetValidAnnotations();
+            HashSet<Guid> annotationIds = patternPart.GetValidAnnotations();
             foreach(Guid id in annotationIds)
             {
                 // Skips annotations already drawn as free-text curves above.

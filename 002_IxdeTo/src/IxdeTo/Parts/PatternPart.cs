@@ -332,7 +332,7 @@ public class PatternPart : PartLike
     public PolylineCurve GetPolylineBoundaryRep(ref Guid crvId, string size = "", ChainCurveNode.Include upNodesToInclude = ChainCurveNode.Include.All)
     {
         var boundary = GetExternalBoundary();
-        var curve = boundary?.CreateGeometry(size: size, upNodesToInclude: upNodesToInclude);
+        var curve = boundary?.CreateGeometry(size: size, upnodesToInclude: upNodesToInclude);
         crvId = boundary?.RhinoId ?? Guid.Empty;
         if (boundary == null)
         {
@@ -652,7 +652,7 @@ public class PatternPart : PartLike
             var t = node.GetType();
 
             // We can't really highlight any semantic beyond that type
-            if (s_accessoryTypes.Contains(t) && !node.SupportSemantic(NodeSemantic.Boundaries | NodeSemantic.SimpleCut | NodeSemantic.Stab))
+            if (s_accessoryTypes.Contains(t) && !node.SupportSemantic(NodeSemantic.CutBoundary | NodeSemantic.SimpleCut | NodeSemantic.Stab))
             {
                 // Mirrored notches are excluded here because GetNotches reports them through their
                 // parent notch.

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using Rhino.ApplicationSettings;
 using Rhino.Commands;
 using Rhino.DocObjects;
-using Rhino.UI.Dialogs;
 using Rhino;
 using Rhino.UI;
 using Rhino.Geometry;
@@ -14,7 +13,6 @@ using Eto.Forms;
 using IxdeTo.Grade;
 using IxdeTo.Parts;
 using Eto.Drawing;
-using JPattern.Interface;
 
 namespace IxdeTo.PostProcess
 {

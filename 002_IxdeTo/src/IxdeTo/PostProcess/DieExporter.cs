@@ -3,7 +3,6 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Render;
-using JPattern.Nodes;
 using IxdeTo.Parts;
 using System;
 using System.Globalization;
@@ -166,7 +165,7 @@ namespace IxdeTo.PostProcess
             // semantic is used for holes instead of Boundary.
             if (!config.ExportSizeCode)
             {
-                includes &= ~(ChainCurveNode.Include.InteriorCurves);
+                includes &= ~(ChainCurveNode.Include.SizeCode);
             }
 
             // From here on, size is replaced by the part's actual size. Every geometry lookup
@@ -235,7 +234,7 @@ namespace IxdeTo.PostProcess
                         }
                     }
                     var semanticGeom = markerNode.CreateGeometryForSemantic(GeometrySemantic.PenMarker, size);
-                    if (semanticGeom.Sort != GeometryUnion.Kind.None)
+                    if (semanticGeom.Sort != GeometryUnion.Kind.Invalid)
                     {
                         var singleCurve = semanticGeom.Curve;
                         if (!singleCurve.IsShort(0.01) || config.ExportDegenerate)
@@ -279,7 +278,7 @@ namespace IxdeTo.PostProcess
             var internalCurves = new List<PolylineCurve>();
 
             List<Guid> guidList = new List<Guid>();
-            var semantics = config.ExportSizeCode ? GeometrySemantic.Boundary : GeometrySemantic.Contour;
+            var semantics = config.ExportSizeCode ? GeometrySemantic.CutBoundary : GeometrySemantic.CutBoundaryNoSizeCodes;
             var curves = part.GetBoundaryCurves(size, semantics, true, guidList);
             string holeCurves = "";
             int holesCnt = 0;

@@ -368,7 +368,7 @@ namespace IxdeTo.PostProcess
             }
 
             // draw simple cuts
-            IList<PatternNode> cuts = part.GetAllSimpleCuts(size, bindToExternalBoundary: true);
+            IList<PatternNode> cuts = part.GetAllSimpleCuts(size, onlyInternals: true);
             foreach (PatternNode pn in cuts)
             {
                 Curve cachedCurve = pn.GetCachedCurve(size);
@@ -407,7 +407,7 @@ namespace IxdeTo.PostProcess
 
 
             // draw annotations
-            List<System.Guid> annotIds = part.GetValidAnnotations();
+            HashSet<System.Guid> annotIds = part.GetValidAnnotations();
             foreach (System.Guid id in annotIds)
             {
                 AnnotationObjectBase annotation = Utility.FindObject(doc, id) as AnnotationObjectBase;

@@ -77,7 +77,7 @@ namespace IxdeTo.PostProcess
             GetBoundingBoxDimensions(allnessBbox, pdfConfig, unitScale, out partWidth, out partHeight);
 
             // SingleFile makes one page up front, and every part and size is drawn onto it.
-            if (pdfConfig.Paging==ExportConfManager.PdfConfig.PagingOptions.SingleFile)
+            if (pdfConfig.Paging==ExportConfManager.PdfConfig.PagingOptions.OnePage)
             {
                 page = pdfDoc.AddPage();
                 page.Width = new XUnit(partWidth);
@@ -250,7 +250,7 @@ namespace IxdeTo.PostProcess
             }
 
             // Page title
-            if (config.Paging != ExportConfManager.PdfConfig.PagingOptions.SingleFile)
+            if (config.Paging != ExportConfManager.PdfConfig.PagingOptions.OnePage)
             {
                 string title = "";
                 switch (config.Paging)
@@ -348,7 +348,7 @@ namespace IxdeTo.PostProcess
             if (boundary != null)
             {
                 // The size-code setting picks graded or ungraded geometry for the outer boundary.
-                var semantics = config.ExportSizeCode ? GeometrySemantic.ApplyGrading : GeometrySemantic.ApplyNoGrading;
+                var semantics = config.ExportSizeCode ? GeometrySemantic.CutBoundary : GeometrySemantic.CutBoundaryNoSizeCodes;
                 var boundaryGeom = boundary.CreateGeometryForSemantic(semantics, size);
                 Curve boundaryCurve = boundaryGeom.Curve;
                 SetPenLineStyleFromNode(doc, config, boundary, ref pen);

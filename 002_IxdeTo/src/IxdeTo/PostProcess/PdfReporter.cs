@@ -364,7 +364,7 @@ public class PdfReporter
         empty2.Inflate((double) -num8, (double) -num8);
         // Thumbnail pixel side is five times the shorter side of the picture area in points.
         int num9 = (int) Math.Min(empty2.Width, empty2.Height) * 5;
-        BoundingBox boundingBox = patternPart.GetBoundingBox(includeProcs: true, includeTags: true);
+        BoundingBox boundingBox = patternPart.GetBoundingBox("", excludePrintBox: false, includeProc: true);
         if (PdfReporter.s_options.ViewOpt == PdfReporter.ViewMode.UniformScale)
             boundingBox = allPartsbbox;
         // Height to width ratio of the box being drawn; in UniformScale that box is the one around
@@ -426,7 +426,7 @@ public class PdfReporter
         else
             xPoint += (empty2.Width - empty2.Height) * 0.5 + (double) num8;
         MemoryStream memoryStream = new MemoryStream();
-        ((System.Drawing.Image) bitmapSmooth).Save((Stream) memoryStream, ImageFormat.Png);
+        ((System.Drawing.Image) bitmapSmooth).Save((Stream) memoryStream, System.Drawing.Imaging.ImageFormat.Png);
         XImage ximage = PdfSharp.Drawing.XImage.FromStream(memoryStream);
         gfx.DrawImage(ximage, xPoint, yPoint, num13, num13);
     }

@@ -164,7 +164,7 @@ class RhinoExporter : IExporter
         // With notches on, size codes choose the full boundary and otherwise the cut boundary;
         // with notches off, the pure cut boundary is used.
         if (conf.ExportNotches)
-            geoSemantic = conf.ExportSizeCode ? GeometrySemantic.CompleteBoundary : GeometrySemantic.CutBoundary;
+            geoSemantic = conf.ExportSizeCode ? GeometrySemantic.CutBoundary : GeometrySemantic.CutBoundaryNoSizeCodes;
         else
             geoSemantic = GeometrySemantic.CutBoundaryPure;
 

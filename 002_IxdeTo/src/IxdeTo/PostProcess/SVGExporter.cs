@@ -76,7 +76,7 @@ namespace IxdeTo.PostProcess
             int yOffset = -margin;
             double width = bbox.Diagonal.X + margin + 5;
             double height = bbox.Diagonal.Y + margin + 5;
-            string backgroundColor = "#" + Utility.HexColor(ApplicationSettings.AppearanceSettings.ViewportBackgroundColor);
+            string backgroundColor = "#" + Utility.HexColor(Rhino.ApplicationSettings.AppearanceSettings.ViewportBackgroundColor);
             string units = doc.GetUnitSystemName(true, false, true, true);
 
             file.Write("<?xml version=\"1.0\" ?>");

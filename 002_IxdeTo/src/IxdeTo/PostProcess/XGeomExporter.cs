@@ -45,7 +45,7 @@ namespace IxdeTo.PostProcess
                 return false;
             }
 
-            Guid id = Utility.GetIdFromDoc(doc);
+            uint id = Utility.GetIdFromDoc(doc);
             if (!PartManager.ExistsForDoc(id)) return false;
 
             List<string> sizes = sizePartMapping.Keys.ToList();
@@ -236,7 +236,7 @@ namespace IxdeTo.PostProcess
                 }
                 else
                 {
-                    Curve[] crvs = multiNode.GetMultiCachedCurve(size);
+                    List<Curve> crvs = multiNode.GetMultiCachedCurve(size);
                     foreach (Curve crv in crvs)
                     {
                         xml.WriteStartElement("LineGeom");
@@ -259,7 +259,7 @@ namespace IxdeTo.PostProcess
             // internal boundaries.
             GeometrySemantic semantic = cfg.ExportSizeCode ? GeometrySemantic.CutBoundary : GeometrySemantic.CutBoundaryNoSizeCodes;
             Curve externalBoundCrv = bn.CreateGeometryForSemantic(semantic, size).Curve;
-            Curve[] internalBoundCrvs = cfg.ExportSizeCode ?
+            List<Curve> internalBoundCrvs = cfg.ExportSizeCode ?
                 part.GetBoundaryCurves(size, GeometrySemantic.CutBoundary, true) :
                 part.GetBoundaryCurves(size, GeometrySemantic.CutBoundaryNoSizeCodes, true);
 

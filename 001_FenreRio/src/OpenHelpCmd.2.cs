@@ -1,8 +1,0 @@
-using Rhino;
-using Rhino.Commands;
-using Microsoft.Win32;
-using IxdeTo;
-
-namespace FenreRio
-{
-}
