@@ -159,6 +159,7 @@ namespace Rhino.Commands
       catch (Exception ex)
       {
         RhinoApp.WriteLine("Command " + name + " failed: " + ex.GetType().Name + ": " + ex.Message);
+        Console.Error.WriteLine(ex.ToString());
         result = Result.Failure;
       }
       finally { if (undo != 0) doc.UndoLog.End(undo); }

@@ -105,7 +105,7 @@ namespace Rhino
       var model = File3dm.Read(file3dmPath);
       if (model == null) return null;
       var doc = new RhinoDoc();
-      doc.LoadModel(model, file3dmPath, false);
+      doc.LoadModel(model, file3dmPath);
       return doc;
     }
     internal static RhinoDoc CreateForHost() => new RhinoDoc();
@@ -279,26 +279,41 @@ namespace Rhino
     public bool SaveAs(string file3dmPath) => Write3dmFile(file3dmPath, new FileWriteOptions { UpdateDocumentPath = true });
     public bool Save() => !string.IsNullOrEmpty(Path) && SaveAs(Path);
 
-    /// <summary>Opens a file as the active document: a 3dm file is read with the plug-ins' data, another kind goes to its import plug-in.</summary>
+    /// <summary>
+    /// Opens a file as the active document: a 3dm file is read with the plug-ins' data, another kind goes to
+    /// its import plug-in. As in the host, BeginOpenDocument comes before anything (user data included) is read.
+    /// </summary>
     internal static bool OpenFile(string path)
     {
       if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
       bool is3dm = string.Equals(System.IO.Path.GetExtension(path), ".3dm", StringComparison.OrdinalIgnoreCase);
-      File3dm model = null;
-      if (is3dm)
+      if (is3dm ? !File3dm.ReadRevisionHistory(path, out _, out _, out _, out _, out _) : FileImportPlugIn.FindFor(path) == null)
       {
-        model = File3dm.Read(path);
-        if (model == null) return false;
+        RhinoApp.WriteLine("Cannot open " + path);
+        return false;
       }
-      else if (FileImportPlugIn.FindFor(path) == null) return false;
       ActiveDoc?.Dispose();
       var doc = new RhinoDoc();
       s_active = doc;
-      if (is3dm) return doc.LoadModel(model, path, true);
       RaiseDocEvent(BeginOpenDocument, new DocumentOpenEventArgs(doc, path, false, false));
       doc.IsOpening = true;
-      bool ok = FileImportPlugIn.ReadWith(doc, path, new FileReadOptions { OpenMode = true });
-      doc.IsOpening = false;
+      bool ok;
+      try
+      {
+        if (is3dm)
+        {
+          var model = File3dm.Read(path);
+          ok = model != null;
+          if (ok)
+          {
+            model.CopyInto(doc, false);
+            doc.ReadPlugInData(model, new FileReadOptions { OpenMode = true });
+            doc.Path = path;
+          }
+        }
+        else ok = FileImportPlugIn.ReadWith(doc, path, new FileReadOptions { OpenMode = true });
+      }
+      finally { doc.IsOpening = false; }
       doc.UndoLog.Clear();
       doc.Modified = false;
       RaiseDocEvent(EndOpenDocument, new DocumentOpenEventArgs(doc, path, false, false));
@@ -306,9 +321,8 @@ namespace Rhino
       return ok;
     }
 
-    bool LoadModel(File3dm model, string path, bool raiseEvents)
+    bool LoadModel(File3dm model, string path)
     {
-      if (raiseEvents) RaiseDocEvent(BeginOpenDocument, new DocumentOpenEventArgs(this, path, false, false));
       IsOpening = true;
       try
       {
@@ -319,11 +333,6 @@ namespace Rhino
       Path = path;
       UndoLog.Clear();
       Modified = false;
-      if (raiseEvents)
-      {
-        RaiseDocEvent(EndOpenDocument, new DocumentOpenEventArgs(this, path, false, false));
-        RaiseDocEvent(EndOpenDocumentInitialViewUpdate, new DocumentOpenEventArgs(this, path, false, false));
-      }
       return true;
     }
 
@@ -344,14 +353,16 @@ namespace Rhino
       if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath)) return false;
       if (string.Equals(System.IO.Path.GetExtension(filePath), ".3dm", StringComparison.OrdinalIgnoreCase))
       {
-        var model = File3dm.Read(filePath);
-        if (model == null) return false;
+        if (!File3dm.ReadRevisionHistory(filePath, out _, out _, out _, out _, out _)) return false;
         RaiseDocEvent(BeginOpenDocument, new DocumentOpenEventArgs(this, filePath, true, false));
-        var options = new FileReadOptions { ImportMode = true };
-        model.CopyInto(this, true);
-        ReadPlugInData(model, options);
+        var model = File3dm.Read(filePath);
+        if (model != null)
+        {
+          model.CopyInto(this, true);
+          ReadPlugInData(model, new FileReadOptions { ImportMode = true });
+        }
         RaiseDocEvent(EndOpenDocument, new DocumentOpenEventArgs(this, filePath, true, false));
-        return true;
+        return model != null;
       }
       if (FileImportPlugIn.FindFor(filePath) == null) { RhinoApp.WriteLine("No import plug-in reads " + System.IO.Path.GetExtension(filePath) + " files."); return false; }
       RaiseDocEvent(BeginOpenDocument, new DocumentOpenEventArgs(this, filePath, true, false));

@@ -84,30 +84,21 @@ namespace Rhino.Geometry
     public Vector3d[] DerivativeAt(double t, int derivativeCount) => DerivativeAt(t, derivativeCount, CurveEvaluationSide.Default);
     public virtual Vector3d[] DerivativeAt(double t, int derivativeCount, CurveEvaluationSide side)
     {
+      // one-sided second order differences: from above (the host's default) unless asked or at the end
       var dom = Domain;
       double h = Math.Max(Math.Abs(dom.Length), 1e-12) * 1e-5;
       var res = new Vector3d[Math.Max(derivativeCount, 0) + 1];
       var p = PointAt(t);
       res[0] = new Vector3d(p);
       if (derivativeCount < 1) return res;
-      bool atStart = t - h < dom.Min, atEnd = t + h > dom.Max;
-      bool below = side == CurveEvaluationSide.Below || (atEnd && !atStart && side != CurveEvaluationSide.Above);
-      bool above = side == CurveEvaluationSide.Above || (atStart && !atEnd);
-      if (side == CurveEvaluationSide.Above && atEnd) { above = false; below = true; }
-      if (side == CurveEvaluationSide.Below && atStart) { above = true; below = false; }
-      double a, b;
-      if (above) { a = t; b = t + h; }
-      else if (below) { a = t - h; b = t; }
-      else { a = t - h; b = t + h; }
-      res[1] = (PointAt(b) - PointAt(a)) / (b - a);
+      bool below = side == CurveEvaluationSide.Below ? t - 2 * h >= dom.Min - 1e-15 : t + 2 * h > dom.Max;
+      double sgn = below ? -1 : 1;
+      var p1 = PointAt(t + sgn * h); var p2 = PointAt(t + sgn * 2 * h);
+      res[1] = (-3 * new Vector3d(p) + 4 * new Vector3d(p1) - new Vector3d(p2)) / (2 * h * sgn);
       if (derivativeCount >= 2)
       {
-        double c = above ? t : (below ? t - h : t);
-        var p0 = PointAt(c - (above ? 0 : h)); var p1 = PointAt(c + (above ? h : 0)); var p2 = PointAt(c + (above ? 2 * h : h));
-        if (above) { p0 = PointAt(t); p1 = PointAt(t + h); p2 = PointAt(t + 2 * h); }
-        else if (below) { p0 = PointAt(t - 2 * h); p1 = PointAt(t - h); p2 = PointAt(t); }
-        else { p0 = PointAt(t - h); p1 = PointAt(t); p2 = PointAt(t + h); }
-        res[2] = (p2 - p1 - (p1 - p0)) / (h * h);
+        var p3 = PointAt(t + sgn * 3 * h);
+        res[2] = (2 * new Vector3d(p) - 5 * new Vector3d(p1) + 4 * new Vector3d(p2) - new Vector3d(p3)) / (h * h);
       }
       for (int i = 3; i <= derivativeCount; i++) res[i] = Vector3d.Zero;
       return res;
@@ -340,16 +331,10 @@ namespace Rhino.Geometry
       return r;
     }
 
-    public Point3d PointAtLength(double length)
-    {
-      var s = Sample;
-      return PointAt(s.ParameterAtLength(RhinoMath.Clamp(length, 0, s.Length)));
-    }
-    public Point3d PointAtNormalizedLength(double length)
-    {
-      var s = Sample;
-      return PointAt(s.ParameterAtLength(RhinoMath.Clamp(length, 0, 1) * s.Length));
-    }
+    /// <summary>The point at a length from the start; Unset when the length is outside the curve.</summary>
+    public Point3d PointAtLength(double length) => LengthParameter(length, out double t) ? PointAt(t) : Point3d.Unset;
+    /// <summary>The point at a fraction (0..1) of the length; Unset outside.</summary>
+    public Point3d PointAtNormalizedLength(double length) => NormalizedLengthParameter(length, out double t) ? PointAt(t) : Point3d.Unset;
 
     // ---- closest points and containment -----------------------------------------------------------
     public bool ClosestPoint(Point3d testPoint, out double t) => ClosestPoint(testPoint, out t, 0.0);
@@ -397,14 +382,23 @@ namespace Rhino.Geometry
       if (otherCurve == null) return false;
       var a = Sample; var b = otherCurve.Sample;
       double best = double.MaxValue; Point3d pa = Point3d.Unset, pb = Point3d.Unset;
-      for (int i = 0; i + 1 < a.P.Length; i++)
-        for (int j = 0; j + 1 < b.P.Length; j++)
-        {
-          GeometryKernel.SegmentSegmentClosest(a.P[i], a.P[i + 1], b.P[j], b.P[j + 1], out double u, out double v);
-          var qa = a.P[i] + (a.P[i + 1] - a.P[i]) * u; var qb = b.P[j] + (b.P[j + 1] - b.P[j]) * v;
-          double d = qa.DistanceToSquared(qb);
-          if (d < best) { best = d; pa = qa; pb = qb; }
-        }
+      var ba = a.Blocks(); var bb = b.Blocks();
+      var pairs = new List<(double d, int x, int y)>();
+      for (int x = 0; x < ba.Length; x++)
+        for (int y = 0; y < bb.Length; y++) pairs.Add((GeometryKernel.BoxDistance(ba[x], bb[y]), x, y));
+      pairs.Sort((u, v) => u.d.CompareTo(v.d));
+      foreach (var (d0, x, y) in pairs)
+      {
+        if (d0 * d0 > best) break;
+        for (int i = x * CurveSample.Block; i < Math.Min(a.P.Length - 1, (x + 1) * CurveSample.Block); i++)
+          for (int j = y * CurveSample.Block; j < Math.Min(b.P.Length - 1, (y + 1) * CurveSample.Block); j++)
+          {
+            GeometryKernel.SegmentSegmentClosest(a.P[i], a.P[i + 1], b.P[j], b.P[j + 1], out double u, out double v);
+            var qa = a.P[i] + (a.P[i + 1] - a.P[i]) * u; var qb = b.P[j] + (b.P[j + 1] - b.P[j]) * v;
+            double d = qa.DistanceToSquared(qb);
+            if (d < best) { best = d; pa = qa; pb = qb; }
+          }
+      }
       if (!pa.IsValid) return false;
       // polish by alternating projection
       for (int k = 0; k < 20; k++)
@@ -688,7 +682,6 @@ namespace Rhino.Geometry
     public Curve[] Offset(Point3d directionPoint, Vector3d normal, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
     {
       var plane = new Plane(PointAtStart, normal);
-      if (TryGetPlane(out var own) && own.ZAxis * normal < 0) { own.Flip(); }
       double side = GeometryKernel.SideOf(this, plane, directionPoint);
       return GeometryKernel.Offset(this, plane, side >= 0 ? distance : -distance, tolerance, cornerStyle);
     }
@@ -843,8 +836,25 @@ namespace Rhino.Geometry
 
     public double Length => L[L.Length - 1];
 
-    const int Block = 32;
+    internal const int Block = 32;
     BoundingBox[] m_blocks;
+
+    /// <summary>Boxes of the sample segments taken 32 at a time.</summary>
+    public BoundingBox[] Blocks()
+    {
+      var blocks = m_blocks;
+      if (blocks != null) return blocks;
+      int n = P.Length - 1;
+      blocks = new BoundingBox[Math.Max(1, (n + Block - 1) / Block)];
+      for (int k = 0; k < blocks.Length; k++)
+      {
+        var bb = new BoundingBox(P[Math.Min(k * Block, P.Length - 1)], P[Math.Min(k * Block, P.Length - 1)]);
+        for (int i = k * Block + 1; i <= Math.Min(n, (k + 1) * Block); i++) bb.Union(P[i]);
+        blocks[k] = bb;
+      }
+      m_blocks = blocks;
+      return blocks;
+    }
 
     /// <summary>The sample segment nearest to p (blocks of segments whose box is further than the best so far are skipped).</summary>
     public void ClosestSegment(Point3d p, out int best, out double bestU)
@@ -852,18 +862,7 @@ namespace Rhino.Geometry
       int n = P.Length - 1;
       best = 0; bestU = 0;
       if (n < 1) return;
-      var blocks = m_blocks;
-      if (blocks == null)
-      {
-        blocks = new BoundingBox[(n + Block - 1) / Block];
-        for (int k = 0; k < blocks.Length; k++)
-        {
-          var bb = new BoundingBox(P[k * Block], P[k * Block]);
-          for (int i = k * Block + 1; i <= Math.Min(n, (k + 1) * Block); i++) bb.Union(P[i]);
-          blocks[k] = bb;
-        }
-        m_blocks = blocks;
-      }
+      var blocks = Blocks();
       var order = new double[blocks.Length]; var idx = new int[blocks.Length];
       for (int k = 0; k < blocks.Length; k++) { order[k] = blocks[k].ClosestPoint(p).DistanceToSquared(p); idx[k] = k; }
       Array.Sort(order, idx);

@@ -196,6 +196,7 @@ namespace Rhino.Geometry
     public double AngleRadians => m_arc.Angle;
     public double AngleDegrees => m_arc.AngleDegrees;
     public bool IsCompleteCircle => m_arc.IsCircle;
+    public override bool IsDeformable => false;
     public override Interval Domain { get => m_t; set { m_t = value; Changed(); } }
     public override int Degree => 2;
     public override bool IsClosed => m_arc.IsCircle;

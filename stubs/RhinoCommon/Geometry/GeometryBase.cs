@@ -29,8 +29,8 @@ namespace Rhino.Geometry
     protected GeometryBase() { }
 
     public virtual bool IsDocumentControlled => false;
-    public bool IsDeformable => true;
-    public bool MakeDeformable() => true;
+    public virtual bool IsDeformable => true;
+    public bool MakeDeformable() => IsDeformable;
     public bool HasBrepForm => false;
 
     /// <summary>Bounding box in world coordinates.</summary>

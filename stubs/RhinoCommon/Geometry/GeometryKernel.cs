@@ -87,6 +87,14 @@ namespace Rhino.Geometry
       return a;
     }
 
+    internal static double BoxDistance(BoundingBox a, BoundingBox b)
+    {
+      double dx = Math.Max(0, Math.Max(a.Min.X - b.Max.X, b.Min.X - a.Max.X));
+      double dy = Math.Max(0, Math.Max(a.Min.Y - b.Max.Y, b.Min.Y - a.Max.Y));
+      double dz = Math.Max(0, Math.Max(a.Min.Z - b.Max.Z, b.Min.Z - a.Max.Z));
+      return Math.Sqrt(dx * dx + dy * dy + dz * dz);
+    }
+
     internal static void SegmentClosest(Point3d a, Point3d b, Point3d p, out double u, out double d2)
     {
       var d = b - a; double l2 = d.SquareLength;
@@ -192,18 +200,21 @@ namespace Rhino.Geometry
 
     internal static double SideOf(Curve curve, Plane plane, Point3d point)
     {
-      // + when the point is on the right of the curve direction (seen from the plane normal)
+      // + when the point is on the right of the curve direction (seen from the plane normal);
+      // for a closed curve: + when the point is on the outer side of a counterclockwise curve
+      if (curve.IsClosed)
+      {
+        var c = curve.Contains(point, plane, 0);
+        if (c == PointContainment.Inside || c == PointContainment.Outside)
+        {
+          bool ccw = curve.ClosedCurveOrientation(plane.ZAxis) == CurveOrientation.CounterClockwise;
+          return (c == PointContainment.Outside) == ccw ? 1 : -1;
+        }
+      }
       curve.ClosestPoint(point, out double t);
       var T = curve.TangentAt(t);
       var right = Vector3d.CrossProduct(T, plane.ZAxis);
-      double s = (point - curve.PointAt(t)) * right;
-      if (Math.Abs(s) < 1e-12 && curve.IsClosed)
-      {
-        var c = curve.Contains(point, plane, 0);
-        bool ccw = curve.ClosedCurveOrientation(plane.ZAxis) == CurveOrientation.CounterClockwise;
-        return (c == PointContainment.Inside) == ccw ? -1 : 1;
-      }
-      return s;
+      return (point - curve.PointAt(t)) * right;
     }
 
     // ---- linear algebra and B-spline basis -----------------------------------------------------------

@@ -378,6 +378,15 @@ namespace Rhino.Input.Custom
     /// <summary>What the kind of prompt takes from a token (a point, a number, an object...).</summary>
     internal virtual GetResult TryToken(string token) => GetResult.NoResult;
 
+    /// <summary>True when the token names one of the added options ("Name" or "Name=Value").</summary>
+    internal bool NamesOption(string token)
+    {
+      string name = ScriptRunner.StripPrefix(token);
+      int eq = name.IndexOf('=');
+      if (eq >= 0) name = name.Substring(0, eq);
+      return m_options.Any(o => string.Equals(o.EnglishName, name, StringComparison.OrdinalIgnoreCase));
+    }
+
     bool TryOption(string token)
     {
       string name = ScriptRunner.StripPrefix(token), value = null;
@@ -463,10 +472,9 @@ namespace Rhino.Input.Custom
     public GetResult GetLiteralString() => Read();
     internal override GetResult TryToken(string token)
     {
-      if (m_acceptString && !LooksLikeOption(token)) { m_string = token; return GetResult.String; }
+      if (m_acceptString && !NamesOption(token)) { m_string = token; return GetResult.String; }
       return GetResult.NoResult;
     }
-    bool LooksLikeOption(string token) => token.StartsWith("_") || token.Contains("=");
   }
 
   public class GetNumber : GetBaseClass

@@ -478,20 +478,20 @@ namespace Rhino.DocObjects.Tables
   {
     internal BitmapTable(RhinoDoc doc) : base(doc) { }
 
-    /// <summary>Adds the image file (by its file name).</summary>
-    public bool AddBitmap(string bitmapFilename, bool replaceExisting)
+    /// <summary>Adds the image file (by its file name); gives its index, or -1.</summary>
+    public int AddBitmap(string bitmapFilename, bool replaceExisting)
     {
-      if (string.IsNullOrEmpty(bitmapFilename) || !File.Exists(bitmapFilename)) return false;
+      if (string.IsNullOrEmpty(bitmapFilename) || !File.Exists(bitmapFilename)) return -1;
       string name = Path.GetFileName(bitmapFilename);
       var existing = Items.FirstOrDefault(b => !b.IsDeleted && string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase));
       if (existing != null)
       {
-        if (!replaceExisting) return false;
+        if (!replaceExisting) return -1;
         existing.FileName = bitmapFilename;
-        return true;
+        return Items.IndexOf(existing);
       }
       AddItem(new BitmapEntry { Name = name, FileName = bitmapFilename });
-      return true;
+      return Items.Count - 1;
     }
 
     /// <summary>Finds the image by name; the file name it was added from is given back.</summary>

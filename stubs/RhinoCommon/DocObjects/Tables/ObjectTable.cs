@@ -119,16 +119,16 @@ namespace Rhino.DocObjects.Tables
     public Guid AddLeader(string text, Plane plane, IEnumerable<Point2d> points) => AddLeader(text, plane, points, null);
     public Guid AddLeader(string text, Plane plane, IEnumerable<Point2d> points, ObjectAttributes attributes)
     {
-      var leader = MakeLeader(text, plane, points);
+      var leader = MakeLeader(text, plane, points, Document.DimStyles.Current);
       return leader == null ? Guid.Empty : AddObject(leader, attributes)?.Id ?? Guid.Empty;
     }
     public Guid AddLeader(Plane plane, IEnumerable<Point2d> points) => AddLeader(null, plane, points, null);
 
-    internal static Leader MakeLeader(string text, Plane plane, IEnumerable<Point2d> points)
+    internal static Leader MakeLeader(string text, Plane plane, IEnumerable<Point2d> points, DimensionStyle style = null)
     {
       var pts = (points ?? new Point2d[0]).Select(p => plane.PointAt(p.X, p.Y)).ToArray();
       if (pts.Length < 2) return null;
-      return Leader.Create(text ?? string.Empty, plane, null, pts);
+      return Leader.Create(text ?? string.Empty, plane, style, pts);
     }
     #endregion
 
