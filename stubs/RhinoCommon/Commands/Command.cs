@@ -28,6 +28,7 @@ namespace Rhino.Commands
   {
     static readonly List<Command> s_commands = new List<Command>();
     static readonly List<Command> s_stack = new List<Command>();
+    static readonly List<Guid> s_stackIds = new List<Guid>();
     PersistentSettings m_settings;
 
     protected Command()
@@ -73,22 +74,26 @@ namespace Rhino.Commands
       s_commands.RemoveAll(c => string.Equals(c.EnglishName, command.EnglishName, StringComparison.OrdinalIgnoreCase));
       s_commands.Add(command);
     }
-    internal static void Unregister(Command command) => s_commands.Remove(command);
     internal static Command Find(string englishName) => s_commands.FirstOrDefault(c => string.Equals(c.EnglishName, englishName, StringComparison.OrdinalIgnoreCase));
     internal static IEnumerable<Command> All => s_commands;
 
     public static bool IsCommand(string name) => Find(name) != null || ScriptRunner.IsBuiltIn(name);
-    public static Guid LookupCommandId(string name, bool searchForEnglishName) => Find(name)?.Id ?? Guid.Empty;
+    public static Guid LookupCommandId(string name, bool searchForEnglishName) =>
+      Find(name)?.Id ?? (HostCommands.Exists(name) ? ScriptRunner.BuiltInId(name) : Guid.Empty);
     public static string LookupCommandName(Guid commandId, bool englishName) => s_commands.FirstOrDefault(c => c.Id == commandId)?.EnglishName;
     public static string[] GetCommandNames(bool english, bool loaded) => s_commands.Select(c => english ? c.EnglishName : c.LocalName).ToArray();
     public static bool IsValidCommandName(string name) => !string.IsNullOrEmpty(name) && name.All(ch => char.IsLetterOrDigit(ch) || ch == '_') && !char.IsDigit(name[0]);
 
     /// <summary>Ids of the running commands, innermost last.</summary>
-    public static Guid[] GetCommandStack() => s_stack.Select(c => c.Id).ToArray();
-    public static bool InCommand() => s_stack.Count > 0;
-    public static bool InScriptRunnerCommand() => s_stack.Any(c => (c.CommandStyle & Style.ScriptRunner) != 0);
-    internal static void Push(Command c) => s_stack.Add(c);
-    internal static void Pop(Command c) { int i = s_stack.LastIndexOf(c); if (i >= 0) s_stack.RemoveAt(i); }
+    public static Guid[] GetCommandStack() => s_stackIds.ToArray();
+    public static bool InCommand() => s_stackIds.Count > 0;
+    public static bool InScriptRunnerCommand() => s_stack.Any(c => c != null && (c.CommandStyle & Style.ScriptRunner) != 0);
+    internal static void Push(Command c) { s_stack.Add(c); s_stackIds.Add(c.Id); }
+    internal static void Pop(Command c) { int i = s_stack.LastIndexOf(c); if (i >= 0) { s_stack.RemoveAt(i); s_stackIds.RemoveAt(i); } }
+    /// <summary>A host command (no Command object) on the stack of running commands.</summary>
+    internal static void PushHost(Guid id) { s_stack.Add(null); s_stackIds.Add(id); }
+    internal static void PopHost(Guid id) { int i = s_stackIds.LastIndexOf(id); if (i >= 0 && s_stack[i] == null) { s_stack.RemoveAt(i); s_stackIds.RemoveAt(i); } }
+    internal static bool IsRunning(Guid id) => s_stackIds.Contains(id);
     #endregion
 
     #region events

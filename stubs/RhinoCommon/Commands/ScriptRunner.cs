@@ -155,6 +155,7 @@ namespace Rhino.Commands
       bool undoable = HostCommands.IsUndoable(name);
       uint undo = doc != null && undoable ? doc.UndoLog.Begin(name, id) : 0;
       Result result;
+      Command.PushHost(id);
       try { result = HostCommands.Run(name, doc); }
       catch (Exception ex)
       {
@@ -162,7 +163,12 @@ namespace Rhino.Commands
         Console.Error.WriteLine(ex.ToString());
         result = Result.Failure;
       }
-      finally { if (undo != 0) doc.UndoLog.End(undo); }
+      finally
+      {
+        Command.PopHost(id);
+        if (!Command.InCommand()) Rhino.Input.Custom.GetObject.UnselectPostSelected();
+        if (undo != 0) doc.UndoLog.End(undo);
+      }
       Command.RaiseEndCommand(new CommandEventArgs(name, id, "Rhino", RhinoDoc.ActiveDoc ?? doc, result));
       return result;
     }

@@ -139,12 +139,17 @@ namespace Rhino
       var back = new UndoRecord(s_nextSerial++, rec.Description) { CommandId = rec.CommandId };
       m_current = back;
       m_replaying = true;
+      // While a record is replayed, the host's Undo (or Redo) command is the running command.
+      var commandId = ScriptRunner.BuiltInId(isRedo ? "Redo" : "Undo");
+      bool pushed = !Command.IsRunning(commandId);
+      if (pushed) Command.PushHost(commandId);
       try
       {
         for (int i = rec.Actions.Count - 1; i >= 0; i--) rec.Actions[i].Revert(m_doc, isRedo);
       }
       finally
       {
+        if (pushed) Command.PopHost(commandId);
         m_current = null;
         m_replaying = false;
       }

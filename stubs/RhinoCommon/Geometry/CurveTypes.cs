@@ -185,8 +185,10 @@ namespace Rhino.Geometry
   {
     Arc m_arc; Interval m_t;
     public ArcCurve() : this(new Arc(new Circle(1.0), 2 * Math.PI)) { }
-    public ArcCurve(Arc arc) { m_arc = arc; m_t = arc.AngleDomain; }
+    /// <summary>The arc parameterized by its length: [0, length].</summary>
+    public ArcCurve(Arc arc) { m_arc = arc; double l = arc.Length; m_t = new Interval(0, l > 0 ? l : 1.0); }
     public ArcCurve(Arc arc, double t0, double t1) { m_arc = arc; m_t = new Interval(t0, t1); }
+    /// <summary>The circle parameterized by its length: [0, circumference].</summary>
     public ArcCurve(Circle circle) : this(new Arc(circle, 2 * Math.PI)) { }
     public ArcCurve(Circle circle, double t0, double t1) : this(new Arc(circle, 2 * Math.PI), t0, t1) { }
     public ArcCurve(ArcCurve other) { m_arc = other.m_arc; m_t = other.m_t; CopyUserStrings(other); }

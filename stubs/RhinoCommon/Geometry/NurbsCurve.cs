@@ -485,7 +485,8 @@ namespace Rhino.Geometry
       return c;
     }
 
-    public static NurbsCurve CreateFromArc(Arc arc) => CreateFromArc(arc, arc.AngleDomain);
+    /// <summary>The arc as a rational quadratic curve over [0, arc length].</summary>
+    public static NurbsCurve CreateFromArc(Arc arc) => CreateFromArc(arc, new Interval(0, arc.Length > 0 ? arc.Length : 1.0));
 
     internal static NurbsCurve CreateFromArc(Arc arc, Interval domain)
     {
@@ -510,7 +511,7 @@ namespace Rhino.Geometry
     public static NurbsCurve CreateFromCircle(Circle circle)
     {
       if (!circle.IsValid) return null;
-      return CreateFromArc(new Arc(circle, 2 * Math.PI), new Interval(0, 2 * Math.PI));
+      return CreateFromArc(new Arc(circle, 2 * Math.PI), new Interval(0, circle.Circumference));
     }
   }
 

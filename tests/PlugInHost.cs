@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using FenreRio.UX;
+using IxdeTo;
+using IxdeTo.Parts;
+using Rhino;
+using Rhino.Runtime;
+using Rhino.UI;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	/// <summary>
+	/// Starts the host's stand-in and loads both plug-ins as the start does. The plug-in's OnLoad refuses
+	/// (host licence expired, no product licence), so the tests begin behind those checks: Begin() does
+	/// what FenreRio.OnLoad and NodeRegistry.Init do after them.
+	/// </summary>
+	public static class PlugInHost
+	{
+		static readonly object s_lock = new object();
+		static bool s_loaded, s_begun;
+		public static string FenreRioLoadMessage, JPatternImportLoadMessage;
+		public static Rhino.PlugIns.LoadReturnCode FenreRioLoad, JPatternImportLoad;
+
+		public static RhinoDoc Load()
+		{
+			lock (s_lock)
+			{
+				if (!s_loaded)
+				{
+					StandInHost.Start();
+					var dir = AppDomain.CurrentDomain.BaseDirectory;
+					FenreRioLoad = StandInHost.LoadPlugIn(Path.Combine(dir, "FenreRio.dll"), out FenreRioLoadMessage);
+					JPatternImportLoad = StandInHost.LoadPlugIn(Path.Combine(dir, "JPatternImport.dll"), out JPatternImportLoadMessage);
+					s_loaded = true;
+				}
+				return RhinoDoc.ActiveDoc;
+			}
+		}
+
+		/// <summary>The plug-in as OnLoad leaves it once its licence checks have passed.</summary>
+		public static RhinoDoc Begin()
+		{
+			var doc = Load();
+			lock (s_lock)
+			{
+				if (s_begun) return doc;
+				var plugIn = FenreRio.FenreRio.Instance;
+				plugIn.IsLicensed = true;
+				typeof(NodeRegistry).Assembly.GetType("IxdeTo.AppWatchDog").GetMethod("Init").Invoke(null, null);
+				NodeUserData.SetCreationMethod(plugIn.CreateUserData, typeof(FenreRio.ConcreteUserData));
+				MultiObjectUserData.SetCreationMethod(plugIn.CreateMultiObjectData, typeof(FenreRio.ConcreteMultiObjectData));
+				NodeSettings.Restore(plugIn.Settings, false);
+				PartManager.RestoreAutoPart(plugIn.Settings);
+				NodeDrawingConduit.Instance.Enabled = true;
+				Panels.RegisterPanel(plugIn, typeof(GradeTablePanel), "Pattern Grading", null, PanelType.PerDoc);
+				Panels.RegisterPanel(plugIn, typeof(ModelQualityAnalyserPanel), "Model analyser", null, PanelType.PerDoc);
+				Panels.RegisterPanel(plugIn, typeof(BorderTemplatePanel), "Border templates", null, PanelType.System);
+				Panels.RegisterPanel(plugIn, typeof(PartPanelEto), "Pattern parts", null, PanelType.PerDoc);
+				Panels.RegisterPanel(plugIn, typeof(PatternPropertyPanelEto), "Pattern Properties", null, PanelType.PerDoc);
+				Panels.RegisterPanel(plugIn, typeof(EntityFilterPanel), "Entity Filters", null, PanelType.PerDoc);
+				DeleteChecker.SetCheck(new DeleteCheckDialog());
+				new FenreRio.NodeEditCallback().Enabled = true;
+				IxdeTo.Exchange.ZalmedexExchange.Initialize(Utility.AcquireFileFromUserFolder("jeveroexchange.db", out _, out _));
+				EtoUtils.InitStyles();
+				s_begun = true;
+			}
+			return doc;
+		}
+
+		/// <summary>Runs a command line as the user types it; gives back what the host printed.</summary>
+		public static string Run(string script)
+		{
+			var console = Console.Out;
+			var text = new StringWriter();
+			Console.SetOut(text);
+			try { RhinoApp.RunScript(script, true); }
+			finally { Console.SetOut(console); }
+			return text.ToString();
+		}
+	}
+}
