@@ -69,6 +69,14 @@ namespace Tests
 			return doc;
 		}
 
+		/// <summary>Runs a command line while <paramref name="user"/> acts on each window the command shows.</summary>
+		public static string Run(string script, Action<Eto.Forms.Window> user)
+		{
+			HeadlessEto.WindowShown += user;
+			try { return Run(script); }
+			finally { HeadlessEto.WindowShown -= user; }
+		}
+
 		/// <summary>Runs a command line as the user types it; gives back what the host printed.</summary>
 		public static string Run(string script)
 		{

@@ -351,7 +351,7 @@ namespace Rhino.Input.Custom
       m_option = null;
       GetResult r;
       if (IsEnter(token)) r = OnEnter();
-      else if (IsEscape(token)) r = GetResult.Cancel;
+      else if (IsEscape(token)) { RhinoApp.RaiseEscapeKeyPressed(); r = GetResult.Cancel; }
       else if (m_acceptUndo && string.Equals(ScriptRunner.StripPrefix(token), "Undo", StringComparison.OrdinalIgnoreCase)) r = GetResult.Undo;
       else if ((r = TryToken(token)) != GetResult.NoResult) { }
       else if (TryOption(token)) r = GetResult.Option;

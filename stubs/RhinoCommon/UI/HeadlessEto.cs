@@ -83,6 +83,12 @@ namespace Rhino.Runtime
     /// Shows a control as the host shows a panel or a window: load (when not loaded yet), load
     /// complete, shown for it and its visual children, then paints its drawables.
     /// </summary>
+    /// <summary>
+    /// Raised when a window or dialog is shown, after its Shown event: the place where a test acts as the
+    /// user (fills the fields, clicks a button or closes it) before ShowModal returns.
+    /// </summary>
+    public static event Action<Window> WindowShown;
+
     internal static void ShowControl(Control control)
     {
       if (control == null) return;
@@ -95,6 +101,7 @@ namespace Rhino.Runtime
       Trigger(s_triggerLoadComplete, control);
       RaiseShown(control);
       Paint(control);
+      if (control is Window window) WindowShown?.Invoke(window);
     }
 
     /// <summary>Unloads a control taken off the screen (a closed panel or window).</summary>
