@@ -188,7 +188,7 @@ namespace FenreRio
         segments.Push(CreateCurve(lastSegment));
         if (segments.Count != 1)
         {
-          newCurve = Rhino.Geometry.Curve.JoinCurves(segments)[0];
+          newCurve = Rhino.Geometry.Curve.JoinCurves(segments.Reverse())[0];
           newCurve.Reverse();
         }
         else

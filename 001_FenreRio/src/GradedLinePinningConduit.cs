@@ -22,7 +22,7 @@ namespace FenreRio
     public class GradedLinePinningConduit : ZalmedexDisplayConduit
     {
         private PartManager m_manager;
-        private GradeProcessor m_processor;
+        private GradeProcessor m_processor => GradeProcessor.FromDoc(m_doc);
 
         private Point3d m_point;
 
@@ -585,7 +585,6 @@ namespace FenreRio
             uint docId = Utility.GetIdFromDoc(doc);
             m_doc = doc;
             m_manager = PartManager.AcquireFromDocId(docId);
-            m_processor = GradeProcessor.FromDocId(docId);
         }
 
         public void StoreVisibility(RhinoDoc doc)

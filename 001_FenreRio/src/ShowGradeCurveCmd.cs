@@ -148,6 +148,8 @@ namespace FenreRio
                             }
                         }
                     }
+                    // As the dialog does: the nodes outside the visible parts are gathered before sizes are shown.
+                    VirtualPart.Acquire(doc).SetNodesNotInParts(pm.GetPatternParts(PartManager.VisibleState.Visible).FindAll(pp => pp.IsVisible));
                     foreach (SizeItem sizes in processor.Table.Sizes)
                     {
                         // When no sizes are given, every size is shown. Names that are not in the

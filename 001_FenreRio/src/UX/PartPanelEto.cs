@@ -273,6 +273,7 @@ public class PartPanelEto : Panel, IPartPanel
 	public void UpdateParts()
 	{
 		SuspendLayout();
+		m_inhibitEvents = true;
 
 		// The selected indices are kept before the grid is cleared and reapplied after the items
 		// are rebuilt, because clearing resets the selection.

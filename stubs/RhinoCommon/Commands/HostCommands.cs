@@ -73,8 +73,9 @@ namespace Rhino.Commands
         case "selshortcrv":
           return doc == null ? Result.Failure : SelShortCrv(doc);
         case "seldupall":
+          return doc == null ? Result.Failure : SelDup(doc, true);
         case "seldup":
-          return doc == null ? Result.Failure : SelDup(doc);
+          return doc == null ? Result.Failure : SelDup(doc, false);
         case "rebuildcrvnonuniform":
           return doc == null ? Result.Failure : RebuildNonUniform(doc);
         case "curveboolean":
@@ -103,15 +104,20 @@ namespace Rhino.Commands
       return n > 0 ? Result.Success : Result.Nothing;
     }
 
-    /// <summary>Selects objects whose geometry repeats an earlier object's (the first of each set stays unselected).</summary>
-    static Result SelDup(RhinoDoc doc)
+    /// <summary>Selects objects whose geometry repeats an earlier object's (the first of each set stays unselected, unless all).</summary>
+    static Result SelDup(RhinoDoc doc, bool all)
     {
       var objects = doc.Objects.Where(o => o.IsSelectable() && o.Geometry != null).OrderBy(o => o.RuntimeSerialNumber).ToList();
       var kept = new List<RhinoObject>();
       int n = 0;
       foreach (var o in objects)
       {
-        if (kept.Any(k => GeometryBase.GeometryEquals(k.Geometry, o.Geometry))) { if (o.Select(true) > 0) n++; }
+        var original = kept.FirstOrDefault(k => GeometryBase.GeometryEquals(k.Geometry, o.Geometry));
+        if (original != null)
+        {
+          if (o.Select(true) > 0) n++;
+          if (all && original.IsSelected(false) == 0 && original.Select(true) > 0) n++;
+        }
         else kept.Add(o);
       }
       RhinoApp.WriteLine(n + " duplicate object" + (n == 1 ? "" : "s") + " selected.");
@@ -175,6 +181,7 @@ namespace Rhino.Commands
     /// <summary>
     /// The regions the selected closed planar curves make (every non-empty overlap pattern), added as closed
     /// polyline curves and left selected (Output=Curves, CombineRegions=No; "All" takes every region).
+    /// With open curves among them, the regions are the areas all the curves enclose together.
     /// </summary>
     static Result CurveBoolean(RhinoDoc doc)
     {
@@ -194,7 +201,8 @@ namespace Rhino.Commands
         for (int i = 0; i < pl.PointCount; i++) { var p = pl.Point(i); path.Add(new PointD(p.X, p.Y)); }
         if (path.Count >= 3) polygons.Add(new PathsD { path });
       }
-      if (polygons.Count == 0) return Result.Nothing;
+      bool open = input.Any(o => o.Geometry is Curve oc && !oc.IsClosed);
+      if (polygons.Count == 0 && !open) return Result.Nothing;
       int precision = Math.Max(2, Math.Min(8, (int)Math.Ceiling(-Math.Log10(tol)) + 1));
       var regions = new List<PathsD>();
       var covered = new PathsD();
@@ -213,6 +221,7 @@ namespace Rhino.Commands
         covered = Clipper.Union(covered, poly, FillRule.NonZero, precision);
         regions = next;
       }
+      if (open) regions = Faces(input, doc, tol);
       bool deleteInput = options.TryGetValue("DeleteInput", out string del) && (IsYes(del) || del.Equals("All", StringComparison.OrdinalIgnoreCase) || del.Equals("Used", StringComparison.OrdinalIgnoreCase));
       doc.Objects.UnselectAll();
       int n = 0;
@@ -233,5 +242,86 @@ namespace Rhino.Commands
     }
 
     static double Area(PathsD paths) => Math.Abs(paths.Sum(p => Clipper.Area(p)));
+
+    /// <summary>
+    /// The regions that crossing curves (open ones too) enclose: the curves as polylines are cut at every
+    /// crossing, the pieces that end nowhere are dropped, and each bounded face of what is left is traced
+    /// counterclockwise (at each node the next piece clockwise from the one arrived by).
+    /// </summary>
+    static List<PathsD> Faces(List<RhinoObject> input, RhinoDoc doc, double tol)
+    {
+      var segs = new List<Line>();
+      foreach (var o in input)
+      {
+        var pl = (o.Geometry as Curve)?.ToPolyline(tol, doc.ModelAngleToleranceRadians, 0, 0);
+        for (int i = 1; pl != null && i < pl.PointCount; i++)
+          if (pl.Point(i - 1).DistanceTo(pl.Point(i)) > tol)
+            segs.Add(new Line(new Point3d(pl.Point(i - 1).X, pl.Point(i - 1).Y, 0), new Point3d(pl.Point(i).X, pl.Point(i).Y, 0)));
+      }
+      var nodes = new List<Point3d>();
+      int Node(Point3d p) { int k = nodes.FindIndex(q => q.DistanceTo(p) <= tol); if (k < 0) { nodes.Add(p); k = nodes.Count - 1; } return k; }
+      var edges = new HashSet<Tuple<int, int>>();
+      foreach (var s in segs)
+      {
+        var ts = new List<double> { 0, 1 };
+        Vector3d d = s.Direction;
+        foreach (var o in segs)
+        {
+          Vector3d e = o.Direction, w = o.From - s.From;
+          double den = d.X * e.Y - d.Y * e.X;
+          if (Math.Abs(den) < 1e-12 * d.Length * e.Length)
+          {
+            // parallel: the ends of the other piece that lie on this one
+            foreach (var p in new[] { o.From, o.To })
+            {
+              double t = (p - s.From) * d / (d * d);
+              if (t > 0 && t < 1 && (s.From + d * t).DistanceTo(p) <= tol) ts.Add(t);
+            }
+            continue;
+          }
+          double ta = (w.X * e.Y - w.Y * e.X) / den, tb = (w.X * d.Y - w.Y * d.X) / den;
+          if (ta >= -tol / d.Length && ta <= 1 + tol / d.Length && tb >= -tol / e.Length && tb <= 1 + tol / e.Length) ts.Add(Math.Max(0, Math.Min(1, ta)));
+        }
+        ts.Sort();
+        for (int i = 1; i < ts.Count; i++)
+        {
+          int a = Node(s.From + d * ts[i - 1]), b = Node(s.From + d * ts[i]);
+          if (a != b) edges.Add(Tuple.Create(Math.Min(a, b), Math.Max(a, b)));
+        }
+      }
+      var around = nodes.Select(_ => new List<int>()).ToList();
+      foreach (var e in edges) { around[e.Item1].Add(e.Item2); around[e.Item2].Add(e.Item1); }
+      for (bool pruned = true; pruned;)
+      {
+        pruned = false;
+        for (int v = 0; v < around.Count; v++)
+          if (around[v].Count == 1) { around[around[v][0]].Remove(v); around[v].Clear(); pruned = true; }
+      }
+      for (int v = 0; v < around.Count; v++)
+      {
+        var c = nodes[v];
+        around[v] = around[v].OrderBy(w => Math.Atan2(nodes[w].Y - c.Y, nodes[w].X - c.X)).ToList();
+      }
+      var used = new HashSet<Tuple<int, int>>();
+      var faces = new List<PathsD>();
+      for (int v = 0; v < around.Count; v++)
+        foreach (int w in around[v])
+        {
+          if (!used.Add(Tuple.Create(v, w))) continue;
+          var path = new PathD();
+          double area = 0;
+          for (int a = v, b = w; ;)
+          {
+            path.Add(new PointD(nodes[a].X, nodes[a].Y));
+            area += nodes[a].X * nodes[b].Y - nodes[b].X * nodes[a].Y;
+            int k = around[b].IndexOf(a), next = around[b][(k + around[b].Count - 1) % around[b].Count];
+            a = b; b = next;
+            if (a == v && b == w) break;
+            used.Add(Tuple.Create(a, b));
+          }
+          if (area / 2 > tol * tol) faces.Add(new PathsD { path });
+        }
+      return faces;
+    }
   }
 }

@@ -198,7 +198,17 @@ namespace Rhino.DocObjects
     }
     public Material GetMaterial(ComponentIndex componentIndex, Guid plugInId) => GetMaterial(true);
 
-    public Rhino.Render.RenderMaterial RenderMaterial { get; set; }
+    Rhino.Render.RenderMaterial m_renderMaterial;
+    /// <summary>The object's render material; setting one gives the object a document material made from it, as the host does.</summary>
+    public Rhino.Render.RenderMaterial RenderMaterial
+    {
+      get => m_renderMaterial;
+      set
+      {
+        m_renderMaterial = value;
+        if (value?.SimulatedMaterial != null && Document != null) m_attributes.MaterialIndex = Document.Materials.Add(value.SimulatedMaterial);
+      }
+    }
 
     public bool GripsOn
     {

@@ -115,7 +115,6 @@ namespace Rhino.FileIO
       Geometry = geometry;
       Attributes = attributes;
       if (Attributes.ObjectId == Guid.Empty) Attributes.ObjectId = Guid.NewGuid();
-      IdIsLocked = true;
     }
     public GeometryBase Geometry { get; }
     public ObjectAttributes Attributes { get; }

@@ -531,7 +531,8 @@ namespace Rhino.Geometry
         if (!double.IsNaN(prev2) && prev > prev2 && prev >= k && prev > 1e-12) res.Add(PointAt(prevT));
         prev2 = prev; prev = k; prevT = t;
       }
-      return res.ToArray();
+      // none found (a polyline has no curvature): the host reports it as no result
+      return res.Count > 0 ? res.ToArray() : null;
     }
 
     // ---- pieces ----------------------------------------------------------------------------------

@@ -220,11 +220,14 @@ namespace Rhino.Geometry
       var a = ToArray();
       var inv = new double[4, 4];
       for (int i = 0; i < 4; i++) inv[i, i] = 1;
+      // a singular matrix gives false and, as the host does, a pseudo-inverse (the rows of the lost
+      // axes are zero)
+      var lost = new bool[4];
       for (int c = 0; c < 4; c++)
       {
         int p = c;
         for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-        if (Math.Abs(a[p, c]) < 1e-300) { inverseTransform = ZeroTransformation; return false; }
+        if (Math.Abs(a[p, c]) < 1e-300) { lost[c] = true; continue; }
         if (p != c)
           for (int k = 0; k < 4; k++)
           {
@@ -242,9 +245,9 @@ namespace Rhino.Geometry
         }
       }
       var res = new Transform(0.0);
-      for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) res[i, j] = inv[i, j];
+      for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) res[i, j] = lost[i] ? 0 : inv[i, j];
       inverseTransform = res;
-      return true;
+      return !lost.Contains(true);
     }
 
     /// <summary>Splits a similarity into translation, uniform scale and rotation (xform = T * R * S).</summary>

@@ -83,6 +83,10 @@ namespace Rhino.Input.Custom
 
     Point3d Constrained(Point3d p)
     {
+      // A typed point next to a snap point (within the model tolerance) takes the snap point, as an object snap would.
+      double tol = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
+      foreach (var s in m_snapPoints.Concat(m_constructionPoints))
+        if (s.IsValid && s.DistanceTo(p) <= tol) { p = s; break; }
       if (m_constraintCurve != null && m_constraintCurve.ClosestPoint(p, out double t)) return m_constraintCurve.PointAt(t);
       if (m_constraintLine.HasValue) return m_constraintLine.Value.ClosestPoint(p, false);
       if (m_constraintPlane.HasValue) return m_constraintPlane.Value.ClosestPoint(p);
@@ -217,7 +221,8 @@ namespace Rhino.Input.Custom
         if (maximumNumber > 0 && m_picked.Count >= maximumNumber) return Done(doc);
         if (!ScriptRunner.PeekToken(out string token))
           return m_picked.Count >= Math.Max(1, minimumNumber) && maximumNumber != 1 ? Done(doc) : Finish(GetResult.Cancel);
-        if (TryPick(doc, token)) { ScriptRunner.NextToken(out _); continue; }
+        // A prompt that accepts strings takes a typed id as text, as the host does; "id@x,y,z" stays a click.
+        if (!(m_acceptString && Guid.TryParse(token, out _)) && TryPick(doc, token)) { ScriptRunner.NextToken(out _); continue; }
         if (IsEnter(token) && m_picked.Count > 0)
         {
           ScriptRunner.NextToken(out _);

@@ -426,6 +426,7 @@ namespace Rhino.Runtime
           case "Descent": return size * 0.2f;
           case "XHeight": return size * 0.5f;
           case "FamilyName": return "Arial";
+          case "Family": return m_values["Family"] = new FontFamily("Arial");
         }
       }
       if (type == typeof(int) && name.StartsWith("Selected", StringComparison.Ordinal)) return -1;

@@ -27,7 +27,7 @@ namespace IxdeTo.Parts
             m_mirrored = mirrored;
             m_externalAllowance = externalAllowance;
             m_internalAllowance = internalAllowance;
-            m_mode = mirrored ? CostingPersistency.PlacementMode.Mirrored : CostingPersistency.PlacementMode.NoTransform;
+            m_mode = mirrored ? CostingPersistency.PlacementMode.Mirrored : CostingPersistency.PlacementMode.Rotated;
             LoadCurve(doc);
         }
 

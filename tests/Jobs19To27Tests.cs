@@ -1,0 +1,439 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using IxdeTo;
+using IxdeTo.Parts;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Eto.Forms;
+using FenreRio.UX;
+using Rhino.UI;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Shared set-up of groups 19-27: a small pattern in the document, removed afterwards with any parts.</summary>
+	public abstract class Jobs19To27Base : IDisposable
+	{
+		protected readonly RhinoDoc Doc = PlugInHost.Begin();
+		protected readonly PartManager Parts;
+		readonly HashSet<Guid> m_before;
+		readonly int m_partsBefore;
+
+		protected Jobs19To27Base()
+		{
+			Parts = PartManager.AcquireFromDoc(Doc);
+			m_partsBefore = Parts.Count;
+			Doc.Objects.UnselectAll();
+			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
+		}
+
+		public virtual void Dispose()
+		{
+			while (Parts.Count > m_partsBefore) Parts.RemoveAt(Parts.Count - 1);
+			foreach (var o in Doc.Objects.ToList())
+				if (!m_before.Contains(o.Id)) Doc.Objects.Delete(o.Id, true);
+			Doc.Objects.UnselectAll();
+		}
+
+		protected static string P(double x, double y) => FormattableString.Invariant($"{x},{y},0");
+
+		protected Guid Line(double x0, double y0, double x1, double y1)
+		{
+			var id = Doc.Objects.AddCurve(new LineCurve(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0)));
+			NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(id), true);
+			return id;
+		}
+
+		/// <summary>A rectangle boundary made by J_BoundaryCreate from a closed curve.</summary>
+		protected BoundaryNode Boundary(double x, double y, double w, double h)
+		{
+			var rect = new Polyline(new[] { new Point3d(x, y, 0), new Point3d(x + w, y, 0), new Point3d(x + w, y + h, 0), new Point3d(x, y + h, 0), new Point3d(x, y, 0) });
+			var id = Doc.Objects.AddCurve(new PolylineCurve(rect));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var boundary = New<BoundaryNode>().FirstOrDefault(b => b.GatherAncestors().Any(a => a.RhinoId == id));
+			Assert.NotNull(boundary);
+			Doc.Objects.UnselectAll();
+			return boundary;
+		}
+
+		/// <summary>The nodes of type T added since the test began.</summary>
+		protected List<T> New<T>() where T : PatternNode =>
+			NodeRegistry.GetAllActiveCastTo<T>(Doc).Where(n => !m_before.Contains(n.RhinoId)).ToList();
+
+		protected Curve CurveOf(Guid id) => Doc.Objects.FindId(id)?.Geometry as Curve;
+	}
+
+	/// <summary>Job 19: size codes and print boxes.</summary>
+	public class Jobs19To27SizeCodeTests : Jobs19To27Base
+	{
+		[Fact]
+		public void SizeCodeAndPrintBoxAreAddedToABoundaryAndItsPart()
+		{
+			var boundary = Boundary(0, 0, 100, 50);
+			var output = PlugInHost.Run($"J_SizeCodeCreate {boundary.RhinoId} {P(40, 0)} \"\"");
+			var code = Assert.Single(New<SizeCodeNode>());
+			Assert.Equal(40, code.Distance, 1);
+			Assert.Equal(boundary.RhinoId, code.BoundaryId);
+			var box = CurveOf(code.RhinoId).GetBoundingBox(true);
+			Assert.True(box.IsValid, output);
+			Assert.InRange(box.Center.X, 30, 60);
+			Assert.InRange(box.Center.Y, -10, 10);
+
+			Doc.Objects.Select(boundary.RhinoId);
+			output = PlugInHost.Run("J_PartCreate Front");
+			var part = (PatternPart)Parts.Get("Front");
+			Assert.True(part != null, output);
+			output = PlugInHost.Run($"J_PrintBoxCreate {boundary.RhinoId} {P(50, 25)} {P(60, 25)} ScaleFactor 3 \"\"");
+			var printBox = Assert.Single(New<PrintBoxNode>());
+			Assert.True(part.HasPrintBox(), output);
+			Assert.Equal(3, printBox.ScaleFactor);
+			Assert.Contains(printBox, part.Nodes);
+		}
+	}
+
+	/// <summary>Job 19: a print box needs a part of the boundary that has none yet.</summary>
+	public class Jobs19To27PrintBoxRefusalTests : Jobs19To27Base
+	{
+		[Fact]
+		public void PrintBoxCreateRefusesABoundaryOutsidePartsAndAPartThatHasABox()
+		{
+			var boundary = Boundary(0, 0, 100, 50);
+			var output = PlugInHost.Run($"J_PrintBoxCreate {boundary.RhinoId} {P(50, 25)} {P(60, 25)} \"\"");
+			Assert.Contains("Selected curve is not contained in any part", output);
+			Assert.Empty(New<PrintBoxNode>());
+
+			Doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate Front");
+			PlugInHost.Run($"J_PrintBoxCreate {boundary.RhinoId} {P(50, 25)} {P(60, 25)} \"\"");
+			output = PlugInHost.Run($"J_PrintBoxCreate {boundary.RhinoId} {P(50, 25)} {P(60, 25)} \"\"");
+			Assert.Contains("All selected curve's parts already contain a printbox", output);
+			Assert.Single(New<PrintBoxNode>());
+		}
+	}
+
+	/// <summary>Job 20: hatches.</summary>
+	public class Jobs19To27HatchTests : Jobs19To27Base
+	{
+		[Fact]
+		public void HatchCreateFillsThePartBoundaryAndHatchToggleHidesIt()
+		{
+			var boundary = Boundary(0, 0, 100, 50);
+			Doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate Front");
+			var output = PlugInHost.Run("J_HatchCreate Pattern Grid Front FF00FF00");
+			var hatch = Assert.Single(New<HatchNode>());
+			Assert.Equal("Front", hatch.Data.PartName);
+			Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 255, 0).ToArgb(), hatch.Data.ObjectColor.ToArgb());
+			var obj = Doc.Objects.FindId(hatch.RhinoId);
+			Assert.IsType<Hatch>(obj.Geometry);
+			Assert.Equal("Grid", Doc.HatchPatterns[((Hatch)obj.Geometry).PatternIndex].Name);
+			var box = obj.Geometry.GetBoundingBox(true);
+			Assert.Equal(100, box.Max.X - box.Min.X, 1);
+			Assert.Equal(50, box.Max.Y - box.Min.Y, 1);
+			Assert.Contains(hatch, ((PatternPart)Parts.Get("Front")).Nodes);
+
+			bool shown = Parts.ShowHatches;
+			PlugInHost.Run("J_HatchToggle");
+			Assert.Equal(!shown, Parts.ShowHatches);
+			Assert.Equal(!shown, Doc.Objects.FindId(hatch.RhinoId).Visible);
+			PlugInHost.Run("J_HatchToggle");
+			Assert.Equal(shown, Doc.Objects.FindId(hatch.RhinoId).Visible);
+		}
+	}
+
+	/// <summary>Job 21: partial views.</summary>
+	public class Jobs19To27PartialViewTests : Jobs19To27Base
+	{
+		[Fact]
+		public void PartializeKeepsThePickedSpanAndUnpartializeCutsOne()
+		{
+			var line = Line(0, 0, 100, 0);
+			var output = PlugInHost.Run($"J_PartializeNode {line} {P(20, 0)} {P(70, 0)} \"\"");
+			var node = NodeRegistry.Get(Doc, line);
+			var trimmed = node.GetCachedCurve(Constants.TrimmedWholeCacheKey);
+			Assert.True(trimmed.PointAtStart.DistanceTo(new Point3d(20, 0, 0)) < 0.01, output + trimmed.PointAtStart + trimmed.PointAtEnd);
+			Assert.True(trimmed.PointAtEnd.DistanceTo(new Point3d(70, 0, 0)) < 0.01);
+
+			output = PlugInHost.Run($"J_UnpartializeNode {line} {P(30, 0)} {P(50, 0)} \"\"");
+			var spans = New<BaseCurveNode>().Select(n => n.GetCachedCurve(Constants.TrimmedWholeCacheKey)).OrderBy(c => c.PointAtStart.X).ToList();
+			Assert.Equal(2, spans.Count);
+			Assert.Equal(new[] { 20.0, 30, 50, 70 }, spans.SelectMany(c => new[] { Math.Round(c.PointAtStart.X, 2), Math.Round(c.PointAtEnd.X, 2) }).ToArray());
+		}
+	}
+
+	/// <summary>Job 22: dependency graph.</summary>
+	public class Jobs19To27DependencyTests : Jobs19To27Base
+	{
+		[Fact]
+		public void ChangeGenLinesMovesDependantsAndCopyWithDependantsCopiesThem()
+		{
+			var a = Line(0, 0, 100, 0);
+			var b = Line(0, 10, 100, 10);
+			PlugInHost.Run($"J_MarkerCreate {a} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			PlugInHost.Run($"J_MarkerCreate {a} {P(60, 0)} {P(70, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			var markers = New<MarkerNode>();
+			Assert.Equal(2, markers.Count);
+			PlugInHost.Run($"J_ChangeGenLines {markers[0].RhinoId} {markers[1].RhinoId} \"\" {a} {b}");
+			foreach (var m in markers)
+			{
+				Assert.Equal(b, m.GatherAncestors().Single().RhinoId);
+				Assert.InRange(CurveOf(m.RhinoId).GetBoundingBox(true).Center.Y, 8, 14);
+			}
+
+			PlugInHost.Run($"J_CopyWithDependants {b} \"\" {P(0, 0)} {P(0, 50)}");
+			var copy = Assert.Single(New<BaseCurveNode>(), n => CurveOf(n.RhinoId).PointAtStart.DistanceTo(new Point3d(0, 60, 0)) < 1e-6);
+			var copiedMarkers = New<MarkerNode>().Except(markers).ToList();
+			Assert.Equal(2, copiedMarkers.Count);
+			Assert.All(copiedMarkers, m => Assert.Equal(copy.RhinoId, m.GatherAncestors().Single().RhinoId));
+			Assert.Equal(new[] { 25.0, 65 }, copiedMarkers.Select(m => Math.Round(CurveOf(m.RhinoId).GetBoundingBox(true).Center.X, 1)).OrderBy(x => x).ToArray());
+		}
+	}
+
+	/// <summary>Job 22: only dependants with a common generating line are rewired.</summary>
+	public class Jobs19To27NoCommonAncestorTests : Jobs19To27Base
+	{
+		[Fact]
+		public void ChangeGenLinesRefusesDependantsWithoutACommonLine()
+		{
+			var a = Line(0, 0, 100, 0);
+			var b = Line(0, 10, 100, 10);
+			PlugInHost.Run($"J_MarkerCreate {a} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			PlugInHost.Run($"J_MarkerCreate {b} {P(60, 10)} {P(70, 10)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			Doc.Objects.UnselectAll();
+			var markers = New<MarkerNode>();
+			var output = PlugInHost.Run($"J_ChangeGenLines {markers[0].RhinoId} {markers[1].RhinoId} \"\" {a} {b}");
+			Assert.Contains("Objects have no common generating lines", output);
+			Assert.Equal(new[] { a, b }, markers.OrderBy(m => m.DistanceFromStart).Select(m => m.GatherAncestors().Single().RhinoId).ToArray());
+		}
+	}
+
+	/// <summary>Job 23: generic edit and the property panel.</summary>
+	public class Jobs19To27GenericEditTests : Jobs19To27Base
+	{
+		MarkerNode Marker(Guid line, double from, double to)
+		{
+			PlugInHost.Run($"J_MarkerCreate {line} {P(from, 0)} {P(to, 0)} BaselineOffset=2 MarkerHeight=3 \"\"");
+			Doc.Objects.UnselectAll();
+			return New<MarkerNode>().Single(m => Math.Abs(m.DistanceFromStart - from) < 0.01);
+		}
+
+		[Fact]
+		public void GenericEditRunsTheMarkerEditAndThePanelFlipsTheSelectedMarker()
+		{
+			var line = Line(0, 0, 100, 0);
+			var marker = Marker(line, 20, 70);
+			var before = CurveOf(marker.RhinoId).GetBoundingBox(true);
+			PlugInHost.Run($"J_GenericEdit {marker.RhinoId} MarkerHeight=5 \"\"");
+			Assert.Equal(5, marker.MarkerHeight);
+			var box = CurveOf(marker.RhinoId).GetBoundingBox(true);
+			Assert.Equal(2, (box.Max.Y - box.Min.Y) - (before.Max.Y - before.Min.Y), 1);
+
+			Panels.OpenPanel(typeof(PatternPropertyPanelEto));
+			var panel = Panels.GetPanel<PatternPropertyPanelEto>(Doc);
+			Doc.Objects.UnselectAll();
+			Doc.Objects.Select(marker.RhinoId);
+			var flip = panel.FindChild<Button>("m_flipBtn");
+			Assert.True(flip.Enabled);
+			bool flipped = marker.OffsetFlip;
+			double y = box.Center.Y;
+			flip.PerformClick();
+			Assert.Equal(!flipped, marker.OffsetFlip);
+			Assert.Equal(-y, CurveOf(marker.RhinoId).GetBoundingBox(true).Center.Y, 1);
+			Doc.Objects.UnselectAll();
+		}
+	}
+
+	/// <summary>Job 24: selection.</summary>
+	public class Jobs19To27SelectionTests : Jobs19To27Base
+	{
+		[Fact]
+		public void SelectCommandsPickByTypeByAncestorAndUnused()
+		{
+			var a = Line(0, 0, 100, 0);
+			var unused = Line(0, 20, 100, 20);
+			PlugInHost.Run($"J_MarkerCreate {a} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			PlugInHost.Run($"J_MarkerCreate {a} {P(60, 0)} {P(70, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			var markers = New<MarkerNode>().Select(m => m.RhinoId).ToList();
+			Doc.Objects.UnselectAll();
+			Func<HashSet<Guid>> selected = () => new HashSet<Guid>(Doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id));
+
+			// the stand-in unselects the picked object itself when the command ends
+			PlugInHost.Run($"J_Select {markers[0]}");
+			Assert.Contains(markers[1], selected());
+			Assert.DoesNotContain(a, selected());
+
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run($"J_SelectWithAncestor {markers[1]} \"\"");
+			Assert.Contains(a, selected());
+			Assert.DoesNotContain(markers[0], selected());
+			Assert.DoesNotContain(unused, selected());
+
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run("J_SelectUnusedCurves EntitiesWithoutDependant");
+			Assert.Contains(unused, selected());
+			Assert.DoesNotContain(a, selected());
+			Doc.Objects.UnselectAll();
+		}
+	}
+
+	/// <summary>Job 25: visibility, locking and colours.</summary>
+	public class Jobs19To27VisibilityTests : Jobs19To27Base
+	{
+		[Fact]
+		public void EntityFilterPanelHidesMarkersAndLocksPicking()
+		{
+			var line = Line(0, 0, 100, 0);
+			PlugInHost.Run($"J_MarkerCreate {line} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			var marker = New<MarkerNode>().Single().RhinoId;
+			Doc.Objects.UnselectAll();
+			Panels.OpenPanel(typeof(EntityFilterPanel));
+			var panel = EntityFilterPanel.Get(Doc);
+			var showMarkers = panel.FindChild<CustomToggleButton>("m_showMarker");
+			var pickAll = panel.FindChild<CustomToggleButton>("m_pickAllBtn");
+
+			showMarkers.Checked = false;
+			Assert.False(Doc.Objects.FindId(marker).Visible);
+			Assert.True(Doc.Objects.FindId(line).Visible);
+			showMarkers.Checked = true;
+			Assert.True(Doc.Objects.FindId(marker).Visible);
+
+			pickAll.Checked = true;
+			try
+			{
+				Assert.True(panel.IsPicking());
+				Assert.True(Doc.Objects.FindId(line).IsLocked);
+			}
+			finally { pickAll.Checked = false; }
+			Assert.False(Doc.Objects.FindId(line).IsLocked);
+		}
+
+		[Fact]
+		public void LineTypeAndColourCommandsSetTheObjectAttributes()
+		{
+			var line = Line(0, 0, 100, 0);
+			PlugInHost.Run($"J_MarkerCreate {line} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			var marker = New<MarkerNode>().Single();
+			Doc.Objects.UnselectAll();
+			var output = PlugInHost.Run($"J_SetLineType {line} \"\" Linetype Dashed \"\"");
+			var attributes = Doc.Objects.FindId(line).Attributes;
+			Assert.True(attributes.LinetypeSource == ObjectLinetypeSource.LinetypeFromObject, output);
+			Assert.Equal(ObjectLinetypeSource.LinetypeFromObject, attributes.LinetypeSource);
+			Assert.Equal("Dashed", Doc.Linetypes[attributes.LinetypeIndex].Name);
+
+			var obj = Doc.Objects.FindId(line);
+			obj.Attributes.ColorSource = ObjectColorSource.ColorFromObject;
+			obj.CommitChanges();
+			PlugInHost.Run("J_AssignLayerColor");
+			Assert.Equal(ObjectColorSource.ColorFromLayer, Doc.Objects.FindId(line).Attributes.ColorSource);
+
+			PlugInHost.Run("J_AssignDefaultColors");
+			attributes = Doc.Objects.FindId(marker.RhinoId).Attributes;
+			Assert.Equal(ObjectColorSource.ColorFromObject, attributes.ColorSource);
+			Assert.Equal(marker.GetDefaultNodeColor().ToArgb(), attributes.ObjectColor.ToArgb());
+			Assert.Equal(marker.NodeName, attributes.Name);
+		}
+	}
+
+	/// <summary>Job 26: measurement.</summary>
+	public class Jobs19To27MeasurementTests : Jobs19To27Base
+	{
+		[Fact]
+		public void MeasureCurveAndDistanceReportTheLengths()
+		{
+			var id = Doc.Objects.AddCurve(new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0) }).ToPolylineCurve());
+			var output = PlugInHost.Run($"J_MeasureCurve {id} {P(20, 0)} {P(100, 30)} \"\"");
+			Assert.Contains("Length measured on the curve: 110.000", output);
+			var texts = Doc.Objects.Where(o => o.Geometry is TextEntity).Select(o => ((TextEntity)o.Geometry).PlainText).ToList();
+			Assert.Contains(texts, t => t.StartsWith("110.00"));
+
+			output = PlugInHost.Run($"J_MeasureDistance {P(0, 0)} {P(30, 40)}");
+			Assert.Contains("Measured distance: 50.000", output);
+			Assert.Contains("X distance: 30.000", output);
+			Assert.Contains("Y distance: 40.000", output);
+		}
+
+		[Fact]
+		public void MeasureCurveTakesTheShortestWayRoundAClosedCurveOnlyWhenAsked()
+		{
+			var id = Doc.Objects.AddCurve(new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(0, 50, 0), new Point3d(0, 0, 0) }).ToPolylineCurve());
+			Assert.Contains("curve: 280.000", PlugInHost.Run($"J_MeasureCurve {id} {P(10, 0)} {P(0, 10)} \"\""));
+			Assert.Contains("curve: 20.000", PlugInHost.Run($"J_MeasureCurve {id} ShortestPath {P(10, 0)} {P(0, 10)} \"\""));
+		}
+
+		[Fact]
+		public void MeasureOnGradedCurveMeasuresThePinnedSize()
+		{
+			var rectangle = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(250, 0, 0), new Point3d(250, 95, 0), new Point3d(0, 95, 0), new Point3d(0, 0, 0) });
+			var outline = Doc.Objects.AddCurve(rectangle.ToPolylineCurve());
+			NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(outline));
+			PlugInHost.Run("J_BoundaryCreate " + outline + " \"\"");
+			Doc.Objects.UnselectAll();
+			try
+			{
+				PlugInHost.Run("J_GenerateGradeTable SampleSize 40 Increase 1 MinSize 38 MaxSize 42 SampleUpperLength 250 SampleUpperWidth 95 UpperLengthInc 8 UpperWidthInc 3 \"\"");
+				PlugInHost.Run("J_ShowGradeCurve PinCurves=Yes 42");
+				var graded = NodeRegistry.Get(Doc, outline).GetCachedCurve("42").GetBoundingBox(true);
+				Assert.Equal(266, graded.Max.X - graded.Min.X, 1);
+				var output = PlugInHost.Run($"J_MeasureOnGradedCurve {outline} {P(graded.Min.X + 10, graded.Min.Y)} {P(graded.Max.X, graded.Min.Y + 10)} \"\"");
+				Assert.Contains("266.000", output);
+			}
+			finally
+			{
+				PlugInHost.Run("J_UnpinGradedCurves");
+				PlugInHost.Run("J_DeleteGradeTable");
+				IxdeTo.Grade.GradeProcessor.Clear(Doc);
+			}
+		}
+	}
+
+	/// <summary>Job 27: model quality.</summary>
+	public class Jobs19To27ModelQualityTests : Jobs19To27Base
+	{
+		[Fact]
+		public void AnalyserPanelListsAndDeletesUnusedLines()
+		{
+			var used = Line(0, 0, 100, 0);
+			var unused = Line(0, 20, 100, 20);
+			PlugInHost.Run($"J_MarkerCreate {used} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run("J_ShowModelQualityAnalyser");
+			var panel = Panels.GetPanel<ModelQualityAnalyserPanel>(Doc);
+			panel.FindChild<TabControl>().SelectedIndex = 0;
+			panel.FindChild<Button>("m_rescanBtn").PerformClick();
+			var list = panel.FindChild<GridView>("m_unusedLinesListBox");
+			var listed = list.DataStore.Cast<object>().Select(o => (Guid)o.GetType().GetProperty("RhinoId").GetValue(o)).ToList();
+			Assert.Contains(unused, listed);
+			Assert.DoesNotContain(used, listed);
+
+			panel.FindChild<Button>("m_unusedLinesDeleteBtn").PerformClick();
+			Assert.Null(Doc.Objects.FindId(unused));
+			Assert.NotNull(Doc.Objects.FindId(used));
+		}
+
+		[Fact]
+		public void MergeDuplicateDependantsKeepsOneOfTwoEqualMarkers()
+		{
+			var line = Line(0, 0, 100, 0);
+			PlugInHost.Run($"J_MarkerCreate {line} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			PlugInHost.Run($"J_MarkerCreate {line} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			Assert.Equal(2, New<MarkerNode>().Count);
+			Doc.Objects.UnselectAll();
+			var output = PlugInHost.Run("J_MergeDuplicateDependants");
+			Assert.True(1 == New<MarkerNode>().Count, output);
+		}
+
+		[Fact]
+		public void ProjectToXYFlattensBaseCurves()
+		{
+			var id = Doc.Objects.AddCurve(new LineCurve(new Point3d(0, 0, 5), new Point3d(100, 0, 10)));
+			NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(id), true);
+			PlugInHost.Run("J_ProjectToXY");
+			var curve = CurveOf(id);
+			Assert.Equal(0, curve.PointAtStart.Z, 6);
+			Assert.Equal(0, curve.PointAtEnd.Z, 6);
+			Assert.Equal(100, curve.PointAtEnd.X, 6);
+		}
+	}
+}

@@ -1,0 +1,482 @@
+using System;
+using System.Linq;
+using IxdeTo;
+using IxdeTo.Parts;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Job 34: part management, with the parts panel driving its commands.</summary>
+	public class Jobs34To39PartManagementTests : IDisposable
+	{
+		readonly RhinoDoc m_doc = PlugInHost.Begin();
+		readonly PartManager m_parts;
+		readonly Guid[] m_before;
+
+		public Jobs34To39PartManagementTests()
+		{
+			m_parts = PartManager.AcquireFromDoc(m_doc);
+			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+		}
+
+		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+
+		[Fact]
+		public void PartCreateEditMultiCreateAndDeleteChangeThePartList()
+		{
+			var boundary = Jobs34To39Pattern.Boundary(m_doc, 0, 0, 100, 50);
+			m_doc.Objects.UnselectAll();
+			m_doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate Type Sole Front");
+			var front = m_parts.Get("Front") as PatternPart;
+			Assert.NotNull(front);
+			Assert.Contains(boundary, front.Nodes);
+			Assert.Equal(PatternPart.Semantic.Sole, front.PartSemantic);
+			Assert.Equal(5000, front.GetArea(), 0);
+
+			PlugInHost.Run("J_PartEdit Front Type Upper Vamp");
+			Assert.Null(m_parts.Get("Front"));
+			Assert.Equal(PatternPart.Semantic.Upper, ((PatternPart)m_parts.Get("Vamp")).PartSemantic);
+
+			PlugInHost.Run("J_PartMultiCreate 2");
+			Assert.Equal(new[] { "Vamp", "Part 1", "Part 2" }, m_parts.Select(p => p.Name).ToArray());
+			Assert.All(m_parts, p => Assert.Contains(boundary, p.Nodes));
+
+			PlugInHost.Run("J_PartDelete \"Part 1\" Vamp \"\"");
+			Assert.Equal(new[] { "Part 2" }, m_parts.Select(p => p.Name).ToArray());
+		}
+
+		[Fact]
+		public void PartsPanelListsThePartsAndItsButtonsMoveAndDeleteTheSelectedOne()
+		{
+			foreach (var (name, x) in new[] { ("Front", 0), ("Back", 200), ("Side", 400) })
+				Jobs34To39Pattern.Part(m_doc, name, x, 0, 100, 50);
+			PlugInHost.Run("J_TogglePartPanel");
+			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
+			Assert.NotNull(panel);
+			var grid = Jobs34To39Pattern.Field<object>(panel, "m_partGridCollection");
+			string[] Listed() => ((System.Collections.IEnumerable)grid.GetType().GetProperty("Items").GetValue(grid))
+				.Cast<object>().Select(i => (string)i.GetType().GetProperty("Text").GetValue(i)).ToArray();
+			Assert.Equal(new[] { "Front", "Back", "Side" }, Listed());
+
+			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 2);
+			Jobs34To39Pattern.Field<Eto.Forms.Button>(panel, "m_upBtn").PerformClick();
+			Assert.Equal(new[] { "Front", "Side", "Back" }, m_parts.Select(p => p.Name).ToArray());
+			Assert.Equal(new[] { "Front", "Side", "Back" }, Listed());
+
+			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 0);
+			Jobs34To39Pattern.Field<Eto.Forms.Button>(panel, "m_deletePartBtn").PerformClick();
+			Assert.Equal(new[] { "Side", "Back" }, m_parts.Select(p => p.Name).ToArray());
+			Assert.Equal(new[] { "Side", "Back" }, Listed());
+		}
+
+		[Fact]
+		public void PartNamesStayUniqueAndDuplicatesAreNamedAndPlacedAfterTheirSource()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Part 1", 0, 0, 100, 50);
+			PlugInHost.Run("J_PartMultiCreate 1");
+			Assert.Equal(new[] { "Part 1", "Part 2" }, m_parts.Select(p => p.Name).ToArray());
+
+			PlugInHost.Run("J_PartEdit \"Part 2\" \"Part 1\"");
+			Assert.Equal(new[] { "Part 1", "Part 2" }, m_parts.Select(p => p.Name).ToArray());
+
+			PlugInHost.Run("J_PartDuplicate \"Part 1\"");
+			PlugInHost.Run("J_PartDuplicate \"Part 1\"");
+			Assert.Equal(new[] { "Part 1", "Part 1 (2)", "Part 1 (1)", "Part 2" }, m_parts.Select(p => p.Name).ToArray());
+			var copy = (PatternPart)m_parts.Get("Part 1 (1)");
+			Assert.NotEqual(front.Nodes[0].RhinoId, copy.Nodes[0].RhinoId);
+			Assert.Equal(5000, copy.GetArea(), 0);
+
+			PlugInHost.Run("J_PartSwap 1 0 2");
+			Assert.Equal(new[] { "Part 1 (2)", "Part 1 (1)", "Part 1", "Part 2" }, m_parts.Select(p => p.Name).ToArray());
+		}
+	}
+
+	/// <summary>Job 35: part content, on the parts active in the parts panel.</summary>
+	public class Jobs34To39PartContentTests : IDisposable
+	{
+		readonly RhinoDoc m_doc = PlugInHost.Begin();
+		readonly PartManager m_parts;
+		readonly Guid[] m_before;
+
+		public Jobs34To39PartContentTests()
+		{
+			m_parts = PartManager.AcquireFromDoc(m_doc);
+			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+		}
+
+		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+
+		[Fact]
+		public void ObjectsMovedIntoTheActivePartAreSelectedWithItAndRemovedAgain()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 100, 50);
+			var line = m_doc.Objects.AddCurve(new LineCurve(new Point3d(10, 10, 0), new Point3d(90, 10, 0)));
+
+			PlugInHost.Run("J_PartActivateFromObject " + front.Nodes[0].RhinoId + " \"\"");
+			Assert.Equal(new[] { "Front" }, m_parts.GetActiveParts().Select(p => p.Name).ToArray());
+
+			PlugInHost.Run("J_PartMoveObject " + line + " \"\"");
+			Assert.Contains(front.Nodes, n => n.RhinoId == line);
+			Assert.DoesNotContain(m_parts.Get("Back").Nodes, n => n.RhinoId == line);
+
+			m_doc.Objects.UnselectAll();
+			PlugInHost.Run("J_PartSelectObject");
+			var selected = m_doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id).ToList();
+			Assert.Contains(line, selected);
+			Assert.Contains(front.Nodes[0].RhinoId, selected);
+
+			m_doc.Objects.UnselectAll();
+			PlugInHost.Run("J_PartRemoveObject " + line + " \"\"");
+			Assert.DoesNotContain(front.Nodes, n => n.RhinoId == line);
+		}
+
+		[Fact]
+		public void ObjectMovedIntoASolePartTurnsSoleAndUndoTurnsItBack()
+		{
+			var boundary = Jobs34To39Pattern.Boundary(m_doc, 0, 0, 100, 50);
+			m_doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate Type Sole Sole");
+			var sole = (PatternPart)m_parts.Get("Sole");
+			var line = m_doc.Objects.AddCurve(new LineCurve(new Point3d(10, 10, 0), new Point3d(90, 10, 0)));
+			var node = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(line));
+			Assert.True(node.IsUpper);
+
+			m_doc.Objects.UnselectAll();
+			PlugInHost.Run("J_PartActivateFromObject " + boundary.RhinoId + " \"\"");
+			PlugInHost.Run("J_PartMoveObject " + line + " \"\"");
+			Assert.Contains(node, sole.Nodes);
+			Assert.False(node.IsUpper);
+
+			PlugInHost.Run("_Undo");
+			Assert.DoesNotContain(node, sole.Nodes);
+			Assert.True(node.IsUpper);
+		}
+	}
+
+	/// <summary>Job 36: part display.</summary>
+	public class Jobs34To39PartDisplayTests : IDisposable
+	{
+		readonly RhinoDoc m_doc = PlugInHost.Begin();
+		readonly PartManager m_parts;
+		readonly Guid[] m_before;
+
+		public Jobs34To39PartDisplayTests()
+		{
+			m_parts = PartManager.AcquireFromDoc(m_doc);
+			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+		}
+
+		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+
+		[Fact]
+		public void HidingAPartHidesItsObjectsAndShowPartBringsThemBack()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var back = Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 100, 50);
+			var frontId = front.Nodes[0].RhinoId;
+
+			PlugInHost.Run("J_PartToggleVisibility Visibility=Hide Front");
+			Assert.False(front.IsVisible);
+			Assert.True(m_doc.Objects.FindId(frontId).IsHidden);
+			Assert.False(m_doc.Objects.FindId(back.Nodes[0].RhinoId).IsHidden);
+
+			PlugInHost.Run("J_ShowPart Front");
+			Assert.True(front.IsVisible);
+			Assert.False(m_doc.Objects.FindId(frontId).IsHidden);
+
+			PlugInHost.Run("J_PartToggleGeneratingLines Toggle=Show");
+			Assert.True(m_parts.ShowGeneratingLines);
+			PlugInHost.Run("J_PartToggleGeneratingLines Toggle=Hide");
+			Assert.False(m_parts.ShowGeneratingLines);
+		}
+
+		[Fact]
+		public void OnlyAShellPartIsIsolatedAndThenOnlyItsObjectsAreShown()
+		{
+			var shown = m_doc.Objects.Where(o => !o.IsHidden).Select(o => o.Id).ToList();
+			try
+			{
+				var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+				var boundary = Jobs34To39Pattern.Boundary(m_doc, 200, 0, 100, 50);
+				m_doc.Objects.Select(boundary.RhinoId);
+				PlugInHost.Run("J_PartCreate Type Shell Shell");
+
+				PlugInHost.Run("J_IsolateShell Front");
+				Assert.False(m_doc.Objects.FindId(boundary.RhinoId).IsHidden);
+				Assert.False(m_doc.Objects.FindId(front.Nodes[0].RhinoId).IsHidden);
+
+				PlugInHost.Run("J_IsolateShell Shell");
+				Assert.False(m_doc.Objects.FindId(boundary.RhinoId).IsHidden);
+				Assert.True(m_doc.Objects.FindId(front.Nodes[0].RhinoId).IsHidden);
+			}
+			finally
+			{
+				foreach (var id in shown) m_doc.Objects.Show(id, true);
+			}
+		}
+	}
+
+	/// <summary>Job 37: materials and the start of the cut.</summary>
+	public class Jobs34To39MaterialsTests : IDisposable
+	{
+		readonly RhinoDoc m_doc = PlugInHost.Begin();
+		readonly PartManager m_parts;
+		readonly Guid[] m_before;
+
+		public Jobs34To39MaterialsTests()
+		{
+			m_parts = PartManager.AcquireFromDoc(m_doc);
+			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+		}
+
+		public void Dispose()
+		{
+			foreach (var m in MaterialManager.Materials.Values.Where(m => m.Name == "Felt").ToList())
+				MaterialManager.Materials.Remove(m.Id);
+			MaterialManager.WriteToFile();
+			Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+		}
+
+		[Fact]
+		public void MaterialAddedInTheDialogIsStoredAndGivenToAPart()
+		{
+			PlugInHost.Run("J_MaterialEdit", window =>
+			{
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_addMaterialBtn").PerformClick();
+				var grid = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_materialsListBox");
+				grid.SelectRow(((System.Collections.ICollection)grid.DataStore).Count - 1);
+				Jobs34To39Pattern.Field<Eto.Forms.TextBox>(window, "m_nameTxt").Text = "Felt";
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+			});
+			MaterialManager.Materials.Clear();
+			Assert.True(MaterialManager.ReadFromFile());
+			var felt = MaterialManager.GetMaterialByName("Felt");
+			Assert.NotNull(felt);
+
+			var boundary = Jobs34To39Pattern.Boundary(m_doc, 0, 0, 100, 50);
+			m_doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate SetMaterial=True Front Felt");
+			Assert.Equal(felt.Id, ((PatternPart)m_parts.Get("Front")).GetMaterial().Id);
+		}
+
+		[Fact]
+		public void MaterialDialogRefusesARepeatedName()
+		{
+			MaterialManager.ReadFromFile();
+			var count = MaterialManager.Materials.Count;
+			var closed = true;
+			PlugInHost.Run("J_MaterialEdit", window =>
+			{
+				if (!(window is FenreRio.UX.MaterialManagerDialog)) return;
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_addMaterialBtn").PerformClick();
+				var grid = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_materialsListBox");
+				grid.SelectRow(((System.Collections.ICollection)grid.DataStore).Count - 1);
+				Jobs34To39Pattern.Field<Eto.Forms.TextBox>(window, "m_nameTxt").Text = MaterialManager.GetDefaultMaterial().Name + " ";
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+				closed = !window.Visible;
+			});
+			Assert.False(closed);
+			MaterialManager.ReadFromFile();
+			Assert.Equal(count, MaterialManager.Materials.Count);
+		}
+
+		[Fact]
+		public void ProcessingAreaImportedInTheDialogIsAppliedToThePart()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var hole = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(20, 10, 0), new Point3d(40, 10, 0), new Point3d(40, 30, 0), new Point3d(20, 30, 0), new Point3d(20, 10, 0) }));
+			PlugInHost.Run("J_PartProcessingAreas " + hole, window =>
+			{
+				if (!(window is FenreRio.UX.ProcessingAreasDialog)) return;
+				// the host lays the dialog out (the stand-in has no layout): the canvas gets its size
+				Jobs34To39Pattern.Field<Eto.Forms.Control>(window, "m_canvas").Size = new Eto.Drawing.Size(600, 600);
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_addProcessingBtn").PerformClick();
+				var parts = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_partsGrid");
+				parts.UnselectAll();
+				parts.SelectRow(0);
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_importBtn").PerformClick();
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+			});
+			var applied = front.GetProcApplications(ProcessingSemantic.Processing);
+			Assert.Single(applied);
+			var box = applied[0].Geometry.GetBoundingBox(true);
+			Assert.Equal(20, box.Min.X, 0);
+			Assert.Equal(10, box.Min.Y, 0);
+			Assert.Equal(40, box.Max.X, 0);
+			Assert.Equal(30, box.Max.Y, 0);
+		}
+
+		[Fact]
+		public void StartCuttingPointMovesTheSeamOfTheBoundaryCurve()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var source = ((BoundaryNode)front.Nodes[0]).GatherAncestors()[0].RhinoId;
+			PlugInHost.Run("J_SetStartCuttingPoint Front 50,0,0 100,25,0");
+			var curve = (Curve)m_doc.Objects.FindId(source).Geometry;
+			Assert.Equal(50, curve.PointAtStart.X, 3);
+			Assert.Equal(0, curve.PointAtStart.Y, 3);
+		}
+	}
+
+	/// <summary>Job 38: material efficiency of a part, by nesting six copies.</summary>
+	public class Jobs34To39AssessmentTests : IDisposable
+	{
+		readonly RhinoDoc m_doc = PlugInHost.Begin();
+		readonly PartManager m_parts;
+		readonly Guid[] m_before;
+
+		public Jobs34To39AssessmentTests()
+		{
+			m_parts = PartManager.AcquireFromDoc(m_doc);
+			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+		}
+
+		public void Dispose()
+		{
+			PlugInHost.Run("J_PartExitAssessment");
+			Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+		}
+
+		[Fact]
+		public void AssessPartNestsSixCopiesOnItsAssessmentLayer()
+		{
+			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_AssessPart Front", Jobs34To39Pattern.WaitWhileBusy);
+			var assesser = m_parts.GetPartAssesser("Front");
+			Assert.NotNull(assesser);
+			Assert.InRange(assesser.CurrentMaxEfficiency, 99, 100);
+			var layer = assesser.GetLayerIndex(m_doc);
+			Assert.NotEqual(-1, layer);
+			var copies = m_doc.Objects.FindByLayer(m_doc.Layers[layer]).Select(o => o.Geometry as Curve)
+				.Where(c => c != null && c.IsClosed && Math.Abs(Math.Abs(MathHelper.CurveArea(c)) - 5000) < 1).ToList();
+			Assert.Equal(6, copies.Count);
+			// side by side, none over another
+			var union = Curve.CreateBooleanUnion(copies, 0.01);
+			Assert.Equal(30000, union.Sum(c => Math.Abs(MathHelper.CurveArea(c))), 0);
+		}
+
+		[Fact]
+		public void ChangedAllowanceMakesTheAssessmentOutdatedAndAssessAllRedoesIt()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_AssessPart Front", Jobs34To39Pattern.WaitWhileBusy);
+			PlugInHost.Run("J_PartExitAssessment");
+			Assert.True(front.IsCurrentAssessValid());
+
+			PlugInHost.Run("J_SetPartAllowance Front 2");
+			Assert.False(front.IsCurrentAssessValid());
+
+			PlugInHost.Run("J_PartAssessAll");
+			m_parts.WaitForAssessment(m_doc, "Front");
+			Assert.True(front.IsCurrentAssessValid());
+			// each copy now takes 104 x 54 for its 100 x 50
+			Assert.InRange(m_parts.GetPartAssesser("Front").CurrentMaxEfficiency, 85, 90);
+		}
+	}
+
+	/// <summary>Job 39: die combination.</summary>
+	public class Jobs34To39CombineTests : IDisposable
+	{
+		readonly RhinoDoc m_doc = PlugInHost.Begin();
+		readonly PartManager m_parts;
+		readonly Guid[] m_before;
+
+		public Jobs34To39CombineTests()
+		{
+			m_parts = PartManager.AcquireFromDoc(m_doc);
+			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+		}
+
+		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+
+		[Fact]
+		public void CombinePartMakesACombinedPartOfTwoBoundaries()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 IntAllowance=1 \"\"", Jobs34To39Pattern.WaitWhileBusy);
+			var combined = m_parts.Get("Front_combined") as PatternPart;
+			Assert.NotNull(combined);
+			// two copies 2 apart (internal allowance 1 each), and their outline 2 outside them
+			var areas = combined.GetBoundaries().Select(b => Math.Abs(MathHelper.CurveArea(b.GetCachedCurve("")))).OrderBy(a => a).ToArray();
+			Assert.Equal(3, areas.Length);
+			Assert.Equal(5000, areas[0], 0);
+			Assert.Equal(5000, areas[1], 0);
+			Assert.InRange(areas[2], 104 * 106 - 4 * (4 - Math.PI) - 5, 104 * 106);
+		}
+
+		[Fact]
+		public void CombiningAgainGivesANewNameAndLeavesTheSourceInactive()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			front.IsActive = true;
+			PlugInHost.Run("J_CombinePart Front Mode=Mirrored \"\"", Jobs34To39Pattern.WaitWhileBusy);
+			PlugInHost.Run("J_CombinePart Front \"\"", Jobs34To39Pattern.WaitWhileBusy);
+			Assert.Equal(new[] { "Front", "Front_combined", "Front_combined (1)" }, m_parts.Select(p => p.Name).ToArray());
+			Assert.False(front.IsActive);
+		}
+	}
+
+	/// <summary>Builds the small patterns the tests work on.</summary>
+	static class Jobs34To39Pattern
+	{
+		/// <summary>A rectangle boundary made by J_BoundaryCreate from a closed curve.</summary>
+		public static BoundaryNode Boundary(RhinoDoc doc, double x, double y, double w, double h)
+		{
+			var rect = new Polyline(new[] { new Point3d(x, y, 0), new Point3d(x + w, y, 0), new Point3d(x + w, y + h, 0), new Point3d(x, y + h, 0), new Point3d(x, y, 0) });
+			var id = doc.Objects.AddCurve(new PolylineCurve(rect));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var boundary = NodeRegistry.GetAllActive<BoundaryNode>(doc).FirstOrDefault(b => ((BoundaryNode)b).GatherAncestors().Any(a => a.RhinoId == id)) as BoundaryNode;
+			Assert.NotNull(boundary);
+			return boundary;
+		}
+
+		/// <summary>A part made by J_PartCreate of one rectangle boundary.</summary>
+		public static PatternPart Part(RhinoDoc doc, string name, double x, double y, double w, double h)
+		{
+			var boundary = Boundary(doc, x, y, w, h);
+			doc.Objects.UnselectAll();
+			doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate \"" + name + "\"");
+			doc.Objects.UnselectAll();
+			return (PatternPart)PartManager.AcquireFromDoc(doc).Get(name);
+		}
+
+		/// <summary>The user waits while a blocking dialog shows the progress of its work, until it closes.</summary>
+		public static void WaitWhileBusy(Eto.Forms.Window window)
+		{
+			if (window is FenreRio.UX.BlockingDialog)
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => !window.Visible, 120000), "still busy");
+		}
+
+		/// <summary>A control of a dialog, as the user sees it.</summary>
+		public static T Field<T>(object owner, string name) =>
+			(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(owner);
+
+		static EventHandler<Rhino.Commands.CommandEventArgs> s_endCommand;
+
+		/// <summary>Starts with no parts; gives the objects already there, to be kept.</summary>
+		public static Guid[] Start(RhinoDoc doc, PartManager parts)
+		{
+			// FenreRio.OnLoad hooks its end-of-command handler (it refreshes the parts panel); Begin() does not
+			s_endCommand = (EventHandler<Rhino.Commands.CommandEventArgs>)Delegate.CreateDelegate(
+				typeof(EventHandler<Rhino.Commands.CommandEventArgs>), FenreRio.FenreRio.Instance, "OnEndCommand");
+			Rhino.Commands.Command.EndCommand += s_endCommand;
+			while (parts.Count > 0) parts.RemoveAt(0);
+			doc.Objects.UnselectAll();
+			return doc.Objects.Select(o => o.Id).ToArray();
+		}
+
+		public static void Clean(RhinoDoc doc, PartManager parts, Guid[] before)
+		{
+			Rhino.Commands.Command.EndCommand -= s_endCommand;
+			var panelId = FenreRio.UX.JPanels.PanelGuids[FenreRio.UX.JPanels.PanelType.Parts];
+			if (Rhino.UI.Panels.IsPanelVisible(panelId)) Rhino.UI.Panels.ClosePanel(panelId);
+			while (parts.Count > 0) parts.RemoveAt(0);
+			foreach (var obj in doc.Objects.Where(o => !before.Contains(o.Id)).ToList()) doc.Objects.Delete(obj, true);
+		}
+	}
+}

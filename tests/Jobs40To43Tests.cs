@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using IxdeTo;
+using IxdeTo.Parts;
+using OfficeOpenXml;
+using PdfSharp.Pdf.IO;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Jobs 40-43: cut/CAD export, reports, costing export, nesting; on small rectangular parts.</summary>
+	public class Jobs40To43Tests : IDisposable
+	{
+		readonly RhinoDoc m_doc;
+		readonly string m_dir = Path.Combine(Path.GetTempPath(), "jobs40to43-" + Guid.NewGuid().ToString("N"));
+		readonly List<Guid> m_added = new List<Guid>();
+		readonly List<string> m_parts = new List<string>();
+
+		public Jobs40To43Tests()
+		{
+			m_doc = PlugInHost.Begin();
+			// What FenreRio.OnLoad does after its licence checks for the PDF output.
+			if (PdfSharp.Fonts.GlobalFontSettings.FontResolver == null)
+				PdfSharp.Fonts.GlobalFontSettings.FontResolver = new MacFontResolver();
+			// The runner shadow-copies the assemblies: the file shipped beside them follows, as installed.
+			var shipped = Path.Combine(Utility.AppPath, "cutexport.cfg");
+			if (!File.Exists(shipped))
+				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cutexport.cfg"), shipped);
+			Directory.CreateDirectory(m_dir);
+		}
+
+		public void Dispose()
+		{
+			var parts = PartManager.AcquireFromDoc(m_doc);
+			foreach (var name in m_parts) parts.Remove(name);
+			foreach (var id in m_added) m_doc.Objects.Delete(id, true);
+			Directory.Delete(m_dir, true);
+		}
+
+		List<Guid> NewObjects(Action action)
+		{
+			var before = new HashSet<Guid>(m_doc.Objects.Select(o => o.Id));
+			action();
+			var added = m_doc.Objects.Select(o => o.Id).Where(id => !before.Contains(id)).ToList();
+			m_added.AddRange(added);
+			return added;
+		}
+
+		/// <summary>A w x h rectangle drawn as a base polyline, chained into a boundary, made a part.</summary>
+		PatternPart MakePart(string name, double w, double h, string type = "Upper")
+		{
+			var curve = NewObjects(() => PlugInHost.Run($"J_PolylineCreate 0,0,0 {w},0,0 {w},{h},0 0,{h},0 0,0,0 \"\""));
+			Assert.Single(curve);
+			var boundary = NewObjects(() => PlugInHost.Run($"J_BoundaryCreate {curve[0]} \"\""));
+			Assert.Single(boundary);
+			m_doc.Objects.UnselectAll();
+			m_doc.Objects.Select(boundary[0]);
+			PlugInHost.Run($"J_PartCreate Type {type} {name}");
+			m_doc.Objects.UnselectAll();
+			m_parts.Add(name);
+			var part = PartManager.AcquireFromDoc(m_doc).Get(name) as PatternPart;
+			Assert.NotNull(part);
+			return part;
+		}
+
+		string FileFor(string name) => Path.Combine(m_dir, name);
+
+		// Job 40
+		[Fact]
+		public void ExportDataWritesThePartInEveryFormatAndTheFilesHoldItsOutline()
+		{
+			MakePart("J40Rect", 100, 50);
+			foreach (var key in PostProcessor.Exporters.Keys)
+			{
+				var file = FileFor("out" + key);
+				PlugInHost.Run($"J_ExportData {key} \"{file}\"");
+				// The die export writes a folder named after the file.
+				Assert.True(File.Exists(file) || Directory.Exists(Path.ChangeExtension(file, null)), key);
+			}
+
+			var dxf = netDxf.DxfDocument.Load(FileFor("outDXF.dxf"));
+			var outline = dxf.Entities.Polylines3D.Single(p => p.Layer.Name == "J40Rect");
+			Assert.Equal(new[] { "0,0", "100,0", "100,50", "0,50", "0,0" }, outline.Vertexes.Select(v => $"{v.X:0},{v.Y:0}"));
+
+			using (var pdf = PdfReader.Open(FileFor("outPDF.pdf"), PdfDocumentOpenMode.Import))
+				Assert.True(pdf.PageCount >= 1);
+
+			var svg = System.Xml.Linq.XDocument.Load(FileFor("outSVG.svg"));
+			var polygon = svg.Descendants().Single(e => e.Name.LocalName == "polygon");
+			Assert.Equal("0,50 100,50 100,0 0,0", polygon.Attribute("points").Value.Trim());
+
+			Assert.Contains("PD100.000000,0.000000,100.000000,50.000000,0.000000,50.000000,0.000000,0.000000;", File.ReadAllText(FileFor("outHPGL.plt")));
+			Assert.Contains("point=50.000000 25.000000 0.000000", File.ReadAllText(FileFor("outATOM/J40Rect/J40Rect.die")));
+		}
+
+		// Job 40: with LayoutParts the parts, drawn on one another, are set side by side in the file.
+		[Fact]
+		public void ExportDataLayoutPartsSetsThePartsSideBySide()
+		{
+			MakePart("J40LayA", 100, 50);
+			MakePart("J40LayB", 60, 40);
+			PlugInHost.Run($"J_ExportData DXF.dxf LayoutParts \"{FileFor("layout.dxf")}\"");
+			var outlines = netDxf.DxfDocument.Load(FileFor("layout.dxf")).Entities.Polylines3D.Where(p => p.Layer.Name.StartsWith("J40Lay"))
+				.Select(p => (min: p.Vertexes.Min(v => v.X), max: p.Vertexes.Max(v => v.X))).OrderBy(x => x.min).ToList();
+			Assert.Equal(2, outlines.Count);
+			Assert.True(outlines[0].max <= outlines[1].min, string.Join(" ", outlines));
+		}
+
+		// Job 40: the batch export writes only the parts named, and leaves out Lectra; an unknown format exports nothing.
+		[Fact]
+		public void BatchExportDataWritesTheNamedPartsOnlyAndRefusesLectra()
+		{
+			MakePart("J40BatchA", 100, 50);
+			MakePart("J40BatchB", 30, 20);
+			var file = FileFor("batch.svg");
+			PlugInHost.Run($"J_BatchExportData SVG.svg \"{file}\" \"\" J40BatchB \"\" \"\"");
+			var ids = System.Xml.Linq.XDocument.Load(file).Descendants().Select(e => (string)e.Attribute("id")).ToList();
+			Assert.Contains("J40BatchB", ids);
+			Assert.DoesNotContain("J40BatchA", ids);
+
+			PlugInHost.Run($"J_BatchExportData LECTRA.l2n \"{FileFor("batch.l2n")}\" \"\" J40BatchB \"\" \"\"");
+			PlugInHost.Run($"J_ExportData NOSUCH.fmt \"{FileFor("none.fmt")}\"");
+			Assert.False(File.Exists(FileFor("batch.l2n")));
+			Assert.False(File.Exists(FileFor("none.fmt")));
+		}
+
+		// Job 41
+		[Fact]
+		public void WriteReportWritesRtfPdfOnePagePdfAndXlsxTechpack()
+		{
+			MakePart("J41Sole", 100, 50, "Sole");
+			PlugInHost.Run($"J_WriteReport \"{FileFor("report.rtf")}\"");
+			PlugInHost.Run($"J_WriteReport \"{FileFor("report.pdf")}\" PartsPerPage 2 \"\"");
+			PlugInHost.Run($"J_WriteReport \"{FileFor("onepage.pdfop")}\"");
+			PlugInHost.Run($"J_WriteReport \"{FileFor("techpack.xlsx")}\"");
+
+			var rtf = File.ReadAllText(FileFor("report.rtf"));
+			Assert.StartsWith("{\\rtf", rtf);
+			Assert.Contains("J41Sole", rtf);
+			Assert.Contains("5000.000 mm2", rtf);
+			using (var pdf = PdfReader.Open(FileFor("report.pdf"), PdfDocumentOpenMode.Import))
+				Assert.True(pdf.PageCount >= 1);
+			using (var pdf = PdfReader.Open(FileFor("onepage.pdf"), PdfDocumentOpenMode.Import))
+				// A page per part, after the page of the pattern's properties.
+				Assert.Equal(PartManager.AcquireFromDoc(m_doc).GetPatternParts(PartManager.VisibleState.Visible).Count + (PatternProps.AreContained(m_doc) ? 1 : 0), pdf.PageCount);
+			using (var xlsx = new ExcelPackage(new FileInfo(FileFor("techpack.xlsx"))))
+			{
+				var sheet = xlsx.Workbook.Worksheets.First();
+				var name = sheet.Cells.Single(c => c.Text == "J41Sole");
+				Assert.Equal("PART AREA (sqmm)", sheet.Cells[6, name.Start.Column + 1].Text);
+				Assert.Equal("5000.0000", sheet.Cells[name.Start.Row, name.Start.Column + 1].Text);
+			}
+		}
+
+		// Job 41: a report file of another kind is refused and nothing is written.
+		[Fact]
+		public void WriteReportRefusesAnUnknownFileKind()
+		{
+			MakePart("J41Other", 100, 50, "Sole");
+			PlugInHost.Run($"J_WriteReport \"{FileFor("report.txt")}\"");
+			Assert.Empty(Directory.GetFiles(m_dir));
+		}
+
+		// Job 42
+		[Fact]
+		public void RunCostingExportsTheJcpAndStartsTheCostingToolOnIt()
+		{
+			MakePart("J42Rect", 100, 50);
+			var tool = Utility.CostingPath;
+			var received = FileFor("received.jcp");
+			Directory.CreateDirectory(Path.GetDirectoryName(tool));
+			// The costing tool stands in as a script that keeps the file it is given.
+			File.WriteAllText(tool, $"#!/bin/sh\ncp \"$1\" \"{received}\"\n");
+			try
+			{
+				using (var chmod = System.Diagnostics.Process.Start("chmod", $"+x \"{tool}\"")) chmod.WaitForExit();
+				var printed = PlugInHost.Run("J_RunCosting");
+				Assert.Contains("Costing tool started", printed);
+				for (int i = 0; i < 50 && !File.Exists(received); i++) Thread.Sleep(100);
+				var jcp = File.ReadAllText(received);
+				Assert.Contains("\"name\" : \"J42Rect\"", jcp);
+				Assert.Contains("\"svgPointY\" : 50", jcp);
+			}
+			finally { Directory.Delete(Path.GetDirectoryName(tool), true); }
+		}
+
+		// Job 42: without the costing tool installed the command fails before exporting.
+		[Fact]
+		public void RunCostingWithoutTheCostingToolFails()
+		{
+			MakePart("J42NoTool", 100, 50);
+			Assert.False(File.Exists(Utility.CostingPath));
+			Assert.Contains("Couldn't find costing tool", PlugInHost.Run("J_RunCosting"));
+		}
+
+		// Job 43
+		[Fact]
+		public void NestingManagerPlacesThePartsInsideTheSheetApart()
+		{
+			var a = MakePart("J43A", 100, 50);
+			var b = MakePart("J43B", 60, 40);
+			var manager = new NestingManager(PartManager.AcquireFromDoc(m_doc), new List<string> { "J43A", "J43B" }, "", new Eto.Drawing.Size(300, 200));
+			Assert.Null(manager.CheckPartsToNest());
+			var placed = manager.NestParts(out string err, 1);
+			Assert.Equal("", err);
+			var boxes = new[] { a, b }.Select(p =>
+			{
+				var box = new BoundingBox(new[] { new Point3d(0, 0, 0), new Point3d(p == a ? 100 : 60, p == a ? 50 : 40, 0) });
+				box.Transform(placed[p]);
+				return box;
+			}).ToList();
+			foreach (var box in boxes)
+				Assert.True(box.Min.X >= -0.01 && box.Min.Y >= -0.01 && box.Max.X <= 300.01 && box.Max.Y <= 200.01, box.ToString());
+			Assert.True(boxes[0].Max.X <= boxes[1].Min.X + 0.01 || boxes[1].Max.X <= boxes[0].Min.X + 0.01
+				|| boxes[0].Max.Y <= boxes[1].Min.Y + 0.01 || boxes[1].Max.Y <= boxes[0].Min.Y + 0.01);
+		}
+
+		// Job 43: parts larger than the sheet are refused before nesting.
+		[Fact]
+		public void NestingManagerRefusesASheetTooSmallForTheParts()
+		{
+			MakePart("J43Big", 100, 50);
+			var manager = new NestingManager(PartManager.AcquireFromDoc(m_doc), new List<string> { "J43Big" }, "", new Eto.Drawing.Size(60, 40));
+			Assert.Contains("Sheet is too small", manager.CheckPartsToNest());
+		}
+	}
+}

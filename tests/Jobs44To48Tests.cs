@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using IxdeTo;
+using IxdeTo.Parts;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Jobs 44-48: importing files (003 import plug-in, selective import, DXF rebuild, YAML, scans).</summary>
+	public class Jobs44To48ImportTests : IDisposable
+	{
+		readonly RhinoDoc m_doc;
+		readonly string m_dir = Path.Combine(Path.GetTempPath(), "t7-" + Guid.NewGuid().ToString("N"));
+
+		/// <summary>Each test works in a fresh document (deletions left pending by earlier tests are checked first).</summary>
+		public Jobs44To48ImportTests()
+		{
+			m_doc = FreshDoc();
+			Directory.CreateDirectory(m_dir);
+		}
+
+		internal static RhinoDoc FreshDoc()
+		{
+			PlugInHost.Begin();
+			try { PlugInHost.Run("_SelNone"); } catch (NullReferenceException) { }
+			PlugInHost.Run("_New");
+			return RhinoDoc.ActiveDoc;
+		}
+
+		public void Dispose()
+		{
+			PlugInHost.Run("_New");
+			Directory.Delete(m_dir, true);
+		}
+
+		List<Curve> NewCurves() => RhinoDoc.ActiveDoc.Objects.Select(o => o.Geometry as Curve).Where(c => c != null).ToList();
+
+		/// <summary>A curve of the document passes through all these points.</summary>
+		bool NewCurveThrough(params Point3d[] points) =>
+			NewCurves().Any(c => points.All(p => c.ClosestPoint(p, out double t) && c.PointAt(t).DistanceTo(p) < 1e-3));
+
+		string Write(string name, string text)
+		{
+			var path = Path.Combine(m_dir, name);
+			File.WriteAllText(path, text);
+			return path;
+		}
+
+		static Point3d P(double x, double y) => new Point3d(x, y, 0);
+
+		// ---- job 44: the file-import plug-in, reached through the host's import by extension ----
+
+		[Fact]
+		public void Job44_ImportOfEachFileKindAddsItsCurvesAndParts()
+		{
+			// .die: a run of points becomes a polyline, a drill of type 6 a circle of radius 1.
+			var die = Write("a.die", "num_of_points=3\npoint=0 0\npoint=10 0\npoint=10 5\nnum_of_drills=1\ndrill=50 50 0 6 1\n");
+			PlugInHost.Run("_Import " + die);
+			Assert.True(NewCurveThrough(P(0, 0), P(10, 0), P(10, 5)));
+			Assert.True(NewCurveThrough(P(51, 50), P(50, 51), P(49, 50)));
+
+			// .xgeom: a graded part with a line (svg y turned up) lands in part "Vamp_40F".
+			var xgeom = Write("b.xgeom", "<Model><Properties><Property name=\"NoSizes\" value=\"1\"/></Properties><GradedSets>"
+				+ "<GradedSet size=\"40\" fitting=\"F\"><GradedPart name=\"Vamp\"><PartGeometry>"
+				+ "<LineGeom><svg><path d=\"M 100,10 C 110,10 120,10 130,10\"/></svg></LineGeom>"
+				+ "</PartGeometry></GradedPart></GradedSet></GradedSets></Model>");
+			PlugInHost.Run("_Import " + xgeom);
+			Assert.True(NewCurveThrough(P(100, -10), P(130, -10)));
+			Assert.True(PartManager.AcquireFromDoc(m_doc).Contains("Vamp_40F"));
+
+			// .pcut: one part in one size, a reference line and a closed boundary made of bezier pieces.
+			var pcut = Write("c.pcut", string.Join("\n", "sizes", "parts", "notch", ".", "1", "1", "Sole", "S1", "0",
+				"$$PART$$", "$$SIZE$$", "none", "$dat", "$end$",
+				"$ref", "7", "200,0,210,0,220,0,230,0", "$end$",
+				"$notch", "$end$",
+				"$bnd", "1,0,0,0",
+				"200,20,210,20,220,20,230,20", "230,20,230,30,230,40,230,50", "230,50,220,50,210,50,200,50", "200,50,200,40,200,30,200,20",
+				"$end$", "$$END$$", "$$PART$$END", ""));
+			PlugInHost.Run("_Import " + pcut);
+			Assert.True(NewCurveThrough(P(200, 0), P(230, 0)));
+			Assert.True(NewCurveThrough(P(200, 20), P(230, 20), P(230, 50), P(200, 50)));
+			var sole = PartManager.AcquireFromDoc(m_doc).Get("Sole_S1") as PatternPart;
+			Assert.NotNull(sole);
+			Assert.NotNull(sole.GetExternalBoundary() ?? sole.GetInternalBoundaries().FirstOrDefault());
+
+			// .pat: a base line with a corner point becomes a polyline through its points.
+			var pat = Write("d.pat", PatText(300));
+			PlugInHost.Run("_Import " + pat);
+			Assert.True(NewCurveThrough(P(300, 0), P(330, 0), P(330, 60)));
+
+			// .shoe: the same pattern packed in the "pattern" storage of a compound file.
+			var shoe = Path.Combine(m_dir, "e.shoe");
+			using (var root = OpenMcdf.RootStorage.Create(shoe))
+			using (var stream = root.CreateStorage("pattern").CreateStream("pattern.pat"))
+			{
+				var bytes = System.Text.Encoding.UTF8.GetBytes(PatText(600));
+				stream.Write(bytes, 0, bytes.Length);
+			}
+			PlugInHost.Run("_Import " + shoe);
+			Assert.True(NewCurveThrough(P(600, 0), P(630, 0), P(630, 60)));
+		}
+
+		/// <summary>A pattern file with one base line (0,0)-(30,0)-(30,60) moved by x0 (digit sums kept at 0 mod 3, so the reader's shift leaves them).</summary>
+		static string PatText(int x0) =>
+			"<Pattern formatVersion=\"1\"><BaseLines><BaseLine key=\"1\">"
+			+ $"<BasePoint x=\"{x0}\" y=\"0\"/><BasePoint x=\"{x0 + 30}\" y=\"0\" corner=\"y\"/><BasePoint x=\"{x0 + 30}\" y=\"60\"/>"
+			+ "</BaseLine></BaseLines></Pattern>";
+
+		[Fact]
+		public void Job44_FileOfAnotherTypeIsRefusedAndACancelledFileChoiceReadsNothing()
+		{
+			var die = Write("a.die", "num_of_points=2\npoint=0 0\npoint=10 0\n");
+			PlugInHost.Run("_Import " + die); // the host lists the plug-in's file types
+			int count = NewCurves().Count;
+			var plugIn = JPatternImport.JPatternImportPlugIn.Instance;
+			var readFile = plugIn.GetType().GetMethod("ReadFile", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+			// index 1 is the .pcut type: a .die file under it is not read.
+			Assert.False((bool)readFile.Invoke(plugIn, new object[] { die, 1, m_doc, new Rhino.FileIO.FileReadOptions() }));
+			Assert.Equal(count, NewCurves().Count);
+			// The file dialog of the commands is cancelled: they end cancelled and nothing is read.
+			var results = new List<Rhino.Commands.Result>();
+			EventHandler<Rhino.Commands.CommandEventArgs> ended = (s, e) => results.Add(e.CommandResult);
+			Rhino.Commands.Command.EndCommand += ended;
+			try { PlugInHost.Run("J_ImportPattern J_ImportShoe"); }
+			finally { Rhino.Commands.Command.EndCommand -= ended; }
+			Assert.Equal("Cancel Cancel", string.Join(" ", results));
+			Assert.Equal(count, NewCurves().Count);
+		}
+
+		// ---- job 45: selective import of parts and base curves from a .3dm file ----
+
+		[Fact]
+		public void Job45_SelectiveImportBringsThePartsAndTheirCurvesFromASavedModel()
+		{
+			var path = SaveHeelModel();
+			var doc = RhinoDoc.ActiveDoc;
+			var output = PlugInHost.Run("J_SelectiveImport " + path + " \"\"");
+			var part = PartManager.AcquireFromDoc(doc).Get("T7Heel") as PatternPart;
+			Assert.True(part != null, output);
+			var curve = (Curve)doc.Objects.FindId(Assert.Single(part.Nodes).RhinoId).Geometry;
+			Assert.Equal(P(0, 0), curve.PointAtStart);
+			Assert.Equal(P(40, 10), curve.PointAtEnd);
+		}
+
+		[Fact]
+		public void Job45_SelectiveImportWithEverythingTurnedOffImportsNothing()
+		{
+			var path = SaveHeelModel();
+			var output = PlugInHost.Run("J_SelectiveImport " + path + " BaseCurve=No PartNames=No PartContent=No \"\"");
+			Assert.Contains("Nothing to import", output);
+			Assert.Empty(NewCurves());
+			Assert.Empty(PartManager.AcquireFromDoc(RhinoDoc.ActiveDoc).GetPatternParts());
+		}
+
+		/// <summary>Saves a model with a base curve (0,0)-(40,10) in part "T7Heel", then opens a new document.</summary>
+		string SaveHeelModel()
+		{
+			var path = Path.Combine(m_dir, "source.3dm");
+			var id = m_doc.Objects.AddCurve(new LineCurve(P(0, 0), P(40, 10)));
+			var node = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PartManager.AcquireFromDoc(m_doc).Acquire("T7Heel").AddNode(node);
+			PlugInHost.Run("_SaveAs " + path);
+			PlugInHost.Run("_New");
+			return path;
+		}
+
+		// ---- job 46: DXF rebuild ----
+
+		static string WriteDxf(string path)
+		{
+			var dxf = new netDxf.DxfDocument(netDxf.Header.DxfVersion.AutoCad2000);
+			dxf.Entities.Add(new netDxf.Entities.Polyline2D(new[] { new netDxf.Vector2(0, 0), new netDxf.Vector2(60, 0), new netDxf.Vector2(60, 30), new netDxf.Vector2(0, 30) })
+			{ IsClosed = true, Layer = new netDxf.Tables.Layer("Toe"), Color = netDxf.AciColor.Green });
+			dxf.Save(path);
+			return path;
+		}
+
+		[Fact]
+		public void Job46_DxfRebuildMakesAPartPerLayerAndColourWithItsOutlineAsBoundary()
+		{
+			var path = WriteDxf(Path.Combine(m_dir, "toe.dxf"));
+			var output = PlugInHost.Run("J_DxfRebuild " + path + " \"\"");
+			var part = PartManager.AcquireFromDoc(m_doc).Get("Toe-3") as PatternPart;
+			Assert.True(part != null, output);
+			Assert.True(NewCurveThrough(P(0, 0), P(60, 0), P(60, 30), P(0, 30)));
+			var boundary = Assert.Single(part.Nodes.OfType<BoundaryNode>());
+			Assert.True(boundary.GetCachedCurve("").IsClosed);
+
+			PlugInHost.Run("_Undo");
+			Assert.False(PartManager.AcquireFromDoc(m_doc).Contains("Toe-3"));
+		}
+
+		[Fact]
+		public void Job46_DxfOlderThanR14IsRefused()
+		{
+			var path = Write("old.dxf", string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", "AC1009", "0", "ENDSEC", "0", "EOF", ""));
+			var output = PlugInHost.Run("J_DxfRebuild " + path + " \"\"");
+			Assert.Contains("Only AutoCadR14 and higher", output);
+			Assert.Empty(PartManager.AcquireFromDoc(m_doc).GetPatternParts());
+			Assert.Empty(NewCurves());
+		}
+
+		// ---- job 47: YAML import ----
+
+		[Fact]
+		public void Job47_YamlWrittenFromAPatternImportsItsCurvesNodesAndParts()
+		{
+			var source = m_doc;
+			var id = source.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(80, 0), P(80, 40), P(0, 40), P(0, 0) }).ToPolylineCurve());
+			var baseNode = NodeRegistry.AcquireNode(source, source.Objects.FindId(id));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var boundary = Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(source));
+			PartManager.AcquireFromDoc(source).Acquire("T7Yaml").AddNode(baseNode);
+			PartManager.AcquireFromDoc(source).Acquire("T7Yaml").AddNode(boundary);
+			var path = Path.Combine(m_dir, "pattern.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, source, null, new List<PatternNode> { baseNode, boundary }));
+
+			PlugInHost.Run("_New");
+			var doc = RhinoDoc.ActiveDoc;
+			var output = PlugInHost.Run("J_ImportYaml " + path);
+			Assert.True(NewCurveThrough(P(0, 0), P(80, 0), P(80, 40), P(0, 40)), output);
+			var imported = Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(doc));
+			Assert.True(imported.GetCachedCurve("").IsClosed);
+			var part = PartManager.AcquireFromDoc(doc).Get("T7Yaml") as PatternPart;
+			Assert.NotNull(part);
+			Assert.Contains(part.Nodes, n => n is BoundaryNode);
+		}
+
+		// ---- job 48: scan import and tracing ----
+
+		[Fact]
+		public void Job48_ScanImageShowsOnItsLayerIsSwitchedByImportScanAndTracesIntoCurves()
+		{
+			// A 1100 px white picture with a black square of 440 px in its middle.
+			var png = Path.Combine(m_dir, "scan.png");
+			using (var bmp = new System.Drawing.Bitmap(1100, 1100))
+			using (var g = System.Drawing.Graphics.FromImage(bmp))
+			{
+				g.Clear(System.Drawing.Color.White);
+				g.FillRectangle(System.Drawing.Brushes.Black, 330, 330, 440, 440);
+				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			// What the scan dialog does once the user has picked the file and placed it 100 to the right.
+			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
+			var layer = scans.CreateOrReplaceLayer();
+			var mesh = scans.CreateMeshFromImage(png, layer, out var material);
+			scans.ImageScanRemappings.Add(layer, new ImageScanRemappingData(new Vector3d(100, 0, 0)));
+			scans.FinalizeAndAddMeshImage(layer, material, mesh);
+			Assert.Equal(layer.Name, Assert.Single(scans.GetCurrentImageLayers()).Name);
+			Assert.Single(m_doc.Objects.FindByLayer(layer), o => o.Geometry is Mesh);
+			Assert.True(scans.IsMeshActive(layer.Name));
+
+			PlugInHost.Run("J_ImportScan Index=0 Active=No \"\"");
+			Assert.False(scans.IsMeshActive(layer.Name));
+
+			// The trace dialog: the user waits for the preview and accepts it.
+			var dialog = new FenreRio.UX.AutoTraceDialog(m_doc, layer, scans);
+			var curveList = typeof(FenreRio.UX.AutoTraceDialog).GetField("CurveList", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+			Action<Eto.Forms.Window> user = w =>
+			{
+				for (int i = 0; i < 200 && ((List<Curve>)curveList.GetValue(dialog)).Count == 0; i++) System.Threading.Thread.Sleep(100);
+				var ok = (Eto.Forms.Button)typeof(FenreRio.UX.AutoTraceDialog).GetField("m_okBtn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dialog);
+				ok.PerformClick();
+			};
+			Rhino.Runtime.HeadlessEto.WindowShown += user;
+			try { EtoUtils.ShowModalEto(dialog, null); }
+			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+
+			var traced = NewCurves();
+			Assert.NotEmpty(traced);
+			var box = BoundingBox.Empty;
+			foreach (var c in traced) box.Union(c.GetBoundingBox(true));
+			double side = 440 * RhinoMath.UnitScale(UnitSystem.Inches, m_doc.ModelUnitSystem) / Eto.Forms.Screen.PrimaryScreen.DPI;
+			Assert.True(box.Center.DistanceTo(P(100, 0)) < 0.05 * side, box.ToString());
+			Assert.InRange(box.Diagonal.X, 0.9 * side, 1.1 * side);
+			Assert.InRange(box.Diagonal.Y, 0.9 * side, 1.1 * side);
+		}
+	}
+}

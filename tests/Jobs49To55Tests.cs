@@ -1,0 +1,257 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using IxdeTo;
+using IxdeTo.Grade;
+using IxdeTo.Parts;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Jobs 49-55: document read/write, undo/redo, backups, load-time hooks, options page, misc.</summary>
+	public class Jobs49To55InfrastructureTests : IDisposable
+	{
+		readonly string m_dir = Path.Combine(Path.GetTempPath(), "t7-" + Guid.NewGuid().ToString("N"));
+
+		public Jobs49To55InfrastructureTests()
+		{
+			Jobs44To48ImportTests.FreshDoc();
+			Directory.CreateDirectory(m_dir);
+		}
+
+		public void Dispose()
+		{
+			PlugInHost.Run("_New");
+			foreach (var f in Directory.GetFiles(m_dir)) File.SetAttributes(f, FileAttributes.Normal);
+			Directory.Delete(m_dir, true);
+		}
+
+		/// <summary>A base curve from (x,0) to (x+40,0) in a new part of that name.</summary>
+		static BaseCurveNode BaseCurveInPart(RhinoDoc doc, string partName, double x)
+		{
+			var id = doc.Objects.AddCurve(new LineCurve(new Point3d(x, 0, 0), new Point3d(x + 40, 0, 0)));
+			var node = (BaseCurveNode)NodeRegistry.AcquireNode(doc, doc.Objects.FindId(id));
+			PartManager.AcquireFromDoc(doc).Acquire(partName).AddNode(node);
+			return node;
+		}
+
+		// ---- job 49: parts and grading go through WriteDocument/ReadDocument with the document ----
+
+		/// <summary>Saves a document holding a base curve in part "T7Saved" and a valid grade table (sizes 38-42).</summary>
+		string SavePatternWithGrading()
+		{
+			var doc = RhinoDoc.ActiveDoc;
+			BaseCurveInPart(doc, "T7Saved", 0);
+			RectangleWithBoundary(doc, 250, 95);
+			var gen = PlugInHost.Run("J_GenerateGradeTable SampleSize 40 Increase 1 MinSize 38 MaxSize 42 UpperLengthInc 8 UpperWidthInc 3 \"\"");
+			Assert.True(GradeProcessor.FromDoc(doc).IsTableValid(false), gen);
+			var path = Path.Combine(m_dir, "saved.3dm");
+			PlugInHost.Run("_SaveAs " + path);
+			return path;
+		}
+
+		[Fact]
+		public void Job49_PartsAndGradingComeBackWhenTheSavedDocumentIsOpened()
+		{
+			var doc = RhinoDoc.ActiveDoc;
+			var path = SavePatternWithGrading();
+			PlugInHost.Run("_Open " + path);
+			var opened = RhinoDoc.ActiveDoc;
+			Assert.NotSame(doc, opened);
+			var part = PartManager.AcquireFromDoc(opened).Get("T7Saved") as PatternPart;
+			Assert.NotNull(part);
+			var curve = (Curve)opened.Objects.FindId(Assert.Single(part.Nodes).RhinoId).Geometry;
+			Assert.Equal(new Point3d(40, 0, 0), curve.PointAtEnd);
+			var sizes = GradeProcessor.FromDoc(opened).Table.Sizes.Select(s => s.Name).ToList();
+			Assert.Equal(new[] { "38", "39", "40", "41", "42" }, sizes);
+		}
+
+		[Fact]
+		public void Job49_ImportingTheSavedModelBringsItsCurvesButNotItsGrading()
+		{
+			var path = SavePatternWithGrading();
+			PlugInHost.Run("_New");
+			var doc = RhinoDoc.ActiveDoc;
+			PlugInHost.Run("_Import " + path);
+			Assert.Contains(doc.Objects, o => o.Geometry is Curve c && c.PointAtEnd == new Point3d(40, 0, 0));
+			Assert.False(GradeProcessor.FromDoc(doc).IsTableValid(true));
+		}
+
+		static T Field<T>(object owner, string name) =>
+			(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+
+		static BoundingBox Box(RhinoDoc doc, Guid id) => doc.Objects.FindId(id).Geometry.GetBoundingBox(true);
+
+		/// <summary>A closed rectangle as base curve, with a boundary built on it by the user.</summary>
+		static (Guid curve, BoundaryNode boundary) RectangleWithBoundary(RhinoDoc doc, double w, double h)
+		{
+			var id = doc.Objects.AddCurve(new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(w, 0, 0), new Point3d(w, h, 0), new Point3d(0, h, 0), new Point3d(0, 0, 0) }).ToPolylineCurve());
+			NodeRegistry.AcquireNode(doc, doc.Objects.FindId(id));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			return (id, (BoundaryNode)Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(doc)));
+		}
+
+		// ---- job 50: undo and redo of an edit command (snapshot pairs) ----
+
+		[Fact]
+		public void Job50_UndoAndRedoOfAnEditRestoreTheCurveAndItsDependant()
+		{
+			var doc = RhinoDoc.ActiveDoc;
+			var (curve, boundary) = RectangleWithBoundary(doc, 40, 20);
+			PlugInHost.Run("J_ScalePattern " + curve + " \"\" TargetLength 80 TargetWidth 40 \"\"");
+			Assert.Equal(new Point3d(60, 30, 0), Box(doc, curve).Max);
+			Assert.Equal(new Point3d(60, 30, 0), Box(doc, boundary.RhinoId).Max);
+
+			PlugInHost.Run("_Undo");
+			Assert.Equal(new Point3d(40, 20, 0), Box(doc, curve).Max);
+			Assert.Equal(new Point3d(40, 20, 0), Box(doc, boundary.RhinoId).Max);
+
+			PlugInHost.Run("_Redo");
+			Assert.Equal(new Point3d(60, 30, 0), Box(doc, curve).Max);
+			Assert.Equal(new Point3d(-20, -10, 0), Box(doc, boundary.RhinoId).Min);
+		}
+
+		// ---- job 51: automatic backups and the time machine ----
+
+		[Fact]
+		public void Job51_BackupWrittenOnIdleIsReopenedByTheTimeMachine()
+		{
+			var path = Path.Combine(m_dir, "t7" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".3dm");
+			PlugInHost.Run("_SaveAs " + path);
+			PlugInHost.Run("_Open " + path);
+			var doc = RhinoDoc.ActiveDoc;
+			int interval = NodeSettings.AutoBackupInterval;
+			string recovered = null;
+			try
+			{
+				NodeSettings.SetNumber(NodeSettings.AutoBackupIntervalKey, 1);
+				BaseCurveInPart(doc, "T7Backup", 7);
+				System.Threading.Thread.Sleep(61000);
+				PlugInHost.Run("_SelNone"); // the host is idle after it
+				var backup = Assert.Single(AutoBackup.SearchForBackups(path));
+				Assert.Equal(1, backup.Key);
+
+				var output = PlugInHost.Run("J_TimeMachine 1");
+				var opened = RhinoDoc.ActiveDoc;
+				recovered = opened.Path;
+				Assert.NotSame(doc, opened);
+				Assert.EndsWith("RECOVERED.3dm", recovered);
+				var part = PartManager.AcquireFromDoc(opened).Get("T7Backup") as PatternPart;
+				Assert.True(part != null, output);
+				Assert.Equal(new Point3d(47, 0, 0), ((Curve)opened.Objects.FindId(Assert.Single(part.Nodes).RhinoId).Geometry).PointAtEnd);
+			}
+			finally
+			{
+				NodeSettings.SetNumber(NodeSettings.AutoBackupIntervalKey, interval);
+				PlugInHost.Run("_New");
+				foreach (var f in AutoBackup.SearchForBackups(path).Values.Concat(recovered != null ? new[] { recovered } : new string[0]))
+				{
+					File.SetAttributes(f, FileAttributes.Normal);
+					File.Delete(f);
+				}
+			}
+		}
+
+		// ---- job 52: the hooks set at load time: deleting an object with dependants asks first ----
+
+		[Fact]
+		public void Job52_DeletingACurveWithDependantsAsksAndDeletesOrRestoresThem()
+		{
+			var doc = RhinoDoc.ActiveDoc;
+			var (curve, boundary) = RectangleWithBoundary(doc, 40, 20);
+
+			doc.Objects.UnselectAll();
+			doc.Objects.Select(curve);
+			PlugInHost.Run("_Delete"); // the question is closed by its close box: nothing goes
+			Assert.NotNull(doc.Objects.FindId(curve));
+			Assert.NotNull(doc.Objects.FindId(boundary.RhinoId));
+
+			doc.Objects.Select(curve);
+			bool asked = false;
+			PlugInHost.Run("_Delete", w =>
+			{
+				if (w is not FenreRio.UX.DeleteCheckDialog) return;
+				asked = true;
+				Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+			});
+			Assert.True(asked);
+			Assert.Null(doc.Objects.FindId(curve));
+			Assert.Null(doc.Objects.FindId(boundary.RhinoId));
+		}
+
+		// ---- job 54: the options page ----
+
+		[Fact]
+		public void Job54_OptionsPageAppliesAndStoresTheEditedSettings()
+		{
+			var plugIn = FenreRio.FenreRio.Instance;
+			var pages = new List<Rhino.UI.OptionsDialogPage>();
+			plugIn.GetType().GetMethod("OptionsDialogPages", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(plugIn, new object[] { pages });
+			var page = Assert.Single(pages.OfType<FenreRio.UX.PatternTechOptionPage>());
+			int interval = NodeSettings.AutoBackupInterval, saved = NodeSettings.AutoBackupMaxSaved;
+			try
+			{
+				var control = page.PageControl;
+				Field<Eto.Forms.NumericStepper>(control, "m_backupIntervalStepper").Value = interval + 3;
+				Field<Eto.Forms.NumericStepper>(control, "m_maxBackupsStepper").Value = 4;
+				string Snap() => string.Join(";", new[] { "s_nodeIntegers", "s_nodeColors", "s_nodeDoubles" }.Select(n => (System.Collections.IDictionary)typeof(NodeSettings).GetField(n, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).SelectMany(d => d.Keys.Cast<string>().Where(k => !k.StartsWith("AutoBackup")).Select(k => k + "=" + d[k])));
+				var snapBefore = Snap();
+				Assert.True(page.OnApply());
+				Assert.Equal(snapBefore, Snap());
+				Assert.Equal(interval + 3, NodeSettings.AutoBackupInterval);
+				Assert.Equal(4, NodeSettings.AutoBackupMaxSaved);
+				Assert.Equal(interval + 3, plugIn.Settings.GetInteger(NodeSettings.AutoBackupIntervalKey));
+			}
+			finally
+			{
+				NodeSettings.SetNumber(NodeSettings.AutoBackupIntervalKey, interval);
+				NodeSettings.SetNumber(NodeSettings.AutoBackupMaxSavedKey, saved);
+				NodeSettings.Store(plugIn.Settings);
+			}
+		}
+
+		// ---- job 55: pattern properties, panels, logger ----
+
+		[Fact]
+		public void Job55_PatternPropertiesAddedInTheDialogAreKeptInTheDocument()
+		{
+			var doc = RhinoDoc.ActiveDoc;
+			PlugInHost.Run("J_PatternProperty", w =>
+			{
+				if (w is not FenreRio.UX.PatternPropertyEtoDialog) return;
+				Field<Eto.Forms.TextBox>(w, "m_newPropNameTxt").Text = "Colour";
+				Field<Eto.Forms.TextBox>(w, "m_newPropValueTxt").Text = "Red";
+				Field<Eto.Forms.Button>(w, "m_newPropAddBtn").PerformClick();
+				Field<Eto.Forms.TextArea>(w, "m_notesTxt").Text = "first fitting";
+				Field<Eto.Forms.Button>(w, "m_okButton").PerformClick();
+			});
+			Assert.Equal("Red", PatternProps.Read(doc)["Colour"]);
+			Assert.Equal("first fitting", doc.Notes);
+		}
+
+		[Fact]
+		public void Job55_TogglePanelOpensAndClosesThePartsPanel()
+		{
+			var id = typeof(FenreRio.UX.PartPanelEto).GUID;
+			bool before = Rhino.UI.Panels.IsPanelVisible(id);
+			PlugInHost.Run("J_TogglePanel Panel Parts");
+			Assert.Equal(!before, Rhino.UI.Panels.IsPanelVisible(id));
+			PlugInHost.Run("J_TogglePanel Panel Parts");
+			Assert.Equal(before, Rhino.UI.Panels.IsPanelVisible(id));
+		}
+
+		[Fact]
+		public void Job55_FlushLoggerClosesTheLogSoTheNextMessageStartsANewFile()
+		{
+			var start = DateTime.Now.AddSeconds(-1);
+			PlugInHost.Run("J_FlushLogger");
+			var log = Directory.GetFiles(Path.GetTempPath(), "jeverolog*.log").Where(f => File.GetCreationTime(f) >= start)
+				.Select(File.ReadAllText).Single(t => t.Contains("End command J_FlushLogger"));
+			Assert.StartsWith("Rhino version", log);
+			Assert.DoesNotContain("Begin command J_FlushLogger", log);
+		}
+	}
+}
