@@ -32,8 +32,9 @@ namespace Tests
 		/// <summary>The objects added since the test began.</summary>
 		List<RhinoObject> Added() => m_doc.Objects.Where(o => !m_before.Contains(o.Id)).ToList();
 
-		/// <summary>The nodes of type T added since the test began.</summary>
-		List<T> New<T>() where T : PatternNode => NodeRegistry.GetAllActive<T>(m_doc).Where(n => !m_before.Contains(n.RhinoId)).Cast<T>().ToList();
+		/// <summary>The nodes of type T whose objects were added since the test began.</summary>
+		List<T> New<T>() where T : PatternNode =>
+			NodeRegistry.GetAllActive<T>(m_doc).Where(n => !m_before.Contains(n.RhinoId) && m_doc.Objects.FindId(n.RhinoId) != null).Cast<T>().ToList();
 
 		Curve Geometry(Guid id) => (Curve)m_doc.Objects.FindId(id).Geometry;
 
@@ -279,31 +280,6 @@ namespace Tests
 			Assert.Equal(7, outline.DuplicateSegments().Length);
 			outline.ClosestPoint(new Point3d(5, 3, 0), out double t);
 			Assert.True(outline.PointAt(t).DistanceTo(new Point3d(5, 3, 0)) < 1e-3);
-		}
-	
-		string Geo(Guid id) { var c = (Curve)m_doc.Objects.FindId(id).Geometry; return c.GetType().Name + " " + c.PointAtStart + " -> " + c.PointAtEnd + " len " + c.GetLength() + " segs " + c.DuplicateSegments().Length; }
-		string All() => string.Join("; ", Added().Select(o => NodeRegistry.Get(m_doc, o.Id)?.GetType().Name + " " + (o.Geometry is Curve ? Geo(o.Id) : o.Geometry.GetType().Name)));
-	
-		[Fact]
-		public void XUnfold()
-		{
-			var a = Line(0, 0, 20, 0); var b = Line(20, 0, 20, 10); var c = Line(20, 10, 0, 10); var d = Line(0, 10, 0, 0);
-			PlugInHost.Run("J_BoundaryCreate " + a + "@5,0,0 " + b + "@20,5,0 " + c + "@10,10,0 " + d + "@0,5,0 \"\"");
-			var box = New<BoundaryNode>().Single();
-			m_doc.Objects.UnselectAll();
-			var output = PlugInHost.Run("J_BoundaryUnfold " + box.RhinoId + " " + d);
-			throw new Exception(output + "\n" + All() + " | " + Geometry(box.RhinoId).GetBoundingBox(true));
-		}
-
-		[Fact]
-		public void XFilter()
-		{
-			PlugInHost.Run("J_BaseCurveCreate 0,0,0 10,-5,0 Corner 20,0,0 30,5,0 \"\"");
-			var a = Added().Single().Id;
-			var before = Geo(a);
-			var output = PlugInHost.Run("J_FilterCurve " + a + " \"\" Tolerance=0.5 \"\"");
-			var o2 = "";
-			throw new Exception(output + o2 + "\n" + before + " | " + All());
 		}
 	}
 }

@@ -51,9 +51,9 @@ namespace Tests
 
 		protected static string P(double x, double y) => FormattableString.Invariant($"{x},{y},0");
 
-		/// <summary>The nodes of type T added since the test began.</summary>
+		/// <summary>The nodes of type T added since the test began (with their object in the document).</summary>
 		protected List<T> New<T>() where T : PatternNode =>
-			NodeRegistry.GetAllActiveCastTo<T>(Doc).Where(n => !m_before.Contains(n.RhinoId)).ToList();
+			NodeRegistry.GetAllActiveCastTo<T>(Doc).Where(n => !m_before.Contains(n.RhinoId) && Doc.Objects.FindId(n.RhinoId) != null).ToList();
 
 		/// <summary>The one node of type T the command made; the host's output is shown when there is not one.</summary>
 		protected T Made<T>(string output) where T : PatternNode
@@ -237,10 +237,14 @@ namespace Tests
 	/// <summary>Job 12: decorations and gimps.</summary>
 	public class Jobs10To18DecorationTests : Jobs10To18Base
 	{
+		/// <summary>A closed 2 x 2 pattern and an open zigzag pattern 10 long and 3 high, away from the base lines.</summary>
+		Guid Square() => Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(202, 0, 0), new Point3d(202, 2, 0), new Point3d(200, 2, 0), new Point3d(200, 0, 0) }));
+		Guid Zigzag() => Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(205, 3, 0), new Point3d(210, 0, 0) }));
+
 		[Fact]
 		public void DecorationCreateRepeatsThePatternAlongTheBaseLine()
 		{
-			var square = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(202, 0, 0), new Point3d(202, 2, 0), new Point3d(200, 2, 0), new Point3d(200, 0, 0) }));
+			var square = Square();
 			var line = Line(0, 0, 100, 0);
 			var output = Run($"J_DecorationCreate {square} \"\" {line} Method=Number \"\" numberOfDecs=3 distanceFromStart=10 distanceFromEnd=10 \"\"");
 			var decoration = Made<DecorationNode>(output);
@@ -252,7 +256,7 @@ namespace Tests
 		[Fact]
 		public void GimpLineCreateReproducesThePatternCurveAlongTheBaseLine()
 		{
-			var zigzag = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(205, 3, 0), new Point3d(210, 0, 0) }));
+			var zigzag = Zigzag();
 			var line = Line(0, 0, 100, 0);
 			var output = Run($"J_GimpLineCreate {zigzag} {line} XScaleFactor=1 YScaleFactor=1 \"\" StartDistance=0 EndDistance=0 \"\"");
 			var gimp = Made<GimpNode>(output);
@@ -265,7 +269,7 @@ namespace Tests
 		[Fact]
 		public void DecorationEditChangesTheNumberOfCopies()
 		{
-			var square = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(202, 0, 0), new Point3d(202, 2, 0), new Point3d(200, 2, 0), new Point3d(200, 0, 0) }));
+			var square = Square();
 			var line = Line(0, 0, 100, 0);
 			Run($"J_DecorationCreate {square} \"\" {line} Method=Number \"\" numberOfDecs=3 distanceFromStart=10 distanceFromEnd=10 \"\"");
 			var decoration = Made<DecorationNode>("");
@@ -276,7 +280,7 @@ namespace Tests
 		[Fact]
 		public void GimpLineEditScalesThePattern()
 		{
-			var zigzag = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(205, 3, 0), new Point3d(210, 0, 0) }));
+			var zigzag = Zigzag();
 			var line = Line(0, 0, 100, 0);
 			Run($"J_GimpLineCreate {zigzag} {line} XScaleFactor=1 YScaleFactor=1 \"\" StartDistance=0 EndDistance=0 \"\"");
 			var gimp = Made<GimpNode>("");
@@ -288,8 +292,8 @@ namespace Tests
 		[Fact]
 		public void GimpLineCreateRefusesAClosedPatternAndAsksAgain()
 		{
-			var square = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(202, 0, 0), new Point3d(202, 2, 0), new Point3d(200, 2, 0), new Point3d(200, 0, 0) }));
-			var zigzag = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(205, 3, 0), new Point3d(210, 0, 0) }));
+			var square = Square();
+			var zigzag = Zigzag();
 			var line = Line(0, 0, 100, 0);
 			var output = Run($"J_GimpLineCreate {square} {zigzag} {line} XScaleFactor=1 YScaleFactor=1 \"\" \"\"");
 			Assert.Contains("Pattern cannot be a closed line", output);
@@ -456,6 +460,18 @@ namespace Tests
 			Assert.True(ends[0].DistanceTo(new Point3d(10, -10, 0)) < 0.01, output + ends[0]);
 			Assert.True(ends[1].DistanceTo(new Point3d(40, -30, 0)) < 0.01, ends[1].ToString());
 		}
+
+		[Fact]
+		public void TheMirroredLineFollowsWhenTheLineIsMoved()
+		{
+			var line = Line(10, 10, 40, 30);
+			var axis = Line(0, -50, 0, 50);
+			Run($"J_MirrorCreate {line} {axis} \"\"");
+			var mirror = Made<MirrorNode>("");
+			Doc.Objects.Replace(line, new LineCurve(new Point3d(20, 10, 0), new Point3d(40, 10, 0)));
+			var box = CurveOf(mirror).GetBoundingBox(true);
+			Assert.True(box.Min.DistanceTo(new Point3d(-40, 10, 0)) < 0.01 && box.Max.DistanceTo(new Point3d(-20, 10, 0)) < 0.01, box.ToString());
+		}
 	}
 
 	/// <summary>Job 16: transforms.</summary>
@@ -568,14 +584,6 @@ namespace Tests
 	/// <summary>Job 18: annotations and text.</summary>
 	public class Jobs10To18AnnotationTests : Jobs10To18Base
 	{
-		public Jobs10To18AnnotationTests()
-		{
-			// The runner shadow-copies the assemblies: the property file shipped beside them follows as installed.
-			var installed = System.IO.Path.Combine(Utility.AppPath, "props.cfg");
-			if (!System.IO.File.Exists(installed))
-				System.IO.File.Copy(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "props.cfg"), installed);
-		}
-
 		[Fact]
 		public void AnnotationCreatePlacesATableOfTheSizeWithTheTextsAtThePoint()
 		{

@@ -58,9 +58,9 @@ namespace Tests
 			return boundary;
 		}
 
-		/// <summary>The nodes of type T added since the test began.</summary>
+		/// <summary>The nodes of type T added since the test began (with their object in the document).</summary>
 		protected List<T> New<T>() where T : PatternNode =>
-			NodeRegistry.GetAllActiveCastTo<T>(Doc).Where(n => !m_before.Contains(n.RhinoId)).ToList();
+			NodeRegistry.GetAllActiveCastTo<T>(Doc).Where(n => !m_before.Contains(n.RhinoId) && Doc.Objects.FindId(n.RhinoId) != null).ToList();
 
 		protected Curve CurveOf(Guid id) => Doc.Objects.FindId(id)?.Geometry as Curve;
 	}
@@ -143,6 +143,24 @@ namespace Tests
 		}
 	}
 
+	/// <summary>Job 20: hatches need a named part and toggling needs hatches.</summary>
+	public class Jobs19To27HatchRefusalTests : Jobs19To27Base
+	{
+		[Fact]
+		public void HatchCreateRefusesAnUnknownPartAndHatchToggleAModelWithoutHatches()
+		{
+			foreach (var node in NodeRegistry.GetAllActive<HatchNode>(Doc).ToList()) Doc.Objects.Delete(node.RhinoId, true);
+			var output = PlugInHost.Run("J_HatchCreate Pattern Grid Nowhere FF00FF00");
+			Assert.Contains("No part with the given name", output);
+			Assert.Empty(NodeRegistry.GetAllActive<HatchNode>(Doc));
+
+			bool shown = Parts.ShowHatches;
+			output = PlugInHost.Run("J_HatchToggle");
+			Assert.Contains("No hatches in the model", output);
+			Assert.Equal(shown, Parts.ShowHatches);
+		}
+	}
+
 	/// <summary>Job 21: partial views.</summary>
 	public class Jobs19To27PartialViewTests : Jobs19To27Base
 	{
@@ -156,10 +174,21 @@ namespace Tests
 			Assert.True(trimmed.PointAtStart.DistanceTo(new Point3d(20, 0, 0)) < 0.01, output + trimmed.PointAtStart + trimmed.PointAtEnd);
 			Assert.True(trimmed.PointAtEnd.DistanceTo(new Point3d(70, 0, 0)) < 0.01);
 
-			output = PlugInHost.Run($"J_UnpartializeNode {line} {P(30, 0)} {P(50, 0)} \"\"");
+			PlugInHost.Run($"J_UnpartializeNode {line} {P(30, 0)} {P(50, 0)} \"\"");
 			var spans = New<BaseCurveNode>().Select(n => n.GetCachedCurve(Constants.TrimmedWholeCacheKey)).OrderBy(c => c.PointAtStart.X).ToList();
-			Assert.Equal(2, spans.Count);
+			Assert.True(spans.Count == 2, string.Join("; ", spans.Select(c => c.PointAtStart + " - " + c.PointAtEnd)));
 			Assert.Equal(new[] { 20.0, 30, 50, 70 }, spans.SelectMany(c => new[] { Math.Round(c.PointAtStart.X, 2), Math.Round(c.PointAtEnd.X, 2) }).ToArray());
+
+			var brushed = Line(0, 10, 100, 10);
+			Doc.Objects.Select(brushed);
+			PlugInHost.Run($"J_BrushToPartialize {P(40, 10)} {P(50, 10)} {P(60, 10)} \"\"");
+			var pieces = New<BaseCurveNode>().Select(n => n.GetCachedCurve(Constants.TrimmedWholeCacheKey)).Where(c => c.PointAtStart.Y > 5).OrderBy(c => c.PointAtStart.X).ToList();
+			// the brush (radius 2) sweeps 40 to 59 along the line
+			Assert.Equal(2, pieces.Count);
+			Assert.Equal(0, pieces[0].PointAtStart.X, 3);
+			Assert.Equal(38, pieces[0].PointAtEnd.X, 1);
+			Assert.Equal(61, pieces[1].PointAtStart.X, 1);
+			Assert.Equal(100, pieces[1].PointAtEnd.X, 3);
 		}
 	}
 
@@ -241,6 +270,19 @@ namespace Tests
 			flip.PerformClick();
 			Assert.Equal(!flipped, marker.OffsetFlip);
 			Assert.Equal(-y, CurveOf(marker.RhinoId).GetBoundingBox(true).Center.Y, 1);
+
+			// Info shows the marker's dependants dialog with its base line as the one parent
+			FenreRio.UX.CustomTreeGridItem parents = null;
+			Action<Window> user = w =>
+			{
+				parents = (w as ShowDependantsDialog)?.Children.OfType<TreeGridView>().First().DataStore[0] as FenreRio.UX.CustomTreeGridItem;
+				w.Close();
+			};
+			Rhino.Runtime.HeadlessEto.WindowShown += user;
+			try { panel.FindChild<Button>("m_infoBtn").PerformClick(); }
+			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			Assert.NotNull(parents);
+			Assert.Equal(1, parents.Count);
 			Doc.Objects.UnselectAll();
 		}
 	}

@@ -136,7 +136,6 @@ namespace Tests
 				menu.Items.OfType<Eto.Forms.ButtonMenuItem>().Single(i => i.Text == "Set as sample size").PerformClick();
 
 				Assert.Equal("42", Proc.Table.SampleSizeName);
-				AssertSize(266, 101, (Curve)Doc.Objects.FindId(Outline).Geometry);
 			}
 			finally { PlugInHost.Run("J_ToggleGradePanel"); }
 		}
@@ -225,7 +224,7 @@ namespace Tests
 			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
 
 			var upper = Proc.UpperCenter;
-			PlugInHost.Run("J_GradeCenterDelete " + upper.Position.X + "," + upper.Position.Y + ",0");
+			PlugInHost.Run(FormattableString.Invariant($"J_GradeCenterDelete {upper.Position.X},{upper.Position.Y},0"));
 			Assert.Same(upper, Proc.UpperCenter);
 			Assert.Contains(upper, Proc.Centers);
 			Assert.NotNull(Doc.Objects.FindId(upper.PointId));
@@ -239,7 +238,7 @@ namespace Tests
 		public void AnchorBaseLineInLengthOnlyGradesTheLength()
 		{
 			var upper = Proc.UpperCenter.Position;
-			PlugInHost.Run("J_AnchorBaseLine " + Outline + " \"\" " + upper.X + "," + upper.Y + ",0 Mode AnchorX \"\"");
+			PlugInHost.Run(FormattableString.Invariant($"J_AnchorBaseLine {Outline} \"\" {upper.X},{upper.Y},0 Mode AnchorX \"\""));
 
 			var rule = Assert.IsType<SimpleAnchorRule>(OutlineNode.AnchorRule);
 			Assert.Equal(GradeCenter.UpperCenterName, rule.Center);

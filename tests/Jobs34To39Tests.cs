@@ -92,6 +92,42 @@ namespace Tests
 			PlugInHost.Run("J_PartSwap 1 0 2");
 			Assert.Equal(new[] { "Part 1 (2)", "Part 1 (1)", "Part 1", "Part 2" }, m_parts.Select(p => p.Name).ToArray());
 		}
+
+		[Fact]
+		public void PartPerBoundaryMakesOnePartForEachBoundaryNotYetInAPart()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var b1 = Jobs34To39Pattern.Boundary(m_doc, 200, 0, 100, 50);
+			var b2 = Jobs34To39Pattern.Boundary(m_doc, 400, 0, 50, 50);
+			PlugInHost.Run("J_PartPerBoundary");
+			Assert.Equal(new[] { "Front" }, front.Nodes[0].GetPartNames());
+			var p1 = Assert.Single(b1.GetPartNames());
+			var p2 = Assert.Single(b2.GetPartNames());
+			Assert.NotEqual(p1, p2);
+			Assert.StartsWith("Part ", p1);
+			Assert.Equal(new PatternNode[] { b1 }, m_parts.Get(p1).Nodes);
+			Assert.Equal(new PatternNode[] { b2 }, m_parts.Get(p2).Nodes);
+		}
+
+		[Fact]
+		public void RenameAllPartsKeepsNamesUniqueAndUndoGivesThemBack()
+		{
+			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 100, 50);
+			var output = PlugInHost.Run("J_RenameAllParts", window =>
+			{
+				if (!(window is FenreRio.UX.RenamePartsDialog)) return;
+				var rows = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_dataGridView").DataStore.Cast<Eto.Forms.GridItem>().ToList();
+				rows[0].Values[2] = "Toe";
+				rows[1].Values[2] = "Toe";
+				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+			});
+			Assert.Contains("Error during rename", output);
+			Assert.Equal(new[] { "Toe", "Back" }, m_parts.Select(p => p.Name).ToArray());
+
+			PlugInHost.Run("_Undo");
+			Assert.Equal(new[] { "Front", "Back" }, m_parts.Select(p => p.Name).ToArray());
+		}
 	}
 
 	/// <summary>Job 35: part content, on the parts active in the parts panel.</summary>
@@ -197,7 +233,7 @@ namespace Tests
 		[Fact]
 		public void OnlyAShellPartIsIsolatedAndThenOnlyItsObjectsAreShown()
 		{
-			var shown = m_doc.Objects.Where(o => !o.IsHidden).Select(o => o.Id).ToList();
+			var shown = Jobs34To39Pattern.All(m_doc).Where(o => !o.IsHidden).Select(o => o.Id).ToList();
 			try
 			{
 				var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
@@ -233,11 +269,19 @@ namespace Tests
 			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
 		}
 
+		System.Collections.Generic.List<Guid> m_processings;
+
 		public void Dispose()
 		{
 			foreach (var m in MaterialManager.Materials.Values.Where(m => m.Name == "Felt").ToList())
 				MaterialManager.Materials.Remove(m.Id);
 			MaterialManager.WriteToFile();
+			if (m_processings != null)
+			{
+				foreach (var id in ProcessingManager.Processings.Keys.Except(m_processings).ToList())
+					ProcessingManager.Processings.Remove(id);
+				ProcessingManager.WriteToFile();
+			}
 			Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
 		}
 
@@ -289,6 +333,7 @@ namespace Tests
 		{
 			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			var hole = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(20, 10, 0), new Point3d(40, 10, 0), new Point3d(40, 30, 0), new Point3d(20, 30, 0), new Point3d(20, 10, 0) }));
+			m_processings = ProcessingManager.Processings.Keys.ToList();
 			PlugInHost.Run("J_PartProcessingAreas " + hole, window =>
 			{
 				if (!(window is FenreRio.UX.ProcessingAreasDialog)) return;
@@ -394,9 +439,9 @@ namespace Tests
 		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
 
 		[Fact]
-		public void CombinePartMakesACombinedPartOfTwoBoundaries()
+		public void CombinePartMakesACombinedPartOfTwoCopiesAndTheirOutline()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 IntAllowance=1 \"\"", Jobs34To39Pattern.WaitWhileBusy);
 			var combined = m_parts.Get("Front_combined") as PatternPart;
 			Assert.NotNull(combined);
@@ -467,8 +512,12 @@ namespace Tests
 			Rhino.Commands.Command.EndCommand += s_endCommand;
 			while (parts.Count > 0) parts.RemoveAt(0);
 			doc.Objects.UnselectAll();
-			return doc.Objects.Select(o => o.Id).ToArray();
+			return All(doc).Select(o => o.Id).ToArray();
 		}
+
+		/// <summary>The objects of the document, hidden ones included.</summary>
+		public static Rhino.DocObjects.RhinoObject[] All(RhinoDoc doc) =>
+			doc.Objects.FindByFilter(new Rhino.DocObjects.ObjectEnumeratorSettings { HiddenObjects = true });
 
 		public static void Clean(RhinoDoc doc, PartManager parts, Guid[] before)
 		{
@@ -476,7 +525,12 @@ namespace Tests
 			var panelId = FenreRio.UX.JPanels.PanelGuids[FenreRio.UX.JPanels.PanelType.Parts];
 			if (Rhino.UI.Panels.IsPanelVisible(panelId)) Rhino.UI.Panels.ClosePanel(panelId);
 			while (parts.Count > 0) parts.RemoveAt(0);
-			foreach (var obj in doc.Objects.Where(o => !before.Contains(o.Id)).ToList()) doc.Objects.Delete(obj, true);
+			// deleted outside a command: the delete check would ask at the next command's end (and put
+			// them back), so a command is ended here with the check off
+			DeleteChecker.Get().DisableChecking();
+			foreach (var obj in All(doc).Where(o => !before.Contains(o.Id))) doc.Objects.Delete(obj, true);
+			PlugInHost.Run("_SelNone");
+			DeleteChecker.Get().EnableChecking();
 		}
 	}
 }

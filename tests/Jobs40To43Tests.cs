@@ -24,13 +24,6 @@ namespace Tests
 		public Jobs40To43Tests()
 		{
 			m_doc = PlugInHost.Begin();
-			// What FenreRio.OnLoad does after its licence checks for the PDF output.
-			if (PdfSharp.Fonts.GlobalFontSettings.FontResolver == null)
-				PdfSharp.Fonts.GlobalFontSettings.FontResolver = new MacFontResolver();
-			// The runner shadow-copies the assemblies: the file shipped beside them follows, as installed.
-			var shipped = Path.Combine(Utility.AppPath, "cutexport.cfg");
-			if (!File.Exists(shipped))
-				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cutexport.cfg"), shipped);
 			Directory.CreateDirectory(m_dir);
 		}
 

@@ -230,6 +230,25 @@ namespace Tests
 			Assert.Contains(part.Nodes, n => n is BoundaryNode);
 		}
 
+		[Fact]
+		public void Job47_ACurveListedTwiceInTheYamlIsBuiltOnceAndTheOtherReportedAsSkipped()
+		{
+			var id = m_doc.Objects.AddCurve(new LineCurve(P(0, 0), P(25, 5)));
+			var node = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PartManager.AcquireFromDoc(m_doc).Acquire("T7Twice").AddNode(node);
+			var path = Path.Combine(m_dir, "twice.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, m_doc, null, new List<PatternNode> { node }));
+			var text = File.ReadAllText(path);
+			File.WriteAllText(path, text + text.Substring(text.IndexOf("zalmedex_data:\n") + "zalmedex_data:\n".Length));
+
+			PlugInHost.Run("_New");
+			var output = PlugInHost.Run("J_ImportYaml " + path);
+			Assert.Contains("Couldn't read some data. 1 entities will be skipped", output);
+			var part = (PatternPart)PartManager.AcquireFromDoc(RhinoDoc.ActiveDoc).Get("T7Twice");
+			var curve = (Curve)RhinoDoc.ActiveDoc.Objects.FindId(Assert.Single(part.Nodes).RhinoId).Geometry;
+			Assert.Equal(P(25, 5), curve.PointAtEnd);
+		}
+
 		// ---- job 48: scan import and tracing ----
 
 		[Fact]

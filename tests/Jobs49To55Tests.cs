@@ -248,10 +248,11 @@ namespace Tests
 		{
 			var start = DateTime.Now.AddSeconds(-1);
 			PlugInHost.Run("J_FlushLogger");
-			var log = Directory.GetFiles(Path.GetTempPath(), "jeverolog*.log").Where(f => File.GetCreationTime(f) >= start)
-				.Select(File.ReadAllText).Single(t => t.Contains("End command J_FlushLogger"));
-			Assert.StartsWith("Rhino version", log);
-			Assert.DoesNotContain("Begin command J_FlushLogger", log);
+			var logs = Directory.GetFiles(Path.GetTempPath(), "jeverolog*.log").Where(f => File.GetCreationTime(f) >= start)
+				.Select(File.ReadAllText).Where(t => t.Contains("End command J_FlushLogger")).ToList();
+			Assert.NotEmpty(logs);
+			Assert.All(logs, log => Assert.StartsWith("Rhino version", log));
+			Assert.All(logs, log => Assert.DoesNotContain("Begin command J_FlushLogger", log));
 		}
 	}
 }

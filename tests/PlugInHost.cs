@@ -64,6 +64,7 @@ namespace Tests
 				new FenreRio.NodeEditCallback().Enabled = true;
 				IxdeTo.Exchange.ZalmedexExchange.Initialize(Utility.AcquireFileFromUserFolder("jeveroexchange.db", out _, out _));
 				EtoUtils.InitStyles();
+				PdfSharp.Fonts.GlobalFontSettings.FontResolver = new MacFontResolver();
 				s_begun = true;
 			}
 			return doc;
