@@ -16,7 +16,7 @@ namespace Rhino.Commands
     static readonly string[] s_names =
     {
       "Open", "Import", "Undo", "Redo", "SelAll", "SelNone", "Delete", "Save", "SaveAs", "New", "Exit", "Escape", "Cancel",
-      "SelShortCrv", "SelDupAll", "SelDup", "RebuildCrvNonUniform", "CurveBoolean",
+      "SelShortCrv", "SelDupAll", "SelDup", "RebuildCrvNonUniform", "CurveBoolean", "SelID",
     };
 
     static readonly string[] s_undoable = { "Import", "Delete", "RebuildCrvNonUniform", "CurveBoolean" };
@@ -57,6 +57,9 @@ namespace Rhino.Commands
         case "selnone":
           doc?.Objects.UnselectAll();
           return Result.Success;
+        case "selid":
+          // Selects the object with the id that follows.
+          return doc != null && ScriptRunner.NextToken(out token) && Guid.TryParse(token, out Guid selId) && doc.Objects.Select(selId) ? Result.Success : Result.Nothing;
         case "delete":
         {
           if (doc == null) return Result.Failure;

@@ -58,20 +58,25 @@ namespace Rhino.Commands
     internal static bool HasInput => s_inputs.Count > 0;
     internal static bool Echo => s_inputs.Count > 0 && s_inputs.Peek().Echo;
 
-    /// <summary>The next answer of the user; false when none is left (the prompt is cancelled).</summary>
+    /// <summary>
+    /// The next answer of the user; false when none is left (the prompt is cancelled). A nested script's
+    /// prompts that its own tokens do not answer go on to the user: the outer script's remaining tokens.
+    /// </summary>
     internal static bool NextToken(out string token)
     {
       token = null;
-      if (s_inputs.Count == 0 || s_inputs.Peek().Tokens.Count == 0) return false;
-      token = s_inputs.Peek().Tokens.Dequeue();
+      var input = s_inputs.FirstOrDefault(q => q.Tokens.Count > 0);
+      if (input == null) return false;
+      token = input.Tokens.Dequeue();
       return true;
     }
 
     internal static bool PeekToken(out string token)
     {
       token = null;
-      if (s_inputs.Count == 0 || s_inputs.Peek().Tokens.Count == 0) return false;
-      token = s_inputs.Peek().Tokens.Peek();
+      var input = s_inputs.FirstOrDefault(q => q.Tokens.Count > 0);
+      if (input == null) return false;
+      token = input.Tokens.Peek();
       return true;
     }
 

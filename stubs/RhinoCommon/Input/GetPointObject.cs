@@ -221,6 +221,17 @@ namespace Rhino.Input.Custom
         if (maximumNumber > 0 && m_picked.Count >= maximumNumber) return Done(doc);
         if (!ScriptRunner.PeekToken(out string token))
           return m_picked.Count >= Math.Max(1, minimumNumber) && maximumNumber != 1 ? Done(doc) : Finish(GetResult.Cancel);
+        // SelID run transparently: the object with the id that follows answers the prompt; Enter then ends the selection.
+        if (string.Equals(ScriptRunner.StripPrefix(token), "SelID", StringComparison.OrdinalIgnoreCase))
+        {
+          ScriptRunner.NextToken(out _);
+          if (ScriptRunner.NextToken(out string selId) && TryPick(doc, selId) && ScriptRunner.PeekToken(out token) && IsEnter(token))
+          {
+            ScriptRunner.NextToken(out _);
+            return m_picked.Count >= Math.Max(1, minimumNumber) ? Done(doc) : Finish(GetResult.Cancel);
+          }
+          continue;
+        }
         // A prompt that accepts strings takes a typed id as text, as the host does; "id@x,y,z" stays a click.
         if (!(m_acceptString && Guid.TryParse(token, out _)) && TryPick(doc, token)) { ScriptRunner.NextToken(out _); continue; }
         if (IsEnter(token) && m_picked.Count > 0)
