@@ -501,15 +501,9 @@ namespace Tests
 		public static T Field<T>(object owner, string name) =>
 			(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(owner);
 
-		static EventHandler<Rhino.Commands.CommandEventArgs> s_endCommand;
-
 		/// <summary>Starts with no parts; gives the objects already there, to be kept.</summary>
 		public static Guid[] Start(RhinoDoc doc, PartManager parts)
 		{
-			// FenreRio.OnLoad hooks its end-of-command handler (it refreshes the parts panel); Begin() does not
-			s_endCommand = (EventHandler<Rhino.Commands.CommandEventArgs>)Delegate.CreateDelegate(
-				typeof(EventHandler<Rhino.Commands.CommandEventArgs>), FenreRio.FenreRio.Instance, "OnEndCommand");
-			Rhino.Commands.Command.EndCommand += s_endCommand;
 			while (parts.Count > 0) parts.RemoveAt(0);
 			doc.Objects.UnselectAll();
 			return All(doc).Select(o => o.Id).ToArray();
@@ -521,7 +515,6 @@ namespace Tests
 
 		public static void Clean(RhinoDoc doc, PartManager parts, Guid[] before)
 		{
-			Rhino.Commands.Command.EndCommand -= s_endCommand;
 			var panelId = FenreRio.UX.JPanels.PanelGuids[FenreRio.UX.JPanels.PanelType.Parts];
 			if (Rhino.UI.Panels.IsPanelVisible(panelId)) Rhino.UI.Panels.ClosePanel(panelId);
 			while (parts.Count > 0) parts.RemoveAt(0);

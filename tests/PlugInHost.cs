@@ -62,6 +62,11 @@ namespace Tests
 				Panels.RegisterPanel(plugIn, typeof(EntityFilterPanel), "Entity Filters", null, PanelType.PerDoc);
 				DeleteChecker.SetCheck(new DeleteCheckDialog());
 				new FenreRio.NodeEditCallback().Enabled = true;
+				Rhino.Commands.Command.EndCommand += (EventHandler<Rhino.Commands.CommandEventArgs>)Delegate.CreateDelegate(
+					typeof(EventHandler<Rhino.Commands.CommandEventArgs>), plugIn, "OnEndCommand");
+				RhinoDoc.NewDocument += (sender, args) => JPanels.GetPanel(JPanels.PanelType.Parts, args.Document)?.OnNewDocument(args);
+				RhinoDoc.BeginOpenDocument += (sender, args) => JPanels.GetPanel(JPanels.PanelType.Parts, args.Document)?.OnBeginOpenDocument(args);
+				RhinoDoc.EndOpenDocument += (sender, args) => JPanels.GetPanel(JPanels.PanelType.Parts, args.Document)?.OnEndOpenDocument(args);
 				IxdeTo.Exchange.ZalmedexExchange.Initialize(Utility.AcquireFileFromUserFolder("jeveroexchange.db", out _, out _));
 				EtoUtils.InitStyles();
 				PdfSharp.Fonts.GlobalFontSettings.FontResolver = new MacFontResolver();
