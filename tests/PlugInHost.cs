@@ -83,13 +83,17 @@ namespace Tests
 			finally { HeadlessEto.WindowShown -= user; }
 		}
 
-		/// <summary>Runs a command line as the user types it; gives back what the host printed.</summary>
+		/// <summary>
+		/// Runs a command line as the user types it, the command in its scripted form (a leading '-', no
+		/// dialogs, the words after its name answering its prompts) unless the line starts with '_', which
+		/// runs it as typed (interactive, with its dialogs); gives back what the host printed.
+		/// </summary>
 		public static string Run(string script)
 		{
 			var console = Console.Out;
 			var text = new StringWriter();
 			Console.SetOut(text);
-			try { RhinoApp.RunScript(script, true); }
+			try { RhinoApp.RunScript(script.StartsWith("-") || script.StartsWith("_") ? script : "-" + script, true); }
 			finally { Console.SetOut(console); }
 			return text.ToString();
 		}

@@ -8,7 +8,8 @@ using System.Text;
 namespace Rhino.Commands
 {
   /// <summary>
-  /// Runs scripts: the first token names a command (a leading '_' or '-' is ignored); the following tokens
+  /// Runs scripts: the first token names a command (a leading '_' is ignored; a '-' runs it in its scripted
+  /// form, without its dialogs, else it runs interactively as a typed command does); the following tokens
   /// are queued as the user's input for the Get* prompts. A quoted token keeps its spaces; a lone "" or
   /// "_Enter" is Enter. After a command ends, a following token that names a command runs it too.
   /// </summary>
@@ -99,7 +100,7 @@ namespace Rhino.Commands
         {
           string name = input.Tokens.Dequeue();
           if (name.Length == 0 || string.Equals(StripPrefix(name), "Enter", StringComparison.OrdinalIgnoreCase)) continue;
-          var result = RunCommand(StripPrefix(name), echo);
+          var result = RunCommand(StripPrefix(name), echo, IsDashed(name) ? RunMode.Scripted : RunMode.Interactive);
           ok = result == Result.Success || result == Result.Nothing;
           if (result == Result.UnknownCommand) break;
         }
@@ -112,7 +113,10 @@ namespace Rhino.Commands
       return ok;
     }
 
-    static Result RunCommand(string name, bool echo)
+    /// <summary>A '-' among a command name's prefix characters runs the command without its dialogs.</summary>
+    static bool IsDashed(string name) => name.Length > StripPrefix(name).Length && name.Substring(0, name.Length - StripPrefix(name).Length).Contains('-');
+
+    static Result RunCommand(string name, bool echo, RunMode mode)
     {
       var command = Command.Find(name);
       if (command == null && !IsBuiltIn(name))
@@ -132,7 +136,7 @@ namespace Rhino.Commands
       Result result;
       try
       {
-        result = command.Run(doc, RunMode.Scripted);
+        result = command.Run(doc, mode);
       }
       catch (Exception ex)
       {

@@ -365,12 +365,12 @@ namespace Rhino.Input.Custom
 
     internal virtual Point3d BasePoint => Point3d.Unset;
 
-    /// <summary>Enter: Nothing when accepted (or the default value), otherwise the prompt waits for more.</summary>
+    /// <summary>Enter: Nothing when accepted (or the default value), otherwise it cancels the prompt.</summary>
     internal virtual GetResult OnEnter()
     {
       if (m_defaultString != null && this is GetString) { m_string = m_defaultString; return GetResult.String; }
       if (m_acceptNothing) return GetResult.Nothing;
-      if (!RhinoMath.IsValidDouble(m_defaultNumber)) return GetResult.NoResult;
+      if (!RhinoMath.IsValidDouble(m_defaultNumber)) return GetResult.Cancel;
       m_number = m_defaultNumber;
       return GetResult.Number;
     }
