@@ -106,7 +106,7 @@ namespace Rhino.DocObjects
     internal void Setup(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes)
     {
       Document = doc;
-      m_geometry = geometry;
+      SetGeometry(geometry);
       m_attributes = attributes;
       CommittedAttributes = attributes.Duplicate();
       base.IdIsLocked = true;
@@ -118,7 +118,11 @@ namespace Rhino.DocObjects
     public RhinoDoc Document { get; internal set; }
     public uint RuntimeSerialNumber { get; }
     public GeometryBase Geometry => m_geometry;
-    internal void SetGeometry(GeometryBase g) => m_geometry = g;
+    internal void SetGeometry(GeometryBase g) { m_geometry = g; if (g != null) g.DocOwner = this; }
+    /// <summary>The object's geometry changed in place (the host's const geometry): the document keeps the old
+    /// shape until CommitChanges.</summary>
+    GeometryBase m_edited;
+    internal void KeepBeforeEdit(GeometryBase edited) { SetGeometry(edited.Duplicate()); m_edited = edited; }
 
     public ObjectAttributes Attributes
     {
@@ -181,7 +185,9 @@ namespace Rhino.DocObjects
     {
       if (this is GripObject grip) { grip.Owner?.CustomGrips?.MarkChanged(); return grip.Owner != null; }
       if (Document == null || IsDeleted) return false;
-      return Document.Objects.CommitAttributes(this);
+      bool ok = Document.Objects.CommitAttributes(this);
+      if (m_edited != null) { var g = m_edited; m_edited = null; ok = Document.Objects.ReplaceObject(this, g.Duplicate(), true) != null; }
+      return ok;
     }
 
     public GeometryBase DuplicateGeometry() => m_geometry?.Duplicate();
@@ -305,8 +311,8 @@ namespace Rhino.DocObjects
     public bool Moved { get; private set; }
     public override ObjectType ObjectType => ObjectType.Grip;
 
-    public void Move(Transform xform) { var p = CurrentLocation; p.Transform(xform); CurrentLocation = p; }
-    public void Move(Vector3d delta) => CurrentLocation = CurrentLocation + delta;
+    public void Move(Transform xform) { var p = OriginalLocation; p.Transform(xform); CurrentLocation = p; }
+    public void Move(Vector3d delta) => CurrentLocation = OriginalLocation + delta;
     public void Move(Point3d newLocation) => CurrentLocation = newLocation;
     public void UndoMove() => CurrentLocation = OriginalLocation;
   }

@@ -42,7 +42,7 @@ namespace Rhino.Geometry
     internal override Curve SubCurve(double t0, double t1) => new LineCurve(new Line(PointAt(t0), PointAt(t1)), t0, t1);
     internal override bool ChangeSeamCore(double t) => false;
     public override bool Reverse() { m_line.Flip(); m_t = new Interval(-m_t.T1, -m_t.T0); Changed(); return true; }
-    public override bool Transform(Transform xform) { m_line.Transform(xform); Changed(); return true; }
+    public override bool Transform(Transform xform) { BeforeChange(); m_line.Transform(xform); Changed(); return true; }
     public override Curve DuplicateCurve() => new LineCurve(this);
     public override NurbsCurve ToNurbsCurve() => new NurbsCurve(2, new[] { m_line.From, m_line.To }, null, new[] { m_t.T0, m_t.T1 });
     public override bool SetStartPoint(Point3d point) { m_line.From = point; Changed(); return true; }
@@ -169,6 +169,7 @@ namespace Rhino.Geometry
     }
     public override bool Transform(Transform xform)
     {
+      BeforeChange();
       for (int i = 0; i < m_pts.Count; i++) { var p = m_pts[i]; p.Transform(xform); m_pts[i] = p; }
       Changed(); return true;
     }
@@ -262,7 +263,7 @@ namespace Rhino.Geometry
       return true;
     }
     public override bool Reverse() { m_arc.Reverse(); m_t = new Interval(-m_t.T1, -m_t.T0); Changed(); return true; }
-    public override bool Transform(Transform xform) { bool ok = m_arc.Transform(xform); Changed(); return ok; }
+    public override bool Transform(Transform xform) { BeforeChange(); bool ok = m_arc.Transform(xform); Changed(); return ok; }
     public override Curve DuplicateCurve() => new ArcCurve(this);
     public override NurbsCurve ToNurbsCurve() => NurbsCurve.CreateFromArc(m_arc, m_t);
     public override bool TryGetArc(out Arc arc, double tolerance) { arc = m_arc; return true; }
@@ -478,6 +479,7 @@ namespace Rhino.Geometry
     }
     public override bool Transform(Transform xform)
     {
+      BeforeChange();
       bool ok = true;
       foreach (var s in m_segs) ok &= s.Transform(xform);
       Changed(); return ok;

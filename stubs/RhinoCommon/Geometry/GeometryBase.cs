@@ -53,6 +53,15 @@ namespace Rhino.Geometry
     internal abstract IEnumerable<Point3d> BoxPoints();
 
     public abstract bool Transform(Transform xform);
+    /// <summary>The document object holding this geometry. A change in place goes to this geometry alone, as
+    /// with the host's const geometry: the object keeps a copy of the shape before it.</summary>
+    internal Rhino.DocObjects.RhinoObject DocOwner;
+    internal void BeforeChange()
+    {
+      var owner = DocOwner;
+      DocOwner = null;
+      if (owner != null && owner.Geometry == this) owner.KeepBeforeEdit(this);
+    }
     public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
     public bool Translate(double x, double y, double z) => Transform(Geometry.Transform.Translation(x, y, z));
     public bool Scale(double scaleFactor) => Transform(Geometry.Transform.Scale(Point3d.Origin, scaleFactor));

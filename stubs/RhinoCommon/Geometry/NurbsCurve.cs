@@ -221,6 +221,7 @@ namespace Rhino.Geometry
 
     public override bool Transform(Transform xform)
     {
+      BeforeChange();
       for (int i = 0; i < m_cv.Count; i++) { var c = m_cv[i]; c.Transform(xform); m_cv[i] = c; }
       Changed();
       return true;

@@ -207,15 +207,15 @@ namespace Rhino.DocObjects.Tables
       var grips = old.CustomGrips;
       RhinoDoc.RaiseReplaceRhinoObject(new RhinoReplaceObjectEventArgs(Document, old, obj));
       SwapIn(old, obj);
-      if (grips != null)
-      {
-        // Grips follow the object: the registered enabler makes new ones, or the same ones move over.
-        old.EnableCustomGrips(null);
-        if (!CustomObjectGripsAccess.Reenable(obj, grips.GetType())) obj.EnableCustomGrips(grips);
-      }
       Document.UndoLog.Record(new UndoAction.ObjectReplaced(old, obj));
       RhinoDoc.RaiseDeleteRhinoObject(new RhinoObjectEventArgs(old));
       RhinoDoc.RaiseAddRhinoObject(new RhinoObjectEventArgs(obj));
+      if (grips != null)
+      {
+        // Grips follow the object once it is in: the registered enabler makes new ones, or the same ones move over.
+        old.EnableCustomGrips(null);
+        if (!CustomObjectGripsAccess.Reenable(obj, grips.GetType())) obj.EnableCustomGrips(grips);
+      }
       return obj;
     }
 

@@ -1,0 +1,269 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using IxdeTo;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Jobs 1-3: arrows; curve editing (corners, extend, copy shape, convert to base, grips); spring and tween.</summary>
+	public class Jobs01To03CurveEditingTests : IDisposable
+	{
+		readonly RhinoDoc m_doc = PlugInHost.Begin();
+		readonly HashSet<Guid> m_before;
+		readonly bool m_hadSpringLayer;
+
+		public Jobs01To03CurveEditingTests()
+		{
+			m_before = new HashSet<Guid>(m_doc.Objects.Select(o => o.Id));
+			m_hadSpringLayer = m_doc.Layers.FindName("Spring lines") != null;
+			m_doc.Objects.UnselectAll();
+		}
+
+		public void Dispose()
+		{
+			FenreRio.CurveEditWithPreviewCmd.Instance?.HideGripsAndStartingCurve(null, EventArgs.Empty);
+			foreach (var o in m_doc.Objects.ToList())
+				if (!m_before.Contains(o.Id)) m_doc.Objects.Delete(o.Id, true);
+			if (!m_hadSpringLayer) m_doc.Layers.Delete(m_doc.Layers.FindName("Spring lines"), true);
+		}
+
+		List<RhinoObject> Added() => m_doc.Objects.Where(o => !m_before.Contains(o.Id)).ToList();
+
+		List<T> New<T>() where T : PatternNode =>
+			NodeRegistry.GetAllActive<T>(m_doc).Where(n => !m_before.Contains(n.RhinoId) && m_doc.Objects.FindId(n.RhinoId) != null).Cast<T>().ToList();
+
+		Curve Geometry(Guid id) => (Curve)m_doc.Objects.FindId(id).Geometry;
+
+		/// <summary>Runs a command line with nothing selected beforehand.</summary>
+		string Run(string script) { m_doc.Objects.UnselectAll(); return PlugInHost.Run(script); }
+
+		Guid Line(double x0, double y0, double x1, double y1)
+		{
+			var id = m_doc.Objects.AddCurve(new LineCurve(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0)));
+			NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id), true);
+			return id;
+		}
+
+		static void Near(Point3d expected, Point3d actual, double tolerance = 1e-6) =>
+			Assert.True(expected.DistanceTo(actual) < tolerance, "expected " + expected + ", got " + actual);
+
+		// Job 1: the arrow is a line from the origin to the target with an arrowhead at the end; a
+		// cancelled target adds nothing.
+		[Fact]
+		public void CreateArrowDrawsALineWithAnEndArrowhead()
+		{
+			Run("J_CreateArrow 0,0,0");
+			Assert.Empty(Added());
+			Run("J_CreateArrow 0,0,0 10,5,0");
+			var arrow = Assert.Single(Added());
+			Assert.Equal(ObjectDecoration.EndArrowhead, arrow.Attributes.ObjectDecoration);
+			Near(new Point3d(0, 0, 0), ((Curve)arrow.Geometry).PointAtStart);
+			Near(new Point3d(10, 5, 0), ((Curve)arrow.Geometry).PointAtEnd);
+		}
+
+		// Job 2: corners inserted at picked points split the curve there; removing one corner joins its
+		// two segments again; a curve without corners is refused.
+		[Fact]
+		public void CrvInsertCornerSplitsTheCurveAndCrvRebuildBySegsRemovesACorner()
+		{
+			var id = Line(0, 0, 30, 0);
+			Assert.Contains("no corner points", Run("J_CrvRebuildBySegs " + id + " \"\""));
+			Run("J_CrvInsertCorner " + id + " \"\"");
+			Assert.Single(Geometry(id).DuplicateSegments());
+			Run("J_CrvInsertCorner " + id + " 10,1,0 20,-1,0 \"\"");
+			var segments = Geometry(id).DuplicateSegments();
+			Assert.Equal(new[] { 10.0, 10, 10 }, segments.Select(s => Math.Round(s.GetLength(), 6)));
+			Near(new Point3d(10, 0, 0), segments[0].PointAtEnd);
+			Run("J_CrvRebuildBySegs " + id + " 10,0,0 \"\"");
+			segments = Geometry(id).DuplicateSegments();
+			Assert.Equal(2, segments.Length);
+			Near(new Point3d(20, 0, 0), segments[0].PointAtEnd, 1e-3);
+			Near(new Point3d(0, 0, 0), Geometry(id).PointAtStart);
+			Near(new Point3d(30, 0, 0), Geometry(id).PointAtEnd);
+		}
+
+		// Job 2: one side grows the end nearest the pick up to the point (a typed length goes on past
+		// it); both sides grow or shrink every picked curve by the amount; a dependant curve is refused.
+		[Fact]
+		public void ExtendBaseCurveGrowsOneOrBothEndsAndRefusesADependant()
+		{
+			var a = Line(0, 0, 10, 0); var b = Line(0, 10, 10, 10);
+			Run("J_ExtendBaseCurve Sides=OneSide " + a + "@9,0,0 15,0,0");
+			Near(new Point3d(15, 0, 0), Geometry(a).PointAtEnd);
+			Run("J_ExtendBaseCurve Sides=OneSide " + a + "@1,0,0 3 -2,0,0");
+			Near(new Point3d(-5, 0, 0), Geometry(a).PointAtStart);
+			Near(new Point3d(15, 0, 0), Geometry(a).PointAtEnd);
+			Run("J_ExtendBaseCurve Sides=TwoSides " + a + " " + b + " \"\" 2 Action=Extend \"\"");
+			Assert.Equal(24, Geometry(a).GetLength(), 6);
+			Near(new Point3d(-2, 10, 0), Geometry(b).PointAtStart);
+			Near(new Point3d(12, 10, 0), Geometry(b).PointAtEnd);
+			Run("J_ExtendBaseCurve Sides=TwoSides " + b + " \"\" 3 Action=Shrink \"\"");
+			Near(new Point3d(1, 10, 0), Geometry(b).PointAtStart);
+			Near(new Point3d(9, 10, 0), Geometry(b).PointAtEnd);
+			PlugInHost.Run("J_MarginCreate " + b + " Offset=2 Flip=No \"\"");
+			var margin = Assert.Single(New<MarginNode>()).RhinoId;
+			Assert.Contains("cannot extend a dependant", Run("J_ExtendBaseCurve Sides=OneSide " + margin + " 20,12,0"));
+			Assert.Equal(8, Geometry(margin).GetLength(), 3);
+		}
+
+		// Job 2: the target takes the source's shape and keeps its own domain; the same object as
+		// target changes nothing.
+		[Fact]
+		public void CopyGeometryGivesTheTargetTheSourceShape()
+		{
+			var source = Line(0, 0, 5, 5); var target = Line(0, 10, 20, 10);
+			var domain = Geometry(target).Domain;
+			Run("J_CopyGeometry " + source + " " + source);
+			Near(new Point3d(5, 5, 0), Geometry(source).PointAtEnd);
+			Run("J_CopyGeometry " + source + " " + target);
+			Near(new Point3d(0, 0, 0), Geometry(target).PointAtStart);
+			Near(new Point3d(5, 5, 0), Geometry(target).PointAtEnd);
+			Assert.Equal(domain, Geometry(target).Domain);
+			Near(new Point3d(5, 5, 0), Geometry(source).PointAtEnd);
+		}
+
+		// Job 2: a dependant curve becomes a free base curve in its place and its parents no longer
+		// list it; a base curve is refused; undo brings the dependant back.
+		[Fact]
+		public void ConvertToBaselineTurnsAnAverageCurveIntoABaseCurve()
+		{
+			var a = Line(0, 0, 20, 0); var b = Line(0, 10, 20, 10);
+			PlugInHost.Run("J_AverageMulti " + a + " " + b + " Count=1 \"\"");
+			var average = Assert.Single(New<AverageCurveNode>()).RhinoId;
+			Assert.Contains("isn't a dependant entity", Run("J_ConvertToBaseline " + a + " \"\""));
+			Assert.Single(New<AverageCurveNode>());
+			Run("J_ConvertToBaseline " + average + " \"\"");
+			Assert.Empty(New<AverageCurveNode>());
+			Assert.Null(m_doc.Objects.FindId(average));
+			var converted = Assert.Single(Added(), o => o.Id != a && o.Id != b);
+			Assert.IsType<BaseCurveNode>(NodeRegistry.Get(m_doc, converted.Id));
+			Assert.Equal(5, ((Curve)converted.Geometry).PointAtNormalizedLength(0.5).Y, 3);
+			Assert.DoesNotContain(average, NodeRegistry.Get(m_doc, a).Dependant);
+			PlugInHost.Run("_Undo");
+			Assert.IsType<AverageCurveNode>(NodeRegistry.Get(m_doc, average));
+			Assert.Equal(5, Geometry(average).PointAtStart.Y, 6);
+			Assert.Null(m_doc.Objects.FindId(converted.Id));
+			Assert.Contains(average, NodeRegistry.Get(m_doc, a).Dependant);
+		}
+
+		// Job 2: J_CurveEditWithPreview turns grips on (not on a dependant curve); converting the corner
+		// grip merges the two segments into one smooth curve; merging end grips of two curves moves
+		// both ends to the picked point.
+		[Fact]
+		public void CurveEditGripsConvertACornerAndMergeEnds()
+		{
+			PlugInHost.Run("J_BaseCurveCreate 0,0,0 10,5,0 Corner 20,0,0 30,5,0 40,0,0 \"\"");
+			var c = Assert.Single(Added()).Id;
+			var d = Line(0, 10, 10, 10);
+			PlugInHost.Run("J_MarginCreate " + d + " Offset=2 Flip=No \"\"");
+			var margin = Assert.Single(New<MarginNode>()).RhinoId;
+			Assert.Contains("Cannot modify dependant objects", Run("J_CurveEditWithPreview " + margin + " \"\""));
+			Assert.Null(m_doc.Objects.FindId(margin).GetGrips());
+			Run("J_CurveEditWithPreview " + c + " " + d + " \"\"");
+			Assert.Equal(2, Geometry(c).DuplicateSegments().Length);
+			var corner = m_doc.Objects.FindId(c).GetGrips().Single(g => g.CurrentLocation.DistanceTo(new Point3d(20, 0, 0)) < 1e-6);
+			Run("J_ConvertBaseCurveGrip " + corner.Id + " \"\"");
+			var smooth = Geometry(c);
+			Assert.Single(smooth.DuplicateSegments());
+			Near(new Point3d(0, 0, 0), smooth.PointAtStart);
+			Near(new Point3d(40, 0, 0), smooth.PointAtEnd);
+			var end = m_doc.Objects.FindId(c).GetGrips().Last();
+			var start = m_doc.Objects.FindId(d).GetGrips().First();
+			Run("J_MergeGripPoint " + end.Id + " " + start.Id + " \"\" 25,25,0");
+			Near(new Point3d(25, 25, 0), Geometry(c).PointAtEnd);
+			Near(new Point3d(25, 25, 0), Geometry(d).PointAtStart);
+			Near(new Point3d(10, 10, 0), Geometry(d).PointAtEnd);
+		}
+
+		// Job 3: the curve is copied (scripted answer Yes) and its unlocked grips turn about each centre
+		// by the angle between the two picked points, one turn after the other; the locked grip and the
+		// original stay; an undo at the centre prompt takes back the last turn; a cancel drops the copy.
+		[Fact]
+		public void SpringTurnsTheUnlockedGripsOfACopy()
+		{
+			PlugInHost.Run("J_PolylineCreate 0,0,0 10,0,0 20,0,0 \"\"");
+			var c = Assert.Single(Added()).Id;
+			Run("J_Spring " + c + " \"\" \"\" 10,0,0 20,0,0 10,10,0");
+			Assert.Single(Added());
+			Run("J_Spring " + c + " \"\" 0,0 \"\" 10,0,0 20,0,0 10,10,0 10,0,0 10,10,0 0,0,0 \"\"");
+			Near(new Point3d(20, 0, 0), Geometry(c).PointAtEnd);
+			var copy = Assert.Single(Added(), o => o.Id != c);
+			Near(new Point3d(0, 0, 0), ((Curve)copy.Geometry).PointAtStart);
+			Near(new Point3d(0, 0, 0), ((Curve)copy.Geometry).PointAtEnd);
+			Assert.Equal(20, ((Curve)copy.Geometry).GetLength(), 6);
+			m_doc.Objects.Delete(copy.Id, true);
+			Run("J_Spring " + c + " \"\" 0,0 \"\" 10,0,0 20,0,0 10,10,0 10,0,0 10,10,0 0,0,0 Undo \"\"");
+			copy = Assert.Single(Added(), o => o.Id != c);
+			Near(new Point3d(0, 0, 0), ((Curve)copy.Geometry).PointAtStart);
+			Near(new Point3d(10, 10, 0), ((Curve)copy.Geometry).PointAtEnd);
+		}
+
+		// Job 3: the curve bends between its split points: the part past the first one turns with the
+		// base line, the part past the second stays; copies go to the spring layer.
+		[Fact]
+		public void SpringCurvesBendsTheCurveAndTurnsTheBaseLine()
+		{
+			var guide = Line(20, -5, 20, 5);
+			var id = m_doc.Objects.AddPolyline(Enumerable.Range(0, 7).Select(i => new Point3d(5 * i, 0, 0)));
+			NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id), true);
+			var output = Run("J_SpringCurves " + guide + " \"\" " + id + " 15,0,0 10,0,0 \"\" 20,0,0 30,0,0 20,10,0 \"\"");
+			Near(new Point3d(30, 0, 0), Geometry(id).PointAtEnd);
+			var added = Added().Where(o => o.Id != id && o.Id != guide).ToList();
+			Assert.True(added.Count == 2, output);
+			Assert.All(added, o => Assert.Equal(m_doc.Layers.FindName("Spring lines").Index, o.Attributes.LayerIndex));
+			var turnedGuide = (Curve)added.Single(o => o.Geometry is LineCurve).Geometry;
+			Near(new Point3d(25, 0, 0), turnedGuide.PointAtStart);
+			Near(new Point3d(15, 0, 0), turnedGuide.PointAtEnd);
+			var spring = (Curve)added.Single(o => !(o.Geometry is LineCurve)).Geometry;
+			var ends = new[] { spring.PointAtStart, spring.PointAtEnd };
+			Assert.Contains(ends, p => p.DistanceTo(new Point3d(0, 0, 0)) < 1e-3);
+			Assert.Contains(ends, p => p.DistanceTo(new Point3d(20, 10, 0)) < 1e-3);
+		}
+
+		// Job 3: the curve is chained with its turned copy; a click picks the forward result over the
+		// default, and the reference curve is added turned with the hidden linetype; a cancel adds nothing.
+		[Fact]
+		public void SpringRotateCurvesChainsTheCurveWithItsTurnedCopy()
+		{
+			var c = Line(0, 0, 30, 0); var reference = Line(20, -5, 20, 5);
+			Run("J_SpringRotateCurves " + c + " \"\" " + reference + " \"\" 20,0,0 30,0,0 20,10,0");
+			Assert.Equal(2, Added().Count);
+			Run("J_SpringRotateCurves " + c + " \"\" " + reference + " \"\" 20,0,0 30,0,0 20,10,0 \"\" 5,0,0 \"\"");
+			var added = Added().Where(o => o.Id != c && o.Id != reference).ToList();
+			Assert.Equal(2, added.Count);
+			var spring = (Curve)added[0].Geometry;
+			Near(new Point3d(0, 0, 0), spring.PointAtStart, 1e-3);
+			Near(new Point3d(20, 10, 0), spring.PointAtEnd, 1e-3);
+			Assert.Equal(30, spring.GetLength(), 3);
+			Near(new Point3d(25, 0, 0), ((Curve)added[1].Geometry).PointAtStart);
+			Assert.Equal(m_doc.Linetypes.Find("Hidden", true), added[1].Attributes.LinetypeIndex);
+			Assert.Equal(30, Geometry(c).GetLength(), 6);
+		}
+
+		// Job 3: the tweens sit evenly between the crossings along the path and keep the curves' turn
+		// to it; the picked curves stay where they are; curves that miss the path get no tweens.
+		[Fact]
+		public void TweenAlongCurvePlacesTheTweensAlongThePath()
+		{
+			var from = Line(9, 11, 11, 9); var to = Line(38, 42, 42, 38); var path = Line(0, 0, 50, 50); var away = Line(60, 0, 70, 0);
+			Assert.Contains("do not intersect", Run("J_TweenAlongCurve " + away + " " + to + " " + path + "@25,25,0 Count=1 \"\""));
+			Assert.Equal(4, Added().Count);
+			Run("J_TweenAlongCurve " + from + " " + to + " " + path + "@25,25,0 Count=3 \"\"");
+			var tweens = Added().Where(o => o.Id != from && o.Id != to && o.Id != path && o.Id != away)
+				.Select(o => (Curve)o.Geometry).OrderBy(t => t.GetBoundingBox(true).Center.X).ToList();
+			Assert.Equal(3, tweens.Count);
+			for (int i = 0; i < 3; i++)
+			{
+				Near(new Point3d(17.5 + 7.5 * i, 17.5 + 7.5 * i, 0), tweens[i].GetBoundingBox(true).Center, 1e-3);
+				Assert.Equal(Math.Sqrt(8) * (1.25 + 0.25 * i), tweens[i].GetLength(), 3);
+				Assert.Equal(-1, (tweens[i].PointAtEnd.Y - tweens[i].PointAtStart.Y) / (tweens[i].PointAtEnd.X - tweens[i].PointAtStart.X), 3);
+			}
+			Near(new Point3d(9, 11, 0), Geometry(from).PointAtStart);
+			Near(new Point3d(42, 38, 0), Geometry(to).PointAtEnd);
+		}
+	}
+}
