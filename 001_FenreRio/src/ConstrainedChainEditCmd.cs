@@ -172,7 +172,10 @@ namespace FenreRio
                 }
                 else if (getResult == GetResult.Object && getline.Obj.Id == cliRef)
                 {
-                    // nothing, use the old one.
+                    // use the old one.
+                    lastLine = cliRef;
+                    lastParam = chainNode.StartIsectParam;
+                    line = getline.Obj.Geometry as Curve;
                 }
                 else if (getResult == GetResult.Cancel)
                 {
@@ -208,14 +211,17 @@ namespace FenreRio
                 }
                 else if (getResult == GetResult.Object && getline.Obj.Id == cliRef)
                 {
-                    // nothing, use the old one.
+                    // use the old one.
+                    lastLine2 = cliRef;
+                    lastParam2 = chainNode.EndIsectParam;
+                    line2 = getline.Obj.Geometry as Curve;
                 }
                 else if (getResult == GetResult.Cancel)
                 {
                     lastLine2 = cliRef;
                     if (cliRef != Guid.Empty)
                     {
-                        lastParam2 = chainNode.StartIsectParam;
+                        lastParam2 = chainNode.EndIsectParam;
                         line2 = (Utility.FindObject(doc, cliRef) as RhinoObject).Geometry as Curve;
                     }
                 }

@@ -37,9 +37,10 @@ namespace FenreRio
             // chain's id so that command picks it without user selection.
             string command = "_" + SimpleCutCreateCmd.Instance.EnglishName + " _SelID " + chainNode.RhinoId + " _Enter";
             // A leading dash runs the delegated command in its scripted form, matching how this
-            // command itself was run.
+            // command itself was run; that form reads the curve id as text with a Param= value
+            // (not used by a cut without constraints).
             if (mode == RunMode.Scripted)
-                command = "-" + command;
+                command = "-_" + SimpleCutCreateCmd.Instance.EnglishName + " " + chainNode.RhinoId + " Param=0 _Enter";
             // If the cut fails, both the Rhino object and the chain node are removed so no orphan
             // chain is left behind.
             if (!RhinoApp.RunScript(command, false))
