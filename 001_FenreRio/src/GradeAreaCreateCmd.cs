@@ -214,6 +214,8 @@ namespace FenreRio
                         newSnapshots.Add(Snapshot.Create(curveNode));
                     }
                 }
+                // The area was last computed from the separators alone; it now covers the assigned curves too.
+                areaCenter.RecomputeArea(m_processor);
 
                 var areaGradePoint = GradePointNode.CreateFromCenter(areaCenter, doc);
                 // The grade point node is registered only if it evaluates.

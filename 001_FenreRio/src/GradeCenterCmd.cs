@@ -110,11 +110,11 @@ namespace FenreRio
                 return Result.Cancel;
             }
 
-            // The upper and sole centers are rejected only after picking. This return skips the
-            // CenterHideShowRedraw reset.
+            // The upper and sole centers are rejected only after picking.
             if (center.Name == GradeCenter.UpperCenterName || center.Name == GradeCenter.SoleCenterName)
             {
                 RhinoApp.WriteLine(I18n.Tr("Upper and sole centers cannot be edited"));
+                CenterHideShowRedraw(doc);
                 return Result.Cancel;
             }
 

@@ -242,6 +242,11 @@ namespace Rhino.Runtime
         case "ClientSize":
           if (!m_values.ContainsKey("ClientSize") && type == typeof(Size)) return (Size)GetProperty("Size", typeof(Size));
           break;
+        case "SelectedItem":
+          // a tree grid's selected item is the one on its selected row of the expanded tree
+          if (Implements(typeof(TreeGridView.IHandler)) && SelectedRows.Count > 0)
+            return TreeRows().ElementAtOrDefault(SelectedRows[0]);
+          break;
       }
       if (m_values.TryGetValue(name, out var value))
       {
@@ -280,6 +285,8 @@ namespace Rhino.Runtime
       else if ((name == "Width" || name == "Height") && value is int)
         m_values.Remove("Size");
 
+      if (name == "SelectedItem" && Implements(typeof(TreeGridView.IHandler)))
+        SetSelection(TreeRows().Select((item, row) => item == value ? row : -1).Where(row => row >= 0).Take(1));
       if (name == "SelectedRows")
       {
         m_values.Remove("SelectedRows");
@@ -482,6 +489,22 @@ namespace Rhino.Runtime
 
     readonly List<int> m_selectedRows = new List<int>();
     List<int> SelectedRows => m_selectedRows;
+
+    /// <summary>The items of a tree grid row by row: each item followed by the items under it when expanded.</summary>
+    List<ITreeGridItem> TreeRows()
+    {
+      var rows = new List<ITreeGridItem>();
+      void Add(IDataStore<ITreeGridItem> store)
+      {
+        for (int i = 0; i < (store?.Count ?? 0); i++)
+        {
+          rows.Add(store[i]);
+          if (store[i].Expanded) Add(store[i] as IDataStore<ITreeGridItem>);
+        }
+      }
+      Add(m_values.TryGetValue("DataStore", out var data) ? data as IDataStore<ITreeGridItem> : null);
+      return rows;
+    }
 
     void SetSelection(IEnumerable<int> rows)
     {

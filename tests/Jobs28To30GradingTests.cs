@@ -1,0 +1,251 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Eto.Forms;
+using IxdeTo;
+using IxdeTo.Grade;
+using IxdeTo.Parts;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// Groups 28-30 (grade table and sizes, grade groups, grade centres): the commands Jobs28To33Tests does not run,
+	/// on its 250 x 95 outline with sizes 38 to 42 (sample 40).
+	/// </summary>
+	public class Jobs28To30GradingTests : Jobs28To33Base, IDisposable
+	{
+		readonly PartManager m_parts;
+		readonly int m_partsBefore;
+
+		public Jobs28To30GradingTests()
+		{
+			m_parts = PartManager.AcquireFromDoc(Doc);
+			m_partsBefore = m_parts.Count;
+		}
+
+		public new void Dispose()
+		{
+			while (m_parts.Count > m_partsBefore) m_parts.RemoveAt(m_parts.Count - 1);
+			base.Dispose();
+		}
+
+		string[] SizeNames => Proc.Table.Sizes.Select(s => s.Name).ToArray();
+
+		static T Field<T>(object owner, string name) =>
+			(T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+		/// <summary>The outline's boundary made a sole part, so it counts for the sole.</summary>
+		void SolePart()
+		{
+			var boundary = NodeRegistry.GetAllActiveCastTo<BoundaryNode>(Doc).Single(b => b.GatherAncestors().Any(a => a.RhinoId == Outline));
+			Doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate Type Sole SolePart");
+			Doc.Objects.UnselectAll();
+			Assert.False(boundary.IsUpper);
+		}
+
+		[Fact]
+		public void DeletedSizesLeaveTheTableAndItsGroupsUntilUndoButTheSampleStays()
+		{
+			PlugInHost.Run("J_GradeGroupCreate Kids");
+
+			PlugInHost.Run("J_DeleteGradingSize 2 4 0");
+			Assert.Equal(new[] { "39", "40", "41" }, SizeNames);
+			Assert.Equal(new[] { "39", "40", "41" }, Proc.Table.Groups[0].MappingKeys.OrderBy(k => k));
+
+			PlugInHost.Run("Undo");
+			Assert.Equal(new[] { "38", "39", "40", "41", "42" }, SizeNames);
+			Assert.Equal("40", Proc.Table.Groups[0].GetMappedSize("42"));
+
+			Assert.Contains("Can't delete sample size", PlugInHost.Run("J_DeleteGradingSize 1 2"));
+			Assert.Equal(5, Proc.Table.Sizes.Count);
+		}
+
+		[Fact]
+		public void RenamingTheSampleSizeCarriesTheSampleAndGroupMappingsButNotOntoATakenName()
+		{
+			PlugInHost.Run("J_GradeGroupCreate Kids");
+
+			PlugInHost.Run("J_RenameGradingSize 40 M");
+			Assert.Equal(new[] { "38", "39", "M", "41", "42" }, SizeNames);
+			Assert.Equal("M", Proc.Table.SampleSizeName);
+			Assert.Equal("M", Proc.Table.Groups[0].GetMappedSize("42"));
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
+
+			PlugInHost.Run("J_RenameGradingSize 39 41");
+			Assert.Equal(new[] { "38", "39", "M", "41", "42" }, SizeNames);
+		}
+
+		[Fact]
+		public void ThePanelMenuAddsASizeBeforeAndAfterTheSelectedRow()
+		{
+			PlugInHost.Run("J_ToggleGradePanel");
+			try
+			{
+				var panel = FenreRio.UX.GradeTablePanel.Instance;
+				var grid = Field<GridView>(panel, "m_tableView");
+				var menu = Field<ContextMenu>(panel, "m_contextMenu");
+				// each entry opens the add-size dialog, where the user types the new size's name
+				void Click(int row, string item, string name)
+				{
+					Action<Window> user = w =>
+					{
+						Field<TextBox>(w, "m_text").Text = name;
+						Field<Button>(w, "m_okBtn").PerformClick();
+					};
+					Rhino.Runtime.HeadlessEto.WindowShown += user;
+					grid.SelectedRow = row;
+					try { menu.Items.OfType<ButtonMenuItem>().Single(i => i.Text == item).PerformClick(); }
+					finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+				}
+				Click(2, "Add size before", "39.5");
+				Click(3, "Add size after", "40.5");
+
+				var names = new[] { "38", "39", "39.5", "40", "40.5", "41", "42" };
+				Assert.Equal(names, SizeNames);
+				Assert.Equal(names, grid.DataStore.Cast<FenreRio.UX.GradeTablePanel.GradePanelSizeGridItem>().Select(i => i.SizeName));
+				Assert.Equal("40", Proc.Table.SampleSizeName);
+			}
+			finally { PlugInHost.Run("J_ToggleGradePanel"); }
+		}
+
+		[Fact]
+		public void RenamingAGroupOntoATakenNameNumbersItAndItsCurvesFollow()
+		{
+			PlugInHost.Run("J_GradeGroupCreate Kids");
+			PlugInHost.Run("J_GradeGroupCreate Adults");
+			PlugInHost.Run("J_GradeGroupAssign Kids " + Outline + " \"\"");
+
+			PlugInHost.Run("J_GradeGroupRename Kids Adults");
+
+			Assert.Equal(new[] { "Adults 0", "Adults" }, Proc.Table.Groups.Select(g => g.Name));
+			Assert.Equal("Adults 0", OutlineNode.GradeLikeGroup);
+			AssertSize(250, 95, OutlineNode.GetCachedCurve("42"));
+		}
+
+		[Fact]
+		public void APartIsAssignedToAGroupOnlyWhenOneExistsAndTheInputIsEnded()
+		{
+			Doc.Objects.Select(Outline);
+			PlugInHost.Run("J_PartCreate Front");
+			Doc.Objects.UnselectAll();
+			Assert.Contains("There is no grading group", PlugInHost.Run("J_GradeGroupPartAssign Front Kids \"\""));
+
+			PlugInHost.Run("J_GradeGroupCreate Kids");
+			PlugInHost.Run("J_GradeGroupPartAssign Front Kids");
+			Assert.Equal("", OutlineNode.GradeLikeGroup);
+
+			PlugInHost.Run("J_GradeGroupPartAssign Front Kids \"\"");
+			Assert.Equal("Kids", OutlineNode.GradeLikeGroup);
+			AssertSize(250, 95, OutlineNode.GetCachedCurve("42"));
+		}
+
+		[Fact]
+		public void EditingACenterSetsItsOverrideButTheUpperCenterIsRefused()
+		{
+			Doc.Objects.Select(Outline);
+			PlugInHost.Run("J_GradeCenterCreate 0,0,0 \"\"");
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
+
+			PlugInHost.Run("J_GradeCenterEdit 0,0,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
+			Assert.True(Proc.GetCenter(Point3d.Origin, false).IsOverride);
+			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
+
+			var upper = Proc.UpperCenter.Position;
+			var output = PlugInHost.Run(FormattableString.Invariant($"J_GradeCenterEdit {upper.X},{upper.Y},0 IsOverride=Yes \"\""));
+			Assert.Contains("Upper and sole centers cannot be edited", output);
+			Assert.False(Proc.UpperCenter.IsOverride);
+			Assert.False(GradeProcessor.ShowDuringAssignment); // the centres shown for the pick are hidden again
+		}
+
+		[Fact]
+		public void ACenterAtADistanceAlongACurveFollowsTheGradedCurve()
+		{
+			PlugInHost.Run("J_GradeCenterDistance " + Outline + " 125,0,0");
+
+			var center = Assert.IsType<IntersectionGradeCenter>(Proc.Centers.Last());
+			Assert.Equal(0, center.Position.DistanceTo(new Point3d(125, 0, 0)), 6);
+			Assert.Equal(new Point2d(250, 95), center.SampleSizeDimension);
+			Assert.Equal(new Point2d(8, 3), center.Increment);
+			// on the bottom edge of size 42, graded about the upper centre at (125, 47.5)
+			Assert.Equal(-3, center.GetGradedPosition(Proc, "42").Y, 6);
+		}
+
+		[Fact]
+		public void AnAreaWithAHalfSeparatorGradesItsCurveHalfway()
+		{
+			PlugInHost.Run("J_GradeAreaCreate " + Outline + " \"\" 0.5 125,50,0 \"\"");
+
+			var area = Assert.IsType<AoEGradeCenter>(Proc.GetCenter(OutlineNode.AnchorRule.Center));
+			Assert.IsType<AoEAnchorRule>(OutlineNode.AnchorRule);
+			var separator = Assert.Single(area.GetSeparatorCenters());
+			Assert.Equal(area.Name, separator.MasterCenterName);
+			Assert.Equal(0.5, area.GetSeparatorScaling(separator));
+			// the curve is resampled between its anchors, so the sizes hold to the unit
+			var size = Size(OutlineNode.GetCachedCurve("42"));
+			Assert.Equal(258, size.X, 0);
+			Assert.Equal(98, size.Y, 0);
+		}
+
+		[Fact]
+		public void ManagingCentersSelectsTheCurvesOfTheChosenCenter()
+		{
+			var line = Doc.Objects.AddCurve(new LineCurve(new Point3d(20, 40, 0), new Point3d(40, 40, 0)));
+			NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(line));
+			Doc.Objects.Select(line);
+			PlugInHost.Run("J_GradeCenterCreate 30,40,0 \"\"");
+			Doc.Objects.UnselectAll();
+			string[] listed = null;
+
+			// the dialog opens on the upper centre: it lists the curves of no other centre
+			PlugInHost.Run("J_ManageGradeCenters", w =>
+			{
+				listed = Field<ListBox>(w, "m_curvesListBox").Items.Select(i => i.Text).ToArray();
+				w.Children.OfType<Button>().Single(b => b.Text == "Select curve").PerformClick();
+			});
+
+			Assert.Single(listed);
+			Assert.Equal(new[] { Outline }, Doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id));
+		}
+
+		[Fact]
+		public void PromotingACenterToSoleNeedsASolePartAndNoSoleCenterAndNotTheUpperCenter()
+		{
+			PlugInHost.Run("J_GradeCenterCreate 10,10,0 OverrideIncX 5 OverrideIncY 2 \"\"");
+			Assert.Contains("There are no object assigned to the sole", PlugInHost.Run("J_PromoteSoleCenter 10,10,0"));
+			SolePart();
+			var upper = Proc.UpperCenter.Position;
+			Assert.Contains("Promoting an upper center to sole center is impossible",
+				PlugInHost.Run(FormattableString.Invariant($"J_PromoteSoleCenter {upper.X},{upper.Y},0")));
+			Assert.Null(Proc.SoleCenter);
+
+			PlugInHost.Run("J_PromoteSoleCenter 10,10,0");
+
+			Assert.Equal(GradeCenter.SoleCenterName, Proc.SoleCenter.Name);
+			Assert.Equal(0, Proc.SoleCenter.Position.DistanceTo(new Point3d(10, 10, 0)), 9);
+			// the sole part measures the sample size; the centre's increments grade it
+			var size = Proc.Table.GetSizeItem("42");
+			Assert.Equal(260, size.SoleLength, 6);
+			Assert.Equal(99, size.SoleWidth, 6);
+			Assert.Contains("A sole grading center exists already!", PlugInHost.Run("J_PromoteSoleCenter 10,10,0"));
+		}
+
+		[Fact]
+		public void ASoleCenterIsCreatedWithTheUpperIncreaseAndUndoneAgain()
+		{
+			SolePart();
+
+			PlugInHost.Run("J_CreatePromoteSoleCenter 10,10,0");
+
+			var sole = Proc.SoleCenter;
+			Assert.Equal(0, sole.Position.DistanceTo(new Point3d(10, 10, 0)), 9);
+			Assert.Equal(new Point2d(8, 3), sole.Increment);
+			Assert.Equal(new Point2d(250, 95), sole.SampleSizeDimension);
+
+			PlugInHost.Run("Undo");
+			Assert.Null(Proc.SoleCenter);
+		}
+	}
+}
