@@ -75,10 +75,10 @@ public class PartAssessFinalizeCmd : ExceptionSafeCommand
 
         var assesser = partManager.AcquireAssesser(part.Name);
         // A missing assesser is not an error here, and the command still reports Success.
+        // WaitForAssessment finalizes the finished assessment itself.
         if (assesser != null)
         {
             partManager.WaitForAssessment(doc, name);
-            assesser.FinalizeAssessment(doc);
         }
 
         return Result.Success;

@@ -303,8 +303,9 @@ public class PartPanelEto : Panel, IPartPanel
 
 		m_partGridCollection.AddItems(items);
 
-		// Restore selection since UpdateParts will reset it when adding new items
-		m_partGridCollection.SelectedIndices = selectedItems;
+		// Restore selection since UpdateParts will reset it when adding new items; rows of removed
+		// parts are dropped
+		m_partGridCollection.SelectedIndices = new HashSet<int>(selectedItems.Where(i => i < items.Count));
 
 		// Update grid collection
 		m_partGridCollection.UpdateItems();

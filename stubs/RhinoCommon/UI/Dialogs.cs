@@ -1,6 +1,7 @@
 // Stand-in of the CAD host's library (RhinoCommon): Rhino.UI dialogs, file dialogs, status bar and mouse.
 // The stand-in host has no user at a screen: messages go to the console and are answered with
-// their default button; dialogs that ask for a value are answered "cancelled".
+// their default button; dialogs that ask for a value are answered "cancelled", except the combo
+// list box, an Eto dialog like the host's, that a test can answer as the user.
 using System;
 using System.Collections;
 using System.Drawing;
@@ -105,10 +106,19 @@ namespace Rhino.UI
 
     public static object ShowComboListBox(string title, string message, IList items) => ShowComboListBox(title, message, items, null);
 
+    /// <summary>
+    /// The host's generic Eto combo list box: the user picks an item or types a new one; OK gives the
+    /// typed text or the picked item, closing it otherwise gives null (cancelled).
+    /// </summary>
     public static object ShowComboListBox(string title, string message, IList items, object selectedItem)
     {
       Write("ComboListBox", title, message);
-      return null;
+      Runtime.HeadlessEto.Start();
+      var combo = new Eto.Forms.ComboBox { DataStore = System.Linq.Enumerable.Cast<object>(items), SelectedValue = selectedItem };
+      var ok = new Eto.Forms.Button { Text = "OK" };
+      var dialog = new Eto.Forms.Dialog<object> { Title = title, DefaultButton = ok, Content = new Eto.Forms.StackLayout(new Eto.Forms.Label { Text = message }, combo, ok) };
+      ok.Click += (s, e) => dialog.Close(string.IsNullOrEmpty(combo.Text) ? combo.SelectedValue : combo.Text);
+      return dialog.ShowModal();
     }
 
     /// <summary>Asks for a colour: answered cancelled (false, the colour unchanged).</summary>
