@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using IxdeTo;
 using IxdeTo.Grade;
+using IxdeTo.Parts;
+using IxdeTo.PostProcess;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
@@ -13,22 +15,27 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Issue 9: the dialogs the edit commands open in their interactive branch are created and shown without an exception.</summary>
+	/// <summary>Issue 9: the dialogs the commands open in their interactive branch are created and shown without an exception.</summary>
 	public class DialogsTests : IDisposable
 	{
-		readonly RhinoDoc Doc = PlugInHost.Begin();
+		static RhinoDoc Doc => RhinoDoc.ActiveDoc;
 		readonly HashSet<Guid> m_before;
+		readonly HashSet<string> m_partsBefore;
 
 		public DialogsTests()
 		{
+			PlugInHost.Begin();
 			Settle();
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
+			m_partsBefore = new HashSet<string>(PartManager.AcquireFromDoc(Doc).GetPatternParts().Select(p => p.Name));
 		}
 
 		public void Dispose()
 		{
 			PlugInHost.Run("J_DeleteGradeTable");
 			GradeProcessor.Clear(Doc);
+			foreach (var p in PartManager.AcquireFromDoc(Doc).GetPatternParts())
+				if (!m_partsBefore.Contains(p.Name)) PartManager.AcquireFromDoc(Doc).Remove(p.Name);
 			DeleteChecker.Get().DisableChecking();
 			foreach (var o in Doc.Objects.ToList())
 				if (!m_before.Contains(o.Id)) Doc.Objects.Delete(o.Id, true);
@@ -57,44 +64,23 @@ namespace Tests
 			NodeRegistry.GetAllActiveCastTo<T>(Doc).Where(n => !m_before.Contains(n.RhinoId) && Doc.Objects.FindId(n.RhinoId) != null).ToList();
 
 		/// <summary>
-		/// Runs the registered command as the user starts it (RunMode.Interactive) with <paramref name="picks"/>
-		/// selected beforehand and the words after its name queued as the user's answers to its prompts;
-		/// gives back the windows it showed and what the host printed.
+		/// Runs the command as the user starts it (interactive) with <paramref name="picks"/> selected beforehand
+		/// and the words after its name as the user's answers to its prompts; gives back the windows it showed
+		/// and what the host printed.
 		/// </summary>
 		List<Eto.Forms.Window> Interactive(string name, Guid[] picks, out string output)
 		{
 			Settle();
 			Doc.Objects.UnselectAll();
 			foreach (var pick in picks) Doc.Objects.Select(pick);
-			var runner = typeof(Command).Assembly.GetType("Rhino.Commands.ScriptRunner");
-			var words = (List<string>)runner.GetMethod("Tokenize", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { name });
-			var command = (Command)typeof(Command).GetMethod("Find", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { words[0] });
-			Assert.NotNull(command);
-			dynamic inputs = runner.GetField("s_inputs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			var queue = Activator.CreateInstance(runner.GetNestedType("InputQueue", BindingFlags.NonPublic), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { words.Skip(1), false }, null);
-			inputs.GetType().GetMethod("Push").Invoke(inputs, new[] { queue });
 			var shown = new List<Eto.Forms.Window>();
-			Action<Eto.Forms.Window> user = w => shown.Add(w);
-			var console = Console.Out;
-			var text = new StringWriter();
-			HeadlessEto.WindowShown += user;
-			Console.SetOut(text);
-			typeof(Command).GetMethod("Push", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { command });
-			try { typeof(Command).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(command, new object[] { Doc, RunMode.Interactive }); }
-			finally
-			{
-				typeof(Command).GetMethod("Pop", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { command });
-				inputs.GetType().GetMethod("Pop").Invoke(inputs, null);
-				Console.SetOut(console);
-				HeadlessEto.WindowShown -= user;
-				Doc.Objects.UnselectAll();
-			}
-			output = text.ToString();
+			try { output = PlugInHost.Run("_" + name, shown.Add); }
+			finally { Doc.Objects.UnselectAll(); }
 			return shown;
 		}
 
 		[Fact]
-		public void EditCommandsShowTheirDialogsWithoutAnException()
+		public void CommandsShowTheirDialogsWithoutAnException()
 		{
 			var line = Line(0, 0, 100, 0);
 			Scripted($"J_MarkerCreate {line} {P(20, 0)} {P(70, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
@@ -137,6 +123,27 @@ namespace Tests
 			Scripted($"J_BoundaryCreate {Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(300, 200, 0), new Point3d(400, 200, 0), new Point3d(400, 250, 0), new Point3d(300, 200, 0) }))} \"\"");
 			var ux = typeof(FenreRio.UX.MarkerDialog).Assembly;
 			PlugInHost.Run("J_GenerateGradeTable SampleSize 40 Increase 1 MinSize 38 MaxSize 42 SampleUpperLength 100 SampleUpperWidth 50 UpperLengthInc 8 UpperWidthInc 3 \"\"");
+			var upper = GradeProcessor.FromDoc(Doc).UpperCenter.Position;
+			Scripted("J_GradeCenterCreate -1200,-1200,0 \"\"");
+			PlugInHost.Run("J_GradeGroupCreate Kids");
+			Scripted("J_GradeCenterCreate -1300,-1300,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
+			GradeProcessor.FromDoc(Doc).GetCenter(new Point3d(-1300, -1300, 0)).SetGradeLike(GradeProcessor.FromDoc(Doc), "Kids");
+			Guid BaseLine(double y) { var id = Line(-1000, y, -900, y); NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(id)); return id; }
+			var chainLines = new List<Guid>();
+			string Picks(double x)
+			{
+				chainLines.InsertRange(0, new[] { Line(x, -5, x, 15), Line(x - 5, 10, x + 25, 10), Line(x + 20, 15, x + 20, -5) });
+				return $"{chainLines[0]}@{P(x, 5)} {chainLines[1]}@{P(x + 10, 10)} {chainLines[2]}@{P(x + 20, 5)} \"\"";
+			}
+			Scripted($"J_ChainCreate {Picks(-2000)}");
+			var chain = New<ChainCurveNode>().Single(n => n.GetType() == typeof(ChainCurveNode)).RhinoId;
+			var chainEnd = chainLines[2];
+			Scripted($"J_ConstrainedChainCreate {Picks(-2100)} Start=Yes End=Yes \"\"");
+			Scripted($"J_StabIntersectionCreate {Line(-2200, 0, -2100, 0)} {Line(-2150, -20, -2150, 20)} \"\" Diameter=3 Offset=0 \"\"");
+			var sole = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(-1500, 0, 0), new Point3d(-1400, 0, 0), new Point3d(-1400, 50, 0), new Point3d(-1500, 0, 0) }));
+			Scripted($"J_BoundaryCreate {sole} \"\"");
+			Doc.Objects.Select(New<BoundaryNode>().Single(n => n.GatherAncestors().Any(o => o.RhinoId == sole)).RhinoId);
+			PlugInHost.Run("J_PartCreate Type Sole SolePart");
 
 			var runs = new (string Command, Guid[] Picks, Type Dialog)[]
 			{
@@ -179,6 +186,37 @@ namespace Tests
 				("J_AllowanceCreate", new[] { boundary }, typeof(FenreRio.UX.AllowanceDialog)),
 				("J_SetStartCuttingPoint", new[] { boundary2 }, typeof(FenreRio.UX.StartCuttingPointDialog)),
 				($"J_DepConstructionCreate {Line(0, 800, 100, 800)} {Line(0, 850, 100, 850)} {P(30, 800)} \"\"", new Guid[0], typeof(FenreRio.UX.DepConstructionDialog)),
+				("J_MarginCreate", new[] { Line(0, 1050, 100, 1050) }, typeof(FenreRio.UX.MarginDialog)),
+				("J_StabCreate", new[] { Line(0, 1100, 100, 1100) }, typeof(FenreRio.UX.StabDialog)),
+				($"J_MarkerCreate {P(20, 1150)} {P(70, 1150)}", new[] { Line(0, 1150, 100, 1150) }, typeof(FenreRio.UX.MarkerDialog)),
+				("J_AnnotationCreate " + P(10, 1200), new Guid[0], typeof(FenreRio.UX.AnnotationDialog)),
+				($"J_MirrorCreate {Line(-100, 1250, -100, 1350)}", new[] { Line(0, 1250, 100, 1300) }, typeof(FenreRio.UX.MirrorDialog)),
+				("J_NotchCreate", new[] { Line(0, 1400, 100, 1400) }, typeof(FenreRio.UX.NotchDialog)),
+				("J_GradeAreaCreate", new[] { outline2 }, typeof(FenreRio.UX.GradeAreaDialog)),
+				("J_AnchorBaseLine " + P(upper.X, upper.Y), new[] { BaseLine(-100) }, typeof(FenreRio.UX.AnchorPointDialog)),
+				($"J_AnchorTwoCenter {P(upper.X, upper.Y)} {P(-980, -200)} {P(-1200, -1200)} {P(-920, -200)}", new[] { BaseLine(-200) }, typeof(FenreRio.UX.AnchorToTwoCenterDialog)),
+				($"J_MultipleCentersAnchor {P(upper.X, upper.Y)} {P(-980, -300)} 1 {P(-1200, -1200)} {P(-920, -300)} 0.5 \"\"", new[] { BaseLine(-300) }, typeof(FenreRio.UX.MultiCenterAnchorDialog)),
+				("J_CombinePart Front", new Guid[0], typeof(FenreRio.UX.CombinePartDialog)),
+				("J_AutoPartCreate", new Guid[0], typeof(FenreRio.UX.AutoPartDialog)),
+				("J_ChangeGenLines", new[] { New<MarginNode>().Single().RhinoId, New<MarkerNode>().Single(m => !m.IsMultiMarker).RhinoId }, typeof(FenreRio.UX.ChangeAncestorDialog)),
+				("J_MultiIncrementAssign", new[] { New<MarginNode>().Single().RhinoId }, ux.GetType("FenreRio.UX.MarginIncrementAssignDialog")),
+				("J_MultiIncrementAssign", new[] { notches.Single().RhinoId }, ux.GetType("FenreRio.UX.NotchIncrementAssignDialog")),
+				("J_MultiIncrementAssign", new[] { New<StabNode>().Single().ObjectIdList[1] }, ux.GetType("FenreRio.UX.StabIncrementAssignDialog")),
+				("J_MultiIncrementAssign", new[] { New<StabIntersectionNode>().Single().RhinoId }, ux.GetType("FenreRio.UX.StabIsectIncrementAssignDialog")),
+				("J_MultiIncrementAssign", new[] { New<DecorationNode>().Single().ObjectIdList[0] }, ux.GetType("FenreRio.UX.DecoIncrementAssignDialog")),
+				("J_MultiIncrementAssign", new[] { New<SmoothCornerNode>().Single().RhinoId }, ux.GetType("FenreRio.UX.CornerIncrementAssignDialog")),
+				("J_FreeTextCreate", new Guid[0], typeof(FenreRio.UX.FreeTextEtoDialog)),
+				("J_ShowFittings", new Guid[0], typeof(FenreRio.UX.GradeFittingsDialog)),
+				("J_GradeGroupPartAssign", new Guid[0], typeof(FenreRio.UX.GradeGroupPartAssignmentDialog)),
+				($"J_MarginFromTemplate {outline} \"\" {line} \"\"", new Guid[0], typeof(FenreRio.UX.MarginTemplateDialog)),
+				("J_PartPreview", new Guid[0], typeof(FenreRio.UX.PartPreviewDialog)),
+				("J_PromoteSoleCenter -1200,-1200,0", new Guid[0], ux.GetType("FenreRio.UX.PromoteSoleDialog")),
+				("J_ImportScan \"\"", new Guid[0], typeof(FenreRio.UX.ScanManagementDialog)),
+				($"J_SmoothCornerCreate {chain}@{P(-2000, 5)} \"\"", new Guid[0], typeof(FenreRio.UX.SmoothCornerMultiDialog)),
+				($"J_NotchConstrainedCreate {Picks(-2300)} \"\" First=No Last=No \"\"", new Guid[0], typeof(FenreRio.UX.NotchConstrainedDialog)),
+				("J_ConstrainedChainEdit", new[] { New<ConstrainedChainNode>().Single().RhinoId }, typeof(FenreRio.UX.ConstrainedChainDialog)),
+				("J_MarginCreate", new[] { Line(-2400, 0, -2300, 0), Line(-2400, 50, -2300, 50) }, typeof(FenreRio.UX.MultiCurveMarginDialog)),
+				("J_ChangeSampleSize 42 Scale=Yeah", new Guid[0], typeof(FenreRio.UX.AskUpdateOverrideDialog)),
 			};
 			foreach (var run in runs)
 			{
@@ -186,6 +224,84 @@ namespace Tests
 				Assert.DoesNotContain("== An error happened while running the command", output);
 				Assert.True(shown.Count > 0, run.Command + " showed no window: " + output);
 				Assert.True(shown.Any(w => w.GetType() == run.Dialog), run.Command + " showed " + string.Join(", ", shown.Select(w => w.GetType().Name)) + ": " + output);
+			}
+			// the end of the chain moved off it: the grading asks first, then goes on when that dialog is closed
+			Doc.Objects.Replace(chainEnd, new LineCurve(new Point3d(-1990, 20, 0), new Point3d(-1960, 20, 0)));
+			var broken = Interactive("J_ShowGradeCurve", new Guid[0], out var text);
+			Assert.True(broken.Select(w => w.GetType().Name).SequenceEqual(new[] { "BrokenChainDialog", "ShowGradingDialog" }), text);
+		}
+
+		/// <summary>
+		/// J_ExportData, J_BatchExportData, J_WriteReport and J_SelectiveImport first ask for their file in a WinForms
+		/// file dialog, which nothing answers headlessly (it blocks); the Eto dialogs they open next are created and
+		/// shown here as the commands do, from a document with a part.
+		/// </summary>
+		[Fact]
+		public void DialogsAfterTheFileDialogsShowWithoutAnException()
+		{
+			var outline = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(0, 0, 0) }));
+			Scripted($"J_BoundaryCreate {outline} \"\"");
+			Doc.Objects.Select(New<BoundaryNode>().Single().RhinoId);
+			PlugInHost.Run("J_PartCreate Exported");
+			var parts = PartManager.AcquireFromDoc(Doc).GetPatternParts();
+			var file = Path.Combine(Path.GetTempPath(), "Dialogs" + Guid.NewGuid().ToString("N") + ".3dm");
+			Assert.True(Doc.Write3dmFile(file, new Rhino.FileIO.FileWriteOptions()));
+			var ux = typeof(FenreRio.UX.MarkerDialog).Assembly;
+			var shown = new List<Eto.Forms.Window>();
+			Action<Eto.Forms.Window> user = w => shown.Add(w);
+			var console = Console.Out;
+			var text = new StringWriter();
+			HeadlessEto.WindowShown += user;
+			Console.SetOut(text);
+			try
+			{
+				foreach (var exporter in PostProcessor.Exporters.Values)
+				{
+					var name = Path.ChangeExtension(file, exporter.FileExtension);
+					EtoUtils.ShowSemiModalEto((RestorableDialog)Activator.CreateInstance(ux.GetType("FenreRio.UX.ExportDataDialog"), Doc, exporter, name, 0), Doc, null);
+					if (exporter.FileExtension != ".l2n") EtoUtils.ShowSemiModalEto(new FenreRio.UX.BatchExportDataDialog(Doc, exporter, name), Doc);
+				}
+				var infos = (Dictionary<string, string>)ux.GetType("FenreRio.RTFReportWriter").GetField("InfoDict").GetValue(null);
+				EtoUtils.ShowModalEto(new FenreRio.UX.RTFReportOptEtoDialog(Doc, infos));
+				EtoUtils.ShowModalEto(new FenreRio.UX.PdfOptionsDialog(Doc, parts, new PdfReporter.PdfReportOptions()));
+				EtoUtils.ShowSemiModalEto(new FenreRio.UX.PdfReportConfigDialog(Doc, parts.Select(p => p.Name).ToList(), new FenreRio.PDFUtils.Config { PartsToExport = parts.Select(p => p.Name).ToList() }, true), Doc);
+				EtoUtils.ShowModalEto(new FenreRio.UX.RTFReportOptEtoDialog(Doc, FenreRio.XLSTechPackWriter.InfoDict, true));
+				// a curve shorter than 0.01 in an exported part
+				FenreRio.UX.UXUtils.CheckShortCurves(new[] { NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(Line(0, 0, 0.001, 0))) }, RunMode.Interactive, out _, out _);
+				EtoUtils.ShowModalEto(new FenreRio.UX.SelectiveImportDialog(PartManager.AcquireFromDoc(Doc), Rhino.FileIO.File3dm.Read(file)));
+			}
+			finally
+			{
+				Console.SetOut(console);
+				HeadlessEto.WindowShown -= user;
+				File.Delete(file);
+			}
+			var exports = PostProcessor.Exporters.Values.SelectMany(e => e.FileExtension == ".l2n" ? new[] { "ExportDataDialog" } : new[] { "ExportDataDialog", "BatchExportDataDialog" });
+			Assert.Equal(exports.Concat(new[] { "RTFReportOptEtoDialog", "PdfOptionsDialog", "PdfReportConfigDialog", "RTFReportOptEtoDialog", "ExportCheckDegenerateDialog", "SelectiveImportDialog" }),
+				shown.Select(w => w.GetType().Name));
+			Assert.DoesNotContain("Error showing a dialog", text.ToString());
+		}
+
+		/// <summary>J_TimeMachine lists the backups of the saved document in its dialog.</summary>
+		[Fact]
+		public void TimeMachineShowsTheBackupsOfTheSavedDocument()
+		{
+			var path = Path.Combine(Path.GetTempPath(), "Dialogs" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".3dm");
+			PlugInHost.Run("_SaveAs " + path);
+			PlugInHost.Run("_Open " + path);
+			var backup = (string)typeof(AutoBackup).GetMethod("GetCurrentBackupFilePath", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AutoBackup.GetFromDocId(Utility.GetIdFromDoc(Doc)), null);
+			File.Copy(path, backup);
+			try
+			{
+				Assert.Single(AutoBackup.SearchForBackups(path));
+				var shown = Interactive("J_TimeMachine", new Guid[0], out var output);
+				Assert.True(shown.SingleOrDefault() is FenreRio.UX.TimeMachineEtoDialog, output);
+			}
+			finally
+			{
+				PlugInHost.Run("_New");
+				File.Delete(backup);
+				File.Delete(path);
 			}
 		}
 	}
