@@ -77,6 +77,7 @@ namespace FenreRio
         }
         if (res != GetResult.Object)
           return Result.Cancel;
+        NodeSettings.SetNumber(NodeSettings.EditCurveStyleKey, (int)editStyle);
         selectedObjects = go.ObjectList;
       }
 

@@ -268,6 +268,8 @@ namespace FenreRio
                     if (go.Get() == GetResult.Option && go.OptionIndex() == idx)
                     {
                         var anchorMode = go.GetSelectedEnumValue<AnchorMode>();
+                        foreach (var anchor in anchorPairs.Keys)
+                            anchor.Mode = anchorMode;
                     }
                 }
             }

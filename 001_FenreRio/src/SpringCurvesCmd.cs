@@ -108,7 +108,6 @@ namespace FenreRio
                     if (springSteps.Count == 0)
                         springSteps.Push(new SpringStep { SpringCurves = new List<SpringCurve>(), SpringAlong = new List<Tuple<Curve, Guid>>() });
 
-                    originalSpringAlong = new List<Tuple<Curve, Guid>>();
                     originalSpringAlong.Add(new Tuple<Curve, Guid>(crv, obj.ObjectId));
 
                     springSteps.First().SpringAlong.Add(new Tuple<Curve, Guid>(crv, obj.ObjectId));
