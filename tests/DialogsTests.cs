@@ -74,9 +74,27 @@ namespace Tests
 			Doc.Objects.UnselectAll();
 			foreach (var pick in picks) Doc.Objects.Select(pick);
 			var shown = new List<Eto.Forms.Window>();
-			try { output = PlugInHost.Run("_" + name, shown.Add); }
+			try { output = PlugInHost.Run("_" + name, w => User(shown, w)); }
 			finally { Doc.Objects.UnselectAll(); }
 			return shown;
+		}
+
+		static void Click(Eto.Forms.Window window, string button) => Jobs34To39Pattern.Field<Eto.Forms.Button>(window, button).PerformClick();
+
+		/// <summary>What the user does in a dialog to open the dialog nested in it (a run then expects the nested one).</summary>
+		static readonly Dictionary<string, Action<Eto.Forms.Window>> s_opens = new Dictionary<string, Action<Eto.Forms.Window>>
+		{
+			["ExportDataDialog"] = w => Click(w, "m_customBtn"), ["BatchExportDataDialog"] = w => Click(w, "m_customBtn"),
+			["CustomPdfConfigDialog"] = w => Click(w, "m_fontBtn"), ["PdfReportConfigDialog"] = w => Click(w, "m_fontBtn"),
+			["PatternPartEtoDialog"] = w => Click(w, "m_materialManagerBtn"),
+			// a preset can be saved from the "Custom" entry only
+			["GradeTableGenDialog"] = w => { Jobs34To39Pattern.Field<Eto.Forms.DropDown>(w, "m_presetDropdown").SelectedIndex = 0; Click(w, "m_savePresetBtn"); },
+		};
+
+		static void User(List<Eto.Forms.Window> shown, Eto.Forms.Window window)
+		{
+			shown.Add(window);
+			if (s_opens.TryGetValue(window.GetType().Name, out var open)) open(window);
 		}
 
 		[Fact]
@@ -145,6 +163,7 @@ namespace Tests
 			Doc.Objects.Select(New<BoundaryNode>().Single(n => n.GatherAncestors().Any(o => o.RhinoId == sole)).RhinoId);
 			PlugInHost.Run("J_PartCreate Type Sole SolePart");
 
+			((PatternPart)PartManager.AcquireFromDoc(Doc).Get("Front")).IsActive = true;
 			var runs = new (string Command, Guid[] Picks, Type Dialog)[]
 			{
 				("J_MarkerEdit", new[] { New<MarkerNode>().Single(m => !m.IsMultiMarker).RhinoId }, typeof(FenreRio.UX.MarkerDialog)),
@@ -168,10 +187,10 @@ namespace Tests
 				("J_StabIntersectionCreate", new[] { Line(0, 700, 100, 700), Line(40, 680, 40, 720) }, typeof(FenreRio.UX.StabIntersectionDialog)),
 				("J_HatchCreate", new Guid[0], typeof(FenreRio.UX.HatchCreateDialog)),
 				("J_PartCreate", new[] { Line(0, 750, 100, 750) }, typeof(FenreRio.UX.PatternPartEtoDialog)),
-				("J_GenerateGradeTable", new Guid[0], typeof(FenreRio.UX.GradeTableGenDialog)),
+				("J_GenerateGradeTable", new Guid[0], typeof(FenreRio.UX.SavePresetDialog)),
 				("J_EditGradeTable", new Guid[0], ux.GetType("FenreRio.UX.EditGradeTableDialog")),
 				("J_AddGradingSize 4", new Guid[0], typeof(FenreRio.UX.AddGradingSizeDialog)),
-				("J_PartEdit Front", new Guid[0], typeof(FenreRio.UX.PatternPartEtoDialog)),
+				("J_PartEdit Front", new Guid[0], typeof(FenreRio.UX.MaterialManagerDialog)),
 				("J_SizeCodeCreate " + P(360, 0), new[] { boundary }, typeof(FenreRio.UX.SizeCodeDialog)),
 				("J_PrintBoxCreate " + P(350, 125) + " " + P(360, 125), new[] { boundary2 }, typeof(FenreRio.UX.PrintBoxDialog)),
 				("J_AddIncrementToSizes", new Guid[0], ux.GetType("FenreRio.UX.AddIncrementDialog")),
@@ -217,6 +236,8 @@ namespace Tests
 				("J_ConstrainedChainEdit", new[] { New<ConstrainedChainNode>().Single().RhinoId }, typeof(FenreRio.UX.ConstrainedChainDialog)),
 				("J_MarginCreate", new[] { Line(-2400, 0, -2300, 0), Line(-2400, 50, -2300, 50) }, typeof(FenreRio.UX.MultiCurveMarginDialog)),
 				("J_ChangeSampleSize 42 Scale=Yeah", new Guid[0], typeof(FenreRio.UX.AskUpdateOverrideDialog)),
+				("J_PrintBoxMultiCreate", new Guid[0], typeof(FenreRio.UX.PrintboxMultiDialog)),
+				("J_PrintBoxMultiEdit", new Guid[0], typeof(FenreRio.UX.PrintboxMultiDialog)),
 			};
 			foreach (var run in runs)
 			{
@@ -233,8 +254,8 @@ namespace Tests
 
 		/// <summary>
 		/// J_ExportData, J_BatchExportData, J_WriteReport and J_SelectiveImport first ask for their file in a WinForms
-		/// file dialog, which nothing answers headlessly (it blocks); the Eto dialogs they open next are created and
-		/// shown here as the commands do, from a document with a part.
+		/// file dialog, which nothing answers headlessly (it blocks); the Eto dialogs they open next (and those their
+		/// buttons open) are created and shown here as the commands do, from a document with a part.
 		/// </summary>
 		[Fact]
 		public void DialogsAfterTheFileDialogsShowWithoutAnException()
@@ -248,7 +269,7 @@ namespace Tests
 			Assert.True(Doc.Write3dmFile(file, new Rhino.FileIO.FileWriteOptions()));
 			var ux = typeof(FenreRio.UX.MarkerDialog).Assembly;
 			var shown = new List<Eto.Forms.Window>();
-			Action<Eto.Forms.Window> user = w => shown.Add(w);
+			Action<Eto.Forms.Window> user = w => User(shown, w);
 			var console = Console.Out;
 			var text = new StringWriter();
 			HeadlessEto.WindowShown += user;
@@ -269,15 +290,39 @@ namespace Tests
 				// a curve shorter than 0.01 in an exported part
 				FenreRio.UX.UXUtils.CheckShortCurves(new[] { NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(Line(0, 0, 0.001, 0))) }, RunMode.Interactive, out _, out _);
 				EtoUtils.ShowModalEto(new FenreRio.UX.SelectiveImportDialog(PartManager.AcquireFromDoc(Doc), Rhino.FileIO.File3dm.Read(file)));
+				// the WinForms forms of J_DxfRebuild (after its file dialog) and J_RunCosting, with the commands' arguments;
+				// shown modeless, as nothing answers a modal WinForms form headlessly
+				var dxf = new netDxf.DxfDocument(netDxf.Header.DxfVersion.AutoCad2000);
+				dxf.Entities.Add(new netDxf.Entities.Polyline2D(new[] { new netDxf.Vector2(0, 0), new netDxf.Vector2(60, 0), new netDxf.Vector2(60, 30) }) { IsClosed = true, Layer = new netDxf.Tables.Layer("Toe"), Color = netDxf.AciColor.Green });
+				dxf.Save(Path.ChangeExtension(file, ".dxf"));
+				using (var import = new FenreRio.UX.ImportDxfForm(Path.ChangeExtension(file, ".dxf")))
+				{
+					import.Show();
+					Assert.Equal(new[] { "0", "Toe" }, import.SelectedParts);
+					import.Close();
+				}
+				using (var costing = new FenreRio.UX.CostingRunSettingsForm(false, true))
+				{
+					costing.Show();
+					Assert.True(costing.Visible);
+					costing.Close();
+				}
 			}
 			finally
 			{
 				Console.SetOut(console);
 				HeadlessEto.WindowShown -= user;
 				File.Delete(file);
+				File.Delete(Path.ChangeExtension(file, ".dxf"));
 			}
-			var exports = PostProcessor.Exporters.Values.SelectMany(e => e.FileExtension == ".l2n" ? new[] { "ExportDataDialog" } : new[] { "ExportDataDialog", "BatchExportDataDialog" });
-			Assert.Equal(exports.Concat(new[] { "RTFReportOptEtoDialog", "PdfOptionsDialog", "PdfReportConfigDialog", "RTFReportOptEtoDialog", "ExportCheckDegenerateDialog", "SelectiveImportDialog" }),
+			// the settings button opens the exporter's own settings dialog (in the batch one for the first three only)
+			var ids = new[] { "DXF.dxf", "ATOM.die", "PDF.pdf", "HPGL.plt", "RHINO.3dm", "SVG.svg" };
+			var configs = new[] { "Dxf", "Die", "Pdf", "HPGL", "Rhino", "Svg" };
+			IEnumerable<string> Config(IExporter e, int editors) => Array.IndexOf(ids, e.Identifier) is var i && i >= 0 && i < editors
+				? new[] { "Custom" + configs[i] + "ConfigDialog" }.Concat(i == 2 ? new[] { "CustomFontDialog" } : new string[0]) : new string[0];
+			var exports = PostProcessor.Exporters.Values.SelectMany(e => new[] { "ExportDataDialog" }.Concat(Config(e, 6))
+				.Concat(e.FileExtension == ".l2n" ? new string[0] : new[] { "BatchExportDataDialog" }.Concat(Config(e, 3))));
+			Assert.Equal(exports.Concat(new[] { "RTFReportOptEtoDialog", "PdfOptionsDialog", "PdfReportConfigDialog", "CustomFontDialog", "RTFReportOptEtoDialog", "ExportCheckDegenerateDialog", "SelectiveImportDialog" }),
 				shown.Select(w => w.GetType().Name));
 			Assert.DoesNotContain("Error showing a dialog", text.ToString());
 		}

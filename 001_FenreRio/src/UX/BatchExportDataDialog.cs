@@ -701,7 +701,7 @@ namespace FenreRio.UX
             {
                 using (CustomDxfConfigDialog dlg = new CustomDxfConfigDialog(exportName))
                 {
-                    EtoUtils.ShowSemiModalEto(dlg, m_doc);
+                    EtoUtils.ShowModalEto(dlg);
                     if (dlg.DialogResult == DialogResult.Ok)
                     {
                         newConfigName = dlg.ChosenName;
