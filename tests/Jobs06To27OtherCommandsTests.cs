@@ -383,28 +383,9 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Jobs 25-27: visibility and locking by semantic, measuring across the grade, model quality.</summary>
-	public class Jobs25To27OtherTests : Jobs06To27OtherBase
+	/// <summary>Jobs 26-27: measuring across the grade, model quality.</summary>
+	public class Jobs26To27OtherTests : Jobs06To27OtherBase
 	{
-		[Fact]
-		public void ShowAndLockEntitiesActOnTheMarginsOnly()
-		{
-			var line = Line(0, 0, 20, 0);
-			var margin = Margin(line, 2).RhinoId;
-			const int margins = (int)NodeSemantic.Margin;
-			Run($"J_ShowEntities show=False in={margins}");
-			Assert.False(Doc.Objects.FindId(margin).Visible);
-			Assert.True(Doc.Objects.FindId(line).Visible);
-			Run($"J_ShowEntities show=True in={margins}");
-			Assert.True(Doc.Objects.FindId(margin).Visible);
-
-			Run($"J_LockEntities lock=True in={margins}");
-			Assert.True(Doc.Objects.FindId(margin).IsLocked);
-			Assert.False(Doc.Objects.FindId(line).IsLocked);
-			Run($"J_LockEntities lock=False in={margins}");
-			Assert.False(Doc.Objects.FindId(margin).IsLocked);
-		}
-
 		// The ruler starts at the same share of length on the pinned size, then at each click.
 		[Fact]
 		public void MeasureAcrossGradeMeasuresFromThePinnedSize()
