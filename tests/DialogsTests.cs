@@ -25,7 +25,7 @@ namespace Tests
 		public DialogsTests()
 		{
 			PlugInHost.Begin();
-			Settle();
+			PlugInHost.Settle();
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
 			m_partsBefore = new HashSet<string>(PartManager.AcquireFromDoc(Doc).GetPatternParts().Select(p => p.Name));
 		}
@@ -36,17 +36,7 @@ namespace Tests
 			GradeProcessor.Clear(Doc);
 			foreach (var p in PartManager.AcquireFromDoc(Doc).GetPatternParts())
 				if (!m_partsBefore.Contains(p.Name)) PartManager.AcquireFromDoc(Doc).Remove(p.Name);
-			DeleteChecker.Get().DisableChecking();
-			foreach (var o in Doc.Objects.ToList())
-				if (!m_before.Contains(o.Id)) Doc.Objects.Delete(o.Id, true);
-			Settle();
-		}
-
-		static void Settle()
-		{
-			DeleteChecker.Get().DisableChecking();
-			PlugInHost.Run("_SelNone");
-			DeleteChecker.Get().EnableChecking();
+			PlugInHost.DeleteAdded(Doc, m_before);
 		}
 
 		Guid Line(double x0, double y0, double x1, double y1) =>
@@ -70,7 +60,7 @@ namespace Tests
 		/// </summary>
 		List<Eto.Forms.Window> Interactive(string name, Guid[] picks, out string output)
 		{
-			Settle();
+			PlugInHost.Settle();
 			Doc.Objects.UnselectAll();
 			foreach (var pick in picks) Doc.Objects.Select(pick);
 			var shown = new List<Eto.Forms.Window>();
@@ -79,7 +69,7 @@ namespace Tests
 			return shown;
 		}
 
-		static void Click(Eto.Forms.Window window, string button) => Jobs34To39Pattern.Field<Eto.Forms.Button>(window, button).PerformClick();
+		static void Click(Eto.Forms.Window window, string button) => PlugInHost.Field<Eto.Forms.Button>(window, button).PerformClick();
 
 		/// <summary>What the user does in a dialog to open the dialog nested in it (a run then expects the nested one).</summary>
 		static readonly Dictionary<string, Action<Eto.Forms.Window>> s_opens = new Dictionary<string, Action<Eto.Forms.Window>>
@@ -88,7 +78,7 @@ namespace Tests
 			["CustomPdfConfigDialog"] = w => Click(w, "m_fontBtn"), ["PdfReportConfigDialog"] = w => Click(w, "m_fontBtn"),
 			["PatternPartEtoDialog"] = w => Click(w, "m_materialManagerBtn"),
 			// a preset can be saved from the "Custom" entry only
-			["GradeTableGenDialog"] = w => { Jobs34To39Pattern.Field<Eto.Forms.DropDown>(w, "m_presetDropdown").SelectedIndex = 0; Click(w, "m_savePresetBtn"); },
+			["GradeTableGenDialog"] = w => { PlugInHost.Field<Eto.Forms.DropDown>(w, "m_presetDropdown").SelectedIndex = 0; Click(w, "m_savePresetBtn"); },
 		};
 
 		static void User(List<Eto.Forms.Window> shown, Eto.Forms.Window window)

@@ -245,8 +245,7 @@ namespace Tests
 				Assert.True(File.Exists(file));
 				Rhino.UI.Panels.OpenPanel(typeof(FenreRio.UX.BorderTemplatePanel));
 				var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.BorderTemplatePanel>(RhinoDoc.ActiveDoc);
-				var list = (CustomGridCollection<GridImageListItem>)typeof(FenreRio.UX.BorderTemplatePanel)
-					.GetField("m_gridCollection", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(panel);
+				var list = PlugInHost.Field<CustomGridCollection<GridImageListItem>>(panel, "m_gridCollection");
 				Assert.Contains(list.Items, item => item.Text == name);
 				PlugInHost.Run("J_BorderTemplateApply Unknown" + name + " " + boundary.RhinoId + "@10,0,0");
 				Assert.Empty(New<MarginNode>());

@@ -21,24 +21,14 @@ namespace Tests
 		{
 			Parts = PartManager.AcquireFromDoc(Doc);
 			m_partsBefore = Parts.Count;
-			Settle();
+			PlugInHost.Settle();
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
 		}
 
 		public virtual void Dispose()
 		{
 			while (Parts.Count > m_partsBefore) Parts.RemoveAt(Parts.Count - 1);
-			DeleteChecker.Get().DisableChecking();
-			foreach (var o in Doc.Objects.ToList())
-				if (!m_before.Contains(o.Id)) Doc.Objects.Delete(o.Id, true);
-			Settle();
-		}
-
-		static void Settle()
-		{
-			DeleteChecker.Get().DisableChecking();
-			PlugInHost.Run("_SelNone");
-			DeleteChecker.Get().EnableChecking();
+			PlugInHost.DeleteAdded(Doc, m_before);
 		}
 
 		protected static string P(double x, double y) => FormattableString.Invariant($"{x},{y},0");
@@ -86,8 +76,6 @@ namespace Tests
 		protected double YAt(Guid id, double x) =>
 			Rhino.Geometry.Intersect.Intersection.CurveLine(CurveOf(id), new Line(new Point3d(x, -1000, 0), new Point3d(x, 1000, 0)), 0.001, 0.001)[0].PointA.Y;
 
-		protected static T Field<T>(object owner, string name) =>
-			(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
 	}
 
 	/// <summary>Job 6: margins from a template, by grips, matched to a drawn curve, swapped with the parent.</summary>
@@ -300,7 +288,7 @@ namespace Tests
 		{
 			var d = Line(0, 0, 20, 0); var e = Line(0, 20, 20, 20);
 			var margin = Margin(d, 2);
-			Action<Eto.Forms.Window> allToRight = w => Field<Eto.Forms.Button>(w, "m_allToRightBtn").PerformClick();
+			Action<Eto.Forms.Window> allToRight = w => PlugInHost.Field<Eto.Forms.Button>(w, "m_allToRightBtn").PerformClick();
 			PlugInHost.Run($"J_TransferDependants {d} {e}", allToRight);
 			Assert.Equal(d, margin.ParentObjectId);
 			Assert.Equal(2, CurveOf(margin.RhinoId).PointAtStart.Y, 3);
@@ -365,7 +353,7 @@ namespace Tests
 			string[] listed = null;
 			PlugInHost.Run($"J_ShowDependants {line}", w =>
 			{
-				var root = (FenreRio.UX.CustomTreeGridItem)Field<Eto.Forms.TreeGridView>(w, "m_dependantsTree").DataStore[0];
+				var root = (FenreRio.UX.CustomTreeGridItem)PlugInHost.Field<Eto.Forms.TreeGridView>(w, "m_dependantsTree").DataStore[0];
 				listed = Enumerable.Range(0, root.Count).Select(i => ((FenreRio.UX.CustomTreeGridItem)root[i]).Id).ToArray();
 				w.Close();
 			});

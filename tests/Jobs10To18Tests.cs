@@ -16,27 +16,13 @@ namespace Tests
 
 		protected Jobs10To18Base()
 		{
-			Settle();
+			PlugInHost.Settle();
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
 		}
 
 		public void Dispose()
 		{
-			DeleteChecker.Get().DisableChecking();
-			foreach (var o in Doc.Objects.ToList())
-				if (!m_before.Contains(o.Id)) Doc.Objects.Delete(o.Id, true);
-			Settle();
-		}
-
-		/// <summary>
-		/// Deletions made outside a command are checked when the next command ends: a command is ended here
-		/// with that check off, so they are done with and no later command asks about them (or puts them back).
-		/// </summary>
-		static void Settle()
-		{
-			DeleteChecker.Get().DisableChecking();
-			PlugInHost.Run("_SelNone");
-			DeleteChecker.Get().EnableChecking();
+			PlugInHost.DeleteAdded(Doc, m_before);
 		}
 
 		protected Guid Line(double x0, double y0, double x1, double y1) =>

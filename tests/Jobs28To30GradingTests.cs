@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using Eto.Forms;
 using IxdeTo;
 using IxdeTo.Grade;
@@ -33,8 +32,6 @@ namespace Tests
 
 		string[] SizeNames => Proc.Table.Sizes.Select(s => s.Name).ToArray();
 
-		static T Field<T>(object owner, string name) =>
-			(T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 
 		/// <summary>The outline's boundary made a sole part, so it counts for the sole.</summary>
 		void SolePart()
@@ -85,15 +82,15 @@ namespace Tests
 			try
 			{
 				var panel = FenreRio.UX.GradeTablePanel.Instance;
-				var grid = Field<GridView>(panel, "m_tableView");
-				var menu = Field<ContextMenu>(panel, "m_contextMenu");
+				var grid = PlugInHost.Field<GridView>(panel, "m_tableView");
+				var menu = PlugInHost.Field<ContextMenu>(panel, "m_contextMenu");
 				// each entry opens the add-size dialog, where the user types the new size's name
 				void Click(int row, string item, string name)
 				{
 					Action<Window> user = w =>
 					{
-						Field<TextBox>(w, "m_text").Text = name;
-						Field<Button>(w, "m_okBtn").PerformClick();
+						PlugInHost.Field<TextBox>(w, "m_text").Text = name;
+						PlugInHost.Field<Button>(w, "m_okBtn").PerformClick();
 					};
 					Rhino.Runtime.HeadlessEto.WindowShown += user;
 					grid.SelectedRow = row;
@@ -202,7 +199,7 @@ namespace Tests
 			// the dialog opens on the upper centre: it lists the curves of no other centre
 			PlugInHost.Run("J_ManageGradeCenters", w =>
 			{
-				listed = Field<ListBox>(w, "m_curvesListBox").Items.Select(i => i.Text).ToArray();
+				listed = PlugInHost.Field<ListBox>(w, "m_curvesListBox").Items.Select(i => i.Text).ToArray();
 				w.Children.OfType<Button>().Single(b => b.Text == "Select curve").PerformClick();
 			});
 

@@ -128,11 +128,11 @@ namespace Tests
 			try
 			{
 				var panel = FenreRio.UX.GradeTablePanel.Instance;
-				var grid = (Eto.Forms.GridView)Field(panel, "m_tableView");
+				var grid = PlugInHost.Field<Eto.Forms.GridView>(panel, "m_tableView");
 				Assert.Equal(new[] { "38", "39", "40", "41", "42" }, grid.DataStore.Cast<FenreRio.UX.GradeTablePanel.GradePanelSizeGridItem>().Select(i => i.SizeName));
 
 				grid.SelectedRow = 4;
-				var menu = (Eto.Forms.ContextMenu)Field(panel, "m_contextMenu");
+				var menu = PlugInHost.Field<Eto.Forms.ContextMenu>(panel, "m_contextMenu");
 				menu.Items.OfType<Eto.Forms.ButtonMenuItem>().Single(i => i.Text == "Set as sample size").PerformClick();
 
 				Assert.Equal("42", Proc.Table.SampleSizeName);
@@ -140,8 +140,6 @@ namespace Tests
 			finally { PlugInHost.Run("J_ToggleGradePanel"); }
 		}
 
-		static object Field(object owner, string name) =>
-			owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(owner);
 	}
 
 	/// <summary>Job 29: grade groups.</summary>

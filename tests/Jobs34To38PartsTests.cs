@@ -67,7 +67,7 @@ namespace Tests
 			foreach (var (name, x) in new[] { ("Front", 0), ("Back", 200), ("Side", 400) })
 				Jobs34To39Pattern.Part(m_doc, name, x, 0, 100, 50).Category = "Upper";
 			PlugInHost.Run("J_TogglePartPanel");
-			var grid = Jobs34To39Pattern.Field<object>(Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc), "m_partGridCollection");
+			var grid = PlugInHost.Field<object>(Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc), "m_partGridCollection");
 			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 1);
 			m_parts.Get("Front").IsActive = true;
 			string[] Categories() => m_parts.Select(p => p.Category).ToArray();
@@ -165,8 +165,8 @@ namespace Tests
 			// translation picked from 0,0 to 30,10 before pinning
 			PlugInHost.Run("_J_PartPreview 0,0,0 30,10,0", window =>
 			{
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_translateBtn").PerformClick();
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_pinCurrentBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_translateBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_pinCurrentBtn").PerformClick();
 			});
 			var pinned = New<TransformNode>().Single();
 			var box = m_doc.Objects.FindId(pinned.RhinoId).Geometry.GetBoundingBox(true);
@@ -183,7 +183,7 @@ namespace Tests
 			Assert.Contains("No part with the given name", PlugInHost.Run("J_ShowPartInfo Back"));
 
 			string[] rows = null;
-			PlugInHost.Run("J_ShowPartInfo Front", window => rows = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_infoGrid").DataStore
+			PlugInHost.Run("J_ShowPartInfo Front", window => rows = PlugInHost.Field<Eto.Forms.GridView>(window, "m_infoGrid").DataStore
 				.Cast<FenreRio.UX.GradedPartInfoDialog.SizeRowDataItem>().Select(r => $"{r.SizeName} {r.Perimeter} {r.Area} {r.IsSampleSize}").ToArray());
 			// each size 8 longer and 3 wider than the one before
 			Assert.Equal(new[] { "38 256 3696 False", "39 278 4324 False", "40 300 5000 True", "41 322 5724 False", "42 344 6496 False" }, rows);

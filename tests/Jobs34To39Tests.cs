@@ -56,18 +56,18 @@ namespace Tests
 			PlugInHost.Run("J_TogglePartPanel");
 			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
 			Assert.NotNull(panel);
-			var grid = Jobs34To39Pattern.Field<object>(panel, "m_partGridCollection");
+			var grid = PlugInHost.Field<object>(panel, "m_partGridCollection");
 			string[] Listed() => ((System.Collections.IEnumerable)grid.GetType().GetProperty("Items").GetValue(grid))
 				.Cast<object>().Select(i => (string)i.GetType().GetProperty("Text").GetValue(i)).ToArray();
 			Assert.Equal(new[] { "Front", "Back", "Side" }, Listed());
 
 			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 2);
-			Jobs34To39Pattern.Field<Eto.Forms.Button>(panel, "m_upBtn").PerformClick();
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_upBtn").PerformClick();
 			Assert.Equal(new[] { "Front", "Side", "Back" }, m_parts.Select(p => p.Name).ToArray());
 			Assert.Equal(new[] { "Front", "Side", "Back" }, Listed());
 
 			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 0);
-			Jobs34To39Pattern.Field<Eto.Forms.Button>(panel, "m_deletePartBtn").PerformClick();
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_deletePartBtn").PerformClick();
 			Assert.Equal(new[] { "Side", "Back" }, m_parts.Select(p => p.Name).ToArray());
 			Assert.Equal(new[] { "Side", "Back" }, Listed());
 		}
@@ -117,10 +117,10 @@ namespace Tests
 			var output = PlugInHost.Run("J_RenameAllParts", window =>
 			{
 				if (!(window is FenreRio.UX.RenamePartsDialog)) return;
-				var rows = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_dataGridView").DataStore.Cast<Eto.Forms.GridItem>().ToList();
+				var rows = PlugInHost.Field<Eto.Forms.GridView>(window, "m_dataGridView").DataStore.Cast<Eto.Forms.GridItem>().ToList();
 				rows[0].Values[2] = "Toe";
 				rows[1].Values[2] = "Toe";
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
 			});
 			Assert.Contains("Error during rename", output);
 			Assert.Equal(new[] { "Toe", "Back" }, m_parts.Select(p => p.Name).ToArray());
@@ -290,11 +290,11 @@ namespace Tests
 		{
 			PlugInHost.Run("J_MaterialEdit", window =>
 			{
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_addMaterialBtn").PerformClick();
-				var grid = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_materialsListBox");
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_addMaterialBtn").PerformClick();
+				var grid = PlugInHost.Field<Eto.Forms.GridView>(window, "m_materialsListBox");
 				grid.SelectRow(((System.Collections.ICollection)grid.DataStore).Count - 1);
-				Jobs34To39Pattern.Field<Eto.Forms.TextBox>(window, "m_nameTxt").Text = "Felt";
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.TextBox>(window, "m_nameTxt").Text = "Felt";
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
 			});
 			MaterialManager.Materials.Clear();
 			Assert.True(MaterialManager.ReadFromFile());
@@ -316,11 +316,11 @@ namespace Tests
 			PlugInHost.Run("J_MaterialEdit", window =>
 			{
 				if (!(window is FenreRio.UX.MaterialManagerDialog)) return;
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_addMaterialBtn").PerformClick();
-				var grid = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_materialsListBox");
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_addMaterialBtn").PerformClick();
+				var grid = PlugInHost.Field<Eto.Forms.GridView>(window, "m_materialsListBox");
 				grid.SelectRow(((System.Collections.ICollection)grid.DataStore).Count - 1);
-				Jobs34To39Pattern.Field<Eto.Forms.TextBox>(window, "m_nameTxt").Text = MaterialManager.GetDefaultMaterial().Name + " ";
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.TextBox>(window, "m_nameTxt").Text = MaterialManager.GetDefaultMaterial().Name + " ";
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
 				closed = !window.Visible;
 			});
 			Assert.False(closed);
@@ -338,13 +338,13 @@ namespace Tests
 			{
 				if (!(window is FenreRio.UX.ProcessingAreasDialog)) return;
 				// the host lays the dialog out (the stand-in has no layout): the canvas gets its size
-				Jobs34To39Pattern.Field<Eto.Forms.Control>(window, "m_canvas").Size = new Eto.Drawing.Size(600, 600);
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_addProcessingBtn").PerformClick();
-				var parts = Jobs34To39Pattern.Field<Eto.Forms.GridView>(window, "m_partsGrid");
+				PlugInHost.Field<Eto.Forms.Control>(window, "m_canvas").Size = new Eto.Drawing.Size(600, 600);
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_addProcessingBtn").PerformClick();
+				var parts = PlugInHost.Field<Eto.Forms.GridView>(window, "m_partsGrid");
 				parts.UnselectAll();
 				parts.SelectRow(0);
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_importBtn").PerformClick();
-				Jobs34To39Pattern.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_importBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
 			});
 			var applied = front.GetProcApplications(ProcessingSemantic.Processing);
 			Assert.Single(applied);
@@ -497,9 +497,6 @@ namespace Tests
 				Assert.True(System.Threading.SpinWait.SpinUntil(() => !window.Visible, 120000), "still busy");
 		}
 
-		/// <summary>A control of a dialog, as the user sees it.</summary>
-		public static T Field<T>(object owner, string name) =>
-			(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(owner);
 
 		/// <summary>Starts with no parts; gives the objects already there, to be kept.</summary>
 		public static Guid[] Start(RhinoDoc doc, PartManager parts)
@@ -522,8 +519,7 @@ namespace Tests
 			// them back), so a command is ended here with the check off
 			DeleteChecker.Get().DisableChecking();
 			foreach (var obj in All(doc).Where(o => !before.Contains(o.Id))) doc.Objects.Delete(obj, true);
-			PlugInHost.Run("_SelNone");
-			DeleteChecker.Get().EnableChecking();
+			PlugInHost.Settle();
 		}
 	}
 }

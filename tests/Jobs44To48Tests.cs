@@ -282,7 +282,7 @@ namespace Tests
 			Action<Eto.Forms.Window> user = w =>
 			{
 				for (int i = 0; i < 200 && ((List<Curve>)curveList.GetValue(dialog)).Count == 0; i++) System.Threading.Thread.Sleep(100);
-				var ok = (Eto.Forms.Button)typeof(FenreRio.UX.AutoTraceDialog).GetField("m_okBtn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dialog);
+				var ok = PlugInHost.Field<Eto.Forms.Button>(dialog, "m_okBtn");
 				ok.PerformClick();
 			};
 			Rhino.Runtime.HeadlessEto.WindowShown += user;

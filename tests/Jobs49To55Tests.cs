@@ -80,8 +80,6 @@ namespace Tests
 			Assert.False(GradeProcessor.FromDoc(doc).IsTableValid(true));
 		}
 
-		static T Field<T>(object owner, string name) =>
-			(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
 
 		static BoundingBox Box(RhinoDoc doc, Guid id) => doc.Objects.FindId(id).Geometry.GetBoundingBox(true);
 
@@ -175,7 +173,7 @@ namespace Tests
 			{
 				if (w is not FenreRio.UX.DeleteCheckDialog) return;
 				asked = true;
-				Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
 			});
 			Assert.True(asked);
 			Assert.Null(doc.Objects.FindId(curve));
@@ -195,8 +193,8 @@ namespace Tests
 			try
 			{
 				var control = page.PageControl;
-				Field<Eto.Forms.NumericStepper>(control, "m_backupIntervalStepper").Value = interval + 3;
-				Field<Eto.Forms.NumericStepper>(control, "m_maxBackupsStepper").Value = 4;
+				PlugInHost.Field<Eto.Forms.NumericStepper>(control, "m_backupIntervalStepper").Value = interval + 3;
+				PlugInHost.Field<Eto.Forms.NumericStepper>(control, "m_maxBackupsStepper").Value = 4;
 				string Snap() => string.Join(";", new[] { "s_nodeIntegers", "s_nodeColors", "s_nodeDoubles" }.Select(n => (System.Collections.IDictionary)typeof(NodeSettings).GetField(n, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).SelectMany(d => d.Keys.Cast<string>().Where(k => !k.StartsWith("AutoBackup")).Select(k => k + "=" + d[k])));
 				var snapBefore = Snap();
 				Assert.True(page.OnApply());
@@ -222,11 +220,11 @@ namespace Tests
 			PlugInHost.Run("J_PatternProperty", w =>
 			{
 				if (w is not FenreRio.UX.PatternPropertyEtoDialog) return;
-				Field<Eto.Forms.TextBox>(w, "m_newPropNameTxt").Text = "Colour";
-				Field<Eto.Forms.TextBox>(w, "m_newPropValueTxt").Text = "Red";
-				Field<Eto.Forms.Button>(w, "m_newPropAddBtn").PerformClick();
-				Field<Eto.Forms.TextArea>(w, "m_notesTxt").Text = "first fitting";
-				Field<Eto.Forms.Button>(w, "m_okButton").PerformClick();
+				PlugInHost.Field<Eto.Forms.TextBox>(w, "m_newPropNameTxt").Text = "Colour";
+				PlugInHost.Field<Eto.Forms.TextBox>(w, "m_newPropValueTxt").Text = "Red";
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_newPropAddBtn").PerformClick();
+				PlugInHost.Field<Eto.Forms.TextArea>(w, "m_notesTxt").Text = "first fitting";
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_okButton").PerformClick();
 			});
 			Assert.Equal("Red", PatternProps.Read(doc)["Colour"]);
 			Assert.Equal("first fitting", doc.Notes);

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using FenreRio.UX;
 using IxdeTo;
 using IxdeTo.Parts;
@@ -74,6 +76,30 @@ namespace Tests
 			}
 			return doc;
 		}
+
+		/// <summary>
+		/// Deletions made outside a command are checked when the next command ends: a command is ended here
+		/// with that check off, so they are done with and no later command asks about them (or puts them back).
+		/// </summary>
+		public static void Settle()
+		{
+			DeleteChecker.Get().DisableChecking();
+			Run("_SelNone");
+			DeleteChecker.Get().EnableChecking();
+		}
+
+		/// <summary>Deletes the objects added since <paramref name="before"/>, with the delete check off.</summary>
+		public static void DeleteAdded(RhinoDoc doc, ICollection<Guid> before)
+		{
+			DeleteChecker.Get().DisableChecking();
+			foreach (var o in doc.Objects.ToList())
+				if (!before.Contains(o.Id)) doc.Objects.Delete(o.Id, true);
+			Settle();
+		}
+
+		/// <summary>A control or value a window or panel keeps in a field, as the user sees it.</summary>
+		public static T Field<T>(object owner, string name) =>
+			(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(owner);
 
 		/// <summary>Runs a command line while <paramref name="user"/> acts on each window the command shows.</summary>
 		public static string Run(string script, Action<Eto.Forms.Window> user)

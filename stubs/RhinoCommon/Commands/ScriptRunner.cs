@@ -114,7 +114,7 @@ namespace Rhino.Commands
     }
 
     /// <summary>A '-' among a command name's prefix characters runs the command without its dialogs.</summary>
-    static bool IsDashed(string name) => name.Length > StripPrefix(name).Length && name.Substring(0, name.Length - StripPrefix(name).Length).Contains('-');
+    static bool IsDashed(string name) => name.Substring(0, name.Length - StripPrefix(name).Length).Contains('-');
 
     static Result RunCommand(string name, bool echo, RunMode mode)
     {
