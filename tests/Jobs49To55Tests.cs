@@ -81,6 +81,22 @@ namespace Tests
 		}
 
 
+		/// <summary>A document saved after it was opened keeps the nodes of its boundary and margin.</summary>
+		[Fact]
+		public void Job49_SavingAnOpenedDocumentKeepsTheNodesOfItsDependants()
+		{
+			var (curve, _) = RectangleWithBoundary(RhinoDoc.ActiveDoc, 40, 20);
+			PlugInHost.Run("J_MarginCreate " + curve + " Offset=2 Flip=No \"\"");
+			foreach (var name in new[] { "a.3dm", "b.3dm" })
+			{
+				PlugInHost.Run("_SaveAs " + Path.Combine(m_dir, name));
+				PlugInHost.Run("_Open " + Path.Combine(m_dir, name));
+			}
+			var opened = RhinoDoc.ActiveDoc;
+			Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(opened));
+			Assert.Single(NodeRegistry.GetAllActive<MarginNode>(opened));
+		}
+
 		static BoundingBox Box(RhinoDoc doc, Guid id) => doc.Objects.FindId(id).Geometry.GetBoundingBox(true);
 
 		/// <summary>A closed rectangle as base curve, with a boundary built on it by the user.</summary>

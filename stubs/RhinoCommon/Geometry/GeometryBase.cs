@@ -55,7 +55,7 @@ namespace Rhino.Geometry
     public abstract bool Transform(Transform xform);
     /// <summary>The document object holding this geometry. A change in place goes to this geometry alone, as
     /// with the host's const geometry: the object keeps a copy of the shape before it.</summary>
-    internal Rhino.DocObjects.RhinoObject DocOwner;
+    [NonSerialized] internal Rhino.DocObjects.RhinoObject DocOwner;
     internal void BeforeChange()
     {
       var owner = DocOwner;
