@@ -194,6 +194,10 @@ namespace Tests
 			Assert.True(asked);
 			Assert.Null(doc.Objects.FindId(curve));
 			Assert.Null(doc.Objects.FindId(boundary.RhinoId));
+
+			PlugInHost.Run("_Undo");
+			Assert.NotNull(doc.Objects.FindId(curve));
+			Assert.NotNull(doc.Objects.FindId(boundary.RhinoId));
 		}
 
 		// ---- job 54: the options page ----

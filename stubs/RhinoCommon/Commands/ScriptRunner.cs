@@ -149,9 +149,9 @@ namespace Rhino.Commands
       {
         Command.Pop(command);
         if (!Command.InCommand()) Rhino.Input.Custom.GetObject.UnselectPostSelected();
-        if (undo != 0) doc.UndoLog.End(undo);
       }
-      Command.RaiseEndCommand(new CommandEventArgs(command.EnglishName, command.Id, plugInName, RhinoDoc.ActiveDoc ?? doc, result));
+      try { Command.RaiseEndCommand(new CommandEventArgs(command.EnglishName, command.Id, plugInName, RhinoDoc.ActiveDoc ?? doc, result)); }
+      finally { if (undo != 0) doc.UndoLog.End(undo); }
       if (result == Result.ExitRhino) RhinoApp.Exit();
       return result;
     }
@@ -176,9 +176,9 @@ namespace Rhino.Commands
       {
         Command.PopHost(id);
         if (!Command.InCommand()) Rhino.Input.Custom.GetObject.UnselectPostSelected();
-        if (undo != 0) doc.UndoLog.End(undo);
       }
-      Command.RaiseEndCommand(new CommandEventArgs(name, id, "Rhino", RhinoDoc.ActiveDoc ?? doc, result));
+      try { Command.RaiseEndCommand(new CommandEventArgs(name, id, "Rhino", RhinoDoc.ActiveDoc ?? doc, result)); }
+      finally { if (undo != 0) doc.UndoLog.End(undo); }
       return result;
     }
 
