@@ -271,6 +271,21 @@ namespace Tests
 			Assert.Equal(3, box.Max.Y - box.Min.Y, 3);
 		}
 
+		// Job 9: a notch with a radius is rounded into its base curve on both sides.
+		[Fact]
+		public void NotchCreateWithARadiusRoundsItsCorners()
+		{
+			var id = Line(0, 0, 20, 0);
+			try
+			{
+				var output = PlugInHost.Run("J_NotchCreate " + id + " Sort=Distance Shape=V Width=2 Height=3 Radius=0.5 \"\" Distance=5 Hook=FromStart \"\"");
+				var notch = Geometry(Assert.Single(New<NotchNode>()).RhinoId);
+				Assert.True(notch.IsValid, output);
+				Assert.Equal(2, notch.DuplicateSegments().Count(s => s is ArcCurve));
+			}
+			finally { FenreRio.NotchCreateCmd.Instance.Settings.SetDouble(FenreRio.NotchCreateCmd.RadiusKey, 0); }
+		}
+
 		// Job 9: a notch on a boundary is cut into the boundary's outline.
 		[Fact]
 		public void NotchCreateOnABoundaryCutsTheNotchIntoIt()

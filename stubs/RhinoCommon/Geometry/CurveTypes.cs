@@ -262,6 +262,9 @@ namespace Rhino.Geometry
       Changed();
       return true;
     }
+    /// <summary>As the host: the arc through the new end that keeps the other end and its tangent (none for a circle).</summary>
+    public override bool SetStartPoint(Point3d point) { var a = new Arc(PointAtEnd, -TangentAt(m_t.T1), point); if (IsClosed || !a.IsValid) return false; a.Reverse(); m_arc = a; Changed(); return true; }
+    public override bool SetEndPoint(Point3d point) { var a = new Arc(PointAtStart, TangentAt(m_t.T0), point); if (IsClosed || !a.IsValid) return false; m_arc = a; Changed(); return true; }
     public override bool Reverse() { m_arc.Reverse(); m_t = new Interval(-m_t.T1, -m_t.T0); Changed(); return true; }
     public override bool Transform(Transform xform) { BeforeChange(); bool ok = m_arc.Transform(xform); Changed(); return ok; }
     public override Curve DuplicateCurve() => new ArcCurve(this);
