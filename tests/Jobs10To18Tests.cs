@@ -306,6 +306,15 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SmoothCornerCreateFilletsACornerOfOnePolyline()
+		{
+			var pl = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 50, 0), Point3d.Origin, new Point3d(50, 0, 0) }));
+			var output = Run($"J_SmoothCornerCreate SmoothingType=Radius Radius=5 {pl}@{P(20, 0)} {pl}@{P(0, 20)}");
+			var box = CurveOf(Made<SmoothCornerNode>(output)).GetBoundingBox(true);
+			Assert.True(box.Min.DistanceTo(Point3d.Origin) < 1e-6 && box.Max.DistanceTo(new Point3d(5, 5, 0)) < 1e-6, box.ToString());
+		}
+
+		[Fact]
 		public void SmoothCornerEditChangesTheRadius()
 		{
 			var a = Line(0, 0, 50, 0);

@@ -1233,10 +1233,20 @@ namespace Rhino.Geometry
       return true;
     }
 
+    /// <summary>As the host: the closest point reached from the hint, walking the sample's spans while the distance falls.</summary>
     static double LocalClosest(Curve c, Point3d p, double hint)
     {
-      c.ClosestPoint(p, out double t);
-      return t;
+      var s = c.Sample;
+      int n = s.P.Length - 1, i = 0;
+      while (i + 1 < n && s.T[i + 1] <= hint) i++;
+      double D(int k) { SegmentClosest(s.P[k], s.P[k + 1], p, out _, out double d2); return d2; }
+      while (true)
+        if (i > 0 && D(i - 1) < D(i)) i--;
+        else if (i + 1 < n && D(i + 1) < D(i)) i++;
+        else break;
+      SegmentClosest(s.P[i], s.P[i + 1], p, out double u, out _);
+      double t = s.T[i] + u * (s.T[i + 1] - s.T[i]), r = c.RefineClosest(p, t, s.T[i], s.T[i + 1]);
+      return r >= s.T[i] && r <= s.T[i + 1] ? r : t;
     }
 
     static bool IntersectLines(Plane fr, Point3d p, Vector3d u, Point3d q, Vector3d v, out Point3d x)
