@@ -196,6 +196,15 @@ namespace Tests
 			Assert.Equal(20, curve.GetLength(), 3);
 		}
 
+		// Job 6: a negative offset puts the margin on the other side of the curve.
+		[Fact]
+		public void MarginCreateWithANegativeOffsetPutsItOnTheOtherSide()
+		{
+			var id = Line(0, 0, 20, 0);
+			PlugInHost.Run("J_MarginCreate " + id + " Offset=-3 Flip=No \"\"");
+			Assert.Equal(-3, Geometry(Assert.Single(New<MarginNode>()).RhinoId).PointAtStart.Y, 3);
+		}
+
 		// Job 6: an edit takes the new offset and side; a cancelled edit puts the margin back.
 		[Fact]
 		public void MarginEditChangesTheMarginAndACancelledEditRestoresIt()

@@ -391,7 +391,7 @@ namespace Rhino.Input.Custom
     {
       string name = ScriptRunner.StripPrefix(token), value = null;
       int eq = name.IndexOf('=');
-      if (eq >= 0) { value = ScriptRunner.StripPrefix(name.Substring(eq + 1)); name = name.Substring(0, eq); }
+      if (eq >= 0) { value = name.Substring(eq + 1).TrimStart('_'); name = name.Substring(0, eq); }
       if (name.Length == 0 || m_options.Count == 0) return false;
       var option = m_options.FirstOrDefault(o => string.Equals(o.EnglishName, name, StringComparison.OrdinalIgnoreCase));
       if (option == null)
