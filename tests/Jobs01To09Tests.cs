@@ -196,6 +196,15 @@ namespace Tests
 			Assert.Equal(20, curve.GetLength(), 3);
 		}
 
+		// Job 6: a negative offset puts the margin on the other side of the curve.
+		[Fact]
+		public void MarginCreateWithANegativeOffsetPutsItOnTheOtherSide()
+		{
+			var id = Line(0, 0, 20, 0);
+			PlugInHost.Run("J_MarginCreate " + id + " Offset=-3 Flip=No \"\"");
+			Assert.Equal(-3, Geometry(Assert.Single(New<MarginNode>()).RhinoId).PointAtStart.Y, 3);
+		}
+
 		// Job 6: an edit takes the new offset and side; a cancelled edit puts the margin back.
 		[Fact]
 		public void MarginEditChangesTheMarginAndACancelledEditRestoresIt()
@@ -269,6 +278,21 @@ namespace Tests
 			Assert.Equal(5, box.Center.X, 3);
 			Assert.Equal(2, box.Max.X - box.Min.X, 3);
 			Assert.Equal(3, box.Max.Y - box.Min.Y, 3);
+		}
+
+		// Job 9: a notch with a radius is rounded into its base curve on both sides.
+		[Fact]
+		public void NotchCreateWithARadiusRoundsItsCorners()
+		{
+			var id = Line(0, 0, 20, 0);
+			try
+			{
+				var output = PlugInHost.Run("J_NotchCreate " + id + " Sort=Distance Shape=V Width=2 Height=3 Radius=0.5 \"\" Distance=5 Hook=FromStart \"\"");
+				var notch = Geometry(Assert.Single(New<NotchNode>()).RhinoId);
+				Assert.True(notch.IsValid, output);
+				Assert.Equal(2, notch.DuplicateSegments().Count(s => s is ArcCurve));
+			}
+			finally { FenreRio.NotchCreateCmd.Instance.Settings.SetDouble(FenreRio.NotchCreateCmd.RadiusKey, 0); }
 		}
 
 		// Job 9: a notch on a boundary is cut into the boundary's outline.
