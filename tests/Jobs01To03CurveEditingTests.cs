@@ -202,6 +202,25 @@ namespace Tests
 			Near(new Point3d(10, 10, 0), ((Curve)copy.Geometry).PointAtEnd);
 		}
 
+		// Job 3: typed, the copy question is answered "No" from the line: the curves are edited in place.
+		[Fact]
+		public void TypedSpringAndSpringCurvesEditInPlaceOnNo()
+		{
+			PlugInHost.Run("J_PolylineCreate 0,0,0 10,0,0 20,0,0 \"\"");
+			var c = Assert.Single(Added()).Id;
+			Run("_J_Spring " + c + " \"\" No \"\" 10,0,0 20,0,0 10,10,0 \"\"");
+			Assert.Single(Added());
+			Near(new Point3d(10, 10, 0), Geometry(c).PointAtEnd);
+
+			var guide = Line(20, -5, 20, 5);
+			var id = m_doc.Objects.AddPolyline(Enumerable.Range(0, 7).Select(i => new Point3d(5 * i, 0, 0)));
+			NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id), true);
+			Run("_J_SpringCurves No " + guide + " \"\" " + id + " 15,0,0 10,0,0 \"\" 20,0,0 30,0,0 20,10,0 \"\"");
+			Assert.Equal(3, Added().Count);
+			Near(new Point3d(25, 0, 0), Geometry(guide).PointAtStart);
+			Assert.Contains(new[] { Geometry(id).PointAtStart, Geometry(id).PointAtEnd }, p => p.DistanceTo(new Point3d(20, 10, 0)) < 1e-3);
+		}
+
 		// Job 3: the curve bends between its split points: the part past the first one turns with the
 		// base line, the part past the second stays; copies go to the spring layer.
 		[Fact]

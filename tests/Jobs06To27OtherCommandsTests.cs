@@ -369,6 +369,21 @@ namespace Tests
 			Assert.DoesNotContain(lone, Selected());
 			Doc.Objects.UnselectAll();
 		}
+
+		// Typed, the dialog's Export asks for the file in a save dialog: the answer on the line.
+		[Fact]
+		public void TypedShowDependantsExportsTheTreeToTheFileOnTheLine()
+		{
+			var line = Line(0, 0, 20, 0);
+			var margin = Margin(line, 2);
+			var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dep-" + Guid.NewGuid() + ".yaml");
+			try
+			{
+				PlugInHost.Run($"_J_ShowDependants {line} \"{file}\"", w => PlugInHost.Field<Eto.Forms.Button>(w, "m_exportBtn").PerformClick());
+				Assert.Contains(margin.RhinoId.ToString(), System.IO.File.ReadAllText(file));
+			}
+			finally { System.IO.File.Delete(file); }
+		}
 	}
 
 	/// <summary>Jobs 26-27: measuring across the grade, model quality.</summary>

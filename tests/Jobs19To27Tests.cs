@@ -420,6 +420,10 @@ namespace Tests
 				Assert.Equal(266, graded.Max.X - graded.Min.X, 1);
 				var output = PlugInHost.Run($"J_MeasureOnGradedCurve {outline} {P(graded.Min.X + 10, graded.Min.Y)} {P(graded.Max.X, graded.Min.Y + 10)} \"\"");
 				Assert.Contains("266.000", output);
+				// typed, with two sizes pinned, the size is picked in a list: the answer on the line
+				PlugInHost.Run("J_ShowGradeCurve PinCurves=Yes 38|42");
+				output = PlugInHost.Run($"_J_MeasureOnGradedCurve {outline} 42 {P(graded.Min.X + 10, graded.Min.Y)} {P(graded.Max.X, graded.Min.Y + 10)} \"\"");
+				Assert.Contains("266.000", output);
 			}
 			finally
 			{

@@ -172,6 +172,17 @@ namespace Tests
 			Assert.Equal("", OutlineNode.GradeLikeGroup);
 			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
 		}
+
+		// Typed, the group commands ask in dialogs (a name, a list to pick from), answered from the line.
+		[Fact]
+		public void TypedGroupCommandsTakeTheirDialogAnswersFromTheLine()
+		{
+			PlugInHost.Run("_J_GradeGroupCreate Kids");
+			PlugInHost.Run("_J_GradeGroupRename Kids Adults");
+			Assert.Equal(new[] { "Adults" }, Proc.Table.Groups.Select(g => g.Name));
+			PlugInHost.Run("_J_GradeGroupDelete Adults");
+			Assert.Empty(Proc.Table.Groups);
+		}
 	}
 
 	/// <summary>Job 30: grade centres.</summary>
@@ -356,6 +367,26 @@ namespace Tests
 				Assert.Equal(2, Proc.Centers.Count);
 				Assert.True(string.IsNullOrEmpty(OutlineNode.AnchorRule.Center));
 				AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
+			}
+			finally { File.Delete(file); }
+		}
+
+		// Typed, the file dialogs take the file from the line, and "No" answers the question about centres.
+		[Fact]
+		public void TypedSaveAndLoadTakeTheFileAndTheCentresAnswerFromTheLine()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			try
+			{
+				PlugInHost.Run("_J_SaveGradingInfo \"" + file + "\"");
+				GenerateTable(39, 41);
+				PlugInHost.Run("J_GradeCenterCreate 10,10,0 \"\"");
+				var centers = Proc.Centers.Count;
+
+				PlugInHost.Run("_J_LoadGradingInfo \"" + file + "\" No");
+
+				Assert.Equal(new[] { "38", "39", "40", "41", "42" }, Proc.Table.Sizes.Select(s => s.Name));
+				Assert.Equal(centers, Proc.Centers.Count);
 			}
 			finally { File.Delete(file); }
 		}

@@ -93,14 +93,28 @@ namespace Tests
 			Assert.True(NewCurveThrough(P(300, 0), P(330, 0), P(330, 60)));
 
 			// .shoe: the same pattern packed in the "pattern" storage of a compound file.
+			PlugInHost.Run("_Import " + Shoe(600));
+			Assert.True(NewCurveThrough(P(600, 0), P(630, 0), P(630, 60)));
+		}
+
+		string Shoe(int x0)
+		{
 			var shoe = Path.Combine(m_dir, "e.shoe");
 			using (var root = OpenMcdf.RootStorage.Create(shoe))
 			using (var stream = root.CreateStorage("pattern").CreateStream("pattern.pat"))
 			{
-				var bytes = System.Text.Encoding.UTF8.GetBytes(PatText(600));
+				var bytes = System.Text.Encoding.UTF8.GetBytes(PatText(x0));
 				stream.Write(bytes, 0, bytes.Length);
 			}
-			PlugInHost.Run("_Import " + shoe);
+			return shoe;
+		}
+
+		[Fact]
+		public void Job44_ImportPatternAndImportShoeReadTheFileTypedOnTheLine()
+		{
+			PlugInHost.Run("_J_ImportPattern " + Write("d.pat", PatText(300)));
+			Assert.True(NewCurveThrough(P(300, 0), P(330, 0), P(330, 60)));
+			PlugInHost.Run("_J_ImportShoe " + Shoe(600));
 			Assert.True(NewCurveThrough(P(600, 0), P(630, 0), P(630, 60)));
 		}
 
@@ -125,7 +139,7 @@ namespace Tests
 			var results = new List<Rhino.Commands.Result>();
 			EventHandler<Rhino.Commands.CommandEventArgs> ended = (s, e) => results.Add(e.CommandResult);
 			Rhino.Commands.Command.EndCommand += ended;
-			try { PlugInHost.Run("J_ImportPattern J_ImportShoe"); }
+			try { PlugInHost.Run("J_ImportPattern"); PlugInHost.Run("J_ImportShoe"); }
 			finally { Rhino.Commands.Command.EndCommand -= ended; }
 			Assert.Equal("Cancel Cancel", string.Join(" ", results));
 			Assert.Equal(count, NewCurves().Count);
@@ -221,7 +235,8 @@ namespace Tests
 
 			PlugInHost.Run("_New");
 			var doc = RhinoDoc.ActiveDoc;
-			var output = PlugInHost.Run("J_ImportYaml " + path);
+			// typed: the open dialog takes the file from the line
+			var output = PlugInHost.Run("_J_ImportYaml " + path);
 			Assert.True(NewCurveThrough(P(0, 0), P(80, 0), P(80, 40), P(0, 40)), output);
 			var imported = Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(doc));
 			Assert.True(imported.GetCachedCurve("").IsClosed);

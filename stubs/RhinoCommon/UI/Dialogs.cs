@@ -1,10 +1,11 @@
 // Stand-in of the CAD host's library (RhinoCommon): Rhino.UI dialogs, file dialogs, status bar and mouse.
-// The stand-in host has no user at a screen: messages go to the console and are answered with
-// their default button; dialogs that ask for a value are answered "cancelled", except the combo
-// list box, an Eto dialog like the host's, that a test can answer as the user.
+// The stand-in host has no user at a screen: messages go to the console; the user's answers left on the
+// typed command line answer the dialogs (a message box keeps its default button unless the answer names
+// one of its buttons); a dialog that asks for a value is cancelled when no answer is left.
 using System;
 using System.Collections;
 using System.Drawing;
+using System.Linq;
 using Rhino.Geometry;
 
 namespace Rhino.UI
@@ -74,41 +75,52 @@ namespace Rhino.UI
     public static ShowMessageResult ShowMessage(object parent, string message, string title, ShowMessageButton buttons, ShowMessageIcon icon)
     {
       Write(icon == ShowMessageIcon.None ? "Message" : icon.ToString(), title, message);
-      return DefaultAnswer(buttons);
+      return TakeButton(buttons.ToString(), out string button) ? (ShowMessageResult)Enum.Parse(typeof(ShowMessageResult), button, true) : DefaultAnswer(buttons);
     }
 
-    /// <summary>Asks for a line of text: answered cancelled (false, text null).</summary>
+    /// <summary>Takes the user's next answer when it names one of a message box's buttons (e.g. "No" of YesNoCancel).</summary>
+    internal static bool TakeButton(string buttons, out string button)
+    {
+      button = null;
+      return Commands.ScriptRunner.PeekToken(out string token) && System.Text.RegularExpressions.Regex.Matches(buttons, "OK|[A-Z][a-z]+").Cast<System.Text.RegularExpressions.Match>().Any(m => string.Equals(m.Value, token, StringComparison.OrdinalIgnoreCase))
+        && Commands.ScriptRunner.NextToken(out button);
+    }
+
+    /// <summary>Asks for a line of text: the user's next answer (Enter keeps the default text); cancelled (false, text null) when none is left.</summary>
     public static bool ShowEditBox(string title, string message, string defaultText, bool multiline, out string text)
     {
       Write("EditBox", title, message);
-      text = null;
-      return false;
+      if (!Commands.ScriptRunner.NextToken(out text)) return false;
+      if (text.Length == 0) text = defaultText;
+      return true;
     }
 
-    /// <summary>Asks for a number: answered cancelled (false, the number unchanged).</summary>
+    /// <summary>Asks for a number: the user's next answer; cancelled (false, the number unchanged) when none is left or it is no number.</summary>
     public static bool ShowNumberBox(string title, string message, ref double number)
       => ShowNumberBox(title, message, ref number, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 
     public static bool ShowNumberBox(string title, string message, ref double number, double minimum, double maximum)
     {
       Write("NumberBox", title, message);
-      return false;
+      if (!Commands.ScriptRunner.NextToken(out string answer) || !double.TryParse(answer, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value)) return false;
+      number = value;
+      return true;
     }
 
-    /// <summary>Asks to pick one item: answered cancelled (null).</summary>
+    /// <summary>Asks to pick one item: the item named by the user's next answer; cancelled (null) when none is left or it names none.</summary>
     public static object ShowListBox(string title, string message, IList items) => ShowListBox(title, message, items, null);
 
     public static object ShowListBox(string title, string message, IList items, object selectedItem)
     {
       Write("ListBox", title, message);
-      return null;
+      return Commands.ScriptRunner.NextToken(out string answer) ? items.Cast<object>().FirstOrDefault(i => string.Equals(i?.ToString(), answer, StringComparison.OrdinalIgnoreCase)) : null;
     }
 
     public static object ShowComboListBox(string title, string message, IList items) => ShowComboListBox(title, message, items, null);
 
     /// <summary>
-    /// The host's generic Eto combo list box: the user picks an item or types a new one; OK gives the
-    /// typed text or the picked item, closing it otherwise gives null (cancelled).
+    /// The host's generic Eto combo list box: the user picks an item or types a new one (the next answer on
+    /// the typed line); OK gives the typed text or the picked item, closing it otherwise gives null (cancelled).
     /// </summary>
     public static object ShowComboListBox(string title, string message, IList items, object selectedItem)
     {
@@ -118,6 +130,7 @@ namespace Rhino.UI
       var ok = new Eto.Forms.Button { Text = "OK" };
       var dialog = new Eto.Forms.Dialog<object> { Title = title, DefaultButton = ok, Content = new Eto.Forms.StackLayout(new Eto.Forms.Label { Text = message }, combo, ok) };
       ok.Click += (s, e) => dialog.Close(string.IsNullOrEmpty(combo.Text) ? combo.SelectedValue : combo.Text);
+      if (Commands.ScriptRunner.NextToken(out string answer)) dialog.Shown += (s, e) => { combo.Text = answer; ok.PerformClick(); };
       return dialog.ShowModal();
     }
 
@@ -137,7 +150,7 @@ namespace Rhino.UI
     }
   }
 
-  /// <summary>The host's file-open dialog: with no user it is answered cancelled.</summary>
+  /// <summary>The host's file-open dialog: the user's next answer is the file; cancelled when none is left.</summary>
   public class OpenFileDialog
   {
     public string DefaultExt { get; set; } = string.Empty;
@@ -152,11 +165,14 @@ namespace Rhino.UI
     public bool ShowOpenDialog()
     {
       Console.WriteLine("[OpenFileDialog] " + (string.IsNullOrEmpty(Title) ? Filter : Title));
-      return false;
+      if (!Commands.ScriptRunner.NextToken(out string file) || file.Length == 0) return false;
+      FileName = file;
+      FileNames = new[] { file };
+      return true;
     }
   }
 
-  /// <summary>The host's file-save dialog: with no user it is answered cancelled.</summary>
+  /// <summary>The host's file-save dialog: the user's next answer is the file; cancelled when none is left.</summary>
   public class SaveFileDialog
   {
     public string DefaultExt { get; set; } = string.Empty;
@@ -169,7 +185,9 @@ namespace Rhino.UI
     public bool ShowSaveDialog()
     {
       Console.WriteLine("[SaveFileDialog] " + (string.IsNullOrEmpty(Title) ? Filter : Title));
-      return false;
+      if (!Commands.ScriptRunner.NextToken(out string file) || file.Length == 0) return false;
+      FileName = file;
+      return true;
     }
   }
 

@@ -967,7 +967,10 @@ namespace Rhino.Runtime
       return new SizeF(lines.Max(l => l.Length) * size * 0.6f, lines.Length * size * 1.2f);
     }
 
-    /// <summary>Common dialogs are answered Cancel; a message box is written to the console and answered with its first button.</summary>
+    /// <summary>
+    /// A file or folder dialog takes the user's next answer on the typed line, other common dialogs are answered
+    /// Cancel; a message box is written to the console and answered with the button the next answer names, else its first.
+    /// </summary>
     object ShowDialog(Type returnType)
     {
       if (Implements(typeof(MessageBox.IHandler)))
@@ -976,12 +979,20 @@ namespace Rhino.Runtime
         var text = GetProperty("Text", typeof(string)) as string;
         Console.WriteLine("[" + (string.IsNullOrEmpty(caption) ? "Message" : caption) + "] " + text);
         var buttons = (MessageBoxButtons)GetProperty("Buttons", typeof(MessageBoxButtons));
+        if (Rhino.UI.Dialogs.TakeButton(buttons.ToString(), out string button)) return Enum.Parse(typeof(DialogResult), button, true);
         switch (buttons)
         {
           case MessageBoxButtons.YesNo:
           case MessageBoxButtons.YesNoCancel: return DialogResult.Yes;
           default: return DialogResult.Ok;
         }
+      }
+      bool file = Implements(typeof(FileDialog.IHandler)), folder = Implements(typeof(SelectFolderDialog.IHandler));
+      if ((file || folder) && Rhino.Commands.ScriptRunner.NextToken(out string path) && path.Length > 0)
+      {
+        m_values[file ? "FileName" : "Directory"] = path;
+        m_values["Filenames"] = new[] { path };
+        return DialogResult.Ok;
       }
       if (returnType == typeof(DialogResult)) return DialogResult.Cancel;
       return DefaultOfType(returnType);
