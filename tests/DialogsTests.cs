@@ -317,7 +317,7 @@ namespace Tests
 			Assert.DoesNotContain("Error showing a dialog", text.ToString());
 		}
 
-		/// <summary>J_TimeMachine lists the backups of the saved document in its dialog.</summary>
+		/// <summary>J_TimeMachine lists the backups of the saved document in its dialog (those with a preview, as every written file has).</summary>
 		[Fact]
 		public void TimeMachineShowsTheBackupsOfTheSavedDocument()
 		{
@@ -331,6 +331,7 @@ namespace Tests
 				Assert.Single(AutoBackup.SearchForBackups(path));
 				var shown = Interactive("J_TimeMachine", new Guid[0], out var output);
 				Assert.True(shown.SingleOrDefault() is FenreRio.UX.TimeMachineEtoDialog, output);
+				Assert.Single(PlugInHost.Field<Eto.Forms.ListBox>(shown[0], "m_thumbnails").Items);
 			}
 			finally
 			{

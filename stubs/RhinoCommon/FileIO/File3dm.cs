@@ -263,8 +263,21 @@ namespace Rhino.FileIO
       catch (UnauthorizedAccessException) { return null; }
     }
 
-    /// <summary>The preview image saved with the file (the stand-in saves none, so null).</summary>
-    public static Bitmap ReadPreviewImage(string path) => null;
+    /// <summary>The preview image saved after the model (a plain one: the stand-in draws no view); null when there is none.</summary>
+    public static Bitmap ReadPreviewImage(string path)
+    {
+      try
+      {
+        using (var fs = File.OpenRead(path))
+        {
+          var r = new BinaryArchiveReader(fs);
+          if (r.ReadString() != Magic || r.ReadInt() > FormatVersion) return null;
+          new File3dm().ReadBody(r);
+          return new Bitmap(new MemoryStream(r.ReadByteArray()));
+        }
+      }
+      catch (Exception) { return null; }
+    }
 
     public static bool ReadRevisionHistory(string path, out string createdBy, out string lastEditedBy, out int revision, out DateTime createdOn, out DateTime lastEditedOn)
     {
@@ -307,6 +320,13 @@ namespace Rhino.FileIO
           LastEdited = DateTime.UtcNow;
           Revision++;
           WriteBody(w, options.SaveUserData);
+          using (var preview = new Bitmap(300, 190))
+          using (var png = new MemoryStream())
+          {
+            using (var g = Graphics.FromImage(preview)) g.Clear(Color.White);
+            preview.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            w.WriteByteArray(png.ToArray());
+          }
           w.Flush();
         }
         if (File.Exists(path)) File.Delete(path);
