@@ -209,21 +209,9 @@ namespace Tests
 		[Fact]
 		public void HardwareIdIsTheMachineUuidTheSystemReports()
 		{
-			// the macOS tool the id is read from, as the system answers
-			var uuid = Guid.NewGuid().ToString().ToUpperInvariant();
-			var dir = Path.Combine(Path.GetTempPath(), "ioreg-" + uuid);
-			Directory.CreateDirectory(dir);
-			var tool = Path.Combine(dir, "ioreg");
-			File.WriteAllText(tool, "#!/bin/sh\necho '    \"IOPlatformUUID\" = \"" + uuid + "\"'\n");
-			System.Diagnostics.Process.Start("chmod", "+x " + tool).WaitForExit();
-			var path = Environment.GetEnvironmentVariable("PATH");
-			Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
-			try { Assert.Contains("The hardware Id of machine is: MAC-" + uuid, PlugInHost.Run("J_GetHwId")); }
-			finally
-			{
-				Environment.SetEnvironmentVariable("PATH", path);
-				Directory.Delete(dir, true);
-			}
+			// this machine's own id, as the stand-in of the macOS tool the id is read from (stubs/ioreg) reports it
+			var uuid = Guid.ParseExact(File.ReadAllText("/etc/machine-id").Trim(), "N").ToString().ToUpperInvariant();
+			Assert.Contains("The hardware Id of machine is: MAC-" + uuid, PlugInHost.Run("J_GetHwId"));
 		}
 	}
 }

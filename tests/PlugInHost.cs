@@ -33,6 +33,8 @@ namespace Tests
 				{
 					StandInHost.Start();
 					var dir = AppDomain.CurrentDomain.BaseDirectory;
+					// the stand-in of the macOS tool the licence code reads the machine's id from, as the start puts it on PATH
+					Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(dir, "../../../../stubs/ioreg")) + ":" + Environment.GetEnvironmentVariable("PATH"));
 					FenreRioLoad = StandInHost.LoadPlugIn(Path.Combine(dir, "FenreRio.dll"), out FenreRioLoadMessage);
 					JPatternImportLoad = StandInHost.LoadPlugIn(Path.Combine(dir, "JPatternImport.dll"), out JPatternImportLoadMessage);
 					s_loaded = true;
