@@ -227,8 +227,8 @@ namespace Tests
 			Assert.True(curve.PointAt(t).DistanceTo(new Point3d(15, -2, 0)) < 1e-3, curve.PointAt(t).ToString());
 		}
 
-		// Job 8: a template saved from the dialog is written to its file, applied to one side of a
-		// boundary, and deleted with its file; an unknown name applies nothing.
+		// Job 8: a template saved from the dialog is written to its file, opens in the dialog again, is
+		// applied to one side of a boundary, and deleted with its file; an unknown name applies nothing.
 		[Fact]
 		public void BorderTemplateSavedFromTheDialogAddsItsMarginToTheChosenSide()
 		{
@@ -243,6 +243,10 @@ namespace Tests
 			try
 			{
 				Assert.True(File.Exists(file));
+				// editing it again opens the dialog on the saved template
+				double margin = 0;
+				PlugInHost.Run("J_BorderTemplateCreate " + name, window => margin = window.FindChild<Eto.Forms.NumericStepper>("m_marginStepper").Value);
+				Assert.Equal(2, margin);
 				Rhino.UI.Panels.OpenPanel(typeof(FenreRio.UX.BorderTemplatePanel));
 				var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.BorderTemplatePanel>(RhinoDoc.ActiveDoc);
 				var list = PlugInHost.Field<CustomGridCollection<GridImageListItem>>(panel, "m_gridCollection");

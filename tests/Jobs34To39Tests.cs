@@ -128,6 +128,21 @@ namespace Tests
 			PlugInHost.Run("_Undo");
 			Assert.Equal(new[] { "Front", "Back" }, m_parts.Select(p => p.Name).ToArray());
 		}
+
+		// The dialog of an interactive J_PartEdit shows the part's category (a name it offers), and OK keeps it.
+		[Fact]
+		public void InteractivePartEditKeepsTheCategoryItShows()
+		{
+			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			void Edit(string category) => PlugInHost.Run("_J_PartEdit Front", window =>
+			{
+				if (category != null) PlugInHost.Field<Eto.Forms.ComboBox>(window, "m_catInput").Text = category;
+				PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+			});
+			Edit("Upper");
+			Edit(null);
+			Assert.Equal("Upper", ((PatternPart)m_parts.Get("Front")).Category);
+		}
 	}
 
 	/// <summary>Job 35: part content, on the parts active in the parts panel.</summary>

@@ -305,6 +305,13 @@ namespace Rhino.Runtime
       if (name == "DataStore" && SelectedRows.Count > 0)
         SetSelection(Enumerable.Empty<int>());
 
+      // A combo box's text and its selection follow each other, as on screen.
+      if (m_widget is ComboBox combo && (name == "Text" || name == "SelectedIndex") && !Equals(old, value))
+      {
+        var texts = combo.DataStore?.Select(combo.ItemTextBinding.GetValue).ToList() ?? new List<string>();
+        if (name == "Text") SetProperty("SelectedIndex", texts.IndexOf(value as string), typeof(int));
+        else if (value is int i && i >= 0 && i < texts.Count) SetProperty("Text", texts[i], typeof(string));
+      }
       if (!Equals(old, value))
         RaiseChanged(name == "SelectedItem" && Implements(typeof(Grid.IHandler)) ? "Selection" : name);
 
