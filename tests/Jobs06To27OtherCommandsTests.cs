@@ -369,6 +369,26 @@ namespace Tests
 			Assert.DoesNotContain(lone, Selected());
 			Doc.Objects.UnselectAll();
 		}
+
+		// The dialog's Delete deletes the dependant the user picked in the tree, its Select selects the one picked then.
+		[Fact]
+		public void ShowDependantsDeletesAndSelectsTheDependantPickedInTheTree()
+		{
+			var line = Line(0, 0, 20, 0);
+			var margin = Margin(line, 2);
+			var outer = Margin(margin.RhinoId, 1);
+			PlugInHost.Run($"J_ShowDependants {line}", w =>
+			{
+				var tree = PlugInHost.Field<Eto.Forms.TreeGridView>(w, "m_dependantsTree");
+				tree.SelectRow(2);
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_deleteBtn").PerformClick();
+				tree.SelectRow(1);
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_selectBtn").PerformClick();
+			});
+			Assert.Null(Doc.Objects.FindId(outer.RhinoId));
+			Assert.Equal(new[] { margin.RhinoId }, Selected());
+			Doc.Objects.UnselectAll();
+		}
 	}
 
 	/// <summary>Jobs 26-27: measuring across the grade, model quality.</summary>

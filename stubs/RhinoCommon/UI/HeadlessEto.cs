@@ -285,8 +285,10 @@ namespace Rhino.Runtime
       else if ((name == "Width" || name == "Height") && value is int)
         m_values.Remove("Size");
 
-      if (name == "SelectedItem" && Implements(typeof(TreeGridView.IHandler)))
-        SetSelection(TreeRows().Select((item, row) => item == value ? row : -1).Where(row => row >= 0).Take(1));
+      // a selection that changes raises the tree's item change itself
+      if (name == "SelectedItem" && Implements(typeof(TreeGridView.IHandler))
+          && SetSelection(TreeRows().Select((item, row) => item == value ? row : -1).Where(row => row >= 0).Take(1)))
+        return;
       if (name == "SelectedRows")
       {
         m_values.Remove("SelectedRows");
@@ -513,13 +515,16 @@ namespace Rhino.Runtime
       return rows;
     }
 
-    void SetSelection(IEnumerable<int> rows)
+    /// <summary>Selects the rows; when that changes the selection, raises its change (and a tree's item change) and gives true.</summary>
+    bool SetSelection(IEnumerable<int> rows)
     {
       var next = rows.Distinct().OrderBy(r => r).ToList();
-      if (next.SequenceEqual(m_selectedRows)) return;
+      if (next.SequenceEqual(m_selectedRows)) return false;
       m_selectedRows.Clear();
       m_selectedRows.AddRange(next);
       RaiseChanged("Selection");
+      if (Implements(typeof(TreeGridView.IHandler))) RaiseChanged("SelectedItem");
+      return true;
     }
 
     int RowCount => (GetProperty("DataStore", typeof(IEnumerable<object>)) as IEnumerable)?.Cast<object>().Count() ?? 0;
