@@ -285,8 +285,10 @@ namespace Rhino.Runtime
       else if ((name == "Width" || name == "Height") && value is int)
         m_values.Remove("Size");
 
-      if (name == "SelectedItem" && Implements(typeof(TreeGridView.IHandler)))
-        SetSelection(TreeRows().Select((item, row) => item == value ? row : -1).Where(row => row >= 0).Take(1));
+      // a selection that changes raises the tree's item change itself
+      if (name == "SelectedItem" && Implements(typeof(TreeGridView.IHandler))
+          && SetSelection(TreeRows().Select((item, row) => item == value ? row : -1).Where(row => row >= 0).Take(1)))
+        return;
       if (name == "SelectedRows")
       {
         m_values.Remove("SelectedRows");
@@ -305,6 +307,13 @@ namespace Rhino.Runtime
       if (name == "DataStore" && SelectedRows.Count > 0)
         SetSelection(Enumerable.Empty<int>());
 
+      // A combo box's text and its selection follow each other, as on screen.
+      if (m_widget is ComboBox combo && (name == "Text" || name == "SelectedIndex") && !Equals(old, value))
+      {
+        var texts = combo.DataStore?.Select(combo.ItemTextBinding.GetValue).ToList() ?? new List<string>();
+        if (name == "Text") SetProperty("SelectedIndex", texts.IndexOf(value as string), typeof(int));
+        else if (value is int i && i >= 0 && i < texts.Count) SetProperty("Text", texts[i], typeof(string));
+      }
       if (!Equals(old, value))
         RaiseChanged(name == "SelectedItem" && Implements(typeof(Grid.IHandler)) ? "Selection" : name);
 
@@ -506,13 +515,16 @@ namespace Rhino.Runtime
       return rows;
     }
 
-    void SetSelection(IEnumerable<int> rows)
+    /// <summary>Selects the rows; when that changes the selection, raises its change (and a tree's item change) and gives true.</summary>
+    bool SetSelection(IEnumerable<int> rows)
     {
       var next = rows.Distinct().OrderBy(r => r).ToList();
-      if (next.SequenceEqual(m_selectedRows)) return;
+      if (next.SequenceEqual(m_selectedRows)) return false;
       m_selectedRows.Clear();
       m_selectedRows.AddRange(next);
       RaiseChanged("Selection");
+      if (Implements(typeof(TreeGridView.IHandler))) RaiseChanged("SelectedItem");
+      return true;
     }
 
     int RowCount => (GetProperty("DataStore", typeof(IEnumerable<object>)) as IEnumerable)?.Cast<object>().Count() ?? 0;
