@@ -33,9 +33,7 @@ namespace Tests
 			PlugInHost.Run("J_BaseCurveCreate 0,0,0 10,3,0 20,4,0 30,3,0 40,0,0 Corner 30,-5,0 20,-7,0 10,-8,0 0,-8,0 \"\"");
 			var obj = m_doc.Objects.Single(o => !m_before.Contains(o.Id));
 			var original = ((Curve)obj.Geometry).DuplicateCurve();
-			// The first pass runs with the saved tolerance (0 when none was saved, which only an exact
-			// rebuild meets), so the test starts as a user who last chose 0.5.
-			FenreRio.FilterCurveCmd.Instance.Settings.SetDouble("Filter-tolerance", 0.5);
+			// Nothing saved: the first pass, before the prompt, runs with the default tolerance.
 			string output = null;
 			var run = Task.Run(() => output = PlugInHost.Run("J_FilterCurve " + obj.Id + " Tolerance=0.5 \"\""));
 			Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "J_FilterCurve did not finish");

@@ -56,9 +56,9 @@ namespace FenreRio
                 }
             }
 
-            // The settings default to a tolerance of 0 and a cutoff angle of 90 when nothing has
-            // been saved.
-            var tolerance = new OptionDouble(Settings.GetDouble(ToleranceKey, 0.0));
+            // The settings default to the document's absolute tolerance and a cutoff angle of 90 when
+            // nothing has been saved.
+            var tolerance = new OptionDouble(Settings.GetDouble(ToleranceKey, doc.ModelAbsoluteTolerance));
             var cutoffAngle = new OptionDouble(Settings.GetDouble(MinAngleKey, 90.0));
             var deleteInput = new OptionToggle(Settings.GetBool(DeleteInputKey, true), "No", "Yes");
 
