@@ -598,6 +598,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void FreeTextCreateAsTypedPlacesTheDialogsTextAtTheFirstClickTurnedTowardsTheSecond()
+		{
+			var output = PlugInHost.Run($"_J_FreeTextCreate {P(5, 6)} {P(5, 16)}", w =>
+			{
+				PlugInHost.Field<Eto.Forms.TextArea>(w, "m_textArea").Text = "Back seam";
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+			});
+			var text = Doc.Objects.OfType<Rhino.DocObjects.TextObject>().Where(o => ((TextEntity)o.Geometry).PlainText == "Back seam").ToList();
+			Assert.True(text.Count == 1, output);
+			var plane = ((TextEntity)text[0].Geometry).Plane;
+			Assert.True(plane.Origin.DistanceTo(new Point3d(5, 6, 0)) < 0.001 && plane.XAxis.IsParallelTo(Vector3d.YAxis) == 1, output + plane);
+		}
+
+		[Fact]
 		public void AnnotationEditResizesTheTable()
 		{
 			Run($"J_AnnotationCreate {P(10, 20)} width=100 height=50 \"\"");

@@ -50,6 +50,15 @@ namespace FenreRio.UX {
 
         public override void SetDefaultButton() { DefaultButton = m_okBtn; }
 
+        protected override void MapEvents() {
+            m_okBtn.Click += OnOkClick;
+            m_cancelBtn.Click += OnCancelClick;
+            m_addBtn.Click += OnAddClick;
+            m_delBtn.Click += OnDelClick;
+            m_clearBtn.Click += OnClearClick;
+            m_recList.SelectedIndexChanged += OnSelectionChanged;
+        }
+
         protected override void FillForm() {
             m_textArea.Text = "";
             m_heightUpDown.Value = TextHeight;
