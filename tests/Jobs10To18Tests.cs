@@ -585,12 +585,13 @@ namespace Tests
 		[Fact]
 		public void FreeTextCreateWritesTheTextAndShowNotesHidesAndShowsIt()
 		{
-			var output = Run("J_FreeTextCreate \"5,6,0|0|2|Left front\"");
+			var output = Run("J_FreeTextCreate \"5,6,0|1.5707963|2|Left front\"");
 			var text = Doc.Objects.OfType<Rhino.DocObjects.TextObject>().Select(o => o).Where(o => ((TextEntity)o.Geometry).PlainText == "Left front").ToList();
 			Assert.True(text.Count == 1, output);
 			var entity = (TextEntity)text[0].Geometry;
 			Assert.Equal(2, entity.TextHeight, 6);
 			Assert.True(entity.Plane.Origin.DistanceTo(new Point3d(5, 6, 0)) < 0.001);
+			Assert.Equal(1, entity.Plane.XAxis.IsParallelTo(Vector3d.YAxis));
 			Run("J_ShowNotes");
 			Assert.True(text[0].IsHidden);
 			Run("J_ShowNotes");

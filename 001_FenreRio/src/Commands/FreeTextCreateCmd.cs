@@ -174,9 +174,7 @@ namespace FenreRio.Commands
                     {
                         textObjects.Add(textobj);
                     }
-                    // Rotates by 0 even though an angle was parsed, so scripted text stays
-                    // unrotated.
-                    RotateAndReplaceTexts(doc, textObjects, 0, pnt, true);
+                    RotateAndReplaceTexts(doc, textObjects, ang, pnt, true);
                 }
 
             }
