@@ -501,6 +501,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TransformEditLeavesARotationAboutItsOwnCentreWhereItIsWhenNothingIsChanged()
+		{
+			Run($"J_TransformRotation {Line(10, 0, 20, 0)} {P(100, 0)} {P(0, 0)} {P(100, -10)}");
+			var transform = Made<TransformNode>("");
+			Assert.True(CurveOf(transform).PointAtStart.DistanceTo(new Point3d(100, -90, 0)) < 0.01, CurveOf(transform).PointAtStart.ToString());
+			var output = Run($"J_TransformEdit {transform.RhinoId} \"\" \"\" \"\" \"\"");
+			var curve = CurveOf(transform);
+			Assert.True(curve.PointAtStart.DistanceTo(new Point3d(100, -90, 0)) < 0.01, output + curve.PointAtStart);
+			Assert.True(curve.PointAtEnd.DistanceTo(new Point3d(100, -80, 0)) < 0.01, curve.PointAtEnd.ToString());
+		}
+
+		[Fact]
 		public void TransformDepRotationCreateTurnsTheCopyAboutTheEndOfTheReferenceCurve()
 		{
 			var line = Line(10, 0, 20, 0);

@@ -158,12 +158,18 @@ namespace FenreRio
             }
             else
             {
-                // Independent transforms are composed about the world origin, so the result can
-                // later be split back into translation, scale and rotation with the centres reset
-                // to the origin.
-                data.CurrentXform = Transform.Scale(Point3d.Origin, data.Scale) * data.CurrentXform;
-                data.CurrentXform = Transform.Rotation(data.Rotation, Vector3d.ZAxis, Point3d.Origin) * data.CurrentXform;
-                data.CurrentXform = Transform.Translation(data.Translation) * data.CurrentXform;
+                // Independent transforms are composed as the node applies them (a rotation about
+                // its own centre after the translation, else all about the world origin), so the
+                // result can later be split back into translation, scale and rotation with the
+                // centres reset to the origin.
+                if (data.RotationCenter != Point3d.Unset && data.RotationCenter != Point3d.Origin)
+                    data.CurrentXform = Transform.Rotation(data.Rotation, Vector3d.ZAxis, data.RotationCenter) * Transform.Translation(data.Translation);
+                else
+                {
+                    data.CurrentXform = Transform.Scale(Point3d.Origin, data.Scale) * data.CurrentXform;
+                    data.CurrentXform = Transform.Rotation(data.Rotation, Vector3d.ZAxis, Point3d.Origin) * data.CurrentXform;
+                    data.CurrentXform = Transform.Translation(data.Translation) * data.CurrentXform;
+                }
 
                 if (mode == RunMode.Interactive)
                 {
