@@ -318,6 +318,21 @@ namespace Tests
 			Assert.Equal(new Point3d(100, 0, 0), CurveOf(moved.ParentObjectId).PointAtStart);
 			Assert.Equal(new Point3d(100, 2, 0), CurveOf(moved.RhinoId).PointAtStart);
 		}
+
+		[Fact]
+		public void DuplicateDependantAndCopySelectedDependantsCopyOneMarkerOfAGroup()
+		{
+			var line = Line(0, 0, 100, 0);
+			Run($"J_MarkerMulti {line} {P(10, 0)} {P(20, 0)} \"\" Count=2 LengthPercentage=50 DistancePercentage=50 Connect=Yes \"\"");
+			var marker = New<MarkerNode>().First();
+			var output = Run($"J_DuplicateDependant {marker.RhinoId} \"\"");
+			Assert.DoesNotContain("error", output);
+			Assert.Equal(3, New<MarkerNode>().Count);
+
+			output = Run($"J_CopySelectedDependants {marker.RhinoId} \"\" {P(0, 0)} {P(0, 100)}");
+			Assert.DoesNotContain("error", output);
+			Assert.Single(New<MarkerNode>(), m => CurveOf(m.RhinoId).GetBoundingBox(true).Min.Y > 50);
+		}
 	}
 
 	/// <summary>Job 23: a property changed in the panel, dependants shown and selected.</summary>

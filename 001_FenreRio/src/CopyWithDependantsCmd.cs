@@ -237,6 +237,7 @@ namespace FenreRio
         int groupIndex = doc.Groups.Add();
         foreach (MarkerNode mk in group.Values)
         {
+          if (mk == null) continue;
           doc.Groups.AddToGroup(groupIndex, mk.RhinoId);
           mk.GroupIndex = groupIndex;
         }

@@ -111,6 +111,7 @@ namespace FenreRio
                 int groupIndex = doc.Groups.Add();
                 foreach (var marker in group.Values)
                 {
+                    if (marker == null) continue;
                     doc.Groups.AddToGroup(groupIndex,marker.RhinoId);
                     marker.GroupIndex = groupIndex;
                 }
