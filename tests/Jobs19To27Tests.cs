@@ -318,6 +318,15 @@ namespace Tests
 			Assert.DoesNotContain(a, selected());
 			Doc.Objects.UnselectAll();
 		}
+
+		[Fact]
+		public void SelectWithAncestorLeavesAPlainCurvePlain()
+		{
+			var plain = Doc.Objects.AddCurve(new LineCurve(new Point3d(0, 40, 0), new Point3d(100, 40, 0)));
+			var output = PlugInHost.Run($"J_SelectWithAncestor {plain} \"\"");
+			Assert.Contains("not a pattern entity", output);
+			Assert.Null(NodeRegistry.Get(Doc, plain));
+		}
 	}
 
 	/// <summary>Job 25: visibility, locking and colours.</summary>

@@ -40,7 +40,7 @@ namespace FenreRio
                 if (go.GetMultiple(1, -1) != Rhino.Input.GetResult.Object)
                     return Result.Cancel;
 
-                nodes = go.GetNodes();
+                nodes = go.GetNodes(false).FindAll(n => n != null);
                 if (nodes == null || nodes.Count == 0)
                 {
                     RhinoApp.WriteLine(I18n.Tr("Selected object is not a pattern entity"));
