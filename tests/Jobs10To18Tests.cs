@@ -510,6 +510,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TransformEditLeavesARotationAboutItsOwnCentreWhereItIsWhenNothingIsChanged()
+		{
+			Run($"J_TransformRotation {Line(10, 0, 20, 0)} {P(100, 0)} {P(0, 0)} {P(100, -10)}");
+			var transform = Made<TransformNode>("");
+			Assert.True(CurveOf(transform).PointAtStart.DistanceTo(new Point3d(100, -90, 0)) < 0.01, CurveOf(transform).PointAtStart.ToString());
+			var output = Run($"J_TransformEdit {transform.RhinoId} \"\" \"\" \"\" \"\"");
+			var curve = CurveOf(transform);
+			Assert.True(curve.PointAtStart.DistanceTo(new Point3d(100, -90, 0)) < 0.01, output + curve.PointAtStart);
+			Assert.True(curve.PointAtEnd.DistanceTo(new Point3d(100, -80, 0)) < 0.01, curve.PointAtEnd.ToString());
+		}
+
+		[Fact]
 		public void TransformDepRotationCreateTurnsTheCopyAboutTheEndOfTheReferenceCurve()
 		{
 			var line = Line(10, 0, 20, 0);
@@ -594,16 +606,31 @@ namespace Tests
 		[Fact]
 		public void FreeTextCreateWritesTheTextAndShowNotesHidesAndShowsIt()
 		{
-			var output = Run("J_FreeTextCreate \"5,6,0|0|2|Left front\"");
+			var output = Run("J_FreeTextCreate \"5,6,0|1.5707963|2|Left front\"");
 			var text = Doc.Objects.OfType<Rhino.DocObjects.TextObject>().Select(o => o).Where(o => ((TextEntity)o.Geometry).PlainText == "Left front").ToList();
 			Assert.True(text.Count == 1, output);
 			var entity = (TextEntity)text[0].Geometry;
 			Assert.Equal(2, entity.TextHeight, 6);
 			Assert.True(entity.Plane.Origin.DistanceTo(new Point3d(5, 6, 0)) < 0.001);
+			Assert.Equal(1, entity.Plane.XAxis.IsParallelTo(Vector3d.YAxis));
 			Run("J_ShowNotes");
 			Assert.True(text[0].IsHidden);
 			Run("J_ShowNotes");
 			Assert.False(text[0].IsHidden);
+		}
+
+		[Fact]
+		public void FreeTextCreateAsTypedPlacesTheDialogsTextAtTheFirstClickTurnedTowardsTheSecond()
+		{
+			var output = PlugInHost.Run($"_J_FreeTextCreate {P(5, 6)} {P(5, 16)}", w =>
+			{
+				PlugInHost.Field<Eto.Forms.TextArea>(w, "m_textArea").Text = "Back seam";
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+			});
+			var text = Doc.Objects.OfType<Rhino.DocObjects.TextObject>().Where(o => ((TextEntity)o.Geometry).PlainText == "Back seam").ToList();
+			Assert.True(text.Count == 1, output);
+			var plane = ((TextEntity)text[0].Geometry).Plane;
+			Assert.True(plane.Origin.DistanceTo(new Point3d(5, 6, 0)) < 0.001 && plane.XAxis.IsParallelTo(Vector3d.YAxis) == 1, output + plane);
 		}
 
 		[Fact]
