@@ -158,6 +158,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TransferringAnOverriddenCenterCarriesItsSampleMeasure()
+		{
+			Doc.Objects.Select(Outline);
+			PlugInHost.Run("J_GradeCenterCreate 0,0,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run("J_GradeCenterCreate 250,0,0 \"\"");
+
+			PlugInHost.Run("J_GradeCenterTransfer 0,0,0 250,0,0");
+
+			Assert.Equal(Proc.GetCenter(new Point3d(250, 0, 0)).Name, OutlineNode.AnchorRule.Center);
+			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
+		}
+
+		[Fact]
 		public void ACenterAtADistanceAlongACurveFollowsTheGradedCurve()
 		{
 			PlugInHost.Run("J_GradeCenterDistance " + Outline + " 125,0,0");

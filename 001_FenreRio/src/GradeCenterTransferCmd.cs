@@ -160,6 +160,7 @@ namespace FenreRio
 
             target.SetGradeLike(gradeProc, source.GradeLike);
             target.IsOverride = source.IsOverride;
+            target.SampleSizeDimension = source.SampleSizeDimension;
             target.Increment = source.Increment;
             // Increments are copied for every size in the table, so the target ends up with the
             // same per-size vectors as the source.
