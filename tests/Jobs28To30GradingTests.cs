@@ -149,6 +149,8 @@ namespace Tests
 			PlugInHost.Run("J_GradeCenterEdit 0,0,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
 			Assert.True(Proc.GetCenter(Point3d.Origin, false).IsOverride);
 			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
+			PlugInHost.Run("Undo");
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
 
 			var upper = Proc.UpperCenter.Position;
 			var output = PlugInHost.Run(FormattableString.Invariant($"J_GradeCenterEdit {upper.X},{upper.Y},0 IsOverride=Yes \"\""));

@@ -94,6 +94,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ASizeAddedInsideTheTableRegradesTheCurvesOfTheSizesAfterItAndUndoBack()
+		{
+			AssertSize(258, 98, OutlineNode.GetCachedCurve("41"));
+
+			PlugInHost.Run("J_AddGradingSize Position=Before 3 40.5");
+			Assert.Equal(new[] { "38", "39", "40", "40.5", "41", "42" }, Proc.Table.Sizes.Select(s => s.Name));
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("41"));
+
+			PlugInHost.Run("Undo");
+			AssertSize(258, 98, OutlineNode.GetCachedCurve("41"));
+		}
+
+		[Fact]
 		public void ChangingTheSampleSizeRescalesThePatternToIt()
 		{
 			PlugInHost.Run("J_ChangeSampleSize 42 Scale=Yeah");
@@ -330,6 +343,23 @@ namespace Tests
 
 				Assert.Equal(new[] { "38", "39", "40", "41", "42" }, Proc.Table.Sizes.Select(s => s.Name));
 				Assert.Equal(266, Proc.Table.GetSizeItem("42").UpperLength, 6);
+			}
+			finally { File.Delete(file); }
+		}
+
+		[Fact]
+		public void LoadingATableAloneRegradesTheCurves()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			try
+			{
+				PlugInHost.Run("J_SaveGradingInfo \"" + file + "\"");
+				PlugInHost.Run("J_GenerateGradeTable SampleSize 40 Increase 1 MinSize 38 MaxSize 42 SampleUpperLength 250 SampleUpperWidth 95 UpperLengthInc 10 UpperWidthInc 3 \"\"");
+				AssertSize(260, 98, OutlineNode.GetCachedCurve("41"));
+
+				PlugInHost.Run("J_LoadGradingInfo \"" + file + "\"");
+
+				AssertSize(258, 98, OutlineNode.GetCachedCurve("41"));
 			}
 			finally { File.Delete(file); }
 		}

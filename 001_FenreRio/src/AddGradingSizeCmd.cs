@@ -158,6 +158,7 @@ namespace FenreRio
             // The parent is stored by name so that redo can remap groups the same way.
             RegisterUndo(doc, "Undo add size", Tuple.Create(table, indexToAdd, name, newSizeParent.Name));
             table.Regenerate();
+            PatternUtility.ClearAllGradedCaches(doc);
 
             UX.GradeTablePanel.Refresh();
 
@@ -200,6 +201,7 @@ namespace FenreRio
                 table.Regenerate();
             }
 
+            PatternUtility.ClearAllGradedCaches(doc);
             UX.GradeTablePanel.Refresh();
         }
     }

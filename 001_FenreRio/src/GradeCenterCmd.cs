@@ -286,6 +286,7 @@ namespace FenreRio
             // Processor state is read after the center and curve snapshots have been restored.
             using (PatternReader r = PatternReader.FromMemory(procAfter))
                 proc.Read(r, true, false);
+            PatternUtility.ClearAllGradedCaches(doc);
         }
 
         protected override void UndoRedo(bool isRedo, RhinoDoc doc, object tag)

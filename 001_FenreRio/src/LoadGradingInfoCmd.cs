@@ -145,6 +145,7 @@ public class LoadGradingInfoCmd : ExceptionSafeCommand
       proc!.Write(writer);
     }
 
+    PatternUtility.ClearAllGradedCaches(doc);
     GradeTablePanel.Refresh();
     RegisterUndo(doc, "Load grading info", Tuple.Create(oldMem, baseSnapShots, newMem, resetSnapshots));
     return Result.Success;
