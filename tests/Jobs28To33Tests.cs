@@ -84,8 +84,11 @@ namespace Tests
 		public void NewIncrementsApplyFromTheGivenSizeOnButNotFromTheFirst()
 		{
 			PlugInHost.Run("J_AddIncrementToSizes 41 10,4,0 \"\"");
-			Assert.Equal(new[] { 234.0, 242, 250, 260, 270 }, Proc.Table.Sizes.Select(s => s.UpperLength));
-			Assert.Equal(103, Proc.Table.GetSizeItem("42").UpperWidth, 6);
+			Assert.Equal(new[] { 234.0, 242, 250, 258, 268 }, Proc.Table.Sizes.Select(s => s.UpperLength));
+			Assert.Equal(102, Proc.Table.GetSizeItem("42").UpperWidth, 6);
+			// the increments dialog shows the same steps, and its OK regenerates the same sizes
+			PlugInHost.Run("_J_AddIncrementToSizes", w => PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick());
+			Assert.Equal(new[] { 234.0, 242, 250, 258, 268 }, Proc.Table.Sizes.Select(s => s.UpperLength));
 
 			var output = PlugInHost.Run("J_AddIncrementToSizes 38 1,1,0 \"\"");
 			Assert.Contains("regenerate the grading table", output);
