@@ -110,6 +110,15 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AnUnknownTemplateIsRefusedAndTheTableKept()
+		{
+			var output = PlugInHost.Run("J_GenerateGradeTable TemplateName t4-" + Guid.NewGuid() + " SampleUpperLength 300 SampleUpperWidth 100 \"\"");
+
+			Assert.Contains("The generated table is not valid", output);
+			Assert.Equal(266, Proc.Table.GetSizeItem("42").UpperLength, 6);
+		}
+
+		[Fact]
 		public void ChangingTheSampleSizeRescalesThePatternToIt()
 		{
 			PlugInHost.Run("J_ChangeSampleSize 42 Scale=Yeah");

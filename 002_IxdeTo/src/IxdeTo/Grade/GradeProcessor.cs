@@ -1314,6 +1314,8 @@ namespace IxdeTo.Grade
     {
       ComputeDefaultCenters(generateSole);
       m_table = GradeTable.ReadTemplateFile(templateName);
+      if (m_table == null)
+        return;
 
       this.m_table.GetSampleSizeItem().UpperLength = sampleUpperSize.X;
       this.m_table.GetSampleSizeItem().UpperWidth = sampleUpperSize.Y;
