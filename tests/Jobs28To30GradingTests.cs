@@ -109,6 +109,36 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TypingInThePanelsNameAndCodeCellsRenamesTheSizeAndSetsItsCode()
+		{
+			PlugInHost.Run("J_ToggleGradePanel");
+			try
+			{
+				var grid = PlugInHost.Field<GridView>(FenreRio.UX.GradeTablePanel.Instance, "m_tableView");
+				// the grid puts the cell's box on the row, the user types into it, then leaves the cell
+				void Type(int row, int column, string text)
+				{
+					var item = grid.DataStore.Cast<object>().ElementAt(row);
+					var cell = (CustomCell)grid.Columns[column].DataCell;
+					var cellCallback = (CustomCell.ICallback)((Eto.ICallbackSource)cell).Callback;
+					var args = new CellEventArgs(grid, cell, row, column, item, CellStates.Editing, null);
+					var box = (TextBox)cellCallback.OnCreateCell(cell, args);
+					cellCallback.OnConfigureCell(cell, args, box);
+					box.Text = text;
+					((Control.ICallback)((Eto.ICallbackSource)box).Callback).OnKeyUp(box, new KeyEventArgs(Keys.L, KeyEventType.KeyUp));
+					grid.Columns[column].DisplayIndex = column; // the column's place, as the host's grid gives it
+					((Grid.ICallback)((Eto.ICallbackSource)grid).Callback).OnCellEdited(grid, new GridViewCellEventArgs(grid.Columns[column], row, column, item));
+				}
+				Type(4, 0, "XL");
+				Type(0, 1, "S38");
+
+				Assert.Equal(new[] { "38", "39", "40", "41", "XL" }, SizeNames);
+				Assert.Equal("S38", Proc.Table.Sizes[0].Code);
+			}
+			finally { PlugInHost.Run("J_ToggleGradePanel"); }
+		}
+
+		[Fact]
 		public void RenamingAGroupOntoATakenNameNumbersItAndItsCurvesFollow()
 		{
 			PlugInHost.Run("J_GradeGroupCreate Kids");

@@ -367,7 +367,7 @@ namespace FenreRio.UX
       protected override Control OnCreateCell(CellEventArgs e)
       {
         var control = new TextBox { ShowBorder = false, AllowDrop = false, ReadOnly = false };
-        control.BindDataContext(c => c.Text, Binding.Property((GradePanelSizeGridItem r) => r.SizeName), DualBindingMode.OneWay);
+        control.BindDataContext(c => c.Text, Binding.Property((GradePanelSizeGridItem r) => r.SizeName), DualBindingMode.TwoWay);
         var item = e.Item as GradePanelSizeGridItem;
         // Typing marks the row as being edited. SetName and SetCode do nothing without this flag.
         control.KeyUp += (s, ev) => item.IsEditing = true;
@@ -379,7 +379,7 @@ namespace FenreRio.UX
       protected override Control OnCreateCell(CellEventArgs e)
       {
         var control = new TextBox { ShowBorder = false, AllowDrop = false };
-        control.BindDataContext(c => c.Text, Binding.Property((GradePanelSizeGridItem r) => r.Code), DualBindingMode.OneWay);
+        control.BindDataContext(c => c.Text, Binding.Property((GradePanelSizeGridItem r) => r.Code), DualBindingMode.TwoWay);
         control.UpdateBindings(Eto.Forms.BindingUpdateMode.Source);
         var item = e.Item as GradePanelSizeGridItem;
         control.KeyUp += (s, ev) => item.IsEditing = true;
