@@ -109,6 +109,36 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TypingInThePanelsNameAndCodeCellsRenamesTheSizeAndSetsItsCode()
+		{
+			PlugInHost.Run("J_ToggleGradePanel");
+			try
+			{
+				var grid = PlugInHost.Field<GridView>(FenreRio.UX.GradeTablePanel.Instance, "m_tableView");
+				// the grid puts the cell's box on the row, the user types into it, then leaves the cell
+				void Type(int row, int column, string text)
+				{
+					var item = grid.DataStore.Cast<object>().ElementAt(row);
+					var cell = (CustomCell)grid.Columns[column].DataCell;
+					var cellCallback = (CustomCell.ICallback)((Eto.ICallbackSource)cell).Callback;
+					var args = new CellEventArgs(grid, cell, row, column, item, CellStates.Editing, null);
+					var box = (TextBox)cellCallback.OnCreateCell(cell, args);
+					cellCallback.OnConfigureCell(cell, args, box);
+					box.Text = text;
+					((Control.ICallback)((Eto.ICallbackSource)box).Callback).OnKeyUp(box, new KeyEventArgs(Keys.L, KeyEventType.KeyUp));
+					grid.Columns[column].DisplayIndex = column; // the column's place, as the host's grid gives it
+					((Grid.ICallback)((Eto.ICallbackSource)grid).Callback).OnCellEdited(grid, new GridViewCellEventArgs(grid.Columns[column], row, column, item));
+				}
+				Type(4, 0, "XL");
+				Type(0, 1, "S38");
+
+				Assert.Equal(new[] { "38", "39", "40", "41", "XL" }, SizeNames);
+				Assert.Equal("S38", Proc.Table.Sizes[0].Code);
+			}
+			finally { PlugInHost.Run("J_ToggleGradePanel"); }
+		}
+
+		[Fact]
 		public void RenamingAGroupOntoATakenNameNumbersItAndItsCurvesFollow()
 		{
 			PlugInHost.Run("J_GradeGroupCreate Kids");
@@ -149,12 +179,28 @@ namespace Tests
 			PlugInHost.Run("J_GradeCenterEdit 0,0,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
 			Assert.True(Proc.GetCenter(Point3d.Origin, false).IsOverride);
 			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
+			PlugInHost.Run("Undo");
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
 
 			var upper = Proc.UpperCenter.Position;
 			var output = PlugInHost.Run(FormattableString.Invariant($"J_GradeCenterEdit {upper.X},{upper.Y},0 IsOverride=Yes \"\""));
 			Assert.Contains("Upper and sole centers cannot be edited", output);
 			Assert.False(Proc.UpperCenter.IsOverride);
 			Assert.False(GradeProcessor.ShowDuringAssignment); // the centres shown for the pick are hidden again
+		}
+
+		[Fact]
+		public void TransferringAnOverriddenCenterCarriesItsSampleMeasure()
+		{
+			Doc.Objects.Select(Outline);
+			PlugInHost.Run("J_GradeCenterCreate 0,0,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run("J_GradeCenterCreate 250,0,0 \"\"");
+
+			PlugInHost.Run("J_GradeCenterTransfer 0,0,0 250,0,0");
+
+			Assert.Equal(Proc.GetCenter(new Point3d(250, 0, 0)).Name, OutlineNode.AnchorRule.Center);
+			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
 		}
 
 		[Fact]

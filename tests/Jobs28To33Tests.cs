@@ -84,13 +84,38 @@ namespace Tests
 		public void NewIncrementsApplyFromTheGivenSizeOnButNotFromTheFirst()
 		{
 			PlugInHost.Run("J_AddIncrementToSizes 41 10,4,0 \"\"");
-			Assert.Equal(new[] { 234.0, 242, 250, 260, 270 }, Proc.Table.Sizes.Select(s => s.UpperLength));
-			Assert.Equal(103, Proc.Table.GetSizeItem("42").UpperWidth, 6);
+			Assert.Equal(new[] { 234.0, 242, 250, 258, 268 }, Proc.Table.Sizes.Select(s => s.UpperLength));
+			Assert.Equal(102, Proc.Table.GetSizeItem("42").UpperWidth, 6);
+			// the increments dialog shows the same steps, and its OK regenerates the same sizes
+			PlugInHost.Run("_J_AddIncrementToSizes", w => PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick());
+			Assert.Equal(new[] { 234.0, 242, 250, 258, 268 }, Proc.Table.Sizes.Select(s => s.UpperLength));
 
 			var output = PlugInHost.Run("J_AddIncrementToSizes 38 1,1,0 \"\"");
 			Assert.Contains("regenerate the grading table", output);
 			Assert.Equal(234, Proc.Table.Sizes[0].UpperLength, 6);
 			Assert.Equal(242, Proc.Table.Sizes[1].UpperLength, 6);
+		}
+
+		[Fact]
+		public void ASizeAddedInsideTheTableRegradesTheCurvesOfTheSizesAfterItAndUndoBack()
+		{
+			AssertSize(258, 98, OutlineNode.GetCachedCurve("41"));
+
+			PlugInHost.Run("J_AddGradingSize Position=Before 3 40.5");
+			Assert.Equal(new[] { "38", "39", "40", "40.5", "41", "42" }, Proc.Table.Sizes.Select(s => s.Name));
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("41"));
+
+			PlugInHost.Run("Undo");
+			AssertSize(258, 98, OutlineNode.GetCachedCurve("41"));
+		}
+
+		[Fact]
+		public void AnUnknownTemplateIsRefusedAndTheTableKept()
+		{
+			var output = PlugInHost.Run("J_GenerateGradeTable TemplateName t4-" + Guid.NewGuid() + " SampleUpperLength 300 SampleUpperWidth 100 \"\"");
+
+			Assert.Contains("The generated table is not valid", output);
+			Assert.Equal(266, Proc.Table.GetSizeItem("42").UpperLength, 6);
 		}
 
 		[Fact]
@@ -341,6 +366,23 @@ namespace Tests
 
 				Assert.Equal(new[] { "38", "39", "40", "41", "42" }, Proc.Table.Sizes.Select(s => s.Name));
 				Assert.Equal(266, Proc.Table.GetSizeItem("42").UpperLength, 6);
+			}
+			finally { File.Delete(file); }
+		}
+
+		[Fact]
+		public void LoadingATableAloneRegradesTheCurves()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			try
+			{
+				PlugInHost.Run("J_SaveGradingInfo \"" + file + "\"");
+				PlugInHost.Run("J_GenerateGradeTable SampleSize 40 Increase 1 MinSize 38 MaxSize 42 SampleUpperLength 250 SampleUpperWidth 95 UpperLengthInc 10 UpperWidthInc 3 \"\"");
+				AssertSize(260, 98, OutlineNode.GetCachedCurve("41"));
+
+				PlugInHost.Run("J_LoadGradingInfo \"" + file + "\"");
+
+				AssertSize(258, 98, OutlineNode.GetCachedCurve("41"));
 			}
 			finally { File.Delete(file); }
 		}
