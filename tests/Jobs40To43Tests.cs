@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using IxdeTo;
 using IxdeTo.Parts;
@@ -120,6 +121,22 @@ namespace Tests
 			PlugInHost.Run($"J_ExportData NOSUCH.fmt \"{FileFor("none.fmt")}\"");
 			Assert.False(File.Exists(FileFor("batch.l2n")));
 			Assert.False(File.Exists(FileFor("none.fmt")));
+		}
+
+		// Job 40: the AI export writes each stab of a set, as the other exporters do.
+		[Fact]
+		public void ExportDataAiWritesEveryStabOfASet()
+		{
+			var part = MakePart("J40Stabs", 100, 50);
+			var line = NewObjects(() => PlugInHost.Run("J_PolylineCreate 10,25,0 90,25,0 \"\""));
+			part.IsActive = true;
+			NewObjects(() => PlugInHost.Run($"J_StabCreate {line[0]} Method=Number \"\" numberOfStabs=4 distanceFromStart=10 distanceFromEnd=10 diameter=2 offsetValue=0 \"\""));
+			part.IsActive = false;
+			PlugInHost.Run($"J_ExportData ADOBE.ai \"{FileFor("stabs.ai")}\"");
+			// Each path is its points ("x y m", then "x y L") closed by "s"; a stab is a path 2 mm (5.67 pt) wide.
+			var paths = Regex.Matches(File.ReadAllText(FileFor("stabs.ai")), @"((?:\S+ \S+ [mL]\n)+)s\n").Cast<Match>()
+				.Select(m => m.Groups[1].Value.Split('\n').Where(l => l != "").Select(l => double.Parse(l.Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture)).ToList());
+			Assert.Equal(4, paths.Count(xs => Math.Abs(xs.Max() - xs.Min() - 2 * 72 / 25.4) < 0.1));
 		}
 
 		// Job 41

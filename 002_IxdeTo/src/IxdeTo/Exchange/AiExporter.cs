@@ -73,9 +73,10 @@ namespace IxdeTo.Exchange
             attr.LayerIndex = index;
             foreach (PatternNode node in part.Nodes)
             {
-                var curve = node.GetCachedCurve(size);
                 attr.ObjectColor = node.GetNodeColor();
-                fakedoc.Objects.Add(curve, attr);
+                var curves = node is MultiObjectNode multiNode ? multiNode.GetMultiCachedCurve(size) : new List<Rhino.Geometry.Curve> { node.GetCachedCurve(size) };
+                foreach (var curve in curves)
+                    fakedoc.Objects.Add(curve, attr);
             }
         }
 
