@@ -139,6 +139,17 @@ namespace Tests
 			Assert.Equal(4, paths.Count(xs => Math.Abs(xs.Max() - xs.Min() - 2 * 72 / 25.4) < 0.1));
 		}
 
+		// Job 40: the Lectra file's grain line of a part without a grain rotation lies along x.
+		[Fact]
+		public void ExportDataLectraWritesTheGrainLineOfAPartWithoutRotation()
+		{
+			MakePart("J40Grain", 100, 50);
+			PlugInHost.Run($"J_ExportData LECTRA.l2n \"{FileFor("grain.l2n")}\"");
+			// The line on layer "7": its start (codes 10, 20) and end (11, 21).
+			var grain = Regex.Match(File.ReadAllText(FileFor("grain.l2n")).Replace("\r\n", "\n"), @"LINE\n(?:.*\n)*?  8\n7\n(?:.*\n)*? 10\n(.*)\n 20\n(.*)\n 30\n.*\n 11\n(.*)\n 21\n(.*)\n");
+			Assert.Equal("50.0 25.0 60.0 25.0", string.Join(" ", grain.Groups.Cast<Group>().Skip(1).Select(g => g.Value)));
+		}
+
 		// Job 41
 		[Fact]
 		public void WriteReportWritesRtfPdfOnePagePdfAndXlsxTechpack()

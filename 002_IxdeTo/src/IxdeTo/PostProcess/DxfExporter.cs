@@ -724,7 +724,7 @@ namespace IxdeTo.PostProcess
                 //Add grain line
                 if (cfg.ExportGrainLine)
                 {
-                    var rotateValue = part.Properties[PatternPart.RotationPropName].ToDouble();
+                    var rotateValue = part.Properties[PatternPart.RotationPropName].ToDouble(0.0);
                     Point3d dlp = partBBox.Center;
                     dlp.Transform(nestingTrans);
                     Vector2 pos = new Vector2(dlp.X, dlp.Y);
