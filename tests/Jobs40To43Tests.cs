@@ -178,6 +178,26 @@ namespace Tests
 			}
 		}
 
+		// Job 41: the interactive RTF and XLSX reports (the command's steps after its file dialog) write the part information the options dialog leaves ticked.
+		[Fact]
+		public void WriteReportFromItsOptionsDialogWritesThePartInformation()
+		{
+			MakePart("J41Ticked", 100, 50, "Sole");
+			var command = FenreRio.WriteModelReportCmd.Instance;
+			Action<Eto.Forms.Window> user = w => PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+			Rhino.Runtime.HeadlessEto.WindowShown += user;
+			try
+			{
+				foreach (var (step, file) in new[] { ("WriteRTF", "ticked.rtf"), ("WriteXLSX", "ticked.xlsx") })
+					command.GetType().GetMethod(step, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+						.Invoke(command, new object[] { m_doc, Rhino.Commands.RunMode.Interactive, PartManager.AcquireFromDoc(m_doc).GetPatternParts(), FileFor(file) });
+			}
+			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			Assert.Contains("5000.000 mm2", File.ReadAllText(FileFor("ticked.rtf")));
+			using (var xlsx = new ExcelPackage(new FileInfo(FileFor("ticked.xlsx"))))
+				Assert.Single(xlsx.Workbook.Worksheets.First().Cells, c => c.Text == "J41Ticked");
+		}
+
 		// Job 41: a report file of another kind is refused and nothing is written.
 		[Fact]
 		public void WriteReportRefusesAnUnknownFileKind()

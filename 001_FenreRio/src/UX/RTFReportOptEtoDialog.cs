@@ -160,7 +160,7 @@ namespace FenreRio.UX {
             if (m_inhibitEvents) return;
             CheckedInfoKeys.Clear();
             foreach (ICheckable item in m_infoCheckList.CheckedItems) {
-                if (item is ZalmedexCheckBoxGridItem cb) CheckedInfoKeys.Add(cb.Text);
+                if (item is ZalmedexCheckBoxGridItem cb) CheckedInfoKeys.Add(new List<string>(m_infoDict.Keys)[cb.Index]);
             }
         }
 
