@@ -195,6 +195,22 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Job46_DxfRebuildIntoTheDocumentItCameFromLeavesItsPartsAsTheyWere()
+		{
+			var id = m_doc.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(60, 0), P(60, 30), P(0, 30), P(0, 0) }).ToPolylineCurve());
+			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var toe = PartManager.AcquireFromDoc(m_doc).Acquire("Toe");
+			toe.AddNode(baseNode);
+			toe.AddNode(Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(m_doc)));
+			var path = Path.Combine(m_dir, "toe.dxf");
+			PlugInHost.Run($"J_ExportData DXF.dxf \"{path}\"");
+			var output = PlugInHost.Run("J_DxfRebuild " + path + " \"\"");
+			Assert.True(PartManager.AcquireFromDoc(m_doc).GetPatternParts().Count == 2, output);
+			Assert.Single(toe.Nodes.OfType<BoundaryNode>());
+		}
+
+		[Fact]
 		public void Job46_DxfOlderThanR14IsRefused()
 		{
 			var path = Write("old.dxf", string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", "AC1009", "0", "ENDSEC", "0", "EOF", ""));

@@ -179,9 +179,9 @@ namespace IxdeTo
 						continue;
 					}
 
-					if (partSet.Contains(polyline.Layer.Name))
+					if (partSet.Contains(polyline.Layer.Name + "-" + polyline.Color.Index))
 					{
-						partSet.Remove(polyline.Layer.Name);
+						partSet.Remove(polyline.Layer.Name + "-" + polyline.Color.Index);
 					}
 
 					EntitiesToCurve(doc, polyline, partMan, polyline.Layer.Name, config);
@@ -193,9 +193,9 @@ namespace IxdeTo
 					{
 						continue;
 					}
-					if (partSet.Contains(polyline.Layer.Name))
+					if (partSet.Contains(polyline.Layer.Name + "-" + polyline.Color.Index))
 					{
-						partSet.Remove(polyline.Layer.Name);
+						partSet.Remove(polyline.Layer.Name + "-" + polyline.Color.Index);
 					}
 					EntitiesToCurve(doc, polyline, partMan, polyline.Layer.Name, config);
 				}
@@ -206,9 +206,9 @@ namespace IxdeTo
 					{
 						continue;
 					}
-					if (partSet.Contains(spline.Layer.Name))
+					if (partSet.Contains(spline.Layer.Name + "-" + spline.Color.Index))
 					{
-						partSet.Remove(spline.Layer.Name);
+						partSet.Remove(spline.Layer.Name + "-" + spline.Color.Index);
 					}
 					EntitiesToCurve(doc, spline, partMan, spline.Layer.Name, config);
 				}
@@ -219,9 +219,9 @@ namespace IxdeTo
 					{
 						continue;
 					}
-					if (partSet.Contains(circle.Layer.Name))
+					if (partSet.Contains(circle.Layer.Name + "-" + circle.Color.Index))
 					{
-						partSet.Remove(circle.Layer.Name);
+						partSet.Remove(circle.Layer.Name + "-" + circle.Color.Index);
 					}
 					EntitiesToCurve(doc, circle, partMan, circle.Layer.Name, config);
 				}
