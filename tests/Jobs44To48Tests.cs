@@ -247,6 +247,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Job47_UndoOfAFreshImportTakesItsCurvesAndNodesAway()
+		{
+			var id = m_doc.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(80, 0), P(80, 40), P(0, 40), P(0, 0) }).ToPolylineCurve());
+			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var path = Path.Combine(m_dir, "undo.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, m_doc, null, new List<PatternNode> { baseNode, Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(m_doc)) }));
+
+			PlugInHost.Run("_New");
+			PlugInHost.Run("J_ImportYaml " + path);
+			Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(RhinoDoc.ActiveDoc));
+			var output = PlugInHost.Run("_Undo");
+			Assert.True(NewCurves().Count == 0, output);
+			Assert.Empty(NodeRegistry.GetAllActive<BoundaryNode>(RhinoDoc.ActiveDoc));
+		}
+
+		[Fact]
 		public void Job47_ACurveListedTwiceInTheYamlIsBuiltOnceAndTheOtherReportedAsSkipped()
 		{
 			var id = m_doc.Objects.AddCurve(new LineCurve(P(0, 0), P(25, 5)));

@@ -232,10 +232,14 @@ namespace IxdeTo
                     continue;
                 }
 
-                // A snapshot is recorded only for nodes that evaluated successfully. PreviousState
-                // is null when the YAML entry had no data map, or when the node type did not
-                // match.
-                snapshots.Add(queueElem.PreviousState);
+                // A snapshot is recorded only for nodes that evaluated successfully and were found
+                // under their old id; a new node has no state to go back to (undo removes its
+                // objects). PreviousState is null when the YAML entry had no data map, or when the
+                // node type did not match.
+                if (currentNode.RhinoId == queueElem.OldId)
+                {
+                    snapshots.Add(queueElem.PreviousState);
+                }
 
                 // A dependant node got a new Rhino id when it was freshly created rather than
                 // found under its old id. That new id has to be registered.
