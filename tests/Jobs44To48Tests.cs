@@ -326,7 +326,8 @@ namespace Tests
 			Assert.NotEmpty(traced);
 			var box = BoundingBox.Empty;
 			foreach (var c in traced) box.Union(c.GetBoundingBox(true));
-			double side = 440 * RhinoMath.UnitScale(UnitSystem.Inches, m_doc.ModelUnitSystem) / Eto.Forms.Screen.PrimaryScreen.DPI;
+			// The traced square lies on the image: 440 of its 1100 px.
+			double side = 0.4 * mesh.GetBoundingBox(true).Diagonal.X;
 			Assert.True(box.Center.DistanceTo(P(100, 0)) < 0.05 * side, box.ToString());
 			Assert.InRange(box.Diagonal.X, 0.9 * side, 1.1 * side);
 			Assert.InRange(box.Diagonal.Y, 0.9 * side, 1.1 * side);

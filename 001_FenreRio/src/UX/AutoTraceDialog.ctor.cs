@@ -30,6 +30,7 @@ namespace FenreRio.UX
 
     internal int ResolutFactor = 2;
     internal double BlackThreshold = 0.8;
+    private float m_imageDpi;
 
     internal List<Curve> CurveList = new List<Curve>();
     internal List<Curve> FittedList = new List<Curve>();
@@ -183,6 +184,7 @@ namespace FenreRio.UX
       }
       using (var origBmp = new Bitmap(tex.FileReference.FullPath))
       {
+        m_imageDpi = origBmp.HorizontalResolution;
         var blackBmp = Utility.ResizeBitmap(origBmp,
           (int)Math.Floor(origBmp.Width * inflationFactor), (int)Math.Floor(origBmp.Height * inflationFactor));
         if (token.IsCancellationRequested)
@@ -475,9 +477,10 @@ namespace FenreRio.UX
     private Curve ConvertCurveFromPotrace(Layer layer, Potrace.Curve crv, double resMulti, int originalBmpWidth, int originalBmpHeight)
     {
       var remap = m_imageScanManager.ImageScanRemappings[layer];
-      // One screen pixel is taken as 1/DPI inch, then converted to model units. Example: 96 DPI in
-      // millimetres gives 25.4 / 96, about 0.265 mm per pixel.
-      double pixelToModelUnitScale = RhinoMath.UnitScale(UnitSystem.Inches, m_doc.ModelUnitSystem) / Eto.Forms.Screen.PrimaryScreen.DPI;
+      // One image pixel is 1/DPI inch at the bitmap's own resolution, as the image mesh is sized,
+      // then converted to model units. Example: 96 DPI in millimetres gives 25.4 / 96, about
+      // 0.265 mm per pixel.
+      double pixelToModelUnitScale = RhinoMath.UnitScale(UnitSystem.Inches, m_doc.ModelUnitSystem) / m_imageDpi;
 
       Point3d ptA = GetMeshPoint(crv.A.x, crv.A.y, resMulti, originalBmpWidth, originalBmpHeight, pixelToModelUnitScale);
       Point3d ptC0 = GetMeshPoint(crv.ControlPointA.x, crv.ControlPointA.y, resMulti, originalBmpWidth, originalBmpHeight, pixelToModelUnitScale);
@@ -497,7 +500,7 @@ namespace FenreRio.UX
     private Curve ConvertLineFromPotrace(Layer layer, Potrace.Curve crv, double resMulti, int originalBmpWidth, int originalBmpHeight)
     {
       var remap = m_imageScanManager.ImageScanRemappings[layer];
-      double pixelToModelUnitScale = RhinoMath.UnitScale(UnitSystem.Inches, m_doc.ModelUnitSystem) / Eto.Forms.Screen.PrimaryScreen.DPI;
+      double pixelToModelUnitScale = RhinoMath.UnitScale(UnitSystem.Inches, m_doc.ModelUnitSystem) / m_imageDpi;
 
       Point3d ptA = GetMeshPoint(crv.A.x, crv.A.y, resMulti, originalBmpWidth, originalBmpHeight, pixelToModelUnitScale);
       Point3d ptB = GetMeshPoint(crv.B.x, crv.B.y, resMulti, originalBmpWidth, originalBmpHeight, pixelToModelUnitScale);
