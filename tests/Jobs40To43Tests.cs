@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using IxdeTo;
 using IxdeTo.Parts;
@@ -122,6 +123,33 @@ namespace Tests
 			Assert.False(File.Exists(FileFor("none.fmt")));
 		}
 
+		// Job 40: the AI export writes each stab of a set, as the other exporters do.
+		[Fact]
+		public void ExportDataAiWritesEveryStabOfASet()
+		{
+			var part = MakePart("J40Stabs", 100, 50);
+			var line = NewObjects(() => PlugInHost.Run("J_PolylineCreate 10,25,0 90,25,0 \"\""));
+			part.IsActive = true;
+			NewObjects(() => PlugInHost.Run($"J_StabCreate {line[0]} Method=Number \"\" numberOfStabs=4 distanceFromStart=10 distanceFromEnd=10 diameter=2 offsetValue=0 \"\""));
+			part.IsActive = false;
+			PlugInHost.Run($"J_ExportData ADOBE.ai \"{FileFor("stabs.ai")}\"");
+			// Each path is its points ("x y m", then "x y L") closed by "s"; a stab is a path 2 mm (5.67 pt) wide.
+			var paths = Regex.Matches(File.ReadAllText(FileFor("stabs.ai")), @"((?:\S+ \S+ [mL]\n)+)s\n").Cast<Match>()
+				.Select(m => m.Groups[1].Value.Split('\n').Where(l => l != "").Select(l => double.Parse(l.Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture)).ToList());
+			Assert.Equal(4, paths.Count(xs => Math.Abs(xs.Max() - xs.Min() - 2 * 72 / 25.4) < 0.1));
+		}
+
+		// Job 40: the Lectra file's grain line of a part without a grain rotation lies along x.
+		[Fact]
+		public void ExportDataLectraWritesTheGrainLineOfAPartWithoutRotation()
+		{
+			MakePart("J40Grain", 100, 50);
+			PlugInHost.Run($"J_ExportData LECTRA.l2n \"{FileFor("grain.l2n")}\"");
+			// The line on layer "7": its start (codes 10, 20) and end (11, 21).
+			var grain = Regex.Match(File.ReadAllText(FileFor("grain.l2n")).Replace("\r\n", "\n"), @"LINE\n(?:.*\n)*?  8\n7\n(?:.*\n)*? 10\n(.*)\n 20\n(.*)\n 30\n.*\n 11\n(.*)\n 21\n(.*)\n");
+			Assert.Equal("50.0 25.0 60.0 25.0", string.Join(" ", grain.Groups.Cast<Group>().Skip(1).Select(g => g.Value)));
+		}
+
 		// Job 41
 		[Fact]
 		public void WriteReportWritesRtfPdfOnePagePdfAndXlsxTechpack()
@@ -148,6 +176,26 @@ namespace Tests
 				Assert.Equal("PART AREA (sqmm)", sheet.Cells[6, name.Start.Column + 1].Text);
 				Assert.Equal("5000.0000", sheet.Cells[name.Start.Row, name.Start.Column + 1].Text);
 			}
+		}
+
+		// Job 41: the interactive RTF and XLSX reports (the command's steps after its file dialog) write the part information the options dialog leaves ticked.
+		[Fact]
+		public void WriteReportFromItsOptionsDialogWritesThePartInformation()
+		{
+			MakePart("J41Ticked", 100, 50, "Sole");
+			var command = FenreRio.WriteModelReportCmd.Instance;
+			Action<Eto.Forms.Window> user = w => PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+			Rhino.Runtime.HeadlessEto.WindowShown += user;
+			try
+			{
+				foreach (var (step, file) in new[] { ("WriteRTF", "ticked.rtf"), ("WriteXLSX", "ticked.xlsx") })
+					command.GetType().GetMethod(step, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+						.Invoke(command, new object[] { m_doc, Rhino.Commands.RunMode.Interactive, PartManager.AcquireFromDoc(m_doc).GetPatternParts(), FileFor(file) });
+			}
+			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			Assert.Contains("5000.000 mm2", File.ReadAllText(FileFor("ticked.rtf")));
+			using (var xlsx = new ExcelPackage(new FileInfo(FileFor("ticked.xlsx"))))
+				Assert.Single(xlsx.Workbook.Worksheets.First().Cells, c => c.Text == "J41Ticked");
 		}
 
 		// Job 41: a report file of another kind is refused and nothing is written.

@@ -209,6 +209,22 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Job46_DxfRebuildIntoTheDocumentItCameFromLeavesItsPartsAsTheyWere()
+		{
+			var id = m_doc.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(60, 0), P(60, 30), P(0, 30), P(0, 0) }).ToPolylineCurve());
+			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var toe = PartManager.AcquireFromDoc(m_doc).Acquire("Toe");
+			toe.AddNode(baseNode);
+			toe.AddNode(Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(m_doc)));
+			var path = Path.Combine(m_dir, "toe.dxf");
+			PlugInHost.Run($"J_ExportData DXF.dxf \"{path}\"");
+			var output = PlugInHost.Run("J_DxfRebuild " + path + " \"\"");
+			Assert.True(PartManager.AcquireFromDoc(m_doc).GetPatternParts().Count == 2, output);
+			Assert.Single(toe.Nodes.OfType<BoundaryNode>());
+		}
+
+		[Fact]
 		public void Job46_DxfOlderThanR14IsRefused()
 		{
 			var path = Write("old.dxf", string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", "AC1009", "0", "ENDSEC", "0", "EOF", ""));
@@ -243,6 +259,23 @@ namespace Tests
 			var part = PartManager.AcquireFromDoc(doc).Get("T7Yaml") as PatternPart;
 			Assert.NotNull(part);
 			Assert.Contains(part.Nodes, n => n is BoundaryNode);
+		}
+
+		[Fact]
+		public void Job47_UndoOfAFreshImportTakesItsCurvesAndNodesAway()
+		{
+			var id = m_doc.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(80, 0), P(80, 40), P(0, 40), P(0, 0) }).ToPolylineCurve());
+			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var path = Path.Combine(m_dir, "undo.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, m_doc, null, new List<PatternNode> { baseNode, Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(m_doc)) }));
+
+			PlugInHost.Run("_New");
+			PlugInHost.Run("J_ImportYaml " + path);
+			Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(RhinoDoc.ActiveDoc));
+			var output = PlugInHost.Run("_Undo");
+			Assert.True(NewCurves().Count == 0, output);
+			Assert.Empty(NodeRegistry.GetAllActive<BoundaryNode>(RhinoDoc.ActiveDoc));
 		}
 
 		[Fact]
@@ -308,7 +341,8 @@ namespace Tests
 			Assert.NotEmpty(traced);
 			var box = BoundingBox.Empty;
 			foreach (var c in traced) box.Union(c.GetBoundingBox(true));
-			double side = 440 * RhinoMath.UnitScale(UnitSystem.Inches, m_doc.ModelUnitSystem) / Eto.Forms.Screen.PrimaryScreen.DPI;
+			// The traced square lies on the image: 440 of its 1100 px.
+			double side = 0.4 * mesh.GetBoundingBox(true).Diagonal.X;
 			Assert.True(box.Center.DistanceTo(P(100, 0)) < 0.05 * side, box.ToString());
 			Assert.InRange(box.Diagonal.X, 0.9 * side, 1.1 * side);
 			Assert.InRange(box.Diagonal.Y, 0.9 * side, 1.1 * side);
