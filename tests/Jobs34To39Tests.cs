@@ -355,15 +355,22 @@ namespace Tests
 			Assert.Equal(30, box.Max.Y, 0);
 		}
 
+		/// <summary>The seam moves to the picked point, the curve turns when the direction point lies back along it; undo takes both back.</summary>
 		[Fact]
 		public void StartCuttingPointMovesTheSeamOfTheBoundaryCurve()
 		{
 			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			var source = ((BoundaryNode)front.Nodes[0]).GatherAncestors()[0].RhinoId;
+			Curve Source() => (Curve)m_doc.Objects.FindId(source).Geometry;
 			PlugInHost.Run("J_SetStartCuttingPoint Front 50,0,0 100,25,0");
-			var curve = (Curve)m_doc.Objects.FindId(source).Geometry;
-			Assert.Equal(50, curve.PointAtStart.X, 3);
-			Assert.Equal(0, curve.PointAtStart.Y, 3);
+			Assert.Equal(50, Source().PointAtStart.X, 3);
+			Assert.Equal(0, Source().PointAtStart.Y, 3);
+			PlugInHost.Run("_Undo");
+			Assert.Equal(new Point3d(0, 0, 0), Source().PointAtStart);
+			PlugInHost.Run("J_SetStartCuttingPoint Front 0,0,0 0,25,0");
+			Assert.Equal(CurveOrientation.Clockwise, Source().ClosedCurveOrientation());
+			PlugInHost.Run("_Undo");
+			Assert.Equal(CurveOrientation.CounterClockwise, Source().ClosedCurveOrientation());
 		}
 	}
 

@@ -630,6 +630,7 @@ namespace Rhino.Geometry
       if (!dom.IncludesParameter(t)) return false;
       double eps = RhinoMath.SqrtEpsilon * Math.Max(1, Math.Abs(dom.Length));
       if (Math.Abs(t - dom.Min) <= eps || Math.Abs(t - dom.Max) <= eps) return true;
+      BeforeChange();
       return ChangeSeamCore(t);
     }
     internal abstract bool ChangeSeamCore(double t);

@@ -41,7 +41,7 @@ namespace Rhino.Geometry
     internal override double ClosestParameterOf(Point3d p) => m_t.ParameterAt(RhinoMath.Clamp(m_line.ClosestParameter(p), 0, 1));
     internal override Curve SubCurve(double t0, double t1) => new LineCurve(new Line(PointAt(t0), PointAt(t1)), t0, t1);
     internal override bool ChangeSeamCore(double t) => false;
-    public override bool Reverse() { m_line.Flip(); m_t = new Interval(-m_t.T1, -m_t.T0); Changed(); return true; }
+    public override bool Reverse() { BeforeChange(); m_line.Flip(); m_t = new Interval(-m_t.T1, -m_t.T0); Changed(); return true; }
     public override bool Transform(Transform xform) { BeforeChange(); m_line.Transform(xform); Changed(); return true; }
     public override Curve DuplicateCurve() => new LineCurve(this);
     public override NurbsCurve ToNurbsCurve() => new NurbsCurve(2, new[] { m_line.From, m_line.To }, null, new[] { m_t.T0, m_t.T1 });
@@ -163,6 +163,7 @@ namespace Rhino.Geometry
     }
     public override bool Reverse()
     {
+      BeforeChange();
       m_pts.Reverse();
       var t = m_t.Select(x => -x).ToList(); t.Reverse(); m_t = t;
       Changed(); return true;
@@ -262,7 +263,7 @@ namespace Rhino.Geometry
       Changed();
       return true;
     }
-    public override bool Reverse() { m_arc.Reverse(); m_t = new Interval(-m_t.T1, -m_t.T0); Changed(); return true; }
+    public override bool Reverse() { BeforeChange(); m_arc.Reverse(); m_t = new Interval(-m_t.T1, -m_t.T0); Changed(); return true; }
     public override bool Transform(Transform xform) { BeforeChange(); bool ok = m_arc.Transform(xform); Changed(); return ok; }
     public override Curve DuplicateCurve() => new ArcCurve(this);
     public override NurbsCurve ToNurbsCurve() => NurbsCurve.CreateFromArc(m_arc, m_t);
@@ -472,6 +473,7 @@ namespace Rhino.Geometry
     }
     public override bool Reverse()
     {
+      BeforeChange();
       m_segs.Reverse();
       foreach (var s in m_segs) s.Reverse();
       var t = m_t.Select(x => -x).ToList(); t.Reverse(); m_t = t;

@@ -213,6 +213,7 @@ namespace Rhino.Geometry
 
     public override bool Reverse()
     {
+      BeforeChange();
       m_cv.Reverse(); m_w.Reverse();
       var k = m_knots.Select(x => -x).ToList(); k.Reverse(); m_knots = k;
       Changed();
