@@ -161,16 +161,15 @@ namespace Tests
 			Assert.Equal(60, curve.GetLength(), 3);
 		}
 
-		// Job 4: crossing lines enclose two areas; each becomes a boundary.
+		// Job 4: crossing lines enclose two adjacent areas; they combine into one boundary.
 		[Fact]
-		public void BoundaryBooleanCreateMakesABoundaryForEachEnclosedArea()
+		public void BoundaryBooleanCreateCombinesTheAdjacentEnclosedAreasIntoOneBoundary()
 		{
 			var ids = new[] { Line(-5, 0, 25, 0), Line(20, -5, 20, 15), Line(25, 10, -5, 10), Line(0, 15, 0, -5), Line(10, -5, 10, 15) };
 			var output = PlugInHost.Run("J_BoundaryBooleanCreate " + string.Join(" ", ids) + " \"\"");
-			var boxes = New<BoundaryNode>().Select(n => Geometry(n.RhinoId).GetBoundingBox(true)).OrderBy(x => x.Min.X).ToList();
-			Assert.True(boxes.Count == 2, output);
-			Assert.Equal(new Point3d(0, 0, 0), boxes[0].Min); Assert.Equal(new Point3d(10, 10, 0), boxes[0].Max);
-			Assert.Equal(new Point3d(10, 0, 0), boxes[1].Min); Assert.Equal(new Point3d(20, 10, 0), boxes[1].Max);
+			var boxes = New<BoundaryNode>().Select(n => Geometry(n.RhinoId).GetBoundingBox(true)).ToList();
+			Assert.True(boxes.Count == 1, output);
+			Assert.Equal(new Point3d(0, 0, 0), boxes[0].Min); Assert.Equal(new Point3d(20, 10, 0), boxes[0].Max);
 		}
 
 		// Job 5

@@ -183,7 +183,7 @@ namespace Rhino.Commands
 
     /// <summary>
     /// The regions the selected closed planar curves make (every non-empty overlap pattern), added as closed
-    /// polyline curves and left selected (Output=Curves, CombineRegions=No; "All" takes every region).
+    /// polyline curves and left selected (Output=Curves; CombineRegions=Yes joins adjacent ones; "All" takes every region).
     /// With open curves among them, the regions are the areas all the curves enclose together.
     /// </summary>
     static Result CurveBoolean(RhinoDoc doc)
@@ -225,6 +225,7 @@ namespace Rhino.Commands
         regions = next;
       }
       if (open) regions = Faces(input, doc, tol);
+      if (options.TryGetValue("CombineRegions", out string combine) && IsYes(combine)) regions = new List<PathsD> { Clipper.Union(new PathsD(regions.SelectMany(r => r)), new PathsD(), FillRule.NonZero, precision) };
       bool deleteInput = options.TryGetValue("DeleteInput", out string del) && (IsYes(del) || del.Equals("All", StringComparison.OrdinalIgnoreCase) || del.Equals("Used", StringComparison.OrdinalIgnoreCase));
       doc.Objects.UnselectAll();
       int n = 0;
