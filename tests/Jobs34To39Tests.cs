@@ -355,6 +355,36 @@ namespace Tests
 			Assert.Equal(30, box.Max.Y, 0);
 		}
 
+		// Typed, the dialog's report is saved to the file on the line (after its options dialog's OK).
+		[Fact]
+		public void TypedProcessingAreasReportIsWrittenToTheFileOnTheLine()
+		{
+			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var hole = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(20, 10, 0), new Point3d(40, 10, 0), new Point3d(40, 30, 0), new Point3d(20, 10, 0) }));
+			m_processings = ProcessingManager.Processings.Keys.ToList();
+			var pdf = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "areas-" + Guid.NewGuid() + ".pdf");
+			try
+			{
+				var output = PlugInHost.Run($"_J_PartProcessingAreas {hole} \"{pdf}\"", window =>
+				{
+					if (window is FenreRio.UX.PdfOptionsDialog) PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+					if (!(window is FenreRio.UX.ProcessingAreasDialog)) return;
+					PlugInHost.Field<Eto.Forms.Control>(window, "m_canvas").Size = new Eto.Drawing.Size(600, 600);
+					PlugInHost.Field<Eto.Forms.Button>(window, "m_addProcessingBtn").PerformClick();
+					var parts = PlugInHost.Field<Eto.Forms.GridView>(window, "m_partsGrid");
+					parts.UnselectAll();
+					parts.SelectRow(0);
+					PlugInHost.Field<Eto.Forms.Button>(window, "m_importBtn").PerformClick();
+					PlugInHost.Field<Eto.Forms.CheckBox>(window, "m_selectAllPartsChk").Checked = true;
+					PlugInHost.Field<Eto.Forms.Button>(window, "m_reportBtn").PerformClick();
+					for (int i = 0; i < 300 && PlugInHost.Field<Eto.Forms.ProgressBar>(window, "m_reportProgressBar").Visible; i++) System.Threading.Thread.Sleep(100);
+					PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
+				});
+				Assert.True(System.IO.File.Exists(pdf), output);
+			}
+			finally { System.IO.File.Delete(pdf); }
+		}
+
 		[Fact]
 		public void StartCuttingPointMovesTheSeamOfTheBoundaryCurve()
 		{

@@ -267,6 +267,19 @@ namespace Tests
 		// ---- job 48: scan import and tracing ----
 
 		[Fact]
+		public void Job48_TypedImportScanAddsTheImageFileOnTheLine()
+		{
+			var png = Path.Combine(m_dir, "scan.png");
+			using (var bmp = new System.Drawing.Bitmap(100, 100)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+			// Enter opens the scan dialog, its Add asks for the image (the file on the line), Enter places it as it is
+			PlugInHost.Run($"_J_ImportScan \"\" {png} \"\"", w =>
+			{
+				if (w is FenreRio.UX.ScanManagementDialog) PlugInHost.Field<Eto.Forms.Button>(w, "m_addBtn").PerformClick();
+			});
+			Assert.Single(ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc).GetCurrentImageLayers());
+		}
+
+		[Fact]
 		public void Job48_ScanImageShowsOnItsLayerIsSwitchedByImportScanAndTracesIntoCurves()
 		{
 			// A 1100 px white picture with a black square of 440 px in its middle.
