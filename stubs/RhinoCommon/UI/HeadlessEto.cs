@@ -968,7 +968,7 @@ namespace Rhino.Runtime
     }
 
     /// <summary>
-    /// A file or folder dialog takes the user's next answer on the typed line, other common dialogs are answered
+    /// A file dialog takes the user's next answer on the typed line (the file), other common dialogs are answered
     /// Cancel; a message box is written to the console and answered with the button the next answer names, else its first.
     /// </summary>
     object ShowDialog(Type returnType)
@@ -987,10 +987,9 @@ namespace Rhino.Runtime
           default: return DialogResult.Ok;
         }
       }
-      bool file = Implements(typeof(FileDialog.IHandler)), folder = Implements(typeof(SelectFolderDialog.IHandler));
-      if ((file || folder) && Rhino.Commands.ScriptRunner.NextToken(out string path) && path.Length > 0)
+      if (Implements(typeof(FileDialog.IHandler)) && Rhino.Commands.ScriptRunner.NextToken(out string path) && path.Length > 0)
       {
-        m_values[file ? "FileName" : "Directory"] = path;
+        m_values["FileName"] = path;
         m_values["Filenames"] = new[] { path };
         return DialogResult.Ok;
       }
