@@ -352,8 +352,6 @@ namespace Tests
 			PlugInHost.Run("J_PartProcessingAreas " + hole, window =>
 			{
 				if (!(window is FenreRio.UX.ProcessingAreasDialog)) return;
-				// the host lays the dialog out (the stand-in has no layout): the canvas gets its size
-				PlugInHost.Field<Eto.Forms.Control>(window, "m_canvas").Size = new Eto.Drawing.Size(600, 600);
 				PlugInHost.Field<Eto.Forms.Button>(window, "m_addProcessingBtn").PerformClick();
 				var parts = PlugInHost.Field<Eto.Forms.GridView>(window, "m_partsGrid");
 				parts.UnselectAll();

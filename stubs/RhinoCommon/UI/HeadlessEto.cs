@@ -99,9 +99,56 @@ namespace Rhino.Runtime
         Trigger(s_triggerLoad, control);
       }
       Trigger(s_triggerLoadComplete, control);
+      if (control is Window shown) Layout(shown, Size.Max(shown.MinimumSize, new Size(800, 600)));
       RaiseShown(control);
       Paint(control);
       if (control is Window window) WindowShown?.Invoke(window);
+    }
+
+    /// <summary>
+    /// Lays a control out as the screen does, plainly: a width or height the code left unset is the one its
+    /// container gives it (a panel gives its content its size less padding; a table gives its rows and columns
+    /// their controls' size, and what is left to those that scale, or else to the last; a splitter shares its
+    /// size at its position, or in halves; other containers give each child their size).
+    /// </summary>
+    static void Layout(Control control, Size area)
+    {
+      if (control == null) return;
+      var size = control.Size;
+      if (size.Width <= 0 || size.Height <= 0)
+        control.Size = size = new Size(size.Width > 0 ? size.Width : area.Width, size.Height > 0 ? size.Height : area.Height);
+      if (control is Panel panel)
+        Layout(panel.Content, size - panel.Padding.Size);
+      else if (control is TableLayout table && table.Rows.Any(r => r.Cells.Count > 0))
+      {
+        var rows = table.Rows;
+        int columns = rows.Max(r => r.Cells.Count);
+        var inner = size - table.Padding.Size - new Size(table.Spacing.Width * (columns - 1), table.Spacing.Height * (rows.Count - 1));
+        var widths = Share(inner.Width, Enumerable.Range(0, columns).Select(c => rows.Any(r => c < r.Cells.Count && r.Cells[c].ScaleWidth)).ToArray(),
+          c => rows.Max(r => c < r.Cells.Count ? r.Cells[c].Control?.Width ?? 0 : 0));
+        var heights = Share(inner.Height, rows.Select(r => r.ScaleHeight).ToArray(), r => rows[r].Cells.Select(c => c.Control?.Height ?? 0).DefaultIfEmpty().Max());
+        for (int r = 0; r < rows.Count; r++)
+          for (int c = 0; c < rows[r].Cells.Count; c++)
+            Layout(rows[r].Cells[c].Control, new Size(widths[c], heights[r]));
+      }
+      else if (control is Splitter splitter)
+      {
+        bool across = splitter.Orientation == Orientation.Horizontal;
+        int total = across ? size.Width : size.Height, first = splitter.Position > 0 ? splitter.Position : total / 2;
+        Layout(splitter.Panel1, across ? new Size(first, size.Height) : new Size(size.Width, first));
+        Layout(splitter.Panel2, across ? new Size(total - first, size.Height) : new Size(size.Width, total - first));
+      }
+      else if (control is Container container)
+        foreach (var child in container.Controls.ToList()) Layout(child, size);
+    }
+
+    /// <summary>Sizes of a table's columns (or rows): a fixed one its controls' own, those that scale (or else the last) an even share of the rest.</summary>
+    static int[] Share(int total, bool[] scaled, Func<int, int> own)
+    {
+      if (!scaled.Contains(true)) scaled[scaled.Length - 1] = true;
+      var sizes = scaled.Select((s, i) => s ? 0 : Math.Max(0, own(i))).ToArray();
+      int each = Math.Max(0, total - sizes.Sum()) / scaled.Count(s => s);
+      return sizes.Select((s, i) => scaled[i] ? each : s).ToArray();
     }
 
     /// <summary>Unloads a control taken off the screen (a closed panel or window).</summary>
