@@ -189,6 +189,15 @@ namespace Tests
 			Assert.Equal(38, pieces[0].PointAtEnd.X, 1);
 			Assert.Equal(61, pieces[1].PointAtStart.X, 1);
 			Assert.Equal(100, pieces[1].PointAtEnd.X, 3);
+
+			// as typed, each point is a click of the brush: the line is cut around it
+			var clicked = Line(0, 20, 100, 20);
+			Doc.Objects.UnselectAll();
+			Doc.Objects.Select(clicked);
+			PlugInHost.Run($"_J_BrushToPartialize {P(50, 20)} \"\"");
+			pieces = New<BaseCurveNode>().Select(n => n.GetCachedCurve(Constants.TrimmedWholeCacheKey)).Where(c => c.PointAtStart.Y > 15).OrderBy(c => c.PointAtStart.X).ToList();
+			Assert.Equal(2, pieces.Count);
+			Assert.True(pieces[0].PointAtEnd.X < 50 && pieces[1].PointAtStart.X > 50);
 		}
 	}
 

@@ -53,6 +53,7 @@ namespace Rhino.Input.Custom
         var mouse = new GetPointMouseEventArgs(this, view?.ActiveViewport, m_point);
         OnMouseMove(mouse);
         MouseMove?.Invoke(this, mouse);
+        if (view != null) UI.MouseCallback.RaiseClick(view, m_point, true);
         OnMouseDown(mouse);
         MouseDown?.Invoke(this, mouse);
         if (view != null)
@@ -67,6 +68,7 @@ namespace Rhino.Input.Custom
             PostDrawObjects?.Invoke(this, draw);
           }
           catch (Exception ex) { Console.Error.WriteLine("GetPoint preview: " + ex.GetType().Name + ": " + ex.Message); }
+          UI.MouseCallback.RaiseClick(view, m_point, false);
         }
       }
       return r;

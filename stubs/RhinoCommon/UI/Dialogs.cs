@@ -260,8 +260,8 @@ namespace Rhino.UI
   }
 
   /// <summary>
-  /// Receives the mouse events of the views while enabled. The stand-in has no mouse, so nothing
-  /// raises them; the enabled callbacks are kept.
+  /// Receives the mouse events of the views while enabled. The stand-in has no mouse: a point picked
+  /// in a view is clicked there, so the enabled callbacks get its left button down and up.
   /// </summary>
   public abstract class MouseCallback
   {
@@ -281,6 +281,17 @@ namespace Rhino.UI
           else s_enabled.Remove(this);
         }
       }
+    }
+
+    /// <summary>Raises the left button's down (or up) at a point of a view on the enabled callbacks.</summary>
+    internal static void RaiseClick(Display.RhinoView view, Point3d point, bool down)
+    {
+      MouseCallback[] enabled;
+      lock (s_enabled) enabled = s_enabled.ToArray();
+      var at = view.ActiveViewport.WorldToClient(point);
+      var e = new MouseCallbackEventArgs(view, MouseButton.Left, new System.Drawing.Point((int)at.X, (int)at.Y));
+      foreach (var callback in enabled)
+        if (down) callback.OnMouseDown(e); else callback.OnMouseUp(e);
     }
 
     protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
