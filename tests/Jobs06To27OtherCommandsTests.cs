@@ -357,6 +357,24 @@ namespace Tests
 			Doc.Objects.UnselectAll();
 		}
 
+		// J_MarkerEdit as typed deselects the marker while its dialog is shown; the panel shows the selection as it is once it ends.
+		[Fact]
+		public void ThePropertyGridFollowsASelectionChangedDuringACommand()
+		{
+			var line = Line(0, 0, 100, 0);
+			var margin = Margin(line, 2);
+			Run($"J_MarkerCreate {line} {P(20, 0)} {P(70, 0)} BaselineOffset=0 \"\"");
+			var marker = New<MarkerNode>().Single();
+			Rhino.UI.Panels.OpenPanel(typeof(FenreRio.UX.PatternPropertyPanelEto));
+			var grid = Rhino.UI.Panels.GetPanel<FenreRio.UX.PatternPropertyPanelEto>(Doc).FindChild<Eto.Forms.PropertyGrid>("m_nodeProperties");
+			Doc.Objects.Select(marker.RhinoId);
+			PlugInHost.Run("_J_MarkerEdit", w => w.Close());
+			Assert.Empty(Selected());
+			Doc.Objects.Select(margin.RhinoId);
+			Assert.Equal(new DependantNode[] { margin }, ((DependantNode.NodePropertyCollection)grid.SelectedObject).Nodes);
+			Doc.Objects.UnselectAll();
+		}
+
 		// The dialog lists the line's margin; a lone line only gets a message. SelectDependant
 		// selects the dependants of the dependants too.
 		[Fact]

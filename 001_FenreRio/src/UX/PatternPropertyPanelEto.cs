@@ -50,7 +50,8 @@ namespace FenreRio.UX
                     m_inCmd = true;
                 }
             };
-            Rhino.Commands.Command.EndCommand += (s, e) => { m_inCmd = false; };
+            // The selection changes skipped during the command are caught up when it ends.
+            Rhino.Commands.Command.EndCommand += (s, e) => { m_inCmd = false; CleanUp(); UpdateCurrent(); };
             Utility.ForwardRhinoShortcuts(this);
             m_flipBtn.Click += OnFlipClicked;
             m_flipBtn.Enabled = false;
