@@ -355,9 +355,15 @@ namespace Tests
 			{
 				Assert.True(panel.IsPicking());
 				Assert.True(Doc.Objects.FindId(line).IsLocked);
+				Assert.True(Doc.Objects.FindId(marker).IsLocked);
 			}
 			finally { pickAll.Checked = false; }
 			Assert.False(Doc.Objects.FindId(line).IsLocked);
+
+			var showAll = panel.FindChild<CustomToggleButton>("m_showAllBtn");
+			showAll.Checked = false;
+			try { Assert.False(Doc.Objects.FindId(marker).Visible); }
+			finally { showAll.Checked = true; }
 		}
 
 		[Fact]
