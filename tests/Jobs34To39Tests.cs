@@ -73,6 +73,24 @@ namespace Tests
 		}
 
 		[Fact]
+		public void DuplicatingFromThePanelLeavesTheSelectedSourceAsItWas()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_TogglePartPanel");
+			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
+			var grid = PlugInHost.Field<object>(panel, "m_partGridCollection");
+			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 0);
+			Assert.True(front.IsActive);
+
+			PlugInHost.Field<Eto.Forms.ContextMenu>(panel, "m_contextMenu").Items.OfType<Eto.Forms.ButtonMenuItem>()
+				.Single(i => i.Text == "Duplicate part").PerformClick();
+
+			Assert.Equal(new[] { "Front", "Front (1)" }, m_parts.Select(p => p.Name).ToArray());
+			Assert.Equal(5000, front.GetArea(), 0);
+			Assert.Equal(5000, ((PatternPart)m_parts.Get("Front (1)")).GetArea(), 0);
+		}
+
+		[Fact]
 		public void PartNamesStayUniqueAndDuplicatesAreNamedAndPlacedAfterTheirSource()
 		{
 			var front = Jobs34To39Pattern.Part(m_doc, "Part 1", 0, 0, 100, 50);

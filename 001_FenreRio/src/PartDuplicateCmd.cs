@@ -93,7 +93,7 @@ namespace FenreRio
             // still created from it below.
             if (dupNode.EvaluateNode(""))
             {
-              NodeRegistry.RegisterNode(dupNode);
+              NodeRegistry.RegisterNode(dupNode, false);
               newPart.AddNode(dupNode);
             }
 
