@@ -472,6 +472,26 @@ namespace Tests
 		}
 
 		[Fact]
+		public void APartWithoutAllowanceCombinesWithNoGapAndLeavesTheOtherActivePartAlone()
+		{
+			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var back = Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 60, 40);
+			back.IsActive = true;
+
+			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 \"\"", Jobs34To39Pattern.WaitWhileBusy);
+
+			Assert.Equal(2400, back.GetArea(), 0);
+			var curves = ((PatternPart)m_parts.Get("Front_combined")).GetBoundaries().Select(b => b.GetCachedCurve(""))
+				.OrderBy(c => Math.Abs(MathHelper.CurveArea(c))).ToArray();
+			Assert.Equal(3, curves.Length);
+			// the copies touch (side by side or one above the other), and their outline lies 2 outside them
+			var box = BoundingBox.Union(curves[0].GetBoundingBox(true), curves[1].GetBoundingBox(true)).Diagonal;
+			Assert.Equal(10000, box.X * box.Y, 0);
+			var outside = (box.X + 4) * (box.Y + 4);
+			Assert.InRange(Math.Abs(MathHelper.CurveArea(curves[2])), outside - 4 * (4 - Math.PI) - 5, outside);
+		}
+
+		[Fact]
 		public void CombiningAgainGivesANewNameAndLeavesTheSourceInactive()
 		{
 			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);

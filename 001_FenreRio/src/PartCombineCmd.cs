@@ -81,7 +81,7 @@ namespace FenreRio
       var extAllowance = Settings.GetDouble(AllowanceKey, 0.0);
       // asPatternPart is non-null here, since only PatternPart and AutoPart are expected from the
       // manager and auto parts were rejected above.
-      var intAllowance = asPatternPart.Properties[PatternPart.AllowancePropName].ToDouble();
+      var intAllowance = asPatternPart.Properties[PatternPart.AllowancePropName].ToDouble(0.0);
 
 
       var sizeNames = new List<string>();
@@ -234,7 +234,7 @@ namespace FenreRio
         bnd.PushHint(objGuid, crv.Domain.Min);
         if (bnd.EvaluateNode(String.Empty))
         {
-          NodeRegistry.RegisterNode(bnd, true);
+          NodeRegistry.RegisterNode(bnd, false);
           Utility.BringToFront(doc, bnd);
           processedNodes.Add(bnd);
         }
