@@ -73,6 +73,26 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ThePanelMovesEverySelectedRowAndSelectsAllRows()
+		{
+			foreach (var (name, x) in new[] { ("Front", 0), ("Back", 200), ("Side", 400), ("Toe", 600) })
+				Jobs34To39Pattern.Part(m_doc, name, x, 0, 100, 50);
+			PlugInHost.Run("J_TogglePartPanel");
+			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
+			var grid = PlugInHost.Field<object>(panel, "m_partGridCollection");
+			var selection = grid.GetType().GetProperty("SelectedIndices");
+
+			selection.SetValue(grid, new System.Collections.Generic.HashSet<int> { 0, 1 });
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_downBtn").PerformClick();
+			Assert.Equal(new[] { "Side", "Front", "Back", "Toe" }, m_parts.Select(p => p.Name).ToArray());
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_upBtn").PerformClick();
+			Assert.Equal(new[] { "Front", "Back", "Side", "Toe" }, m_parts.Select(p => p.Name).ToArray());
+
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_selectAllBtn").PerformClick();
+			Assert.Equal(new[] { 0, 1, 2, 3 }, ((System.Collections.Generic.HashSet<int>)selection.GetValue(grid)).OrderBy(i => i));
+		}
+
+		[Fact]
 		public void DuplicatingFromThePanelLeavesTheSelectedSourceAsItWas()
 		{
 			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);

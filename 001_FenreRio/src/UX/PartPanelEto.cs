@@ -403,11 +403,10 @@ public class PartPanelEto : Panel, IPartPanel
 			int swapCount = 0;
 			var newSelect = new List<int>();
 			// Moving down goes through the selection from the end so targets already claimed are
-			// not reused. Each pass reads SelectedIndex, so every pair comes from the same single
-			// index.
+			// not reused. Each pass takes the selected index of its place in row order.
 			for (int i = m_partGridCollection.SelectedItems.Count - 1; i > -1; i--)
 			{
-				int oldIndex = m_partGridCollection.SelectedIndex; // Name of old index
+				int oldIndex = m_partGridCollection.SelectedIndices.OrderBy(x => x).ElementAt(i); // Name of old index
 				int newIndex = RhinoMath.Clamp(oldIndex + moveCount, 0, m_partGridCollection.Items.Count - 1);
 				// A target already taken by an earlier item leaves this item in place and adds no
 				// swap.
@@ -442,7 +441,7 @@ public class PartPanelEto : Panel, IPartPanel
 			// Same scheme as moving down, but in forward order and towards index 0.
 			for (int i = 0; i < m_partGridCollection.SelectedItems.Count; i++)
 			{
-				int oldIndex = m_partGridCollection.SelectedIndex; // Name of old index
+				int oldIndex = m_partGridCollection.SelectedIndices.OrderBy(x => x).ElementAt(i); // Name of old index
 				int newIndex = RhinoMath.Clamp(oldIndex - moveCount, 0, m_partGridCollection.Items.Count - 1);
 				if (selectList.Contains(newIndex))
 				{
@@ -1070,14 +1069,13 @@ public class PartPanelEto : Panel, IPartPanel
 	{
 		m_inhibitEvents = true;
 		PartManager mgr = PartManager.AcquireFromDocId(Utility.GetIdFromDoc(m_doc));
-		// The selection is changed directly with events suppressed, and only checked parts whose
-		// name resolves become active.
-		m_partGridCollection.SelectedIndices.Clear();
+		// Every row is selected with events suppressed, and only checked parts whose name resolves
+		// become active.
+		m_partGridCollection.SelectAll();
 		for (var i = 0; i < m_partGridCollection.Items.Count; i++)
 		{
 			var item = m_partGridCollection.Items[i];
 
-			m_partGridCollection.SelectedIndices.Add(i);
 			if (item.Checked is true)
 			{
 				var partName = item.Text;
