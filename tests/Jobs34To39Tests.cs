@@ -73,6 +73,44 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ThePanelMovesEverySelectedRowAndSelectsAllRows()
+		{
+			foreach (var (name, x) in new[] { ("Front", 0), ("Back", 200), ("Side", 400), ("Toe", 600) })
+				Jobs34To39Pattern.Part(m_doc, name, x, 0, 100, 50);
+			PlugInHost.Run("J_TogglePartPanel");
+			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
+			var grid = PlugInHost.Field<object>(panel, "m_partGridCollection");
+			var selection = grid.GetType().GetProperty("SelectedIndices");
+
+			selection.SetValue(grid, new System.Collections.Generic.HashSet<int> { 0, 1 });
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_downBtn").PerformClick();
+			Assert.Equal(new[] { "Side", "Front", "Back", "Toe" }, m_parts.Select(p => p.Name).ToArray());
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_upBtn").PerformClick();
+			Assert.Equal(new[] { "Front", "Back", "Side", "Toe" }, m_parts.Select(p => p.Name).ToArray());
+
+			PlugInHost.Field<Eto.Forms.Button>(panel, "m_selectAllBtn").PerformClick();
+			Assert.Equal(new[] { 0, 1, 2, 3 }, ((System.Collections.Generic.HashSet<int>)selection.GetValue(grid)).OrderBy(i => i));
+		}
+
+		[Fact]
+		public void DuplicatingFromThePanelLeavesTheSelectedSourceAsItWas()
+		{
+			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_TogglePartPanel");
+			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
+			var grid = PlugInHost.Field<object>(panel, "m_partGridCollection");
+			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 0);
+			Assert.True(front.IsActive);
+
+			PlugInHost.Field<Eto.Forms.ContextMenu>(panel, "m_contextMenu").Items.OfType<Eto.Forms.ButtonMenuItem>()
+				.Single(i => i.Text == "Duplicate part").PerformClick();
+
+			Assert.Equal(new[] { "Front", "Front (1)" }, m_parts.Select(p => p.Name).ToArray());
+			Assert.Equal(5000, front.GetArea(), 0);
+			Assert.Equal(5000, ((PatternPart)m_parts.Get("Front (1)")).GetArea(), 0);
+		}
+
+		[Fact]
 		public void PartNamesStayUniqueAndDuplicatesAreNamedAndPlacedAfterTheirSource()
 		{
 			var front = Jobs34To39Pattern.Part(m_doc, "Part 1", 0, 0, 100, 50);
@@ -501,6 +539,26 @@ namespace Tests
 			Assert.Equal(5000, areas[0], 0);
 			Assert.Equal(5000, areas[1], 0);
 			Assert.InRange(areas[2], 104 * 106 - 4 * (4 - Math.PI) - 5, 104 * 106);
+		}
+
+		[Fact]
+		public void APartWithoutAllowanceCombinesWithNoGapAndLeavesTheOtherActivePartAlone()
+		{
+			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var back = Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 60, 40);
+			back.IsActive = true;
+
+			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 \"\"", Jobs34To39Pattern.WaitWhileBusy);
+
+			Assert.Equal(2400, back.GetArea(), 0);
+			var curves = ((PatternPart)m_parts.Get("Front_combined")).GetBoundaries().Select(b => b.GetCachedCurve(""))
+				.OrderBy(c => Math.Abs(MathHelper.CurveArea(c))).ToArray();
+			Assert.Equal(3, curves.Length);
+			// the copies touch (side by side or one above the other), and their outline lies 2 outside them
+			var box = BoundingBox.Union(curves[0].GetBoundingBox(true), curves[1].GetBoundingBox(true)).Diagonal;
+			Assert.Equal(10000, box.X * box.Y, 0);
+			var outside = (box.X + 4) * (box.Y + 4);
+			Assert.InRange(Math.Abs(MathHelper.CurveArea(curves[2])), outside - 4 * (4 - Math.PI) - 5, outside);
 		}
 
 		[Fact]
