@@ -284,10 +284,9 @@ namespace Tests
 
 		// ---- job 48: scan import and tracing ----
 
-		[Fact]
-		public void Job48_ScanImageShowsOnItsLayerIsSwitchedByImportScanAndTracesIntoCurves()
+		/// <summary>A 1100 px white picture with a black square of 440 px in its middle.</summary>
+		string ScanPng()
 		{
-			// A 1100 px white picture with a black square of 440 px in its middle.
 			var png = Path.Combine(m_dir, "scan.png");
 			using (var bmp = new System.Drawing.Bitmap(1100, 1100))
 			using (var g = System.Drawing.Graphics.FromImage(bmp))
@@ -296,10 +295,16 @@ namespace Tests
 				g.FillRectangle(System.Drawing.Brushes.Black, 330, 330, 440, 440);
 				bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
 			}
+			return png;
+		}
+
+		[Fact]
+		public void Job48_ScanImageShowsOnItsLayerIsSwitchedByImportScanAndTracesIntoCurves()
+		{
 			// What the scan dialog does once the user has picked the file and placed it 100 to the right.
 			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
 			var layer = scans.CreateOrReplaceLayer();
-			var mesh = scans.CreateMeshFromImage(png, layer, out var material);
+			var mesh = scans.CreateMeshFromImage(ScanPng(), layer, out var material);
 			scans.ImageScanRemappings.Add(layer, new ImageScanRemappingData(new Vector3d(100, 0, 0)));
 			scans.FinalizeAndAddMeshImage(layer, material, mesh);
 			Assert.Equal(layer.Name, Assert.Single(scans.GetCurrentImageLayers()).Name);
@@ -331,6 +336,18 @@ namespace Tests
 			Assert.True(box.Center.DistanceTo(P(100, 0)) < 0.05 * side, box.ToString());
 			Assert.InRange(box.Diagonal.X, 0.9 * side, 1.1 * side);
 			Assert.InRange(box.Diagonal.Y, 0.9 * side, 1.1 * side);
+		}
+
+		[Fact]
+		public void Job48_ScriptedImportScanAddsTheImageOnANewLayer()
+		{
+			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
+			var output = PlugInHost.Run("J_ImportScan Operation=Add " + ScanPng() + " \"\"");
+			var layer = scans.GetCurrentImageLayers().SingleOrDefault();
+			Assert.True(layer != null, output);
+			var mesh = Assert.Single(m_doc.Objects.FindByLayer(layer), o => o.Geometry is Mesh).Geometry;
+			Assert.True(mesh.GetBoundingBox(true).Center.DistanceTo(P(0, 0)) < 1e-6);
+			Assert.True(scans.IsMeshActive(layer.Name));
 		}
 	}
 }

@@ -136,6 +136,16 @@ namespace FenreRio
                         else
                             return Result.Failure;
                     }
+                    else
+                    {
+                        // The image is added as the scan dialog adds it when the user confirms at
+                        // once: centred on the origin, with no remapping.
+                        var layer = m_imageScanManager.CreateOrReplaceLayer(selectedIdx.HasValue && operationIdx == (int)OperationMode.Replace ? allImageLayers[selectedIdx.Value] : null);
+                        var mesh = m_imageScanManager.CreateMeshFromImage(meshName, layer, out var material);
+                        mesh.Translate(Plane.WorldXY.Origin - mesh.GetBoundingBox(false).Center);
+                        m_imageScanManager.ImageScanRemappings.Add(layer, new ImageScanRemappingData(new Vector3d()));
+                        m_imageScanManager.FinalizeAndAddMeshImage(layer, material, mesh);
+                    }
 
                     doc.Views.Redraw();
                 }
