@@ -339,7 +339,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job48_ScriptedImportScanAddsTheImageOnANewLayer()
+		public void Job48_ScriptedImportScanAddsTheImageOnANewLayerAndDeleteTakesItAway()
 		{
 			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
 			var output = PlugInHost.Run("J_ImportScan Operation=Add " + ScanPng() + " \"\"");
@@ -348,6 +348,10 @@ namespace Tests
 			var mesh = Assert.Single(m_doc.Objects.FindByLayer(layer), o => o.Geometry is Mesh).Geometry;
 			Assert.True(mesh.GetBoundingBox(true).Center.DistanceTo(P(0, 0)) < 1e-6);
 			Assert.True(scans.IsMeshActive(layer.Name));
+
+			PlugInHost.Run("J_ImportScan Operation=Delete Index=0 \"\"");
+			Assert.Empty(scans.GetCurrentImageLayers());
+			Assert.DoesNotContain(m_doc.Objects, o => o.Geometry is Mesh);
 		}
 	}
 }

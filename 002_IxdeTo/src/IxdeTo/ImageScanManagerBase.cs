@@ -85,16 +85,13 @@ namespace IxdeTo
                     if (layer.Name == layerName)
                     {
                         Material mat = GetMaterialForLayerNamed(layerName);
-                        if (mat != null)
+                        // The layer, with the image mesh on it, is purged before the material: the
+                        // host refuses to delete a material that a mesh still uses.
+                        if (!m_doc.Layers.Purge(layer.Index, true))
                         {
-                            // The material is deleted before the layer; if that delete fails, the
-                            // layer is kept.
-                            if (!m_doc.Materials.Delete(mat))
-                            {
-                                return false;
-                            }
+                            return false;
                         }
-                        return m_doc.Layers.Purge(layer.Index, true);
+                        return mat == null || m_doc.Materials.Delete(mat);
                     }
                 }
             }
