@@ -218,6 +218,25 @@ namespace Tests
 			Assert.All(copiedMarkers, m => Assert.Equal(copy.RhinoId, m.GatherAncestors().Single().RhinoId));
 			Assert.Equal(new[] { 25.0, 65 }, copiedMarkers.Select(m => Math.Round(CurveOf(m.RhinoId).GetBoundingBox(true).Center.X, 1)).OrderBy(x => x).ToArray());
 		}
+
+		// The dialog's Replace asks for the new line while the two picked dependants are still selected.
+		[Fact]
+		public void ChangeGenLinesDialogReplacesTheLineWithTheOnePickedAfterReplace()
+		{
+			var a = Line(0, 0, 100, 0);
+			var b = Line(0, 10, 100, 10);
+			PlugInHost.Run($"J_MarkerCreate {a} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			PlugInHost.Run($"J_MarkerCreate {a} {P(60, 0)} {P(70, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			var markers = New<MarkerNode>();
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run($"_J_ChangeGenLines {markers[0].RhinoId} {markers[1].RhinoId} \"\" {b}", w =>
+			{
+				PlugInHost.Field<ListBox>(w, "m_listbox").SelectedIndex = 0;
+				PlugInHost.Field<Button>(w, "m_replaceBtn").PerformClick();
+				PlugInHost.Field<Button>(w, "m_okBtn").PerformClick();
+			});
+			Assert.All(markers, m => Assert.Equal(b, m.GatherAncestors().Single().RhinoId));
+		}
 	}
 
 	/// <summary>Job 22: only dependants with a common generating line are rewired.</summary>

@@ -191,7 +191,7 @@ namespace Rhino.Input.Custom
 
     public GetResult Get() => GetMultiple(1, 1);
 
-    /// <summary>Picks objects: the preselected ones if allowed, else ids from the command line until Enter or maximumNumber.</summary>
+    /// <summary>Picks objects: the preselected ones if allowed and as many as the limits take, else ids from the command line until Enter or maximumNumber.</summary>
     public GetResult GetMultiple(int minimumNumber, int maximumNumber)
     {
       if (m_clearOnEntry) m_picked.Clear();
@@ -204,8 +204,7 @@ namespace Rhino.Input.Custom
         var ok = pre.Where(Accepts).ToList();
         if (ok.Count > 0 && (m_ignoreUnacceptablePreselected || ok.Count == pre.Count))
         {
-          if (maximumNumber > 0) ok = ok.Take(maximumNumber).ToList();
-          if (ok.Count >= Math.Max(1, minimumNumber))
+          if (ok.Count >= Math.Max(1, minimumNumber) && (maximumNumber <= 0 || ok.Count <= maximumNumber))
           {
             m_picked.AddRange(ok.Select(o => new ObjRef(o, Point3d.Unset, SelectionMethod.Other)));
             ObjectsWerePreselected = true;
