@@ -276,18 +276,24 @@ namespace Tests
 			PlugInHost.Run("J_ImportScan Index=0 Active=No \"\"");
 			Assert.False(scans.IsMeshActive(layer.Name));
 
-			// The trace dialog: the user waits for the preview and accepts it.
+			// The trace dialog: the user waits for the preview, changes the resolution, waits (the UI loop
+			// runs) until it is traced again, and accepts it.
 			var dialog = new FenreRio.UX.AutoTraceDialog(m_doc, layer, scans);
 			var curveList = typeof(FenreRio.UX.AutoTraceDialog).GetField("CurveList", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+			object first = null;
 			Action<Eto.Forms.Window> user = w =>
 			{
 				for (int i = 0; i < 200 && ((List<Curve>)curveList.GetValue(dialog)).Count == 0; i++) System.Threading.Thread.Sleep(100);
+				first = curveList.GetValue(dialog);
+				PlugInHost.Field<Eto.Forms.NumericStepper>(dialog, "m_resolutionStepper").Value = 3;
+				for (int i = 0; i < 200 && curveList.GetValue(dialog) == first; i++) { Eto.Forms.Application.Instance.RunIteration(); System.Threading.Thread.Sleep(100); }
 				var ok = PlugInHost.Field<Eto.Forms.Button>(dialog, "m_okBtn");
 				ok.PerformClick();
 			};
 			Rhino.Runtime.HeadlessEto.WindowShown += user;
 			try { EtoUtils.ShowModalEto(dialog, null); }
 			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			Assert.NotSame(first, curveList.GetValue(dialog));
 
 			var traced = NewCurves();
 			Assert.NotEmpty(traced);

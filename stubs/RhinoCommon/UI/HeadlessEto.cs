@@ -1,7 +1,8 @@
 // Stand-in of the CAD host's library (RhinoCommon): the Eto.Forms platform the host gives its
 // plug-ins, here a headless one. Every handler interface of Eto is served by one generic handler
 // (a DispatchProxy) that keeps property values, raises the widget's change callbacks, and shows
-// windows and dialogs without a screen (load, shown and paint are raised; ShowModal returns at once).
+// windows and dialogs without a screen (load, layout, shown and paint; ShowModal returns at once).
+// Its timers fire when the UI loop runs a turn (Application.RunIteration).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -600,6 +601,28 @@ namespace Rhino.Runtime
       }
     }
 
+    // ---- timers: a started UITimer fires each time its interval has passed, when the UI loop runs ----
+
+    static readonly Dictionary<HeadlessEtoHandler, DateTime> s_timers = new Dictionary<HeadlessEtoHandler, DateTime>();
+
+    DateTime NextTick => DateTime.UtcNow.AddSeconds((double)GetProperty("Interval", typeof(double)));
+
+    /// <summary>One turn of the UI loop (Application.RunIteration): the timers that are due fire, on the calling thread.</summary>
+    static void RunDueTimers()
+    {
+      List<HeadlessEtoHandler> due;
+      lock (s_timers) due = s_timers.Where(t => t.Value <= DateTime.UtcNow).Select(t => t.Key).ToList();
+      foreach (var timer in due)
+      {
+        lock (s_timers)
+        {
+          if (!s_timers.ContainsKey(timer)) continue;
+          s_timers[timer] = timer.NextTick;
+        }
+        ((UITimer.ICallback)((ICallbackSource)timer.m_widget).Callback).OnElapsed((UITimer)timer.m_widget, EventArgs.Empty);
+      }
+    }
+
     // ---- methods ----
 
     object CallMethod(MethodInfo method, object[] args)
@@ -651,6 +674,23 @@ namespace Rhino.Runtime
             return null;
           }
           break;
+        case "Start":
+          if (m_widget is UITimer)
+          {
+            lock (s_timers) s_timers[this] = NextTick;
+            return null;
+          }
+          break;
+        case "Stop":
+          if (m_widget is UITimer)
+          {
+            lock (s_timers) s_timers.Remove(this);
+            return null;
+          }
+          break;
+        case "RunIteration":
+          RunDueTimers();
+          return null;
         case "ShowDialog":
           return ShowDialog(method.ReturnType);
         case "Clone":
