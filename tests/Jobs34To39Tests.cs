@@ -420,7 +420,6 @@ namespace Tests
 				{
 					if (window is FenreRio.UX.PdfOptionsDialog) PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
 					if (!(window is FenreRio.UX.ProcessingAreasDialog)) return;
-					PlugInHost.Field<Eto.Forms.Control>(window, "m_canvas").Size = new Eto.Drawing.Size(600, 600);
 					PlugInHost.Field<Eto.Forms.Button>(window, "m_addProcessingBtn").PerformClick();
 					var parts = PlugInHost.Field<Eto.Forms.GridView>(window, "m_partsGrid");
 					parts.UnselectAll();
