@@ -470,6 +470,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void EditingABrokenChainFromTheAnalyserLeavesTheObjectsShown()
+		{
+			var l1 = Line(0, -5, 0, 15); var h = Line(-5, 10, 25, 10); var l2 = Line(20, 15, 20, -5);
+			PlugInHost.Run($"J_ChainCreate {l1}@0,5,0 {h}@10,10,0 {l2}@20,5,0 \"\"");
+			Doc.Objects.Replace(l2, new LineCurve(new Point3d(30, 20, 0), new Point3d(60, 20, 0)));
+			PlugInHost.Run("J_ShowModelQualityAnalyser");
+			var panel = Panels.GetPanel<ModelQualityAnalyserPanel>(Doc);
+			panel.FindChild<Button>("m_refreshChainsBtn").PerformClick();
+			var grid = panel.FindChild<GridView>("m_chainsGrid");
+			var chain = grid.DataStore.Cast<DependantNode>().Single();
+			// the user double-clicks the chain's row, then leaves the edit
+			typeof(Grid).GetMethod("OnCellDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+				.Invoke(grid, new object[] { new GridCellMouseEventArgs(grid.Columns[0], 0, 0, chain, MouseButtons.Primary, Keys.None, Eto.Drawing.PointF.Empty) });
+			Assert.All(new[] { l1, h, l2, chain.RhinoId }, id => Assert.True(Doc.Objects.FindId(id).Visible, id.ToString()));
+		}
+
+		[Fact]
 		public void MergeDuplicateDependantsKeepsOneOfTwoEqualMarkers()
 		{
 			var line = Line(0, 0, 100, 0);

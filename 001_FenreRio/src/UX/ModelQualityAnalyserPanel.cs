@@ -1489,9 +1489,11 @@ namespace FenreRio.UX
             // that were relevant for that chain.
             PartManager partManager = PartManager.AcquireFromDoc(m_doc);
 
-            // Toggling master is assumed to reset all parts to visible, so the previously active
-            // parts are reapplied afterwards. The master is toggled back only if it had been
-            // hidden.
+            // Toggling master shows all of it only when none of it shows, and the edited node
+            // shows by now, so it is hidden first. The previously active parts are reapplied
+            // afterwards. The master is toggled back only if it had been hidden.
+            if (MasterPart.IsVisible(m_doc))
+                MasterPart.Toggle(m_doc);
             MasterPart.Toggle(m_doc);
             foreach (PartLike partLike in partManager)
             {

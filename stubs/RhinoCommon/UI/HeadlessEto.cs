@@ -618,6 +618,19 @@ namespace Rhino.Runtime
             return null;
           }
           break;
+        case "GetCellAt":
+          // No layout: a grid's rows lie one under the other from the top, RowHeight apart (20 when
+          // unset), and a point is in the first column.
+          if (Implements(typeof(GridView.IHandler)) && args.Length == 1 && args[0] is PointF at)
+          {
+            int rowHeight = GetProperty("RowHeight", typeof(int)) is int rh && rh > 0 ? rh : 20;
+            var items = (GetProperty("DataStore", typeof(IEnumerable<object>)) as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
+            int atRow = at.Y < 0 ? -1 : (int)(at.Y / rowHeight);
+            var columns = ((GridView)m_widget).Columns;
+            if (atRow >= items.Count || columns.Count == 0) atRow = -1;
+            return new GridCell(columns.FirstOrDefault(), columns.Count == 0 ? -1 : 0, atRow, atRow < 0 ? GridCellType.None : GridCellType.Data, atRow < 0 ? null : items[atRow]);
+          }
+          break;
         case "SelectRow":
           if (args.Length == 1 && args[0] is int row)
           {
