@@ -228,7 +228,7 @@ namespace Tests
 		}
 
 		// Job 8: a template saved from the dialog is written to its file, applied to one side of a
-		// boundary, and deleted with its file; an unknown name applies nothing.
+		// boundary, and deleted with its file and from the panel; an unknown name applies nothing.
 		[Fact]
 		public void BorderTemplateSavedFromTheDialogAddsItsMarginToTheChosenSide()
 		{
@@ -255,6 +255,7 @@ namespace Tests
 				Assert.Equal(20, curve.GetLength(), 3);
 				PlugInHost.Run("J_BorderTemplateDelete " + name);
 				Assert.False(File.Exists(file));
+				Assert.DoesNotContain(list.Items, item => item.Text == name);
 			}
 			finally { File.Delete(file); }
 		}

@@ -66,6 +66,7 @@ namespace FenreRio
 				BorderTemplateManager.Instance.Remove(name);
 			
 			BorderTemplateManager.Instance.WriteAll();
+			UX.BorderTemplatePanel.Instance?.RefreshList();
 			
 			return Result.Success;
 		}
