@@ -228,7 +228,8 @@ namespace Tests
 		}
 
 		// Job 8: a template saved from the dialog is written to its file, applied to one side of a
-		// boundary, and deleted with its file and from the panel; an unknown name applies nothing.
+		// boundary, and deleted with its file and from the panel, then saved again under its name; an
+		// unknown name applies nothing.
 		[Fact]
 		public void BorderTemplateSavedFromTheDialogAddsItsMarginToTheChosenSide()
 		{
@@ -256,6 +257,8 @@ namespace Tests
 				PlugInHost.Run("J_BorderTemplateDelete " + name);
 				Assert.False(File.Exists(file));
 				Assert.DoesNotContain(list.Items, item => item.Text == name);
+				PlugInHost.Run("J_BorderTemplateCreate " + name, window => window.FindChild<Eto.Forms.Button>("m_saveBtn").PerformClick());
+				Assert.True(File.Exists(file));
 			}
 			finally { File.Delete(file); }
 		}

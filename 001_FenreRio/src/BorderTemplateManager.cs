@@ -105,8 +105,6 @@ namespace FenreRio
         item.Write(path);
       }
 
-      // Deletions run after writes, so a name that was removed and then added again loses its file
-      // here.
       foreach (var item in m_toDelete)
       {
         var path = GetTemplateFullPath(item);
@@ -123,6 +121,7 @@ namespace FenreRio
           }
         }
       }
+      m_toDelete.Clear();
     }
 
     public List<string> GetAllNames()
@@ -151,6 +150,7 @@ namespace FenreRio
         return false;
 
       m_templates.Add(item.Clone());
+      m_toDelete.Remove(item.Name);
 
       if (!string.IsNullOrEmpty(item.Category))
         m_categories.Add(item.Category);
@@ -170,6 +170,7 @@ namespace FenreRio
         m_templates.RemoveAt(idx);
 
       m_templates.Add(item.Clone());
+      m_toDelete.Remove(item.Name);
 
       if (!string.IsNullOrEmpty(item.Category))
         m_categories.Add(item.Category);
