@@ -236,7 +236,8 @@ namespace Tests
 		}
 
 		// Job 8: a template saved from the dialog is written to its file, opens in the dialog again, is
-		// applied to one side of a boundary, and deleted with its file; an unknown name applies nothing.
+		// applied to one side of a boundary, and deleted with its file and from the panel, then saved again
+		// under its name; an unknown name applies nothing.
 		[Fact]
 		public void BorderTemplateSavedFromTheDialogAddsItsMarginToTheChosenSide()
 		{
@@ -267,6 +268,9 @@ namespace Tests
 				Assert.Equal(20, curve.GetLength(), 3);
 				PlugInHost.Run("J_BorderTemplateDelete " + name);
 				Assert.False(File.Exists(file));
+				Assert.DoesNotContain(list.Items, item => item.Text == name);
+				PlugInHost.Run("J_BorderTemplateCreate " + name, window => window.FindChild<Eto.Forms.Button>("m_saveBtn").PerformClick());
+				Assert.True(File.Exists(file));
 			}
 			finally { File.Delete(file); }
 		}
