@@ -61,6 +61,13 @@ namespace Tests
 				.Cast<object>().Select(i => (string)i.GetType().GetProperty("Text").GetValue(i)).ToArray();
 			Assert.Equal(new[] { "Front", "Back", "Side" }, Listed());
 
+			// Find: the user types part of a name in the host's edit box
+			Action<Eto.Forms.Window> user = w => { w.Children.OfType<Eto.Forms.TextBox>().Single().Text = "sid"; w.Children.OfType<Eto.Forms.Button>().Single().PerformClick(); };
+			Rhino.Runtime.HeadlessEto.WindowShown += user;
+			try { PlugInHost.Field<Eto.Forms.Button>(panel, "m_findBtn").PerformClick(); }
+			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			Assert.Equal(2, grid.GetType().GetProperty("SelectedIndex").GetValue(grid));
+
 			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 2);
 			PlugInHost.Field<Eto.Forms.Button>(panel, "m_upBtn").PerformClick();
 			Assert.Equal(new[] { "Front", "Side", "Back" }, m_parts.Select(p => p.Name).ToArray());

@@ -1107,8 +1107,8 @@ public class PartPanelEto : Panel, IPartPanel
 		string name = "";
 		for (var i = 0; i < m_partGridCollection.Items.Count; i++)
 		{
-			name = m_partGridCollection.Items[i].Text.ToLowerInvariant();
-			if (name.Contains(partName))
+			name = m_partGridCollection.Items[i].Text;
+			if (name.ToLowerInvariant().Contains(partName))
 			{
 				index = i;
 				break;

@@ -86,13 +86,21 @@ namespace Rhino.UI
         && Commands.ScriptRunner.NextToken(out button);
     }
 
-    /// <summary>Asks for a line of text: the user's next answer (Enter keeps the default text); cancelled (false, text null) when none is left.</summary>
+    /// <summary>
+    /// The host's Eto edit box: the user types a line of text (the next answer on the typed line; Enter keeps
+    /// the default text) and OK gives it; closing it otherwise gives false, text null (cancelled).
+    /// </summary>
     public static bool ShowEditBox(string title, string message, string defaultText, bool multiline, out string text)
     {
       Write("EditBox", title, message);
-      if (!Commands.ScriptRunner.NextToken(out text)) return false;
-      if (text.Length == 0) text = defaultText;
-      return true;
+      Runtime.HeadlessEto.Start();
+      var box = new Eto.Forms.TextBox { Text = defaultText };
+      var ok = new Eto.Forms.Button { Text = "OK" };
+      var dialog = new Eto.Forms.Dialog<string> { Title = title, DefaultButton = ok, Content = new Eto.Forms.StackLayout(new Eto.Forms.Label { Text = message }, box, ok) };
+      ok.Click += (s, e) => dialog.Close(box.Text);
+      if (Commands.ScriptRunner.NextToken(out string answer)) dialog.Shown += (s, e) => { if (answer.Length > 0) box.Text = answer; ok.PerformClick(); };
+      text = dialog.ShowModal();
+      return text != null;
     }
 
     /// <summary>Asks for a number: the user's next answer; cancelled (false, the number unchanged) when none is left or it is no number.</summary>
