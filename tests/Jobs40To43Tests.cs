@@ -269,5 +269,22 @@ namespace Tests
 			var manager = new NestingManager(PartManager.AcquireFromDoc(m_doc), new List<string> { "J43Big" }, "", new Eto.Drawing.Size(60, 40));
 			Assert.Contains("Sheet is too small", manager.CheckPartsToNest());
 		}
+
+		// An exporter's settings dialog saves a changed preset under the new name the user types in the host's edit box.
+		[Fact]
+		public void SettingsDialogSavesAPresetUnderTheNewNameTypedForIt()
+		{
+			var name = "J40Mine" + Guid.NewGuid().ToString("N");
+			var preset = IxdeTo.PostProcess.ExportConfManager.GetConfigs<IxdeTo.PostProcess.ExportConfManager.SvgConfig>().First(c => c.DefinedBy == IxdeTo.PostProcess.ExportConfig.DefinitionType.Application).Name;
+			Action<Eto.Forms.Window> user = w =>
+			{
+				if (w is FenreRio.UX.CustomSvgConfigDialog) PlugInHost.Field<Eto.Forms.Button>(w, "m_saveBtn").PerformClick();
+				else { w.Children.OfType<Eto.Forms.TextBox>().Single().Text = name; w.Children.OfType<Eto.Forms.Button>().Single().PerformClick(); }
+			};
+			Rhino.Runtime.HeadlessEto.WindowShown += user;
+			try { EtoUtils.ShowModalEto(new FenreRio.UX.CustomSvgConfigDialog(preset)); }
+			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			Assert.True(IxdeTo.PostProcess.ExportConfManager.RemoveConfiguration<IxdeTo.PostProcess.ExportConfManager.SvgConfig>(name));
+		}
 	}
 }
