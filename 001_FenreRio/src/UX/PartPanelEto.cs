@@ -404,9 +404,10 @@ public class PartPanelEto : Panel, IPartPanel
 			var newSelect = new List<int>();
 			// Moving down goes through the selection from the end so targets already claimed are
 			// not reused. Each pass takes the selected index of its place in row order.
-			for (int i = m_partGridCollection.SelectedItems.Count - 1; i > -1; i--)
+			var selected = m_partGridCollection.SelectedIndices.OrderBy(x => x).ToList();
+			for (int i = selected.Count - 1; i > -1; i--)
 			{
-				int oldIndex = m_partGridCollection.SelectedIndices.OrderBy(x => x).ElementAt(i); // Name of old index
+				int oldIndex = selected[i]; // Name of old index
 				int newIndex = RhinoMath.Clamp(oldIndex + moveCount, 0, m_partGridCollection.Items.Count - 1);
 				// A target already taken by an earlier item leaves this item in place and adds no
 				// swap.
@@ -439,9 +440,10 @@ public class PartPanelEto : Panel, IPartPanel
 			int swapCount = 0;
 
 			// Same scheme as moving down, but in forward order and towards index 0.
-			for (int i = 0; i < m_partGridCollection.SelectedItems.Count; i++)
+			var selected = m_partGridCollection.SelectedIndices.OrderBy(x => x).ToList();
+			for (int i = 0; i < selected.Count; i++)
 			{
-				int oldIndex = m_partGridCollection.SelectedIndices.OrderBy(x => x).ElementAt(i); // Name of old index
+				int oldIndex = selected[i]; // Name of old index
 				int newIndex = RhinoMath.Clamp(oldIndex - moveCount, 0, m_partGridCollection.Items.Count - 1);
 				if (selectList.Contains(newIndex))
 				{

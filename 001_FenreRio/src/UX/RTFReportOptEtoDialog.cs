@@ -159,8 +159,9 @@ namespace FenreRio.UX {
         private void OnInfoChecked(object sender, EventArgs e) {
             if (m_inhibitEvents) return;
             CheckedInfoKeys.Clear();
+            var keys = new List<string>(m_infoDict.Keys);
             foreach (ICheckable item in m_infoCheckList.CheckedItems) {
-                if (item is ZalmedexCheckBoxGridItem cb) CheckedInfoKeys.Add(new List<string>(m_infoDict.Keys)[cb.Index]);
+                if (item is ZalmedexCheckBoxGridItem cb) CheckedInfoKeys.Add(keys[cb.Index]);
             }
         }
 
