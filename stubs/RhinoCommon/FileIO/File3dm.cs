@@ -254,6 +254,7 @@ namespace Rhino.FileIO
           if (r.ReadString() != Magic) return null;
           int version = r.ReadInt();
           if (version > FormatVersion) return null;
+          r.ReadByteArray();
           var model = new File3dm();
           model.ReadBody(r);
           return model;
@@ -263,7 +264,7 @@ namespace Rhino.FileIO
       catch (UnauthorizedAccessException) { return null; }
     }
 
-    /// <summary>The preview image saved after the model (a plain one: the stand-in draws no view); null when there is none.</summary>
+    /// <summary>The preview image saved after the header (a plain one: the stand-in draws no view); null when there is none.</summary>
     public static Bitmap ReadPreviewImage(string path)
     {
       try
@@ -272,7 +273,6 @@ namespace Rhino.FileIO
         {
           var r = new BinaryArchiveReader(fs);
           if (r.ReadString() != Magic || r.ReadInt() > FormatVersion) return null;
-          new File3dm().ReadBody(r);
           return new Bitmap(new MemoryStream(r.ReadByteArray()));
         }
       }
@@ -289,6 +289,7 @@ namespace Rhino.FileIO
           var r = new BinaryArchiveReader(fs);
           if (r.ReadString() != Magic) return false;
           r.ReadInt();
+          r.ReadByteArray();
           createdBy = r.ReadString(); lastEditedBy = r.ReadString(); revision = r.ReadInt();
           createdOn = DateTime.FromBinary(r.ReadInt64()); lastEditedOn = DateTime.FromBinary(r.ReadInt64());
           return true;
@@ -317,9 +318,6 @@ namespace Rhino.FileIO
           var w = new BinaryArchiveWriter(fs);
           w.WriteString(Magic);
           w.WriteInt(FormatVersion);
-          LastEdited = DateTime.UtcNow;
-          Revision++;
-          WriteBody(w, options.SaveUserData);
           using (var preview = new Bitmap(300, 190))
           using (var png = new MemoryStream())
           {
@@ -327,6 +325,9 @@ namespace Rhino.FileIO
             preview.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             w.WriteByteArray(png.ToArray());
           }
+          LastEdited = DateTime.UtcNow;
+          Revision++;
+          WriteBody(w, options.SaveUserData);
           w.Flush();
         }
         if (File.Exists(path)) File.Delete(path);

@@ -95,11 +95,7 @@ namespace Rhino.UI
       Write("EditBox", title, message);
       Runtime.HeadlessEto.Start();
       var box = new Eto.Forms.TextBox { Text = defaultText };
-      var ok = new Eto.Forms.Button { Text = "OK" };
-      var dialog = new Eto.Forms.Dialog<string> { Title = title, DefaultButton = ok, Content = new Eto.Forms.StackLayout(new Eto.Forms.Label { Text = message }, box, ok) };
-      ok.Click += (s, e) => dialog.Close(box.Text);
-      if (Commands.ScriptRunner.NextToken(out string answer)) dialog.Shown += (s, e) => { if (answer.Length > 0) box.Text = answer; ok.PerformClick(); };
-      text = dialog.ShowModal();
+      text = Ask(title, message, box, () => box.Text, answer => { if (answer.Length > 0) box.Text = answer; });
       return text != null;
     }
 
@@ -135,10 +131,19 @@ namespace Rhino.UI
       Write("ComboListBox", title, message);
       Runtime.HeadlessEto.Start();
       var combo = new Eto.Forms.ComboBox { DataStore = System.Linq.Enumerable.Cast<object>(items), SelectedValue = selectedItem };
+      return Ask(title, message, combo, () => string.IsNullOrEmpty(combo.Text) ? combo.SelectedValue : combo.Text, answer => combo.Text = answer);
+    }
+
+    /// <summary>
+    /// The host's small Eto dialog: a message, the input and OK, which gives the input's value; the user's next
+    /// answer on the typed line is put in the input and OK clicked; closed otherwise it gives null (cancelled).
+    /// </summary>
+    static T Ask<T>(string title, string message, Eto.Forms.Control input, Func<T> value, Action<string> type) where T : class
+    {
       var ok = new Eto.Forms.Button { Text = "OK" };
-      var dialog = new Eto.Forms.Dialog<object> { Title = title, DefaultButton = ok, Content = new Eto.Forms.StackLayout(new Eto.Forms.Label { Text = message }, combo, ok) };
-      ok.Click += (s, e) => dialog.Close(string.IsNullOrEmpty(combo.Text) ? combo.SelectedValue : combo.Text);
-      if (Commands.ScriptRunner.NextToken(out string answer)) dialog.Shown += (s, e) => { combo.Text = answer; ok.PerformClick(); };
+      var dialog = new Eto.Forms.Dialog<T> { Title = title, DefaultButton = ok, Content = new Eto.Forms.StackLayout(new Eto.Forms.Label { Text = message }, input, ok) };
+      ok.Click += (s, e) => dialog.Close(value());
+      if (Commands.ScriptRunner.NextToken(out string answer)) dialog.Shown += (s, e) => { type(answer); ok.PerformClick(); };
       return dialog.ShowModal();
     }
 
