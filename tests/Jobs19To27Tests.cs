@@ -306,9 +306,7 @@ namespace Tests
 				parents = (w as ShowDependantsDialog)?.Children.OfType<TreeGridView>().First().DataStore[0] as FenreRio.UX.CustomTreeGridItem;
 				w.Close();
 			};
-			Rhino.Runtime.HeadlessEto.WindowShown += user;
-			try { panel.FindChild<Button>("m_infoBtn").PerformClick(); }
-			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			PlugInHost.WhileUser(user, () => panel.FindChild<Button>("m_infoBtn").PerformClick());
 			Assert.NotNull(parents);
 			Assert.Equal(1, parents.Count);
 			Doc.Objects.UnselectAll();

@@ -92,10 +92,8 @@ namespace Tests
 						PlugInHost.Field<TextBox>(w, "m_text").Text = name;
 						PlugInHost.Field<Button>(w, "m_okBtn").PerformClick();
 					};
-					Rhino.Runtime.HeadlessEto.WindowShown += user;
 					grid.SelectedRow = row;
-					try { menu.Items.OfType<ButtonMenuItem>().Single(i => i.Text == item).PerformClick(); }
-					finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+					PlugInHost.WhileUser(user, () => menu.Items.OfType<ButtonMenuItem>().Single(i => i.Text == item).PerformClick());
 				}
 				Click(2, "Add size before", "39.5");
 				Click(3, "Add size after", "40.5");

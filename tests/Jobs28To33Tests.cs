@@ -214,15 +214,14 @@ namespace Tests
 		public void ThePanelsNewGroupButtonTakesTheNameTypedInItsEditBox()
 		{
 			PlugInHost.Run("J_ToggleGradePanel");
-			Action<Eto.Forms.Window> user = w => { w.Children.OfType<Eto.Forms.TextBox>().Single().Text = "Kids"; w.Children.OfType<Eto.Forms.Button>().Single().PerformClick(); };
-			Rhino.Runtime.HeadlessEto.WindowShown += user;
 			try
 			{
 				var button = PlugInHost.Field<Eto.Forms.Control>(FenreRio.UX.GradeTablePanel.Instance, "m_newGroupBtn");
-				typeof(Eto.Forms.Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-					.Invoke(button, new object[] { new Eto.Forms.MouseEventArgs(Eto.Forms.MouseButtons.Primary, Eto.Forms.Keys.None, Eto.Drawing.PointF.Empty) });
+				PlugInHost.WhileUser(w => PlugInHost.TypeInEditBox(w, "Kids"), () =>
+					typeof(Eto.Forms.Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+						.Invoke(button, new object[] { new Eto.Forms.MouseEventArgs(Eto.Forms.MouseButtons.Primary, Eto.Forms.Keys.None, Eto.Drawing.PointF.Empty) }));
 			}
-			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; PlugInHost.Run("J_ToggleGradePanel"); }
+			finally { PlugInHost.Run("J_ToggleGradePanel"); }
 			Assert.Equal("Kids", Assert.Single(Proc.Table.Groups).Name);
 		}
 	}

@@ -62,10 +62,7 @@ namespace Tests
 			Assert.Equal(new[] { "Front", "Back", "Side" }, Listed());
 
 			// Find: the user types part of a name in the host's edit box
-			Action<Eto.Forms.Window> user = w => { w.Children.OfType<Eto.Forms.TextBox>().Single().Text = "sid"; w.Children.OfType<Eto.Forms.Button>().Single().PerformClick(); };
-			Rhino.Runtime.HeadlessEto.WindowShown += user;
-			try { PlugInHost.Field<Eto.Forms.Button>(panel, "m_findBtn").PerformClick(); }
-			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			PlugInHost.WhileUser(w => PlugInHost.TypeInEditBox(w, "sid"), () => PlugInHost.Field<Eto.Forms.Button>(panel, "m_findBtn").PerformClick());
 			Assert.Equal(2, grid.GetType().GetProperty("SelectedIndex").GetValue(grid));
 
 			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 2);
@@ -388,37 +385,13 @@ namespace Tests
 			Assert.Equal(count, MaterialManager.Materials.Count);
 		}
 
+		// Typed, the processing area imported in the dialog is applied to the part, and the dialog's report is
+		// saved to the file on the line (after its options dialog's OK).
 		[Fact]
-		public void ProcessingAreaImportedInTheDialogIsAppliedToThePart()
+		public void ProcessingAreaImportedInTheDialogIsAppliedToThePartAndReportedToTheFileOnTheLine()
 		{
 			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			var hole = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(20, 10, 0), new Point3d(40, 10, 0), new Point3d(40, 30, 0), new Point3d(20, 30, 0), new Point3d(20, 10, 0) }));
-			m_processings = ProcessingManager.Processings.Keys.ToList();
-			PlugInHost.Run("J_PartProcessingAreas " + hole, window =>
-			{
-				if (!(window is FenreRio.UX.ProcessingAreasDialog)) return;
-				PlugInHost.Field<Eto.Forms.Button>(window, "m_addProcessingBtn").PerformClick();
-				var parts = PlugInHost.Field<Eto.Forms.GridView>(window, "m_partsGrid");
-				parts.UnselectAll();
-				parts.SelectRow(0);
-				PlugInHost.Field<Eto.Forms.Button>(window, "m_importBtn").PerformClick();
-				PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
-			});
-			var applied = front.GetProcApplications(ProcessingSemantic.Processing);
-			Assert.Single(applied);
-			var box = applied[0].Geometry.GetBoundingBox(true);
-			Assert.Equal(20, box.Min.X, 0);
-			Assert.Equal(10, box.Min.Y, 0);
-			Assert.Equal(40, box.Max.X, 0);
-			Assert.Equal(30, box.Max.Y, 0);
-		}
-
-		// Typed, the dialog's report is saved to the file on the line (after its options dialog's OK).
-		[Fact]
-		public void TypedProcessingAreasReportIsWrittenToTheFileOnTheLine()
-		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			var hole = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(20, 10, 0), new Point3d(40, 10, 0), new Point3d(40, 30, 0), new Point3d(20, 10, 0) }));
 			m_processings = ProcessingManager.Processings.Keys.ToList();
 			var pdf = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "areas-" + Guid.NewGuid() + ".pdf");
 			try
@@ -438,6 +411,13 @@ namespace Tests
 					PlugInHost.Field<Eto.Forms.Button>(window, "m_okBtn").PerformClick();
 				});
 				Assert.True(System.IO.File.Exists(pdf), output);
+				var applied = front.GetProcApplications(ProcessingSemantic.Processing);
+				Assert.Single(applied);
+				var box = applied[0].Geometry.GetBoundingBox(true);
+				Assert.Equal(20, box.Min.X, 0);
+				Assert.Equal(10, box.Min.Y, 0);
+				Assert.Equal(40, box.Max.X, 0);
+				Assert.Equal(30, box.Max.Y, 0);
 			}
 			finally { System.IO.File.Delete(pdf); }
 		}

@@ -184,15 +184,12 @@ namespace Tests
 		{
 			MakePart("J41Ticked", 100, 50, "Sole");
 			var command = FenreRio.WriteModelReportCmd.Instance;
-			Action<Eto.Forms.Window> user = w => PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
-			Rhino.Runtime.HeadlessEto.WindowShown += user;
-			try
+			PlugInHost.WhileUser(w => PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick(), () =>
 			{
 				foreach (var (step, file) in new[] { ("WriteRTF", "ticked.rtf"), ("WriteXLSX", "ticked.xlsx") })
 					command.GetType().GetMethod(step, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
 						.Invoke(command, new object[] { m_doc, Rhino.Commands.RunMode.Interactive, PartManager.AcquireFromDoc(m_doc).GetPatternParts(), FileFor(file) });
-			}
-			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			});
 			Assert.Contains("5000.000 mm2", File.ReadAllText(FileFor("ticked.rtf")));
 			using (var xlsx = new ExcelPackage(new FileInfo(FileFor("ticked.xlsx"))))
 				Assert.Single(xlsx.Workbook.Worksheets.First().Cells, c => c.Text == "J41Ticked");
@@ -279,11 +276,9 @@ namespace Tests
 			Action<Eto.Forms.Window> user = w =>
 			{
 				if (w is FenreRio.UX.CustomSvgConfigDialog) PlugInHost.Field<Eto.Forms.Button>(w, "m_saveBtn").PerformClick();
-				else { w.Children.OfType<Eto.Forms.TextBox>().Single().Text = name; w.Children.OfType<Eto.Forms.Button>().Single().PerformClick(); }
+				else PlugInHost.TypeInEditBox(w, name);
 			};
-			Rhino.Runtime.HeadlessEto.WindowShown += user;
-			try { EtoUtils.ShowModalEto(new FenreRio.UX.CustomSvgConfigDialog(preset)); }
-			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			PlugInHost.WhileUser(user, () => EtoUtils.ShowModalEto(new FenreRio.UX.CustomSvgConfigDialog(preset)));
 			Assert.True(IxdeTo.PostProcess.ExportConfManager.RemoveConfiguration<IxdeTo.PostProcess.ExportConfManager.SvgConfig>(name));
 		}
 	}

@@ -356,9 +356,7 @@ namespace Tests
 				var ok = PlugInHost.Field<Eto.Forms.Button>(dialog, "m_okBtn");
 				ok.PerformClick();
 			};
-			Rhino.Runtime.HeadlessEto.WindowShown += user;
-			try { EtoUtils.ShowModalEto(dialog, null); }
-			finally { Rhino.Runtime.HeadlessEto.WindowShown -= user; }
+			PlugInHost.WhileUser(user, () => EtoUtils.ShowModalEto(dialog, null));
 			Assert.NotSame(first, curveList.GetValue(dialog));
 
 			var traced = NewCurves();

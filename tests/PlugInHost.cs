@@ -106,9 +106,24 @@ namespace Tests
 		/// <summary>Runs a command line while <paramref name="user"/> acts on each window the command shows.</summary>
 		public static string Run(string script, Action<Eto.Forms.Window> user)
 		{
+			string output = null;
+			WhileUser(user, () => output = Run(script));
+			return output;
+		}
+
+		/// <summary>Does <paramref name="action"/> while <paramref name="user"/> acts on each window it shows.</summary>
+		public static void WhileUser(Action<Eto.Forms.Window> user, Action action)
+		{
 			HeadlessEto.WindowShown += user;
-			try { return Run(script); }
+			try { action(); }
 			finally { HeadlessEto.WindowShown -= user; }
+		}
+
+		/// <summary>The user types <paramref name="text"/> in the host's edit box and presses OK.</summary>
+		public static void TypeInEditBox(Eto.Forms.Window box, string text)
+		{
+			box.Children.OfType<Eto.Forms.TextBox>().Single().Text = text;
+			box.Children.OfType<Eto.Forms.Button>().Single().PerformClick();
 		}
 
 		/// <summary>
