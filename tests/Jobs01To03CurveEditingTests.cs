@@ -86,6 +86,25 @@ namespace Tests
 			Near(new Point3d(30, 0, 0), Geometry(id).PointAtEnd);
 		}
 
+		// Jobs 2, 6: a corner and a rebuild on a margin leave its id once in the document (the node
+		// re-evaluates inside the replace event), and an edit moves that one object.
+		[Fact]
+		public void EditsOnAMarginKeepOneObjectUnderItsId()
+		{
+			PlugInHost.Run("-J_PolylineCreate 0,0,0 10,0,0 10,10,0 \"\"");
+			var curve = Assert.Single(Added()).Id;
+			PlugInHost.Run("-J_MarginCreate " + curve + " Offset=1 Flip=No \"\"");
+			var margin = Assert.Single(New<MarginNode>()).RhinoId;
+			PlugInHost.Run("_SelNone");
+			PlugInHost.Run("-J_CrvInsertCorner " + margin + " 5,1,0 \"\"");
+			PlugInHost.Run("-J_AdaptiveRebuildCurve Refit=No RebuildPoints=8 RebuildDegree=3 " + margin + " \"\"");
+			Assert.Single(m_doc.Objects, o => o.Id == margin);
+			var before = Geometry(margin).GetBoundingBox(true);
+			PlugInHost.Run("-J_MarginEdit " + margin + " \"\" Offset=2 \"\"");
+			Assert.Single(m_doc.Objects, o => o.Id == margin);
+			Assert.NotEqual(before, Geometry(margin).GetBoundingBox(true));
+		}
+
 		// Job 2: one side grows the end nearest the pick up to the point (a typed length goes on past
 		// it); both sides grow or shrink every picked curve by the amount; a dependant curve is refused.
 		[Fact]

@@ -206,6 +206,8 @@ namespace Rhino.DocObjects.Tables
       obj.SelectionState = old.SelectionState;
       var grips = old.CustomGrips;
       RhinoDoc.RaiseReplaceRhinoObject(new RhinoReplaceObjectEventArgs(Document, old, obj));
+      // Already replaced inside the event (a node re-evaluating): that one stays, no second object under the id.
+      if (old.IsDeleted) return FindId(old.Id);
       SwapIn(old, obj);
       Document.UndoLog.Record(new UndoAction.ObjectReplaced(old, obj));
       RhinoDoc.RaiseDeleteRhinoObject(new RhinoObjectEventArgs(old));
