@@ -231,6 +231,30 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void Job54_OptionsCommandShowsThePageItsExportTakesTheLinesPathAndOkApplies()
+		{
+			int interval = NodeSettings.AutoBackupInterval;
+			string file = Path.Combine(m_dir, "settings.jps");
+			try
+			{
+				PlugInHost.Run("_Options " + file, w =>
+				{
+					var control = w.Children.OfType<FenreRio.UX.PatternTechOptionEtoControl>().Single();
+					PlugInHost.Field<Eto.Forms.NumericStepper>(control, "m_backupIntervalStepper").Value = interval + 3;
+					PlugInHost.Field<Eto.Forms.Button>(control, "m_exportBtn").PerformClick();
+					((Eto.Forms.Dialog)w).DefaultButton.PerformClick();
+				});
+				Assert.True(File.Exists(file));
+				Assert.Equal(interval + 3, FenreRio.FenreRio.Instance.Settings.GetInteger(NodeSettings.AutoBackupIntervalKey));
+			}
+			finally
+			{
+				NodeSettings.SetNumber(NodeSettings.AutoBackupIntervalKey, interval);
+				NodeSettings.Store(FenreRio.FenreRio.Instance.Settings);
+			}
+		}
+
 		// ---- job 55: pattern properties, panels, logger ----
 
 		[Fact]

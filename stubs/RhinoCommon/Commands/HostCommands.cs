@@ -1,5 +1,6 @@
 // Stand-in of the CAD host's library (RhinoCommon): the host's own commands that the plug-ins run through
-// RhinoApp.RunScript (Open, Import, Save, Undo, Redo, selection commands, RebuildCrvNonUniform, CurveBoolean).
+// RhinoApp.RunScript (Open, Import, Save, Undo, Redo, selection commands, RebuildCrvNonUniform, CurveBoolean),
+// and Options, which shows the plug-ins' options pages.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +17,7 @@ namespace Rhino.Commands
     static readonly string[] s_names =
     {
       "Open", "Import", "Undo", "Redo", "SelAll", "SelNone", "Delete", "Save", "SaveAs", "New", "Exit", "Escape", "Cancel",
-      "SelShortCrv", "SelDupAll", "SelDup", "RebuildCrvNonUniform", "CurveBoolean", "SelID",
+      "SelShortCrv", "SelDupAll", "SelDup", "RebuildCrvNonUniform", "CurveBoolean", "SelID", "Options",
     };
 
     static readonly string[] s_undoable = { "Import", "Delete", "RebuildCrvNonUniform", "CurveBoolean" };
@@ -83,8 +84,34 @@ namespace Rhino.Commands
           return doc == null ? Result.Failure : RebuildNonUniform(doc);
         case "curveboolean":
           return doc == null ? Result.Failure : CurveBoolean(doc);
+        case "options":
+          return Options();
       }
       return Result.UnknownCommand;
+    }
+
+    /// <summary>
+    /// The host's Options dialog: the loaded plug-ins' options pages in one window; OK applies each page
+    /// (OnApply), Cancel calls OnCancel. The user's next answer, OK or Cancel, presses that button; closed
+    /// otherwise it is cancelled. The answers after it answer the pages' own dialogs.
+    /// </summary>
+    static Result Options()
+    {
+      var pages = new List<UI.OptionsDialogPage>();
+      foreach (var p in PlugIns.PlugIn.LoadedPlugIns) p.CallOptionsDialogPages(pages);
+      Runtime.HeadlessEto.Start();
+      var ok = new Eto.Forms.Button { Text = "OK" };
+      var cancel = new Eto.Forms.Button { Text = "Cancel" };
+      var layout = new Eto.Forms.StackLayout();
+      foreach (var page in pages) layout.Items.Add(page.PageControl as Eto.Forms.Control);
+      layout.Items.Add(new Eto.Forms.StackLayout(ok, cancel) { Orientation = Eto.Forms.Orientation.Horizontal });
+      var dialog = new Eto.Forms.Dialog<bool> { Title = "Options", DefaultButton = ok, AbortButton = cancel, Content = layout };
+      ok.Click += (s, e) => dialog.Close(true);
+      cancel.Click += (s, e) => dialog.Close(false);
+      if (UI.Dialogs.TakeButton("OKCancel", out string button)) dialog.Shown += (s, e) => (button.Equals("OK", StringComparison.OrdinalIgnoreCase) ? ok : cancel).PerformClick();
+      bool applied = dialog.ShowModal();
+      foreach (var page in pages) if (applied) page.OnApply(); else page.OnCancel();
+      return applied ? Result.Success : Result.Cancel;
     }
 
     /// <summary>Selects the curves shorter than the given length (Enter: the model tolerance).</summary>
