@@ -110,6 +110,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ScriptedIncrementsFromBelowTheSampleRegenerateTheSizesFromTheSample()
+		{
+			PlugInHost.Run("J_AddIncrementToSizes 39 10,4,0 \"\"");
+			Assert.Equal(new[] { 232.0, 240, 250, 260, 270 }, Proc.Table.Sizes.Select(s => s.UpperLength));
+		}
+
+		[Fact]
+		public void ATableEditItsUndoAndRedoRegradeTheCurves()
+		{
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
+			PlugInHost.Run("J_EditGradeTable UpperLengthInc 10 \"\"");
+			AssertSize(270, 101, OutlineNode.GetCachedCurve("42"));
+			PlugInHost.Run("Undo");
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
+			PlugInHost.Run("Redo");
+			AssertSize(270, 101, OutlineNode.GetCachedCurve("42"));
+		}
+
+		[Fact]
 		public void AnUnknownTemplateIsRefusedAndTheTableKept()
 		{
 			var output = PlugInHost.Run("J_GenerateGradeTable TemplateName t4-" + Guid.NewGuid() + " SampleUpperLength 300 SampleUpperWidth 100 \"\"");
@@ -126,6 +145,16 @@ namespace Tests
 			Assert.Equal("42", Proc.Table.SampleSizeName);
 			AssertSize(266, 101, (Curve)Doc.Objects.FindId(Outline).Geometry);
 			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
+		}
+
+		[Fact]
+		public void UndoingAnUnscaledSampleSizeChangeRegradesTheCurves()
+		{
+			PlugInHost.Run("J_ChangeSampleSize 42 Scale=Nope");
+			Assert.Equal(235, Size(OutlineNode.GetCachedCurve("40")).X, 1);
+
+			PlugInHost.Run("Undo");
+			AssertSize(250, 95, OutlineNode.GetCachedCurve("40"));
 		}
 
 		[Fact]
@@ -278,6 +307,22 @@ namespace Tests
 			Assert.Same(upper, Proc.UpperCenter);
 			Assert.Contains(upper, Proc.Centers);
 			Assert.NotNull(Doc.Objects.FindId(upper.PointId));
+		}
+
+		[Fact]
+		public void TransferringOntoTheCentreOfACurveAndItsUndoRegradeTheCurve()
+		{
+			Doc.Objects.Select(Outline);
+			PlugInHost.Run("J_GradeCenterCreate 0,0,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run("J_GradeCenterCreate 250,0,0 \"\"");
+			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
+
+			PlugInHost.Run("J_GradeCenterTransfer 250,0,0 0,0,0");
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));
+
+			PlugInHost.Run("Undo");
+			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
 		}
 	}
 

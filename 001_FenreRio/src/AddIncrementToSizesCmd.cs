@@ -106,20 +106,14 @@ namespace FenreRio
                 }
 
                 // Sizes are chained, each size's increment being its step to the next size, as the
-                // dialog and the regeneration read it. With a previous UpperLength of 250 and
-                // increment of 8, and upperInc.X of 5, the sizes become 258, 263 and so on to the
-                // end of the table.
+                // dialog and the regeneration read it. As in the dialog, the sizes are then
+                // regenerated from the sample size, which keeps its measures.
                 for(int  j =index; j < sizeItems.Count; j++)
                 {
                     sizeItems[j].UpperIncrement = upperInc;
                     sizeItems[j].SoleIncrement = soleInc;
-
-                    // X is the length step and Y is the width step.
-                    sizeItems[j].UpperLength = sizeItems[j - 1].UpperLength + sizeItems[j - 1].UpperIncrement.X;
-                    sizeItems[j].UpperWidth = sizeItems[j - 1].UpperWidth + sizeItems[j - 1].UpperIncrement.Y;
-                    sizeItems[j].SoleLength = sizeItems[j - 1].SoleLength + sizeItems[j - 1].SoleIncrement.X;
-                    sizeItems[j].SoleWidth = sizeItems[j - 1].SoleWidth + sizeItems[j - 1].SoleIncrement.Y;
                 }
+                proc.Table.Regenerate();
             }
 
             // An invalid result is rolled back from the snapshot and returns Nothing without

@@ -245,6 +245,7 @@ namespace FenreRio
             // The sample size colour is re-marked after reading, since the sample item may have
             // changed.
             gradeProcessor.Table.GetSampleSizeItem().SetSampleSizeColor();
+            PatternUtility.ClearAllGradedCaches(doc);
             GradeTablePanel.Refresh();
             doc.Views.Redraw();
         }

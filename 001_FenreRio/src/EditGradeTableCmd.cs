@@ -157,6 +157,7 @@ namespace FenreRio
                     processor.Read(reader, true);
                 }
             }
+            PatternUtility.ClearAllGradedCaches(doc);
             UX.GradeTablePanel.Refresh();
             var conduit = GradedLinePinningConduit.Acquire(doc);
             // After undo or redo, pinned curves are switched off instead of re-evaluated, and the

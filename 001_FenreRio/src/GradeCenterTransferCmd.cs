@@ -173,6 +173,7 @@ namespace FenreRio
 
             targetNewState.Add(Snapshot.Create(doc, target));
 
+            PatternUtility.ClearAllGradedCaches(doc);
             // Init pinning and evaluate it
             GradedLinePinningConduit pinningConduit = GradedLinePinningConduit.Acquire(doc);
             // Pinned curves depend on center positions and rules, so they are re-evaluated after
@@ -224,6 +225,7 @@ namespace FenreRio
                 }
             }
 
+            PatternUtility.ClearAllGradedCaches(doc);
             // Init pinning and evaluate it
             GradedLinePinningConduit pinningConduit = GradedLinePinningConduit.Acquire(doc);
             if (pinningConduit.HasCurves)
