@@ -393,6 +393,26 @@ namespace Tests
 		}
 
 		[Fact]
+		public void EntityFilterPanelHideAllAndLockAllTakeSizeCodesToo()
+		{
+			var boundary = Boundary(0, 0, 100, 50);
+			PlugInHost.Run($"J_SizeCodeCreate {boundary.RhinoId} {P(40, 0)} \"\"");
+			var code = Assert.Single(New<SizeCodeNode>()).RhinoId;
+			Doc.Objects.UnselectAll();
+			Panels.OpenPanel(typeof(EntityFilterPanel));
+			var panel = EntityFilterPanel.Get(Doc);
+			var showAll = panel.FindChild<CustomToggleButton>("m_showAllBtn");
+			var pickAll = panel.FindChild<CustomToggleButton>("m_pickAllBtn");
+
+			pickAll.Checked = true;
+			try { Assert.True(Doc.Objects.FindId(code).IsLocked); }
+			finally { pickAll.Checked = false; }
+			showAll.Checked = false;
+			try { Assert.False(Doc.Objects.FindId(code).Visible); }
+			finally { showAll.Checked = true; }
+		}
+
+		[Fact]
 		public void LineTypeAndColourCommandsSetTheObjectAttributes()
 		{
 			var line = Line(0, 0, 100, 0);

@@ -385,5 +385,19 @@ namespace Tests
 			Assert.Empty(scans.GetCurrentImageLayers());
 			Assert.DoesNotContain(m_doc.Objects, o => o.Geometry is Mesh);
 		}
+
+		[Fact]
+		public void Job48_ScriptedImportScanOfAMissingImageAddsNoLayerAndReplacesNothing()
+		{
+			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
+			var missing = Path.Combine(m_dir, "missing.png");
+			var output = PlugInHost.Run("J_ImportScan Operation=Add " + missing + " \"\"");
+			Assert.DoesNotContain("An error happened", output);
+			Assert.Equal(-1, m_doc.Layers.FindByFullPath("Background image", -1));
+
+			PlugInHost.Run("J_ImportScan Operation=Add " + ScanPng() + " \"\"");
+			PlugInHost.Run("J_ImportScan Operation=Replace Index=0 " + missing + " \"\"");
+			Assert.Single(m_doc.Objects.FindByLayer(Assert.Single(scans.GetCurrentImageLayers())), o => o.Geometry is Mesh);
+		}
 	}
 }

@@ -139,7 +139,11 @@ namespace FenreRio
                     else
                     {
                         // The image is added as the scan dialog adds it when the user confirms at
-                        // once: centred on the origin, with no remapping.
+                        // once: centred on the origin, with no remapping. As there, the image is
+                        // opened first and nothing is done when it can't be.
+                        if (!m_imageScanManager.OpenImageFile(meshName, mode, out var bitmap, out meshName))
+                            return Result.Cancel;
+                        bitmap.Dispose();
                         var layer = m_imageScanManager.CreateOrReplaceLayer(selectedIdx.HasValue && operationIdx == (int)OperationMode.Replace ? allImageLayers[selectedIdx.Value] : null);
                         var mesh = m_imageScanManager.CreateMeshFromImage(meshName, layer, out var material);
                         mesh.Translate(Plane.WorldXY.Origin - mesh.GetBoundingBox(false).Center);

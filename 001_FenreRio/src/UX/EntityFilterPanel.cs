@@ -143,14 +143,12 @@ namespace FenreRio.UX
 
         private void SetSemantics()
         {
-            // The show-all and pick-all buttons share a single filter object. Its In covers the
-            // semantics of every row below, and IsText adds texts.
+            // The show-all and pick-all buttons share a single filter object. Its In covers every
+            // semantic (All itself is left out, as it does not fit the commands' integer options),
+            // so they act on every kind of node, and IsText adds texts.
             m_pickAllBtn.Tag = m_showAllBtn.Tag = new FilteringItem
             {
-                In = NodeSemantic.BaseCurve | NodeSemantic.GradeCenter | NodeSemantic.Hatch | NodeSemantic.CutBoundary | NodeSemantic.ChainCurve
-                    | NodeSemantic.Margin | NodeSemantic.Mirror | NodeSemantic.Transform | NodeSemantic.Construction | NodeSemantic.AverageCurve
-                    | NodeSemantic.Decoration | NodeSemantic.Gimp | NodeSemantic.Marker | NodeSemantic.Notch | NodeSemantic.Stab
-                    | NodeSemantic.CornerSmooth | NodeSemantic.Annotation | NodeSemantic.PrintBox,
+                In = Enum.GetValues(typeof(NodeSemantic)).Cast<NodeSemantic>().Where(s => s != NodeSemantic.All).Aggregate((a, b) => a | b),
                 IsText = true
             };
             SetSemantic(NodeType.BaseCurve, NodeSemantic.BaseCurve, NodeSemantic.Mirror | NodeSemantic.Transform);
