@@ -302,6 +302,22 @@ namespace Tests
 			finally { FenreRio.NotchCreateCmd.Instance.Settings.SetDouble(FenreRio.NotchCreateCmd.RadiusKey, 0); }
 		}
 
+		// Job 9: a notch with a radius on the outer side of a bend (the crest) is rounded too.
+		[Fact]
+		public void NotchCreateWithARadiusOnTheCrestOfABendRoundsItsCorners()
+		{
+			PlugInHost.Run("J_BaseCurveCreate 0,0,0 20,5,0 40,0,0 60,-5,0 80,0,0 \"\"");
+			var id = Assert.Single(Added()).Id;
+			try
+			{
+				var output = PlugInHost.Run("J_NotchCreate " + id + " Sort=Distance Shape=V Width=4 Height=3 Radius=0.5 \"\" Distance=20 Hook=FromStart \"\"");
+				var notch = Geometry(Assert.Single(New<NotchNode>()).RhinoId);
+				Assert.Equal(2, notch.DuplicateSegments().Count(s => s is ArcCurve));
+				Assert.DoesNotContain("doesn't intersect", output);
+			}
+			finally { FenreRio.NotchCreateCmd.Instance.Settings.SetDouble(FenreRio.NotchCreateCmd.RadiusKey, 0); }
+		}
+
 		// Job 9: a notch on a boundary is cut into the boundary's outline.
 		[Fact]
 		public void NotchCreateOnABoundaryCutsTheNotchIntoIt()

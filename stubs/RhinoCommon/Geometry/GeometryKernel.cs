@@ -1197,40 +1197,41 @@ namespace Rhino.Geometry
       if (c0.TryGetPlane(out var pl0, 1e-6) && !(c0 is LineCurve)) N = pl0.ZAxis;
       else if (c1.TryGetPlane(out var pl1, 1e-6) && !(c1 is LineCurve)) N = pl1.ZAxis;
       if (!N.Unitize()) N = Vector3d.ZAxis;
-      var P0b = c0.PointAt(t0b); var P1b = c1.PointAt(t1b);
+      var P0b = c0.PointAt(t0b);
       var T0 = c0.TangentAt(t0b); var T1 = c1.TangentAt(t1b);
       var fr = new Plane(P0b, N);
-      if (!IntersectLines(fr, P0b, T0, P1b, T1, out var X)) return false;
-      Vector3d Dir(Curve c, double tb, Point3d pb, Vector3d T)
-      {
-        var u = pb - X;
-        if (u.Length > 1e-9 * Math.Max(1, c.GetLength())) { u.Unitize(); return u; }
-        var dom = c.Domain;
-        return (tb - dom.Min) < (dom.Max - tb) ? T : -T;
-      }
-      var u0 = Dir(c0, t0b, P0b, T0); var u1 = Dir(c1, t1b, P1b, T1);
       var n0 = Vector3d.CrossProduct(N, T0); n0.Unitize();
       var n1 = Vector3d.CrossProduct(N, T1); n1.Unitize();
-      double s0 = n0 * u1 >= 0 ? 1 : -1, s1 = n1 * u0 >= 0 ? 1 : -1;
-      Point3d c = Point3d.Unset;
-      for (int it = 0; it < 60; it++)
+      // As the host: of the fillets on either side of either curve, the one nearest the base points
+      // (the sum of the arc lengths from them along the two curves).
+      double best = double.MaxValue, bt0 = t0b, bt1 = t1b;
+      foreach (double s0 in new[] { 1.0, -1.0 })
+      foreach (double s1 in new[] { 1.0, -1.0 })
       {
-        var P0 = c0.PointAt(t0); var P1 = c1.PointAt(t1);
-        var A0 = c0.TangentAt(t0); var A1 = c1.TangentAt(t1);
-        var m0 = Vector3d.CrossProduct(N, A0); m0.Unitize(); if (m0 * n0 < 0) m0 = -m0;
-        var m1 = Vector3d.CrossProduct(N, A1); m1.Unitize(); if (m1 * n1 < 0) m1 = -m1;
-        if (!IntersectLines(fr, P0 + m0 * (s0 * radius), A0, P1 + m1 * (s1 * radius), A1, out var cn)) return false;
-        double nt0 = LocalClosest(c0, cn, t0), nt1 = LocalClosest(c1, cn, t1);
-        bool done = c.IsValid && cn.DistanceTo(c) < 1e-10 * Math.Max(1, radius);
-        c = cn; t0 = nt0; t1 = nt1;
-        if (done) break;
+        t0 = t0b; t1 = t1b;
+        Point3d c = Point3d.Unset;
+        for (int it = 0; it < 60; it++)
+        {
+          var P0 = c0.PointAt(t0); var P1 = c1.PointAt(t1);
+          var A0 = c0.TangentAt(t0); var A1 = c1.TangentAt(t1);
+          var m0 = Vector3d.CrossProduct(N, A0); m0.Unitize(); if (m0 * n0 < 0) m0 = -m0;
+          var m1 = Vector3d.CrossProduct(N, A1); m1.Unitize(); if (m1 * n1 < 0) m1 = -m1;
+          if (!IntersectLines(fr, P0 + m0 * (s0 * radius), A0, P1 + m1 * (s1 * radius), A1, out var cn)) { c = Point3d.Unset; break; }
+          double nt0 = LocalClosest(c0, cn, t0), nt1 = LocalClosest(c1, cn, t1);
+          bool done = c.IsValid && cn.DistanceTo(c) < 1e-10 * Math.Max(1, radius);
+          c = cn; t0 = nt0; t1 = nt1;
+          if (done) break;
+        }
+        if (!c.IsValid) continue;
+        var p0 = c0.PointAt(t0); var p1 = c1.PointAt(t1);
+        if (Math.Abs(p0.DistanceTo(c) - radius) > Math.Max(1e-3, radius * 0.01) || Math.Abs(p1.DistanceTo(c) - radius) > Math.Max(1e-3, radius * 0.01)) continue;
+        double d = c0.GetLength(new Interval(t0b, t0)) + c1.GetLength(new Interval(t1b, t1));
+        if (d >= best) continue;
+        best = d; bt0 = t0; bt1 = t1; center = c;
+        plane = new Plane(c, p0 - c, p1 - c);
       }
-      if (!c.IsValid) return false;
-      center = c;
-      var p0 = c0.PointAt(t0); var p1 = c1.PointAt(t1);
-      if (Math.Abs(p0.DistanceTo(c) - radius) > Math.Max(1e-3, radius * 0.01) || Math.Abs(p1.DistanceTo(c) - radius) > Math.Max(1e-3, radius * 0.01)) return false;
-      plane = new Plane(c, p0 - c, p1 - c);
-      return true;
+      t0 = bt0; t1 = bt1;
+      return best < double.MaxValue;
     }
 
     /// <summary>As the host: the closest point reached from the hint, walking the sample's spans while the distance falls.</summary>
