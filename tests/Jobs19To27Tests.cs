@@ -257,6 +257,7 @@ namespace Tests
 			var a = Line(0, 0, 100, 0);
 			var b = Line(0, 10, 100, 10);
 			PlugInHost.Run($"J_MarkerCreate {a} {P(20, 0)} {P(30, 0)} BaselineOffset=0 MarkerHeight=3 \"\"");
+			Doc.Objects.UnselectAll();
 			PlugInHost.Run($"J_MarkerCreate {b} {P(60, 10)} {P(70, 10)} BaselineOffset=0 MarkerHeight=3 \"\"");
 			Doc.Objects.UnselectAll();
 			var markers = New<MarkerNode>();
@@ -327,13 +328,15 @@ namespace Tests
 			Doc.Objects.UnselectAll();
 			Func<HashSet<Guid>> selected = () => new HashSet<Guid>(Doc.Objects.GetSelectedObjects(false, false).Select(o => o.Id));
 
-			// the stand-in unselects the picked object itself when the command ends
+			// what the command selects stays selected, the picked object too
 			PlugInHost.Run($"J_Select {markers[0]}");
+			Assert.Contains(markers[0], selected());
 			Assert.Contains(markers[1], selected());
 			Assert.DoesNotContain(a, selected());
 
 			Doc.Objects.UnselectAll();
 			PlugInHost.Run($"J_SelectWithAncestor {markers[1]} \"\"");
+			Assert.Contains(markers[1], selected());
 			Assert.Contains(a, selected());
 			Assert.DoesNotContain(markers[0], selected());
 			Assert.DoesNotContain(unused, selected());

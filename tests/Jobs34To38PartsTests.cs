@@ -40,6 +40,7 @@ namespace Tests
 			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			var boundary = (BoundaryNode)front.Nodes[0];
 			PlugInHost.Run($"J_NotchCreate {boundary.GatherAncestors()[0].RhinoId} Sort=Distance Shape=V Width=2 Height=3 \"\" Distance=5 Hook=FromStart \"\"");
+			m_doc.Objects.UnselectAll();
 			var notch = New<NotchNode>().Single();
 			PlugInHost.Run("J_PartActivateFromObject " + boundary.RhinoId + " \"\"");
 			PlugInHost.Run("J_PartMoveObject " + notch.RhinoId + " \"\"");

@@ -252,17 +252,17 @@ namespace Rhino.Input.Custom
 
     GetResult Done(RhinoDoc doc)
     {
-      foreach (var o in m_picked) o.Object()?.Select(true);
+      foreach (var o in m_picked) o.Object()?.Select(true, true, false, false, false, false);
       if (m_unselectOnExit) s_pendingUnselect.AddRange(m_picked.Select(o => o.Object()).Where(o => o != null));
       return Finish(GetResult.Object);
     }
 
     static readonly List<RhinoObject> s_pendingUnselect = new List<RhinoObject>();
 
-    /// <summary>At the end of a command: post-selected objects are unselected (unless the getter asked to keep them).</summary>
+    /// <summary>At the end of a command: post-selected objects are unselected (unless the getter asked to keep them or the command selected them itself).</summary>
     internal static void UnselectPostSelected()
     {
-      foreach (var o in s_pendingUnselect.ToList()) if (!o.IsDeleted && o.SelectionState > 0) o.Select(false);
+      foreach (var o in s_pendingUnselect.ToList()) if (!o.IsDeleted && o.SelectionState == 1) o.Select(false);
       s_pendingUnselect.Clear();
     }
 
@@ -315,7 +315,7 @@ namespace Rhino.Input.Custom
     protected override void Dispose(bool disposing)
     {
       if (m_unselectOnExit && !ObjectsWerePreselected)
-        foreach (var o in m_picked.Select(r => r.Object()).Where(o => o != null && !o.IsDeleted && o.SelectionState > 0)) o.Select(false);
+        foreach (var o in m_picked.Select(r => r.Object()).Where(o => o != null && !o.IsDeleted && o.SelectionState == 1)) o.Select(false);
       base.Dispose(disposing);
     }
   }

@@ -346,7 +346,7 @@ namespace Rhino.DocObjects.Tables
       if (select)
       {
         if (!obj.IsSelectable()) return false;
-        if (obj.SelectionState > 0) return true;
+        if (obj.SelectionState > 0) { if (persistent) obj.SelectionState = 2; return true; }
         obj.SelectionState = persistent ? 2 : 1;
         RhinoDoc.RaiseSelectObjects(new RhinoObjectSelectionEventArgs(Document, true, new[] { obj }));
       }
