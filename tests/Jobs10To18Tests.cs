@@ -340,6 +340,28 @@ namespace Tests
 			Assert.Equal(60 - 4 * 4 + 4 * Math.PI, boundary.GetCachedCurve("").GetLength(), 1);
 		}
 
+		/// <summary>Every corner gets one smooth: two corners between the same two polylines, corners inside one
+		/// polyline (parameters 0..n), a large boundary of four lines; a corner smoothed before gets no second.</summary>
+		[Fact]
+		public void SmoothAutoCreateSmoothsEachCornerOnceOnPolylinesAndLines()
+		{
+			Run($"J_PolylineCreate {P(200, 0)} {P(300, 0)} {P(300, 50)} \"\"");
+			var first = New<PatternNode>().Single().RhinoId;
+			Run($"J_PolylineCreate {P(300, 50)} {P(200, 50)} {P(200, 0)} \"\"");
+			var second = New<PatternNode>().Single(n => n.RhinoId != first).RhinoId;
+			var closed = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 100, 0), new Point3d(100, 100, 0), new Point3d(100, 150, 0), new Point3d(0, 150, 0), new Point3d(0, 100, 0) }));
+			var a = Line(0, 0, 100, 0); var b = Line(100, 0, 100, 50); var c = Line(100, 50, 0, 50); var d = Line(0, 50, 0, 0);
+			Run($"J_SmoothCornerCreate SmoothingType=Radius Radius=5 {a}@{P(50, 0)} {b}@{P(100, 25)}");
+			foreach (var picks in new[] { $"{first}@{P(250, 0)} {second}@{P(250, 50)}", $"{closed}", $"{a}@{P(50, 0)} {b}@{P(100, 25)} {c}@{P(50, 50)} {d}@{P(0, 25)}" })
+			{
+				int before = New<SmoothCornerNode>().Count;
+				Run($"J_BoundaryCreate {picks} \"\"");
+				var boundary = New<BoundaryNode>().Last();
+				var output = Run($"J_SmoothAutoCreate Radius=2 {boundary.RhinoId}");
+				Assert.True(New<SmoothCornerNode>().Count - before == (picks.StartsWith(a.ToString()) ? 3 : 4), picks + output);
+			}
+		}
+
 		[Fact]
 		public void SmoothCornerCreateRefusesASecondCurveThatDoesNotMeetTheFirst()
 		{

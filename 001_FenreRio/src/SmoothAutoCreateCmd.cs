@@ -136,8 +136,7 @@ namespace FenreRio
                 // no following one, so it is skipped.
                 if (i < chainSplitPnts.Count - 1 || curve.IsClosed)
                 {
-                    // Corner parameters are measured on the whole chain curve; a midpoint farther
-                    // than 0.1 from it skips that corner.
+                    // A midpoint farther than 0.1 from the whole chain curve skips that corner.
                     if (fixedUpcurve.ClosestPoint(chainSplitPnts[i], out var paramA, 0.1) &&
                         fixedUpcurve.ClosestPoint(chainSplitPnts[j], out var paramB, 0.1))
                     {
@@ -154,7 +153,7 @@ namespace FenreRio
                             // We do not want to wander too far from the initial point,
                             // This might be happening with dist=0 (as from ray cast).
                             SmoothCornerNode.CleanUpParamsFromIntersection(curveA, curveB, intersectionPnts[i],
-                                ref paramA, ref paramB, radius);
+                                ref uA, ref uB, radius);
 
                             // When both segments belong to the same nested chain, the corner is
                             // handled by recursing into that chain once, tracked by id across the
@@ -182,13 +181,15 @@ namespace FenreRio
                                     SmoothCornerNode scn = NodeRegistry.Get<SmoothCornerNode>(doc, id);
                                     if (scn != null)
                                     {
-                                        // Existing smooths are matched in either parameter order
-                                        // with a tolerance of 10.0, so a reversed pair counts as
-                                        // the same corner.
-                                        if ((Rhino.RhinoMath.EpsilonEquals(scn.CurveAParam, paramA, 10.0) &&
-                                            Rhino.RhinoMath.EpsilonEquals(scn.CurveBParam, paramB, 10.0)) ||
-                                            (Rhino.RhinoMath.EpsilonEquals(scn.CurveAParam, paramB, 10.0) &&
-                                            Rhino.RhinoMath.EpsilonEquals(scn.CurveBParam, paramA, 10.0)))
+                                        // Existing smooths are matched in either curve order, each
+                                        // stored parameter against the same curve's, where the two
+                                        // points lie within 10.0 of each other.
+                                        if ((scn.CurveAId == upNodeA.RhinoId &&
+                                            curveA.PointAt(scn.CurveAParam).DistanceTo(curveA.PointAt(uA)) <= 10.0 &&
+                                            curveB.PointAt(scn.CurveBParam).DistanceTo(curveB.PointAt(uB)) <= 10.0) ||
+                                            (scn.CurveAId == upNodeB.RhinoId &&
+                                            curveB.PointAt(scn.CurveAParam).DistanceTo(curveB.PointAt(uB)) <= 10.0 &&
+                                            curveA.PointAt(scn.CurveBParam).DistanceTo(curveA.PointAt(uA)) <= 10.0))
                                         {
                                             existingSmooth = true;
                                             break;
@@ -202,8 +203,8 @@ namespace FenreRio
                                     // radius.
                                     SmoothCornerNode smNode =
                                         SmoothCornerNode.Create(doc, upNodeA.RhinoId, upNodeB.RhinoId);
-                                    smNode.CurveAParam = paramA;
-                                    smNode.CurveBParam = paramB;
+                                    smNode.CurveAParam = uA;
+                                    smNode.CurveBParam = uB;
                                     smNode.CurveADistance = radius;
                                     smNode.CurveBDistance = radius;
 
