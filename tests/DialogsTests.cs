@@ -317,6 +317,15 @@ namespace Tests
 			Assert.DoesNotContain("Error showing a dialog", text.ToString());
 		}
 
+		/// <summary>Job 44: the open dialog is cancelled when the file typed does not exist, so J_ImportShoe imports nothing.</summary>
+		[Fact]
+		public void AnOpenDialogAnsweredWithAMissingFileIsCancelled()
+		{
+			var output = PlugInHost.Run("_J_ImportShoe missing.shoe");
+			Assert.DoesNotContain("failed", output);
+			Assert.True(m_before.SetEquals(Doc.Objects.Select(o => o.Id)), output);
+		}
+
 		/// <summary>J_TimeMachine lists the backups of the saved document in its dialog (those with a preview, as every written file has).</summary>
 		[Fact]
 		public void TimeMachineShowsTheBackupsOfTheSavedDocument()

@@ -124,7 +124,6 @@ namespace Tests
 					cellCallback.OnConfigureCell(cell, args, box);
 					box.Text = text;
 					((Control.ICallback)((Eto.ICallbackSource)box).Callback).OnKeyUp(box, new KeyEventArgs(Keys.L, KeyEventType.KeyUp));
-					grid.Columns[column].DisplayIndex = column; // the column's place, as the host's grid gives it
 					((Grid.ICallback)((Eto.ICallbackSource)grid).Callback).OnCellEdited(grid, new GridViewCellEventArgs(grid.Columns[column], row, column, item));
 				}
 				Type(4, 0, "XL");
@@ -134,6 +133,27 @@ namespace Tests
 				Assert.Equal("S38", Proc.Table.Sizes[0].Code);
 			}
 			finally { PlugInHost.Run("J_ToggleGradePanel"); }
+		}
+
+		// The panel's delete-group button runs the command, whose list box the user answers by choosing the group.
+		[Fact]
+		public void ThePanelsDeleteGroupButtonDeletesTheGroupChosenInItsListBox()
+		{
+			PlugInHost.Run("J_GradeGroupCreate Kids");
+			PlugInHost.Run("J_GradeGroupCreate Adults");
+			PlugInHost.Run("J_ToggleGradePanel");
+			try
+			{
+				var button = PlugInHost.Field<Control>(FenreRio.UX.GradeTablePanel.Instance, "m_groupDeleteBtn");
+				PlugInHost.WhileUser(w =>
+				{
+					w.Children.OfType<ListBox>().Single().SelectedValue = "Kids";
+					w.Children.OfType<Button>().Single().PerformClick();
+				}, () => typeof(Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+					.Invoke(button, new object[] { new MouseEventArgs(MouseButtons.Primary, Keys.None, Eto.Drawing.PointF.Empty) }));
+			}
+			finally { PlugInHost.Run("J_ToggleGradePanel"); }
+			Assert.Equal("Adults", Assert.Single(Proc.Table.Groups).Name);
 		}
 
 		[Fact]

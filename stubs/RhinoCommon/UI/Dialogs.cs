@@ -111,13 +111,18 @@ namespace Rhino.UI
       return true;
     }
 
-    /// <summary>Asks to pick one item: the item named by the user's next answer; cancelled (null) when none is left or it names none.</summary>
     public static object ShowListBox(string title, string message, IList items) => ShowListBox(title, message, items, null);
 
+    /// <summary>
+    /// The host's Eto list box: the user picks an item (the item named by the next answer on the typed line) and OK
+    /// gives it; closing it otherwise, or with no item picked, gives null (cancelled).
+    /// </summary>
     public static object ShowListBox(string title, string message, IList items, object selectedItem)
     {
       Write("ListBox", title, message);
-      return Commands.ScriptRunner.NextToken(out string answer) ? items.Cast<object>().FirstOrDefault(i => string.Equals(i?.ToString(), answer, StringComparison.OrdinalIgnoreCase)) : null;
+      Runtime.HeadlessEto.Start();
+      var list = new Eto.Forms.ListBox { DataStore = items.Cast<object>(), SelectedValue = selectedItem };
+      return Ask(title, message, list, () => list.SelectedValue, answer => list.SelectedValue = items.Cast<object>().FirstOrDefault(i => string.Equals(i?.ToString(), answer, StringComparison.OrdinalIgnoreCase)));
     }
 
     public static object ShowComboListBox(string title, string message, IList items) => ShowComboListBox(title, message, items, null);
@@ -163,7 +168,7 @@ namespace Rhino.UI
     }
   }
 
-  /// <summary>The host's file-open dialog: the user's next answer is the file; cancelled when none is left.</summary>
+  /// <summary>The host's file-open dialog: the user's next answer is the file; cancelled when none is left or the file does not exist.</summary>
   public class OpenFileDialog
   {
     public string DefaultExt { get; set; } = string.Empty;
@@ -178,7 +183,7 @@ namespace Rhino.UI
     public bool ShowOpenDialog()
     {
       Console.WriteLine("[OpenFileDialog] " + (string.IsNullOrEmpty(Title) ? Filter : Title));
-      if (!Commands.ScriptRunner.NextToken(out string file) || file.Length == 0) return false;
+      if (!Commands.ScriptRunner.NextToken(out string file) || !System.IO.File.Exists(file)) return false;
       FileName = file;
       FileNames = new[] { file };
       return true;

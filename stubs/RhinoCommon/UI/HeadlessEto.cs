@@ -317,6 +317,8 @@ namespace Rhino.Runtime
       if (name == "Widget")
       {
         m_widget = value as Widget;
+        // a grid shows its columns in their order in Columns: a column's display index is its place there
+        if (m_widget is Grid grid) grid.Columns.CollectionChanged += (s, e) => { for (int i = 0; i < grid.Columns.Count; i++) grid.Columns[i].DisplayIndex = i; };
         return;
       }
       object old = m_values.TryGetValue(name, out var o) ? o : (type.IsValueType || type == typeof(string) ? GetProperty(name, type) : null);
@@ -1080,7 +1082,8 @@ namespace Rhino.Runtime
     }
 
     /// <summary>
-    /// A file dialog takes the user's next answer on the typed line (the file), other common dialogs are answered
+    /// A file dialog takes the user's next answer on the typed line (the file; an open dialog only a file that exists,
+    /// else it is cancelled), other common dialogs are answered
     /// Cancel; a message box is written to the console and answered with the button the next answer names, else its first.
     /// </summary>
     object ShowDialog(Type returnType)
@@ -1099,7 +1102,7 @@ namespace Rhino.Runtime
           default: return DialogResult.Ok;
         }
       }
-      if (Implements(typeof(FileDialog.IHandler)) && Rhino.Commands.ScriptRunner.NextToken(out string path) && path.Length > 0)
+      if (Implements(typeof(FileDialog.IHandler)) && Rhino.Commands.ScriptRunner.NextToken(out string path) && path.Length > 0 && (!Implements(typeof(OpenFileDialog.IHandler)) || File.Exists(path)))
       {
         m_values["FileName"] = path;
         m_values["Filenames"] = new[] { path };
