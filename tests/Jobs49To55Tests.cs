@@ -232,17 +232,18 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job54_OptionsCommandShowsThePageItsExportTakesTheLinesPathAndOkApplies()
+		public void Job54_OptionsCommandShowsThePageItsExportTakesTheLinesPathImportCancelsOnAMissingFileAndOkApplies()
 		{
 			int interval = NodeSettings.AutoBackupInterval;
 			string file = Path.Combine(m_dir, "settings.jps");
 			try
 			{
-				PlugInHost.Run("_Options " + file, w =>
+				PlugInHost.Run("_Options " + file + " " + Path.Combine(m_dir, "missing.jps"), w =>
 				{
 					var control = w.Children.OfType<FenreRio.UX.PatternTechOptionEtoControl>().Single();
 					PlugInHost.Field<Eto.Forms.NumericStepper>(control, "m_backupIntervalStepper").Value = interval + 3;
 					PlugInHost.Field<Eto.Forms.Button>(control, "m_exportBtn").PerformClick();
+					PlugInHost.Field<Eto.Forms.Button>(control, "m_importBtn").PerformClick();
 					((Eto.Forms.Dialog)w).DefaultButton.PerformClick();
 				});
 				Assert.True(File.Exists(file));
