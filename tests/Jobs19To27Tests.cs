@@ -416,6 +416,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void LockingAndUnlockingAllLeaveTheCurveAPartialViewHidesHidden()
+		{
+			var boundary = Boundary(100, 0, 100, 50);
+			var line = Line(100, 80, 200, 80);
+			Doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate Front");
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run($"J_PartActivateFromObject {boundary.RhinoId} \"\"");
+			PlugInHost.Run($"J_PartializeNode {line} {P(120, 80)} {P(160, 80)} \"\"");
+			Doc.Objects.UnselectAll();
+			Assert.False(Doc.Objects.FindId(line).Visible);
+
+			PlugInHost.Run("J_LockEntities in=268435455 out=0 text=True lock=True _Enter");
+			Assert.False(Doc.Objects.FindId(line).Visible);
+			PlugInHost.Run("J_LockEntities in=268435455 out=0 text=True lock=False _Enter");
+			Assert.False(Doc.Objects.FindId(line).Visible);
+		}
+
+		[Fact]
 		public void LineTypeAndColourCommandsSetTheObjectAttributes()
 		{
 			var line = Line(0, 0, 100, 0);

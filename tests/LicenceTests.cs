@@ -34,12 +34,16 @@ namespace Tests
 			using (var process = Process.Start(start))
 			{
 				process.StandardInput.WriteLine("J_ShowNotes");
+				process.StandardInput.WriteLine("_Options Cancel");
+				process.StandardInput.WriteLine("_Exit");
 				process.StandardInput.Close();
 				var output = process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
 				Assert.Contains("FenreRio.dll: ErrorNoDialog", output);
 				Assert.Contains("JPatternImport.dll: Success", output);
 				Assert.Contains("Zalmedex is unlicensed", output);
+				// the plug-in that refused to load offers no options page and is not shut down
+				Assert.DoesNotContain("failed", output);
 			}
 		}
 

@@ -52,6 +52,8 @@ namespace Tests
 				if (s_begun) return doc;
 				var plugIn = FenreRio.FenreRio.Instance;
 				plugIn.IsLicensed = true;
+				// OnLoad succeeds behind its checks, so the host holds the plug-in as loaded
+				typeof(Rhino.PlugIns.PlugIn).GetMethod("AddLoaded", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { plugIn });
 				typeof(NodeRegistry).Assembly.GetType("IxdeTo.AppWatchDog").GetMethod("Init").Invoke(null, null);
 				NodeUserData.SetCreationMethod(plugIn.CreateUserData, typeof(FenreRio.ConcreteUserData));
 				MultiObjectUserData.SetCreationMethod(plugIn.CreateMultiObjectData, typeof(FenreRio.ConcreteMultiObjectData));

@@ -32,6 +32,7 @@ namespace Rhino.PlugIns
 
     internal static IEnumerable<PlugIn> LoadedPlugIns => s_loaded;
     internal static void AddLoaded(PlugIn p) { if (!s_loaded.Contains(p)) s_loaded.Add(p); }
+    internal static void RemoveLoaded(PlugIn p) => s_loaded.Remove(p);
 
     public static PlugIn Find(Guid plugInId) => s_loaded.FirstOrDefault(p => p.Id == plugInId);
     public static PlugIn Find(Assembly pluginAssembly) => s_loaded.FirstOrDefault(p => p.Assembly == pluginAssembly);

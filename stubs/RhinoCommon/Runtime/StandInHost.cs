@@ -35,8 +35,8 @@ namespace Rhino.Runtime
 
     /// <summary>
     /// Loads a plug-in assembly: makes its PlugIn subclass, makes and registers its Command subclasses (by
-    /// EnglishName), then calls OnLoad; returns OnLoad's result and message. The commands stay registered either way,
-    /// so that a command of a plug-in that refused to load answers as its own code says.
+    /// EnglishName), then calls OnLoad; returns OnLoad's result and message. A plug-in whose OnLoad fails is not held
+    /// as loaded (no options pages, no OnShutdown); its commands stay registered, so that they answer as its own code says.
     /// </summary>
     public static LoadReturnCode LoadPlugIn(string assemblyPath, out string errorMessage)
     {
@@ -82,6 +82,7 @@ namespace Rhino.Runtime
       LoadReturnCode result;
       try { result = plugIn.CallOnLoad(ref errorMessage); }
       catch (Exception ex) { errorMessage = ex.Message; result = LoadReturnCode.ErrorShowDialog; }
+      if (result != LoadReturnCode.Success) PlugIn.RemoveLoaded(plugIn);
       return result;
     }
 

@@ -386,7 +386,7 @@ namespace Rhino.DocObjects.Tables
     }
     public bool Show(ObjRef objref, bool ignoreLayerMode) => Show(objref?.Object(), ignoreLayerMode);
     public bool Lock(Guid objectId, bool ignoreLayerMode) => Lock(FindId(objectId), ignoreLayerMode);
-    public bool Lock(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, ObjectMode.Locked, ObjectMode.Normal, ObjectMode.Hidden);
+    public bool Lock(RhinoObject obj, bool ignoreLayerMode) => SetMode(obj, ObjectMode.Locked, ObjectMode.Normal, ObjectMode.Normal);
     public bool Lock(ObjRef objref, bool ignoreLayerMode) => Lock(objref?.Object(), ignoreLayerMode);
     public bool Unlock(Guid objectId, bool ignoreLayerMode) => Unlock(FindId(objectId), ignoreLayerMode);
     public bool Unlock(RhinoObject obj, bool ignoreLayerMode) => obj != null && (obj.Attributes.Mode != ObjectMode.Locked || SetMode(obj, ObjectMode.Normal, ObjectMode.Locked, ObjectMode.Locked));
