@@ -131,6 +131,12 @@ namespace Tests
 
 				Assert.Equal(new[] { "38", "39", "40", "41", "XL" }, SizeNames);
 				Assert.Equal("S38", Proc.Table.Sizes[0].Code);
+
+				// an empty name is refused by the rename: the row shows the size's name again and takes a code
+				Type(1, 0, "");
+				Type(1, 1, "S39");
+				Assert.Equal("39", grid.DataStore.Cast<FenreRio.UX.GradeTablePanel.GradePanelSizeGridItem>().ElementAt(1).SizeName);
+				Assert.Equal("S39", Proc.Table.GetSizeItem("39").Code);
 			}
 			finally { PlugInHost.Run("J_ToggleGradePanel"); }
 		}
@@ -215,10 +221,18 @@ namespace Tests
 			Doc.Objects.UnselectAll();
 			PlugInHost.Run("J_GradeCenterCreate 250,0,0 \"\"");
 
+			var snapModes = Rhino.ApplicationSettings.ModelAidSettings.OsnapModes;
+
 			PlugInHost.Run("J_GradeCenterTransfer 0,0,0 250,0,0");
 
 			Assert.Equal(Proc.GetCenter(new Point3d(250, 0, 0)).Name, OutlineNode.AnchorRule.Center);
 			AssertSize(300, 95, OutlineNode.GetCachedCurve("42"));
+			// the centres shown and the point snap set for the picks are put back after a transfer and after a miss
+			Assert.False(GradeProcessor.ShowDuringAssignment);
+			Assert.Equal(snapModes, Rhino.ApplicationSettings.ModelAidSettings.OsnapModes);
+			Assert.DoesNotContain("target", PlugInHost.Run("J_GradeCenterTransfer 100,100,0")); // no centre there: it fails at the first pick
+			Assert.False(GradeProcessor.ShowDuringAssignment);
+			Assert.Equal(snapModes, Rhino.ApplicationSettings.ModelAidSettings.OsnapModes);
 		}
 
 		[Fact]

@@ -48,8 +48,8 @@ namespace FenreRio
         }
 
         /// <summary>
-        /// Centers are shown and point snapping is enabled for the picks; both are switched off
-        /// again only on the cancel paths, not on failure or success.
+        /// Centers are shown and point snapping is enabled for the picks; every exit switches both
+        /// off again.
         /// </summary>
         protected internal override Result Exec(RhinoDoc doc, RunMode mode)
         {
@@ -84,6 +84,8 @@ namespace FenreRio
                 if (source == null)
                 {
                     Logger.Error("No GC in this point: " + getPoint.Point().X + "," + getPoint.Point().Y);
+                    ToggleSnapPoint(false);
+                    CenterHideShowRedraw(doc, false);
                     return Result.Failure;
                 }
             }
@@ -112,6 +114,8 @@ namespace FenreRio
                 if (target == null)
                 {
                     Logger.Error("No GC in this point: " + getPoint.Point().X + "," + getPoint.Point().Y);
+                    ToggleSnapPoint(false);
+                    CenterHideShowRedraw(doc, false);
                     return Result.Failure;
                 }
             }
@@ -183,7 +187,8 @@ namespace FenreRio
                 pinningConduit.ReevaluatePinnedCurves();
             }
 
-            doc.Views.Redraw();
+            ToggleSnapPoint(false);
+            CenterHideShowRedraw(doc, false);
             RegisterUndo(doc, "Grade center transfer", Tuple.Create(targetOldState, targetNewState, curvesOldState, curvesNewState));
             return Result.Success;
         }

@@ -459,6 +459,8 @@ namespace FenreRio.UX
             GradeTablePanel.Instance.m_inhibitEvents = true;
             RhinoApp.RunScript($"_{RenameGradingSizeCmd.Instance.EnglishName} \"{m_size.Name}\" \"{m_name}\" ", false);
             GradeTablePanel.Instance.m_inhibitEvents = false;
+            // The row shows the name the table holds after the command, refused or not.
+            m_name = m_size.Name;
           }
         }
         // Cleared on every path, including the refused rename, so the next edit must type again.
