@@ -107,6 +107,13 @@ namespace Tests
 
 			PlugInHost.Run("Undo");
 			AssertSize(258, 98, OutlineNode.GetCachedCurve("41"));
+
+			PlugInHost.Run("Redo");
+			AssertSize(266, 101, OutlineNode.GetCachedCurve("41"));
+
+			// an index past the last size is refused, not a crash
+			Assert.DoesNotContain("An error happened", PlugInHost.Run("J_AddGradingSize Position=After 9 43"));
+			Assert.Null(Proc.Table.GetSizeItem("43"));
 		}
 
 		[Fact]

@@ -67,6 +67,11 @@ namespace FenreRio
 
                 index = getSize.Number();
                 add = optPosition.CurrentValue;
+                if (index < 0 || index >= table.Sizes.Count)
+                {
+                    RhinoApp.WriteLine(I18n.Tr("Size index out of range"));
+                    return Result.Failure;
+                }
             }
 
             // "After" (true) inserts at the picked index, "Before" at index + 1. With index 2 and
@@ -76,8 +81,7 @@ namespace FenreRio
             // first index with "After", or at the last with "Before", the clamped neighbour would
             // be the parent itself.
             bool addMid = !((index == 0 && add) || (index == table.Sizes.Count - 1 && !add));
-            // The index comes straight from the user, so a value outside 0..Count-1 makes this
-            // indexing throw.
+            // The index comes from the user and was checked above to lie within 0..Count-1.
             SizeItem newSizeParent = table.Sizes[index];
             // The neighbour index is clamped, so at either end of the table it falls back to the
             // parent.
@@ -178,7 +182,7 @@ namespace FenreRio
 
             if (isRedo)
             {
-                // Redo does not call Regenerate, while undo does.
+                // Redo regenerates the table, as undo does.
                 SizeItem newSize = table.CreateNewSize(name, index);
 
                 foreach (var group in table.Groups)
@@ -186,6 +190,7 @@ namespace FenreRio
                     group.AddSize(newSize.Name, group.GetMappedSize(parentName, ""));
                 }
 
+                table.Regenerate();
             }
             else
             {
