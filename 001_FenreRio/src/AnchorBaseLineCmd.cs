@@ -194,15 +194,17 @@ namespace FenreRio
                     if (dlg.AnchorPoints.Count > 0)
                     {
                         bool hasWarning = false;
+                        int removed = 0;
 
                         for (int i = 0; i < nodes.Count; i++)
                         {
-                            // A failed assignment drops that node's snapshot by index. Because the
-                            // list shrinks, later RemoveAt(i) calls may point at a different node.
+                            // A failed assignment drops that node's snapshot by index. The index is
+                            // offset by the snapshots already removed, as the list shrinks.
                             if (!nodes[i].AssignGradeAnchorRule(gradeProcessor, new SimpleAnchorRule(center, dlg.AnchorPoints)))
                             {
                                 hasWarning = true;
-                                originals.RemoveAt(i);
+                                originals.RemoveAt(i - removed);
+                                removed++;
                             }
 
                             // An after-snapshot is taken even when assignment failed.
