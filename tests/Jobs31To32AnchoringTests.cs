@@ -165,6 +165,10 @@ namespace Tests
 			PlugInHost.Run($"J_AnchorTwoCenter {Line} {Upper} 20,10,0 0,0,0 230,10,0 \"\"");
 			PlugInHost.Run($"J_GradeLikeMargin {Line} {Outline}");
 			Assert.IsType<AnchorToTwoCenterRule>(Node(Line).AnchorRule);
+
+			// Index 0 wraps round to the second anchor
+			Assert.DoesNotContain("An error happened", PlugInHost.Run($"J_AnchorTwoCenter {Line} Index 0 0.5 \"\""));
+			Assert.Equal(new[] { 0, 0.5 }, Node(Line).AnchorRule.AnchorPoints.Select(a => a.NormalParam));
 		}
 
 		// Job 31: inspecting the line shows only the centre it grades by, then shows all again.

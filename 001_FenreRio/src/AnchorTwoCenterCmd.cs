@@ -294,11 +294,13 @@ namespace FenreRio
                 while (res != GetResult.Nothing)
                 {
                     res = getNum.Get();
+                    if (res == GetResult.Cancel)
+                        return;
                     if (res == GetResult.Option)
                     {
                         // Index 1 becomes 0 and index 2 becomes 1; larger values wrap around, so 3
                         // becomes 0.
-                        indx = (indxOpt.CurrentValue - 1) % 2;
+                        indx = ((indxOpt.CurrentValue - 1) % 2 + 2) % 2;
                         var modeIdx = getNum.OptionIndex();
                         if (modeIdx == idxMode)
                         {
