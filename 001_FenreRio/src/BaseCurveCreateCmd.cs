@@ -185,7 +185,8 @@ namespace FenreRio
         // Stacks list points newest first, so each segment is reversed into picking order; the
         // joined curve is reversed again to follow the picks.
         lastSegment.Reverse();
-        segments.Push(CreateCurve(lastSegment));
+        if (lastSegment.Count > 1)
+          segments.Push(CreateCurve(lastSegment));
         if (segments.Count != 1)
         {
           newCurve = Rhino.Geometry.Curve.JoinCurves(segments.Reverse())[0];
