@@ -183,12 +183,14 @@ namespace FenreRio
 		static void OnDocumentChanged(object sender, DocumentEventArgs e)
 		{
 			s_allContainers.Clear();
+			s_allGrips.Clear();
 		}
 
 		static void OnRhinoObjectDeleted(object sender, RhinoObjectEventArgs e)
 		{
 			if (s_allContainers.ContainsKey(e.ObjectId))
 				s_allContainers.Remove(e.ObjectId);
+			s_allGrips.Remove(e.ObjectId);
 		}
 
 		/// <summary>
