@@ -134,8 +134,7 @@ namespace FenreRio
 			// Marker node conversions
 			bool halfWidthParts = false;
 			// Right-side markers are switched to Normal and re-evaluated for the duration of the
-			// export. The same setting and evaluation are restored at the end, but only on paths
-			// that reach that code.
+			// export. The same setting and evaluation are restored at the end and on early exits.
 			if (NodeSettings.MarkerType == Marker.ToRightSide)
 			{
 				NodeSettings.SetNumber(NodeSettings.MarkerTypeKey, (double)Marker.Normal);
@@ -164,7 +163,11 @@ namespace FenreRio
 				{
 					EtoUtils.ShowSemiModalEto(dialog, doc);
 					if (dialog.DialogResult != Eto.Forms.DialogResult.Ok)
+					{
+						if (halfWidthParts)
+							RestoreRightSideMarkers(doc, docId);
 						return Result.Cancel;
+					}
 				}
 			}
 			else
@@ -264,7 +267,7 @@ namespace FenreRio
 								}
 							}
 							else
-								data.Add(size, parts);
+								data.Add(size, new List<PatternPart>(parts));
 						}
 					}
 					
@@ -297,11 +300,12 @@ namespace FenreRio
 					name = Utility.SanitizeFileName(name);
 					string inputPath = Path.Combine(path, name);
 					
-					// A failed export returns right away, so the marker type is not restored on
-					// this path.
+					// A failed export restores the marker type and returns right away.
 					if (!exporter.Export(inputPath, doc, config, data))
 					{
 						RhinoApp.WriteLine(I18n.Tr("Cannot export to given file") + " " + config.Name);
+						if (halfWidthParts)
+							RestoreRightSideMarkers(doc, docId);
 						return Result.Failure;
 					}
 				}
@@ -318,6 +322,17 @@ namespace FenreRio
 				}
 			}
 			return Result.Success;
+		}
+
+		void RestoreRightSideMarkers(RhinoDoc doc, uint docId)
+		{
+			NodeSettings.SetNumber(NodeSettings.MarkerTypeKey, (double)Marker.ToRightSide);
+			foreach (RhinoObject rhObj in doc.Objects)
+			{
+				MarkerNode marker = NodeRegistry.Get<MarkerNode>(docId, rhObj.Id);
+				if (marker != null)
+					marker.EvaluateNode();
+			}
 		}
 
 		/// <summary>
