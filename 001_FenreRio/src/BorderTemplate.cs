@@ -643,10 +643,11 @@ namespace FenreRio
                 // Determine side
 
                 var targetCurve = m_targetSet[0].Item1.GetCachedCurve();
+                var targetParam = m_targetSet[0].Item2;
                 // Tests a point one offset-vector away from the target curve to tell which side is
                 // inside the shape. The containment tolerance is 0.01.
-                Vector3d offsetVector = MathHelper.GetOffsetVector(targetCurve, hintParam);
-                Point3d offsetPoint = targetCurve.PointAt(hintParam) + offsetVector;
+                Vector3d offsetVector = MathHelper.GetOffsetVector(targetCurve, targetParam);
+                Point3d offsetPoint = targetCurve.PointAt(targetParam) + offsetVector;
                 bool isInside = false;
 
                 // Equality of two booleans: isInside is true when the point's containment matches
