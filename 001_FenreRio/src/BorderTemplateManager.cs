@@ -84,6 +84,9 @@ namespace FenreRio
       var fileName = Path.GetFileNameWithoutExtension(originPath);
       var template = BorderTemplate.Read(originPath);
 
+      if (template == null)
+        return null;
+
       // Retries with a numbered suffix until the name is unique, e.g. "Collar", then "Collar (0)",
       // "Collar (1)".
       for (int i = 0; !Add(template); ++i)
