@@ -200,9 +200,11 @@ namespace FenreRio
                     NodeRegistry.RegisterNode(dupMirror);
                     SetLineDashed(doc, dupMirror.RhinoId);
                 }
+                if (!mirrorsToEvaluate.ContainsKey(patternMirror.RhinoId))
+                    continue;
                 foreach (var patternChain in chainsToEvaluate)
                 {
-                    // Chains are rewired silently, even to a copy that failed to evaluate; they
+                    // Chains are rewired silently to the evaluated copy; they
                     // are evaluated together after dependants are handled.
                     patternChain.ReplaceAncestorWithoutEvaluation(patternMirror, dupMirror, DependantNode.ReplacementType.MirrorAxisChange);
                 }
@@ -263,6 +265,8 @@ namespace FenreRio
                 // A node also used by a chain that stays is copied so that chain keeps its
                 // original.
                 DependantNode dupNode = isShared ? node.DuplicateNode() : node;
+                if (!isShared)
+                    FillUndoSnapshot(node);
                 var ancestors = dupNode.GatherAncestors();
                 foreach (PatternNode ancestor in ancestors)
                 {
@@ -276,7 +280,6 @@ namespace FenreRio
                 //Transfert the up node
                 if (!isShared)
                 {
-                    FillUndoSnapshot(node);
                     movedNodes.Add(node);
                 }
                 
