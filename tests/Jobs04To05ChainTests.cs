@@ -77,6 +77,19 @@ namespace Tests
 			Near(0, 25, chains[1].PointAtStart); Near(20, 25, chains[1].PointAtEnd);
 		}
 
+		// Job 4: a click past the last link's constrain point drops that link, not a notch picked after it.
+		[Fact]
+		public void ChainCreateLegacyClickOnTheLastLinkDropsItAfterANotchPick()
+		{
+			var picks = Picks(out _, out var h, out var l2);
+			Run($"J_NotchCreate {h} Sort=Distance Shape=V Width=2 Height=3 \"\" Distance=10 Hook=FromStart \"\"");
+			var notch = New<NotchNode>().Single();
+			var at = Geometry(notch.RhinoId).PointAtNormalizedLength(0.5);
+			Run($"J_ChainCreateLegacy {picks}{notch.RhinoId}@{at.X},{at.Y},0 {l2}@20,0,0 \"\" \"\"");
+			var chain = New<ChainCurveNode>().Single();
+			Assert.Equal(40 - 2 + 2 * Math.Sqrt(10), Geometry(chain.RhinoId).GetLength(), 3);
+		}
+
 		// Job 4
 		[Fact]
 		public void BoundaryCreateLegacyClosesThePickedSides()

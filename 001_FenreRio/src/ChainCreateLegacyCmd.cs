@@ -353,7 +353,8 @@ public class ChainCreateLegacyCmd : ExceptionSafeCommand
     {
         UndoStep lastStep = undoList[undoList.Count - 1];
         // The reverse flag is restored before the pop because PopLastLink uses it.
-        thisReversed = lastStep.WasReversed;
+        if(!lastStep.WasUpNode)
+          thisReversed = lastStep.WasReversed;
         undoList.RemoveAt(undoList.Count - 1);
 
         if(lastStep.WasUpNode)
@@ -396,16 +397,17 @@ public class ChainCreateLegacyCmd : ExceptionSafeCommand
         //Get the reverse state of the second link, now the first
         bool reversed = false;
 
-        // The reverse state now passed for the new first link is read from undoList[2] when more
-        // than two steps exist; otherwise the current thisReversed is used.
-        if(undoList.Count > 2)
-          reversed = undoList[2].WasReversed;
+        // The reverse state now passed for the new first link is read from the third link's undo
+        // step when more than two links exist; otherwise the current thisReversed is used.
+        var linkSteps = undoList.FindAll(s => !s.WasUpNode);
+        if(linkSteps.Count > 2)
+          reversed = linkSteps[2].WasReversed;
         else
           reversed = thisReversed;
 
         // remove first link from chain core
         if(chainCore.RemoveFirstLink(reversed))
-          undoList.RemoveAt(0);
+          undoList.RemoveAt(undoList.FindIndex(s => !s.WasUpNode));
         else
           RhinoApp.WriteLine(I18n.Tr("Cannot remove the first object from the chain"));
       }
@@ -473,7 +475,14 @@ public class ChainCreateLegacyCmd : ExceptionSafeCommand
       // Only a click past the constrain parameter, measured in the link's travel direction, pops
       // the last link. A click on the other side is swallowed and does nothing.
       if((pickedParam < constrainParam && thisReversed) || (pickedParam > constrainParam && !thisReversed))
-        ManageUndo(undoList, chainCore, ref upNodes, ref thisReversed, ref lastPicked, upnodeControlSet, preview);
+      {
+        int stepIndex = undoList.FindLastIndex(s => !s.WasUpNode);
+        UndoStep linkStep = undoList[stepIndex];
+        thisReversed = linkStep.WasReversed;
+        undoList.RemoveAt(stepIndex);
+        chainCore.PopLastLink(thisReversed);
+        lastPicked = linkStep.PickParam;
+      }
 
     }
 
