@@ -85,6 +85,8 @@ namespace FenreRio
 
             if (scaleCurves)
             {
+                if (CheckCenterOverridesToUpdate(doc, mode, gradeProcessor, newSizeName, out bool updateOverrides, out var groupOverrideCenterItems) == Result.Cancel)
+                    return Result.Cancel;
                 var baseCurveNodes = NodeRegistry.GetAllActive<BaseCurveNode>(doc);
                 bool resultFlag = true;
                 foreach (var node in baseCurveNodes)
@@ -107,14 +109,19 @@ namespace FenreRio
                 {
                     RhinoApp.WriteLine(I18n.Tr("Some base curves were not replaced while changing sample size"));
                 }
+                foreach (var center in gradeProcessor.Centers)
+                {
+                    if (center.Name == GradeCenter.UpperCenterName || center.Name == GradeCenter.SoleCenterName)
+                        continue;
+                    if (center.PointId != Guid.Empty)
+                        doc.Objects.Replace(center.PointId, center.GetGradedPosition(gradeProcessor, newSizeName));
+                }
 
                 var newSizeIndex = gradeProcessor.Table.GetSizeIndex(newSizeName);
                 var oldSizeIndex = gradeProcessor.Table.GetSizeIndex(gradeProcessor.Table.SampleSizeName);
                 // The grade step between sizes is their index difference, e.g. moving from index 3
                 // to index 5 gives 2 increments.
                 double diff = newSizeIndex - oldSizeIndex;
-                if (CheckCenterOverridesToUpdate(doc, mode, gradeProcessor, newSizeName, out bool updateOverrides, out var groupOverrideCenterItems) == Result.Cancel)
-                    return Result.Cancel;
 
                 foreach (var center in gradeProcessor.Centers)
                 {
@@ -183,8 +190,6 @@ namespace FenreRio
                     continue;
                 if (center.Name == GradeCenter.SoleCenterName)
                     continue;
-                if (center.PointId != Guid.Empty)
-                    doc.Objects.Replace(center.PointId, center.GetGradedPosition(gradeProcessor, newSizeName));
                 if (!center.IsOverride)
                     continue;
                 if (string.IsNullOrEmpty(center.GradeLike))
