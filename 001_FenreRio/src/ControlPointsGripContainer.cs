@@ -181,6 +181,7 @@ namespace FenreRio
 				var segment = m_originalSegments[segGrips.Key];
 				int ptsDelActive = 0;
 				int deletedSplit = -1;
+				int pointOffset = 0;
 
 				// Deleting a split grip joins this segment onto the previous point list, so the
 				// points and knots carry over instead of starting fresh.
@@ -191,6 +192,8 @@ namespace FenreRio
 				}
 				else
 				{
+					// Segment point k lands at pointOffset + k in the combined list.
+					pointOffset = listPtsDel.Count - 1;
 					// Index 0 duplicates the previous segment's end point, so it is skipped.
 					for (int k = 1; k < segment.Points.Count; k++)
 						listPtsDel.Add(segment.Points[k]);
@@ -222,7 +225,7 @@ namespace FenreRio
 
 						// Indices shift left by the number of points already deleted from this
 						// segment.
-						listPtsDel.RemoveAt(grip.ControlPointIdx - ptsDelActive);
+						listPtsDel.RemoveAt(grip.ControlPointIdx + pointOffset - ptsDelActive);
 
 						if (split)
 						{
