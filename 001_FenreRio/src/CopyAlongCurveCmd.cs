@@ -151,7 +151,7 @@ namespace FenreRio
                                 // The planar angle of each unit tangent is found from acos of X,
                                 // signed by Y; the difference between the two rotates the copy
                                 // around Z. This only considers the XY plane.
-                                var angle = Math.Sign(tangentParentCurve.Y) * Math.Acos(tangentParentCurve.X) - Math.Sign(tangentNewCurve.Y) * Math.Acos(tangentNewCurve.X);
+                                var angle = (tangentParentCurve.Y < 0 ? -1 : 1) * Math.Acos(tangentParentCurve.X) - (tangentNewCurve.Y < 0 ? -1 : 1) * Math.Acos(tangentNewCurve.X);
                                 var fromPoint = pathCurve.PointAt(intersect.ParameterA);
                                 var toPoint = pathCurve.PointAt(t) - fromPoint;
                                 copy.Rotate(-angle, Vector3d.ZAxis, fromPoint);
