@@ -89,6 +89,9 @@ namespace Tests
 			Assert.IsType<AnchorToTwoCenterRule>(Node(other).AnchorRule);
 			Assert.Equal(new[] { 0, 0.5 }, Node(other).AnchorRule.AnchorPoints.Select(a => a.NormalParam));
 			Assert.Equal("Kids", Node(other).GradeLikeGroup);
+			PlugInHost.Run("_Undo");
+			Assert.Equal("", Node(other).GradeLikeGroup);
+			PlugInHost.Run("_Redo");
 
 			PlugInHost.Run($"J_CleanGrading {Line} {other} \"\"");
 			foreach (var id in new[] { Line, other })

@@ -87,7 +87,10 @@ namespace FenreRio
                 // A failed assignment leaves the target untouched and records no undo entry.
                 return Result.Failure;
             }
+            var groupBefore = baseCurveTo.GradeLikeGroup;
             baseCurveTo.GradeLikeGroup = baseCurveFrom.GradeLikeGroup;
+            var groupAfter = baseCurveTo.GradeLikeGroup;
+            Action<bool> restoreGroup = redo => baseCurveTo.GradeLikeGroup = redo ? groupAfter : groupBefore;
 
             var undoneGradedLines = GradedLinePinningConduit.Acquire(doc);
             if (undoneGradedLines.HasCurves)
@@ -95,7 +98,7 @@ namespace FenreRio
             doc.Views.Redraw();
             RhinoApp.WriteLine(I18n.Tr("Grade rule has been successfully copied"));
             var gradeRuleAfter = baseCurveTo.AnchorRule.CloneRule(gradeProcessor);
-            RegisterUndo(doc, "Copy grade rule", new Tuple<BaseCurveNode, GradeAnchorRule, GradeAnchorRule>(baseCurveTo, gradeRuleBefore, gradeRuleAfter));
+            RegisterUndo(doc, "Copy grade rule", new Tuple<BaseCurveNode, GradeAnchorRule, GradeAnchorRule, Action<bool>>(baseCurveTo, gradeRuleBefore, gradeRuleAfter, restoreGroup));
 
             return Result.Success;
         }
@@ -103,7 +106,7 @@ namespace FenreRio
         protected override void UndoRedo(bool isRedo, RhinoDoc doc, object tag)
         {
             base.UndoRedo(isRedo, doc, tag);
-            var tuple = tag as Tuple<BaseCurveNode, GradeAnchorRule, GradeAnchorRule>;
+            var tuple = tag as Tuple<BaseCurveNode, GradeAnchorRule, GradeAnchorRule, Action<bool>>;
             var gradeProcessor = GradeProcessor.FromDoc(doc);
             var node = tuple.Item1;
             var before = tuple.Item2;
@@ -112,6 +115,7 @@ namespace FenreRio
                 node.AssignGradeAnchorRule(gradeProcessor, before);
             else
                 node.AssignGradeAnchorRule(gradeProcessor, after);
+            tuple.Item4(isRedo);
 
             var undoneGradedLines = GradedLinePinningConduit.Acquire(doc);
             if (undoneGradedLines.HasCurves)
