@@ -65,8 +65,11 @@ namespace FenreRio
                     sizeIndexToDelete = gi.Number();
                 }
 
-                // The entered index is used unchecked against the current table, and a size
-                // entered twice is recorded twice.
+                // An index outside the current table, or a size already chosen, is skipped.
+                if (sizeIndexToDelete < 0 || sizeIndexToDelete >= processor.Table.Sizes.Count)
+                    continue;
+                if (undoVar.Exists(u => u.Index == sizeIndexToDelete))
+                    continue;
                 var item = processor.Table.Sizes[sizeIndexToDelete];
                 // The sample size is skipped and reported rather than removed; if every chosen
                 // size is skipped, nothing is registered and the command cancels.
