@@ -310,7 +310,7 @@ namespace FenreRio
                 var fileNameToWrite = Path.GetFileName(filePath);
                 string sanitized = Utility.SanitizeFileName(fileNameToWrite);
                 var dirName = Path.GetDirectoryName(filePath);
-                string fullname = Path.Combine(dirName, filePath);
+                string fullname = Path.Combine(dirName, sanitized);
                 if (!exporter.Export(fullname, doc, currConfig, sizeParts))
                 {
                     RhinoApp.WriteLine(I18n.Tr("Cannot export to given file"));
