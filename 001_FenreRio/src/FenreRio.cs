@@ -374,7 +374,9 @@ namespace FenreRio
             }
 			catch (Exception ex)
 			{
-				Logger.Error("Exception when writing document: " + ex.Message);
+				Logger.Error("Exception when writing document: " + ex.Message + "\n" + ex.StackTrace);
+				Dialogs.ShowMessage(I18n.Tr("There was a problem saving the Zalmedex data, the saved file may be incomplete. Please save again") + ".\n" + ex.Message,
+				                    I18n.Tr("File save error"), ShowMessageButton.OK, ShowMessageIcon.Error);
 			}
 
 			// This runs after the write whether or not the write threw.
