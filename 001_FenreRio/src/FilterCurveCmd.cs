@@ -141,7 +141,7 @@ namespace FenreRio
 
         /// <summary>
         /// This bisects on the control-point count. The search starts at half the original count,
-        /// and the upper bound doubles whenever the error exceeds twice the tolerance. For example,
+        /// and the upper bound doubles once if the error exceeds twice the tolerance. For example,
         /// with 20 points it tries 10 first, and if that fits it tries 5.
         /// </summary>
         private DeviationData FilterCurve(RhinoDoc doc, Curve crv, double tolerance, double angle)
@@ -183,7 +183,7 @@ namespace FenreRio
                 newCurve = GeometryUtility.JoinCurves(rebuildResult, 0.01)[0];
                 rebuiltResult = ComputeDeviation(crv, newCurve);
 
-                if (rebuiltResult.MaxDistance > tolerance * 2)
+                if (rebuiltResult.MaxDistance > tolerance * 2 && end <= curToRebuild.Points.Count)
                     end *= 2;
 
                 if (rebuiltResult.MaxDistance > tolerance)
