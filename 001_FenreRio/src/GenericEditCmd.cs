@@ -139,6 +139,7 @@ namespace FenreRio
 			}
 
 			// Select only curve, so it does not depend on preselected objects anymore
+			doc.Objects.UnselectAll();
 			doc.Objects.Select(node.RhinoId);
 									
 			return CallCorrectEdit(node, doc, mode);
