@@ -75,7 +75,7 @@ namespace FenreRio
 
                 // The flag stays true once any assignment fails; it only triggers a warning in
                 // interactive mode.
-                sourceNotFound = sourceNotFound || !node.AssignGradeAnchorRule(proc, new SimpleAnchorRule(center, null));
+                sourceNotFound = !node.AssignGradeAnchorRule(proc, new SimpleAnchorRule(center, null)) || sourceNotFound;
             }
 
             if (mode == RunMode.Interactive)
