@@ -100,7 +100,7 @@ namespace FenreRio
         foreach (var node in kv.Key.Nodes)
         {
           // The old value is recorded before the prompt below, so if the user answers No, nodes of
-          // earlier parts have already been changed and no undo is registered for them.
+          // earlier parts are restored from it before the command stops.
           undoData.Add(Tuple.Create(node, node.GradeLikeGroup, targetGroup));
 
           // The overwrite question is asked at most once per run and never in macro mode; one Yes
@@ -111,7 +111,11 @@ namespace FenreRio
               I18n.Tr("Grading group overwrite"),
               MessageBoxButtons.YesNo, MessageBoxType.Question, MessageBoxDefaultButton.Default);
             if (msgResult == DialogResult.No)
+            {
+              for (int i = undoData.Count - 1; i >= 0; i--)
+                undoData[i].Item1.GradeLikeGroup = undoData[i].Item2;
               return Result.Cancel;
+            }
 
             sureOverwrite = true;
           }
