@@ -240,7 +240,7 @@ public class GradeRuleEditCmd : GenericGradeCommand
           if (result == GetResult.Option)
           {
             // Select the anchor point by its index.
-            index = (pointIndex.CurrentValue - 1) % count;
+            index = ((pointIndex.CurrentValue - 1) % count + count) % count;
           }
 
           if (result == GetResult.Number)
@@ -267,10 +267,11 @@ public class GradeRuleEditCmd : GenericGradeCommand
               NormalParam = anchorParam,
               ScaleAmount = scaleAmount.CurrentValue
             };
-            // After re-adding, the sort order may move this point, so index can now refer to a
-            // different point.
+            // After re-adding, the sort order may move this point, so index is looked up again to
+            // keep referring to it.
             pointCenterPairs.RemoveAt(index);
             pointCenterPairs.Add(anchorPoint, center);
+            index = pointCenterPairs.IndexOfKey(anchorPoint);
           }
 
           if (result == GetResult.String)
