@@ -394,7 +394,7 @@ namespace Tests
 			var unstacked = OutlineNode.GetCachedCurve("42").GetBoundingBox(true).Min;
 			Assert.DoesNotContain("error", PlugInHost.Run("J_ShowGradeCurve PinCurves=Yes 38|42"));
 
-			PlugInHost.Run("J_GradeCenterStack 0,0,0");
+			PlugInHost.Run("J_GradeCenterStack 0,0,0 500,500,0");
 			foreach (var size in new[] { "38", "42" })
 				Assert.Equal(0, OutlineNode.GetCachedCurve(size).GetBoundingBox(true).Min.DistanceTo(Point3d.Origin), 6);
 			AssertSize(266, 101, OutlineNode.GetCachedCurve("42"));

@@ -1075,12 +1075,14 @@ namespace FenreRio
         {
             m_point = point;
             int index = -1;
+            bool hit = false;
             // The search callback overwrites index on every hit, so when several snap points lie
-            // within 0.01 of the pick the last one reported by the tree wins; -1 stays when
+            // within 0.01 of the pick the last one reported by the tree wins; hit stays false when
             // nothing is hit.
             m_stackPointsAccel.Search(new Sphere(point, 0.01), (s, e) =>
             {
                 index = e.Id;
+                hit = true;
             });
 
             var centers = m_processor.Centers;
@@ -1090,9 +1092,8 @@ namespace FenreRio
             // negative and unused.
             int centerIndex = -(index + 1);
 
-            // An index of -1 (nothing hit) gives centerIndex 0, so that case is not caught here
-            // and falls into the centre branch as centre 0.
-            if (index >= m_stackSnapPoints.Count || centerIndex >= centers.Count)
+            // A pick that hits nothing is ignored; index -1 alone is centre 0.
+            if (!hit || index >= m_stackSnapPoints.Count || centerIndex >= centers.Count)
             {
                 return;
             }
