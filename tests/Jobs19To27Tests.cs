@@ -133,6 +133,9 @@ namespace Tests
 			Assert.Equal(100, box.Max.X - box.Min.X, 1);
 			Assert.Equal(50, box.Max.Y - box.Min.Y, 1);
 			Assert.Contains(hatch, ((PatternPart)Parts.Get("Front")).Nodes);
+			output = PlugInHost.Run("J_HatchCreate Front");
+			Assert.DoesNotContain("error", output);
+			Assert.Equal(hatch, Assert.Single(New<HatchNode>()));
 
 			bool shown = Parts.ShowHatches;
 			PlugInHost.Run("J_HatchToggle");

@@ -130,6 +130,8 @@ namespace FenreRio
                     }
                 }
 
+                if (string.IsNullOrEmpty(argbString)) return Result.Cancel;
+
                 // Delete part to overwrite
                 pd.Remove(partName);
 
