@@ -132,7 +132,7 @@ namespace FenreRio
                         else if (selectedIdx.HasValue && isMeshActive.HasValue)
                             m_imageScanManager.SetMeshActive(allImageLayers[selectedIdx.Value].Name, isMeshActive.Value);
                         else if (toggleMode.HasValue)
-                            m_imageScanManager.ToggleImageVisibility(!toggleMode.Value);
+                            m_imageScanManager.ToggleImageVisibility(toggleMode.Value);
                         else
                             return Result.Failure;
                     }
