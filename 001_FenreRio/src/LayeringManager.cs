@@ -40,6 +40,7 @@ namespace FenreRio
         /// of each such run. It therefore only matches the most recently generated hover bitmap.
         /// </summary>
         internal static readonly Dictionary<Color, string> s_colorParts = new Dictionary<Color, string>();   //Colors (non-UI) used to distinguish parts in the Hover Bitmap
+        private static readonly Dictionary<string, Dictionary<Color, string>> s_sizeColorParts = new Dictionary<string, Dictionary<Color, string>>();   //Hover colour maps, stored by size
         internal static readonly Dictionary<string, Bitmap> s_sceneSizeBmps = new Dictionary<string, Bitmap>();  //Scene Bitmaps, stored by size
         internal static readonly Dictionary<string, Bitmap> s_hoverSizeBmps = new Dictionary<string, Bitmap>();   //Hover Bitmaps, stored by size
         internal static readonly ConcurrentDictionary<string, Dictionary<string, Bitmap>> s_outlineSizePartBmps = new ConcurrentDictionary<string, Dictionary<string, Bitmap>>(); //PartName/Outlined Bitmap, stored by size
@@ -172,6 +173,7 @@ namespace FenreRio
             // without one follow, numbered upward from 1000 or from just after the last stored
             // order. SortedDictionary.Add throws if two parts end up with the same key.
             var unorganizedParts = new SortedDictionary<int, Tuple<string, System.Guid, bool>>();
+            var unsavedParts = new List<Tuple<string, System.Guid, bool>>();
             int furtherIndex = 1000;
             //Collect order, material and visibility of all parts
             for (int i = 0; i < layerableParts.Count; i++)
@@ -188,8 +190,7 @@ namespace FenreRio
                 if (orderStr == "")
                 {
                     Material mat = part.GetMaterial();
-                    unorganizedParts.Add(furtherIndex, new Tuple<string, System.Guid, bool>(name, mat.Id, isVisible));
-                    furtherIndex++;
+                    unsavedParts.Add(new Tuple<string, System.Guid, bool>(name, mat.Id, isVisible));
                 }
                 else
                 {
@@ -210,12 +211,19 @@ namespace FenreRio
                             hasLMaterial = System.Guid.TryParse(materialGuis, out matId);
                     }
 
-                    // If the stored value is not parsable, TryParse sets isVisible to false, not
-                    // true.
-                    bool.TryParse(props.GetValue(IsVisiblePropKey), out isVisible);
+                    // If the stored value is not parsable, the part is treated as visible.
+                    if (!bool.TryParse(props.GetValue(IsVisiblePropKey), out isVisible))
+                        isVisible = true;
                     unorganizedParts.Add(order, new Tuple<string, System.Guid, bool>(name, matId, isVisible));
                     furtherIndex =  order + 1;
                 }
+            }
+            foreach (var unsaved in unsavedParts)
+            {
+                while (unorganizedParts.ContainsKey(furtherIndex))
+                    furtherIndex++;
+                unorganizedParts.Add(furtherIndex, unsaved);
+                furtherIndex++;
             }
 
             // The way is rebuilt from scratch in the sorted order. Parts are appended with index
@@ -457,7 +465,10 @@ namespace FenreRio
             if (generateScene)
                 s_sceneSizeBmps.Add(size, sceneBmp);
             if (generateHover)
+            {
                 s_hoverSizeBmps.Add(size, hoverBmp);
+                s_sizeColorParts[size] = new Dictionary<Color, string>(s_colorParts);
+            }
 
             if (generateOutline)
             {
@@ -488,8 +499,11 @@ namespace FenreRio
                         if (!s_outlineSizePartBmps.TryAdd(size, dict))
                         {
                             Dictionary<string, Bitmap> dict2 = s_outlineSizePartBmps[size];
-                            if (!dict2.ContainsKey(name))
-                                dict2.Add(name, outlineBmp);
+                            lock (dict2)
+                            {
+                                if (!dict2.ContainsKey(name))
+                                    dict2.Add(name, outlineBmp);
+                            }
                         }
                     }
                 });
@@ -666,9 +680,9 @@ namespace FenreRio
                     double perc = (double)item.Value / (double)totPixels;
                     Color col = item.Key;
                     string partName = "";
-                    // Every counted colour must be in the colour map. That holds only while this
-                    // hover bitmap and the map come from the same generation run.
-                    partName = s_colorParts[col];
+                    // Every counted colour is in the colour map kept for this size, which comes
+                    // from the same generation run as the hover bitmap.
+                    partName = s_sizeColorParts[size][col];
                     partPercs.Add(partName, perc);
                 }
                 m_sizePartPercentages[size] = partPercs;
@@ -786,8 +800,8 @@ namespace FenreRio
             else
                 return "";
 
-            if (s_colorParts.ContainsKey(col))
-                return s_colorParts[col];
+            if (s_sizeColorParts.TryGetValue(size, out var colorParts) && colorParts.ContainsKey(col))
+                return colorParts[col];
             return "";
         }
 
@@ -861,7 +875,7 @@ namespace FenreRio
                     return hoverBmp;
                 case BitmapType.Outline:
                     if (!partName.Equals("") && outlinedBmps != null)
-                        return outlinedBmps[partName];
+                        return outlinedBmps.ContainsKey(partName) ? outlinedBmps[partName] : null;
                     else
                         return null;
             }
@@ -884,6 +898,7 @@ namespace FenreRio
         public void InvalidateHoverBmps()
         {
             s_hoverSizeBmps.Clear();
+            s_sizeColorParts.Clear();
             m_sizePartPercentages.Clear();
         }
 
