@@ -130,7 +130,7 @@ namespace FenreRio
         foreach (var c in crvObjs)
         {
           var decoration = c.Attributes.ObjectDecoration;
-          if (decoration == ObjectDecoration.StartArrowhead || decoration == ObjectDecoration.EndArrowhead)
+          if (decoration == ObjectDecoration.StartArrowhead || decoration == ObjectDecoration.EndArrowhead || decoration == ObjectDecoration.BothArrowhead)
             calledFct(c.Id, true);
         }
       }

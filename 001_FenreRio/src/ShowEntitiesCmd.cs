@@ -177,7 +177,7 @@ namespace FenreRio
                 foreach (RhinoObject rhinoObject in allCurves)
                 {
                     ObjectDecoration objectDecoration = rhinoObject.Attributes.ObjectDecoration;
-                    if(objectDecoration == ObjectDecoration.StartArrowhead || objectDecoration == ObjectDecoration.EndArrowhead )
+                    if(objectDecoration == ObjectDecoration.StartArrowhead || objectDecoration == ObjectDecoration.EndArrowhead || objectDecoration == ObjectDecoration.BothArrowhead)
                     {
                         ShowOrHideObj(doc, rhinoObject, show, isLock);
                     }
