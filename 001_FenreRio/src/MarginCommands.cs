@@ -293,8 +293,12 @@ namespace FenreRio
             using (var dialog = new UX.MultiCurveMarginDialog(doc, nodes, val))
             {
                 EtoUtils.ShowSemiModalEto(dialog, doc);
-                // Nodes made before a cancelled dialog are not deleted on this path.
-                if (dialog.DialogResult != Eto.Forms.DialogResult.Ok) return Result.Failure;
+                // Nodes made before a cancelled dialog are deleted on this path.
+                if (dialog.DialogResult != Eto.Forms.DialogResult.Ok)
+                {
+                    foreach (MarginNode marginNode in nodes) Utility.DeleteNodeAndReturnFailure(marginNode, doc);
+                    return Result.Failure;
+                }
             }
 
             // The first node's offset and side are saved as the defaults for all later runs.
