@@ -302,13 +302,14 @@ namespace FenreRio
 
                                 // Skips forward over parent positions whose normal misses the
                                 // drawn curve.
-                                while (facurrB < config.MinB)
+                                while (facurrB < config.MinB && facurrA <= config.Max)
                                 {
                                     facurrA += faP;
                                      facurrB = GetNormalPoint(config, facurrA, flip, out flipp, out line,
                                          out dist, out ptB,
                                          out ptOrA);                          
                                 }
+                                if (facurrB < config.MinB || facurrA > config.Max) break;
                                 var ptOrigin = config.OriginCurve.PointAt(facurrA);
                                 var ptBB = config.PremarginCurve.PointAt(facurrB);
                                 offset = ptOrigin.DistanceTo(ptBB);
@@ -581,7 +582,8 @@ namespace FenreRio
              {
                  var node = NodeRegistry.Get(config.Doc, guid) as DependantNode;
 
-                 // ReplaceAncestorNode is called on the cast without a null check.
+                 // Guids that resolve to no dependant node are skipped.
+                 if (node == null) continue;
                  if (!node.ReplaceAncestorNode(marginNode, margin, replacementPolicy))
                      replaceErrors.Add(node);
              }
