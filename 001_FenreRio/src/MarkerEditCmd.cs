@@ -213,7 +213,7 @@ namespace FenreRio
             }
 
             //Delete markers that were not kept
-            if (resultsCount < initialCount)
+            if (initialSiblings.Count > 0)
             {
                 HashSet<Guid> deletedSiblings = new HashSet<Guid>(initialSiblings);
                 deletedSiblings.ExceptWith(newSiblings);
@@ -244,12 +244,12 @@ namespace FenreRio
             }
 
             FillRedoSnapshot(referenceMarkerNode);
-            // Redo snapshots cover the original siblings. This throws if one of them was deleted
-            // above, because node would then be null.
+            // Redo snapshots cover the original siblings. Ones deleted above are skipped,
+            // because node is then null.
             foreach (Guid siblingGuid in initialSiblings)
             {
                 PatternNode node = NodeRegistry.Get(doc, siblingGuid);
-                if (node.RhinoId != referenceMarkerNode.RhinoId)
+                if (node != null && node.RhinoId != referenceMarkerNode.RhinoId)
                 {
                     FillRedoSnapshot(node);
                 }
