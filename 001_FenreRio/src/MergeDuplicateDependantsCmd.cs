@@ -86,14 +86,14 @@ namespace FenreRio {
         // Convert Fittings duplicate groups
         if (MergeBaseCurves)
         {
+          duplicateGroups.Clear();
           foreach (var group in dependantsAndFittingsDuplicateGroups.Item2)
           {
             var patternNodeGroup = new List<PatternNode>();
             foreach (var node in group)
               patternNodeGroup.Add(node);
-            // The base-curve groups are appended to the list that already holds the dependant
-            // groups, so the second call walks those dependant groups again together with the new
-            // ones.
+            // The list is emptied of the dependant groups first, so the second call walks only
+            // the base-curve groups.
             duplicateGroups.Add(patternNodeGroup);
           }
           PerformDeletion(doc, duplicateGroups, processor);
