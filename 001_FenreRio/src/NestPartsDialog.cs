@@ -118,6 +118,7 @@ namespace FenreRio
     /// the resulting change events do not run their logic again.
     /// </summary>
     bool m_inhibitEvents = false;
+    string m_selectedSizeKey;
 
     GroupBox m_partsGroupBox;
     GroupBox m_sheetGroupBox;
@@ -149,7 +150,8 @@ namespace FenreRio
       m_selectAllCheck.CheckedChanged += OnSelectAllChecked;
       m_widthUpDown.ValueChanged += OnNumericSteppersValueChanged;
       m_heightUpDown.ValueChanged += OnNumericSteppersValueChanged;
-      m_sizeCombo.DropDownOpening += OnSizeComboSelValueChanged;
+      m_selectedSizeKey = m_sizeCombo.SelectedKey;
+      m_sizeCombo.SelectedValueChanged += OnSizeComboSelValueChanged;
       // Reassigning the exporter must refresh the configuration list, or the config index used on
       // export could point into another exporter's list.
       m_exportersCombo.SelectedValueChanged += (s, e) => { m_exporter = IxdeTo.PostProcessor.Exporters[m_exportersCombo.SelectedKey]; RefillConfigList(); };
@@ -333,8 +335,8 @@ namespace FenreRio
       SetBackground();
     }
     /// <summary>
-    /// Hooked to DropDownOpening, so the prompt appears when the list opens, before a new size is
-    /// picked.
+    /// Hooked to SelectedValueChanged, so the prompt appears after a new size is picked; answering
+    /// No restores the previous size.
     /// </summary>
     void OnSizeComboSelValueChanged(object sender, EventArgs e)
     {
@@ -349,12 +351,14 @@ namespace FenreRio
         var button = MessageBox.Show(I18n.Tr("Changing selected size will delete the current nesting.\n Do you want to proceed?"), MessageBoxButtons.YesNo, MessageBoxType.Information);
         if (button != DialogResult.Yes)
         {
+          m_sizeCombo.SelectedKey = m_selectedSizeKey;
           m_inhibitEvents = false;
           return;
         }
         m_inhibitEvents = false;
       }
 
+      m_selectedSizeKey = m_sizeCombo.SelectedKey;
       m_partsTransform.Clear();
       SetBackground();
     }
