@@ -114,7 +114,13 @@ namespace FenreRio
                 // DivideByLength with includeEnds true also returns the start parameter; for
                 // example, a 100-long chain at distance 20 gives notches at 0, 20, 40, 60, 80 and
                 // 100.
-                foreach (double param in baseCurve.DivideByLength(distance, true))
+                double[] parameters = baseCurve.DivideByLength(distance, true);
+                if (parameters == null)
+                {
+                    notch.LostObjectConnection(doc);
+                    return Utility.DeleteNodeAndReturnFailure(chain, doc);
+                }
+                foreach (double param in parameters)
                 {
                     NotchNode newNotch = notch.DuplicateNode() as NotchNode;
                     newNotch.ActualDistance = NotchNode.GetActualDistance(baseCurve, param, true);
@@ -134,7 +140,13 @@ namespace FenreRio
             {
                 // Asking for count minus 1 segments with the ends included gives exactly count
                 // points; for example, count 5 gives 4 equal spans and 5 notches.
-                foreach (double param in baseCurve.DivideByCount(count - 1, true))
+                double[] parameters = baseCurve.DivideByCount(count - 1, true);
+                if (parameters == null)
+                {
+                    notch.LostObjectConnection(doc);
+                    return Utility.DeleteNodeAndReturnFailure(chain, doc);
+                }
+                foreach (double param in parameters)
                 {
                     NotchNode newNotch = notch.DuplicateNode() as NotchNode;
                     newNotch.ActualDistance = NotchNode.GetActualDistance(baseCurve, param, true);
