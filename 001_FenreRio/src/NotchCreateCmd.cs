@@ -151,9 +151,8 @@ namespace FenreRio
             OptionDouble widthOpt = new OptionDouble(notchNode.Width);
             OptionDouble heightOpt = new OptionDouble(notchNode.Height);
             OptionDouble radiusOpt = new OptionDouble(notchNode.SmoothRadius);
-            // The flip option always starts at false here and does not take the node's current
-            // flip value.
-            OptionToggle flipOpt = new OptionToggle(false, "No", "Yes");
+            // The flip option starts at the node's current flip value.
+            OptionToggle flipOpt = new OptionToggle(notchNode.Flip, "No", "Yes");
 
             NotchNode.ShapeType shape = notchNode.Shape;
             NotchNode.Sort sort = notchNode.Kind;
