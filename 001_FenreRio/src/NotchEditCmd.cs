@@ -114,7 +114,7 @@ namespace FenreRio
 			{
                 // In scripted mode only the first notch was edited, so its shape and sizes are
                 // copied to the rest.
-                if (mode == RunMode.Script)
+                if (mode == RunMode.Scripted)
                 {
                     nodes[i].Shape = nodes[0].Shape;
                     nodes[i].Width = nodes[0].Width;
