@@ -99,7 +99,7 @@ namespace FenreRio
 
 					if (dlg.DialogResult != Eto.Forms.DialogResult.Ok)
 					{
-						return Result.Failure;
+						return Utility.DeleteNodeAndReturnFailure(notch, doc);
 					}
 
 					m_distList = dlg.DistanceList;
