@@ -20,8 +20,8 @@ namespace FenreRio
     {
         /// <summary>
         /// Draws every node of the part except print boxes onto the page, using each object's
-        /// document linetype. The pen is shared across nodes, so each node's dash style carries
-        /// over to the next node whose linetype can't be resolved.
+        /// document linetype. The pen is shared across nodes, so a node whose object can't be
+        /// found keeps the previous node's dash style.
         /// </summary>
         internal static void DrawNodes(RhinoDoc doc, PatternPart patternPart, XGraphics gfx, PDFUtils.Config config, PDFUtils.PartPosition posInfo)
         {
@@ -51,11 +51,15 @@ namespace FenreRio
                             linetypeIndex = doc.Layers[rhinoObject.Attributes.LayerIndex].LinetypeIndex;
                         }
 
-                        // An index outside the table leaves the linetype null, so the pen keeps
-                        // whatever dash style the previous node set.
+                        // An index outside the table, such as -1 for the default continuous
+                        // linetype, leaves the linetype null and draws solid.
                         if (linetypeIndex >= 0 && linetypeIndex < linetypes.Count)
                         {
                             linetype = linetypes[linetypeIndex];
+                        }
+                        else
+                        {
+                            pen.DashStyle = XDashStyle.Solid;
                         }
 
                         if (linetype != null)

@@ -337,7 +337,7 @@ namespace IxdeTo.PostProcess
                 node.EvaluateNode(size);
                 Curve curve = node.GetCachedCurve(size);
 
-                // The pen is changed in place and carries over. A node with no linetype of its own
+                // The pen is changed in place and carries over. A node whose object can't be found
                 // keeps the previous node's dash style.
                 SetPenLineStyleFromNode(doc, config, node, ref pen);
                 WriteCurve(curve.ToNurbsCurve(), config, gfx, pen, pointTrafo);
@@ -603,8 +603,8 @@ namespace IxdeTo.PostProcess
 
         /// <summary>
         /// Sets colour (when entity colours are on) and dash pattern on the pen, from the object's
-        /// linetype or its layer's. An out-of-range index or a missing object leaves the dash style
-        /// as it was.
+        /// linetype or its layer's. An out-of-range index, such as -1 for the default continuous
+        /// linetype, draws solid; a missing object leaves the dash style as it was.
         /// </summary>
         static void SetPenLineStyleFromNode(RhinoDoc doc,ExportConfManager.PdfConfig config,PatternNode node,ref XPen pen)
         {
@@ -633,6 +633,10 @@ namespace IxdeTo.PostProcess
                 if (ltypeIndex >= 0 && ltypeIndex < linetypes.Count)
                 {
                     linetype = linetypes[ltypeIndex];
+                }
+                else
+                {
+                    pen.DashStyle = XDashStyle.Solid;
                 }
                 if (linetype!=null)
                 {
