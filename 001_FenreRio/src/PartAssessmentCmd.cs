@@ -260,7 +260,7 @@ public class PartAssessmentCmd : ExceptionSafeCommand
         var doc = RhinoDoc.ActiveDoc;
         var layerTable = doc.Layers;
         var assessmentsIndex = IxdeTo.Utility.FindLayerByFullPath(doc, "Assessments");
-        var assessmentsLayer = layerTable[assessmentsIndex];
+        var assessmentsLayer = assessmentsIndex == -1 ? null : layerTable[assessmentsIndex];
         if (assessmentsIndex == -1 || !assessmentsLayer.IsParentOf(layerTable.CurrentLayer))
         {
             // Someone has deleted the Assessments layer! We can safely return, no changes were done
