@@ -186,6 +186,10 @@ namespace FenreRio
         foreach (var del in deletedObjects)
         {
           // Forward order replays the removals exactly as they were recorded.
+          if (del.Item2 is PatternPart)
+          {
+            del.Item2.Clear();
+          }
           partManager.RemoveAt(del.Item1);
         }
       }
