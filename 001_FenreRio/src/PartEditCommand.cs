@@ -185,6 +185,7 @@ namespace FenreRio
                 // the dialog are undone too; the snapshot lists are copies taken at capture time.
                 part.Clear();
                 part.SetName(thisData.Name);
+                part.Category = thisData.Category;
                 foreach (var node in thisData.Nodes)
                 {
                     part.AddNode(node);
@@ -213,6 +214,7 @@ namespace FenreRio
             public PatternPart Part;
             public string Name;
             public PatternPart.Semantic Semantic;
+            public string Category;
             public PartProperties Properties;
             public List<PatternNode> Nodes;
 
@@ -225,6 +227,7 @@ namespace FenreRio
                 this.Properties = new PartProperties(part.Properties);
                 this.Nodes = new List<PatternNode>(part.Nodes);
                 this.Semantic = part.PartSemantic;
+                this.Category = part.Category;
             }
         }
 
