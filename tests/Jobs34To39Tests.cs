@@ -285,6 +285,9 @@ namespace Tests
 			Assert.True(m_parts.ShowGeneratingLines);
 			PlugInHost.Run("J_PartToggleGeneratingLines Toggle=Hide");
 			Assert.False(m_parts.ShowGeneratingLines);
+			PlugInHost.Run("J_PartToggleGeneratingLines Toggle=Hide");
+			PlugInHost.Run("_Undo");
+			Assert.False(m_parts.ShowGeneratingLines);
 		}
 
 		[Fact]

@@ -57,6 +57,7 @@ namespace FenreRio
     public void ToggleGeneratingLines(RhinoDoc doc, bool show)
     {
       PartManager manager = PartManager.AcquireFromDoc(doc);
+      bool previous = manager.ShowGeneratingLines;
       manager.ShowGeneratingLines = show;
       foreach (PatternPart part in manager.GetPatternParts(PartManager.VisibleState.Visible))
       {
@@ -71,18 +72,18 @@ namespace FenreRio
       }
 
 
-      // The undo tag only stores the new flag; the previous value is taken to be its opposite.
-      RegisterUndo(doc, "Toggle generating lines", Tuple.Create(show));
+      // The undo tag stores the new flag and the previous value.
+      RegisterUndo(doc, "Toggle generating lines", Tuple.Create(show, previous));
       doc.Views.Redraw();
     }
 
     protected override void UndoRedo(bool isRedo, RhinoDoc doc, object tag)
     {
-      var data = tag as Tuple<bool>;
+      var data = tag as Tuple<bool, bool>;
 
       bool value = data.Item1;
       // Undo and redo restore the flag only, without changing the visibility of individual lines.
-      PartManager.AcquireFromDoc(doc).ShowGeneratingLines = isRedo ? value : !value;
+      PartManager.AcquireFromDoc(doc).ShowGeneratingLines = isRedo ? value : data.Item2;
     }
   }
 }
