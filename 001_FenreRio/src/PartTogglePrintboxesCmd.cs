@@ -20,6 +20,8 @@ namespace FenreRio
     {
         private static PartTogglePrintboxesCmd _instance;
 
+        private bool _applyingUndoRedo;
+
         public PartTogglePrintboxesCmd()
         {
             _instance = this;
@@ -72,6 +74,7 @@ namespace FenreRio
         public void TogglePrintboxes(RhinoDoc doc, bool show)
         {
             var partManager = PartManager.AcquireFromDoc(doc);
+            bool previous = partManager.ShowPrintBoxes;
             partManager.ShowPrintBoxes = show;
             foreach (var node in doc.GetAllActive<PrintBoxNode>())
             {
@@ -80,10 +83,9 @@ namespace FenreRio
                 {
                     foreach (var partName in partNames)
                     {
-                        // Assumes every listed name resolves. A name with no matching part makes
-                        // part null here.
+                        // A name with no matching part yields null here and is skipped.
                         var part = partManager.Get(partName);
-                        if (part.IsVisible)
+                        if (part != null && part.IsVisible)
                         {
                             node.SetVisibility(partManager.ShowPrintBoxes);
                             break;
@@ -98,19 +100,22 @@ namespace FenreRio
 
             EntityFilterPanel.Get(doc)?.EnablePrintBox(show);
 
-            // Registers one undo record per call, including calls from outside this command.
-            RegisterUndo(doc, "Toggle printboxes", Tuple.Create(show));
+            // Registers one undo record per call, including calls from outside this command,
+            // except while undo or redo reapplies the state.
+            if (!_applyingUndoRedo)
+                RegisterUndo(doc, "Toggle printboxes", Tuple.Create(show, previous));
 
             doc.Views.Redraw();
         }
 
         /// <summary>
-        /// Undo and redo only set the manager flag. Node visibility and the filter panel are not
-        /// refreshed here.
+        /// Undo and redo set the manager flag and reapply node visibility and the filter panel
+        /// without registering another undo record.
         /// </summary>
         protected override void UndoRedo(bool isRedo, RhinoDoc doc, object tag)
         {
-            var printboxState = (tag as Tuple<bool>).Item1;
+            var data = tag as Tuple<bool, bool>;
+            var printboxState = data.Item1;
             var partManager = PartManager.AcquireFromDoc(doc);
             if (isRedo)
             {
@@ -118,8 +123,18 @@ namespace FenreRio
             }
             else
             {
-                // Undo assumes the state before the toggle was the opposite of the stored value.
-                partManager.ShowPrintBoxes = !printboxState;
+                // Undo restores the state stored before the toggle.
+                partManager.ShowPrintBoxes = data.Item2;
+            }
+
+            _applyingUndoRedo = true;
+            try
+            {
+                TogglePrintboxes(doc, partManager.ShowPrintBoxes);
+            }
+            finally
+            {
+                _applyingUndoRedo = false;
             }
         }
     }
