@@ -125,10 +125,10 @@ namespace FenreRio
       //or ends at the closing point
       if (curveToPart.IsClosed && domainStartT == domainEndT)
       {
-        endT = trimmedCurve.Domain.T1;
+        domainEndT = curveToPart.Domain.T1;
       }
-      // On a closed curve whose trim limits land on the same parameter, this interval is empty,
-      // for example (0.5, 0.5).
+      // On a closed curve whose trim limits land on the same parameter, the end is taken from
+      // the closing point of the full curve.
       trimmedDomain = new Interval(domainStartT, domainEndT);
 
       var dynamicDraw = false;
@@ -548,6 +548,7 @@ namespace FenreRio
 
         if (i == nodeMemo.Intervals.Count - 1) // This is the last node in our memo - fill redo
         {
+          FillRedoSnapshot(splittedNode);
           foreach (var node in dependants)
             FillRedoSnapshot(node);
         }
