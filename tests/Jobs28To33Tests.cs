@@ -438,6 +438,23 @@ namespace Tests
 			finally { File.Delete(file); }
 		}
 
+		// Saving a smaller table over a file leaves no bytes of the old one.
+		[Fact]
+		public void SavingOverALongerFileWritesTheSameBytesAsANewFile()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			var fresh = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			try
+			{
+				PlugInHost.Run("J_SaveGradingInfo \"" + file + "\"");
+				GenerateTable(39, 41);
+				PlugInHost.Run("J_SaveGradingInfo \"" + file + "\"");
+				PlugInHost.Run("J_SaveGradingInfo \"" + fresh + "\"");
+				Assert.Equal(File.ReadAllBytes(fresh), File.ReadAllBytes(file));
+			}
+			finally { File.Delete(file); File.Delete(fresh); }
+		}
+
 		[Fact]
 		public void LoadingATableAloneRegradesTheCurves()
 		{

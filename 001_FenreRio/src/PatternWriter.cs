@@ -16,9 +16,9 @@ namespace FenreRio
 
         public PatternWriter(string filename)
         {
-            // OpenOrCreate does not truncate the file, so a shorter write leaves old bytes after
+            // Create truncates an existing file, so no old bytes remain after
             // the new data.
-            var fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+            var fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
             m_writer = new BinaryWriter(fs);
         }
 
