@@ -173,6 +173,9 @@ namespace FenreRio
         polyline.Add(lastCrv);
       }
 
+      if (polyline.Count == 0)
+        return Result.Nothing;
+
       //Create a polycurve
       var resCrv = new PolyCurve();
       foreach (var curve in polyline)
