@@ -150,20 +150,21 @@ namespace FenreRio
             var temporaryFile = Path.GetTempFileName();
             temporaryFile = Path.ChangeExtension(temporaryFile, solution.FileExtension);
 
-            if (solution == null || !solution.Export(temporaryFile, doc, new NullConfig(), sizeStringMap))
-            {
-                RhinoApp.WriteLine(I18n.Tr("Export of Zalmedex data to costing failed"));
-                return Result.Failure;
-            }
+            var exported = solution != null && solution.Export(temporaryFile, doc, new NullConfig(), sizeStringMap);
 
-            // Original allowances are put back only after a successful export. When the export
-            // fails, the method returns first and the override stays on the parts.
+            // Original allowances are put back after the export, whether it succeeded or failed.
             if (defaultAllowance != -1.0)
             {
                 foreach (var ap in partAllowance)
                 {
                     ap.Key.Properties.Set(PatternPart.AllowancePropName, ap.Value);
                 }
+            }
+
+            if (!exported)
+            {
+                RhinoApp.WriteLine(I18n.Tr("Export of Zalmedex data to costing failed"));
+                return Result.Failure;
             }
 
             // The path is quoted so that temp paths containing spaces reach the tool as one
