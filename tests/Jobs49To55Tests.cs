@@ -128,6 +128,17 @@ namespace Tests
 			Assert.Equal(new Point3d(-20, -10, 0), Box(doc, boundary.RhinoId).Min);
 		}
 
+		// The default width of a flat line is 0: the scale across it stays 1, not 0/0.
+		[Fact]
+		public void Job50_ScalePatternOfAFlatLineOnTheDefaultWidth()
+		{
+			var doc = RhinoDoc.ActiveDoc;
+			var line = doc.Objects.AddCurve(new LineCurve(new Point3d(0, 0, 0), new Point3d(40, 0, 0)));
+			NodeRegistry.AcquireNode(doc, doc.Objects.FindId(line));
+			PlugInHost.Run("J_ScalePattern " + line + " \"\" TargetLength 80 \"\"");
+			Assert.Equal(new Point3d(60, 0, 0), Box(doc, line).Max);
+		}
+
 		// ---- job 51: automatic backups and the time machine ----
 
 		[Fact]

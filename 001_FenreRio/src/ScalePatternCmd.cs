@@ -162,8 +162,8 @@ namespace FenreRio
 
     public static Transform ComputeTransformation(double originLen, double originwid, double targetLen, double targetWid, Point3d center)
     {
-      double xScale = targetLen / originLen;
-      double yScale = targetWid / originwid;
+      double xScale = targetLen == originLen ? 1 : targetLen / originLen;
+      double yScale = targetWid == originwid ? 1 : targetWid / originwid;
       return new Transform(Transform.Scale(new Plane(center, new Vector3d(0, 0, 1)), xScale, yScale, 1));
     }
   }
