@@ -277,19 +277,6 @@ namespace FenreRio
                 doctGrades.CreateFromImportData(processor);
 
                 NodeUserData.ImportDocument = false;
-
-                // Remove invalid curve entries from table
-                foreach (var center in doctGrades.Centers)
-                {
-                    // Drops grade assignments to curves that are not in the current document.
-                    foreach (var curve in doctGrades.GetAssignedCurve(center.Name))
-                    {
-                        if (doc.Objects.Find(curve.RhinoId) == null)
-                        {
-                            doctGrades.RemoveCurve(center.Name, curve);
-                        }
-                    }
-                }
             }
 
             NodeUserData.ImportDocument = false;
@@ -309,6 +296,24 @@ namespace FenreRio
 
                 fi.Delete();
                 return Result.Cancel;
+            }
+
+            if (importConfig.ImportGradeCenters)
+            {
+                GradeProcessor doctGrades = GradeProcessor.FromDoc(doc);
+
+                // Remove invalid curve entries from table
+                foreach (var center in doctGrades.Centers)
+                {
+                    // Drops grade assignments to curves that are not in the current document.
+                    foreach (var curve in doctGrades.GetAssignedCurve(center.Name))
+                    {
+                        if (doc.Objects.Find(curve.RhinoId) == null)
+                        {
+                            doctGrades.RemoveCurve(center.Name, curve);
+                        }
+                    }
+                }
             }
 
             doc.Objects.UnselectAll();
