@@ -246,7 +246,7 @@ namespace FenreRio
             }
             // Attribute changes only reach the document after CommitChanges.
             obj.CommitChanges();
-            if (isLock)
+            if (isLock && show)
             {
                 doc.Objects.Lock(obj, true);
             }
