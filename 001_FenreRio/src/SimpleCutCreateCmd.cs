@@ -158,8 +158,13 @@ namespace FenreRio
 
                     // first to 3rd pick : the nodes
                     GetResult res = go.Get();
-                    while (res != GetResult.Object)
+                    while (true)
                     {
+                        if (res == GetResult.Object)
+                        {
+                            rhobjs.Add(go.Object(0).Object());
+                            doc.Objects.UnselectAll();
+                        }
                         if (res == GetResult.Cancel)
                         {
                             // user cancelled
