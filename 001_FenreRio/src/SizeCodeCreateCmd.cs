@@ -87,7 +87,10 @@ namespace FenreRio
 		while (getPoint == GetResult.Option)
 		    getPoint = gp.Get();
 		if (getPoint != GetResult.Point)
+		{
+		    tempNode.LostObjectConnection(doc);
 		    return Result.Cancel;
+		}
 		clickpt = gp.Point();
 		tempNode.LostObjectConnection(doc);
 	    }
@@ -121,11 +124,17 @@ namespace FenreRio
 		{
 		    EtoUtils.ShowSemiModalEto(dialog, doc, null);
 		    if (dialog.DialogResult != DialogResult.Ok)
+		    {
+			Utility.DeleteNodeAndReturnFailure(SCNode, doc);
 			return Result.Cancel;
+		    }
 		}
 	    }
 	    else if (!RunAsMacro(ref SCNode, doc))
+	    {
+		Utility.DeleteNodeAndReturnFailure(SCNode, doc);
 		return Result.Cancel;
+	    }
 
 	    // Registration and the boundary hint happen only after a successful evaluation; on failure
 	    // the node is deleted instead.
