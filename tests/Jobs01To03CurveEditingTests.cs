@@ -219,6 +219,11 @@ namespace Tests
 			copy = Assert.Single(Added(), o => o.Id != c);
 			Near(new Point3d(0, 0, 0), ((Curve)copy.Geometry).PointAtStart);
 			Near(new Point3d(10, 10, 0), ((Curve)copy.Geometry).PointAtEnd);
+			// Enter at the second rotation point turns nothing; the next point does.
+			m_doc.Objects.Delete(copy.Id, true);
+			Run("J_Spring " + c + " \"\" 0,0 \"\" 10,0,0 20,0,0 \"\" 10,10,0 \"\"");
+			copy = Assert.Single(Added(), o => o.Id != c);
+			Near(new Point3d(10, 10, 0), ((Curve)copy.Geometry).PointAtEnd);
 		}
 
 		// Job 3: typed, the copy question is answered "No" from the line: the curves are edited in place.

@@ -247,7 +247,7 @@ namespace FenreRio
                 {
                     gr.AcceptNothing(true);
                     var getResult = gr.Get();
-                    while (getResult != GetResult.Nothing)
+                    while (getResult != GetResult.Nothing && getResult != GetResult.Cancel)
                     {
                         if (getResult != GetResult.String)
                         {
@@ -348,7 +348,7 @@ namespace FenreRio
                     // A point picked here has already wrapped the step back to 0, and points still
                     // holds all three picks, so the rotation is applied once per completed
                     // center/start/end triple.
-                    if (result != GetResult.Undo)
+                    if (result == GetResult.Point)
                         ApplyRotationStep(doc, points);
                     break;
                 }
