@@ -136,8 +136,8 @@ namespace FenreRio
           if (scnc != null)
           {
             // The point count is rounded to the nearest integer. For example, 7 points × 0.1 gives
-            // 0.7, which rounds to 1.
-            subCurves[j] = scnc.Rebuild(Convert.ToInt32(scnc.Points.Count * coef), scnc.Degree, true);
+            // 0.7, which rounds to 1. The count is then raised to at least degree + 1.
+            subCurves[j] = scnc.Rebuild(Math.Max(scnc.Degree + 1, Convert.ToInt32(scnc.Points.Count * coef)), scnc.Degree, true);
           }
         }
 
@@ -150,13 +150,13 @@ namespace FenreRio
         if (rcs.Length < 1)
         {
           Logger.Error("Joined returned an empty curve");
-          return nurbsCurve.Rebuild(Convert.ToInt32(nurbsCurve.Points.Count * coef), nurbsCurve.Degree, true);
+          return nurbsCurve.Rebuild(Math.Max(nurbsCurve.Degree + 1, Convert.ToInt32(nurbsCurve.Points.Count * coef)), nurbsCurve.Degree, true);
         }
 
         return rcs[0];
       }
 
-      return nurbsCurve.Rebuild(Convert.ToInt32(nurbsCurve.Points.Count * coef), nurbsCurve.Degree, true);
+      return nurbsCurve.Rebuild(Math.Max(nurbsCurve.Degree + 1, Convert.ToInt32(nurbsCurve.Points.Count * coef)), nurbsCurve.Degree, true);
     }
 
     /// <summary>
