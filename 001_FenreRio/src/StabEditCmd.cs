@@ -70,8 +70,11 @@ namespace FenreRio
                     {
                         for (int i = 0; i < go.ObjectCount; i++)
                         {
-                            // Entries that are not intersection stabs are added as null.
-                            foundNodes.Add(go.GetNodeAt(i, true) as StabIntersectionNode);
+                            // Entries that are not intersection stabs are skipped.
+                            if (go.GetNodeAt(i, true) is StabIntersectionNode isectNode)
+                            {
+                                foundNodes.Add(isectNode);
+                            }
                         }
                     }
                 }
