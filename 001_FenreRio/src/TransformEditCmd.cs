@@ -66,9 +66,10 @@ namespace FenreRio
             for (int i = 1; i < transformNodes.Count; i++)
             {
                 ITransformLike transformNode = transformNodes[i];
-                // Several nodes can only be edited together when they share the same rotation and
-                // translation; scale is not compared here.
-                if (transformNode.Rotation != data.Rotation || transformNode.Translation != data.Translation)
+                // Several nodes can only be edited together when they share the same rotation,
+                // translation and scale, and the same scale centre when they are scaled.
+                if (transformNode.Rotation != data.Rotation || transformNode.Translation != data.Translation
+                    || transformNode.Scale != data.Scale || (data.Scale != 1 && transformNode.ScaleCenter != data.ScaleCenter))
                 {
                     RhinoApp.WriteLine(I18n.Tr("Selected items haven't the same properties"));
                     return Result.Cancel;
