@@ -165,9 +165,11 @@ namespace FenreRio.UX
             // a single midpoint anchor.
             if (m_anchorPoints.Count == 0)
             {
+                m_inhibitEvent = true;
                 m_scaleAmountSlider.Value = Convert.ToInt32(100);
                 m_scaleXChk.Checked = true;
                 m_scaleYChk.Checked = true;
+                m_inhibitEvent = false;
             }
             // A single point is selected up front, so the scale edits apply to it without picking
             // it first.
