@@ -65,6 +65,19 @@ namespace Tests
 			GradeProcessor.Clear(Doc);
 		}
 
+		// Job 31: the scale boxes the user clears in the dialog set the mode of that anchor.
+		[Fact]
+		public void TwoCenterDialogAnchorsTheEndInTheDirectionsTicked()
+		{
+			PlugInHost.Run($"_J_AnchorTwoCenter {Line} {Upper} 20,10,0 0,0,0 230,10,0", w =>
+			{
+				if (!(w is FenreRio.UX.AnchorToTwoCenterDialog)) return;
+				PlugInHost.Field<Eto.Forms.CheckBox>(w, "m_scaleYChk2").Checked = false;
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+			});
+			Assert.Equal(new[] { AnchorMode.AnchorXY, AnchorMode.AnchorX }, Node(Line).AnchorRule.AnchorPoints.Select(a => a.Mode).ToArray());
+		}
+
 		// Job 31: each end of the line follows its own centre; the rule is edited, copied and cleaned.
 		[Fact]
 		public void TwoCenterRuleGradesEachEndByItsCenterAndIsEditedCopiedAndCleaned()

@@ -173,6 +173,10 @@ namespace FenreRio.UX
                 m_doc.Views.Redraw();
             };
             m_okBtn.Click += OnOkClicked;
+            m_scaleXChk1.CheckedChanged += OnCheckModeChanged;
+            m_scaleYChk1.CheckedChanged += OnCheckModeChanged;
+            m_scaleXChk2.CheckedChanged += OnCheckModeChanged;
+            m_scaleYChk2.CheckedChanged += OnCheckModeChanged;
 
             // shortcuts
             MapKey(Keys.Enter, () => { m_okBtn.PerformClick(); });
@@ -426,7 +430,7 @@ namespace FenreRio.UX
 
             // Label format is "index | percent% | center name", for example "1 | 25% | Center".
             // The percent is read from the slider.
-            string txt = "1" + " | " + m_scaleSlider1.Value.ToString() + "% | " + m_newFirstCenter.LocalizedName;
+            string txt = "1" + " | " + m_scaleSlider1.Value.ToString() + "% | " + m_newFirstCenter?.LocalizedName;
             e.Display.Draw2dText(txt, curveColor, fstAnchor + labelOffset, true, UIUtils.ScalePixels(16), "Arial Black");
 
             curveColor = GradeRuleVisualizer.SetColorFromAnchorMode(m_newSndPoint.Mode);
@@ -434,7 +438,7 @@ namespace FenreRio.UX
             Point3d sndAnchor = m_nodeCurve.PointAt(m_nodeCurve.Domain.ParameterAt(m_newSndPoint.NormalParam));
             e.Display.DrawPoint(sndAnchor, Rhino.Display.PointStyle.Simple, 5, curveColor);
 
-            txt =  "2" + " | " + m_scaleSlider2.Value.ToString() + "% | " + m_newSecondCenter.LocalizedName;
+            txt =  "2" + " | " + m_scaleSlider2.Value.ToString() + "% | " + m_newSecondCenter?.LocalizedName;
             e.Display.Draw2dText(txt, curveColor, sndAnchor + labelOffset, true, UIUtils.ScalePixels(16), "Arial Black");
         }
 
