@@ -340,17 +340,20 @@ namespace FenreRio.UX
             pointsToConnect.Add(curve1.PointAt(t3));
 
             bool exist = false;
-            foreach (var set in chain_of_points_connections)
+            HashSet<Curve>? merged = null;
+            foreach (var set in chain_of_points_connections.Where(s => s.Contains(curve0) || s.Contains(curve1)).ToList())
             {
-              if (set.Contains(curve0))
+              if (merged == null)
               {
+                merged = set;
+                set.Add(curve0);
                 set.Add(curve1);
                 exist = true;
               }
-              if (set.Contains(curve1))
+              else
               {
-                set.Add(curve0);
-                exist = true;
+                merged.UnionWith(set);
+                chain_of_points_connections.Remove(set);
               }
             }
             if (!exist)
@@ -389,14 +392,14 @@ namespace FenreRio.UX
         {
           if (testedP.Contains(p1)) continue;
 
-          // Keyed by distance, so two pairs at exactly the same distance make Add throw.
-          sortedD.Add(p0.DistanceTo(p1), new List<Point3d>() { p0, p1 });
+          // Keyed by distance, so of two pairs at exactly the same distance only the last is kept.
+          sortedD[p0.DistanceTo(p1)] = new List<Point3d>() { p0, p1 };
         }
       }
       var maxKey = MathHelper.Max(new List<double>(sortedD.Keys));
 
-      // The walk starts from one end of the farthest-apart pair and then steps to the nearest pair
-      // still holding the current point. This orders the points roughly along the chain.
+      // The walk starts from one end of the farthest-apart pair and then steps to the nearest point
+      // not yet taken. This orders the points roughly along the chain.
       var oppositePoint = sortedD[maxKey][0];
       sortedP.Add(oppositePoint);
       sortedD.Remove(maxKey);
@@ -404,20 +407,21 @@ namespace FenreRio.UX
       while (sortedP.Count < points.Count)
       {
         double shortestDistance = double.MaxValue;
-        foreach (var d in sortedD.Keys)
+        Point3d nearest = oppositePoint;
+        foreach (var point in points)
         {
-          if (!sortedD[d].Contains(oppositePoint)) continue;
+          if (sortedP.Contains(point)) continue;
+          double d = oppositePoint.DistanceTo(point);
           if (d < shortestDistance)
+          {
             shortestDistance = d;
+            nearest = point;
+          }
         }
-        foreach (var point in sortedD[shortestDistance])
-        {
-          if (oppositePoint != point)
-            sortedP.Add(point);
-        }
+        if (shortestDistance == double.MaxValue) break;
+        sortedP.Add(nearest);
 
         oppositePoint = sortedP[sortedP.Count - 1];
-        sortedD.Remove(shortestDistance);
       }
 
       return Curve.CreateInterpolatedCurve(sortedP, 3);
