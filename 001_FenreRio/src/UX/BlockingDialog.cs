@@ -48,6 +48,8 @@ namespace FenreRio.UX
 
       m_abortBtn.Click += OnManualAssessClick;
       CloseHandler += delegate { this.Close(); };
+      // Any close that is not a completed run stops the job.
+      this.Closed += delegate { if (TaskStatus != TerminationStatus.RunToCompletion) TokenSource.Cancel(); };
 
       // Call the StartTask function when Load event is triggered
       this.Load += StartTask;
@@ -79,7 +81,10 @@ namespace FenreRio.UX
         if (!TokenSource.IsCancellationRequested)
         {
           // Runs the inner lambda function and close the window
-          TaskStatus = TerminationStatus.RunToCompletion;
+          if (t.IsFaulted)
+            RhinoApp.WriteLine(t.Exception.GetBaseException().Message);
+          else
+            TaskStatus = TerminationStatus.RunToCompletion;
           // ContinueWith runs off the UI thread, so closing must be marshalled back; after an
           // Abort the token is already cancelled and this path is skipped, leaving the status
           // Cancelled.
