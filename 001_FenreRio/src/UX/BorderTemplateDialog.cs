@@ -304,7 +304,8 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
         while (res && ContainsItem(m_categoryDropDown.Items, result))
             res = Utility.ShowEditBox(title, msg, "", false, out result);
         EnableKeyMappings();
-        m_categoryDropDown.Items.Add(new ListItem {Key = result, Text = result});
+        if (res)
+            m_categoryDropDown.Items.Add(new ListItem {Key = result, Text = result});
     }
 
     private void SetNodeHandlers()
@@ -593,7 +594,10 @@ public class BorderTemplateDialog : PatternNodeEtoDialog
 
         // Clear previous bitmap first
         if (m_previewImage.Image != null)
+        {
             m_previewImage.Image.Dispose();
+            m_previewImage.Image = null;
+        }
 
         // Before the first layout the view may report zero size. Rendering is skipped then, and
         // the constructor's call only draws once the size is known.
