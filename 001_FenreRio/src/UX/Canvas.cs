@@ -895,6 +895,13 @@ namespace FenreRio.UX
             }
         }
 
+        private Color GetMaskPixel(int x, int y)
+        {
+            if (x < 0 || y < 0 || x >= m_selectionMask.Width || y >= m_selectionMask.Height)
+                return Model.SelectionMaskBackColor;
+            return m_selectionMask.GetPixel(x, y);
+        }
+
         /// <summary>
         /// Clears all selections, then selects the drawables whose mask ids appear inside the swept
         /// rectangle.
@@ -920,7 +927,7 @@ namespace FenreRio.UX
             {
                 for (int j = top; j <= bottom; j++)
                 {
-                    Color maskColor = m_selectionMask.GetPixel(i, j);
+                    Color maskColor = GetMaskPixel(i, j);
                     int drawableId = maskColor.ToArgb();
 
                     if (maskColor != Model.SelectionMaskBackColor && Model.Drawables.ContainsKey(drawableId))
@@ -946,7 +953,7 @@ namespace FenreRio.UX
                 // that intersect with the border of the sweeping rectangle
                 for (int i = start - 1; i < end + 1 && candidateDrawableIds.Count != 0; i++)
                 {
-                    Color maskColor = m_selectionMask.GetPixel(i, top - 1);
+                    Color maskColor = GetMaskPixel(i, top - 1);
                     int drawableId = maskColor.ToArgb();
 
                     if (maskColor != Model.SelectionMaskBackColor && candidateDrawableIds.Contains(drawableId))
@@ -954,7 +961,7 @@ namespace FenreRio.UX
                         candidateDrawableIds.Remove(drawableId);
                     }
 
-                    maskColor = m_selectionMask.GetPixel(i, bottom + 1);
+                    maskColor = GetMaskPixel(i, bottom + 1);
                     drawableId = maskColor.ToArgb();
 
                     if (maskColor != Model.SelectionMaskBackColor && candidateDrawableIds.Contains(drawableId))
@@ -965,7 +972,7 @@ namespace FenreRio.UX
                 
                 for (int j = top; j < bottom && candidateDrawableIds.Count != 0; j++)
                 {
-                    Color maskColor = m_selectionMask.GetPixel(start - 1, j);
+                    Color maskColor = GetMaskPixel(start - 1, j);
                     int drawableId = maskColor.ToArgb();
 
                     if (maskColor != Model.SelectionMaskBackColor && candidateDrawableIds.Contains(drawableId))
@@ -973,7 +980,7 @@ namespace FenreRio.UX
                         candidateDrawableIds.Remove(drawableId);
                     }
 
-                    maskColor = m_selectionMask.GetPixel(end + 1, j);
+                    maskColor = GetMaskPixel(end + 1, j);
                     drawableId = maskColor.ToArgb();
 
                     if (maskColor != Model.SelectionMaskBackColor && candidateDrawableIds.Contains(drawableId))
