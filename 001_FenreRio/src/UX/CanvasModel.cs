@@ -154,7 +154,7 @@ public class CanvasModel
             }
         }
         foreach (int id in gripIds)
-            DeleteDrawable(id);
+            m_drawables.Remove(id);
     }
 
     /// <summary>
@@ -179,7 +179,8 @@ public class CanvasModel
     /// </summary>
     public void AddGripsForDrawable(EditableDrawable drawable)
     {
-        DeleteDrawables(drawable.Grips.Values);
+        foreach (var g in drawable.Grips.Values)
+            m_drawables.Remove(g.Id);
         drawable.UpdateGrips();
         AddDrawables(drawable.Grips.Values);
     }
@@ -255,10 +256,8 @@ public class CanvasModel
             case Rhino.Geometry.Point point:
                 {
                     TextDrawable textDrawable = CreateDrawable<TextDrawable>();
-                    // pt has already been transformed to canvas, so this applies world2canvas a
-                    // second time.
+                    // pt has already been transformed to canvas.
                     var p = new Point3d(pt);
-                    p.Transform(world2canvas);
                     textDrawable.Origin = new PointF((float)p.X, (float)p.Y);
                     textDrawable.Text = text;
                     textDrawable.TextFont = font;
