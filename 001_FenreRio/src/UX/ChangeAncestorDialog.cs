@@ -163,6 +163,7 @@ namespace FenreRio.UX
 
       // The highlight follows the selection; a cleared selection leaves the last curve drawn.
       m_previewConduit.CurveToDraw = m_ancestors[selectedIndex].GetCachedCurve();
+      m_previewConduit.Enabled = true;
       m_doc.Views.Redraw();
     }
 
