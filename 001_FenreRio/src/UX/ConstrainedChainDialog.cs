@@ -285,6 +285,12 @@ namespace FenreRio.UX
                         refStartNode.AddDependent(m_node);
                     }
                 }
+                if (oldStart != Guid.Empty && oldStart != m_startLineId && oldStart != m_endLineId)
+                {
+                    PatternNode? oldStartNode = NodeRegistry.Get(m_node.DocId, oldStart);
+                    if (oldStartNode != null && !startWasHint)
+                        oldStartNode.RemoveDependent(m_node);
+                }
             }
             else
             {
@@ -303,6 +309,12 @@ namespace FenreRio.UX
                     {
                         refEndNode.AddDependent(m_node);
                     }
+                }
+                if (oldEnd != Guid.Empty && oldEnd != m_endLineId && oldEnd != m_startLineId)
+                {
+                    PatternNode? oldEndNode = NodeRegistry.Get(m_node.DocId, oldEnd);
+                    if (oldEndNode != null && !endWasHint)
+                        oldEndNode.RemoveDependent(m_node);
                 }
             }
             else
