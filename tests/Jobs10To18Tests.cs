@@ -404,6 +404,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ConstructionLineCreateOnTwoCrossingLinesMakesOneLine()
+		{
+			var line = Line(0, 0, 100, 0);
+			var crossing = Line(30, -10, 30, 10);
+			Doc.Objects.Select(line);
+			Doc.Objects.Select(crossing);
+			var output = PlugInHost.Run("_J_ConstructionLineCreate", w =>
+			{
+				if (w is FenreRio.UX.ConstructionDialog) PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick();
+			});
+			Made<ConstructionLineNode>(output);
+		}
+
+		[Fact]
 		public void DepConstructionCreateDrawsALineOnEachOfTheTwoLines()
 		{
 			var first = Line(0, 0, 100, 0);

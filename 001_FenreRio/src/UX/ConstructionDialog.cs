@@ -332,6 +332,8 @@ namespace FenreRio.UX
                             if(nod.Kind == ConstructionLineNode.Sort.Intersection)
                             {
                                 IntersectionEvent ev = FastIntersection.GetClosestIntersection(NodeRegistry.Get(m_doc, nod.IntersectingObject).GetCachedCurve(), m_targetCurve, nod.IntersectionHint);
+                                if (ev == null)
+                                    continue;
                                 crv = nod.CreateIntersectionBasedGeometry(m_targetCurve, ev.ParameterB);
                                 p = ev.PointB;
                             }
@@ -456,9 +458,9 @@ namespace FenreRio.UX
                     node.Angle = (double)m_angleValueUpDown.Value;
                 }
             }
-            else
+            else if (Nodes.Count == 0)
             {
-                // This branch runs when there are zero or one nodes. It adds one intersection node
+                // This branch runs when there are no nodes. It adds one intersection node
                 // per entry, so it does real work only when the dialog opened with an intersection
                 // list.
                 if (IntersectsList is null || IntersectsList.Count == 0)
@@ -506,14 +508,14 @@ namespace FenreRio.UX
                 {
                     m_inhibitEvents = true;
                     PatternNode intersectingBase = NodeRegistry.Get(m_doc, node0.IntersectingObject);
-                    // The code assumes at least one distance is returned, because dists[0] is used
-                    // without a check.
+                    // The stepper is moved only when at least one distance is returned.
                     List<double> dists = node0.GetDistanceFromIntersection(intersectingBase, m_targetCurve, "", out CurveIntersections isects, 0);
                     node0.DistanceFromStart = 0;
                     node0.Kind = ConstructionLineNode.Sort.Distance;
                     node0.IntersectingObject = Guid.Empty;
                     node0.IntersectionHint = 0;
-                    m_distanceUpDown.Value = dists[0] + (double)m_distanceUpDown.Value;
+                    if (dists.Count > 0)
+                        m_distanceUpDown.Value = dists[0] + (double)m_distanceUpDown.Value;
                     m_intersectingObj = Guid.Empty;
                     WriteBackNodes();
                     m_inhibitEvents = false;
@@ -528,8 +530,8 @@ namespace FenreRio.UX
                     DrawDynamicPreview(gp);
                     GetResult gr = gp.Get();
                     // Enter (Nothing) ends picking. Cancel throws away every node, including nodes
-                    // that existed before the click. Undo removes the most recent node, and would
-                    // throw if the list were empty.
+                    // that existed before the click. Undo removes the most recent node, if there
+                    // is one.
                     while (gr != GetResult.Nothing)
                     {
                         if (gr == GetResult.Cancel)
@@ -539,7 +541,8 @@ namespace FenreRio.UX
                         }
                         else if (gr == GetResult.Undo)
                         {
-                            Nodes.RemoveAt(Nodes.Count - 1);
+                            if (Nodes.Count > 0)
+                                Nodes.RemoveAt(Nodes.Count - 1);
                             gr = gp.Get();
                         }
                         else
@@ -623,14 +626,15 @@ namespace FenreRio.UX
                             Logger.Error("Cannot use self intersection for construction line", "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/UX/Nodes/ConstructionDialog.cs", 525);
                             return;
                         }
-                        // When the picked object is the node itself, only an error is logged and
-                        // the code goes on with the selection.
+                        // When the picked object is the node itself, an error is logged and the
+                        // selection is not used.
                         if (Nodes.Count == 1)
                         {
                             ConstructionLineNode toBeIntersected = Nodes[0] as ConstructionLineNode;
                             if (obj.Id == toBeIntersected.RhinoId)
                             {
                                 Logger.Error("Cannot use itself for intersection", "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/UX/Nodes/ConstructionDialog.cs", 533);
+                                return;
                             }
                         }
                         double param = customGetObject.SelectionParam;
