@@ -171,6 +171,7 @@ namespace FenreRio.UX
               }
             };
           }
+          angle = IxdeTo.GeometryUtility.VectorAngle(new Line(points[0], points[1]).Direction, new Line(points[0], points[2]).Direction);
           UpdateNodesAngle(angle, angleValueUpDown);
         }
         OnPreview(sender, e);
