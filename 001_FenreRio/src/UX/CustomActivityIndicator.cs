@@ -99,11 +99,16 @@ namespace FenreRio.UX
                     RhinoApp.InvokeOnUiThread(() =>
                     {
                         this.Visible = false;
-                        // The callback is skipped only if the task itself ended cancelled. If the
+                        // The callback is skipped if the task itself ended cancelled or faulted. If the
                         // operation returns normally after the token fires, the callback still
                         // runs.
                         if (t.IsCanceled)
                             return;
+                        if (t.IsFaulted)
+                        {
+                            RhinoApp.WriteLine(t.Exception.GetBaseException().Message);
+                            return;
+                        }
                         if (CompletedCallback != null)
                             Rhino.RhinoApp.InvokeOnUiThread(() => { CompletedCallback.Invoke(); });
                     });
