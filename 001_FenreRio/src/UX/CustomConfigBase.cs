@@ -194,9 +194,9 @@ namespace FenreRio.UX
                     suggestedName, false, out chosenName))
                     return false;
                 chosenName = chosenName.Trim();
-                // An empty name, or one given with no list of existing names, is accepted as is
-                // and ends the loop. The comparison is exact and case-sensitive after trimming
-                // both sides, so "A " and "A" count as the same name.
+                // An empty name asks again; a name given with no list of existing names is
+                // accepted as is and ends the loop. The comparison is exact and case-sensitive
+                // after trimming both sides, so "A " and "A" count as the same name.
                 if (chosenName != "" && existingNames != null)
                 {
                     bool nameExist = false;
@@ -211,6 +211,8 @@ namespace FenreRio.UX
                         return false;
                     tryAgain = nameExist;
                 }
+                else
+                    tryAgain = chosenName == "";
             }
             return true;
         }
