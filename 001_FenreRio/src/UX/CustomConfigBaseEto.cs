@@ -142,7 +142,7 @@ namespace FenreRio.UX
         /// <param name="existingNames">Name of other existing configuration</param>
         public bool RequestConfigName(string suggestedName, out string chosenName, List<string> existingNames = null)
         {
-            // Repeats until a unique or empty name is given, or the user cancels. Names are
+            // Repeats until a unique, non-empty name is given, or the user cancels. Names are
             // compared after trimming.
             var tryAgain = true;
             chosenName = "";
@@ -152,6 +152,7 @@ namespace FenreRio.UX
                     suggestedName, false, out chosenName))
                     return false;
                 chosenName = chosenName.Trim();
+                tryAgain = chosenName == "";
                 if (chosenName != "" && existingNames != null)
                 {
                     bool nameExist = false;
