@@ -233,7 +233,7 @@ namespace FenreRio.UX
       m_addConfigBtn.Click += OnAddConfigClick;
 
       // The dialog saves under the trimmed name of the selected config.
-      m_okBtn.Click += (s, e) => SaveAndClose<ExportConfManager.DieConfig>(m_configCombo.SelectedKey.Trim());
+      m_okBtn.Click += (s, e) => SaveAndClose<ExportConfManager.DieConfig>(m_configCombo.SelectedKey?.Trim());
 
       // The radios are only enabled while grouping is checked. The legacy name check box stays
       // enabled, although WriteToConfig drops its value when grouping is off.
@@ -251,7 +251,7 @@ namespace FenreRio.UX
 
     void OnDeleteConfigClick(object sender, EventArgs e)	
     {
-      string currentConfig = m_configCombo.SelectedKey.Trim();
+      string currentConfig = m_configCombo.SelectedKey?.Trim();
       if (DeleteConfig<ExportConfManager.DieConfig>(currentConfig))
       {
         // The entry is removed only after DeleteConfig reports success, and the selection then
@@ -268,7 +268,7 @@ namespace FenreRio.UX
       // config is cloned or an empty name is passed for a new one.
       if (sender == m_duplicateConfigBtn)
       {
-        c = AddOrCloneConfig<ExportConfManager.DieConfig>(m_configCombo.SelectedKey.Trim());
+        c = AddOrCloneConfig<ExportConfManager.DieConfig>(m_configCombo.SelectedKey?.Trim());
       }
       else
       {

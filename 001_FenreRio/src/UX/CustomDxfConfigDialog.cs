@@ -450,7 +450,7 @@ namespace FenreRio.UX
     /// <param name="e"></param>
     private void OnDeleteConfigClick(object sender, EventArgs e)
     {
-      string input = m_nameComboBox.SelectedKey.Trim();
+      string input = m_nameComboBox.SelectedKey?.Trim();
       int index = m_nameComboBox.SelectedIndex;
       if (DeleteConfig<DxfConfig>(input))
       {

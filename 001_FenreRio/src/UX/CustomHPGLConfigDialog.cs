@@ -178,7 +178,7 @@ namespace FenreRio.UX
             // the sender.
             m_duplicateBtn.Click += OnAddConfigClick;
             m_addBtn.Click += OnAddConfigClick;
-            m_saveBtn.Click += (s, e) => SaveAndClose<HPGLConfig>(m_nameDropDown.SelectedKey.Trim());
+            m_saveBtn.Click += (s, e) => SaveAndClose<HPGLConfig>(m_nameDropDown.SelectedKey?.Trim());
 
             m_lineColorBtn.Click += ChooseColor;
             m_markerColorBtn.Click += ChooseColor;
@@ -195,7 +195,7 @@ namespace FenreRio.UX
             ExportConfig conf = null;
             if (sender == m_duplicateBtn)
             {
-                conf = AddOrCloneConfig<HPGLConfig>(m_nameDropDown.SelectedKey.Trim());
+                conf = AddOrCloneConfig<HPGLConfig>(m_nameDropDown.SelectedKey?.Trim());
             }
             else
             {

@@ -259,6 +259,10 @@ namespace FenreRio.UX
 
         private void OnDeleteConfigClick(object? sender, EventArgs e)
         {
+            if (m_nameComboBox.SelectedKey == null)
+            {
+                return;
+            }
             string nameToRemove = m_nameComboBox.SelectedKey.Trim();
             if (DeleteConfig<PdfConfig>(nameToRemove))
             {
@@ -282,6 +286,10 @@ namespace FenreRio.UX
             if (sender == m_cloneBtn)
             {
                 // Cloning starts from the currently selected config.
+                if (m_nameComboBox.SelectedKey == null)
+                {
+                    return;
+                }
                 item = AddOrCloneConfig<PdfConfig>(m_nameComboBox.SelectedKey.Trim());
             }
             else

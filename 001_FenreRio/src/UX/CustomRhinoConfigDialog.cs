@@ -104,7 +104,7 @@ namespace FenreRio.UX
 			m_divideBySizeRadio.CheckedChanged += OnRadioCheckedChanged;
 			// The saved name is the selected key trimmed, the same form ReadConfig and delete use
 			// for lookups, so keys must match after trimming.
-			m_saveBtn.Click += (s, e) => SaveAndClose<RhinoConfig>(m_nameDropDown.SelectedKey.Trim());
+			m_saveBtn.Click += (s, e) => SaveAndClose<RhinoConfig>(m_nameDropDown.SelectedKey?.Trim());
 			MapKey(Keys.B, () => m_saveBtn.PerformClick());
 		}
 
@@ -154,7 +154,7 @@ namespace FenreRio.UX
 			if (sender == m_duplicateBtn)
 			{
 				// Clone a given config
-				newConfig = AddOrCloneConfig<RhinoConfig>(m_nameDropDown.SelectedKey.Trim());
+				newConfig = AddOrCloneConfig<RhinoConfig>(m_nameDropDown.SelectedKey?.Trim());
 			}
 			else
 			{
@@ -175,7 +175,7 @@ namespace FenreRio.UX
 
 		private void OnDeleteConfigClick(object sender, EventArgs e)
 		{
-			string configToDelete = m_nameDropDown.SelectedKey.Trim();
+			string configToDelete = m_nameDropDown.SelectedKey?.Trim();
 
 			// Try deleting. If successfull, remove it from the controls and select next one
 			if (DeleteConfig<RhinoConfig>(configToDelete))
