@@ -281,5 +281,19 @@ namespace Tests
 			PlugInHost.WhileUser(user, () => EtoUtils.ShowModalEto(new FenreRio.UX.CustomSvgConfigDialog(preset)));
 			Assert.True(IxdeTo.PostProcess.ExportConfManager.RemoveConfiguration<IxdeTo.PostProcess.ExportConfManager.SvgConfig>(name));
 		}
+
+		// Opened with no preset selected, the settings dialog saves under the new name typed for it.
+		[Fact]
+		public void SettingsDialogWithNoPresetSelectedSavesUnderTheNewNameTypedForIt()
+		{
+			var name = "J40None" + Guid.NewGuid().ToString("N");
+			Action<Eto.Forms.Window> user = w =>
+			{
+				if (w is FenreRio.UX.CustomSvgConfigDialog) PlugInHost.Field<Eto.Forms.Button>(w, "m_saveBtn").PerformClick();
+				else PlugInHost.TypeInEditBox(w, name);
+			};
+			PlugInHost.WhileUser(user, () => EtoUtils.ShowModalEto(new FenreRio.UX.CustomSvgConfigDialog("")));
+			Assert.True(IxdeTo.PostProcess.ExportConfManager.RemoveConfiguration<IxdeTo.PostProcess.ExportConfManager.SvgConfig>(name));
+		}
 	}
 }

@@ -61,7 +61,7 @@ namespace FenreRio.UX
       // Selecting the key after MapEvents means ReadConfig runs and the form shows the stored
       // values for the requested config.
       m_configCombo.SelectedKey = selectedConfigName;
-      DeleteButtonEnabled<ExportConfManager.DieConfig>(m_deleteConfigBtn, m_configCombo.SelectedKey.Trim());
+      DeleteButtonEnabled<ExportConfManager.DieConfig>(m_deleteConfigBtn, m_configCombo.SelectedKey?.Trim());
     }
 
     public override void SetDefaultButton ()

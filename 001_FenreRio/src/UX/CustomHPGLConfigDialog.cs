@@ -66,8 +66,8 @@ namespace FenreRio.UX
 
             // Runs after the preselection loop so the delete button reflects the config actually
             // shown. If no name matched, the key stays at ExportConfig.DefaultNewName set in
-            // FillForm, and Trim would throw if that key were null.
-            DeleteButtonEnabled<HPGLConfig>(m_deleteBtn, m_nameDropDown.SelectedKey.Trim());
+            // FillForm, or is null when that key is not in the list.
+            DeleteButtonEnabled<HPGLConfig>(m_deleteBtn, m_nameDropDown.SelectedKey?.Trim());
         }
 
 

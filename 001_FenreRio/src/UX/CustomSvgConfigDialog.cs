@@ -77,7 +77,7 @@ namespace FenreRio.UX
 
             // Runs after the preselection so the delete button reflects the config actually shown,
             // not the default name.
-            DeleteButtonEnabled<SvgConfig>(m_deleteBtn, m_nameDropDown.SelectedKey.Trim());
+            DeleteButtonEnabled<SvgConfig>(m_deleteBtn, (m_nameDropDown.SelectedKey ?? ExportConfig.DefaultNewName).Trim());
         }
 
         public override void SetDefaultButton()
@@ -221,8 +221,8 @@ namespace FenreRio.UX
             m_duplicateBtn.Click += OnAddConfigClick;
             m_addBtn.Click += OnAddConfigClick;
 
-            // Saves under the currently selected name, so a name must be selected before saving.
-            m_saveBtn.Click += (s, e) => SaveAndClose<SvgConfig>(m_nameDropDown.SelectedKey.Trim());
+            // Saves under the currently selected name; with none selected, a new name is asked for.
+            m_saveBtn.Click += (s, e) => SaveAndClose<SvgConfig>(m_nameDropDown.SelectedKey?.Trim());
 
             m_linesColorBtn.Click += ChooseColor;
             m_markersColorBtn.Click += ChooseColor;
@@ -245,7 +245,7 @@ namespace FenreRio.UX
             {
                 // Clones the selected config; an empty name asks the base class for a new config
                 // instead.
-                newConfig = AddOrCloneConfig<SvgConfig>(m_nameDropDown.SelectedKey.Trim());
+                newConfig = AddOrCloneConfig<SvgConfig>(m_nameDropDown.SelectedKey?.Trim());
             }
             else
             {
@@ -265,7 +265,7 @@ namespace FenreRio.UX
 
         private void OnDeleteConfigClick(object sender, EventArgs e)
         {
-            string selectedConfigName = m_nameDropDown.SelectedKey.Trim();
+            string selectedConfigName = m_nameDropDown.SelectedKey?.Trim();
 
             // The list is only changed when the base class reports the config was removed.
             bool deleted = DeleteConfig<SvgConfig>(selectedConfigName);
