@@ -143,9 +143,11 @@ namespace FenreRio.UX
             var partManager = PartManager.AcquireFromDoc(m_doc);
             foreach(var id in m_deletedIds)
             {
-                // Every deleted id is assumed to have a registered node. Unlike WithDependant and
-                // FillForm, there is no null check here.
+                // Deleted ids without a registered node are skipped, as in WithDependant and
+                // FillForm.
                 var node = NodeRegistry.Get(m_doc, id);
+                if (node == null)
+                    continue;
                 var partNames = node.GetPartNames();
                 foreach (var partName in partNames)
                 {
@@ -397,7 +399,7 @@ namespace FenreRio.UX
                     foreach (var center in centersToDelete)
                     {
                         if (savedMasters.ContainsKey(center.Name))
-                            center.SetMasterCenter(m_doc, savedMasters[center.Name]);
+                            center.SetMasterCenter(doc, savedMasters[center.Name]);
                         m_gradeProc.AddCenter(center);
 
                         if (m_gradeProc.GetCenter(center.MasterCenterName) is AoEGradeCenter aoeCenter)
