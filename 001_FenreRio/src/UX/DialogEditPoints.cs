@@ -196,7 +196,8 @@ namespace FenreRio.UX
 
             // Chain-up nodes set this flag so the recursive removal skips ChainCurveNode children.
             bool avoidChainNodes = foundNode.IsChainUpNodeType;
-            RemoveSubTree(m_dependantsTree,
+            if (m_dependantDataStore.Count > 0)
+                RemoveSubTree(m_dependantsTree,
                 (m_dependantDataStore[0] as CustomTreeGridItem),
                 m_lastObj.Id.ToString(),
                 ref avoidChainNodes);
