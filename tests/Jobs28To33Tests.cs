@@ -136,6 +136,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ATableEditedInItsDialogWithoutASoleKeepsTheSoleMeasures()
+		{
+			Assert.Null(Proc.SoleCenter);
+			var sample = Proc.Table.GetSampleSizeItem();
+			sample.SoleLength = 120;
+			Proc.Table.SoleIncrease = new Point2d(5, 2);
+			PlugInHost.Run("_J_EditGradeTable", w => PlugInHost.Field<Eto.Forms.Button>(w, "m_okBtn").PerformClick());
+			Assert.Equal(120, Proc.Table.GetSampleSizeItem().SoleLength);
+			Assert.Equal(new Point2d(5, 2), Proc.Table.SoleIncrease);
+		}
+
+		[Fact]
 		public void AnUnknownTemplateIsRefusedAndTheTableKept()
 		{
 			var output = PlugInHost.Run("J_GenerateGradeTable TemplateName t4-" + Guid.NewGuid() + " SampleUpperLength 300 SampleUpperWidth 100 \"\"");

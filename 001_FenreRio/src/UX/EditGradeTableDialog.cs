@@ -38,12 +38,16 @@ namespace FenreRio.UX
             // SampleMeasures holds length in X and width in Y, both for upper and for sole.
             sample.UpperLength = m_upperPanel.SampleMeasures.X;
             sample.UpperWidth = m_upperPanel.SampleMeasures.Y;
-            // Runs even when there is no sole, so the disabled sole panel's values are still
+            // Runs only when there is a sole, so the disabled sole panel's values are not
             // written into the sample.
-            sample.SoleLength = m_solePanel.SampleMeasures.X;
-            sample.SoleWidth = m_solePanel.SampleMeasures.Y;
+            if (m_hasSole)
+            {
+                sample.SoleLength = m_solePanel.SampleMeasures.X;
+                sample.SoleWidth = m_solePanel.SampleMeasures.Y;
+            }
             m_table.UpperIncrease = m_upperPanel.Increments;
-            m_table.SoleIncrease = m_solePanel.Increments;
+            if (m_hasSole)
+                m_table.SoleIncrease = m_solePanel.Increments;
             DialogResult = DialogResult.Ok;
             Close();
         }
