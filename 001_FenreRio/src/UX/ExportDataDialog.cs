@@ -213,12 +213,12 @@ class ExportDataDialog : BaseExportDialog
         m_warningImage.Visible = true;
       }
 
-      // Set inside the loop but only the final state matters: select-all ends checked when every
-      // listed part is checked.
-      if (m_partListBox.AllChecked)
-      {
-        m_partSelectAllCheck.Checked = true;
-      }
+    }
+
+    // Select-all ends checked when every listed part is checked.
+    if (parts.Count > 0 && m_partListBox.AllChecked)
+    {
+      m_partSelectAllCheck.Checked = true;
     }
 
     // Print box preference follows the part manager, overriding the default set in the base
