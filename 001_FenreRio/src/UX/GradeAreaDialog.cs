@@ -262,9 +262,10 @@ namespace FenreRio.UX
         private void OnAddClicked(object s, EventArgs e)
         {
             // Amount defaults to 1.0 and the option limits it to 0.0 to 1.0. The value the user
-            // last set is read after the pick, even when no point was chosen.
+            // last set is read after the pick.
             OptionDouble amountOpt = new OptionDouble(1.0, 0.0, 1.0);
             Point3d pt = default;
+            bool pointPicked = false;
             PatternNodePushButton((object sender, EventArgs args) =>
             {
                 using (GetPoint gp = new GetPoint())
@@ -314,12 +315,13 @@ namespace FenreRio.UX
                     }
 
                     pt = gp.Point();
+                    pointPicked = true;
                 }
             });
 
             // pt stays at its default (the origin) when the point pick was cancelled or failed, so
-            // the separator check is the only thing stopping a separator being added there.
-            if (GradeAreaCreateCmd.CheckSeparator(m_center, pt))
+            // no separator is added unless a point was picked.
+            if (pointPicked && GradeAreaCreateCmd.CheckSeparator(m_center, pt))
             {
                 string name = m_gradeProc.GetNextCenterName();
                 GradeCenter newCenter = GradeCenter.Create(name, pt, m_doc);
