@@ -5,6 +5,7 @@ using IxdeTo.Grade;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.UI;
@@ -30,7 +31,8 @@ namespace FenreRio.UX
             InitializeComponent();
             // Works on a copy of the values. Because the edits and adds live in Fittings, the
             // caller must read them back after an Ok result.
-            Fittings = new ObservableCollection<GradeTable.Fitting>(fittings.Values);
+            Fittings = new ObservableCollection<GradeTable.Fitting>(fittings.Values.Select(f => new GradeTable.Fitting()
+                                { FittingCode = f.FittingCode, UpperInc = f.UpperInc, SoleInc = f.SoleInc }));
             FillForm();
             MapEvents();
             SetupIcons();
