@@ -460,7 +460,12 @@ namespace FenreRio.UX
                         // assigned. This makes the final selection the full new membership of the
                         // group, not an addition to it.
                         foreach (PatternNode n in nodesFromGroup)
+                        {
+                            var bn = n as BaseCurveNode;
+                            if (bn != null)
+                                StoreUndoInfo(bn, "");
                             n.GradeLikeGroup = "";
+                        }
 
                         int ndRejects = 0;
                         // The GetObject command will return base curves as well as other curves
@@ -507,12 +512,20 @@ namespace FenreRio.UX
             nodes.AddRange(GetNodesFromCenter());
 
             foreach (PatternNode n in nodes)
+            {
+                var bn = n as BaseCurveNode;
+                if (bn != null)
+                    StoreUndoInfo(bn, "");
                 n.GradeLikeGroup = "";
+            }
 
             var centers = GetSelectedGroupCenters();
 
             foreach (var ct in centers)
+            {
+                StoreUndoInfo(ct, "");
                 ct.SetGradeLike(m_processor, "");
+            }
 
             RefreshGroupList();
             DynamicDraw.DrawFunc = null;
