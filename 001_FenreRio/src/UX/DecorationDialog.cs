@@ -211,7 +211,7 @@ namespace FenreRio.UX
     }
 
     /// <summary>
-    /// Shortcuts: W and E pick start and end, T flips, and the 2 key or the right mouse button
+    /// Shortcuts: W and E pick start and end, T flips, and the Enter key or the right mouse button
     /// confirm with OK.
     /// </summary>
     protected override void MapEvents()
@@ -219,7 +219,7 @@ namespace FenreRio.UX
       MapKey(Keys.W, () => { m_distanceFromStartBtn.PerformClick(); });
       MapKey(Keys.E, () => { m_distanceFromEndBtn.PerformClick(); });
       MapKey(Keys.T, () => { m_flipBtn.PerformClick(); });
-      MapKey(Keys.D2, () => { m_okBtn.PerformClick(); });
+      MapKey(Keys.Enter, () => { m_okBtn.PerformClick(); });
       MapMouseButton(MouseButtons.Alternate, () => { m_okBtn.PerformClick(); });
     }
 

@@ -286,7 +286,7 @@ namespace FenreRio.UX
             // values through GetArgs instead.
             if (m_templateBox.CheckBox.Checked == true)
             {
-                this.SelectedTemplate = m_templateDrowDown.SelectedValue.ToString();
+                this.SelectedTemplate = m_templateDrowDown.SelectedValue?.ToString();
                 this.SampleUpperSize = new Point2d(m_upperLengthStep.Value, m_upperWidthStep.Value);
                 this.SampleSoleSize = new Point2d(m_soleLengthStep.Value, m_soleWidthStep.Value);
             }
@@ -744,6 +744,10 @@ namespace FenreRio.UX
         private void OnSavePresetClick(object snd = null, EventArgs e = null)
         {
             var args = GetArgs();
+            // Increments are stored in millimetres, like the built-in presets.
+            var modelToMm = RhinoMath.UnitScale(m_doc.ModelUnitSystem, UnitSystem.Millimeters);
+            args.UpperIncrease = args.UpperIncrease * modelToMm;
+            args.SoleIncrease = args.SoleIncrease * modelToMm;
             using (var dialog = new SavePresetDialog(this.PresetDict))
             {
                 dialog.ShowModal();
@@ -796,9 +800,9 @@ namespace FenreRio.UX
         #region Hotkey mapping
         protected override void MapEvents()
         {
-            // The 2 key and the alternate mouse button both confirm the dialog the same way the OK
+            // The Enter key and the alternate mouse button both confirm the dialog the same way the OK
             // button does.
-            MapKey(Keys.D2, () => m_okButton.PerformClick());
+            MapKey(Keys.Enter, () => m_okButton.PerformClick());
             MapMouseButton(MouseButtons.Alternate, () => m_okButton.PerformClick());
         }
         #endregion

@@ -172,8 +172,8 @@ namespace FenreRio.UX
       {
         m_pickBtn.PerformClick();
       });
-      // D2 and the alternate mouse button both confirm, just like pressing OK.
-      MapKey(Keys.D2, () =>
+      // Enter and the alternate mouse button both confirm, just like pressing OK.
+      MapKey(Keys.Enter, () =>
       {
         m_okBtn.PerformClick();
       });
