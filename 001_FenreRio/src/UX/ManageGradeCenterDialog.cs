@@ -161,7 +161,7 @@ namespace FenreRio.UX
 
     /// <summary>
     /// Upper and sole centres become roots; every other centre is nested under its chain of
-    /// masters, so the upper centre must be added first because all searches start at
+    /// masters, so the upper centre must be added first because the duplicate check here starts at
     /// m_dataStore[0].
     /// </summary>
     protected override void FillForm()
@@ -213,20 +213,31 @@ namespace FenreRio.UX
     }
 
     /// <summary>
-    /// Adds centerName under masterName unless it already exists anywhere under the first root; a
+    /// Adds centerName under masterName unless it already exists anywhere under any root; a
     /// missing master only logs an error and the centre is left out of the tree.
     /// </summary>
     private void AddCenter(string centerName, string masterName)
     {
       CustomTreeGridItem item;
-      if (FindTreeItem(centerName, m_dataStore[0] as CustomTreeGridItem, out item))
+      if (FindInRoots(centerName, out item))
         return;
-      if (FindTreeItem(masterName, m_dataStore[0] as CustomTreeGridItem, out CustomTreeGridItem masterItem))
+      if (FindInRoots(masterName, out CustomTreeGridItem masterItem))
       {
         masterItem.AddItem(centerName, centerName);
       }
       else
         Logger.Error("Master center node not found");
+    }
+
+    private bool FindInRoots(string key, out CustomTreeGridItem foundItem)
+    {
+      foreach (ITreeGridItem root in m_dataStore)
+      {
+        if (root is CustomTreeGridItem rootItem && FindTreeItem(key, rootItem, out foundItem))
+          return true;
+      }
+      foundItem = null;
+      return false;
     }
 
     /// <summary>
@@ -271,13 +282,13 @@ namespace FenreRio.UX
     protected override void MapEvents()
     {
       m_gcTreeView.MouseUp += OnTreeNodeSelectionChanged;
-      // Only Down and Left keys refresh the selection, so other navigation keys leave the previous
-      // list and highlight in place.
+      // Only Up, Down and Left keys refresh the selection, so other navigation keys leave the
+      // previous list and highlight in place.
       m_gcTreeView.KeyUp += (s, e)
-        => { if (e.Key == Keys.Down || e.Key == Keys.Left) OnTreeNodeSelectionChanged(s, e); };
+        => { if (e.Key == Keys.Up || e.Key == Keys.Down || e.Key == Keys.Left) OnTreeNodeSelectionChanged(s, e); };
       m_curvesListBox.MouseUp += OnCurveListSelectionChanged;
       m_curvesListBox.KeyUp += (s, e) 
-        => { if (e.Key == Keys.Down || e.Key == Keys.Left) OnCurveListSelectionChanged(s, e); };
+        => { if (e.Key == Keys.Up || e.Key == Keys.Down || e.Key == Keys.Left) OnCurveListSelectionChanged(s, e); };
       m_selectCenterBttn.Click += OnSelectCenterBttnClicked;
       m_selectCurveBttn.Click += OnSelectCurveBttnClicked;
     }
