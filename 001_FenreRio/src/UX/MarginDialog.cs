@@ -324,12 +324,16 @@ namespace FenreRio.UX
                     var res = Rhino.UI.Dialogs.ShowListBox(I18n.Tr("Select point"), I18n.Tr("Choose which point to edit"), entries);
                     if (res == null)
                         return;
-                    // Compares the chosen text with the end entry; any other choice keeps the
-                    // point found by position.
+                    // Compares the chosen text with the end entry; any other choice takes the
+                    // start point.
                     if (res.ToString() == entries[1])
                     {
 
                         selectedPt = m_node.OffsetPoints[endID];
+                    }
+                    else
+                    {
+                        selectedPt = m_node.OffsetPoints[0];
                     }
 
                 }
