@@ -466,8 +466,10 @@ namespace FenreRio.UX
                         markerHandle.MarkerId = m_markersData[i].Id;
                         return true;
                     }
-                    // This index assumes every marker produced a mid point.
-                    if (m_midPoints[i].EpsilonEquals(pnt, pickTolerance))
+                    // The mid point is computed per marker here, since the mid list can be shorter.
+                    Point3d midPoint = Point3d.Unset;
+                    double midParam = 0;
+                    if (m_markersData[i].ComputeMidParam(m_parentCurve, out midParam, out midPoint) && midPoint.EpsilonEquals(pnt, pickTolerance))
                     {
                         markerHandle.HandleType = MarkerHandle.MarkerHandleType.MidPoint;
                         markerHandle.MarkerId = m_markersData[i].Id;
@@ -481,15 +483,18 @@ namespace FenreRio.UX
 
         /// <summary>
         /// With forPreview set, the edit works on a copy, so the stored marker does not change. A
-        /// snapshot is still pushed either way, even in preview mode.
+        /// snapshot is pushed only when registerUndo is set and forPreview is not.
         /// </summary>
         public GeometryData EditMarkerPosition(Guid markerId, MarkerHandle.MarkerHandleType handleType, double newValue, bool registerUndo, bool forPreview = false)
         {
             GeometryData data = forPreview ? new GeometryData(GetMarkerById(markerId)) : GetMarkerById(markerId);
             bool changed = false;
 
-            MultiMarkerSnapshot snapshot = CreateSnapshot();
-            m_snapshotStack.Push(snapshot);
+            if (registerUndo && !forPreview)
+            {
+                MultiMarkerSnapshot snapshot = CreateSnapshot();
+                m_snapshotStack.Push(snapshot);
+            }
 
             switch (handleType)
             {
