@@ -705,7 +705,7 @@ namespace FenreRio.UX
         void RemoveMarker(object sender, EventArgs e)
         {
             // We disable the remove marker option as there should remain at least one marker.
-            if (m_markersManager.AllGroups[0].Count == 1)
+            if (m_markersManager.AllGroups[0].Count <= 1)
                 return;
 
             PatternNodePushButton((snd, args) =>
@@ -745,7 +745,7 @@ namespace FenreRio.UX
                 {
                     MarkerNode.GeometryData markerData = group.AllMarkersData[j];
                     Curve geo = MarkerNode.CreateGeometryFromData(m_baseCurve, markerData);
-                    if (geo.ClosestPoint(pnt, out double param))
+                    if (geo != null && geo.ClosestPoint(pnt, out double param))
                     {
                         Point3d pntOnGeo = geo.PointAt(param);
                         // Squared distance is enough for the comparison and avoids a square root.
