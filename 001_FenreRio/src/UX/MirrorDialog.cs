@@ -75,7 +75,7 @@ namespace FenreRio.UX
             Curve mirrorCrv = null;
             this.PatternNodePushButton((s,e) =>
             {
-                Curve parentCrv = m_baseCurve.CurveGeometry;
+                Curve parentCrv = m_baseCurve?.CurveGeometry;
                 mirrorCrv = m_node.GetFullCurve();
 
                 using (GetPoint gp = new GetPoint())
@@ -93,9 +93,9 @@ namespace FenreRio.UX
             mirroredCurve = mirrorCrv;
 
             // With a cancelled pick the point stays Point3d.Unset, and the result is treated as no
-            // selection only if ClosestPoint fails.
+            // selection.
             double t;
-            if (mirroredCurve.ClosestPoint(pt, out t))
+            if (pt.IsValid && mirroredCurve.ClosestPoint(pt, out t))
                 return t;
             return Rhino.RhinoMath.UnsetValue;
         }
