@@ -826,6 +826,8 @@ namespace FenreRio.UX
                     break;
 
                 case 2: //duplicate
+                    if (m_duplicatesGrid.DataStore == null)
+                        UpdateDuplicateDataStore(sender, evt);
                     if (m_duplicatesGrid.SelectedItem is List<PatternNode> nodes)
                     {
                         foreach (PatternNode node in nodes)
@@ -876,8 +878,7 @@ namespace FenreRio.UX
             foreach (RhinoObject rhObj in unused)
             {
                 Guid groupId = MultiObjectUserData.GetMultiObjectId(rhObj);
-                if (groupId != Guid.Empty) { groupIds.Add(groupId); }
-                if (!groupIds.Contains(groupId))
+                if (groupId == Guid.Empty || groupIds.Add(groupId))
                 {
                     if (string.IsNullOrWhiteSpace(rhObj.Name))
                     {
@@ -947,18 +948,18 @@ namespace FenreRio.UX
 
         private void FillUnusedTab()
         {
+            // Setting Checked here runs before MapEvents, so no rescan is triggered. The list is
+            // filled below from the stored flags.
+            m_noDependantsChk.Checked = ((UnusedFlags)NodeSettings.UnusedLinesFlags).HasFlag(UnusedFlags.WithoutDependants);
+            m_otherCurvesChk.Checked = ((UnusedFlags)NodeSettings.UnusedLinesFlags).HasFlag(UnusedFlags.OtherCurves);
+            m_notInPartsChk.Checked = ((UnusedFlags)NodeSettings.UnusedLinesFlags).HasFlag(UnusedFlags.NotInParts);
+
             UpdateUnusedLinesDataStore(null, null);
             UpdateUnusedCentersDataStore(null, null);
 
             //Fill in list descriptions
             m_unusedCentersListBox.ItemTextBinding = Binding.Property<string>("Name");
             m_unusedCentersListBox.ItemKeyBinding = Binding.Property<string>("Name");            
-
-            // Setting Checked here runs before MapEvents, so no rescan is triggered. The list was
-            // filled above with the checkbox values at construction time, not the stored flags.
-            m_noDependantsChk.Checked = ((UnusedFlags)NodeSettings.UnusedLinesFlags).HasFlag(UnusedFlags.WithoutDependants);
-            m_otherCurvesChk.Checked = ((UnusedFlags)NodeSettings.UnusedLinesFlags).HasFlag(UnusedFlags.OtherCurves);
-            m_notInPartsChk.Checked = ((UnusedFlags)NodeSettings.UnusedLinesFlags).HasFlag(UnusedFlags.NotInParts);
         }
 
         private void UnusedSelectedIndexChanged(object sender, EventArgs e)
