@@ -383,6 +383,9 @@ namespace FenreRio.UX
             };
 
             m_anchorList.Add(newAnchor, newCenter.Name);
+            // Keep the current selection pointing at the same anchor after the re-sort.
+            if (m_anchorList.IndexOfKey(newAnchor) <= m_selectedListIndex)
+              m_selectedListIndex++;
             string newScaleIndex = (m_anchorDropDown.Items.Count + 1).ToString();
             m_anchorDropDown.Items.Add(new ListItem
             {
@@ -393,7 +396,10 @@ namespace FenreRio.UX
             // The dropdown item is appended at the end, but the selection follows the anchor's
             // sorted position in the list.
             int index = m_anchorList.IndexOfKey(newAnchor);
-            m_anchorDropDown.SelectedIndex = index;
+            if (m_anchorDropDown.SelectedIndex == index)
+              OnComboBoxItemChanged(m_anchorDropDown, EventArgs.Empty);
+            else
+              m_anchorDropDown.SelectedIndex = index;
             m_doc.Views.Redraw();
           }
         }
@@ -424,6 +430,8 @@ namespace FenreRio.UX
 
       m_scaleSlider.Value = (int)(m_anchorList.Keys[m_selectedListIndex].ScaleAmount * 100.0);
       m_scaleStepper.Value = m_scaleSlider.Value;
+      m_scaleXChk.Checked = (m_anchorList.Keys[m_selectedListIndex].Mode & AnchorMode.AnchorX) != 0;
+      m_scaleYChk.Checked = (m_anchorList.Keys[m_selectedListIndex].Mode & AnchorMode.AnchorY) != 0;
       m_anchorDropDown.SelectedIndex = Math.Min(m_anchorList.Count - 1, newSelIndex);
       m_inhibitEvents = false;
 
