@@ -35,7 +35,7 @@ namespace FenreRio.UX
         {
             m_incDataView.Columns.Add(new GridColumn { HeaderText = I18n.Tr("Width increment"), DataCell = new IncrementCell(nameof(NotchSizeGridItem.WidthIncrement)) });
             m_incDataView.Columns.Add(new GridColumn { HeaderText = I18n.Tr("Height increment"), DataCell = new IncrementCell(nameof(NotchSizeGridItem.HeightIncrement)) });
-            m_incDataView.Columns.Add(new GridColumn { HeaderText = I18n.Tr("Radius increment"), DataCell = new IncrementCell("RadiusIncrement") });
+            m_incDataView.Columns.Add(new GridColumn { HeaderText = I18n.Tr("Radius increment"), DataCell = new IncrementCell(nameof(NotchSizeGridItem.SmoothRadius)) });
 
         }
         /// <summary>
@@ -68,8 +68,8 @@ namespace FenreRio.UX
                     m_incDataView.ReloadData(id);
                 }
             }
-            // Column 3 is the radius column, bound by name to "RadiusIncrement", while the copy
-            // here goes through SmoothRadius.
+            // Column 3 is the radius column, bound by name to SmoothRadius, which the copy
+            // here also goes through.
             if (e.Column == 3)
             {
                 foreach (var id in selectedRows)
