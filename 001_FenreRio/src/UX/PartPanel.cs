@@ -1310,10 +1310,11 @@ namespace FenreRio.UX
                 int currLoc = Math.Min(indices[indices.Count - 1] + incOff, originalList.Count - 1);
                 for (int i = indices.Count - 1; i >= 0; i--) {
                     // The cap currLoc - indices[i] stops an item from landing past the slot chosen
-                    // for the one after it. Unlike the upward branch, currLoc is not decremented
-                    // here.
+                    // for the one after it. As in the upward branch, the cursor then moves one
+                    // slot, here upward.
                     currLoc = ComputeFinalIndexMovingDown(originalList.Count, indices[i], Math.Min(incOff, currLoc - indices[i]));
                     changeCommand = changeCommand + " " + indices[i].ToString() + " " + currLoc.ToString();
+                    currLoc--;
                 }
             }
 
