@@ -96,6 +96,7 @@ namespace FenreRio.UX
             if (exsitingNode == null) return;
 
             m_selectedParts.Clear();
+            var selectedItems = new HashSet<int>();
             foreach (var name in partNames)
             {
                 // Same name comparison that builds the grid text, so a name matches at most one
@@ -106,7 +107,6 @@ namespace FenreRio.UX
                     var part = partManager.Acquire(name);
                     m_selectedParts.Add(part);
 
-                    var selectedItems = new HashSet<int>();
                     for (int i = 0; i < m_items.Count; i++)
                     {
                         if (m_items[i].Text == part.Name)
@@ -115,11 +115,10 @@ namespace FenreRio.UX
                             break;
                         }
                     }
-                    // Assigned inside the loop with a new set each time, so after the loop only
-                    // the last found part stays selected in the grid.
-                    m_gridBox.SelectedIndices = selectedItems;
                 }
             }
+            // Assigned once after the loop, so every found part stays selected in the grid.
+            m_gridBox.SelectedIndices = selectedItems;
             // Translation is applied before rotation, matching how pinning reads the matrix back:
             // the offset comes from the last column and the angle from the upper 2x2.
             TranslateCurrentPart(exsitingNode.Translation);
