@@ -522,7 +522,7 @@ namespace FenreRio.UX
 				EtoUtils.ShowModalEto(dialog);
 				EnableKeyMappings();
 				if(dialog.DialogResult == DialogResult.Ok)
-					RefreshMaterialList(dialog.SelectedMaterial?.Id.ToString());
+					RefreshMaterialList(dialog.SelectedMaterial?.Name);
 			}
 		}
 
