@@ -422,12 +422,17 @@ namespace FenreRio.UX
             {
                 string path = saveDialog.FileName;
                 var dict = new Dictionary<string, string>();
-                // Rows with an empty name are left out of the exported file. Dictionary.Add throws
-                // if two rows share a name.
+                // Rows with an empty name are left out of the exported file. A repeated name stops
+                // the export before anything is written.
                 for(int i = 0; i < m_keyVal.Count; ++i)
                 {
                     if(!string.IsNullOrEmpty(m_keyVal[i].Name))
                     {
+                        if(dict.ContainsKey(m_keyVal[i].Name))
+                        {
+                            MessageBox.Show(this, I18n.Tr("Cannot add two properties with the same name!"), I18n.Tr("Duplicated properties"), MessageBoxButtons.OK);
+                            return;
+                        }
                         dict.Add(m_keyVal[i].Name, m_keyVal[i].Value);
                     }
                 }
