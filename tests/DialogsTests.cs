@@ -317,6 +317,21 @@ namespace Tests
 			Assert.DoesNotContain("Error showing a dialog", text.ToString());
 		}
 
+		/// <summary>The report options take the page size chosen and, for a stored layout the orientation lacks, its first layout.</summary>
+		[Fact]
+		public void PdfOptionsTakeThePageSizeChosenAndALayoutOfTheOrientation()
+		{
+			var options = new PdfReporter.PdfReportOptions { ExportPortrait = true, PartsPerPage = 4 };
+			var dialog = new FenreRio.UX.PdfOptionsDialog(Doc, new List<PatternPart>(), options);
+			PlugInHost.WhileUser(w =>
+			{
+				PlugInHost.Field<Eto.Forms.DropDown>(w, "m_pageSizeCombo").SelectedKey = "Letter";
+				Click(w, "m_okBtn");
+			}, () => EtoUtils.ShowModalEto(dialog));
+			Assert.Equal("Letter", options.PaperSize.ToString());
+			Assert.Equal(1, options.PartsPerPage);
+		}
+
 		/// <summary>Job 44: the open dialog is cancelled when the file typed does not exist, so J_ImportShoe imports nothing.</summary>
 		[Fact]
 		public void AnOpenDialogAnsweredWithAMissingFileIsCancelled()

@@ -80,9 +80,9 @@ namespace FenreRio.UX
       m_portraitRadio.Checked = m_options.ExportPortrait;
       m_landscapeRadio.Checked = !m_options.ExportPortrait;
 
-      // The value stays -1 when PartsPerPage has no entry for the current orientation, which
-      // leaves the layout combo empty. OnConfirm would then index the choice list with -1.
-      int selectionIndex = -1;
+      // The value stays 0, the first layout, when PartsPerPage has no entry for the current
+      // orientation, as when the orientation is switched.
+      int selectionIndex = 0;
       if (m_options.ExportPortrait)
       {
         for (int i = 0; i < m_layoutPortraitChoices.Count; ++i)
@@ -180,9 +180,9 @@ namespace FenreRio.UX
 
       m_pageSizeCombo.SelectedIndexChanged += delegate
       {
-        // SelectedValue is the combo item's key, which holds the PageSize enum name. Any value
+        // SelectedKey is the combo item's key, which holds the PageSize enum name. Any value
         // that does not parse falls back to A4.
-        if (Enum.TryParse<PageSize>(m_pageSizeCombo.SelectedValue.ToString(), out PageSize pageSize))
+        if (Enum.TryParse<PageSize>(m_pageSizeCombo.SelectedKey, out PageSize pageSize))
         {
           m_options.PaperSize = pageSize;
         }
