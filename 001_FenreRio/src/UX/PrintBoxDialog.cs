@@ -222,7 +222,11 @@ namespace FenreRio.UX
       });
 
       // If the pick was cancelled, anchorPt stays Point3d.Unset and oldEndPosition may be Unset
-      // too; this step still runs on those values.
+      // too; nothing is changed then.
+      if (!anchorPt.IsValid || !oldEndPosition.IsValid)
+      {
+        return;
+      }
       m_targetCurve.ClosestPoint(anchorPt, out var t);
       // The parameter is stored normalized to 0..1 over the curve domain, matching how it is read
       // back with Domain.ParameterAt; a domain of 2..6 with t = 3 gives 0.25.
@@ -286,8 +290,12 @@ namespace FenreRio.UX
         }
       });
 
-      // If either pick was cancelled, point or pickPoint is still Point3d.Unset and the rotation
-      // is computed from those values.
+      // If either pick was cancelled, point or pickPoint is still Point3d.Unset and nothing is
+      // changed.
+      if (!point.IsValid || !pickPoint.IsValid)
+      {
+        return;
+      }
       var refVector = new Vector3d(point - pickPoint);
       m_rotation = Vector3d.VectorAngle(Vector3d.XAxis, refVector, Plane.WorldXY);
       m_distance = currentDistance;
