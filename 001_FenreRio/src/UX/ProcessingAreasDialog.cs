@@ -567,7 +567,7 @@ namespace FenreRio.UX
       // Caps the control points at twice the count of curvature maxima, or one per 15 units of
       // length when those points are missing; e.g. a 300-unit curve with none gives 20. Denser
       // curves are rebuilt to that count before import.
-      int maxPoints = nc.MaxCurvaturePoints()?.Length * 2 ?? Math.Ceiling(nc.GetLength() / 15).ToInt();
+      int maxPoints = Math.Max(nc.MaxCurvaturePoints()?.Length * 2 ?? Math.Ceiling(nc.GetLength() / 15).ToInt(), nc.Degree + 1);
       if (nc.Points.Count > maxPoints)
         curve = nc.Rebuild(maxPoints, nc.Degree, true);
 
@@ -1026,7 +1026,7 @@ namespace FenreRio.UX
       options.FontSize = FenreRio.Instance.Settings.GetDouble(FontSizeKey, 12);
       options.ExportProcessings = FenreRio.Instance.Settings.GetBool(ExportProcKey, false);
       options.ExportPortrait = FenreRio.Instance.Settings.GetBool(ExportPortraitKey, true);
-      options.ViewOpt = (ViewMode)FenreRio.Instance.Settings.GetInteger(ViewModeKey, 0);
+      options.ViewOpt = FenreRio.Instance.Settings.GetEnumValue<ViewMode>(ViewModeKey, (ViewMode)0);
       options.PartsPerPage = FenreRio.Instance.Settings.GetInteger(PartsPerPageKey, 1);
 
       // plugin controlled
@@ -1645,9 +1645,9 @@ namespace FenreRio.UX
         {
           m_reportProgressBar.Visible = false;
           m_reportBtn.Enabled = true;
-        }));
 
-        NotifyReportResult(success);
+          NotifyReportResult(success);
+        }));
       });
 
       task.Start();
