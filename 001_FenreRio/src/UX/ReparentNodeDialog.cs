@@ -338,7 +338,7 @@ namespace FenreRio.UX
                         // A cloned multimarker joins the group already made for an earlier clone
                         // from the same source group, or a new document group. This keeps clones
                         // of one group together and apart from the originals.
-                        if (dep is MarkerNode srcMarker && cloned is MarkerNode dstMarker)
+                        if (dep is MarkerNode srcMarker && cloned is MarkerNode dstMarker && srcMarker.GroupIndex != -1)
                         {
                             SetClonedMarkerGroup(srcMarker, dstMarker);
                             if (m_markerGroups.ContainsKey(dstMarker.GroupIndex))
