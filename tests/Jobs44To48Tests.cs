@@ -307,9 +307,13 @@ namespace Tests
 			// Enter opens the scan dialog, its Add asks for the image (the file on the line), Enter places it as it is
 			PlugInHost.Run($"_J_ImportScan \"\" {png} \"\"", w =>
 			{
-				if (w is FenreRio.UX.ScanManagementDialog) PlugInHost.Field<Eto.Forms.Button>(w, "m_addBtn").PerformClick();
+				if (!(w is FenreRio.UX.ScanManagementDialog)) return;
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_addBtn").PerformClick();
+				// then renames it in its row
+				var row = PlugInHost.Field<System.Collections.IList>(w, "m_scanItems")[0];
+				row.GetType().GetProperty("Name").SetValue(row, "Renamed");
 			});
-			Assert.Single(ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc).GetCurrentImageLayers());
+			Assert.Equal("Renamed", Assert.Single(ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc).GetCurrentImageLayers()).Name);
 		}
 
 		/// <summary>A 1100 px white picture with a black square of 440 px in its middle.</summary>

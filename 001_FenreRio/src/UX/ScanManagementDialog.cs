@@ -163,6 +163,17 @@ namespace FenreRio.UX
 
                     break;
 
+                case "Name":
+                    // The layer is renamed with the row, so the lookups by name keep finding it.
+                    Layer renamedLayer = m_imageScanManager.GetLayerNamed(changedItem.LayerName);
+                    if (renamedLayer != null)
+                    {
+                        renamedLayer.Name = changedItem.Name;
+                        m_doc.Layers.Modify(renamedLayer, renamedLayer.Index, true);
+                        changedItem.LayerName = changedItem.Name;
+                    }
+                    break;
+
                 default:
                     break;
             }
@@ -565,9 +576,15 @@ namespace FenreRio.UX
                 set { SetField(ref m_transparency, value); }
             }
 
+            /// <summary>
+            /// Name of the layer in the document, which follows Name once the layer is renamed.
+            /// </summary>
+            internal string LayerName { get; set; }
+
             public ScanItemData(string name, int transparency, bool isActive)
             {
                 m_name = name;
+                LayerName = name;
                 m_transparency = transparency;
                 m_isActive = isActive;
             }
