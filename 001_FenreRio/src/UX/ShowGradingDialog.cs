@@ -283,7 +283,9 @@ namespace FenreRio.UX
                         {
                             // The cached curve for this size is read straight after reevaluation,
                             // so the reevaluation must run first.
-                            var crv = new ColoredCurve() { Crv = basenode.GetCachedCurve(sizeName), Clr = ColoredCurve.Get(m_doc, basenode.RhinoId) };
+                            var cachedCrv = basenode.GetCachedCurve(sizeName);
+                            if (cachedCrv == null) continue;
+                            var crv = new ColoredCurve() { Crv = cachedCrv, Clr = ColoredCurve.Get(m_doc, basenode.RhinoId) };
                             if (m_gradedCurves.ContainsKey(sizeName))
                             {
                                 m_gradedCurves[sizeName].Add(crv);
@@ -345,9 +347,9 @@ namespace FenreRio.UX
 
                 var manager = PartManager.ExistsForDoc(m_docid) ? PartManager.AcquireFromDocId(m_docid) : null;
 
-                // Curves for a part are built only when it is first shown; hiding it just clears
-                // its view flag and keeps the cached curves.
-                if (visibility && !m_partToSize.ContainsKey(name) && manager != null)
+                // Curves for a part are rebuilt for every size each time it is shown; hiding it just
+                // clears its view flag and keeps the cached curves.
+                if (visibility && manager != null)
                 {
                     var selectedPart = manager.Get(name);
                     if (!m_partToSize.ContainsKey(selectedPart.Name))
