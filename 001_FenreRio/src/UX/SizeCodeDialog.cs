@@ -137,6 +137,7 @@ public class SizeCodeDialog : PatternNodeEtoDialog
     PatternNode pickedHint = null;
     double hintT = 0.0;
     Point3d pickedPt = Point3d.Unset;
+    var oldDistance = m_node.Distance;
     // The loop keeps prompting until a valid point is picked. Any non-point result (for example
     // Escape) leaves pickedPt Unset, and the method returns after storing flip.
     PatternNodePushButton((s,ppe) =>
@@ -209,12 +210,14 @@ public class SizeCodeDialog : PatternNodeEtoDialog
         }
         else
         {
+          pickedPt = Point3d.Unset;
           break;
         }
       }
     });
     // Flip is stored even when the pick was cancelled.
     m_node.Flip = m_flip;
+    m_node.Distance = oldDistance;
     if (pickedPt == Point3d.Unset)
       return;
 
