@@ -264,7 +264,7 @@ namespace FenreRio.UX
         }
         // The spacing label is drawn only in count mode, and only when there are at least two
         // stabs to measure between.
-        if (m_numberRadio.Checked && geometrytodraw.Count >= 2)
+        if (m_numberRadio.Checked && geometrytodraw.Count >= 2 && curveGeo != null)
         {
           double minparamater = 0, maxparamater = 0;
           // On a closed curve with two stabs and no margins, the span is the whole trimmed curve
