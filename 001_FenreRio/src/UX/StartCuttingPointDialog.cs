@@ -403,7 +403,7 @@ namespace FenreRio.UX
                       out playedOnClosedCurve);
                     
                     // Render preview.
-                    Line arrowLine = m_conduit.GetArrowLine(curve);
+                    Line arrowLine = curve != null ? m_conduit.GetArrowLine(curve) : Line.Unset;
 
                     // GetNewPreviewCurve may return null, in which case nothing is drawn.
                     if (curve != null){
