@@ -72,7 +72,14 @@ namespace FenreRio.UX
             Font f = new Font(TextFont.FamilyName, fs, FontStyle.None);
 
             Color drawColor = Selected ? selectionColor : DrawColor;
-            g.DrawText(f, drawColor, Origin, Text);
+            PointF textOrigin = Origin;
+            if (trans != null)
+            {
+                Point3d pt = new Point3d(Origin.X, Origin.Y, 0);
+                pt.Transform(trans.Value);
+                textOrigin = new PointF((float)pt.X, (float)pt.Y);
+            }
+            g.DrawText(f, drawColor, textOrigin, Text);
 
             if (Selected)
             {
