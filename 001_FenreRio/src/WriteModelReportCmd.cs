@@ -201,7 +201,7 @@ namespace FenreRio {
             options.FontSize = Settings.GetDouble(FontSizeKey, 12.0);
             options.ExportProcessings = Settings.GetBool(ExportProcKey, false);
             options.ExportPortrait = Settings.GetBool(ExportPortraitKey, true);
-            options.ViewOpt = (ViewMode)Settings.GetInteger(ViewModeKey, 0);
+            options.ViewOpt = Settings.GetEnumValue(ViewModeKey, (ViewMode)0);
             options.PartsPerPage = Settings.GetInteger(PartsPerPageKey, 1);
 
             if (runMode == RunMode.Interactive) {
