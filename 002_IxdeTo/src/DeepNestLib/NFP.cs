@@ -266,8 +266,19 @@ namespace DeepNestLib {
 				newPart.Children = new List<NFP>();
 				foreach (var child in src.Children)
 				{
-					// Each hole is mirrored about its own bounding box, not the parent's.
+					// Each hole is mirrored about the parent's bounding box, like the outline.
 					var childClone = Clone(child, mirror);
+					if (mirror)
+					{
+						var cbb = child.BoundingBox();
+						var dx = 2 * (bb[1].X - cbb[1].X);
+						var moved = new List<SvgPoint>();
+						foreach (var pt in childClone.GetPoints())
+						{
+							moved.Add(new SvgPoint(pt.X + dx, pt.Y));
+						}
+						childClone.Points = moved;
+					}
 					newPart.Children.Add(childClone);
 				}
 			}
