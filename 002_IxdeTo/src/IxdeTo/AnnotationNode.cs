@@ -195,8 +195,10 @@ namespace IxdeTo
           ReplaceCurve (doc, RhinoId, rectangles [0], targetSize, true);
           DeleteAllObjects ();
         }
-        else
+        else {
+          DeleteAllObjects ();
           RhinoId = AddCurve (doc, rectangles [0], attributes, targetSize);
+        }
 
         m_idRectangles.Add (RhinoId);
 
@@ -430,13 +432,13 @@ namespace IxdeTo
 
     protected internal override void Read (IInputArchive archive, uint version)
     {
-      RhinoId = archive.ReadGuid ();
+      var rhinoId = archive.ReadGuid ();
       Height = archive.ReadDouble ();
       Width = archive.ReadDouble ();
       TextHeight = archive.ReadDouble ();
       RowCount = archive.ReadInt ();
       LogoRowCount = archive.ReadInt ();
-      m_groupIndex = archive.ReadInt ();
+      var groupIndex = archive.ReadInt ();
       Position = archive.ReadPoint3d ();
       var idRects = archive.ReadGuidArray ();
       var idTextEntities = archive.ReadGuidArray ();
@@ -445,6 +447,8 @@ namespace IxdeTo
       // lists, so ids are not duplicated.
       if (m_idRectangles.Count > 0 || m_idTextEntities.Count > 0)
         DeleteAllObjects ();
+      RhinoId = rhinoId;
+      m_groupIndex = groupIndex;
 
       for (int i = 0; i < idRects.Length; ++i)
         m_idRectangles.Add (idRects [i]);
