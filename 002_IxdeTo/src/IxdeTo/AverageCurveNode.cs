@@ -129,7 +129,13 @@ namespace IxdeTo
       if (firstCurve == null)
         return false;
 
-      var crv = CreateGeometry (firstCurve, secondNode.GetPureCachedCurve (size, false));
+      var secondCurve = secondNode.GetPureCachedCurve (size, false);
+      if (secondCurve == null) {
+        Logger.Error ("Cannot retrieve target curve for average curve");
+        return false;
+      }
+
+      var crv = CreateGeometry (firstCurve, secondCurve);
       if (crv != null) {
 
         // On first evaluation the curve is added, and then this node is registered with both the
