@@ -598,11 +598,15 @@ namespace IxdeTo
       else
       {
         // Similar here but we cannot create a curve directly so we need to trim the boundary curve
+        var cutIndex = 0;
         for (var i = 0; i < cutList.Count; i++)
         {
           var cutLine = cutList[i];
-          // This assumes that GetCutInfos returns one line per stored cut, in the same order.
-          var previewData = m_cuttingStarts[i];
+          // Lines with an unset end belong to cuts GetCutInfos already dropped; the others match
+          // the stored cuts in the same order.
+          if (!cutLine.From.IsValid || !cutLine.To.IsValid)
+            continue;
+          var previewData = m_cuttingStarts[cutIndex++];
           boundCrv.ClosestPoint(cutLine.From, out var startT, 0.1);
           boundCrv.ClosestPoint(cutLine.To, out var endT, 0.1);
 
@@ -775,10 +779,12 @@ namespace IxdeTo
       var ret = new List<Curve>();
       if (m_cuttingStarts == null)
         return ret;
-      foreach (var cs in m_cuttingStarts)
+      foreach (var cs in m_cuttingStarts.ToList())
       {
         if (!cs.CuttingCurve.ContainsKey (size) || cs.CuttingCurve[size] == null)
           RefreshCutDataPreviews (size);
+        if (!m_cuttingStarts.Contains (cs))
+          continue;
         // After the refresh, a missing key still throws.
         ret.Add (cs.CuttingCurve[size]);
       }
