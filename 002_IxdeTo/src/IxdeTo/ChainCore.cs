@@ -106,8 +106,8 @@ namespace IxdeTo
           chosenIndex = oldIsectIdx;
           if (IntersectionCount != NewCount)
           {
-            // The guess starts from the registered index, not the index passed in.
-            chosenIndex = GuessNewIsectIndex(IntersectionIdx, IntersectionCount, NewCount);
+            // The guess starts from the index passed in.
+            chosenIndex = GuessNewIsectIndex(oldIsectIdx, IntersectionCount, NewCount);
             m_referenceNode?.AddCreationError(ChainErrorReporter.ErrorType.GradingIssue, directIsects[chosenIndex].PointA, null, size);
           }
 
@@ -319,7 +319,7 @@ namespace IxdeTo
       /// </summary>
       internal void Update(int prevIsectRuntimeId, IntersectionEvent isect, int newCount)
       {
-        if (prevIsectRuntimeId < m_cachedIsections.Count)
+        if (prevIsectRuntimeId >= 0 && prevIsectRuntimeId < m_cachedIsections.Count)
         {
           m_cachedIsections[prevIsectRuntimeId].Id.TA = isect.ParameterA;
           m_cachedIsections[prevIsectRuntimeId].Id.TB = isect.ParameterB;
@@ -553,7 +553,8 @@ namespace IxdeTo
             }
           }
 
-          if (link.ThisNode == oldAncestor.RhinoId)
+          var replacedThis = link.ThisNode == oldAncestor.RhinoId;
+          if (replacedThis)
           {
             link.SetNode(newAncestor.RhinoId, owner);
           }
@@ -568,7 +569,7 @@ namespace IxdeTo
 
           // If the new curve runs the other way, its previous and next neighbours swap sides along
           // with their crossing indices.
-          if (!Curve.DoDirectionsMatch(thisCrv, newCrv))
+          if (replacedThis && thisCrv != null && !Curve.DoDirectionsMatch(thisCrv, newCrv))
           {
             var tmp = link.PrevIsect;
             link.PrevIsect = link.NextIsect;
@@ -1205,9 +1206,16 @@ namespace IxdeTo
         return true;
       }
 
-      prev.NextNode = next.ThisNode;
-      // This sets next's NextNode, not PrevNode, to the previous link's curve.
-      next.NextNode = prev.ThisNode;
+      // The side of next that faced the removed link receives the previous link's curve; prev's
+      // side is still the removed link, so UpdateLinksToClosest finds and sets it.
+      if (next.PrevNode == tobe.ThisNode)
+      {
+        next.PrevNode = prev.ThisNode;
+      }
+      else
+      {
+        next.NextNode = prev.ThisNode;
+      }
 
       UpdateLinksToClosest(doc, prev, tobe, next, prevCrv, nextCrv, isections);
       return true;
@@ -2567,8 +2575,8 @@ namespace IxdeTo
                 state = other.Collide(self);
                 if (ActualMergeSplits(other, self, state))
                 {
-                  // When the other contains self, it replaces self in the list.
-                  if (state == ContainmentState.Contains)
+                  // When the other contains or absorbed self, it replaces self in the list.
+                  if (state != ContainmentState.Disjoint)
                   {
                     self = other;
                     splits[i] = other;
