@@ -697,11 +697,12 @@ namespace IxdeTo
         /// <returns></returns>
         protected override DependantNode CloneNode()
         {
-            // The parent must be registered, or Create throws. BothSides and NormalizedCache are
-            // not copied and keep their defaults in the clone.
+            // The parent must be registered, or Create throws. NormalizedCache is not copied and
+            // keeps its default in the clone.
             ConstructionLineNode clone = Create(NodeRegistry.Get(DocId, ParentObjectId), Kind);
             clone.Angle = Angle;
             clone.Length = Length;
+            clone.BothSides = BothSides;
             clone.DistanceFromStart = DistanceFromStart;
             clone.IntersectingObject = IntersectingObject;
             clone.IntersectionHint = IntersectionHint;
