@@ -31,8 +31,8 @@ namespace IxdeTo
 			Rhino.Geometry.Point2d[] xy = new Rhino.Geometry.Point2d[pointCnt];
 
 			for (int i=0; i<pointCnt; i++) {
-				// Z is dropped here, so every control point built from p1 and p2 lies at z=0. Only
-				// the first and last control points keep the input Z.
+				// Z is dropped here, so the control points built from p1 and p2 take their Z from
+				// the nearby input points.
 				xy[i] = new Rhino.Geometry.Point2d(points[i].X, points[i].Y);
 			}
 
@@ -45,7 +45,7 @@ namespace IxdeTo
 			// point for each of the pointCnt-2 interior joins. Four points give six.
 			Point3dList cvs = new Point3dList(pointCnt+2);
 			cvs.Add(points[0]);
-			cvs.Add(new Rhino.Geometry.Point3d(p1[0].X, p1[0].Y, 0));
+			cvs.Add(new Rhino.Geometry.Point3d(p1[0].X, p1[0].Y, (2 * points[0].Z + points[1].Z) / 3));
 
 			// Each interior control point is where the handle lines of two neighbouring segments
 			// cross. When no crossing is found, the midpoint of the facing handles is used
@@ -59,14 +59,15 @@ namespace IxdeTo
 
 				if(isint){
 					Rhino.Geometry.Point3d pt = l0.PointAt(a);
+					pt.Z = points[i+1].Z;
 					cvs.Add(pt);
 				}else{
 					Rhino.Geometry.Point2d pt2d = 0.5*(p2[i] + p1[i+1]);
-					cvs.Add(new Rhino.Geometry.Point3d(pt2d.X, pt2d.Y, 0));
+					cvs.Add(new Rhino.Geometry.Point3d(pt2d.X, pt2d.Y, points[i+1].Z));
 				}
 			}
 
-			cvs.Add(new Rhino.Geometry.Point3d(p2[pointCnt-2].X, p2[pointCnt-2].Y, 0));
+			cvs.Add(new Rhino.Geometry.Point3d(p2[pointCnt-2].X, p2[pointCnt-2].Y, (points[pointCnt-2].Z + 2 * points[pointCnt-1].Z) / 3));
 			cvs.Add(points[pointCnt-1]);
 
 			//-------------------------------------------------
