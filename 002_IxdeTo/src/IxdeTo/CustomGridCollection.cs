@@ -377,6 +377,8 @@ namespace IxdeTo
                     // The trailing scaling cell takes the leftover width so the tiles stay packed
                     // to the left.
                     row.Add(new TableCell(null, true));
+                    if (outerLayout.Rows.Count == 0)
+                        m_columnCount = row.Count;
                     outerLayout.Rows.Add(new TableRow(row));
                     row = new List<TableCell>();
                     pendingWidth = tempWidth;
@@ -386,6 +388,8 @@ namespace IxdeTo
 			//leftovers for the last line
 			if (row.Count > 0)
             {
+                if (outerLayout.Rows.Count == 0)
+                    m_columnCount = row.Count + 1;
                 // A single short last row gets a filler only when more than 50 pixels remain;
                 // later partial rows share columns with the rows above.
                 if (outerLayout.Rows.Count == 0 && pendingWidth > 50) //empty space within a row 
@@ -601,7 +605,7 @@ namespace IxdeTo
                 m_inhibitEvents = false;
                 m_selectedIndices.Add(newSelected);
 
-                Panel selectedPanel = m_controlCache[newSelected] as Panel;
+                Control selectedPanel = m_controlCache[newSelected];
                 
                 // Scrolls just far enough to show the whole tile: down so its bottom edge is at
                 // the view bottom, or up to its top edge.
