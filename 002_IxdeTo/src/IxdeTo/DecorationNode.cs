@@ -426,6 +426,7 @@ namespace IxdeTo
             clone.OffsetValue = OffsetValue;
             clone.ScaleX = ScaleX;
             clone.ScaleY = ScaleY;
+            clone.FlipGeometry = FlipGeometry;
             clone.IntersectionId = IntersectionId;
             return clone;
         }
@@ -518,7 +519,10 @@ namespace IxdeTo
             if (m_patternGeometries.Count == 1)
             {
                 PatternNode node = NodeRegistry.Get(DocId, m_patternGeometries[0].Get());
-                res |= node.GetNodeSemantic();
+                if (node != null)
+                {
+                    res |= node.GetNodeSemantic();
+                }
             }
             return res;
         }
