@@ -333,6 +333,17 @@ namespace Tests
 			Assert.DoesNotContain("error", output);
 			Assert.Single(New<MarkerNode>(), m => CurveOf(m.RhinoId).GetBoundingBox(true).Min.Y > 50);
 		}
+
+		[Fact]
+		public void DuplicateDependantKeepsBothSidesOfTheConstructionLines()
+		{
+			Run($"J_DepConstructionCreate {Line(0, 0, 100, 0)} {Line(0, 50, 100, 50)} Length=10 DistanceFromStart=30 BothSides=On \"\"");
+			var construction = New<ConstructionLineNode>().Single();
+			var dependent = New<DepConstructionNode>().Single();
+			Run($"J_DuplicateDependant {construction.RhinoId} {dependent.RhinoId} \"\"");
+			Assert.Equal(20, CurveOf(New<ConstructionLineNode>().Single(n => n != construction).RhinoId).GetLength(), 2);
+			Assert.Equal(20, CurveOf(New<DepConstructionNode>().Single(n => n != dependent).RhinoId).GetLength(), 2);
+		}
 	}
 
 	/// <summary>Job 23: a property changed in the panel, dependants shown and selected.</summary>

@@ -284,11 +284,12 @@ namespace IxdeTo
         protected override DependantNode CloneNode()
         {
             // The clone is attached to the same base line and main line but has no document object
-            // yet; its side flag is not copied.
+            // yet.
             DepConstructionNode node = DepConstructionNode.Create(NodeRegistry.Get(DocId, ParentObjectId));
             node.Angle = Angle;
             node.Length = Length;
             node.MainConstructionNodeId = MainConstructionNodeId;
+            node.BothSides = BothSides;
             return node;
         }
 
