@@ -114,7 +114,8 @@ namespace IxdeTo
                 {
                     literVecAxis = (kinkPoint3D1.X < kinkPoint3D2.X) ? 1 : -1;
                 }
-                dxfDimension = new netDxf.Entities.OrdinateDimension(new netDxf.Vector2(defPoint3D.X, defPoint3D.Y), new netDxf.Vector2(ordinateDimension.DefPoint.X, ordinateDimension.DefPoint.Y), ordinateDimension.TextHeight * 6 * literVecAxis, ordinateDimension3DAxis);
+                Point3d featurePoint3D = ordinateDimension.Plane.PointAt(ordinateDimension.DefPoint.X, ordinateDimension.DefPoint.Y);
+                dxfDimension = new netDxf.Entities.OrdinateDimension(new netDxf.Vector2(defPoint3D.X, defPoint3D.Y), new netDxf.Vector2(featurePoint3D.X, featurePoint3D.Y), ordinateDimension.TextHeight * 6 * literVecAxis, ordinateDimension3DAxis);
             }
             else if (m_annotation is Rhino.Geometry.Leader leader)
             {
