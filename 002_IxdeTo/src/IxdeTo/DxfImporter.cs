@@ -319,7 +319,7 @@ namespace IxdeTo
 						Point3d p = new Point3d(vertex.X, vertex.Y, 0);
 						points.Add(p);
 					}
-					AddPointToMarkAsClosed(ref points, spline.IsClosed);
+					AddPointToMarkAsClosed(ref points, false, 0);
 					// NurbsCurve.Create sets uniform knots and unit weights. The loops below
 					// overwrite both with the DXF values, so the point count and degree must match
 					// the spline.
