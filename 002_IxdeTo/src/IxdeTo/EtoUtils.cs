@@ -258,6 +258,13 @@ namespace IxdeTo
             {
                 return null;
             }
+            SD.Bitmap converted = null;
+            if (img.PixelFormat != SD.Imaging.PixelFormat.Format32bppRgb
+                && img.PixelFormat != SD.Imaging.PixelFormat.Format32bppArgb
+                && img.PixelFormat != SD.Imaging.PixelFormat.Format24bppRgb)
+            {
+                img = converted = img.Clone(new SD.Rectangle(0, 0, img.Width, img.Height), SD.Imaging.PixelFormat.Format32bppArgb);
+            }
             // Assume source bitmap image loaded has 32-bits, e.g. 24 of RGB values and 8 bits for alpha transparency.
             var srcData = img.LockBits(new SD.Rectangle(0, 0, img.Width, img.Height), SD.Imaging.ImageLockMode.ReadOnly, img.PixelFormat);
             // Math.Abs handles bottom-up bitmaps, whose stride is negative; the buffer is stride ×
@@ -290,8 +297,8 @@ namespace IxdeTo
                     }
                     break;
                 default:
-                    // Any other format is copied as raw bytes and labelled 24bpp, so the layout
-                    // has to match already.
+                    // Only 24bpp reaches here, since other formats were converted to 32bpp ARGB
+                    // above; it is copied as raw bytes.
                     fmt = PixelFormat.Format24bppRgb;
                     break;
             }
@@ -305,6 +312,7 @@ namespace IxdeTo
             // is locked.
             img.UnlockBits(srcData); // Release the pixel data locked from memory in destination image.
             data?.Dispose();
+            converted?.Dispose();
 
             return bitmap;
         }
