@@ -209,6 +209,7 @@ namespace Tests
 		public void RunCostingExportsTheJcpAndStartsTheCostingToolOnIt()
 		{
 			MakePart("J42Rect", 100, 50);
+			MakePart("J42Pièce", 100, 50);
 			var tool = Utility.CostingPath;
 			var received = FileFor("received.jcp");
 			Directory.CreateDirectory(Path.GetDirectoryName(tool));
@@ -223,6 +224,7 @@ namespace Tests
 				var jcp = File.ReadAllText(received);
 				Assert.Contains("\"name\" : \"J42Rect\"", jcp);
 				Assert.Contains("\"svgPointY\" : 50", jcp);
+				Assert.Contains("\"name\" : \"J42Pièce\"", jcp);
 			}
 			finally { Directory.Delete(Path.GetDirectoryName(tool), true); }
 		}

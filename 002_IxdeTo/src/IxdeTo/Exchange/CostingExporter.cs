@@ -150,10 +150,10 @@ namespace IxdeTo.Exchange
             //Write to disk
             using (FileStream fs = File.Create(filename))
             {
-                var data = builder.ToString();
-                // ASCII encoding turns any non-ASCII character into one byte, so data.Length
+                var data = Encoding.UTF8.GetBytes(builder.ToString());
+                // UTF-8 encoding keeps non-ASCII characters, and data.Length
                 // equals the byte count.
-                fs.Write(Encoding.ASCII.GetBytes(data), 0, data.Length);
+                fs.Write(data, 0, data.Length);
                 fs.Close();
             }
             return true;
