@@ -18,14 +18,19 @@ namespace IxdeTo
             return BoxesIntersect(bboxA, bboxB);
         }
 
+        private static bool Filter(Curve crvA, Curve crvB, double tolerance)
+        {
+            return BoxesIntersect(crvA.GetBoundingBox(false), crvB.GetBoundingBox(false), tolerance);
+        }
+
         internal static bool PlanarCurveCollision(Curve crvA, Curve crvB, Plane testplane, double tolerance = 0.01)
         {
-            return Filter(crvA, crvB) && Curve.PlanarCurveCollision(crvA, crvB, testplane, tolerance);
+            return Filter(crvA, crvB, tolerance) && Curve.PlanarCurveCollision(crvA, crvB, testplane, tolerance);
         }
 
         public static bool CurveCurve(Curve crvA, Curve crvB, double tolerance, double overlap, out CurveIntersections isections)
         {
-            if (Filter(crvA, crvB))
+            if (Filter(crvA, crvB, System.Math.Max(tolerance, overlap)))
             {
                 isections = Intersection.CurveCurve(crvA, crvB, tolerance, overlap);
                 // When the filter passes, isections is non-null even if it is empty; it is null
