@@ -37,8 +37,7 @@ namespace IxdeTo
 				BackgroundColor = Colors.Transparent,
 				Padding = 4
 			};
-			// The button's row is captured when the cell is created, so a click reports args.Row
-			// and args.Item as they were at creation time.
+			// A click reports the row and item last set on the panel by OnConfigureCell.
 			Button button = new Button
 			{
 				ID = $"m_cellButton_{args.Row}",
@@ -53,11 +52,12 @@ namespace IxdeTo
 			{
 				// Builds grid-style click args so handlers get the row and item. The column is -1
 				// and there is no grid or location.
+				Tuple<int, object> current = panel.Tag as Tuple<int, object> ?? Tuple.Create(args.Row, args.Item);
 				GridCellMouseEventArgs gridEventArgs = new GridCellMouseEventArgs(
 					null,
-					args.Row,
+					current.Item1,
 					-1,
-					args.Item,
+					current.Item2,
 					MouseButtons.Primary,
 					Keys.None,
 					PointF.Empty,
@@ -75,6 +75,7 @@ namespace IxdeTo
 		protected override void OnConfigureCell(CellEventArgs args, Control control)
 		{
 			base.OnConfigureCell(args, control);
+			control.Tag = Tuple.Create(args.Row, args.Item);
 			// OnCreateCell returns a Panel, so this cast gives null for those cells and the method
 			// returns early.
 			Button button = control as Button;
