@@ -344,7 +344,7 @@ namespace IxdeTo
             var firstToStart = pointTo - center;
             var backTransfMatrix = Transform.Translation(firstToStart);
             var backMatrix = Transform.Translation(-firstToStart);
-            var transformation = backMatrix * originalTransf * backTransfMatrix;
+            var transformation = backTransfMatrix * originalTransf * backMatrix;
             return transformation;
         }
 
