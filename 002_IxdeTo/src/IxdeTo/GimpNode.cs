@@ -569,6 +569,12 @@ namespace IxdeTo
             if (m_percentagePartialEnd >= 0 && m_percentagePartialStart >= 0)
             {
                 Curve curve = GetFullCurve();
+                if (null == curve)
+                {
+                    startParam = RhinoMath.UnsetValue;
+                    endParam = RhinoMath.UnsetValue;
+                    return false;
+                }
                 curve.NormalizedLengthParameter(m_percentagePartialStart, out startParam);
                 curve.NormalizedLengthParameter(m_percentagePartialEnd, out endParam);
                 return true;
@@ -583,9 +589,9 @@ namespace IxdeTo
             cloned.DistanceFromEnd = DistanceFromEnd;
             cloned.DistanceFromStart = DistanceFromStart;
             cloned.Flip = Flip;
-            // Reverse is copied after Flip, and its setter toggles the already copied Flip, so the
-            // clone's Flip state can differ from the source's.
-            cloned.Reverse = Reverse;
+            // Reverse is copied through the field, so the already copied Flip is not toggled and
+            // the clone keeps the source's Flip state.
+            cloned.m_reverse = m_reverse;
             cloned.ScaleX = ScaleX;
             cloned.ScaleY = ScaleY;
             cloned.BlendPatterns = BlendPatterns;
