@@ -17,7 +17,7 @@ namespace IxdeTo.Grade
                 // fewer than two entries it is empty.
                 if(m_anchorWithCenter.Count == 2)
                 {
-                    return m_anchorWithCenter.Values[1];
+                    return m_anchorWithCenter.Values[0] == m_center ? m_anchorWithCenter.Values[1] : m_anchorWithCenter.Values[0];
                 }
                 return "";
             }
