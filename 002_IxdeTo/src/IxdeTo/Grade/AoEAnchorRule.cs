@@ -302,6 +302,12 @@ namespace IxdeTo.Grade
 
         public override GradeAnchorRule CloneRule(GradeProcessor proc)
         {
+            if (m_aoeCenter == null)
+            {
+                var clone = new AoEAnchorRule();
+                clone.m_center = m_center;
+                return clone;
+            }
             return new AoEAnchorRule(m_aoeCenter);
         }
 
