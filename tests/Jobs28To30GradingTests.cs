@@ -265,6 +265,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AnAreaWithTwoSeparatorsGradesTheCurveBetweenThem()
+		{
+			// the outline lies wholly in the strip between the two separators, so it is graded halfway
+			PlugInHost.Run("J_GradeAreaCreate " + Outline + " \"\" 0.5 125,-2,0 0.5 125,97,0 \"\"");
+
+			var area = Assert.IsType<AoEGradeCenter>(Proc.GetCenter(OutlineNode.AnchorRule.Center));
+			Assert.Equal(2, area.GetSeparatorCenters().Count);
+			var size = Size(OutlineNode.GetCachedCurve("42"));
+			Assert.Equal(258, size.X, 0);
+			Assert.Equal(98, size.Y, 0);
+		}
+
+		[Fact]
 		public void ManagingCentersSelectsTheCurvesOfTheChosenCenter()
 		{
 			var line = Doc.Objects.AddCurve(new LineCurve(new Point3d(20, 40, 0), new Point3d(40, 40, 0)));

@@ -184,16 +184,14 @@ namespace IxdeTo.Grade
                 }
                 else
                 {
-                    // On the last separator, the loop breaks before adding the strip between the
-                    // last two separators unless that separator lies on the max edge. The strip
-                    // from the last separator to the max edge is then added after the loop.
+                    // On the last separator, unless it lies on the max edge, the strip from the
+                    // last separator to the max edge is added after the loop.
                     if (i == (separators.Count - 1))
                     {
                         if (!(IsVertical && separators[i].Position.Y == Area.BoundingBox.Max.Y) &&
                             !(!IsVertical && separators[i].Position.X == Area.BoundingBox.Max.X))
                         {
                             addLastBox = true;
-                            break;
                         }
                     }
                     
@@ -299,7 +297,7 @@ namespace IxdeTo.Grade
             Point3d max = archive.ReadPoint3d();
             m_area = new Rectangle3d(Plane.WorldXY, min, max);
 
-            IsVertical = archive.ReadBool();
+            SetIsVertical(archive.ReadBool());
             int numSep = archive.ReadInt();
             for (int i = 0; i < numSep; i++)
             {
