@@ -424,8 +424,11 @@ namespace IxdeTo.Grade
             if (GradeMarginCurve == Guid.Empty)
                 return Point3d.Unset;
 
-            // Assumes the node exists in the registry; otherwise the call throws.
-            Curve crv = NodeRegistry.Get(proc.DocId, GradeMarginCurve).GetCachedCurve("");
+            // Returns an unset point when the node is missing or has no cached curve.
+            PatternNode node = NodeRegistry.Get(proc.DocId, GradeMarginCurve);
+            Curve crv = node?.GetCachedCurve("");
+            if (crv == null)
+                return Point3d.Unset;
             double t = 0;
             if (crv.ClosestPoint(Position, out t))
                 return crv.PointAt(t);
@@ -440,6 +443,8 @@ namespace IxdeTo.Grade
             if (center.GradeMarginCurve != Guid.Empty)
             {
                 Point3d pt = center.GetGradeLikeMarginPoint(proc);
+                if (!pt.IsValid)
+                    return;
                 Line l = new Line(pt, center.Position);
                 display.DrawDottedLine(l, Color.Azure);
                 display.DrawArrowHead(l.To, l.Direction, Color.Azure, 20, 0);
