@@ -134,9 +134,9 @@ namespace IxdeTo.Grade
                 string mapped = GetMappedSize(realsize);
                 // A new set starts only when the mapped size differs from the previous size's
                 // mapping, so sizes sharing a mapped size but separated by another mapping land in
-                // different sets. The first set is created with an empty mapped size and is never
-                // relabelled.
-                if (!String.IsNullOrEmpty(lastSize) && mapped != lastSize)
+                // different sets. The first size always starts a new set labelled with its mapped
+                // size.
+                if (set.Item2.Count == 0 || mapped != lastSize)
                     set = Tuple.Create(mapped, new List<string>() { realsize });
                 else
                     set.Item2.Add(realsize);
