@@ -115,8 +115,10 @@ namespace IxdeTo.Grade
             var masterSampledParams = new List<double>(masterParams);
             var slaveSampledParams = new List<double>(slaveParams);
 
-            if (!directionMatch)
+            if (!directionMatch) {
                 slaveSampledParams.Reverse();
+                discParams.Reverse();
+            }
 
             // I.3: Project slave's sample points onto the master curve, and create SampleDirectionPoints.
             int discCount = 0;
