@@ -1358,6 +1358,8 @@ namespace IxdeTo.Grade
 
       // The source center objects are added directly, so both processors share the same instances.
       Centers.Clear();
+      m_centers.Clear();
+      m_pointsAccel.Clear();
       foreach (var c in sourceProc.Centers)
       {
         AddCenter(c);
