@@ -139,6 +139,10 @@ namespace IxdeTo.Grade
             {
                 GradeAnchorPoint anchorPoint = mostPair.Key;
                 GradeCenter anchorCenter = proc.GetCenter(node, mostPair.Value);
+                if (anchorCenter == null)
+                {
+                    continue;
+                }
 
                 Point3d param = crv.PointAt(crv.Domain.ParameterAt(anchorPoint.NormalParam));
                 Line dir = new Line(anchorCenter.Position, param);
