@@ -358,14 +358,18 @@ namespace IxdeTo.Grade
         /// </summary>
         private Tuple<Point2d, Point2d> RecomputeIncrement()
         {
-            int sizeIndex = 0;
-            double maxSize = m_sizes[sizeIndex].Name.ToDouble(double.NaN);
-            while (double.IsNaN(maxSize))
+            var sampleSize = m_sampleSize.ToDouble(double.NaN);
+            int sizeIndex = -1;
+            double maxSize = double.NaN;
+            while (double.IsNaN(maxSize) || maxSize == sampleSize)
             {
                 sizeIndex++;
+                if (sizeIndex >= m_sizes.Count)
+                {
+                    return new Tuple<Point2d, Point2d>(UpperIncrease, SoleIncrease);
+                }
                 maxSize = m_sizes[sizeIndex].Name.ToDouble(double.NaN);
             }
-            var sampleSize = m_sampleSize.ToDouble(double.NaN);
 
             double reg = 1.0 / (maxSize - sampleSize);
             var sampleGradeItem = GetSampleSizeItem();
