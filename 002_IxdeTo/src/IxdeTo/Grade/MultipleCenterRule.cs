@@ -397,7 +397,7 @@ namespace IxdeTo.Grade
 
             // Every anchor using the old name is renamed; changing a value does not reorder the
             // sorted keys.
-            while (m_anchorWithCenter.ContainsValue(oldName))
+            while (oldName != name && m_anchorWithCenter.ContainsValue(oldName))
             {
                 int index = m_anchorWithCenter.IndexOfValue(oldName);
                 var anchor = m_anchorWithCenter.Keys[index];
