@@ -161,8 +161,16 @@ public class HatchNode : DependantNode
     {
         var parentNode = NodeRegistry.Get(DocId, ParentObjectId);
         var node = Create(parentNode);
+        if (node == null)
+        {
+            return null;
+        }
+
         var obj = Utility.FindObject(parentNode.GetDoc(), RhinoId);
-        node.SetColor(obj.Attributes.ColorSource, obj.Attributes.ObjectColor);
+        if (obj != null)
+        {
+            node.SetColor(obj.Attributes.ColorSource, obj.Attributes.ObjectColor);
+        }
 
         return node;
     }
@@ -170,6 +178,11 @@ public class HatchNode : DependantNode
     public void SetColor(ObjectColorSource source, Color? objectColor = null)
     {
         var obj = GetDoc().Objects.Find(RhinoId);
+        if (obj == null)
+        {
+            return;
+        }
+
         obj.Attributes.ColorSource = source;
         obj.Attributes.ObjectColor = objectColor ?? Color.Black;
         obj.CommitChanges();
