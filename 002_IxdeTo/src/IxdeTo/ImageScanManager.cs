@@ -148,9 +148,9 @@ namespace IxdeTo
                 {
                     var bvalue = (bool)active ? ImageActiveString : ImageNonActiveString;
 
-                    // GetChildren can return null; this loop does not check for it, while the
-                    // unfiltered branch below does.
-                    foreach (var child in currentChildren)
+                    // GetChildren can return null, so a null list is treated as empty here, as in
+                    // the unfiltered branch below.
+                    foreach (var child in currentChildren ?? Array.Empty<Layer>())
                     {
                         foreach (var rhinoObject in m_doc.Objects.FindByLayer(child))
                         {
@@ -525,7 +525,8 @@ namespace IxdeTo
                 Utility.CommitLayerChanges(layerToReplace);
                 // The old layer, its material and its mesh are removed before the new sub-layer is
                 // added under the same name, so the two names never clash.
-                DeleteImageLayer(layerToReplace.Name);
+                if (!DeleteImageLayer(layerToReplace.Name))
+                    return false;
             }
             else
             {
@@ -556,6 +557,8 @@ namespace IxdeTo
             };
 
             var subLayerIndex = m_doc.Layers.Add(subLayer);
+            if (subLayerIndex < 0)
+                return false;
             layer = m_doc.Layers[subLayerIndex];
 
             CreateImageMesh(tempFile, plane, imageWidth, imageHeight, layer);
@@ -707,10 +710,10 @@ namespace IxdeTo
                         var jpegImage = Image.FromStream(new MemoryStream(array), true, true);
                         if (jpegImage != null)
                         {
-                            // Width and height are taken from the page height and width in points,
+                            // Width and height are taken from the page width and height in points,
                             // in that order, and the bitmap is set to 72 dpi, so one pixel is one
-                            // point: a 612 x 792 pt page gives 792 x 612 pixels.
-                            var pageBitmap = new Bitmap(jpegImage, (int)page.Height.Point, (int)page.Width.Point);
+                            // point: a 612 x 792 pt page gives 612 x 792 pixels.
+                            var pageBitmap = new Bitmap(jpegImage, (int)page.Width.Point, (int)page.Height.Point);
                             // At 72 dpi, ComputeScaleFactor divides pixels by 72 to get inches, so
                             // the scale stays right for images taken from a PDF.
                             pageBitmap.SetResolution(72f, 72f);
@@ -863,9 +866,9 @@ namespace IxdeTo
                 if (gp.Get() == GetResult.Point)
                     dst1 = gp.Point();
             }
-            // This returns true even when a pick is cancelled, so unset points go on to
-            // ComputeScaleFactor.
-            return true;
+            // The first image point and the first world point are required, and the second world
+            // point is required when a second image point was picked.
+            return src0 != Point3d.Unset && dst0 != Point3d.Unset && (src1 == Point3d.Unset || dst1 != Point3d.Unset);
         }
 
         public Dictionary<Layer, ImageScanManagerWin.ParamsLayer> ParamsForLayer = new();
