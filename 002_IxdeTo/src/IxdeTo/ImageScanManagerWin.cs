@@ -374,7 +374,7 @@ namespace IxdeTo
                     Image jpeg = Image.FromStream(new MemoryStream(data), true, true);
                     if (jpeg != null)
                     {
-                        Bitmap jpegBitmap = new Bitmap(jpeg, (int)page.Height.Point, (int)page.Width.Point);
+                        Bitmap jpegBitmap = new Bitmap(jpeg, (int)page.Width.Point, (int)page.Height.Point);
                         jpegBitmap.SetResolution(72, 72);
                         return jpegBitmap;
                     }
@@ -462,7 +462,8 @@ namespace IxdeTo
         }
 
         /// <summary>
-        /// Image picks are divided by DPI to give inches; a cancelled pick leaves its point Unset,
+        /// Image picks are divided by DPI to give inches; a cancelled first image or world pick,
+        /// or second world pick after a second image point, aborts placement,
         /// and a skipped second image point makes placement fall back to true size.
         /// </summary>
         private bool PlaceImageScripted(RhinoDoc doc, Image image, out Point3d src0, out Point3d src1, out Point3d dst0, out Point3d dst1)
@@ -483,6 +484,10 @@ namespace IxdeTo
                     Point3d point = getFirstImagePoint.Point();
                     src0 = new Point3d(point.X / dpiX, point.Y / dpiY, 0);
                 }
+                else
+                {
+                    return false;
+                }
             }
 
             using (GetPoint getSecondImagePoint = new GetPoint())
@@ -502,6 +507,10 @@ namespace IxdeTo
                 {
                     dst0 = getFirstWorldPoint.Point();
                 }
+                else
+                {
+                    return false;
+                }
             }
 
             using (GetPoint getSecondWorldPoint = new GetPoint())
@@ -510,6 +519,10 @@ namespace IxdeTo
                 if (getSecondWorldPoint.Get() == GetResult.Point)
                 {
                     dst1 = getSecondWorldPoint.Point();
+                }
+                else if (src1 != Point3d.Unset)
+                {
+                    return false;
                 }
             }
 
