@@ -231,6 +231,12 @@ namespace Tests
 			Doc.Objects.Select(margin.RhinoId);
 			Assert.Contains("doesn't exist in the grading table", PlugInHost.Run("J_MultiIncrementAssign 47 1"));
 			Assert.Equal(0, margin.GetOffsetIncrement("47"));
+
+			// a duplicate of the margin keeps its increment
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run($"J_DuplicateDependant {margin.RhinoId} \"\"");
+			var copy = NodeRegistry.GetAllActive<MarginNode>(Doc).Cast<MarginNode>().Single(m => m.ParentObjectId == Line && m != margin);
+			Assert.Equal(5, copy.GetCachedCurve("42").PointAtStart.DistanceTo(Graded(Line).PointAtStart), 4);
 		}
 
 		// Job 32: pinned sizes 38 and 42 of the part are laid out one step apart, highlighted and made into parts.

@@ -313,7 +313,7 @@ namespace IxdeTo
                     var segments = new List<Curve>();
                     foreach (var c in splitCurves)
                     {
-                        var seg = CreateSegment(c, originalCurve, data, tol, sizeIncrement);
+                        var seg = CreateSegment(c, originalCurve, data, tol, sizeIncrement, isSampleSize);
                         if (seg != null)
                             segments.Add(seg);
                     }
@@ -947,6 +947,9 @@ namespace IxdeTo
             clone.PercentPartialEnd = PercentPartialEnd;
             clone.PercentPartialStart = PercentPartialStart;
             clone.Smooth = Smooth;
+            clone.TrimSelfIntersections = TrimSelfIntersections;
+            foreach (var kv in m_offsetIncrement)
+                clone.m_offsetIncrement[kv.Key] = kv.Value;
             clone.OffsetPoints.Clear();
             foreach (var op in OffsetPoints)
                 clone.OffsetPoints.Add(OffsetPoint.FromNormalParam(op.NormalParam, op.Offset));
