@@ -517,7 +517,7 @@ namespace IxdeTo
             if (FastIntersection.CurveCurve(outCrv, line1, Tolerance, Tolerance, out intersections))
             {
                 var intersectionEvent = intersections[0];
-                if (intersectionEvent.ParameterB < line1.Domain.T0)
+                if (intersectionEvent.ParameterB < line1.Domain.T1)
                 {
                     crvDomain.T1 = intersectionEvent.ParameterA;
                     pointsUpdated = true;
