@@ -134,7 +134,7 @@ namespace IxdeTo
         if (string.IsNullOrEmpty(size))
         {
           MarkerNode parentMarker = parentNode as MarkerNode;
-          if (parentMarker != null && parentMarker.Siblings.Count != 0)
+          if (parentMarker != null && parentMarker.Siblings.Count != 0 && !(doc.Objects.Find(RhinoId)?.GroupCount > 0))
           {
             int groupId = -1;
             foreach (Guid sibling in parentMarker.Siblings)
@@ -159,14 +159,16 @@ namespace IxdeTo
 
                 if (groupId != -1)
                 {
-                  doc.Groups.AddToGroup(groupId, RhinoId);
                   break;
                 }
-
-                groupId = doc.Groups.Add();
-                doc.Groups.AddToGroup(groupId, RhinoId);
               }
             }
+
+            if (groupId == -1)
+            {
+              groupId = doc.Groups.Add();
+            }
+            doc.Groups.AddToGroup(groupId, RhinoId);
           }
         }
       }
