@@ -291,7 +291,10 @@ namespace IxdeTo
         // Copies are translated so the cached graded curves stay at their untranslated position
         // and are not shifted again on the next call.
         var dup = curve.DuplicateCurve();
-        dup.Translate(gradingInfo.GetStackOffset(actualTargetSize));
+        if (translate)
+        {
+          dup.Translate(gradingInfo.GetStackOffset(actualTargetSize));
+        }
         translatedCurves.Add(dup);
       }
 
