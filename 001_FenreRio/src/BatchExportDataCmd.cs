@@ -312,15 +312,7 @@ namespace FenreRio
 			}
 			
 			if (halfWidthParts)
-			{
-				NodeSettings.SetNumber(NodeSettings.MarkerTypeKey, (double)Marker.ToRightSide);
-				foreach (RhinoObject rhObj in doc.Objects)
-				{
-					MarkerNode marker = NodeRegistry.Get<MarkerNode>(docId, rhObj.Id);
-					if (marker != null)
-						marker.EvaluateNode();
-				}
-			}
+				RestoreRightSideMarkers(doc, docId);
 			return Result.Success;
 		}
 
