@@ -257,7 +257,7 @@ namespace IxdeTo
                 PatternNode node = m_patternNodes[docid][rhinoObject.Id];
                 foreach (var depid in node.Dependant)
                 {
-                    NodeRegistry.Get(docid, depid).ParentLinetypeChanged(rhinoObject, source, linetypeIndex);
+                    NodeRegistry.Get(docid, depid)?.ParentLinetypeChanged(rhinoObject, source, linetypeIndex);
                 }
             }
         }
