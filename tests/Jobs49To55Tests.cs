@@ -267,6 +267,31 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void Job54_ImportBringsBackTheSizeCodesTheExportWrote()
+		{
+			var saved = NodeSettings.GetSizeCodeData("A");
+			string file = Path.Combine(m_dir, "sizecodes.jps");
+			try
+			{
+				NodeSettings.SetSizeCode("A", new SizeCodeNode.SizeCodeCharData { Height = 2.5, Width = 1.5, Gap = 0.3 });
+				PlugInHost.Run("_Options " + file + " " + file, w =>
+				{
+					var control = w.Children.OfType<FenreRio.UX.PatternTechOptionEtoControl>().Single();
+					PlugInHost.Field<Eto.Forms.Button>(control, "m_exportBtn").PerformClick();
+					NodeSettings.SetSizeCode("A", saved);
+					PlugInHost.Field<Eto.Forms.Button>(control, "m_importBtn").PerformClick();
+					((Eto.Forms.Dialog)w).DefaultButton.PerformClick();
+				});
+				Assert.Equal(2.5, NodeSettings.GetSizeCodeData("A").Height);
+			}
+			finally
+			{
+				NodeSettings.SetSizeCode("A", saved);
+				NodeSettings.Store(FenreRio.FenreRio.Instance.Settings);
+			}
+		}
+
 		// ---- job 55: pattern properties, panels, logger ----
 
 		[Fact]

@@ -399,13 +399,9 @@ namespace IxdeTo
         {
             if (!resetting)
             {
-                // Each dimension is read as its own double under the character key plus a suffix,
-                // such as "SizeCode_A_Height". An absent field keeps its default while the fields
-                // that were found still apply.
-                v.Height = settings.ReadDouble(key + SizeCodeHeightKey, v.Height);
-                v.Width = settings.ReadDouble(key + SizeCodeWidthKey, v.Width);
-                v.Gap = settings.ReadDouble(key + SizeCodeGapKey, v.Gap);
-                v.SmoothRadius = settings.ReadDouble(key + SizeCodeSmoothKey, v.SmoothRadius);
+                // The persistency reads the size-code values stored under the prefixed key, such
+                // as "SizeCode_A". Values that are not found keep their defaults.
+                v = settings.ReadSizeCode(key, v);
             }
 
             if (s_sizeCode.ContainsKey(key))
@@ -498,9 +494,8 @@ namespace IxdeTo
 
             public SizeCodeNode.SizeCodeCharData ReadSizeCode(string sizeCodeChar, SizeCodeNode.SizeCodeCharData defValue)
             {
-                // This method adds the "SizeCode_" prefix itself, so it expects the bare character
-                // and not the prefixed key.
-                var key = NodeSettings.SizeCodePrefixKey + sizeCodeChar;
+                // This method expects the full prefixed key, the same one StoreSizeCodeInfo uses.
+                var key = sizeCodeChar;
                 return new SizeCodeNode.SizeCodeCharData
                 {
                     Height = m_settings.GetDouble(key + NodeSettings.SizeCodeHeightKey, defValue.Height),
