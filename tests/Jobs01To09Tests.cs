@@ -332,5 +332,27 @@ namespace Tests
 			outline.ClosestPoint(new Point3d(5, 3, 0), out double t);
 			Assert.True(outline.PointAt(t).DistanceTo(new Point3d(5, 3, 0)) < 1e-3);
 		}
+
+		// Job 9: a notch where a mirror meets its mirror line, crossing the mirror on both sides,
+		// is trimmed at both crossings.
+		[Fact]
+		public void NotchCreateAtTheMirrorLineEndsBothSidesOnTheMirror()
+		{
+			var id = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(10, -10, 0), new Point3d(0, 0, 0), new Point3d(-10, -5, 0) }));
+			var axis = Line(0, -50, 0, 50);
+			PlugInHost.Run($"J_MirrorCreate {id} {axis} \"\"");
+			var mirror = Assert.Single(New<MirrorNode>());
+			try
+			{
+				PlugInHost.Run($"J_NotchCreate {mirror.RhinoId} Sort=Intersection Shape=V Width=2 Height=3 Flip=No \"\" {axis}");
+				var notch = Geometry(Assert.Single(New<NotchNode>()).RhinoId);
+				foreach (var end in new[] { notch.PointAtStart, notch.PointAtEnd })
+				{
+					Geometry(mirror.RhinoId).ClosestPoint(end, out double t);
+					Assert.True(Geometry(mirror.RhinoId).PointAt(t).DistanceTo(end) < 1e-3, end.ToString());
+				}
+			}
+			finally { FenreRio.NotchCreateCmd.Instance.Settings.SetEnumValue(FenreRio.NotchCreateCmd.SortKey, NotchNode.Sort.Distance); }
+		}
 	}
 }

@@ -607,8 +607,11 @@ namespace IxdeTo
             {
                 for (int i = 0; i < events.Count; i++)
                 {
-                    Interval iA = new Interval(crv.Domain.Min, events[0].ParameterA);
-                    Interval iB = new Interval(events[0].ParameterA, crv.Domain.Max);
+                    // A crossing on a part already trimmed away is skipped.
+                    if (!crv.Domain.IncludesParameter(events[i].ParameterA))
+                        continue;
+                    Interval iA = new Interval(crv.Domain.Min, events[i].ParameterA);
+                    Interval iB = new Interval(events[i].ParameterA, crv.Domain.Max);
 
                     if (crv.GetLength(iA) > crv.GetLength(iB))
                     {
