@@ -57,6 +57,10 @@ namespace IxdeTo
             }
 
             var partializedCurve = nodeMemo.GetPartializedCurve();
+            if (partializedCurve == null)
+            {
+                return false;
+            }
 
             var fullInterval = partializedCurve.Domain;
 
@@ -151,11 +155,16 @@ namespace IxdeTo
 
             var count = intervals.Count;
 
+            if (count == 0)
+            {
+                result.Add(new Interval(t0, t1));
+                return result;
+            }
+
             if (count == 1)
             {
                 if (intervals[0].T0 <= t0 && intervals[0].T1 >= t1)
                 {
-                    result.Add(new Interval(t0, t1));
                     return result;
                 }
 
