@@ -37,8 +37,9 @@ namespace IxdeTo.Parts
         internal List<PatternNode> GetAllNodes(uint docId)
         {
             List<PatternNode> nodes = new();
-            // m_hasNotes is set here as a side effect and never reset, so it stays true once
-            // AnnotationNode has been intercepted, even after RemoveAllTypes.
+            // m_hasNotes is recomputed here as a side effect, so it is true only while
+            // AnnotationNode is intercepted.
+            m_hasNotes = false;
             foreach (Type type in m_typeToIntercept)
             {
                 nodes.AddRange(NodeRegistry.GetAllActiveSpecific(docId, type));
@@ -187,7 +188,8 @@ namespace IxdeTo.Parts
                         RhinoDoc doc = Utility.GetDocFromId(docId);
                         ObjectEnumeratorSettings settings = new ()
                         {
-                            ObjectTypeFilter = ObjectType.Annotation
+                            ObjectTypeFilter = ObjectType.Annotation,
+                            HiddenObjects = true
                         };
                         IEnumerable<RhinoObject> notes = doc.Objects.GetObjectList(settings);
                         foreach (RhinoObject note in notes)
