@@ -190,7 +190,9 @@ public class PartAssessmentCmd : ExceptionSafeCommand
                 var token = source.Token;
                 backgroundTask = new Task(() =>
                 {
-                    manager.AcquireAssesser(part.Name).AssessPart(source);
+                    // A failed search ends as an abort, as a cancel does.
+                    if (!manager.AcquireAssesser(part.Name).AssessPart(source))
+                        abort = true;
                 }, token);
                 dialog.BackgroundTask = backgroundTask;
                 dialog.TokenSource = source;

@@ -198,8 +198,8 @@ namespace IxdeTo.Parts
 
         /// <summary>
         /// Returns true without work when a saved assessment was loaded. False when there is no
-        /// allowance curve or on cancellation. A false return from PlacePolygons' search is not
-        /// reported here; m_curveTrafos is then built from a null list.
+        /// allowance curve or on cancellation. A null result from PlacePolygons' search also
+        /// returns false.
         /// </summary>
         public bool AssessPart(CancellationTokenSource tokenSource = null)
         {
@@ -213,6 +213,8 @@ namespace IxdeTo.Parts
                 return false;
             List<PlacementItem> minPlacements = PlacePolygons(tokenSource, m_NFPmanager, out NFP bestParallelogram, out double scaleArea);
             if (tokenSource != null && tokenSource.IsCancellationRequested)
+                return false;
+            if (minPlacements == null)
                 return false;
             m_curveTrafos = GetTransformsFromPlacements(minPlacements, m_curveTrafos);
             return true;
