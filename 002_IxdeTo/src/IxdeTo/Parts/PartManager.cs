@@ -104,9 +104,9 @@ namespace IxdeTo.Parts
         private Dictionary<string, Task> m_assessmentTasks = new Dictionary<string, Task>();
         /// <summary>
         /// With ProcessorCount - 1 slots one core stays free for the UI thread. On a single-core
-        /// machine the count is zero, and every assessment then waits until it is cancelled.
+        /// machine one slot is still given, so assessments can run.
         /// </summary>
-        private System.Threading.SemaphoreSlim m_assessSemaphore = new System.Threading.SemaphoreSlim(Environment.ProcessorCount - 1);
+        private System.Threading.SemaphoreSlim m_assessSemaphore = new System.Threading.SemaphoreSlim(Math.Max(1, Environment.ProcessorCount - 1));
         internal CancellationTokenSource AssessCancelSource = new CancellationTokenSource();
 
         public int Count
@@ -243,16 +243,15 @@ namespace IxdeTo.Parts
         }
 
         /// <summary>
-        /// Every active part is cast to PatternPart. An active part of another kind adds a null
-        /// entry.
+        /// Every active PatternPart is returned. An active part of another kind is skipped.
         /// </summary>
         public List<PatternPart> GetActiveParts()
         {
             List<PatternPart> activeParts = new List<PatternPart>();
             foreach (var part in m_parts)
             {
-                if (part.IsActive)
-                    activeParts.Add(part as PatternPart);
+                if (part.IsActive && part is PatternPart patternPart)
+                    activeParts.Add(patternPart);
             }
             return activeParts;
         }
