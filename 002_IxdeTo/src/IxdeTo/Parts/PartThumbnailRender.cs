@@ -91,12 +91,14 @@ namespace IxdeTo.Parts
 					g.SmoothingMode = SmoothingMode.AntiAlias;
 					Utility.RenderSmooth(g, crvs, crvColors, annotations, options, drawPrintboxes, procApplications);
 				}
+				oldImage.Dispose();
 			}
             // If something wrong happend on rendering, then use old image and continue
 			catch (Exception)
 			{
 				// The parameter is passed by ref, so the caller's variable now points at the
-				// snapshot instead of the partly drawn bitmap.
+				// snapshot instead of the partly drawn bitmap, which is disposed.
+				image.Dispose();
 				image = oldImage;
 			}
 		}
@@ -167,12 +169,14 @@ namespace IxdeTo.Parts
                     g.SmoothingMode = SmoothingMode.AntiAlias;
 					Utility.RenderFast(g, crvs, crvColors, annotations, options, drawPrintboxes, procApplications);
                 }
+                oldImage.Dispose();
             }
             // If something wrong happend on rendering, then use old image and continue
             catch (Exception e)
             {
                 Logger.Error("Exception generating thumbnail for part: " + part.Name);
                 Logger.Error(e.Message + "\n" + e.StackTrace);
+                image.Dispose();
                 image = oldImage;
             }
 		}
