@@ -97,6 +97,26 @@ namespace Tests
 			Assert.Single(NodeRegistry.GetAllActive<MarginNode>(opened));
 		}
 
+		/// <summary>A part keeps its processing area through save and open after that processing was deleted from the palette.</summary>
+		[Fact]
+		public void Job49_AProcessingAreaWhoseProcessingWasDeletedIsSavedWithItsPart()
+		{
+			BaseCurveInPart(RhinoDoc.ActiveDoc, "T7Saved", 0);
+			var part = (PatternPart)PartManager.AcquireFromDoc(RhinoDoc.ActiveDoc).Get("T7Saved");
+			var proc = ProcessingManager.CreateProcessing("T7Proc", System.Drawing.Color.Red, ProcessingSemantic.Processing);
+			part.AddProcApplication(proc, "", new LineCurve(new Point3d(0, 5, 0), new Point3d(10, 5, 0)));
+			ProcessingManager.Processings.Remove(proc.Id);
+			try
+			{
+				var path = Path.Combine(m_dir, "procs.3dm");
+				var output = PlugInHost.Run("_SaveAs " + path);
+				PlugInHost.Run("_Open " + path);
+				var opened = PartManager.AcquireFromDoc(RhinoDoc.ActiveDoc).Get("T7Saved") as PatternPart;
+				Assert.True(opened?.GetProcApplications().Count == 1, output);
+			}
+			finally { ProcessingManager.Processings.Remove(proc.Id); }
+		}
+
 		static BoundingBox Box(RhinoDoc doc, Guid id) => doc.Objects.FindId(id).Geometry.GetBoundingBox(true);
 
 		/// <summary>A closed rectangle as base curve, with a boundary built on it by the user.</summary>

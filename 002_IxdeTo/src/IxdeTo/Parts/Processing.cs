@@ -185,14 +185,16 @@ namespace IxdeTo.Parts
         {
             // Writes a full copy of the processing ahead of the geometry so another machine can
             // rebuild it; the field order must match Read exactly.
-            archive.WriteGuid(Processing.Id);
-            archive.WriteString(Processing.Name);
-            archive.WriteColor(Processing.Color);
+            var proc = Processing;
+            archive.WriteGuid(ProcessingId);
+            archive.WriteString(proc == null ? "" : proc.Name);
+            archive.WriteColor(DrawColor);
             archive.WriteDouble(LineWidth);
             archive.WriteInt((int)Semantic);
             // Write Attributes
-            archive.WriteInt(Processing.Attributes.Count);
-            foreach (var attr in Processing.Attributes)
+            var attributes = proc == null ? new Dictionary<string, IJSONSerializable>() : proc.Attributes;
+            archive.WriteInt(attributes.Count);
+            foreach (var attr in attributes)
             {
                 archive.WriteString(attr.Key);
                 archive.WriteString(attr.Value.GetType().FullName);
