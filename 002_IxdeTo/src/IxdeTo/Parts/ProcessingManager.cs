@@ -197,9 +197,17 @@ namespace IxdeTo.Parts
 
             // Parse result is checked as an array; any other top-level shape returns false with
             // the registry left untouched.
-            JSONNode root = JSON.Parse(content);
+            JSONNode root;
+            try
+            {
+                root = JSON.Parse(content);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
 
-            if (root.IsArray)
+            if (root != null && root.IsArray)
             {
                 JSONArray array = root.AsArray;
 
