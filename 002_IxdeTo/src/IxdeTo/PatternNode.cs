@@ -451,13 +451,8 @@ namespace IxdeTo
             {
                 // If the evaluation returns true but never caches this size, the indexer below
                 // throws.
-                m_bfsEvaluation = true;
-                if (!EvaluateNode(mapped))
-                {
-                    m_bfsEvaluation = false;
+                if (!EvaluateWithoutChildren(mapped))
                     return m_cachedCurve;
-                }
-                m_bfsEvaluation = false;
             }
 
             // A copy is returned, so callers can translate it without altering the cache.
@@ -729,9 +724,14 @@ namespace IxdeTo
             // The flag stops EvaluateChildren from recursing. The caller must evaluate the
             // children in the right order itself.
             m_bfsEvaluation = true;
-            var res = EvaluateNode(size);
-            m_bfsEvaluation = false;
-            return res;
+            try
+            {
+                return EvaluateNode(size);
+            }
+            finally
+            {
+                m_bfsEvaluation = false;
+            }
         }
 
         #endregion function
