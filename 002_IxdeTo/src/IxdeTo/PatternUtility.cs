@@ -269,6 +269,7 @@ namespace IxdeTo
       Dictionary<Guid, int> indexDict = new Dictionary<Guid, int>(refs.Count);
       int indicesUsed = 0;
       List<PatternNode> searchQueue = [];
+      List<AncestorRef> unresolved = [];
       // Hook an index to every ancestor first so we can map back to the ancestor after sorting
       foreach (AncestorRef refItem in refs)
       {
@@ -280,8 +281,19 @@ namespace IxdeTo
           Logger.Warning("Duplicate ancestor id found sorting ancestors", Utility.CurrentSourceFilePath, Utility.CurrentLineNumber);
           continue;
         }
+        PatternNode ancestorNode = NodeRegistry.Get(doc, ancestorId);
+        if (ancestorNode == null)
+        {
+          Logger.Warning("Ancestor id has no registered node sorting ancestors", Utility.CurrentSourceFilePath, Utility.CurrentLineNumber);
+          unresolved.Add(refItem);
+          continue;
+        }
         mapIdToRef.Add(ancestorId, refItem);
-        searchQueue.Add(NodeRegistry.Get(doc, refItem.Get()));
+        searchQueue.Add(ancestorNode);
+      }
+      if (searchQueue.Count == 0)
+      {
+        return;
       }
       // Compute indexes, starting in breadth-first order
       int initElems = searchQueue.Count;
@@ -318,6 +330,8 @@ namespace IxdeTo
           refs.Add(node);
         }
       }
+      // Refs without a registered node are kept, unsorted, after the sorted ones.
+      refs.AddRange(unresolved);
     }
     /// <summary>
     /// Method to replace a node with a BaseCurveNode, which is used in some exceptional cases.
