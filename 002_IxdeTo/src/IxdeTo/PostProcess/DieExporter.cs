@@ -98,7 +98,7 @@ namespace IxdeTo.PostProcess
                 // part. Otherwise, a single index in the export folder lists every part.
                 if (cfg.OneFolderPerPart)
                 {
-                    CreateShcFile(sizePartMapping, partDir, exportedDir.Name, cfg, partName);
+                    CreateShcFile(sizePartMapping, partDir, exportedDir.Name, cfg, part.Name);
                 }
                 progressReporter.ReportProgress(1);
             }
