@@ -150,6 +150,22 @@ namespace Tests
 			Assert.Equal("50.0 25.0 60.0 25.0", string.Join(" ", grain.Groups.Cast<Group>().Skip(1).Select(g => g.Value)));
 		}
 
+		// Job 40: with the lines exported, a line too short to write is skipped and the DXF file is still written.
+		[Fact]
+		public void ExportDataDxfWithLinesSkipsAShortLineOfThePart()
+		{
+			var part = MakePart("J40Short", 100, 50);
+			part.IsActive = true;
+			NewObjects(() => PlugInHost.Run("J_PolylineCreate 10,25,0 10.001,25,0 \"\""));
+			part.IsActive = false;
+			// ExportLines=Yes is kept on the stored preset: it is put back for the other tests.
+			var preset = (IxdeTo.PostProcess.ExportConfManager.DxfConfig)IxdeTo.PostProcess.ExportConfManager.GetConfigs<IxdeTo.PostProcess.ExportConfManager.DxfConfig>()[0];
+			var exportLines = preset.ExportLines;
+			try { PlugInHost.Run($"J_ExportData DXF.dxf ExportLines=Yes \"{FileFor("short.dxf")}\" ExportWithDegenerate=Skip"); }
+			finally { preset.ExportLines = exportLines; }
+			Assert.Single(netDxf.DxfDocument.Load(FileFor("short.dxf")).Entities.Polylines3D, p => p.Layer.Name == "J40Short");
+		}
+
 		// Job 41
 		[Fact]
 		public void WriteReportWritesRtfPdfOnePagePdfAndXlsxTechpack()

@@ -702,6 +702,8 @@ namespace IxdeTo.PostProcess
                         foreach (var curve in curves)
                         {
                             addedObj = addLineCurve(curve);
+                            if (addedObj == null)
+                                continue;
                             SetColor(rhinodoc, addedObj, node, cfg, NodeType.Base);
                             SetLineType(rhinodoc, addedObj, node);
 
@@ -711,6 +713,8 @@ namespace IxdeTo.PostProcess
                     {
                         var nCrv = node.GetCachedCurve(size);
                         addedObj = addLineCurve(nCrv);
+                        if (addedObj == null)
+                            continue;
                         SetColor(rhinodoc, addedObj, node, cfg, NodeType.Base);
                         SetLineType(rhinodoc, addedObj, node);
                     }
@@ -727,6 +731,7 @@ namespace IxdeTo.PostProcess
                     var rotateValue = part.Properties[PatternPart.RotationPropName].ToDouble(0.0);
                     Point3d dlp = partBBox.Center;
                     dlp.Transform(nestingTrans);
+                    dlp += layoutOffset;
                     Vector2 pos = new Vector2(dlp.X, dlp.Y);
                     // The grain line is 10 units long. It starts at the part's box centre and
                     // points along the rotation property, which is taken as radians.
@@ -752,6 +757,7 @@ namespace IxdeTo.PostProcess
                         var dxfCrv = CurveToEntity(notchCurve, cfg, layoutOffset);
                         if (dxfCrv != null)
                         {
+                            dxfCrv.Layer = GetNotchesLayer(doc);
                             block.Entities.Add(dxfCrv);
                         }
                     }
@@ -1027,6 +1033,8 @@ namespace IxdeTo.PostProcess
                     foreach (var crv in crvs)
                     {
                         EntityObject dxfCrv = addLineCurve(crv);
+                        if (dxfCrv == null)
+                            continue;
                         SetColor(rhinodoc, dxfCrv, cfg.MarkerColor.ToColor(), ObjectColorSource.ColorFromObject, cfg,
                             NodeType.Marker);
                         SetLineType(rhinodoc, dxfCrv, -1, ObjectLinetypeSource.LinetypeFromObject);
