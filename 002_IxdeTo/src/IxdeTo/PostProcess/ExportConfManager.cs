@@ -892,6 +892,8 @@ namespace IxdeTo.PostProcess
             writer.WriteAttributeString(DxfConfig.OneFilePerSizeKey, configuration.OneSizePerFile.ToString());
             writer.WriteAttributeString(DxfConfig.OneFilePerCategoryKey, configuration.OneCategoryPerFile.ToString());
             writer.WriteAttributeString(DxfConfig.ExportLinesKey, configuration.ExportLines.ToString());
+            writer.WriteAttributeString(DxfConfig.AnnotatePropsKey, configuration.AnnotateProps.ToString());
+            writer.WriteAttributeString(DxfConfig.CenterTextOnMiddleKey, configuration.CenterTextOnMiddle.ToString());
             writer.WriteAttributeString(DxfConfig.AamaKey, configuration.AAMA.ToString());
             writer.WriteAttributeString(DxfConfig.ExportGrainLineKey, configuration.ExportGrainLine.ToString());
             writer.WriteAttributeString(DxfConfig.OneColorPerSizeKey, configuration.OneColorPerSize.ToString());
