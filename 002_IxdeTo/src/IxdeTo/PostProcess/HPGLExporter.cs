@@ -98,25 +98,33 @@ namespace IxdeTo.PostProcess
                     // size alone.
                     dictionary.Add(size, sizePartMapping[size]);
                     BoundingBox finalSizeBox = ComputeFinalBoundingBox(doc, config, dictionary, out maxWidth, out maxHeight);
-                    using (StreamWriter file = new StreamWriter(sizeOutputFilename))
+                    try
                     {
-                        try
+                        using (StreamWriter file = new StreamWriter(sizeOutputFilename))
                         {
-                            InitialiseDocument(doc, file, hpglConfig, finalSizeBox);
-                            ExportSingle(file, doc, hpglConfig, size, dictionary[size], new Point2d(maxWidth, maxHeight));
+                            try
+                            {
+                                InitialiseDocument(doc, file, hpglConfig, finalSizeBox);
+                                ExportSingle(file, doc, hpglConfig, size, dictionary[size], new Point2d(maxWidth, maxHeight));
+                            }
+                            catch (IOException ioe)
+                            {
+                                Logger.Error(ioe.Message + "\n" + ioe.StackTrace);
+                                success = false;
+                            }
+                            finally
+                            {
+                                file.Close();
+                            }
                         }
-                        catch (IOException ioe)
-                        {
-                            Logger.Error(ioe.Message + "\n" + ioe.StackTrace);
-                            success = false;
-                        }
-                        finally
-                        {
-                            file.Close();
-                        }
-
-                        progressReporter.ReportProgress(1);
                     }
+                    catch (IOException ioe)
+                    {
+                        Logger.Error(ioe.Message + "\n" + ioe.StackTrace);
+                        success = false;
+                    }
+
+                    progressReporter.ReportProgress(1);
                 }
                 progressReporter.HideReportProgress();
             }
