@@ -422,14 +422,15 @@ namespace IxdeTo.PostProcess
                             // The page Y axis points down, so the text angle is negated to match
                             // the flipped mapping.
                             double lineAngle = Vector3d.VectorAngle(Plane.WorldXY.XAxis, annotation.Plane.XAxis);
+                            XGraphicsState state = gfx.Save();
                             gfx.RotateAtTransform(-RhinoMath.ToDegrees(lineAngle), pd);
                             string s = Utility.GetTextString(annotation)?.Trim();
                             if (!string.IsNullOrEmpty(s))
                             {
                                 XFont font = new XFont(annotation.Font.FamilyName, annotation.TextHeight * EmToMm);
                                 WriteString(s, gfx, pd, font, m_txtBrush);
-                                gfx.Transform.SetIdentity();
                             }
+                            gfx.Restore(state);
                         }
                     }
                 }
