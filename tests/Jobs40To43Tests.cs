@@ -166,6 +166,15 @@ namespace Tests
 			Assert.Single(netDxf.DxfDocument.Load(FileFor("short.dxf")).Entities.Polylines3D, p => p.Layer.Name == "J40Short");
 		}
 
+		// Job 40: the SatraSumm points are measured from the part's lower corner shifted by 10: the corner 0,0 is "10000 10000".
+		[Fact]
+		public void ExportDataSatraSummMeasuresThePointsFromThePartsLowerCorner()
+		{
+			MakePart("J40Satra", 100, 50);
+			PlugInHost.Run($"J_ExportData SATRASUMM.plt \"{FileFor("satra.plt")}\"");
+			Assert.Contains("\n10000 10000\n", File.ReadAllText(FileFor("satra.plt")));
+		}
+
 		// Job 41
 		[Fact]
 		public void WriteReportWritesRtfPdfOnePagePdfAndXlsxTechpack()

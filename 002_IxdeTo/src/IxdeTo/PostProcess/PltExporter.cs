@@ -11,8 +11,8 @@ using IxdeTo.Parts;
 namespace IxdeTo.PostProcess;
 
 /// <summary>
-/// Writes a plain-text plotter file: document name, item count, one header per part in every size,
-/// then one outline block per part with a usable boundary.
+/// Writes a plain-text plotter file: document name, item count, one header per part with a usable
+/// boundary in every size, then one outline block for each header.
 /// </summary>
 class PltExporter : IExporter
 {
@@ -44,30 +44,20 @@ class PltExporter : IExporter
         // it might be useful to compare new and old .plt-files.
         // Comparison programs for binary files should work.
 
-        var totalItems = 0;
-        // The count covers every part in every size, including parts whose outline is skipped
-        // later, so it can exceed the number of outline blocks written.
-        foreach (var pair in sizePartMapping)
-        {
-            totalItems += pair.Value.Count;
-        }
-
         // first line should be a name 
         var builder = new StringBuilder(doc.Name + "\n");
         
         // this should write the number of items in file correctly.
-        builder.Append(ThirteenSpaces + totalItems + "\n");
+        var countIndex = builder.Length;
 
         var polylines = new List<PolylineCurve>();
         var progress = new RhinoCustomProgressReporter(0, sizePartMapping.Count, "SatraSumm progress..");
         // All headers are written before any outline, so headers and outlines are matched only by
-        // order; a skipped part leaves a header with no outline.
+        // order; a skipped part writes neither.
         foreach (var size in sizePartMapping.Keys)
         {
             foreach (var part in sizePartMapping[size])
             {
-                WritePartHeader(ref builder, part, size);
-                
                 if (part is not PatternPart p)
                     continue;
                 
@@ -90,12 +80,15 @@ class PltExporter : IExporter
                 
                 var polyline = GeometryUtility.CurveToPolyline(boundaryCurve);
                 _ = polyline.GetBoundingBox(true);
+                WritePartHeader(ref builder, part, size);
                 polylines.Add(polyline);
             }
 
             // Progress advances once per size, matching the total passed to the reporter.
             progress.ReportProgress(1);
         }
+
+        builder.Insert(countIndex, ThirteenSpaces + polylines.Count + "\n");
 
         foreach (var polyline in polylines)
         {
@@ -158,10 +151,10 @@ class PltExporter : IExporter
         // shift the points by 10 units
         const double shiftInMm = 10;
         
-        // The origin is the box centre minus 10, not the lower corner, so coordinates can be
-        // negative. The 10 is in inches after scaling, not millimetres.
-        var lowestX = boundingBox.Center.X * scale - shiftInMm;
-        var lowestY = boundingBox.Center.Y * scale - shiftInMm;
+        // The origin is the lower corner of the box minus 10. The 10 is in inches after scaling,
+        // not millimetres.
+        var lowestX = boundingBox.Min.X * scale - shiftInMm;
+        var lowestY = boundingBox.Min.Y * scale - shiftInMm;
         
         for (var i = 0; i < numOfPoints; i++)
         {
