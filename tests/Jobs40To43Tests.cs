@@ -92,6 +92,17 @@ namespace Tests
 			Assert.Contains("point=50.000000 25.000000 0.000000", File.ReadAllText(FileFor("outATOM/J40Rect/J40Rect.die")));
 		}
 
+		// Job 40: the SVG of a part named with "&" is well-formed XML, and one viewBox unit is one model unit.
+		[Fact]
+		public void ExportDataSvgEscapesThePartNameAndKeepsTheRealScale()
+		{
+			MakePart("J40Toe&Heel", 100, 50);
+			PlugInHost.Run($"J_ExportData SVG.svg \"{FileFor("amp.svg")}\"");
+			var svg = System.Xml.Linq.XDocument.Load(FileFor("amp.svg")).Root;
+			Assert.Contains(svg.Descendants(), e => (string)e.Attribute("id") == "J40Toe&Heel");
+			Assert.Equal(svg.Attribute("viewBox").Value.Split(',')[2] + "mm", svg.Attribute("width").Value);
+		}
+
 		// Job 40: with LayoutParts the parts, drawn on one another, are set side by side in the file.
 		[Fact]
 		public void ExportDataLayoutPartsSetsThePartsSideBySide()
