@@ -487,9 +487,9 @@ namespace IxdeTo.PostProcess
 
         void WriteStabs(XmlWriter xml, PatternPart part, double height, string size)
         {
-            // Stabs are read with an empty size, so every graded set gets the same stab positions
-            // whatever size is passed in.
-            foreach (Circle stab in part.GetAllStabCurves(""))
+            // Stabs are read for the size passed in, so each graded set gets its own stab
+            // positions.
+            foreach (Circle stab in part.GetAllStabCurves(size))
             {
                 double rad = stab.Radius;
                 xml.WriteStartElement("StabGeom");
