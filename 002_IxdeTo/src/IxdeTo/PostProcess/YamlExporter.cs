@@ -117,6 +117,12 @@ namespace IxdeTo.PostProcess
                 exportName = Utility.SanitizeFileName(exportName);
 
                 string fullName = Path.Combine(exportDir, exportName);
+                if (Utility.IsFileLocked(fullName))
+                {
+                    RhinoApp.WriteLine(I18n.Tr("The file cannot be accessed for writing. Close the file if already open."));
+                    progress.HideReportProgress();
+                    return false;
+                }
 
                 StringBuilder file = new StringBuilder();
 
@@ -351,7 +357,7 @@ namespace IxdeTo.PostProcess
                             var pt = n.Points[j];
                             // Points use Point3d.ToString while angles and knots use invariant
                             // strings, so point text depends on how Point3d formats numbers.
-                            file.Append("[" + pt.Location.ToString() + "," + pt.Weight.ToString() + "]");
+                            file.Append("[" + pt.Location.ToString() + "," + pt.Weight.ToInvariantString() + "]");
                             if (j != n.Points.Count - 1)
                             {
                                 file.Append(", ");
