@@ -329,7 +329,7 @@ namespace IxdeTo
 
 						// Lazy-compute inside/outside flip once per code (same polyline, same answer).
 						if (notchInsideState == null)
-							notchInsideState = FromSizeCodeToNotchFlip(theCurve, localParameter, effectiveFlip);
+							notchInsideState = FromSizeCodeToNotchFlip(theCurve, localParameter, true);
 
 						NotchNode.GeometryData notchData = new NotchNode.GeometryData()
 						{
@@ -338,7 +338,7 @@ namespace IxdeTo
 							Width = notchWidth,
 							Height = notchHeight,
 							IsNormal = true,
-							Flip = notchInsideState.Value
+							Flip = effectiveFlip ? notchInsideState.Value : !notchInsideState.Value
 						};
 						notch = NotchNode.CreateGeometry(theCurve, localParameter, notchData);
 						break;
