@@ -151,8 +151,8 @@ namespace IxdeTo
             // Each new size takes the next colour from a shared rotating index, so successive
             // sizes get distinct colours.
             Color = netDxf.AciColor.FromCadIndex(s_nextColor).ToColor();
-            // The index steps by 30 and wraps below 250, e.g. 240 becomes 20.
-            s_nextColor = (short)((s_nextColor + 30) % 250);
+            // The index steps by 30 and wraps within 1 to 250, e.g. 240 becomes 20.
+            s_nextColor = (short)((s_nextColor + 29) % 250 + 1);
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace IxdeTo
         public void ResetSizeColor()
         {
             Color = netDxf.AciColor.FromCadIndex(s_nextColor).ToColor();
-            s_nextColor = (short)((s_nextColor + 30) % 250);
+            s_nextColor = (short)((s_nextColor + 29) % 250 + 1);
         }
 
         // reads
