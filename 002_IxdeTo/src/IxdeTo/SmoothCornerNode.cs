@@ -507,6 +507,11 @@ namespace IxdeTo
 
         // Evaluate new effective params for new curves
         IntersectionEvent crvIsect = FastIntersection.GetClosestIntersection(crv, crvB, crvTa, 0.01);
+        if (crvIsect == null)
+        {
+          RhinoApp.WriteLine(I18n.Tr("Radius or chamfer intersection not found"));
+          return null;
+        }
         distA *= Math.Sign(crvTa - crvIsect.ParameterA);
         distB *= Math.Sign(crvTb - crvIsect.ParameterB);
 
