@@ -173,8 +173,8 @@ namespace IxdeTo
     }
     public void WriteGeometry(Curve curve)
     {
-      // Curves are queued by reference, not copied.
-      m_curves.Enqueue(curve);
+      // Curves are copied when written, so later changes to the source curve do not alter the snapshot.
+      m_curves.Enqueue(curve?.DuplicateCurve());
     }
     public void WriteGeometryBase(GeometryBase geo)
     {
