@@ -196,6 +196,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AnOffsetCutAtTheLineEndComesBackWhenTheLineGrows()
+		{
+			var a = Line(0, 0, 100, 0);
+			var b = Line(95, -20, 95, 20);
+			var output = Run($"J_StabIntersectionCreate {a} {b} \"\" Diameter=3 Offset=10 \"\"");
+			var stab = Made<StabIntersectionNode>(output);
+			Assert.Equal(100, CurveOf(stab).GetBoundingBox(true).Center.X, 2);
+			Doc.Objects.Replace(a, new LineCurve(new Point3d(0, 0, 0), new Point3d(200, 0, 0)));
+			Assert.Equal(105, CurveOf(stab).GetBoundingBox(true).Center.X, 2);
+		}
+
+		[Fact]
 		public void StabFreeCreatePutsAStabOfTheDiameterAtThePoint()
 		{
 			var output = Run($"J_StabFreeCreate {P(7, 8)} Diameter=4 \"\"");

@@ -376,50 +376,50 @@ namespace IxdeTo
         intersectingInterval.T1 = intersectEvent.ParameterB;
         double depthTarget = target.GetLength(targetInterval);
         double depthIntersect = intersecting.GetLength(intersectingInterval);
+        double offset = Offset;
 
         switch(OffsetDir)
         {
           case OffsetDirection.CurveAPositive:
           {
             double targetLength = target.GetLength();
-            // The clamp overwrites the stored Offset, so evaluating once permanently shortens the
-            // offset. Example: length 100, depth 95, Offset 10 leaves Offset at 5 and puts the
-            // centre on the curve end.
-            if (depthTarget + Offset > targetLength)
+            // The clamp limits a local copy, so the stored Offset is kept. Example: length 100,
+            // depth 95, Offset 10 clamps the offset to 5 and puts the centre on the curve end.
+            if (depthTarget + offset > targetLength)
             {
-              Offset = targetLength - depthTarget;
+              offset = targetLength - depthTarget;
             }
-            center = target.PointAtLength(depthTarget + Offset);
+            center = target.PointAtLength(depthTarget + offset);
             break;
           }
           case OffsetDirection.CurveBPositive:
           {
             double intersectingLength = intersecting.GetLength();
-            if (depthIntersect + Offset > intersectingLength)
+            if (depthIntersect + offset > intersectingLength)
             {
-              Offset = intersectingLength - depthIntersect;
+              offset = intersectingLength - depthIntersect;
             }
-            center = intersecting.PointAtLength(depthIntersect + Offset);
+            center = intersecting.PointAtLength(depthIntersect + offset);
             break;
           }
           case OffsetDirection.CurveANegative:
           {
-            // The same overwrite applies toward the start. Example: depth 3 with Offset 5 sets
-            // Offset to 3 and places the centre at the curve start.
-            if (depthTarget - Offset < 0)
+            // The same clamp applies toward the start. Example: depth 3 with Offset 5 clamps the
+            // offset to 3 and places the centre at the curve start.
+            if (depthTarget - offset < 0)
             {
-              Offset = depthTarget;
+              offset = depthTarget;
             }
-            center = target.PointAtLength(depthTarget - Offset);
+            center = target.PointAtLength(depthTarget - offset);
             break;
           }
           case OffsetDirection.CurveBNegative:
           {
-            if (depthIntersect - Offset < 0)
+            if (depthIntersect - offset < 0)
             {
-              Offset = depthIntersect;
+              offset = depthIntersect;
             }
-            center = intersecting.PointAtLength(depthIntersect - Offset);
+            center = intersecting.PointAtLength(depthIntersect - offset);
             break;
           }
         }
