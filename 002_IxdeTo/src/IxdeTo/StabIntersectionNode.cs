@@ -506,11 +506,12 @@ namespace IxdeTo
 
     protected override DependantNode CloneNode()
     {
-      // Only the index and the radius are copied; Offset, OffsetDir and the per-size increments
+      // Only the index, the radius and the per-size increments are copied; Offset and OffsetDir
       // start fresh on the clone.
       StabIntersectionNode newStab = Create(NodeRegistry.Get(DocId, ParentObjectId), m_intersectingObject.Get());
       newStab.IsectIndex = IsectIndex;
       newStab.Radius = Radius;
+      newStab.m_radiusIncrement = new Dictionary<string, double>(m_radiusIncrement);
       return newStab;
     }
 

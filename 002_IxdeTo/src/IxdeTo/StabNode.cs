@@ -259,7 +259,7 @@ namespace IxdeTo
 
     protected override DependantNode CloneNode()
     {
-      // The clone copies the spacing, count, flip, offset and radius, but not the per-size
+      // The clone copies the spacing, count, flip, offset, radius and the per-size
       // increments.
       var newStabSet = Create(NodeRegistry.Get(DocId, ParentObjectId), Kind);
       newStabSet.DistanceBetweenObj = DistanceBetweenObj;
@@ -269,6 +269,7 @@ namespace IxdeTo
       newStabSet.Flip = Flip;
       newStabSet.OffsetValue = OffsetValue;
       newStabSet.Radius = Radius;
+      newStabSet.m_radiusIncrement = new Dictionary<string, double>(m_radiusIncrement);
       return newStabSet;
     }
 
