@@ -131,9 +131,9 @@ namespace IxdeTo.Utils
         {
             if (p == 0)
             {
-                // Both ends are inclusive, so at t equal to an inner knot two degree-0 spans
-                // return 1.
-                return (u[i] <= t && t <= u[i + 1]) ? 1.0 : 0.0;
+                // Spans are half-open, except the last non-empty span, which also includes the
+                // end knot.
+                return (u[i] <= t && (t < u[i + 1] || (t == u[u.Length - 1] && u[i] < u[i + 1] && u[i + 1] == t))) ? 1.0 : 0.0;
             }
             else
             {
