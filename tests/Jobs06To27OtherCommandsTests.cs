@@ -162,6 +162,12 @@ namespace Tests
 				foreach (var (x, offset) in new[] { (99.999, 2.0), (80, 4), (60, 6), (25, 8), (0.001, 12) })
 					Assert.Equal(10 + offset, YAt(margin.RhinoId, x), 2);
 				Assert.True(System.IO.File.Exists(file));
+				// a line ending at 50% between E 40% 6 and V 75% 8 takes 6 + 2·10/35 there
+				var shortLine = Line(50, 30, 100, 30);
+				PlugInHost.Run($"J_MarginFromTemplate {reference} \"\" {shortLine} \"\"",
+					w => w.Children.OfType<Eto.Forms.Button>().Single(b => b.Text == "OK").PerformClick());
+				var shortMargin = New<MarginNode>().Single(m => m.ParentObjectId == shortLine);
+				Assert.Equal(30 + 6 + 20.0 / 35, YAt(shortMargin.RhinoId, 50.001), 2);
 			}
 			finally
 			{

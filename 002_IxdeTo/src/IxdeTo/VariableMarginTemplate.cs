@@ -235,6 +235,7 @@ namespace IxdeTo
             if (index != -1)
             {
                 m_stopPoints[index].Percentage = percentage;
+                m_stopPoints.Sort((x, y) => x.Percentage.CompareTo(y.Percentage));
 
                 return true;
             }
@@ -444,10 +445,10 @@ namespace IxdeTo
                 int fstPer = fst.Percentage;
                 int sndPer = snd.Percentage;
 
-                // Example with fst at 40% offset 6, snd at 75% offset 8, and percent 50: fstWeight
-                // = 10/35 ≈ 0.286 and sndWeight ≈ 0.714. The result is 6·0.286 + 8·0.714 ≈ 7.43.
-                double fstWeight = (percent - fstPer) / (sndPer - fstPer);
-                double sndWeight = 1 - fstWeight;
+                // Example with fst at 40% offset 6, snd at 75% offset 8, and percent 50: sndWeight
+                // = 10/35 ≈ 0.286 and fstWeight ≈ 0.714. The result is 6·0.714 + 8·0.286 ≈ 6.57.
+                double sndWeight = (percent - fstPer) / (sndPer - fstPer);
+                double fstWeight = 1 - sndWeight;
 
                 return (fst.Offset * fstWeight) + (snd.Offset * sndWeight);
             }
@@ -456,8 +457,8 @@ namespace IxdeTo
                 int sndPer = snd.Percentage;
                 int fstPer = fst.Percentage;
 
-                double sndWeight = (percent - sndPer) / (fstPer - sndPer);
-                double fstWeight = 1 - sndWeight;
+                double fstWeight = (percent - sndPer) / (fstPer - sndPer);
+                double sndWeight = 1 - fstWeight;
 
                 return (snd.Offset * sndWeight) + (fst.Offset * fstWeight);
             }
