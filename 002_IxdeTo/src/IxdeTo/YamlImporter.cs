@@ -277,9 +277,25 @@ namespace IxdeTo
             int layerIndex = Utility.FindLayerByFullPath(doc, layerName);
             if (layerIndex == -1)
             {
-                // A layer path that is missing is added as a single layer named by the full path
-                // string, in black.
-                layerIndex = doc.Layers.Add(layerName, System.Drawing.Color.Black);
+                // A layer path that is missing is added level by level under its parents, with
+                // each new layer in black.
+                var parentId = Guid.Empty;
+                var path = "";
+                foreach (var part in layerName.Split(new[] { Layer.PathSeparator }, StringSplitOptions.None))
+                {
+                    path = path.Length == 0 ? part : path + Layer.PathSeparator + part;
+                    layerIndex = Utility.FindLayerByFullPath(doc, path);
+                    if (layerIndex == -1)
+                    {
+                        var layer = new Layer { Name = part, Color = System.Drawing.Color.Black, ParentLayerId = parentId };
+                        layerIndex = doc.Layers.Add(layer);
+                    }
+                    if (layerIndex < 0)
+                    {
+                        break;
+                    }
+                    parentId = doc.Layers[layerIndex].Id;
+                }
             }
             
             if(currentNode is MultiObjectNode multiNode)
