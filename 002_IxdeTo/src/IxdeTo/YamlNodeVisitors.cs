@@ -102,7 +102,12 @@ namespace IxdeTo
                         }
                         // ReadNodeData snapshots the node before applying any fields, so the
                         // snapshot holds the state prior to import. A "data" value that is not a
-                        // map is passed on as null.
+                        // map is logged and skipped.
+                        if (!(pair.Value is YamlMappingNode))
+                        {
+                            Logger.Error("[YAML] Error reading node data");
+                            break;
+                        }
                         state = ReadNodeData(pair.Value as YamlMappingNode, node);
                         break;
                 }
@@ -266,9 +271,8 @@ namespace IxdeTo
                         break;
                     case "position":
                         var point=YamlImporter.ReadPointCoords(pair.Value);
-                        // ReadPointCoords returns Unset, not Origin, on a bad shape. So an Unset
-                        // point gets through this check, while a real point at (0, 0) is rejected.
-                        if (point==Point3d.Origin)
+                        // ReadPointCoords returns Unset, not Origin, on a bad shape.
+                        if (!point.IsValid)
                         {
                             Logger.Error("[YAML] Error parsing annotation position");
                             break;
@@ -323,7 +327,8 @@ namespace IxdeTo
                         break;
                     case "tween_percent":
                         double res;
-                        if (!double.TryParse(valStr, out res))
+                        res = valStr.ToDouble(double.NaN);
+                        if (double.IsNaN(res))
                         {
                             Logger.Error("[YAML] Error parsing average tween percentage");
                             break;
@@ -2367,9 +2372,8 @@ namespace IxdeTo
                     case "translation_vector":
 
                         var val = YamlImporter.ReadPointCoords(item.Value);
-                        // The origin is treated as a read failure, so a translation of exactly
-                        // (0,0,0) is never applied and the previous translation stays.
-                        if (val == Point3d.Origin)
+                        // ReadPointCoords returns Unset, not Origin, on a bad shape.
+                        if (!val.IsValid)
                         {
                             Logger.Error("[YAML] Error reading transform translation");
                             continue;
@@ -2389,9 +2393,9 @@ namespace IxdeTo
 
                     case "rotation_center":
                         val = YamlImporter.ReadPointCoords(item.Value);
-                        // Same origin sentinel: a rotation center saved at the world origin is
-                        // ignored.
-                        if (val == Point3d.Origin)
+                        // An unset center is stored data (the node's default), so only
+                        // coordinates that do not parse are refused.
+                        if (double.IsNaN(val.X) || double.IsNaN(val.Y))
                         {
                             Logger.Error("[YAML] Error reading transform rotation center");
                             continue;
