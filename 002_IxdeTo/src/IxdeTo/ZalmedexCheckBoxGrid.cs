@@ -39,7 +39,7 @@ namespace IxdeTo
 			{
 				// A click past the end of the source is ignored. The cast throws if DataStore is
 				// not an IndirectSource.
-				if (!(a.Row < ((IndirectSource<T>)DataStore).Source.Count))
+				if (a.Row < 0 || !(a.Row < ((IndirectSource<T>)DataStore).Source.Count))
 				{
 					return;
 				}

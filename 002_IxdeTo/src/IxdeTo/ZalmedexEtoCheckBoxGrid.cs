@@ -171,9 +171,9 @@ namespace IxdeTo
         private void OnCellClick(object sender, GridCellMouseEventArgs e)
         {
             var items = SelectedItems;
-            if (e.Column == 0) //checked column
+            // A click on no row (row -1) has no item and is ignored.
+            if (e.Column == 0 && e.Item is ICheckable wasClicked) //checked column
             {
-                ICheckable? wasClicked = e.Item as ICheckable;
                 // When several rows are selected and the clicked one is among them, every selected
                 // row takes the inverse of the clicked row's old state; a click on an unselected
                 // row changes nothing here.
