@@ -141,10 +141,10 @@ public class NFPBase : IEnumerable<SvgPoint>, IEquatable<NFPBase>
                 minY = p.Y;
             }
 
-            // Sums only consecutive segments; the closing edge from last back to first point is
-            // not included, e.g. a unit square gives 3.
-            if (i < m_points.Count - 1) {
-                var step = SvgPoint.Distance(m_points[i+1], m_points[i]); 
+            // Sums consecutive segments and the closing edge from last back to first point,
+            // e.g. a unit square gives 4.
+            {
+                var step = SvgPoint.Distance(m_points[(i + 1) % m_points.Count], m_points[i]); 
                 perimeter += step;
             }
         }
@@ -206,11 +206,11 @@ public class NFPBase : IEnumerable<SvgPoint>, IEquatable<NFPBase>
     public bool IsCounterClockWise()
     { 
         double sum = 0;
-        for (int i = 1; i < Length; i++)
+        for (int i = 0; i < Length; i++)
         {
             var p0 = this[i];
-            var p1 = this[i - 1];
-            // Trapezoid edge sum without the closing edge; a negative total means
+            var p1 = this[(i + Length - 1) % Length];
+            // Trapezoid edge sum including the closing edge; a negative total means
             // counter-clockwise in a Y-up frame.
             sum += (p0.X - p1.X) * (p0.Y + p1.Y);
         }
@@ -361,7 +361,10 @@ public class NFPBase : IEnumerable<SvgPoint>, IEquatable<NFPBase>
             pts[i] = new PointF((float)p.X, (float)p.Y);
         }
         mat.TransformPoints(pts);
-        // Points are edited in place without clearing the cached width, height and perimeter.
+        // Points are edited in place, so the cached width, height and perimeter are cleared.
+        m_cachedWidth  = null;
+        m_cachedHeigth = null;
+        m_perimeter    = null;
         m_points.Clear();
         foreach (var p in pts)
         {
