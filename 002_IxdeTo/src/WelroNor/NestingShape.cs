@@ -46,8 +46,8 @@ public class NestingShape
         if (node.IsObject)
         {
             Name = node["name"];
-            // Throws if "name" is absent, since the read value is then null.
-            Name = Name.Trim();
+            // The read value is null if "name" is absent.
+            Name = Name?.Trim();
             // A missing or malformed id gets a fresh Guid, so identity is not stable across loads
             // of such files.
             if (Guid.TryParse(node["shapeId"], out Guid guid))
