@@ -344,9 +344,9 @@ namespace IxdeTo
       CurveIntersections xs2 = Intersection.CurveCurve(xtended2, crv2, 0.01, 0.01);
       if (xs2.Count > 0)
       {
-        // The end hit is compared against the start point rather than the end point, so distances
-        // are measured from the same reference as position.
-        if ((xs2[0].PointA - start).Length < position)
+        // The end hit is measured from the end point, just as position is measured from the
+        // start point, so both distances are along their own probe rays.
+        if ((xs2[0].PointA - end).Length < position)
         {
           firstExtremity = 1;
         }
