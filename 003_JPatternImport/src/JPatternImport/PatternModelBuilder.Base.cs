@@ -134,9 +134,9 @@ namespace JPatternImport
                 textEntity.TextHeight = 3.0;
                 textEntity.Plane = new Plane(new Point3d(note.X, note.Y, 0), Vector3d.ZAxis);
 
-                // A leader is drawn when either arrow coordinate is set. The elbow is 1 unit from
+                // A leader is drawn when both arrow coordinates are set. The elbow is 1 unit from
                 // the text, on the side the arrow points to.
-                if (!double.IsNaN(note.ArrowX) || !double.IsNaN(note.ArrowY))
+                if (!double.IsNaN(note.ArrowX) && !double.IsNaN(note.ArrowY))
                 {
                     double dirX = note.ArrowX - note.X >= 0 ? 1 : -1;
                     var pointList = new List<Point2d>();
@@ -155,8 +155,8 @@ namespace JPatternImport
                         // Arrow to the right: the leader ends past the right edge of the text's
                         // bounding box, so it does not run through the text.
                         var bbox = textEntity.GetBoundingBox(true);
-                        pointList.Add(new Point2d(note.X + bbox.Max.X + dirX, note.Y));
-                        pointList.Add(new Point2d(note.X + bbox.Max.X, note.Y));
+                        pointList.Add(new Point2d(bbox.Max.X + dirX, note.Y));
+                        pointList.Add(new Point2d(bbox.Max.X, note.Y));
                     }
                     leaderId = m_doc.Objects.AddLeader(note.Text, Plane.WorldXY, pointList);
                     var leaderObj = Utility.FindObject(m_doc, leaderId);
@@ -896,6 +896,7 @@ namespace JPatternImport
                 else if (patternPart.GetExternalBoundary() is BoundaryNode externalBoundary)
                 {
                     boundaryNode = externalBoundary;
+                    boundaryCurve = externalBoundary.GetCachedCurve("");
                     originPrintBox = boundaryCurve.PointAtStart;
                     printBoxOffset = patternPart.GetBoundingBox("").Center - originPrintBox;
                 }
@@ -1571,14 +1572,14 @@ namespace JPatternImport
                     ++isectCount; ++i;
                     if (toSkip != null)
                     {
-                        // The list grew by one, so toSkip is rebuilt with every index at or past i
-                        // + 1 raised by one. A HashSet cannot be edited in place while it is
+                        // The list grew by one, so toSkip is rebuilt with every index at or past i,
+                        // the inserted line, raised by one. A HashSet cannot be edited in place while it is
                         // enumerated, which is why a copy is taken first.
                         var copyHashSet = new int[toSkip.Count];
                         toSkip.CopyTo(copyHashSet);
                         for (int j = 0; j < copyHashSet.Length; ++j)
                         {
-                            if (copyHashSet[j] >= i + 1)
+                            if (copyHashSet[j] >= i)
                                 ++copyHashSet[j];
                         }
 
@@ -1613,7 +1614,7 @@ namespace JPatternImport
             lineToNode = m_patternModel.GetNode(isectLineTo.LineRef);
 
             if (lineFromNode == null || lineToNode == null)
-                return new PatternModelBuilder.JIntersectionEvent();
+                return InvalidIsect;
 
             Curve lineFromCrv = lineFromNode.GetCachedCurve("");
             Curve lineToCrv = lineToNode.GetCachedCurve("");
@@ -1955,7 +1956,7 @@ namespace JPatternImport
                 {
                     if (notchNode != null)
                     {
-                        isect = GetCorrectNotchIntersection(prevIsectLine, prevIsectLine, currIsectLine, prevLineNode.GetCachedCurveClone(), lineNode.GetCachedCurveClone());
+                        isect = GetCorrectNotchIntersection(realPrevIsectLine, prevIsectLine, currIsectLine, realPrevLineNode.GetCachedCurveClone(), lineNode.GetCachedCurveClone());
                     }
                     else
                     {
@@ -2695,7 +2696,7 @@ namespace JPatternImport
                         markerNode.CapSize = 0;
                     }
                     // The offset side follows mirror parity and is inverted for a positive offset.
-                    // A mirrored parent also complements the positions: 0.25 becomes 0.75.
+                    // A mirrored parent also complements and swaps the positions: 0.2..0.25 becomes 0.75..0.8.
                     markerNode.OffsetFlip = mirror;
                     if (marker.Offset > 0)
                     {
@@ -2706,15 +2707,15 @@ namespace JPatternImport
                     double fractionalPosEnd = fp.FractionalPosEnd;
                     if (mirror)
                     {
-                        fractionalPosStart = 1 - fractionalPosStart;
-                        fractionalPosEnd = 1 - fractionalPosEnd;
+                        fractionalPosStart = 1 - fp.FractionalPosEnd;
+                        fractionalPosEnd = 1 - fp.FractionalPosStart;
                     }
                     markerNode.DistanceFromStart = fractionalPosStart * length;
                     markerNode.DistanceFromEnd = (1 - fractionalPosEnd) * length;
 
                     if (!markerNode.EvaluateNode())
                     {
-                        m_patternModel.AddCurve(null, marker.Key, marker, -1);
+                        if (i == 0) m_patternModel.AddCurve(null, marker.Key, marker, -1);
                         markerNode.LostObjectConnection(m_doc);
                         RhinoApp.WriteLine(I18n.Tr("Cannot properly init the node"));
                         continue;
@@ -2817,7 +2818,7 @@ namespace JPatternImport
                         var valid = mirrorNode.EvaluateNode();
                         if (!valid)
                         {
-                            m_patternModel.AddCurve(null, mirror.Key, mirror, -1);
+                            if (first) m_patternModel.AddCurve(null, mirror.Key, mirror, -1);
                             mirrorNode.LostObjectConnection(m_doc);
                             RhinoApp.WriteLine(I18n.Tr("Cannot properly init the node"));
                             return;
