@@ -125,6 +125,21 @@ namespace Tests
 			+ "</BaseLine></BaseLines></Pattern>";
 
 		[Fact]
+		public void Job44_XgeomPrintBoxTurnedClockwiseKeepsTheSignOfItsTurn()
+		{
+			// The box's left side runs from (20,20) up to (25,28.66): turned 30 degrees clockwise.
+			string Seg(string d) => "<path d=\"M " + d + "\"/>";
+			var xgeom = Write("b.xgeom", "<Model><GradedSets><GradedSet size=\"40\" fitting=\"F\"><GradedPart name=\"Vamp\"><PartGeometry>"
+				+ "<ExternalBoundaryGeom><WithoutSizeCodeGeometry><svg>" + Seg("0,0 C 30,0 60,0 100,0") + Seg("100,0 C 100,-30 100,-60 100,-100")
+				+ Seg("100,-100 C 60,-100 30,-100 0,-100") + Seg("0,-100 C 0,-60 0,-30 0,0") + "</svg></WithoutSizeCodeGeometry></ExternalBoundaryGeom>"
+				+ "<PrintBox><Properties><Property name=\"Date\"/></Properties><svg><polyline points=\"20,-20 25,-28.660254 42.320508,-18.660254 37.320508,-10 20,-20\"/></svg></PrintBox>"
+				+ "</PartGeometry></GradedPart></GradedSet></GradedSets></Model>");
+			PlugInHost.Run("_Import " + xgeom);
+			var box = Assert.Single(((PatternPart)PartManager.AcquireFromDoc(m_doc).Get("Vamp_40F")).GetPrintBoxes());
+			Assert.Equal(-Math.PI / 6, box.Rotation, 6);
+		}
+
+		[Fact]
 		public void Job44_FileOfAnotherTypeIsRefusedAndACancelledFileChoiceReadsNothing()
 		{
 			var die = Write("a.die", "num_of_points=2\npoint=0 0\npoint=10 0\n");

@@ -352,14 +352,11 @@ namespace JPatternImport
             // AnchorPointParam of zero.
             var distanceVec = points[0] - originPt;
             var vec = points[1] - points[0];
-            // Atan folds the edge angle into -90..90 degrees, then it is turned to its angle from
-            // the y axis; a horizontal edge (slope 0) gives PI/2. A vertical edge gives vec.X of
-            // zero and Atan of infinity.
-            double rotate = Math.Atan(vec.Y / vec.X);
-            if (rotate >= 0)
-                rotate = Math.PI / 2 - rotate;
-            else
-                rotate = Math.PI / 2 + rotate;
+            // Atan folds the edge angle into -90..90 degrees, then it is turned to its signed angle
+            // from the y axis: a vertical edge, up or down, gives 0, a box turned counter-clockwise
+            // a positive angle, one turned clockwise a negative one. A zero-length edge is vertical.
+            double rotate = vec.IsZero ? Math.PI / 2 : Math.Atan(vec.Y / vec.X);
+            rotate = rotate >= 0 ? rotate - Math.PI / 2 : rotate + Math.PI / 2;
 
             printBoxNode.Distance = distanceVec;
             printBoxNode.Rotation = rotate;
