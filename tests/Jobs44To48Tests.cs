@@ -140,6 +140,14 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Job44_PatDirectivesBeforeTheBaseLinesLeaveThemRead()
+		{
+			var pat = Write("d.pat", PatText(300).Replace("<BaseLines>", "<Directives><Coords xmin=\"0\"/></Directives><BaseLines>"));
+			PlugInHost.Run("_Import " + pat);
+			Assert.True(NewCurveThrough(P(300, 0), P(330, 0), P(330, 60)));
+		}
+
+		[Fact]
 		public void Job44_FileOfAnotherTypeIsRefusedAndACancelledFileChoiceReadsNothing()
 		{
 			var die = Write("a.die", "num_of_points=2\npoint=0 0\npoint=10 0\n");

@@ -523,6 +523,11 @@ namespace JPatternImport
             MissingTags.Add("Directives/" + reader.Name);
           }
           break;
+        case XmlNodeType.EndElement:
+          if (reader.Name == "Directives"){
+            return;
+          }
+          break;
         }
       }
     }
