@@ -8,19 +8,14 @@ namespace IxdeTo
     /// </summary>
     public static class FastIntersection
     {
-        private static bool Filter(Curve crvA, Curve crvB)
+        private static bool Filter(Curve crvA, Curve crvB, double tolerance)
         {
             // The boxes use a fast, loose fit (false), which may be larger than the curve; that
             // only makes the filter pass more often, so no real intersection is skipped.
             var bboxA = crvA.GetBoundingBox(false);
             var bboxB = crvB.GetBoundingBox(false);
             // Only X and Y are compared, so curves far apart in Z still pass to the full test.
-            return BoxesIntersect(bboxA, bboxB);
-        }
-
-        private static bool Filter(Curve crvA, Curve crvB, double tolerance)
-        {
-            return BoxesIntersect(crvA.GetBoundingBox(false), crvB.GetBoundingBox(false), tolerance);
+            return BoxesIntersect(bboxA, bboxB, tolerance);
         }
 
         internal static bool PlanarCurveCollision(Curve crvA, Curve crvB, Plane testplane, double tolerance = 0.01)
