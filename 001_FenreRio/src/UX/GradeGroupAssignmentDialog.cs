@@ -460,12 +460,7 @@ namespace FenreRio.UX
                         // assigned. This makes the final selection the full new membership of the
                         // group, not an addition to it.
                         foreach (PatternNode n in nodesFromGroup)
-                        {
-                            var bn = n as BaseCurveNode;
-                            if (bn != null)
-                                StoreUndoInfo(bn, "");
-                            n.GradeLikeGroup = "";
-                        }
+                            ClearGroup(n);
 
                         int ndRejects = 0;
                         // The GetObject command will return base curves as well as other curves
@@ -512,12 +507,7 @@ namespace FenreRio.UX
             nodes.AddRange(GetNodesFromCenter());
 
             foreach (PatternNode n in nodes)
-            {
-                var bn = n as BaseCurveNode;
-                if (bn != null)
-                    StoreUndoInfo(bn, "");
-                n.GradeLikeGroup = "";
-            }
+                ClearGroup(n);
 
             var centers = GetSelectedGroupCenters();
 
@@ -567,6 +557,16 @@ namespace FenreRio.UX
             }
 
             m_undoDict[center.Name].NewGroup = newGroup;
+        }
+
+        /// <summary>
+        /// Clears the node's group; a base curve's old group is recorded first, so cancel restores it.
+        /// </summary>
+        void ClearGroup(PatternNode node)
+        {
+            if (node is BaseCurveNode baseCurve)
+                StoreUndoInfo(baseCurve, "");
+            node.GradeLikeGroup = "";
         }
 
         void StoreUndoInfo(BaseCurveNode node, string newGroup)
