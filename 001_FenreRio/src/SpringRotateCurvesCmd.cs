@@ -108,6 +108,9 @@ namespace FenreRio
       // precision runs 1..20, so coef runs 0.1..2.0. For example, precision 10 gives 1.0 and keeps
       // the control point count; precision 5 halves it, so 40 points become 20.
       var coef = 0.1 * precision;
+      // The point count is rounded to the nearest integer. For example, 7 points × 0.1 gives 0.7,
+      // which rounds to 1. The count is then raised to at least degree + 1.
+      NurbsCurve RebuildToPrecision(NurbsCurve c) => c.Rebuild(Math.Max(c.Degree + 1, Convert.ToInt32(c.Points.Count * coef)), c.Degree, true);
       if (discontinuities.Count != 0)
       {
         var discontinuitiesPars = new List<double>(discontinuities.Count);
@@ -135,9 +138,7 @@ namespace FenreRio
           var scnc = sc.ToNurbsCurve();
           if (scnc != null)
           {
-            // The point count is rounded to the nearest integer. For example, 7 points × 0.1 gives
-            // 0.7, which rounds to 1. The count is then raised to at least degree + 1.
-            subCurves[j] = scnc.Rebuild(Math.Max(scnc.Degree + 1, Convert.ToInt32(scnc.Points.Count * coef)), scnc.Degree, true);
+            subCurves[j] = RebuildToPrecision(scnc);
           }
         }
 
@@ -150,13 +151,13 @@ namespace FenreRio
         if (rcs.Length < 1)
         {
           Logger.Error("Joined returned an empty curve");
-          return nurbsCurve.Rebuild(Math.Max(nurbsCurve.Degree + 1, Convert.ToInt32(nurbsCurve.Points.Count * coef)), nurbsCurve.Degree, true);
+          return RebuildToPrecision(nurbsCurve);
         }
 
         return rcs[0];
       }
 
-      return nurbsCurve.Rebuild(Math.Max(nurbsCurve.Degree + 1, Convert.ToInt32(nurbsCurve.Points.Count * coef)), nurbsCurve.Degree, true);
+      return RebuildToPrecision(nurbsCurve);
     }
 
     /// <summary>
