@@ -1,6 +1,6 @@
 // Replacement of the RTFBuilder library (RTFLib, "RTF Builder" by Anton, 2008): RTFBuilderbase, RTFBuilder,
 // RTFRowDefinition and RTFCellDefinition as the project's code calls them, writing real RTF text. The enums
-// and IBuilderContent come from the project's own file 001_FenreRio/src/RTF/RTFControls.cs.
+// and IBuilderContent come from the project's own file FenreRio/src/RTF/RTFControls.cs.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,5 +1,5 @@
 // Replacement of the SimpleJSON library (Bunny83's JSON parser/writer): the node types, JSON.Parse and the members the project's code calls.
-// The enums JSONNodeType and JSONTextMode come from the project's own file 002_IxdeTo/src/SimpleJSON/SimpleJSONEnums.cs.
+// The enums JSONNodeType and JSONTextMode come from the project's own file IxdeTo/src/SimpleJSON/SimpleJSONEnums.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
