@@ -6,7 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
-using CustomObjectGripsAccess = Rhino.DocObjects.Custom.CustomObjectGrips;
+using Rhino.DocObjects.Custom;
 
 namespace Rhino.DocObjects.Tables
 {
@@ -216,7 +216,7 @@ namespace Rhino.DocObjects.Tables
       {
         // Grips follow the object once it is in: the registered enabler makes new ones, or the same ones move over.
         old.EnableCustomGrips(null);
-        if (!CustomObjectGripsAccess.Reenable(obj, grips.GetType())) obj.EnableCustomGrips(grips);
+        if (!CustomObjectGrips.Reenable(obj, grips.GetType())) obj.EnableCustomGrips(grips);
       }
       return obj;
     }
