@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Issue 9: the dialogs the commands open in their interactive branch are created and shown without an exception.</summary>
+	/// <summary>The dialogs the commands open in their interactive branch are created and shown without an exception.</summary>
 	public class DialogsTests : IDisposable
 	{
 		static RhinoDoc Doc => RhinoDoc.ActiveDoc;
@@ -332,7 +332,7 @@ namespace Tests
 			Assert.Equal(1, options.PartsPerPage);
 		}
 
-		/// <summary>Job 44: the open dialog is cancelled when the file typed does not exist, so J_ImportShoe imports nothing.</summary>
+		/// <summary>The open dialog is cancelled when the file typed does not exist, so J_ImportShoe imports nothing.</summary>
 		[Fact]
 		public void AnOpenDialogAnsweredWithAMissingFileIsCancelled()
 		{

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 1-3: arrows; curve editing (corners, extend, copy shape, convert to base, grips); spring and tween.</summary>
+	/// <summary>Arrows; curve editing (corners, extend, copy shape, convert to base, grips); spring and tween.</summary>
 	public class Jobs01To03CurveEditingTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
@@ -51,7 +51,7 @@ namespace Tests
 		static void Near(Point3d expected, Point3d actual, double tolerance = 1e-6) =>
 			Assert.True(expected.DistanceTo(actual) < tolerance, "expected " + expected + ", got " + actual);
 
-		// Job 1: the arrow is a line from the origin to the target with an arrowhead at the end; a
+		// The arrow is a line from the origin to the target with an arrowhead at the end; a
 		// cancelled target adds nothing.
 		[Fact]
 		public void CreateArrowDrawsALineWithAnEndArrowhead()
@@ -65,7 +65,7 @@ namespace Tests
 			Near(new Point3d(10, 5, 0), ((Curve)arrow.Geometry).PointAtEnd);
 		}
 
-		// Job 2: corners inserted at picked points split the curve there; removing one corner joins its
+		// Corners inserted at picked points split the curve there; removing one corner joins its
 		// two segments again; a curve without corners is refused.
 		[Fact]
 		public void CrvInsertCornerSplitsTheCurveAndCrvRebuildBySegsRemovesACorner()
@@ -86,7 +86,7 @@ namespace Tests
 			Near(new Point3d(30, 0, 0), Geometry(id).PointAtEnd);
 		}
 
-		// Jobs 2, 6: a corner and a rebuild on a margin leave its id once in the document (the node
+		// A corner and a rebuild on a margin leave its id once in the document (the node
 		// re-evaluates inside the replace event), and an edit moves that one object.
 		[Fact]
 		public void EditsOnAMarginKeepOneObjectUnderItsId()
@@ -105,7 +105,7 @@ namespace Tests
 			Assert.NotEqual(before, Geometry(margin).GetBoundingBox(true));
 		}
 
-		// Job 2: one side grows the end nearest the pick up to the point (a typed length goes on past
+		// One side grows the end nearest the pick up to the point (a typed length goes on past
 		// it); both sides grow or shrink every picked curve by the amount; a dependant curve is refused.
 		[Fact]
 		public void ExtendBaseCurveGrowsOneOrBothEndsAndRefusesADependant()
@@ -129,7 +129,7 @@ namespace Tests
 			Assert.Equal(8, Geometry(margin).GetLength(), 3);
 		}
 
-		// Job 2: the target takes the source's shape and keeps its own domain; the same object as
+		// The target takes the source's shape and keeps its own domain; the same object as
 		// target changes nothing.
 		[Fact]
 		public void CopyGeometryGivesTheTargetTheSourceShape()
@@ -145,7 +145,7 @@ namespace Tests
 			Near(new Point3d(5, 5, 0), Geometry(source).PointAtEnd);
 		}
 
-		// Job 2: a dependant curve becomes a free base curve in its place and its parents no longer
+		// A dependant curve becomes a free base curve in its place and its parents no longer
 		// list it; a base curve is refused; undo brings the dependant back.
 		[Fact]
 		public void ConvertToBaselineTurnsAnAverageCurveIntoABaseCurve()
@@ -169,7 +169,7 @@ namespace Tests
 			Assert.Contains(average, NodeRegistry.Get(m_doc, a).Dependant);
 		}
 
-		// Job 2: J_CurveEditWithPreview turns grips on (not on a dependant curve); converting the corner
+		// J_CurveEditWithPreview turns grips on (not on a dependant curve); converting the corner
 		// grip merges the two segments into one smooth curve; merging end grips of two curves moves
 		// both ends to the picked point.
 		[Fact]
@@ -198,7 +198,7 @@ namespace Tests
 			Near(new Point3d(10, 10, 0), Geometry(d).PointAtEnd);
 		}
 
-		// Job 3: the curve is copied (scripted answer Yes) and its unlocked grips turn about each centre
+		// The curve is copied (scripted answer Yes) and its unlocked grips turn about each centre
 		// by the angle between the two picked points, one turn after the other; the locked grip and the
 		// original stay; an undo at the centre prompt takes back the last turn; a cancel drops the copy.
 		[Fact]
@@ -226,7 +226,7 @@ namespace Tests
 			Near(new Point3d(10, 10, 0), ((Curve)copy.Geometry).PointAtEnd);
 		}
 
-		// Job 3: typed, the copy question is answered "No" from the line: the curves are edited in place.
+		// Typed, the copy question is answered "No" from the line: the curves are edited in place.
 		[Fact]
 		public void TypedSpringAndSpringCurvesEditInPlaceOnNo()
 		{
@@ -245,7 +245,7 @@ namespace Tests
 			Assert.Contains(new[] { Geometry(id).PointAtStart, Geometry(id).PointAtEnd }, p => p.DistanceTo(new Point3d(20, 10, 0)) < 1e-3);
 		}
 
-		// Job 3: the curve bends between its split points: the part past the first one turns with the
+		// The curve bends between its split points: the part past the first one turns with the
 		// base line, the part past the second stays; copies go to the spring layer.
 		[Fact]
 		public void SpringCurvesBendsTheCurveAndTurnsTheBaseLine()
@@ -267,7 +267,7 @@ namespace Tests
 			Assert.Contains(ends, p => p.DistanceTo(new Point3d(20, 10, 0)) < 1e-3);
 		}
 
-		// Job 3: the curve is chained with its turned copy; a click picks the forward result over the
+		// The curve is chained with its turned copy; a click picks the forward result over the
 		// default, and the reference curve is added turned with the hidden linetype; a cancel adds nothing.
 		[Fact]
 		public void SpringRotateCurvesChainsTheCurveWithItsTurnedCopy()
@@ -287,7 +287,7 @@ namespace Tests
 			Assert.Equal(30, Geometry(c).GetLength(), 6);
 		}
 
-		// Job 3: the tweens sit evenly between the crossings along the path and keep the curves' turn
+		// The tweens sit evenly between the crossings along the path and keep the curves' turn
 		// to it; the picked curves stay where they are; curves that miss the path get no tweens.
 		[Fact]
 		public void TweenAlongCurvePlacesTheTweensAlongThePath()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 1-9: base curves, curve editing, spring/copy/tween/average, chains and boundaries,
+	/// <summary>Base curves, curve editing, spring/copy/tween/average, chains and boundaries,
 	/// constrained chains, margins, allowance, border templates, notches.</summary>
 	public class Jobs01To09Tests : IDisposable
 	{
@@ -55,7 +55,6 @@ namespace Tests
 			return New<BoundaryNode>().Single();
 		}
 
-		// Job 1
 		[Fact]
 		public void BaseCurveCreateMakesABaseCurveThroughThePickedPoints()
 		{
@@ -69,7 +68,7 @@ namespace Tests
 			Assert.True(c.PointAt(t).DistanceTo(new Point3d(10, 5, 0)) < 1e-3);
 		}
 
-		// Job 1: an undone point is left out, a corner splits the curve there, and the curve still runs
+		// An undone point is left out, a corner splits the curve there, and the curve still runs
 		// from the first pick to the last; cancelling adds nothing.
 		[Fact]
 		public void BaseCurveCreateWithUndoAndACornerRunsInPickingOrder()
@@ -87,7 +86,6 @@ namespace Tests
 			Assert.True(c.PointAt(t).DistanceTo(new Point3d(10, 5, 0)) > 1);
 		}
 
-		// Job 2
 		[Fact]
 		public void SplitCurveCutsTheBaseCurveAtThePickedPoints()
 		{
@@ -100,7 +98,7 @@ namespace Tests
 			Assert.All(pieces, c => Assert.Equal(10, c.GetLength(), 3));
 		}
 
-		// Job 2: a margin can't be split as a base curve, and joining its base curve hands the margin on
+		// A margin can't be split as a base curve, and joining its base curve hands the margin on
 		// to the joined curve.
 		[Fact]
 		public void JoinBaseCurvesHandsTheMarginOnAndSplitRefusesTheMargin()
@@ -120,7 +118,6 @@ namespace Tests
 			Assert.Equal(20, Geometry(margin.RhinoId).GetLength(), 3);
 		}
 
-		// Job 3
 		[Fact]
 		public void AverageMultiAddsAverageCurvesEvenlyBetweenTheTwoCurves()
 		{
@@ -130,7 +127,7 @@ namespace Tests
 			Assert.Equal(new[] { 2.5, 5, 7.5 }, ys.Select(y => Math.Round(y, 3)));
 		}
 
-		// Job 3: copies step onward from the crossing, the way of the pick; a curve that doesn't cross
+		// Copies step onward from the crossing, the way of the pick; a curve that doesn't cross
 		// the path gets no copies.
 		[Fact]
 		public void CopyAlongCurveCopiesTheCrossingCurveOnwardAlongThePath()
@@ -147,7 +144,7 @@ namespace Tests
 			Assert.All(mids, p => Assert.Equal(0, p.Y, 3));
 		}
 
-		// Job 4: a cancelled boundary leaves nothing behind; a finished one closes the picked sides.
+		// A cancelled boundary leaves nothing behind; a finished one closes the picked sides.
 		[Fact]
 		public void BoundaryCreateClosesThePickedSidesIntoABoundary()
 		{
@@ -161,7 +158,7 @@ namespace Tests
 			Assert.Equal(60, curve.GetLength(), 3);
 		}
 
-		// Job 4: crossing lines enclose two adjacent areas; they combine into one boundary.
+		// Crossing lines enclose two adjacent areas; they combine into one boundary.
 		[Fact]
 		public void BoundaryBooleanCreateCombinesTheAdjacentEnclosedAreasIntoOneBoundary()
 		{
@@ -172,7 +169,6 @@ namespace Tests
 			Assert.Equal(new Point3d(0, 0, 0), boxes[0].Min); Assert.Equal(new Point3d(20, 10, 0), boxes[0].Max);
 		}
 
-		// Job 5
 		[Fact]
 		public void ConstrainedChainCreateTrimsTheChainAtItsFirstAndLastCurves()
 		{
@@ -184,7 +180,6 @@ namespace Tests
 			Assert.Equal(10, curve.PointAtEnd.Y, 3);
 		}
 
-		// Job 6
 		[Fact]
 		public void MarginCreateOffsetsTheCurveByTheGivenAmount()
 		{
@@ -195,7 +190,7 @@ namespace Tests
 			Assert.Equal(20, curve.GetLength(), 3);
 		}
 
-		// Job 6: a negative offset puts the margin on the other side of the curve.
+		// A negative offset puts the margin on the other side of the curve.
 		[Fact]
 		public void MarginCreateWithANegativeOffsetPutsItOnTheOtherSide()
 		{
@@ -204,7 +199,7 @@ namespace Tests
 			Assert.Equal(-3, Geometry(Assert.Single(New<MarginNode>()).RhinoId).PointAtStart.Y, 3);
 		}
 
-		// Job 6: an edit takes the new offset and side; a cancelled edit puts the margin back.
+		// An edit takes the new offset and side; a cancelled edit puts the margin back.
 		[Fact]
 		public void MarginEditChangesTheMarginAndACancelledEditRestoresIt()
 		{
@@ -220,7 +215,6 @@ namespace Tests
 			Assert.Equal(-2 * y, Geometry(margin.RhinoId).PointAtStart.Y, 3);
 		}
 
-		// Job 7
 		[Fact]
 		public void AllowanceCreateOffsetsTheWholeBoundaryOutwards()
 		{
@@ -235,7 +229,7 @@ namespace Tests
 			Assert.True(curve.PointAt(t).DistanceTo(new Point3d(15, -2, 0)) < 1e-3, curve.PointAt(t).ToString());
 		}
 
-		// Job 8: a template saved from the dialog is written to its file, opens in the dialog again, is
+		// A template saved from the dialog is written to its file, opens in the dialog again, is
 		// applied to one side of a boundary, and deleted with its file and from the panel, then saved again
 		// under its name; an unknown name applies nothing.
 		[Fact]
@@ -275,7 +269,6 @@ namespace Tests
 			finally { File.Delete(file); }
 		}
 
-		// Job 9
 		[Fact]
 		public void NotchCreatePlacesAVNotchAtTheDistanceFromTheStart()
 		{
@@ -287,7 +280,7 @@ namespace Tests
 			Assert.Equal(3, box.Max.Y - box.Min.Y, 3);
 		}
 
-		// Job 9: a notch with a radius is rounded into its base curve on both sides.
+		// A notch with a radius is rounded into its base curve on both sides.
 		[Fact]
 		public void NotchCreateWithARadiusRoundsItsCorners()
 		{
@@ -302,7 +295,7 @@ namespace Tests
 			finally { FenreRio.NotchCreateCmd.Instance.Settings.SetDouble(FenreRio.NotchCreateCmd.RadiusKey, 0); }
 		}
 
-		// Job 9: a notch with a radius on the outer side of a bend (the crest) is rounded too.
+		// A notch with a radius on the outer side of a bend (the crest) is rounded too.
 		[Fact]
 		public void NotchCreateWithARadiusOnTheCrestOfABendRoundsItsCorners()
 		{
@@ -318,7 +311,7 @@ namespace Tests
 			finally { FenreRio.NotchCreateCmd.Instance.Settings.SetDouble(FenreRio.NotchCreateCmd.RadiusKey, 0); }
 		}
 
-		// Job 9: a notch on a boundary is cut into the boundary's outline.
+		// A notch on a boundary is cut into the boundary's outline.
 		[Fact]
 		public void NotchCreateOnABoundaryCutsTheNotchIntoIt()
 		{
@@ -333,7 +326,7 @@ namespace Tests
 			Assert.True(outline.PointAt(t).DistanceTo(new Point3d(5, 3, 0)) < 1e-3);
 		}
 
-		// Job 9: a notch where a mirror meets its mirror line, crossing the mirror on both sides,
+		// A notch where a mirror meets its mirror line, crossing the mirror on both sides,
 		// is trimmed at both crossings.
 		[Fact]
 		public void NotchCreateAtTheMirrorLineEndsBothSidesOnTheMirror()

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Faults mended in jobs 1-39: options read and never applied, a guide list emptied per guide.</summary>
+	/// <summary>Faults mended: options read and never applied, a guide list emptied per guide.</summary>
 	public class Jobs01To39FaultTests : IDisposable
 	{
 		readonly RhinoDoc Doc = PlugInHost.Begin();
@@ -43,7 +43,7 @@ namespace Tests
 
 		static void Near(double x, double y, Point3d p) => Assert.True(p.DistanceTo(new Point3d(x, y, 0)) < 1e-3, "expected " + x + "," + y + ", got " + p);
 
-		// Job 31: the scripted Mode option is given to every anchor of the rule (it was read and dropped).
+		// The scripted Mode option is given to every anchor of the rule (it was read and dropped).
 		[Fact]
 		public void MultipleCentersAnchorGivesTheModeToTheAnchors()
 		{
@@ -59,7 +59,7 @@ namespace Tests
 			Assert.Equal(new[] { AnchorMode.AnchorX, AnchorMode.AnchorX }, rule.AnchorCenterPairs.Keys.Select(a => a.Mode).ToArray());
 		}
 
-		// Job 2: the EditStyle option picks the grips (it was read and the global style always used).
+		// The EditStyle option picks the grips (it was read and the global style always used).
 		[Fact]
 		public void CurveEditWithPreviewUsesTheEditStyleOption()
 		{
@@ -76,7 +76,7 @@ namespace Tests
 			finally { NodeSettings.SetNumber(NodeSettings.EditCurveStyleKey, (int)style); }
 		}
 
-		// Job 3: after an undo at the first split point both guides still turn (only the last one did).
+		// After an undo at the first split point both guides still turn (only the last one did).
 		[Fact]
 		public void SpringCurvesKeepsEveryGuideAfterAnUndo()
 		{

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Job 2: J_FilterCurve rebuilds a base curve with fewer control points within the tolerance.</summary>
+	/// <summary>J_FilterCurve rebuilds a base curve with fewer control points within the tolerance.</summary>
 	public class Jobs02FilterCurveTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 4-5: the chain, boundary and constrained-chain commands not run by Jobs01To09Tests.</summary>
+	/// <summary>The chain, boundary and constrained-chain commands not run by Jobs01To09Tests.</summary>
 	public class Jobs04To05ChainTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
@@ -61,7 +61,7 @@ namespace Tests
 		/// <summary>Ends the legacy pick loop, takes no automatic up-nodes, and leaves out the first and last curves.</summary>
 		const string Constrained = "\"\" \"\" First=No Last=No \"\" ";
 
-		// Job 4: both chain commands join the picks into one open chain (an undone legacy pick is left out);
+		// Both chain commands join the picks into one open chain (an undone legacy pick is left out);
 		// a cancelled pick leaves nothing.
 		[Fact]
 		public void ChainCreateAndChainCreateLegacyJoinThePickedCurves()
@@ -77,7 +77,7 @@ namespace Tests
 			Near(0, 25, chains[1].PointAtStart); Near(20, 25, chains[1].PointAtEnd);
 		}
 
-		// Job 4: a click past the last link's constrain point drops that link, not a notch picked after it.
+		// A click past the last link's constrain point drops that link, not a notch picked after it.
 		[Fact]
 		public void ChainCreateLegacyClickOnTheLastLinkDropsItAfterANotchPick()
 		{
@@ -90,7 +90,6 @@ namespace Tests
 			Assert.Equal(40 - 2 + 2 * Math.Sqrt(10), Geometry(chain.RhinoId).GetLength(), 3);
 		}
 
-		// Job 4
 		[Fact]
 		public void BoundaryCreateLegacyClosesThePickedSides()
 		{
@@ -102,7 +101,7 @@ namespace Tests
 			Assert.Equal(new BoundingBox(0, 0, 0, 20, 10, 0), curve.GetBoundingBox(true));
 		}
 
-		// Job 4: a cancelled edit puts the chain back, an edit drops a picked curve, pushing the notches
+		// A cancelled edit puts the chain back, an edit drops a picked curve, pushing the notches
 		// adds the notch on a chain curve, and an edit that drops every curve deletes the chain.
 		[Fact]
 		public void ChainEditAndPushAllNotchesChangeTheChain()
@@ -122,7 +121,7 @@ namespace Tests
 			Assert.Empty(New<ChainCurveNode>());
 		}
 
-		// Job 4: the boundary is mirrored across its right side into one twice as wide.
+		// The boundary is mirrored across its right side into one twice as wide.
 		[Fact]
 		public void BoundaryUnfoldMirrorsTheBoundaryAcrossTheFoldSide()
 		{
@@ -136,7 +135,7 @@ namespace Tests
 			Assert.Equal(new BoundingBox(0, 0, 0, 40, 10, 0), curve.GetBoundingBox(true));
 		}
 
-		// Job 4: each enclosed area becomes a boundary in a part of its own.
+		// Each enclosed area becomes a boundary in a part of its own.
 		[Fact]
 		public void AutoBoundaryBooleanPutsABoundaryForEachAreaInANewPart()
 		{
@@ -151,7 +150,7 @@ namespace Tests
 			Assert.All(boundaries, b => Assert.Single(parts, p => p.Nodes.Contains(b)));
 		}
 
-		// Job 4: a chain on a mirrored curve follows the mirror onto the new axis; kept, the original
+		// A chain on a mirrored curve follows the mirror onto the new axis; kept, the original
 		// stays and a copy moves.
 		[Fact]
 		public void ChainChangeMirrorAxisMovesTheMirroredCurveToTheNewAxis()
@@ -170,7 +169,7 @@ namespace Tests
 			Near(19, 5, curve.PointAtEnd);
 		}
 
-		// Job 4: the three replace commands each swap curves of the chain for others; a curve to replace
+		// The three replace commands each swap curves of the chain for others; a curve to replace
 		// with no replacement, or chains with no curve in common, change nothing.
 		[Fact]
 		public void ReplaceCommandsSwapCurvesOfTheChain()
@@ -194,7 +193,6 @@ namespace Tests
 			Assert.Equal(new BoundingBox(0, -5, 0, 10, 8, 0), curve.GetBoundingBox(true));
 		}
 
-		// Job 5
 		[Fact]
 		public void ConstrainedChainCreateLegacyConstrainsTheChainByTheLeftOutCurves()
 		{
@@ -206,7 +204,7 @@ namespace Tests
 			Assert.Equal(l2, chain.EndIsectObj);
 		}
 
-		// Job 5: new start and end curves are taken; picking a curve again, or cancelling the end pick,
+		// New start and end curves are taken; picking a curve again, or cancelling the end pick,
 		// keeps the curve with its crossing (the end curve u crosses the chain twice).
 		[Fact]
 		public void ConstrainedChainEditTakesNewEndsAndKeepsThoseNotChanged()
@@ -224,7 +222,7 @@ namespace Tests
 			}
 		}
 
-		// Job 5: notches, stabs and decorations are each put on a constrained chain made for them.
+		// Notches, stabs and decorations are each put on a constrained chain made for them.
 		[Fact]
 		public void NotchStabAndDecorationConstrainedCreatePutTheirItemsOnTheNewChain()
 		{
@@ -252,7 +250,7 @@ namespace Tests
 			Assert.Equal(3, New<ConstrainedChainNode>().Count);
 		}
 
-		// Job 5: the nested simple cut takes the whole new chain.
+		// The nested simple cut takes the whole new chain.
 		[Fact]
 		public void SimpleCutConstrainedCreateCutsTheNewChain()
 		{

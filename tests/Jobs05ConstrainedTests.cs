@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Job 5: a constrained chain handed on to the marker command.</summary>
+	/// <summary>A constrained chain handed on to the marker command.</summary>
 	public class Jobs05ConstrainedTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Shared set-up of the other commands of groups 6-27: a small pattern, removed afterwards with any parts.</summary>
+	/// <summary>Shared set-up of the other commands: a small pattern, removed afterwards with any parts.</summary>
 	public abstract class Jobs06To27OtherBase : IDisposable
 	{
 		protected readonly RhinoDoc Doc = PlugInHost.Begin();
@@ -78,7 +78,7 @@ namespace Tests
 
 	}
 
-	/// <summary>Job 6: margins from a template, by grips, matched to a drawn curve, swapped with the parent.</summary>
+	/// <summary>Margins from a template, by grips, matched to a drawn curve, swapped with the parent.</summary>
 	public class Jobs06OtherMarginTests : Jobs06To27OtherBase
 	{
 		[Fact]
@@ -177,7 +177,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Jobs 7 and 9: allowance edit and notches in a row.</summary>
+	/// <summary>Allowance edit and notches in a row.</summary>
 	public class Jobs07To09OtherTests : Jobs06To27OtherBase
 	{
 		[Fact]
@@ -214,7 +214,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 19: size codes and print boxes edited, print boxes on many parts.</summary>
+	/// <summary>Size codes and print boxes edited, print boxes on many parts.</summary>
 	public class Jobs19OtherPrintBoxTests : Jobs06To27OtherBase
 	{
 		[Fact]
@@ -268,7 +268,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 22: the dependency graph rewired and copied.</summary>
+	/// <summary>The dependency graph rewired and copied.</summary>
 	public class Jobs22OtherDependencyTests : Jobs06To27OtherBase
 	{
 		// Both margins move to the new parent; margins without a common parent are refused.
@@ -352,7 +352,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 23: a property changed in the panel, dependants shown and selected.</summary>
+	/// <summary>A property changed in the panel, dependants shown and selected.</summary>
 	public class Jobs23OtherPropertyTests : Jobs06To27OtherBase
 	{
 		[Fact]
@@ -456,7 +456,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Jobs 26-27: measuring across the grade, model quality.</summary>
+	/// <summary>Measuring across the grade, model quality.</summary>
 	public class Jobs26To27OtherTests : Jobs06To27OtherBase
 	{
 		// The ruler starts at the same share of length on the pinned size, then at each click.

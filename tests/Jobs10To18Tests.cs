@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Shared set-up of groups 10-18: a small pattern of lines in the document, removed afterwards.</summary>
+	/// <summary>Shared set-up: a small pattern of lines in the document, removed afterwards.</summary>
 	public abstract class Jobs10To18Base : IDisposable
 	{
 		protected readonly RhinoDoc Doc = PlugInHost.Begin();
@@ -52,7 +52,7 @@ namespace Tests
 		protected Curve CurveOf(PatternNode node) => (Doc.Objects.FindId(node.RhinoId)?.Geometry as Curve);
 	}
 
-	/// <summary>Job 10: markers.</summary>
+	/// <summary>Markers.</summary>
 	public class Jobs10To18MarkerTests : Jobs10To18Base
 	{
 		[Fact]
@@ -155,7 +155,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 11: stabs.</summary>
+	/// <summary>Stabs.</summary>
 	public class Jobs10To18StabTests : Jobs10To18Base
 	{
 		[Fact]
@@ -232,7 +232,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 12: decorations and gimps.</summary>
+	/// <summary>Decorations and gimps.</summary>
 	public class Jobs10To18DecorationTests : Jobs10To18Base
 	{
 		/// <summary>A closed 2 x 2 pattern and an open zigzag pattern 10 long and 3 high, away from the base lines.</summary>
@@ -299,7 +299,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 13: smooth corners.</summary>
+	/// <summary>Smooth corners.</summary>
 	public class Jobs10To18SmoothCornerTests : Jobs10To18Base
 	{
 		[Fact]
@@ -387,7 +387,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 14: construction lines.</summary>
+	/// <summary>Construction lines.</summary>
 	public class Jobs10To18ConstructionLineTests : Jobs10To18Base
 	{
 		[Fact]
@@ -458,7 +458,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 15: mirrors.</summary>
+	/// <summary>Mirrors.</summary>
 	public class Jobs10To18MirrorTests : Jobs10To18Base
 	{
 		[Fact]
@@ -517,7 +517,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 16: transforms.</summary>
+	/// <summary>Transforms.</summary>
 	public class Jobs10To18TransformTests : Jobs10To18Base
 	{
 		[Fact]
@@ -583,7 +583,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 17: simple cut and end extender.</summary>
+	/// <summary>Simple cut and end extender.</summary>
 	public class Jobs10To18SimpleCutTests : Jobs10To18Base
 	{
 		Guid Node(Guid id) { NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(id)); return id; }
@@ -636,7 +636,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 18: annotations and text.</summary>
+	/// <summary>Annotations and text.</summary>
 	public class Jobs10To18AnnotationTests : Jobs10To18Base
 	{
 		[Fact]

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Shared set-up of groups 19-27: a small pattern in the document, removed afterwards with any parts.</summary>
+	/// <summary>Shared set-up: a small pattern in the document, removed afterwards with any parts.</summary>
 	public abstract class Jobs19To27Base : IDisposable
 	{
 		protected readonly RhinoDoc Doc = PlugInHost.Begin();
@@ -65,7 +65,7 @@ namespace Tests
 		protected Curve CurveOf(Guid id) => Doc.Objects.FindId(id)?.Geometry as Curve;
 	}
 
-	/// <summary>Job 19: size codes and print boxes.</summary>
+	/// <summary>Size codes and print boxes.</summary>
 	public class Jobs19To27SizeCodeTests : Jobs19To27Base
 	{
 		[Fact]
@@ -93,7 +93,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 19: a print box needs a part of the boundary that has none yet.</summary>
+	/// <summary>A print box needs a part of the boundary that has none yet.</summary>
 	public class Jobs19To27PrintBoxRefusalTests : Jobs19To27Base
 	{
 		[Fact]
@@ -113,7 +113,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 20: hatches.</summary>
+	/// <summary>Hatches.</summary>
 	public class Jobs19To27HatchTests : Jobs19To27Base
 	{
 		[Fact]
@@ -146,7 +146,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 20: hatches need a named part and toggling needs hatches.</summary>
+	/// <summary>Hatches need a named part and toggling needs hatches.</summary>
 	public class Jobs19To27HatchRefusalTests : Jobs19To27Base
 	{
 		[Fact]
@@ -164,7 +164,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 21: partial views.</summary>
+	/// <summary>Partial views.</summary>
 	public class Jobs19To27PartialViewTests : Jobs19To27Base
 	{
 		[Fact]
@@ -204,7 +204,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 22: dependency graph.</summary>
+	/// <summary>Dependency graph.</summary>
 	public class Jobs19To27DependencyTests : Jobs19To27Base
 	{
 		[Fact]
@@ -251,7 +251,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 22: only dependants with a common generating line are rewired.</summary>
+	/// <summary>Only dependants with a common generating line are rewired.</summary>
 	public class Jobs19To27NoCommonAncestorTests : Jobs19To27Base
 	{
 		[Fact]
@@ -270,7 +270,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 23: generic edit and the property panel.</summary>
+	/// <summary>Generic edit and the property panel.</summary>
 	public class Jobs19To27GenericEditTests : Jobs19To27Base
 	{
 		MarkerNode Marker(Guid line, double from, double to)
@@ -317,7 +317,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 24: selection.</summary>
+	/// <summary>Selection.</summary>
 	public class Jobs19To27SelectionTests : Jobs19To27Base
 	{
 		[Fact]
@@ -361,7 +361,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 25: visibility, locking and colours.</summary>
+	/// <summary>Visibility, locking and colours.</summary>
 	public class Jobs19To27VisibilityTests : Jobs19To27Base
 	{
 		[Fact]
@@ -464,7 +464,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 26: measurement.</summary>
+	/// <summary>Measurement.</summary>
 	public class Jobs19To27MeasurementTests : Jobs19To27Base
 	{
 		[Fact]
@@ -520,7 +520,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 27: model quality.</summary>
+	/// <summary>Model quality.</summary>
 	public class Jobs19To27ModelQualityTests : Jobs19To27Base
 	{
 		[Fact]

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Groups 28-30 (grade table and sizes, grade groups, grade centres): the commands Jobs28To33Tests does not run,
+	/// Grade table and sizes, grade groups, grade centres: the commands Jobs28To33Tests does not run,
 	/// on its 250 x 95 outline with sizes 38 to 42 (sample 40).
 	/// </summary>
 	public class Jobs28To30GradingTests : Jobs28To33Base, IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Jobs 28-33 (grading): a 250 x 95 outline (base curve and its boundary) and a table of sizes 38 to 42
+	/// Grading: a 250 x 95 outline (base curve and its boundary) and a table of sizes 38 to 42
 	/// made by J_GenerateGradeTable (step 1, upper increments 8 x 3), so size 42 measures 266 x 101.
 	/// </summary>
 	public abstract class Jobs28To33Base : IDisposable
@@ -61,7 +61,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 28: grade table and sizes.</summary>
+	/// <summary>Grade table and sizes.</summary>
 	public class Jobs28To33GradeTableTests : Jobs28To33Base
 	{
 		[Fact]
@@ -215,7 +215,7 @@ namespace Tests
 
 	}
 
-	/// <summary>Job 29: grade groups.</summary>
+	/// <summary>Grade groups.</summary>
 	public class Jobs28To33GradeGroupTests : Jobs28To33Base
 	{
 		[Fact]
@@ -274,7 +274,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 30: grade centres.</summary>
+	/// <summary>Grade centres.</summary>
 	public class Jobs28To33GradeCenterTests : Jobs28To33Base
 	{
 		[Fact]
@@ -345,7 +345,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 31: anchoring and grade rules.</summary>
+	/// <summary>Anchoring and grade rules.</summary>
 	public class Jobs28To33AnchorTests : Jobs28To33Base
 	{
 		[Fact]
@@ -376,7 +376,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 32: graded output.</summary>
+	/// <summary>Graded output.</summary>
 	public class Jobs28To33GradedOutputTests : Jobs28To33Base
 	{
 		[Fact]
@@ -428,7 +428,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 33: grading files (.jgt).</summary>
+	/// <summary>Grading files (.jgt).</summary>
 	public class Jobs28To33GradingFileTests : Jobs28To33Base
 	{
 		[Fact]

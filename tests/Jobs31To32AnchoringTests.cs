@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Jobs 31-32 (anchoring, grade rules, graded output): the 250 x 95 outline of Jobs28To33Base with its
+	/// Anchoring, grade rules, graded output: the 250 x 95 outline of Jobs28To33Base with its
 	/// boundary, a line from 20,10 to 230,10 inside it, sizes 38 to 42 (size 42 is 266 x 101 about the upper
 	/// centre at 125,47.5) and an override centre GC_1 at the origin (size 42: at -8,-3, scaled 1.2 x 1).
 	/// </summary>
@@ -65,7 +65,7 @@ namespace Tests
 			GradeProcessor.Clear(Doc);
 		}
 
-		// Job 31: the scale boxes the user clears in the dialog set the mode of that anchor.
+		// The scale boxes the user clears in the dialog set the mode of that anchor.
 		[Fact]
 		public void TwoCenterDialogAnchorsTheEndInTheDirectionsTicked()
 		{
@@ -78,7 +78,7 @@ namespace Tests
 			Assert.Equal(new[] { AnchorMode.AnchorXY, AnchorMode.AnchorX }, Node(Line).AnchorRule.AnchorPoints.Select(a => a.Mode).ToArray());
 		}
 
-		// Job 31: each end of the line follows its own centre; the rule is edited, copied and cleaned.
+		// Each end of the line follows its own centre; the rule is edited, copied and cleaned.
 		[Fact]
 		public void TwoCenterRuleGradesEachEndByItsCenterAndIsEditedCopiedAndCleaned()
 		{
@@ -120,7 +120,7 @@ namespace Tests
 			Assert.Equal("Kids", Node(Line).GradeLikeGroup);
 		}
 
-		// Job 31: anchors to several centres, each with its scale amount; one anchor alone makes a simple rule.
+		// Anchors to several centres, each with its scale amount; one anchor alone makes a simple rule.
 		[Fact]
 		public void MultipleCentersBlendScaledAnchorsAndOneCenterGivesASimpleRule()
 		{
@@ -149,7 +149,7 @@ namespace Tests
 			AssertNear(125 - 105 * 266 / 250.0, 47.5 - 37.5 * 101 / 95.0, Graded(Line).PointAtStart);
 		}
 
-		// Job 31: the line keeps its distance of 10 to the outline's graded bottom edge (plain scaling gives 10.6).
+		// The line keeps its distance of 10 to the outline's graded bottom edge (plain scaling gives 10.6).
 		[Fact]
 		public void GradeLikeMarginKeepsTheDistanceToTheGradedMaster()
 		{
@@ -187,7 +187,7 @@ namespace Tests
 			Assert.Equal(new[] { 0, 0.5 }, Node(Line).AnchorRule.AnchorPoints.Select(a => a.NormalParam));
 		}
 
-		// Job 31: inspecting the line shows only the centre it grades by, then shows all again.
+		// Inspecting the line shows only the centre it grades by, then shows all again.
 		[Fact]
 		public void InspectingALineShowsOnlyItsCentersWhileItRuns()
 		{
@@ -209,7 +209,7 @@ namespace Tests
 			Assert.All(Proc.Centers, c => Assert.True(c.IsVisible));
 		}
 
-		// Job 31: one increment for size 42 given to two margins picked together; an unknown size changes nothing.
+		// One increment for size 42 given to two margins picked together; an unknown size changes nothing.
 		[Fact]
 		public void MultiIncrementAssignGivesPickedMarginsTheSizeIncrement()
 		{
@@ -239,7 +239,7 @@ namespace Tests
 			Assert.Equal(5, copy.GetCachedCurve("42").PointAtStart.DistanceTo(Graded(Line).PointAtStart), 4);
 		}
 
-		// Job 32: pinned sizes 38 and 42 of the part are laid out one step apart, highlighted and made into parts.
+		// Pinned sizes 38 and 42 of the part are laid out one step apart, highlighted and made into parts.
 		[Fact]
 		public void PinnedSizesAreLaidOutHighlightedAndMadeIntoParts()
 		{

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 34-38 and 53: auto parts, categories, chain-up nodes, print boxes, master, preview, graded info, assessment finalizing, hardware id.</summary>
+	/// <summary>Auto parts, categories, chain-up nodes, print boxes, master, preview, graded info, assessment finalizing, hardware id.</summary>
 	public class Jobs34To38PartsTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();

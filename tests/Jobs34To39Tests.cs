@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Job 34: part management, with the parts panel driving its commands.</summary>
+	/// <summary>Part management, with the parts panel driving its commands.</summary>
 	public class Jobs34To39PartManagementTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
@@ -187,7 +187,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 35: part content, on the parts active in the parts panel.</summary>
+	/// <summary>Part content, on the parts active in the parts panel.</summary>
 	public class Jobs34To39PartContentTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
@@ -250,7 +250,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 36: part display.</summary>
+	/// <summary>Part display.</summary>
 	public class Jobs34To39PartDisplayTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
@@ -316,7 +316,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 37: materials and the start of the cut.</summary>
+	/// <summary>Materials and the start of the cut.</summary>
 	public class Jobs34To39MaterialsTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
@@ -444,7 +444,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 38: material efficiency of a part, by nesting six copies.</summary>
+	/// <summary>Material efficiency of a part, by nesting six copies.</summary>
 	public class Jobs34To39AssessmentTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
@@ -500,7 +500,7 @@ namespace Tests
 		}
 	}
 
-	/// <summary>Job 39: die combination.</summary>
+	/// <summary>Die combination.</summary>
 	public class Jobs34To39CombineTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();

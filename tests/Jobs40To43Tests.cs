@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 40-43: cut/CAD export, reports, costing export, nesting; on small rectangular parts.</summary>
+	/// <summary>Cut/CAD export, reports, costing export, nesting; on small rectangular parts.</summary>
 	public class Jobs40To43Tests : IDisposable
 	{
 		readonly RhinoDoc m_doc;
@@ -64,7 +64,6 @@ namespace Tests
 
 		string FileFor(string name) => Path.Combine(m_dir, name);
 
-		// Job 40
 		[Fact]
 		public void ExportDataWritesThePartInEveryFormatAndTheFilesHoldItsOutline()
 		{
@@ -92,7 +91,7 @@ namespace Tests
 			Assert.Contains("point=50.000000 25.000000 0.000000", File.ReadAllText(FileFor("outATOM/J40Rect/J40Rect.die")));
 		}
 
-		// Job 40: the SVG of a part named with "&" is well-formed XML, and one viewBox unit is one model unit.
+		// The SVG of a part named with "&" is well-formed XML, and one viewBox unit is one model unit.
 		[Fact]
 		public void ExportDataSvgEscapesThePartNameAndKeepsTheRealScale()
 		{
@@ -103,7 +102,7 @@ namespace Tests
 			Assert.Equal(svg.Attribute("viewBox").Value.Split(',')[2] + "mm", svg.Attribute("width").Value);
 		}
 
-		// Job 40: with LayoutParts the parts, drawn on one another, are set side by side in the file.
+		// With LayoutParts the parts, drawn on one another, are set side by side in the file.
 		[Fact]
 		public void ExportDataLayoutPartsSetsThePartsSideBySide()
 		{
@@ -116,7 +115,7 @@ namespace Tests
 			Assert.True(outlines[0].max <= outlines[1].min, string.Join(" ", outlines));
 		}
 
-		// Job 40: the batch export writes only the parts named, and leaves out Lectra; an unknown format exports nothing.
+		// The batch export writes only the parts named, and leaves out Lectra; an unknown format exports nothing.
 		[Fact]
 		public void BatchExportDataWritesTheNamedPartsOnlyAndRefusesLectra()
 		{
@@ -134,7 +133,7 @@ namespace Tests
 			Assert.False(File.Exists(FileFor("none.fmt")));
 		}
 
-		// Job 40: the AI export writes each stab of a set, as the other exporters do.
+		// The AI export writes each stab of a set, as the other exporters do.
 		[Fact]
 		public void ExportDataAiWritesEveryStabOfASet()
 		{
@@ -150,7 +149,7 @@ namespace Tests
 			Assert.Equal(4, paths.Count(xs => Math.Abs(xs.Max() - xs.Min() - 2 * 72 / 25.4) < 0.1));
 		}
 
-		// Job 40: the Lectra file's grain line of a part without a grain rotation lies along x.
+		// The Lectra file's grain line of a part without a grain rotation lies along x.
 		[Fact]
 		public void ExportDataLectraWritesTheGrainLineOfAPartWithoutRotation()
 		{
@@ -161,7 +160,7 @@ namespace Tests
 			Assert.Equal("50.0 25.0 60.0 25.0", string.Join(" ", grain.Groups.Cast<Group>().Skip(1).Select(g => g.Value)));
 		}
 
-		// Job 40: with the lines exported, a line too short to write is skipped and the DXF file is still written.
+		// With the lines exported, a line too short to write is skipped and the DXF file is still written.
 		[Fact]
 		public void ExportDataDxfWithLinesSkipsAShortLineOfThePart()
 		{
@@ -177,7 +176,7 @@ namespace Tests
 			Assert.Single(netDxf.DxfDocument.Load(FileFor("short.dxf")).Entities.Polylines3D, p => p.Layer.Name == "J40Short");
 		}
 
-		// Job 40: the SatraSumm points are measured from the part's lower corner shifted by 10: the corner 0,0 is "10000 10000".
+		// The SatraSumm points are measured from the part's lower corner shifted by 10: the corner 0,0 is "10000 10000".
 		[Fact]
 		public void ExportDataSatraSummMeasuresThePointsFromThePartsLowerCorner()
 		{
@@ -186,7 +185,6 @@ namespace Tests
 			Assert.Contains("\n10000 10000\n", File.ReadAllText(FileFor("satra.plt")));
 		}
 
-		// Job 41
 		[Fact]
 		public void WriteReportWritesRtfPdfOnePagePdfAndXlsxTechpack()
 		{
@@ -214,7 +212,7 @@ namespace Tests
 			}
 		}
 
-		// Job 41: the interactive RTF and XLSX reports (the command's steps after its file dialog) write the part information the options dialog leaves ticked.
+		// The interactive RTF and XLSX reports (the command's steps after its file dialog) write the part information the options dialog leaves ticked.
 		[Fact]
 		public void WriteReportFromItsOptionsDialogWritesThePartInformation()
 		{
@@ -231,7 +229,7 @@ namespace Tests
 				Assert.Single(xlsx.Workbook.Worksheets.First().Cells, c => c.Text == "J41Ticked");
 		}
 
-		// Job 41: a report file of another kind is refused and nothing is written.
+		// A report file of another kind is refused and nothing is written.
 		[Fact]
 		public void WriteReportRefusesAnUnknownFileKind()
 		{
@@ -240,7 +238,6 @@ namespace Tests
 			Assert.Empty(Directory.GetFiles(m_dir));
 		}
 
-		// Job 42
 		[Fact]
 		public void RunCostingExportsTheJcpAndStartsTheCostingToolOnIt()
 		{
@@ -265,7 +262,7 @@ namespace Tests
 			finally { Directory.Delete(Path.GetDirectoryName(tool), true); }
 		}
 
-		// Job 42: without the costing tool installed the command fails before exporting.
+		// Without the costing tool installed the command fails before exporting.
 		[Fact]
 		public void RunCostingWithoutTheCostingToolFails()
 		{
@@ -274,7 +271,6 @@ namespace Tests
 			Assert.Contains("Couldn't find costing tool", PlugInHost.Run("J_RunCosting"));
 		}
 
-		// Job 43
 		[Fact]
 		public void NestingManagerPlacesThePartsInsideTheSheetApart()
 		{
@@ -296,7 +292,7 @@ namespace Tests
 				|| boxes[0].Max.Y <= boxes[1].Min.Y + 0.01 || boxes[1].Max.Y <= boxes[0].Min.Y + 0.01);
 		}
 
-		// Job 43: parts larger than the sheet are refused before nesting.
+		// Parts larger than the sheet are refused before nesting.
 		[Fact]
 		public void NestingManagerRefusesASheetTooSmallForTheParts()
 		{

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 44-48: importing files (003 import plug-in, selective import, DXF rebuild, YAML, scans).</summary>
+	/// <summary>Importing files (the JPatternImport plug-in, selective import, DXF rebuild, YAML, scans).</summary>
 	public class Jobs44To48ImportTests : IDisposable
 	{
 		readonly RhinoDoc m_doc;
@@ -52,7 +52,7 @@ namespace Tests
 
 		static Point3d P(double x, double y) => new Point3d(x, y, 0);
 
-		// ---- job 44: the file-import plug-in, reached through the host's import by extension ----
+		// ---- the file-import plug-in, reached through the host's import by extension ----
 
 		[Fact]
 		public void Job44_ImportOfEachFileKindAddsItsCurvesAndParts()
@@ -168,7 +168,7 @@ namespace Tests
 			Assert.Equal(count, NewCurves().Count);
 		}
 
-		// ---- job 45: selective import of parts and base curves from a .3dm file ----
+		// ---- selective import of parts and base curves from a .3dm file ----
 
 		[Fact]
 		public void Job45_SelectiveImportBringsThePartsAndTheirCurvesFromASavedModel()
@@ -205,7 +205,7 @@ namespace Tests
 			return path;
 		}
 
-		// ---- job 46: DXF rebuild ----
+		// ---- DXF rebuild ----
 
 		static string WriteDxf(string path)
 		{
@@ -257,7 +257,7 @@ namespace Tests
 			Assert.Empty(NewCurves());
 		}
 
-		// ---- job 47: YAML import ----
+		// ---- YAML import ----
 
 		[Fact]
 		public void Job47_YamlWrittenFromAPatternImportsItsCurvesNodesAndParts()
@@ -320,7 +320,7 @@ namespace Tests
 			Assert.Equal(P(25, 5), curve.PointAtEnd);
 		}
 
-		// ---- job 48: scan import and tracing ----
+		// ---- scan import and tracing ----
 
 		[Fact]
 		public void Job48_TypedImportScanAddsTheImageFileOnTheLine()

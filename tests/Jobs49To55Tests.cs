@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Jobs 49-55: document read/write, undo/redo, backups, load-time hooks, options page, misc.</summary>
+	/// <summary>Document read/write, undo/redo, backups, load-time hooks, options page, misc.</summary>
 	public class Jobs49To55InfrastructureTests : IDisposable
 	{
 		readonly string m_dir = Path.Combine(Path.GetTempPath(), "t7-" + Guid.NewGuid().ToString("N"));
@@ -38,7 +38,7 @@ namespace Tests
 			return node;
 		}
 
-		// ---- job 49: parts and grading go through WriteDocument/ReadDocument with the document ----
+		// ---- parts and grading go through WriteDocument/ReadDocument with the document ----
 
 		/// <summary>Saves a document holding a base curve in part "T7Saved" and a valid grade table (sizes 38-42).</summary>
 		string SavePatternWithGrading()
@@ -128,7 +128,7 @@ namespace Tests
 			return (id, (BoundaryNode)Assert.Single(NodeRegistry.GetAllActive<BoundaryNode>(doc)));
 		}
 
-		// ---- job 50: undo and redo of an edit command (snapshot pairs) ----
+		// ---- undo and redo of an edit command (snapshot pairs) ----
 
 		[Fact]
 		public void Job50_UndoAndRedoOfAnEditRestoreTheCurveAndItsDependant()
@@ -159,7 +159,7 @@ namespace Tests
 			Assert.Equal(new Point3d(60, 0, 0), Box(doc, line).Max);
 		}
 
-		// ---- job 51: automatic backups and the time machine ----
+		// ---- automatic backups and the time machine ----
 
 		[Fact]
 		public void Job51_BackupWrittenOnIdleIsReopenedByTheTimeMachine()
@@ -200,7 +200,7 @@ namespace Tests
 			}
 		}
 
-		// ---- job 52: the hooks set at load time: deleting an object with dependants asks first ----
+		// ---- the hooks set at load time: deleting an object with dependants asks first ----
 
 		[Fact]
 		public void Job52_DeletingACurveWithDependantsAsksAndDeletesOrRestoresThem()
@@ -231,7 +231,7 @@ namespace Tests
 			Assert.NotNull(doc.Objects.FindId(boundary.RhinoId));
 		}
 
-		// ---- job 54: the options page ----
+		// ---- the options page ----
 
 		[Fact]
 		public void Job54_OptionsPageAppliesAndStoresTheEditedSettings()
@@ -312,7 +312,7 @@ namespace Tests
 			}
 		}
 
-		// ---- job 55: pattern properties, panels, logger ----
+		// ---- pattern properties, panels, logger ----
 
 		[Fact]
 		public void Job55_PatternPropertiesAddedInTheDialogAreKeptInTheDocument()
