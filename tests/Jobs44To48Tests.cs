@@ -55,7 +55,7 @@ namespace Tests
 		// ---- the file-import plug-in, reached through the host's import by extension ----
 
 		[Fact]
-		public void Job44_ImportOfEachFileKindAddsItsCurvesAndParts()
+		public void ImportOfEachFileKindAddsItsCurvesAndParts()
 		{
 			// .die: a run of points becomes a polyline, a drill of type 6 a circle of radius 1.
 			var die = Write("a.die", "num_of_points=3\npoint=0 0\npoint=10 0\npoint=10 5\nnum_of_drills=1\ndrill=50 50 0 6 1\n");
@@ -110,7 +110,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job44_ImportPatternAndImportShoeReadTheFileTypedOnTheLine()
+		public void ImportPatternAndImportShoeReadTheFileTypedOnTheLine()
 		{
 			PlugInHost.Run("_J_ImportPattern " + Write("d.pat", PatText(300)));
 			Assert.True(NewCurveThrough(P(300, 0), P(330, 0), P(330, 60)));
@@ -125,7 +125,7 @@ namespace Tests
 			+ "</BaseLine></BaseLines></Pattern>";
 
 		[Fact]
-		public void Job44_XgeomPrintBoxTurnedClockwiseKeepsTheSignOfItsTurn()
+		public void XgeomPrintBoxTurnedClockwiseKeepsTheSignOfItsTurn()
 		{
 			// The box's left side runs from (20,20) up to (25,28.66): turned 30 degrees clockwise.
 			string Seg(string d) => "<path d=\"M " + d + "\"/>";
@@ -140,7 +140,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job44_PatDirectivesBeforeTheBaseLinesLeaveThemRead()
+		public void PatDirectivesBeforeTheBaseLinesLeaveThemRead()
 		{
 			var pat = Write("d.pat", PatText(300).Replace("<BaseLines>", "<Directives><Coords xmin=\"0\"/></Directives><BaseLines>"));
 			PlugInHost.Run("_Import " + pat);
@@ -148,7 +148,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job44_FileOfAnotherTypeIsRefusedAndACancelledFileChoiceReadsNothing()
+		public void FileOfAnotherTypeIsRefusedAndACancelledFileChoiceReadsNothing()
 		{
 			var die = Write("a.die", "num_of_points=2\npoint=0 0\npoint=10 0\n");
 			PlugInHost.Run("_Import " + die); // the host lists the plug-in's file types
@@ -171,7 +171,7 @@ namespace Tests
 		// ---- selective import of parts and base curves from a .3dm file ----
 
 		[Fact]
-		public void Job45_SelectiveImportBringsThePartsAndTheirCurvesFromASavedModel()
+		public void SelectiveImportBringsThePartsAndTheirCurvesFromASavedModel()
 		{
 			var path = SaveHeelModel();
 			var doc = RhinoDoc.ActiveDoc;
@@ -184,7 +184,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job45_SelectiveImportWithEverythingTurnedOffImportsNothing()
+		public void SelectiveImportWithEverythingTurnedOffImportsNothing()
 		{
 			var path = SaveHeelModel();
 			var output = PlugInHost.Run("J_SelectiveImport " + path + " BaseCurve=No PartNames=No PartContent=No \"\"");
@@ -217,7 +217,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job46_DxfRebuildMakesAPartPerLayerAndColourWithItsOutlineAsBoundary()
+		public void DxfRebuildMakesAPartPerLayerAndColourWithItsOutlineAsBoundary()
 		{
 			var path = WriteDxf(Path.Combine(m_dir, "toe.dxf"));
 			var output = PlugInHost.Run("J_DxfRebuild " + path + " \"\"");
@@ -232,7 +232,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job46_DxfRebuildIntoTheDocumentItCameFromLeavesItsPartsAsTheyWere()
+		public void DxfRebuildIntoTheDocumentItCameFromLeavesItsPartsAsTheyWere()
 		{
 			var id = m_doc.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(60, 0), P(60, 30), P(0, 30), P(0, 0) }).ToPolylineCurve());
 			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
@@ -248,7 +248,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job46_DxfOlderThanR14IsRefused()
+		public void DxfOlderThanR14IsRefused()
 		{
 			var path = Write("old.dxf", string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$ACADVER", "1", "AC1009", "0", "ENDSEC", "0", "EOF", ""));
 			var output = PlugInHost.Run("J_DxfRebuild " + path + " \"\"");
@@ -260,7 +260,7 @@ namespace Tests
 		// ---- YAML import ----
 
 		[Fact]
-		public void Job47_YamlWrittenFromAPatternImportsItsCurvesNodesAndParts()
+		public void YamlWrittenFromAPatternImportsItsCurvesNodesAndParts()
 		{
 			var source = m_doc;
 			var id = source.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(80, 0), P(80, 40), P(0, 40), P(0, 0) }).ToPolylineCurve());
@@ -285,7 +285,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job47_UndoOfAFreshImportTakesItsCurvesAndNodesAway()
+		public void UndoOfAFreshImportTakesItsCurvesAndNodesAway()
 		{
 			var id = m_doc.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(80, 0), P(80, 40), P(0, 40), P(0, 0) }).ToPolylineCurve());
 			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
@@ -302,7 +302,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job47_ACurveListedTwiceInTheYamlIsBuiltOnceAndTheOtherReportedAsSkipped()
+		public void ACurveListedTwiceInTheYamlIsBuiltOnceAndTheOtherReportedAsSkipped()
 		{
 			var id = m_doc.Objects.AddCurve(new LineCurve(P(0, 0), P(25, 5)));
 			var node = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
@@ -323,7 +323,7 @@ namespace Tests
 		// ---- scan import and tracing ----
 
 		[Fact]
-		public void Job48_TypedImportScanAddsTheImageFileOnTheLine()
+		public void TypedImportScanAddsTheImageFileOnTheLine()
 		{
 			var png = Path.Combine(m_dir, "scan.png");
 			using (var bmp = new System.Drawing.Bitmap(100, 100)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
@@ -354,7 +354,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job48_ScanImageShowsOnItsLayerIsSwitchedByImportScanAndTracesIntoCurves()
+		public void ScanImageShowsOnItsLayerIsSwitchedByImportScanAndTracesIntoCurves()
 		{
 			// What the scan dialog does once the user has picked the file and placed it 100 to the right.
 			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
@@ -398,7 +398,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job48_ScriptedImportScanAddsTheImageOnANewLayerAndDeleteTakesItAway()
+		public void ScriptedImportScanAddsTheImageOnANewLayerAndDeleteTakesItAway()
 		{
 			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
 			var output = PlugInHost.Run("J_ImportScan Operation=Add " + ScanPng() + " \"\"");
@@ -414,7 +414,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job48_ScriptedImportScanOfAMissingImageAddsNoLayerAndReplacesNothing()
+		public void ScriptedImportScanOfAMissingImageAddsNoLayerAndReplacesNothing()
 		{
 			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
 			var missing = Path.Combine(m_dir, "missing.png");

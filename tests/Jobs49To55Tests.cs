@@ -54,7 +54,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job49_PartsAndGradingComeBackWhenTheSavedDocumentIsOpened()
+		public void PartsAndGradingComeBackWhenTheSavedDocumentIsOpened()
 		{
 			var doc = RhinoDoc.ActiveDoc;
 			var path = SavePatternWithGrading();
@@ -70,7 +70,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job49_ImportingTheSavedModelBringsItsCurvesButNotItsGrading()
+		public void ImportingTheSavedModelBringsItsCurvesButNotItsGrading()
 		{
 			var path = SavePatternWithGrading();
 			PlugInHost.Run("_New");
@@ -83,7 +83,7 @@ namespace Tests
 
 		/// <summary>A document saved after it was opened keeps the nodes of its boundary and margin.</summary>
 		[Fact]
-		public void Job49_SavingAnOpenedDocumentKeepsTheNodesOfItsDependants()
+		public void SavingAnOpenedDocumentKeepsTheNodesOfItsDependants()
 		{
 			var (curve, _) = RectangleWithBoundary(RhinoDoc.ActiveDoc, 40, 20);
 			PlugInHost.Run("J_MarginCreate " + curve + " Offset=2 Flip=No \"\"");
@@ -99,7 +99,7 @@ namespace Tests
 
 		/// <summary>A part keeps its processing area through save and open after that processing was deleted from the palette.</summary>
 		[Fact]
-		public void Job49_AProcessingAreaWhoseProcessingWasDeletedIsSavedWithItsPart()
+		public void AProcessingAreaWhoseProcessingWasDeletedIsSavedWithItsPart()
 		{
 			BaseCurveInPart(RhinoDoc.ActiveDoc, "T7Saved", 0);
 			var part = (PatternPart)PartManager.AcquireFromDoc(RhinoDoc.ActiveDoc).Get("T7Saved");
@@ -131,7 +131,7 @@ namespace Tests
 		// ---- undo and redo of an edit command (snapshot pairs) ----
 
 		[Fact]
-		public void Job50_UndoAndRedoOfAnEditRestoreTheCurveAndItsDependant()
+		public void UndoAndRedoOfAnEditRestoreTheCurveAndItsDependant()
 		{
 			var doc = RhinoDoc.ActiveDoc;
 			var (curve, boundary) = RectangleWithBoundary(doc, 40, 20);
@@ -150,7 +150,7 @@ namespace Tests
 
 		// The default width of a flat line is 0: the scale across it stays 1, not 0/0.
 		[Fact]
-		public void Job50_ScalePatternOfAFlatLineOnTheDefaultWidth()
+		public void ScalePatternOfAFlatLineOnTheDefaultWidth()
 		{
 			var doc = RhinoDoc.ActiveDoc;
 			var line = doc.Objects.AddCurve(new LineCurve(new Point3d(0, 0, 0), new Point3d(40, 0, 0)));
@@ -162,7 +162,7 @@ namespace Tests
 		// ---- automatic backups and the time machine ----
 
 		[Fact]
-		public void Job51_BackupWrittenOnIdleIsReopenedByTheTimeMachine()
+		public void BackupWrittenOnIdleIsReopenedByTheTimeMachine()
 		{
 			var path = Path.Combine(m_dir, "t7" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".3dm");
 			PlugInHost.Run("_SaveAs " + path);
@@ -203,7 +203,7 @@ namespace Tests
 		// ---- the hooks set at load time: deleting an object with dependants asks first ----
 
 		[Fact]
-		public void Job52_DeletingACurveWithDependantsAsksAndDeletesOrRestoresThem()
+		public void DeletingACurveWithDependantsAsksAndDeletesOrRestoresThem()
 		{
 			var doc = RhinoDoc.ActiveDoc;
 			var (curve, boundary) = RectangleWithBoundary(doc, 40, 20);
@@ -234,7 +234,7 @@ namespace Tests
 		// ---- the options page ----
 
 		[Fact]
-		public void Job54_OptionsPageAppliesAndStoresTheEditedSettings()
+		public void OptionsPageAppliesAndStoresTheEditedSettings()
 		{
 			var plugIn = FenreRio.FenreRio.Instance;
 			var pages = new List<Rhino.UI.OptionsDialogPage>();
@@ -263,7 +263,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job54_OptionsCommandShowsThePageItsExportTakesTheLinesPathImportCancelsOnAMissingFileAndOkApplies()
+		public void OptionsCommandShowsThePageItsExportTakesTheLinesPathImportCancelsOnAMissingFileAndOkApplies()
 		{
 			int interval = NodeSettings.AutoBackupInterval;
 			string file = Path.Combine(m_dir, "settings.jps");
@@ -288,7 +288,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job54_ImportBringsBackTheSizeCodesTheExportWrote()
+		public void ImportBringsBackTheSizeCodesTheExportWrote()
 		{
 			var saved = NodeSettings.GetSizeCodeData("A");
 			string file = Path.Combine(m_dir, "sizecodes.jps");
@@ -315,7 +315,7 @@ namespace Tests
 		// ---- pattern properties, panels, logger ----
 
 		[Fact]
-		public void Job55_PatternPropertiesAddedInTheDialogAreKeptInTheDocument()
+		public void PatternPropertiesAddedInTheDialogAreKeptInTheDocument()
 		{
 			var doc = RhinoDoc.ActiveDoc;
 			PlugInHost.Run("J_PatternProperty", w =>
@@ -332,7 +332,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job55_TogglePanelOpensAndClosesThePartsPanel()
+		public void TogglePanelOpensAndClosesThePartsPanel()
 		{
 			var id = typeof(FenreRio.UX.PartPanelEto).GUID;
 			bool before = Rhino.UI.Panels.IsPanelVisible(id);
@@ -343,7 +343,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Job55_FlushLoggerClosesTheLogSoTheNextMessageStartsANewFile()
+		public void FlushLoggerClosesTheLogSoTheNextMessageStartsANewFile()
 		{
 			var start = DateTime.Now.AddSeconds(-1);
 			PlugInHost.Run("J_FlushLogger");
