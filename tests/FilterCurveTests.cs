@@ -10,12 +10,12 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>J_FilterCurve rebuilds a base curve with fewer control points within the tolerance.</summary>
-	public class Jobs02FilterCurveTests : IDisposable
+	public class FilterCurveTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly HashSet<Guid> m_before;
 
-		public Jobs02FilterCurveTests()
+		public FilterCurveTests()
 		{
 			m_before = new HashSet<Guid>(m_doc.Objects.Select(o => o.Id));
 			m_doc.Objects.UnselectAll();

@@ -12,12 +12,12 @@ namespace Tests
 {
 	/// <summary>Base curves, curve editing, spring/copy/tween/average, chains and boundaries,
 	/// constrained chains, margins, allowance, border templates, notches.</summary>
-	public class Jobs01To09Tests : IDisposable
+	public class DraftingCommandsTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly HashSet<Guid> m_before;
 
-		public Jobs01To09Tests()
+		public DraftingCommandsTests()
 		{
 			m_before = new HashSet<Guid>(m_doc.Objects.Select(o => o.Id));
 			m_doc.Objects.UnselectAll();

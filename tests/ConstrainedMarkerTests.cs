@@ -9,12 +9,12 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>A constrained chain handed on to the marker command.</summary>
-	public class Jobs05ConstrainedTests : IDisposable
+	public class ConstrainedMarkerTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly HashSet<Guid> m_before;
 
-		public Jobs05ConstrainedTests()
+		public ConstrainedMarkerTests()
 		{
 			m_before = new HashSet<Guid>(m_doc.Objects.Select(o => o.Id));
 			m_doc.Objects.UnselectAll();

@@ -10,13 +10,13 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Arrows; curve editing (corners, extend, copy shape, convert to base, grips); spring and tween.</summary>
-	public class Jobs01To03CurveEditingTests : IDisposable
+	public class CurveEditingTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly HashSet<Guid> m_before;
 		readonly bool m_hadSpringLayer;
 
-		public Jobs01To03CurveEditingTests()
+		public CurveEditingTests()
 		{
 			m_before = new HashSet<Guid>(m_doc.Objects.Select(o => o.Id));
 			m_hadSpringLayer = m_doc.Layers.FindName("Spring lines") != null;

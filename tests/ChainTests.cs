@@ -9,14 +9,14 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>The chain, boundary and constrained-chain commands not run by Jobs01To09Tests.</summary>
-	public class Jobs04To05ChainTests : IDisposable
+	/// <summary>The chain, boundary and constrained-chain commands not run by DraftingCommandsTests.</summary>
+	public class ChainTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly HashSet<Guid> m_before;
 		readonly HashSet<string> m_partsBefore;
 
-		public Jobs04To05ChainTests()
+		public ChainTests()
 		{
 			m_before = new HashSet<Guid>(m_doc.Objects.Select(o => o.Id));
 			m_partsBefore = new HashSet<string>(PartManager.AcquireFromDoc(m_doc).Select(p => p.Name));

@@ -10,13 +10,13 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Faults mended: options read and never applied, a guide list emptied per guide.</summary>
-	public class Jobs01To39FaultTests : IDisposable
+	public class MendedFaultTests : IDisposable
 	{
 		readonly RhinoDoc Doc = PlugInHost.Begin();
 		readonly HashSet<Guid> m_before;
 		readonly bool m_hadSpringLayer;
 
-		public Jobs01To39FaultTests()
+		public MendedFaultTests()
 		{
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
 			m_hadSpringLayer = Doc.Layers.FindName("Spring lines") != null;
