@@ -10,14 +10,14 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Shared set-up of the other commands: a small pattern, removed afterwards with any parts.</summary>
-	public abstract class Jobs06To27OtherBase : IDisposable
+	public abstract class OtherCommandsBase : IDisposable
 	{
 		protected readonly RhinoDoc Doc = PlugInHost.Begin();
 		protected readonly PartManager Parts;
 		readonly HashSet<Guid> m_before;
 		readonly int m_partsBefore;
 
-		protected Jobs06To27OtherBase()
+		protected OtherCommandsBase()
 		{
 			Parts = PartManager.AcquireFromDoc(Doc);
 			m_partsBefore = Parts.Count;
@@ -79,7 +79,7 @@ namespace Tests
 	}
 
 	/// <summary>Margins from a template, by grips, matched to a drawn curve, swapped with the parent.</summary>
-	public class Jobs06OtherMarginTests : Jobs06To27OtherBase
+	public class OtherMarginTests : OtherCommandsBase
 	{
 		[Fact]
 		public void MarginGripOnGivesAGripPerOffsetPointThatSetsItsOffset()
@@ -178,7 +178,7 @@ namespace Tests
 	}
 
 	/// <summary>Allowance edit and notches in a row.</summary>
-	public class Jobs07To09OtherTests : Jobs06To27OtherBase
+	public class OtherAllowanceAndNotchTests : OtherCommandsBase
 	{
 		[Fact]
 		public void AllowanceEditTakesTheNewOffsetAndACancelledEditKeepsIt()
@@ -215,7 +215,7 @@ namespace Tests
 	}
 
 	/// <summary>Size codes and print boxes edited, print boxes on many parts.</summary>
-	public class Jobs19OtherPrintBoxTests : Jobs06To27OtherBase
+	public class OtherPrintBoxTests : OtherCommandsBase
 	{
 		[Fact]
 		public void SizeCodeEditMovesTheCodeAndPrintBoxEditSetsItsOptions()
@@ -269,7 +269,7 @@ namespace Tests
 	}
 
 	/// <summary>The dependency graph rewired and copied.</summary>
-	public class Jobs22OtherDependencyTests : Jobs06To27OtherBase
+	public class OtherDependencyTests : OtherCommandsBase
 	{
 		// Both margins move to the new parent; margins without a common parent are refused.
 		[Fact]
@@ -353,7 +353,7 @@ namespace Tests
 	}
 
 	/// <summary>A property changed in the panel, dependants shown and selected.</summary>
-	public class Jobs23OtherPropertyTests : Jobs06To27OtherBase
+	public class OtherPropertyTests : OtherCommandsBase
 	{
 		[Fact]
 		public void AnOffsetChangedInThePropertyGridIsAppliedAndUndone()
@@ -457,7 +457,7 @@ namespace Tests
 	}
 
 	/// <summary>Measuring across the grade, model quality.</summary>
-	public class Jobs26To27OtherTests : Jobs06To27OtherBase
+	public class OtherMeasureAndQualityTests : OtherCommandsBase
 	{
 		// The ruler starts at the same share of length on the pinned size, then at each click.
 		[Fact]
