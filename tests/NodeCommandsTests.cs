@@ -9,12 +9,12 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Shared set-up: a small pattern of lines in the document, removed afterwards.</summary>
-	public abstract class Jobs10To18Base : IDisposable
+	public abstract class NodeCommandsBase : IDisposable
 	{
 		protected readonly RhinoDoc Doc = PlugInHost.Begin();
 		protected readonly HashSet<Guid> m_before;
 
-		protected Jobs10To18Base()
+		protected NodeCommandsBase()
 		{
 			PlugInHost.Settle();
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
@@ -53,7 +53,7 @@ namespace Tests
 	}
 
 	/// <summary>Markers.</summary>
-	public class Jobs10To18MarkerTests : Jobs10To18Base
+	public class MarkerTests : NodeCommandsBase
 	{
 		[Fact]
 		public void MarkerCreateMakesAMarkerBetweenThePickedPointsOfTheLine()
@@ -156,7 +156,7 @@ namespace Tests
 	}
 
 	/// <summary>Stabs.</summary>
-	public class Jobs10To18StabTests : Jobs10To18Base
+	public class StabTests : NodeCommandsBase
 	{
 		[Fact]
 		public void StabCreateByNumberPutsThatManyCirclesOfTheDiameterAlongTheLine()
@@ -233,7 +233,7 @@ namespace Tests
 	}
 
 	/// <summary>Decorations and gimps.</summary>
-	public class Jobs10To18DecorationTests : Jobs10To18Base
+	public class DecorationTests : NodeCommandsBase
 	{
 		/// <summary>A closed 2 x 2 pattern and an open zigzag pattern 10 long and 3 high, away from the base lines.</summary>
 		Guid Square() => Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(200, 0, 0), new Point3d(202, 0, 0), new Point3d(202, 2, 0), new Point3d(200, 2, 0), new Point3d(200, 0, 0) }));
@@ -300,7 +300,7 @@ namespace Tests
 	}
 
 	/// <summary>Smooth corners.</summary>
-	public class Jobs10To18SmoothCornerTests : Jobs10To18Base
+	public class SmoothCornerTests : NodeCommandsBase
 	{
 		[Fact]
 		public void SmoothCornerCreateFilletsTheCornerOfTwoLinesWithTheRadius()
@@ -388,7 +388,7 @@ namespace Tests
 	}
 
 	/// <summary>Construction lines.</summary>
-	public class Jobs10To18ConstructionLineTests : Jobs10To18Base
+	public class ConstructionLineTests : NodeCommandsBase
 	{
 		[Fact]
 		public void ConstructionLineCreateDrawsALineOfTheLengthAndAngleAtTheDistance()
@@ -459,7 +459,7 @@ namespace Tests
 	}
 
 	/// <summary>Mirrors.</summary>
-	public class Jobs10To18MirrorTests : Jobs10To18Base
+	public class MirrorTests : NodeCommandsBase
 	{
 		[Fact]
 		public void MirrorCreateReflectsTheLineAboutTheMirrorLine()
@@ -518,7 +518,7 @@ namespace Tests
 	}
 
 	/// <summary>Transforms.</summary>
-	public class Jobs10To18TransformTests : Jobs10To18Base
+	public class TransformTests : NodeCommandsBase
 	{
 		[Fact]
 		public void TransformCreateScalesThenTranslatesACopyOfTheLine()
@@ -584,7 +584,7 @@ namespace Tests
 	}
 
 	/// <summary>Simple cut and end extender.</summary>
-	public class Jobs10To18SimpleCutTests : Jobs10To18Base
+	public class SimpleCutTests : NodeCommandsBase
 	{
 		Guid Node(Guid id) { NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(id)); return id; }
 
@@ -637,7 +637,7 @@ namespace Tests
 	}
 
 	/// <summary>Annotations and text.</summary>
-	public class Jobs10To18AnnotationTests : Jobs10To18Base
+	public class AnnotationTests : NodeCommandsBase
 	{
 		[Fact]
 		public void AnnotationCreatePlacesATableOfTheSizeWithTheTextsAtThePoint()
