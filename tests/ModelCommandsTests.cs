@@ -14,14 +14,14 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Shared set-up: a small pattern in the document, removed afterwards with any parts.</summary>
-	public abstract class Jobs19To27Base : IDisposable
+	public abstract class ModelCommandsBase : IDisposable
 	{
 		protected readonly RhinoDoc Doc = PlugInHost.Begin();
 		protected readonly PartManager Parts;
 		readonly HashSet<Guid> m_before;
 		readonly int m_partsBefore;
 
-		protected Jobs19To27Base()
+		protected ModelCommandsBase()
 		{
 			Parts = PartManager.AcquireFromDoc(Doc);
 			m_partsBefore = Parts.Count;
@@ -66,7 +66,7 @@ namespace Tests
 	}
 
 	/// <summary>Size codes and print boxes.</summary>
-	public class Jobs19To27SizeCodeTests : Jobs19To27Base
+	public class SizeCodeTests : ModelCommandsBase
 	{
 		[Fact]
 		public void SizeCodeAndPrintBoxAreAddedToABoundaryAndItsPart()
@@ -94,7 +94,7 @@ namespace Tests
 	}
 
 	/// <summary>A print box needs a part of the boundary that has none yet.</summary>
-	public class Jobs19To27PrintBoxRefusalTests : Jobs19To27Base
+	public class PrintBoxRefusalTests : ModelCommandsBase
 	{
 		[Fact]
 		public void PrintBoxCreateRefusesABoundaryOutsidePartsAndAPartThatHasABox()
@@ -114,7 +114,7 @@ namespace Tests
 	}
 
 	/// <summary>Hatches.</summary>
-	public class Jobs19To27HatchTests : Jobs19To27Base
+	public class HatchTests : ModelCommandsBase
 	{
 		[Fact]
 		public void HatchCreateFillsThePartBoundaryAndHatchToggleHidesIt()
@@ -147,7 +147,7 @@ namespace Tests
 	}
 
 	/// <summary>Hatches need a named part and toggling needs hatches.</summary>
-	public class Jobs19To27HatchRefusalTests : Jobs19To27Base
+	public class HatchRefusalTests : ModelCommandsBase
 	{
 		[Fact]
 		public void HatchCreateRefusesAnUnknownPartAndHatchToggleAModelWithoutHatches()
@@ -165,7 +165,7 @@ namespace Tests
 	}
 
 	/// <summary>Partial views.</summary>
-	public class Jobs19To27PartialViewTests : Jobs19To27Base
+	public class PartialViewTests : ModelCommandsBase
 	{
 		[Fact]
 		public void PartializeKeepsThePickedSpanAndUnpartializeCutsOne()
@@ -205,7 +205,7 @@ namespace Tests
 	}
 
 	/// <summary>Dependency graph.</summary>
-	public class Jobs19To27DependencyTests : Jobs19To27Base
+	public class DependencyTests : ModelCommandsBase
 	{
 		[Fact]
 		public void ChangeGenLinesMovesDependantsAndCopyWithDependantsCopiesThem()
@@ -252,7 +252,7 @@ namespace Tests
 	}
 
 	/// <summary>Only dependants with a common generating line are rewired.</summary>
-	public class Jobs19To27NoCommonAncestorTests : Jobs19To27Base
+	public class NoCommonAncestorTests : ModelCommandsBase
 	{
 		[Fact]
 		public void ChangeGenLinesRefusesDependantsWithoutACommonLine()
@@ -271,7 +271,7 @@ namespace Tests
 	}
 
 	/// <summary>Generic edit and the property panel.</summary>
-	public class Jobs19To27GenericEditTests : Jobs19To27Base
+	public class GenericEditTests : ModelCommandsBase
 	{
 		MarkerNode Marker(Guid line, double from, double to)
 		{
@@ -318,7 +318,7 @@ namespace Tests
 	}
 
 	/// <summary>Selection.</summary>
-	public class Jobs19To27SelectionTests : Jobs19To27Base
+	public class SelectionTests : ModelCommandsBase
 	{
 		[Fact]
 		public void SelectCommandsPickByTypeByAncestorAndUnused()
@@ -362,7 +362,7 @@ namespace Tests
 	}
 
 	/// <summary>Visibility, locking and colours.</summary>
-	public class Jobs19To27VisibilityTests : Jobs19To27Base
+	public class VisibilityTests : ModelCommandsBase
 	{
 		[Fact]
 		public void EntityFilterPanelHidesMarkersAndLocksPicking()
@@ -465,7 +465,7 @@ namespace Tests
 	}
 
 	/// <summary>Measurement.</summary>
-	public class Jobs19To27MeasurementTests : Jobs19To27Base
+	public class MeasurementTests : ModelCommandsBase
 	{
 		[Fact]
 		public void MeasureCurveAndDistanceReportTheLengths()
@@ -521,7 +521,7 @@ namespace Tests
 	}
 
 	/// <summary>Model quality.</summary>
-	public class Jobs19To27ModelQualityTests : Jobs19To27Base
+	public class ModelQualityTests : ModelCommandsBase
 	{
 		[Fact]
 		public void AnalyserPanelListsAndDeletesUnusedLines()
