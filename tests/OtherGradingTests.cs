@@ -10,15 +10,15 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Grade table and sizes, grade groups, grade centres: the commands Jobs28To33Tests does not run,
+	/// Grade table and sizes, grade groups, grade centres: the commands GradingTests does not run,
 	/// on its 250 x 95 outline with sizes 38 to 42 (sample 40).
 	/// </summary>
-	public class Jobs28To30GradingTests : Jobs28To33Base, IDisposable
+	public class OtherGradingTests : GradingBase, IDisposable
 	{
 		readonly PartManager m_parts;
 		readonly int m_partsBefore;
 
-		public Jobs28To30GradingTests()
+		public OtherGradingTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(Doc);
 			m_partsBefore = m_parts.Count;

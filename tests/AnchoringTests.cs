@@ -11,11 +11,11 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Anchoring, grade rules, graded output: the 250 x 95 outline of Jobs28To33Base with its
+	/// Anchoring, grade rules, graded output: the 250 x 95 outline of GradingBase with its
 	/// boundary, a line from 20,10 to 230,10 inside it, sizes 38 to 42 (size 42 is 266 x 101 about the upper
 	/// centre at 125,47.5) and an override centre GC_1 at the origin (size 42: at -8,-3, scaled 1.2 x 1).
 	/// </summary>
-	public class Jobs31To32AnchoringTests : IDisposable
+	public class AnchoringTests : IDisposable
 	{
 		readonly RhinoDoc Doc = PlugInHost.Begin();
 		readonly HashSet<Guid> m_before;
@@ -23,7 +23,7 @@ namespace Tests
 		readonly Guid Outline, Line;
 		const string Upper = "125,47.5,0";
 
-		public Jobs31To32AnchoringTests()
+		public AnchoringTests()
 		{
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
 			m_partsBefore = new HashSet<string>(Parts.Select(p => p.Name));

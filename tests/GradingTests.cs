@@ -14,13 +14,13 @@ namespace Tests
 	/// Grading: a 250 x 95 outline (base curve and its boundary) and a table of sizes 38 to 42
 	/// made by J_GenerateGradeTable (step 1, upper increments 8 x 3), so size 42 measures 266 x 101.
 	/// </summary>
-	public abstract class Jobs28To33Base : IDisposable
+	public abstract class GradingBase : IDisposable
 	{
 		protected readonly RhinoDoc Doc = PlugInHost.Begin();
 		protected Guid Outline;
 		readonly HashSet<Guid> m_before;
 
-		protected Jobs28To33Base()
+		protected GradingBase()
 		{
 			m_before = new HashSet<Guid>(Doc.Objects.Select(o => o.Id));
 			var rectangle = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(250, 0, 0), new Point3d(250, 95, 0), new Point3d(0, 95, 0), new Point3d(0, 0, 0) });
@@ -62,7 +62,7 @@ namespace Tests
 	}
 
 	/// <summary>Grade table and sizes.</summary>
-	public class Jobs28To33GradeTableTests : Jobs28To33Base
+	public class GradeTableTests : GradingBase
 	{
 		[Fact]
 		public void GenerateTableThenAddASizeAfterTheLast()
@@ -216,7 +216,7 @@ namespace Tests
 	}
 
 	/// <summary>Grade groups.</summary>
-	public class Jobs28To33GradeGroupTests : Jobs28To33Base
+	public class GradeGroupTests : GradingBase
 	{
 		[Fact]
 		public void ACurveInANewGroupGradesAsTheSampleSize()
@@ -275,7 +275,7 @@ namespace Tests
 	}
 
 	/// <summary>Grade centres.</summary>
-	public class Jobs28To33GradeCenterTests : Jobs28To33Base
+	public class GradeCenterTests : GradingBase
 	{
 		[Fact]
 		public void ACenterWithOverrideGradesItsCurveByItsOwnIncrement()
@@ -346,7 +346,7 @@ namespace Tests
 	}
 
 	/// <summary>Anchoring and grade rules.</summary>
-	public class Jobs28To33AnchorTests : Jobs28To33Base
+	public class AnchorTests : GradingBase
 	{
 		[Fact]
 		public void AnchorBaseLineInLengthOnlyGradesTheLength()
@@ -377,7 +377,7 @@ namespace Tests
 	}
 
 	/// <summary>Graded output.</summary>
-	public class Jobs28To33GradedOutputTests : Jobs28To33Base
+	public class GradedOutputTests : GradingBase
 	{
 		[Fact]
 		public void PinnedSizeIsBakedIntoTheModel()
@@ -429,7 +429,7 @@ namespace Tests
 	}
 
 	/// <summary>Grading files (.jgt).</summary>
-	public class Jobs28To33GradingFileTests : Jobs28To33Base
+	public class GradingFileTests : GradingBase
 	{
 		[Fact]
 		public void SavedTableLoadsBack()
