@@ -9,24 +9,24 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Part management, with the parts panel driving its commands.</summary>
-	public class Jobs34To39PartManagementTests : IDisposable
+	public class PartManagementTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly PartManager m_parts;
 		readonly Guid[] m_before;
 
-		public Jobs34To39PartManagementTests()
+		public PartManagementTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(m_doc);
-			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+			m_before = PartsPattern.Start(m_doc, m_parts);
 		}
 
-		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+		public void Dispose() => PartsPattern.Clean(m_doc, m_parts, m_before);
 
 		[Fact]
 		public void PartCreateEditMultiCreateAndDeleteChangeThePartList()
 		{
-			var boundary = Jobs34To39Pattern.Boundary(m_doc, 0, 0, 100, 50);
+			var boundary = PartsPattern.Boundary(m_doc, 0, 0, 100, 50);
 			m_doc.Objects.UnselectAll();
 			m_doc.Objects.Select(boundary.RhinoId);
 			PlugInHost.Run("J_PartCreate Type Sole Front");
@@ -52,7 +52,7 @@ namespace Tests
 		public void PartsPanelListsThePartsAndItsButtonsMoveAndDeleteTheSelectedOne()
 		{
 			foreach (var (name, x) in new[] { ("Front", 0), ("Back", 200), ("Side", 400) })
-				Jobs34To39Pattern.Part(m_doc, name, x, 0, 100, 50);
+				PartsPattern.Part(m_doc, name, x, 0, 100, 50);
 			PlugInHost.Run("J_TogglePartPanel");
 			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
 			Assert.NotNull(panel);
@@ -80,7 +80,7 @@ namespace Tests
 		public void ThePanelMovesEverySelectedRowAndSelectsAllRows()
 		{
 			foreach (var (name, x) in new[] { ("Front", 0), ("Back", 200), ("Side", 400), ("Toe", 600) })
-				Jobs34To39Pattern.Part(m_doc, name, x, 0, 100, 50);
+				PartsPattern.Part(m_doc, name, x, 0, 100, 50);
 			PlugInHost.Run("J_TogglePartPanel");
 			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
 			var grid = PlugInHost.Field<object>(panel, "m_partGridCollection");
@@ -99,7 +99,7 @@ namespace Tests
 		[Fact]
 		public void DuplicatingFromThePanelLeavesTheSelectedSourceAsItWas()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			PlugInHost.Run("J_TogglePartPanel");
 			var panel = Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc);
 			var grid = PlugInHost.Field<object>(panel, "m_partGridCollection");
@@ -117,7 +117,7 @@ namespace Tests
 		[Fact]
 		public void PartNamesStayUniqueAndDuplicatesAreNamedAndPlacedAfterTheirSource()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Part 1", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Part 1", 0, 0, 100, 50);
 			PlugInHost.Run("J_PartMultiCreate 1");
 			Assert.Equal(new[] { "Part 1", "Part 2" }, m_parts.Select(p => p.Name).ToArray());
 
@@ -138,9 +138,9 @@ namespace Tests
 		[Fact]
 		public void PartPerBoundaryMakesOnePartForEachBoundaryNotYetInAPart()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			var b1 = Jobs34To39Pattern.Boundary(m_doc, 200, 0, 100, 50);
-			var b2 = Jobs34To39Pattern.Boundary(m_doc, 400, 0, 50, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var b1 = PartsPattern.Boundary(m_doc, 200, 0, 100, 50);
+			var b2 = PartsPattern.Boundary(m_doc, 400, 0, 50, 50);
 			PlugInHost.Run("J_PartPerBoundary");
 			Assert.Equal(new[] { "Front" }, front.Nodes[0].GetPartNames());
 			var p1 = Assert.Single(b1.GetPartNames());
@@ -154,8 +154,8 @@ namespace Tests
 		[Fact]
 		public void RenameAllPartsKeepsNamesUniqueAndUndoGivesThemBack()
 		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 100, 50);
+			PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PartsPattern.Part(m_doc, "Back", 200, 0, 100, 50);
 			var output = PlugInHost.Run("J_RenameAllParts", window =>
 			{
 				if (!(window is FenreRio.UX.RenamePartsDialog)) return;
@@ -175,7 +175,7 @@ namespace Tests
 		[Fact]
 		public void InteractivePartEditKeepsTheCategoryItShows()
 		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			void Edit(string category) => PlugInHost.Run("_J_PartEdit Front", window =>
 			{
 				if (category != null) PlugInHost.Field<Eto.Forms.ComboBox>(window, "m_catInput").Text = category;
@@ -188,25 +188,25 @@ namespace Tests
 	}
 
 	/// <summary>Part content, on the parts active in the parts panel.</summary>
-	public class Jobs34To39PartContentTests : IDisposable
+	public class PartContentTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly PartManager m_parts;
 		readonly Guid[] m_before;
 
-		public Jobs34To39PartContentTests()
+		public PartContentTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(m_doc);
-			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+			m_before = PartsPattern.Start(m_doc, m_parts);
 		}
 
-		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+		public void Dispose() => PartsPattern.Clean(m_doc, m_parts, m_before);
 
 		[Fact]
 		public void ObjectsMovedIntoTheActivePartAreSelectedWithItAndRemovedAgain()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PartsPattern.Part(m_doc, "Back", 200, 0, 100, 50);
 			var line = m_doc.Objects.AddCurve(new LineCurve(new Point3d(10, 10, 0), new Point3d(90, 10, 0)));
 
 			PlugInHost.Run("J_PartActivateFromObject " + front.Nodes[0].RhinoId + " \"\"");
@@ -230,7 +230,7 @@ namespace Tests
 		[Fact]
 		public void ObjectMovedIntoASolePartTurnsSoleAndUndoTurnsItBack()
 		{
-			var boundary = Jobs34To39Pattern.Boundary(m_doc, 0, 0, 100, 50);
+			var boundary = PartsPattern.Boundary(m_doc, 0, 0, 100, 50);
 			m_doc.Objects.Select(boundary.RhinoId);
 			PlugInHost.Run("J_PartCreate Type Sole Sole");
 			var sole = (PatternPart)m_parts.Get("Sole");
@@ -251,25 +251,25 @@ namespace Tests
 	}
 
 	/// <summary>Part display.</summary>
-	public class Jobs34To39PartDisplayTests : IDisposable
+	public class PartDisplayTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly PartManager m_parts;
 		readonly Guid[] m_before;
 
-		public Jobs34To39PartDisplayTests()
+		public PartDisplayTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(m_doc);
-			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+			m_before = PartsPattern.Start(m_doc, m_parts);
 		}
 
-		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+		public void Dispose() => PartsPattern.Clean(m_doc, m_parts, m_before);
 
 		[Fact]
 		public void HidingAPartHidesItsObjectsAndShowPartBringsThemBack()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			var back = Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var back = PartsPattern.Part(m_doc, "Back", 200, 0, 100, 50);
 			var frontId = front.Nodes[0].RhinoId;
 
 			PlugInHost.Run("J_PartToggleVisibility Visibility=Hide Front");
@@ -293,11 +293,11 @@ namespace Tests
 		[Fact]
 		public void OnlyAShellPartIsIsolatedAndThenOnlyItsObjectsAreShown()
 		{
-			var shown = Jobs34To39Pattern.All(m_doc).Where(o => !o.IsHidden).Select(o => o.Id).ToList();
+			var shown = PartsPattern.All(m_doc).Where(o => !o.IsHidden).Select(o => o.Id).ToList();
 			try
 			{
-				var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-				var boundary = Jobs34To39Pattern.Boundary(m_doc, 200, 0, 100, 50);
+				var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+				var boundary = PartsPattern.Boundary(m_doc, 200, 0, 100, 50);
 				m_doc.Objects.Select(boundary.RhinoId);
 				PlugInHost.Run("J_PartCreate Type Shell Shell");
 
@@ -317,16 +317,16 @@ namespace Tests
 	}
 
 	/// <summary>Materials and the start of the cut.</summary>
-	public class Jobs34To39MaterialsTests : IDisposable
+	public class MaterialsTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly PartManager m_parts;
 		readonly Guid[] m_before;
 
-		public Jobs34To39MaterialsTests()
+		public MaterialsTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(m_doc);
-			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+			m_before = PartsPattern.Start(m_doc, m_parts);
 		}
 
 		System.Collections.Generic.List<Guid> m_processings;
@@ -342,7 +342,7 @@ namespace Tests
 					ProcessingManager.Processings.Remove(id);
 				ProcessingManager.WriteToFile();
 			}
-			Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+			PartsPattern.Clean(m_doc, m_parts, m_before);
 		}
 
 		[Fact]
@@ -361,7 +361,7 @@ namespace Tests
 			var felt = MaterialManager.GetMaterialByName("Felt");
 			Assert.NotNull(felt);
 
-			var boundary = Jobs34To39Pattern.Boundary(m_doc, 0, 0, 100, 50);
+			var boundary = PartsPattern.Boundary(m_doc, 0, 0, 100, 50);
 			m_doc.Objects.Select(boundary.RhinoId);
 			PlugInHost.Run("J_PartCreate SetMaterial=True Front Felt");
 			Assert.Equal(felt.Id, ((PatternPart)m_parts.Get("Front")).GetMaterial().Id);
@@ -393,7 +393,7 @@ namespace Tests
 		[Fact]
 		public void ProcessingAreaImportedInTheDialogIsAppliedToThePartAndReportedToTheFileOnTheLine()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			var hole = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(20, 10, 0), new Point3d(40, 10, 0), new Point3d(40, 30, 0), new Point3d(20, 30, 0), new Point3d(20, 10, 0) }));
 			m_processings = ProcessingManager.Processings.Keys.ToList();
 			var pdf = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "areas-" + Guid.NewGuid() + ".pdf");
@@ -429,7 +429,7 @@ namespace Tests
 		[Fact]
 		public void StartCuttingPointMovesTheSeamOfTheBoundaryCurve()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			var source = ((BoundaryNode)front.Nodes[0]).GatherAncestors()[0].RhinoId;
 			Curve Source() => (Curve)m_doc.Objects.FindId(source).Geometry;
 			PlugInHost.Run("J_SetStartCuttingPoint Front 50,0,0 100,25,0");
@@ -445,29 +445,29 @@ namespace Tests
 	}
 
 	/// <summary>Material efficiency of a part, by nesting six copies.</summary>
-	public class Jobs34To39AssessmentTests : IDisposable
+	public class AssessmentTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly PartManager m_parts;
 		readonly Guid[] m_before;
 
-		public Jobs34To39AssessmentTests()
+		public AssessmentTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(m_doc);
-			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+			m_before = PartsPattern.Start(m_doc, m_parts);
 		}
 
 		public void Dispose()
 		{
 			PlugInHost.Run("J_PartExitAssessment");
-			Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+			PartsPattern.Clean(m_doc, m_parts, m_before);
 		}
 
 		[Fact]
 		public void AssessPartNestsSixCopiesOnItsAssessmentLayer()
 		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			PlugInHost.Run("J_AssessPart Front", Jobs34To39Pattern.WaitWhileBusy);
+			PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_AssessPart Front", PartsPattern.WaitWhileBusy);
 			var assesser = m_parts.GetPartAssesser("Front");
 			Assert.NotNull(assesser);
 			Assert.InRange(assesser.CurrentMaxEfficiency, 99, 100);
@@ -484,8 +484,8 @@ namespace Tests
 		[Fact]
 		public void ChangedAllowanceMakesTheAssessmentOutdatedAndAssessAllRedoesIt()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			PlugInHost.Run("J_AssessPart Front", Jobs34To39Pattern.WaitWhileBusy);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_AssessPart Front", PartsPattern.WaitWhileBusy);
 			PlugInHost.Run("J_PartExitAssessment");
 			Assert.True(front.IsCurrentAssessValid());
 
@@ -501,25 +501,25 @@ namespace Tests
 	}
 
 	/// <summary>Die combination.</summary>
-	public class Jobs34To39CombineTests : IDisposable
+	public class CombineTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly PartManager m_parts;
 		readonly Guid[] m_before;
 
-		public Jobs34To39CombineTests()
+		public CombineTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(m_doc);
-			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+			m_before = PartsPattern.Start(m_doc, m_parts);
 		}
 
-		public void Dispose() => Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+		public void Dispose() => PartsPattern.Clean(m_doc, m_parts, m_before);
 
 		[Fact]
 		public void CombinePartMakesACombinedPartOfTwoCopiesAndTheirOutline()
 		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 IntAllowance=1 \"\"", Jobs34To39Pattern.WaitWhileBusy);
+			PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 IntAllowance=1 \"\"", PartsPattern.WaitWhileBusy);
 			var combined = m_parts.Get("Front_combined") as PatternPart;
 			Assert.NotNull(combined);
 			// two copies 2 apart (internal allowance 1 each), and their outline 2 outside them
@@ -533,11 +533,11 @@ namespace Tests
 		[Fact]
 		public void APartWithoutAllowanceCombinesWithNoGapAndLeavesTheOtherActivePartAlone()
 		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-			var back = Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 60, 40);
+			PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var back = PartsPattern.Part(m_doc, "Back", 200, 0, 60, 40);
 			back.IsActive = true;
 
-			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 \"\"", Jobs34To39Pattern.WaitWhileBusy);
+			PlugInHost.Run("J_CombinePart Front Mode=Rotated ExtAllowance=2 \"\"", PartsPattern.WaitWhileBusy);
 
 			Assert.Equal(2400, back.GetArea(), 0);
 			var curves = ((PatternPart)m_parts.Get("Front_combined")).GetBoundaries().Select(b => b.GetCachedCurve(""))
@@ -553,17 +553,17 @@ namespace Tests
 		[Fact]
 		public void CombiningAgainGivesANewNameAndLeavesTheSourceInactive()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			front.IsActive = true;
-			PlugInHost.Run("J_CombinePart Front Mode=Mirrored \"\"", Jobs34To39Pattern.WaitWhileBusy);
-			PlugInHost.Run("J_CombinePart Front \"\"", Jobs34To39Pattern.WaitWhileBusy);
+			PlugInHost.Run("J_CombinePart Front Mode=Mirrored \"\"", PartsPattern.WaitWhileBusy);
+			PlugInHost.Run("J_CombinePart Front \"\"", PartsPattern.WaitWhileBusy);
 			Assert.Equal(new[] { "Front", "Front_combined", "Front_combined (1)" }, m_parts.Select(p => p.Name).ToArray());
 			Assert.False(front.IsActive);
 		}
 	}
 
 	/// <summary>Builds the small patterns the tests work on.</summary>
-	static class Jobs34To39Pattern
+	static class PartsPattern
 	{
 		/// <summary>A rectangle boundary made by J_BoundaryCreate from a closed curve.</summary>
 		public static BoundaryNode Boundary(RhinoDoc doc, double x, double y, double w, double h)

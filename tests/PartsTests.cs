@@ -11,23 +11,23 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Auto parts, categories, chain-up nodes, print boxes, master, preview, graded info, assessment finalizing, hardware id.</summary>
-	public class Jobs34To38PartsTests : IDisposable
+	public class PartsTests : IDisposable
 	{
 		readonly RhinoDoc m_doc = PlugInHost.Begin();
 		readonly PartManager m_parts;
 		readonly Guid[] m_before;
 
-		public Jobs34To38PartsTests()
+		public PartsTests()
 		{
 			m_parts = PartManager.AcquireFromDoc(m_doc);
-			m_before = Jobs34To39Pattern.Start(m_doc, m_parts);
+			m_before = PartsPattern.Start(m_doc, m_parts);
 		}
 
 		public void Dispose()
 		{
 			PlugInHost.Run("J_DeleteGradeTable");
 			GradeProcessor.Clear(m_doc);
-			Jobs34To39Pattern.Clean(m_doc, m_parts, m_before);
+			PartsPattern.Clean(m_doc, m_parts, m_before);
 			PartManager.StoreAutoPart(FenreRio.FenreRio.Instance.Settings);
 		}
 
@@ -37,7 +37,7 @@ namespace Tests
 		/// <summary>Front (0,0 100 x 50) with a notch on its outline moved into it.</summary>
 		(PatternPart Front, NotchNode Notch) FrontWithNotch()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			var boundary = (BoundaryNode)front.Nodes[0];
 			PlugInHost.Run($"J_NotchCreate {boundary.GatherAncestors()[0].RhinoId} Sort=Distance Shape=V Width=2 Height=3 \"\" Distance=5 Hook=FromStart \"\"");
 			m_doc.Objects.UnselectAll();
@@ -66,7 +66,7 @@ namespace Tests
 		public void CategoryChosenInTheListGoesToTheActiveAndSelectedPartsAndUndoGivesTheOldOnesBack()
 		{
 			foreach (var (name, x) in new[] { ("Front", 0), ("Back", 200), ("Side", 400) })
-				Jobs34To39Pattern.Part(m_doc, name, x, 0, 100, 50).Category = "Upper";
+				PartsPattern.Part(m_doc, name, x, 0, 100, 50).Category = "Upper";
 			PlugInHost.Run("J_TogglePartPanel");
 			var grid = PlugInHost.Field<object>(Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(m_doc), "m_partGridCollection");
 			grid.GetType().GetProperty("SelectedIndex").SetValue(grid, 1);
@@ -111,7 +111,7 @@ namespace Tests
 		[Fact]
 		public void PrintBoxesAreHiddenAndSwappedBackButABoxOfAHiddenPartIsLeft()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			PlugInHost.Run($"J_PrintBoxCreate {front.Nodes[0].RhinoId} 50,25,0 60,25,0 \"\"");
 			var box = New<PrintBoxNode>().Single();
 			bool Hidden() => m_doc.Objects.FindId(box.RhinoId).IsHidden;
@@ -133,11 +133,11 @@ namespace Tests
 		[Fact]
 		public void ShowMasterHidesWhatIsNotInTheActivePartsAndShowsItAgain()
 		{
-			var hidden = Jobs34To39Pattern.All(m_doc).Where(o => o.IsHidden).Select(o => o.Id).ToList();
+			var hidden = PartsPattern.All(m_doc).Where(o => o.IsHidden).Select(o => o.Id).ToList();
 			try
 			{
-				var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
-				var back = Jobs34To39Pattern.Part(m_doc, "Back", 200, 0, 100, 50);
+				var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
+				var back = PartsPattern.Part(m_doc, "Back", 200, 0, 100, 50);
 				var line = m_doc.Objects.AddCurve(new LineCurve(new Point3d(0, 100, 0), new Point3d(50, 100, 0)));
 				front.IsActive = true;
 				bool Hidden(Guid id) => m_doc.Objects.FindId(id).IsHidden;
@@ -160,7 +160,7 @@ namespace Tests
 		[Fact]
 		public void PartPreviewPinsTheActivePartWhereTheUserMovedIt()
 		{
-			var front = Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			var front = PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			front.IsActive = true;
 			// run as the user starts it (scripted runs cancel: the preview needs its dialog), the
 			// translation picked from 0,0 to 30,10 before pinning
@@ -178,7 +178,7 @@ namespace Tests
 		[Fact]
 		public void PartInfoListsPerimeterAndAreaOfEverySizeAndNeedsATableAndAKnownPart()
 		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			Assert.Contains("No valid grade table", PlugInHost.Run("J_ShowPartInfo Front"));
 			PlugInHost.Run("J_GenerateGradeTable SampleSize 40 Increase 1 MinSize 38 MaxSize 42 SampleUpperLength 100 SampleUpperWidth 50 UpperLengthInc 8 UpperWidthInc 3 \"\"");
 			Assert.Contains("No part with the given name", PlugInHost.Run("J_ShowPartInfo Back"));
@@ -193,7 +193,7 @@ namespace Tests
 		[Fact]
 		public void FinalizingTheBackgroundAssessmentDrawsTheSixCopiesOnceAndRefusesAnUnknownPart()
 		{
-			Jobs34To39Pattern.Part(m_doc, "Front", 0, 0, 100, 50);
+			PartsPattern.Part(m_doc, "Front", 0, 0, 100, 50);
 			PlugInHost.Run("J_PartAssessAll");
 			PlugInHost.Run("J_PartAssessFinalize Front");
 			var assesser = m_parts.GetPartAssesser("Front");
