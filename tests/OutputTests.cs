@@ -15,14 +15,14 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Cut/CAD export, reports, costing export, nesting; on small rectangular parts.</summary>
-	public class Jobs40To43Tests : IDisposable
+	public class OutputTests : IDisposable
 	{
 		readonly RhinoDoc m_doc;
 		readonly string m_dir = Path.Combine(Path.GetTempPath(), "jobs40to43-" + Guid.NewGuid().ToString("N"));
 		readonly List<Guid> m_added = new List<Guid>();
 		readonly List<string> m_parts = new List<string>();
 
-		public Jobs40To43Tests()
+		public OutputTests()
 		{
 			m_doc = PlugInHost.Begin();
 			Directory.CreateDirectory(m_dir);
