@@ -18,7 +18,7 @@ namespace Tests
 	public class OutputTests : IDisposable
 	{
 		readonly RhinoDoc m_doc;
-		readonly string m_dir = Path.Combine(Path.GetTempPath(), "jobs40to43-" + Guid.NewGuid().ToString("N"));
+		readonly string m_dir = Path.Combine(Path.GetTempPath(), "output-" + Guid.NewGuid().ToString("N"));
 		readonly List<Guid> m_added = new List<Guid>();
 		readonly List<string> m_parts = new List<string>();
 
