@@ -12,13 +12,13 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Document read/write, undo/redo, backups, load-time hooks, options page, misc.</summary>
-	public class Jobs49To55InfrastructureTests : IDisposable
+	public class InfrastructureTests : IDisposable
 	{
 		readonly string m_dir = Path.Combine(Path.GetTempPath(), "t7-" + Guid.NewGuid().ToString("N"));
 
-		public Jobs49To55InfrastructureTests()
+		public InfrastructureTests()
 		{
-			Jobs44To48ImportTests.FreshDoc();
+			ImportTests.FreshDoc();
 			Directory.CreateDirectory(m_dir);
 		}
 

@@ -11,13 +11,13 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>Importing files (the JPatternImport plug-in, selective import, DXF rebuild, YAML, scans).</summary>
-	public class Jobs44To48ImportTests : IDisposable
+	public class ImportTests : IDisposable
 	{
 		readonly RhinoDoc m_doc;
 		readonly string m_dir = Path.Combine(Path.GetTempPath(), "t7-" + Guid.NewGuid().ToString("N"));
 
 		/// <summary>Each test works in a fresh document (deletions left pending by earlier tests are checked first).</summary>
-		public Jobs44To48ImportTests()
+		public ImportTests()
 		{
 			m_doc = FreshDoc();
 			Directory.CreateDirectory(m_dir);
