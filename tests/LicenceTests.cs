@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Job 53: the licence checks refuse, with the licence server reached through the proxy setting.</summary>
+	/// <summary>The licence checks refuse, with the licence server reached through the proxy setting.</summary>
 	public class LicenceTests : IDisposable
 	{
 		readonly LicenseServerStandIn m_server = new LicenseServerStandIn();
