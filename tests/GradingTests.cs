@@ -179,7 +179,7 @@ namespace Tests
 		[Fact]
 		public void ATableSavedAsTemplateGeneratesTheSameSizesFromANewSampleMeasure()
 		{
-			var name = "t4-" + Guid.NewGuid();
+			var name = "grading-" + Guid.NewGuid();
 			PlugInHost.Run("J_SaveTableTemplate " + name);
 			var file = Path.Combine(Utility.AcquireDirFromUserFolder(GradeTable.TemplatesFolder, false), name + GradeTable.TemplatesExtension);
 			try
@@ -434,7 +434,7 @@ namespace Tests
 		[Fact]
 		public void SavedTableLoadsBack()
 		{
-			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			var file = Path.Combine(Path.GetTempPath(), "grading-" + Guid.NewGuid() + ".jgt");
 			try
 			{
 				PlugInHost.Run("J_SaveGradingInfo \"" + file + "\"");
@@ -454,8 +454,8 @@ namespace Tests
 		[Fact]
 		public void SavingOverALongerFileWritesTheSameBytesAsANewFile()
 		{
-			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
-			var fresh = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			var file = Path.Combine(Path.GetTempPath(), "grading-" + Guid.NewGuid() + ".jgt");
+			var fresh = Path.Combine(Path.GetTempPath(), "grading-" + Guid.NewGuid() + ".jgt");
 			try
 			{
 				PlugInHost.Run("J_SaveGradingInfo \"" + file + "\"");
@@ -470,7 +470,7 @@ namespace Tests
 		[Fact]
 		public void LoadingATableAloneRegradesTheCurves()
 		{
-			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			var file = Path.Combine(Path.GetTempPath(), "grading-" + Guid.NewGuid() + ".jgt");
 			try
 			{
 				PlugInHost.Run("J_SaveGradingInfo \"" + file + "\"");
@@ -487,7 +487,7 @@ namespace Tests
 		[Fact]
 		public void LoadingWithCentersBringsBackTheSavedCentersAndFreesTheCurves()
 		{
-			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			var file = Path.Combine(Path.GetTempPath(), "grading-" + Guid.NewGuid() + ".jgt");
 			try
 			{
 				PlugInHost.Run("J_GradeCenterCreate 0,0,0 IsOverride=Yes OverrideLength 100 OverrideWidth 50 OverrideIncX 10 OverrideIncY 0 \"\"");
@@ -514,7 +514,7 @@ namespace Tests
 		[Fact]
 		public void TypedSaveAndLoadTakeTheFileAndTheCentresAnswerFromTheLine()
 		{
-			var file = Path.Combine(Path.GetTempPath(), "t4-" + Guid.NewGuid() + ".jgt");
+			var file = Path.Combine(Path.GetTempPath(), "grading-" + Guid.NewGuid() + ".jgt");
 			try
 			{
 				PlugInHost.Run("_J_SaveGradingInfo \"" + file + "\"");

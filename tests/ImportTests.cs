@@ -14,7 +14,7 @@ namespace Tests
 	public class ImportTests : IDisposable
 	{
 		readonly RhinoDoc m_doc;
-		readonly string m_dir = Path.Combine(Path.GetTempPath(), "t7-" + Guid.NewGuid().ToString("N"));
+		readonly string m_dir = Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"));
 
 		/// <summary>Each test works in a fresh document (deletions left pending by earlier tests are checked first).</summary>
 		public ImportTests()

@@ -14,7 +14,7 @@ namespace Tests
 	/// <summary>Document read/write, undo/redo, backups, load-time hooks, options page, misc.</summary>
 	public class InfrastructureTests : IDisposable
 	{
-		readonly string m_dir = Path.Combine(Path.GetTempPath(), "t7-" + Guid.NewGuid().ToString("N"));
+		readonly string m_dir = Path.Combine(Path.GetTempPath(), "infrastructure-" + Guid.NewGuid().ToString("N"));
 
 		public InfrastructureTests()
 		{
