@@ -11,7 +11,6 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using ERhino = Rhino;
 
 // ReSharper disable once CheckNamespace
 namespace FenreRio

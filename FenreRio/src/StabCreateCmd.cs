@@ -12,7 +12,6 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhinoceros = Rhino.Commands;
 
 namespace FenreRio
 {

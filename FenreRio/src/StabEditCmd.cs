@@ -11,7 +11,6 @@ using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhinoceros = Rhino.Commands;
 
 namespace FenreRio
 {
