@@ -15,7 +15,6 @@ using Rhino.Input.Custom;
 using Rhino.UI;
 
 using File = System.IO.File;
-using KolPath = System.IO.Path;
 
 
 namespace FenreRio;
@@ -37,7 +36,7 @@ public class TimeMachineCmd : ExceptionSafeCommand
 
     public override string EnglishName => "J_TimeMachine";
 
-    protected override string CommandContextHelpUrl => KolPath.Combine(Utility.DocPath, "Utility", "timemachine.html");
+    protected override string CommandContextHelpUrl => Path.Combine(Utility.DocPath, "Utility", "timemachine.html");
 
     protected override Result SafeRun(RhinoDoc doc, RunMode mode)
     {
@@ -104,11 +103,11 @@ public class TimeMachineCmd : ExceptionSafeCommand
 
         try
         {
-            if (AutoBackup.DecomposeBackupFileName(KolPath.GetFileName(selectedFile), out string fileName, out _, out string fileDateStr))
+            if (AutoBackup.DecomposeBackupFileName(Path.GetFileName(selectedFile), out string fileName, out _, out string fileDateStr))
             {
                 // The copy is named from the decomposed file name and date, so restoring the same
                 // backup twice reuses one temp file.
-                string tmpPath = KolPath.Combine(KolPath.GetTempPath(), fileName + " " + fileDateStr + " RECOVERED.3dm");
+                string tmpPath = Path.Combine(Path.GetTempPath(), fileName + " " + fileDateStr + " RECOVERED.3dm");
 
                 // Skips the copy when the file already exists, because File.Copy without overwrite
                 // would throw on a second restore.
