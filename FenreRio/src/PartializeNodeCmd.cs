@@ -27,7 +27,7 @@ namespace FenreRio
     /// Marks a parameter the user has not picked yet. Every unset check compares against this exact
     /// value.
     /// </summary>
-    private const double NoParamT = -1.23432101234321e+308;
+    private const double NoParamT = RhinoMath.UnsetValue;
     private static PartializeNodeCmd _instance;
     protected readonly int Thickness = Utility.ScalePixels(2);
     public PartializeNodeCmd()
