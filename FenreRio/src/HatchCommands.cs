@@ -93,12 +93,12 @@ namespace FenreRio
                             // Set color source
                             if (optIdx == optColorSource)
                             {
-                                colorSourceIdx = (int)go.Option().CurrentListOptionIndex;
+                                colorSourceIdx = go.Option().CurrentListOptionIndex;
                             }
                             // Set pattern
                             else if (optIdx == optPatternList)
                             {
-                                int option = (int)go.Option().CurrentListOptionIndex;
+                                int option = go.Option().CurrentListOptionIndex;
                                 patternName = doc.HatchPatterns.GetDefaultPatternNames()[option];
                             }
                             // Hole selector

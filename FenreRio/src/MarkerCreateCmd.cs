@@ -243,7 +243,7 @@ namespace FenreRio
                 {
                     if (get.OptionIndex() == shapeIndex)
                     {
-                        shape = (MarkerNode.ShapeType)get.GetSelectedEnumValue<MarkerNode.ShapeType>();
+                        shape = get.GetSelectedEnumValue<MarkerNode.ShapeType>();
                     }
                 }
                 // Node properties change only after the options are accepted; Cancel leaves the

@@ -107,7 +107,7 @@ namespace FenreRio {
 
                 if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
                     filename = dialog.FileName;
-                    selectedReportFilter = (int)dialog.FilterIndex;
+                    selectedReportFilter = dialog.FilterIndex;
                     Settings.SetInteger(SelectedReportFilterKey, selectedReportFilter);
                 } else {
                     return Result.Cancel;    // user cancel save file dialog
