@@ -339,7 +339,7 @@ namespace FenreRio
             if (generateHover)
             {
                 s_colorParts.Clear();
-                hoverBmp = new Bitmap((int)hoverWidth, (int)(hoverHeight));
+                hoverBmp = new Bitmap(hoverWidth, (int)(hoverHeight));
                 hoverGraph = Graphics.FromImage(hoverBmp);
             }
 
@@ -413,7 +413,7 @@ namespace FenreRio
                 Pen p = new Pen(Color.White);
                 // Integer division makes the width 0 for images narrower than 400 pixels; a 2000
                 // pixel image gets a width of 5.
-                p.Width = (int)(imageWidth / 400);
+                p.Width = imageWidth / 400;
 
                 foreach (GraphicsPath path in paths)
                 {
@@ -486,7 +486,7 @@ namespace FenreRio
                         Graphics outlineGraph = Graphics.FromImage(outlineBmp);
                         outlineGraph.Clear(Color.Transparent);
                         Pen p = new Pen(NodeSettings.PreviewColor);
-                        p.Width = (int)(imageWidth / 400);
+                        p.Width = imageWidth / 400;
                         foreach (GraphicsPath path in partPaths2)
                         {
                             outlineGraph.DrawPath(p, path);
