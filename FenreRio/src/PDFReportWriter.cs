@@ -38,7 +38,7 @@ namespace FenreRio
                     if (rhinoObject != null)
                     {
                         ObjectLinetypeSource linetypeSource = rhinoObject.Attributes.LinetypeSource;
-                        Linetype linetype = (Linetype)null;
+                        Linetype linetype = null;
                         int linetypeIndex = 0;
                         if (linetypeSource == ObjectLinetypeSource.LinetypeFromObject)
                         {
@@ -129,7 +129,7 @@ namespace FenreRio
           PDFUtils.PartPosition posInfo)
         {
             // Returns null or empty for curves it can't convert; those draw nothing.
-            BezierCurve[] beziersInit = BezierCurve.CreateCubicBeziers((Curve)curve, 0.01, 0.01);
+            BezierCurve[] beziersInit = BezierCurve.CreateCubicBeziers(curve, 0.01, 0.01);
             if (beziersInit == null || beziersInit.Length == 0)
                 return;
             List<Point2d> point2dList = new List<Point2d>();

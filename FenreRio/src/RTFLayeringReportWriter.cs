@@ -33,7 +33,7 @@ namespace FenreRio
             rtfBuilder.AppendLine();
             // The keys are copied into a list so the loop can index them and detect the last entry
             // for page breaks.
-            List<string> list = new List<string>((IEnumerable<string>)reportDict.Keys);
+            List<string> list = new List<string>(reportDict.Keys);
             for (int index = 0; index < reportDict.Count; ++index)
             {
                 string key = list[index];
@@ -49,7 +49,7 @@ namespace FenreRio
                 // Disposes the caller's image; a ReportUnit image can't be used again after Write.
                 sourceImage.Dispose();
                 MemoryStream memoryStream = new MemoryStream(image.Width * image.Height * 4);
-                image.Save((Stream)memoryStream, ImageFormat.Png);
+                image.Save(memoryStream, ImageFormat.Png);
                 rtfBuilder.AppendPara();
                 // picw/pich are in hundredths of a millimetre (2540 per inch) and the goal sizes
                 // are in twips (1440 per inch). Example: a 6-inch width gives picw 15240 and

@@ -232,7 +232,7 @@ public static class XLSTechPackWriter
 
     var bmp = part.GetThumbnailSmooth(opt);
     // Adding the current drawing count keeps picture names unique when parts share a name.
-    var drw = (ExcelPicture)cells.Worksheet.Drawings.AddPicture(part.Name + cells.Worksheet.Drawings.Count, bmp);
+    var drw = cells.Worksheet.Drawings.AddPicture(part.Name + cells.Worksheet.Drawings.Count, bmp);
     // SetPosition takes a zero-based row, hence rowIdx - 1. The 2 px offsets keep the picture
     // inside the row border.
     drw.SetPosition(rowIdx - 1, 2, 0, 2);
