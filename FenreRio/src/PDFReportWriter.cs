@@ -372,7 +372,7 @@ namespace FenreRio
         {
             if (Utility.IsFileLocked(filename))
             {
-                RhinoApp.WriteLine(I18n.Tr("The file cannot be accessed for writing. Close the file if already open.", Array.Empty<object>()));
+                RhinoApp.WriteLine(I18n.Tr("The file cannot be accessed for writing. Close the file if already open."));
                 return false;
             }
             // The factor converts model units to millimetres and applies the print scale. Example:
@@ -413,15 +413,15 @@ namespace FenreRio
                 // and Scale 0.3 gives "1:3.333".
                 if (inverseScale == (double)(int)inverseScale)
                     scaleText = ((int)inverseScale).ToString();
-                string text = I18n.Tr("Image scale", Array.Empty<object>()) + ": 1:" + scaleText + "\n";
-                text = text + I18n.Tr("Model", Array.Empty<object>()) + ": ";
+                string text = I18n.Tr("Image scale") + ": 1:" + scaleText + "\n";
+                text = text + I18n.Tr("Model") + ": ";
                 string modelName = patternPart.Properties.GetValue("Model Name");
                 text = string.IsNullOrEmpty(modelName) ? text + doc.Name + "\n" : text + modelName + "\n";
-                text = text + "\n" + I18n.Tr("Area", Array.Empty<object>()) + ": " + patternPart.Area.ToInvariantString("F3") + " " + unitSystemName + "2";
-                text = text + "\n" + I18n.Tr("Peripheral", Array.Empty<object>()) + ": " + patternPart.Peripheral.ToInvariantString("F3") + " " + unitSystemName;
-                text = text + "\n" + I18n.Tr("Theoretic Yield", Array.Empty<object>()) + ": ";
+                text = text + "\n" + I18n.Tr("Area") + ": " + patternPart.Area.ToInvariantString("F3") + " " + unitSystemName + "2";
+                text = text + "\n" + I18n.Tr("Peripheral") + ": " + patternPart.Peripheral.ToInvariantString("F3") + " " + unitSystemName;
+                text = text + "\n" + I18n.Tr("Theoretic Yield") + ": ";
                 double efficiency = patternPart.GetMaxEfficiency();
-                text = (!patternPart.IsCurrentAssessValid() || efficiency <= 0.0 ? text + "Invalid" : text + patternPart.GetMaxEfficiency().ToInvariantString("F3") + "%") + "\n" + I18n.Tr("Material", Array.Empty<object>()) + ": " + patternPart.GetMaterial().Name;
+                text = (!patternPart.IsCurrentAssessValid() || efficiency <= 0.0 ? text + "Invalid" : text + patternPart.GetMaxEfficiency().ToInvariantString("F3") + "%") + "\n" + I18n.Tr("Material") + ": " + patternPart.GetMaterial().Name;
                 ++lineCount;
                 XFont propertiesFont = new XFont(config.PageFont.Name, (double)config.PartPropertiesFontSize, XFontStyleEx.Bold);
                 double textTop = page.Height.Point - (double)config.PageMargin - propertiesFont.Height * (double)lineCount;

@@ -28,7 +28,7 @@ namespace FenreRio
                 rtfBuilder.AppendRTF("\\portrait\\paperh16838\\paperw11906\\margl720\\margr720\\margt720\\margb720");
             else
                 rtfBuilder.AppendRTF("\\landscape\\paperh11906\\paperw16838\\margl720\\margr720\\margt720\\margb720");
-            rtfBuilder.FontSize(30f).FontStyle(FontStyle.Bold).AppendLine(I18n.Tr("Materials visibility report", Array.Empty<object>()));
+            rtfBuilder.FontSize(30f).FontStyle(FontStyle.Bold).AppendLine(I18n.Tr("Materials visibility report"));
             rtfBuilder.Clear();
             rtfBuilder.AppendLine();
             // The keys are copied into a list so the loop can index them and detect the last entry
@@ -38,7 +38,7 @@ namespace FenreRio
             {
                 string key = list[index];
                 RTFLayeringReportWriter.ReportUnit reportUnit = reportDict[key];
-                rtfBuilder.FontSize(25f).FontStyle(FontStyle.Bold).AppendLine(I18n.Tr("Material way", Array.Empty<object>()) + ": " + key);
+                rtfBuilder.FontSize(25f).FontStyle(FontStyle.Bold).AppendLine(I18n.Tr("Material way") + ": " + key);
                 Image sourceImage = reportUnit.Image;
                 // Raising the DPI by width/575 makes the image render about 575 pixels wide at its
                 // original DPI, whatever its pixel size. Example: 1150 px at 96 DPI becomes 192
@@ -74,7 +74,7 @@ namespace FenreRio
                         Color foreColorFromBack = Utility.GetForeColorFromBack(back);
                         rtfBuilder.BackColor(back).ForeColor(foreColorFromBack).Append(material.Name);
                         string invariantString = (materialShare.Value * 100.0).ToInvariantString("F2");
-                        string areaLabel = I18n.Tr("Area", Array.Empty<object>());
+                        string areaLabel = I18n.Tr("Area");
                         // Each material value is a share of the visible area between 0 and 1.
                         // Example: 0.25 of 800 gives 25.00% and area 200.
                         double area = reportUnit.VisibleArea * materialShare.Value;
