@@ -72,7 +72,7 @@ namespace FenreRio
                             {
                                 double length = 0.0;
                                 bool segmentIsGap = false;
-                                List<double> doubleList = new List<double>();
+                                List<double> dashPattern = new List<double>();
                                 for (int segmentIndex = 0; segmentIndex < linetype.SegmentCount; ++segmentIndex)
                                 {
                                     linetype.GetSegment(segmentIndex, out length, out segmentIsGap);
@@ -80,14 +80,14 @@ namespace FenreRio
                                     // zero-length dash would not show, so it gets a small fixed
                                     // length instead. Example: a 0 segment becomes 0.2 × 2.5 = 0.5
                                     // in the dash array.
-                                    double num = length == 0.0 ? 0.2 : length;
+                                    double dashLength = length == 0.0 ? 0.2 : length;
                                     // PDF dash patterns alternate dash and gap, so the gap flag
                                     // isn't needed here: the order of segments alone keeps the
                                     // pattern.
-                                    doubleList.Add(num * 2.5);
+                                    dashPattern.Add(dashLength * 2.5);
                                 }
                                 pen.DashStyle = XDashStyle.Custom;
-                                pen.DashPattern = doubleList.ToArray();
+                                pen.DashPattern = dashPattern.ToArray();
                             }
                         }
                     }
@@ -384,8 +384,8 @@ namespace FenreRio
             pdfDocument.Info.Creator = "Zalmedex Pattern Tech";
             if (PatternProps.AreContained(doc))
             {
-                Dictionary<string, string> dictionary = IxdeTo.PatternProps.Read(doc);
-                PDFUtils.WritePropertiesTable(pdfDocument, dictionary, config);
+                Dictionary<string, string> patternProps = IxdeTo.PatternProps.Read(doc);
+                PDFUtils.WritePropertiesTable(pdfDocument, patternProps, config);
             }
             PartManager partManager = PartManager.AcquireFromDocId(Utility.GetIdFromDoc(doc));
             foreach (string name in config.PartsToExport)
@@ -426,8 +426,8 @@ namespace FenreRio
                 XFont propertiesFont = new XFont(config.PageFont.Name, (double)config.PartPropertiesFontSize, XFontStyleEx.Bold);
                 double textTop = page.Height.Point - (double)config.PageMargin - propertiesFont.Height * (double)lineCount;
                 XPoint loc = new XPoint((double)config.PageMargin, textTop);
-                XPoint XPoint2 = new XPoint(page.Width.Point - (double)config.PageMargin, page.Height.Point - (double)config.PageMargin);
-                XRect rect = new XRect(loc, XPoint2);
+                XPoint textBottomRight = new XPoint(page.Width.Point - (double)config.PageMargin, page.Height.Point - (double)config.PageMargin);
+                XRect rect = new XRect(loc, textBottomRight);
                 // This bounding box is the one requested with true, while DrawNodes uses false.
                 // The centering here and the origin in DrawCurve can therefore come from different
                 // boxes.
@@ -436,7 +436,7 @@ namespace FenreRio
                 double xPadding = page.Width.Point * 0.5 - halfWidth;
                 double halfHeight = XUnit.FromMillimeter((boundingBox.Center.Y - boundingBox.Min.Y) * unitScale).Point;
                 // Centres the part vertically in the space left above the properties text block.
-                double yPadding = (page.Height.Point - (XPoint2.Y - loc.Y)) * 0.5 - halfHeight;
+                double yPadding = (page.Height.Point - (textBottomRight.Y - loc.Y)) * 0.5 - halfHeight;
                 PDFUtils.PartPosition posInfo = new PDFUtils.PartPosition(unitScale, xPadding, yPadding);
                 PDFUtils.DrawNodes(doc, patternPart, gfx, config, posInfo);
                 propertiesFormatter.DrawString(text, propertiesFont, PDFUtils.TxtBrush, rect);

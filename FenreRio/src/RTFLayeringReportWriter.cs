@@ -33,10 +33,10 @@ namespace FenreRio
             rtfBuilder.AppendLine();
             // The keys are copied into a list so the loop can index them and detect the last entry
             // for page breaks.
-            List<string> list = new List<string>(reportDict.Keys);
+            List<string> materialWayNames = new List<string>(reportDict.Keys);
             for (int index = 0; index < reportDict.Count; ++index)
             {
-                string key = list[index];
+                string key = materialWayNames[index];
                 RTFLayeringReportWriter.ReportUnit reportUnit = reportDict[key];
                 rtfBuilder.FontSize(25f).FontStyle(FontStyle.Bold).AppendLine(I18n.Tr("Material way") + ": " + key);
                 Image sourceImage = reportUnit.Image;
@@ -80,8 +80,8 @@ namespace FenreRio
                         double area = reportUnit.VisibleArea * materialShare.Value;
                         string modelUnitString = reportUnit.Doc.GetUnitSystemName(true, false, false, true);
                         area = Math.Truncate(area);
-                        string str = ": " + invariantString + "% (" + areaLabel + ": " + area.ToInvariantString("F0") + "  " + modelUnitString + "2)\n";
-                        rtfBuilder.Append(str);
+                        string shareText = ": " + invariantString + "% (" + areaLabel + ": " + area.ToInvariantString("F0") + "  " + modelUnitString + "2)\n";
+                        rtfBuilder.Append(shareText);
                         rtfBuilder.AppendLine();
                     }
                 }
