@@ -730,9 +730,9 @@ namespace FenreRio
             if (m_sizePartPercentages == null || m_sizePartPercentages.Count == 0 || !m_sizePartPercentages.ContainsKey(size) ||
                 m_sizePartPercentages[size] == null || m_sizePartPercentages[size].Count == 0)
             {
-                var temp = new Dictionary<string, double>();
-                var temp2 = new List<KeyValuePair<string, double>>();
-                this.ComputePercentages(ref temp2, ref temp, size);
+                var partPercs = new Dictionary<string, double>();
+                var materialPercs = new List<KeyValuePair<string, double>>();
+                this.ComputePercentages(ref materialPercs, ref partPercs, size);
             }
             if (m_sizePartPercentages[size].ContainsKey(name))
                 return (m_sizePartPercentages[size][name] * 100).ToString("F2") + "%";
