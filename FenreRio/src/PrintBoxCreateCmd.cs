@@ -12,7 +12,6 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
-using DocUtility = IxdeTo.Utility;
 using Result = Rhino.Commands.Result;
 namespace FenreRio
 {
@@ -46,7 +45,7 @@ namespace FenreRio
 
     public override string EnglishName => "J_PrintBoxCreate";
 
-    protected override string CommandContextHelpUrl => DocUtility.DocPath + "\\Pattern\\printbox.html";
+    protected override string CommandContextHelpUrl => Utility.DocPath + "\\Pattern\\printbox.html";
 
     protected override Result SafeRun(RhinoDoc doc, RunMode mode)
     {
@@ -143,7 +142,7 @@ namespace FenreRio
           if (!dlg.ShowSemiModalEto(doc))
           {
             // The dialog was cancelled, so the created node is removed and failure returned.
-            return DocUtility.DeleteNodeAndReturnFailure(printBoxNode, doc);
+            return Utility.DeleteNodeAndReturnFailure(printBoxNode, doc);
           }
         }
       }

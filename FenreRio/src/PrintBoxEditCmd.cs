@@ -7,7 +7,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Input;
-using DocUtility = IxdeTo.Utility;
 
 namespace FenreRio
 {
@@ -29,7 +28,7 @@ namespace FenreRio
 
     public override string EnglishName => "J_PrintBoxEdit";
 
-    protected override string CommandContextHelpUrl => DocUtility.DocPath + "\\Pattern\\printbox.html";
+    protected override string CommandContextHelpUrl => Utility.DocPath + "\\Pattern\\printbox.html";
 
     protected internal override Result Exec(RhinoDoc doc, RunMode mode)
     {
@@ -78,7 +77,7 @@ namespace FenreRio
         {
           if (!dlg.ShowSemiModalEto(doc))
           {
-            DocUtility.RestoreAndEvaluate(UndoSnapshot[0], nodeToEdit, doc);
+            Utility.RestoreAndEvaluate(UndoSnapshot[0], nodeToEdit, doc);
             return Result.Cancel;
           }
         }
@@ -87,14 +86,14 @@ namespace FenreRio
       {
         if (!PrintBoxCreateCmd.RunAsMacro(nodeToEdit))
         {
-          DocUtility.RestoreAndEvaluate(UndoSnapshot[0], nodeToEdit, doc);
+          Utility.RestoreAndEvaluate(UndoSnapshot[0], nodeToEdit, doc);
           return Result.Cancel;
         }
       }
 
       // Gets the snapshot so the edit can be evaluated against the previous state; the redo
       // snapshot is only taken on success.
-      if (!DocUtility.EvaluateEdit(doc, nodeToEdit, UndoSnapshot[0]))
+      if (!Utility.EvaluateEdit(doc, nodeToEdit, UndoSnapshot[0]))
       {
         return Result.Failure;
       }

@@ -8,7 +8,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using DocUtility = IxdeTo.Utility;
 using Result = Rhino.Commands.Result;
 namespace FenreRio
 {
@@ -29,12 +28,12 @@ namespace FenreRio
 
     public override string EnglishName => "J_PrintBoxMultiCreate";
 
-    protected override string CommandContextHelpUrl => DocUtility.DocPath + "\\Pattern\\printbox.html#multi";
+    protected override string CommandContextHelpUrl => Utility.DocPath + "\\Pattern\\printbox.html#multi";
 
     protected override Result SafeRun(RhinoDoc doc, RunMode mode)
     {
       // Checked before AcquireFromDoc, so a document without parts gets a message here.
-      if (!PartManager.ExistsForDoc(DocUtility.GetIdFromDoc(doc)))
+      if (!PartManager.ExistsForDoc(Utility.GetIdFromDoc(doc)))
       {
         RhinoApp.WriteLine(I18n.Tr("No parts in this model"));
         return Result.Cancel;

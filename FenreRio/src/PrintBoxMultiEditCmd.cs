@@ -9,7 +9,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using DocUtility = IxdeTo.Utility;
 
 namespace FenreRio
 {
@@ -28,13 +27,13 @@ namespace FenreRio
 
     public static PrintBoxMultiEditCmd Instance => _instance;
 
-    protected override string CommandContextHelpUrl => Path.Combine(DocUtility.DocPath, "Pattern", "printbox.html#multiedit");
+    protected override string CommandContextHelpUrl => Path.Combine(Utility.DocPath, "Pattern", "printbox.html#multiedit");
 
     public override string EnglishName => "J_PrintBoxMultiEdit";
 
     protected internal override Result Exec(RhinoDoc doc, RunMode mode)
     {
-      if (!PartManager.ExistsForDoc(DocUtility.GetIdFromDoc(doc)))
+      if (!PartManager.ExistsForDoc(Utility.GetIdFromDoc(doc)))
       {
         RhinoApp.WriteLine(I18n.Tr("No parts in this model"));
         return Result.Cancel;
@@ -145,7 +144,7 @@ namespace FenreRio
         // failed.
         for (int j = 0; j <= i; j++)
         {
-          DocUtility.RestoreAndEvaluate(UndoSnapshot[j], printBoxList[j], doc);
+          Utility.RestoreAndEvaluate(UndoSnapshot[j], printBoxList[j], doc);
         }
         // Redo is cleared since the rolled-back edits must not be redone.
         RedoSnapshot.Clear();
