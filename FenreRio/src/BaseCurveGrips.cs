@@ -177,7 +177,7 @@ namespace FenreRio
 				s_initialized = true;
 			}
 
-			TurnOnGrips((RhinoObject)curve);
+			TurnOnGrips(curve);
 		}
 
 		static void OnDocumentChanged(object sender, DocumentEventArgs e)

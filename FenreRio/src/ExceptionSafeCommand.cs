@@ -69,7 +69,7 @@ namespace FenreRio
 
             try
             {
-                UndoRedo(e.CreatedByRedo, doc, (object)e.Tag);
+                UndoRedo(e.CreatedByRedo, doc, e.Tag);
             }
             catch (Exception exp)
             {
