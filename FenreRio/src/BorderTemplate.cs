@@ -205,8 +205,7 @@ namespace FenreRio
         {
             BorderTemplateViewer viewer = new BorderTemplateViewer(this);
             viewer.UpdateAll();
-            Image image = viewer.GetCurrentImage(imgSize);
-            return image;
+            return viewer.GetCurrentImage(imgSize);
         }
 
         public BorderTemplate Clone()

@@ -34,8 +34,7 @@ namespace FenreRio
         {
             get
             {
-                var path = System.IO.Path.Combine(Utility.DocPath, "Grade", "gradeutils.html#change");
-                return path;
+                return System.IO.Path.Combine(Utility.DocPath, "Grade", "gradeutils.html#change");
             }
         }
 

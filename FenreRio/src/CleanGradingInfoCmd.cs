@@ -28,8 +28,7 @@ namespace FenreRio
         {
             get
             {
-                var path = System.IO.Path.Combine(Utility.DocPath, "Grade", "cleargrading.html");
-                return path;
+                return System.IO.Path.Combine(Utility.DocPath, "Grade", "cleargrading.html");
             }
         }
 

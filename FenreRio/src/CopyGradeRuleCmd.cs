@@ -30,8 +30,7 @@ namespace FenreRio
         {
             get
             {
-                var path = System.IO.Path.Combine(Utility.DocPath, "Grade", "copygrading.html");
-                return path;
+                return System.IO.Path.Combine(Utility.DocPath, "Grade", "copygrading.html");
             }
         }
 

@@ -24,8 +24,7 @@ namespace FenreRio
         {
             get
             {
-                var path = System.IO.Path.Combine(Utility.DocPath, "Grade", "gradeutils.html#promote");
-                return path;
+                return System.IO.Path.Combine(Utility.DocPath, "Grade", "gradeutils.html#promote");
             }
         }
 
