@@ -856,8 +856,8 @@ namespace FenreRio
                         50,
                         ref markerDistances,
                         ref markerDistEnds,
-                        out List<double> testO,
-                        out List<double> testIRadius);
+                        out List<double> startParams,
+                        out List<double> endParams);
 
                     for (int i = 0; i < markerDistances.Count; ++i)
                     {

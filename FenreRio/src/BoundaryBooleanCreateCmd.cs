@@ -116,12 +116,12 @@ namespace FenreRio
           foreach (CurveObject inputRhObj in curveObjectList)
           {
             Curve inputCrv = inputRhObj.Geometry as Curve;
-            CurveIntersections ciDummy;
-            if (FastIntersection.CurveCurve(segment, inputCrv, out ciDummy, 0.01))
+            CurveIntersections intersections;
+            if (FastIntersection.CurveCurve(segment, inputCrv, out intersections, 0.01))
             {
               if (!segmentContributed)
               {
-                foreach (var xEvt in ciDummy.Where(x => x.IsOverlap))
+                foreach (var xEvt in intersections.Where(x => x.IsOverlap))
                 {
                   // Only an overlap as long as the whole segment counts, so a partial overlap
                   // never ties a segment to an input.
@@ -133,7 +133,7 @@ namespace FenreRio
                 }
               }
 
-              IEnumerable<double> crvParams = ciDummy.Where(x => !x.IsOverlap).Select(x => x.ParameterA);
+              IEnumerable<double> crvParams = intersections.Where(x => !x.IsOverlap).Select(x => x.ParameterA);
               // Hits within 0.01 of the segment's ends are dropped, so shared corners do not split
               // a segment.
               crvParams = crvParams.Where(t => !RhinoMath.EpsilonEquals(t, segment.Domain.Min, 0.01) && !RhinoMath.EpsilonEquals(t, segment.Domain.Max, 0.01));

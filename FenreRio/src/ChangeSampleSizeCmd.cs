@@ -65,13 +65,13 @@ namespace FenreRio
                 return Result.Cancel;
             }
             bool scaleCurves = true;
-            var nope = new OptionToggle(scaleCurves, "Nope", "Yeah");
+            var scaleOption = new OptionToggle(scaleCurves, "Nope", "Yeah");
             using (var go = new GetOption())
             {
-                go.AddOptionToggle("Scale", ref nope);
+                go.AddOptionToggle("Scale", ref scaleOption);
                 if (go.Get() != GetResult.Option)
                     return Result.Cancel;
-                scaleCurves = nope.CurrentValue;
+                scaleCurves = scaleOption.CurrentValue;
             }
 
             // The snapshot buffer is fixed at 100 KB; the processor state must fit in it for undo

@@ -104,7 +104,7 @@ namespace FenreRio
             TableCreationArgs args = new TableCreationArgs();
             // Sole grading defaults to whether any non-upper boundary curve exists; the dialog can
             // override it.
-            bool sole_enz = bbLower.HasValue;
+            bool generateSole = bbLower.HasValue;
             string presettemplateName = "";
             switch (mode)
             {
@@ -118,7 +118,7 @@ namespace FenreRio
 
                         if (dlg.DialogResult == Eto.Forms.DialogResult.Ok)
                         {
-                            sole_enz = dlg.GenerateSoleCenter;
+                            generateSole = dlg.GenerateSoleCenter;
 
 
                             if (dlg.SelectedTemplate == null)
@@ -228,11 +228,11 @@ namespace FenreRio
             }
             if (string.IsNullOrEmpty(presettemplateName))
             {
-                processor.CreateTable(args, sole_enz);
+                processor.CreateTable(args, generateSole);
             }
             else
             {
-                processor.CreateTable(presettemplateName, startUpper, startSole, sole_enz);
+                processor.CreateTable(presettemplateName, startUpper, startSole, generateSole);
             }
 
             // On an invalid result the previous table and grade-like links are restored straight

@@ -128,7 +128,7 @@ namespace FenreRio
             List<Snapshot> targetOldState = new List<Snapshot>();
             List<Snapshot> targetNewState = new List<Snapshot>();
 
-            bool acrr = false;
+            bool assignFailed = false;
             // Each curve is snapshotted before and after its change, so curvesOldState and
             // curvesNewState stay index-aligned for undo and redo.
             for (int i = curves.Count - 1; i >= 0; i--)
@@ -144,13 +144,13 @@ namespace FenreRio
                 // A curve that refuses the new rule is still snapshotted and counted; the flag
                 // only triggers a warning, and nothing is rolled back.
                 if (!curve.AssignGradeAnchorRule(gradeProc, rule))
-                    acrr = true;
+                    assignFailed = true;
 
                 curvesNewState.Add(Snapshot.Create(curve));
             }
 
             // The warning is shown only when interactive, so scripted runs carry on silently.
-            if (acrr && mode == RunMode.Interactive)
+            if (assignFailed && mode == RunMode.Interactive)
             {
                 Dialogs.ShowMessage(
                     I18n.Tr("Couldn't assign some curves to the new center"),
