@@ -179,14 +179,14 @@ namespace FenreRio
             // validity check decides the outcome.
             if (args.Increase == 0)
             {
-                Logger.Error("Trying to create grading table sizes with ZERO increment!", "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/Commands/Grade/GenerateGradeTableCmd.cs", 142);
+                Logger.Error("Trying to create grading table sizes with ZERO increment!");
                 RhinoApp.WriteLine(I18n.Tr("Size increments cannot be ZERO!"));
             }
             // Only the upper measurement must be positive; a zero sole size is allowed, matching
             // models without a sole outline.
             if (startUpper.X <= 0 || startUpper.Y <= 0)
             {
-                Logger.Error("Trying to create grading table sizes with ZERO measurement!", "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/Commands/Grade/GenerateGradeTableCmd.cs", 147);
+                Logger.Error("Trying to create grading table sizes with ZERO measurement!");
                 RhinoApp.WriteLine(I18n.Tr("Model measurement cannot be ZERO!"));
 
                 return Result.Failure;
