@@ -96,9 +96,9 @@ namespace FenreRio {
         internal static bool RunAsMacro(ref AllowanceNode node) {
             using (GetOption go = new GetOption()) {
                 OptionDouble offsett = new OptionDouble(node.Offset);
-                OptionToggle opt2 = new OptionToggle(node.SmoothCorners, "No", "Yes");
+                OptionToggle smoothCornersOption = new OptionToggle(node.SmoothCorners, "No", "Yes");
                 go.AddOptionDouble("Offset", ref offsett);
-                go.AddOptionToggle("SmoothCorners", ref opt2);
+                go.AddOptionToggle("SmoothCorners", ref smoothCornersOption);
                 go.AcceptNothing(true);
 
                 // Loops while options are changed; Enter ends the loop and keeps the values, while
@@ -106,7 +106,7 @@ namespace FenreRio {
                 while (go.Get() == GetResult.Option) { }
                 if (go.Result() == GetResult.Cancel) { return false; }   // user cancel
                 node.Offset = offsett.CurrentValue;
-                node.SmoothCorners = opt2.CurrentValue;
+                node.SmoothCorners = smoothCornersOption.CurrentValue;
             }
             return true;
         }

@@ -93,41 +93,41 @@ public class AutoPartCreateCmd : ExceptionSafeCommand
     /// </summary>
     static bool RunAsMacro(IxdeTo.Parts.AutoPart part)
     {
-        var boolOption0 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption1 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption2 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption3 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption4 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption5 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption6 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption7 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption8 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption9 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption10 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption11 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption12 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption13 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption14 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
-        var boolOption15 = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var baseCurvesOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var boundariesOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var chainsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var constraintsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var constructionsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var decorationsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var gimpsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var marginsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var markersOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var mirrorsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var notchesOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var sizeCodesOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var smoothesOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var stabsOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var transformOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
+        var annotationOption = new Rhino.Input.Custom.OptionToggle(false, "No", "Yes");
         using (var gs = new Rhino.Input.Custom.GetString())
         {
             gs.SetCommandPrompt(IxdeTo.I18n.Tr("Please input part name and info"));
-            gs.AddOptionToggle("BaseCurves", ref boolOption0);
-            gs.AddOptionToggle("Boundaries", ref boolOption1);
-            gs.AddOptionToggle("Chains", ref boolOption2);
-            gs.AddOptionToggle("Constraints", ref boolOption3);
-            gs.AddOptionToggle("Constructions", ref boolOption4);
-            gs.AddOptionToggle("Decorations", ref boolOption5);
-            gs.AddOptionToggle("Gimps", ref boolOption6);
-            gs.AddOptionToggle("Margins", ref boolOption7);
-            gs.AddOptionToggle("Markers", ref boolOption8);
-            gs.AddOptionToggle("Mirrors", ref boolOption9);
-            gs.AddOptionToggle("Notches", ref boolOption10);
-            gs.AddOptionToggle("SizeCodes", ref boolOption11);
-            gs.AddOptionToggle("Smoothes", ref boolOption12);
-            gs.AddOptionToggle("Stabs", ref boolOption13);
-            gs.AddOptionToggle("Transform", ref boolOption14);
-            gs.AddOptionToggle("Annotation", ref boolOption15);
+            gs.AddOptionToggle("BaseCurves", ref baseCurvesOption);
+            gs.AddOptionToggle("Boundaries", ref boundariesOption);
+            gs.AddOptionToggle("Chains", ref chainsOption);
+            gs.AddOptionToggle("Constraints", ref constraintsOption);
+            gs.AddOptionToggle("Constructions", ref constructionsOption);
+            gs.AddOptionToggle("Decorations", ref decorationsOption);
+            gs.AddOptionToggle("Gimps", ref gimpsOption);
+            gs.AddOptionToggle("Margins", ref marginsOption);
+            gs.AddOptionToggle("Markers", ref markersOption);
+            gs.AddOptionToggle("Mirrors", ref mirrorsOption);
+            gs.AddOptionToggle("Notches", ref notchesOption);
+            gs.AddOptionToggle("SizeCodes", ref sizeCodesOption);
+            gs.AddOptionToggle("Smoothes", ref smoothesOption);
+            gs.AddOptionToggle("Stabs", ref stabsOption);
+            gs.AddOptionToggle("Transform", ref transformOption);
+            gs.AddOptionToggle("Annotation", ref annotationOption);
             // Starting as Option makes the loop prompt at least once.
             var rc = Rhino.Input.GetResult.Option;
             while (rc == Rhino.Input.GetResult.Option)
@@ -142,48 +142,48 @@ public class AutoPartCreateCmd : ExceptionSafeCommand
             // The type set is cleared first so that only the toggled types remain, whatever
             // AutoPart started with.
             part.RemoveAllTypes();
-            if (boolOption0.CurrentValue)
+            if (baseCurvesOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.BaseCurveNode));
-            if (boolOption1.CurrentValue)
+            if (boundariesOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.BoundaryNode));
-            if (boolOption2.CurrentValue)
+            if (chainsOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.ChainCurveNode));
-            if (boolOption3.CurrentValue)
+            if (constraintsOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.ConstrainedChainNode));
-            if (boolOption4.CurrentValue)
+            if (constructionsOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.ConstructionLineNode));
-            if (boolOption5.CurrentValue)
+            if (decorationsOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.DecorationNode));
-            if (boolOption6.CurrentValue)
+            if (gimpsOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.GimpNode));
-            if (boolOption7.CurrentValue)
+            if (marginsOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.MarginNode));
-            if (boolOption8.CurrentValue)
+            if (markersOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.MarkerNode));
             // The Mirrors toggle adds two node types, so single- and multi-object mirrors are
             // grouped together.
-            if (boolOption9.CurrentValue)
+            if (mirrorsOption.CurrentValue)
             {
                 part.AddType(typeof(IxdeTo.MirrorNode));
                 part.AddType(typeof(IxdeTo.MultiObjectMirrorNode));
             }
 
-            if (boolOption10.CurrentValue)
+            if (notchesOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.NotchNode));
-            if (boolOption11.CurrentValue)
+            if (sizeCodesOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.SizeCodeNode));
-            if (boolOption12.CurrentValue)
+            if (smoothesOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.SmoothCornerNode));
             // The Stabs toggle covers both stab nodes and stab intersections.
-            if (boolOption13.CurrentValue)
+            if (stabsOption.CurrentValue)
             {
                 part.AddType(typeof(IxdeTo.StabNode));
                 part.AddType(typeof(IxdeTo.StabIntersectionNode));
             }
 
-            if (boolOption14.CurrentValue)
+            if (transformOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.TransformNode));
-            if (boolOption15.CurrentValue)
+            if (annotationOption.CurrentValue)
                 part.AddType(typeof(IxdeTo.AnnotationNode));
         }
 

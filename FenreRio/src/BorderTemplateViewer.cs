@@ -192,16 +192,16 @@ namespace FenreRio
           Shape = IxdeTo.MarkerNode.ShapeType.Square
         };
 
-        var resultsA = new List<double>();
-        var resultsB = new List<double>();
-        List<double> resultsC = null;
-        List<double> resultsD = null;
+        var distFromStart = new List<double>();
+        var distFromEnd = new List<double>();
+        List<double> startParams = null;
+        List<double> endParams = null;
 
         return MarkerNode.CreateEqualGeometries(m_previewBaseCurve, totalMarkers, appData, 50, 50,
-          ref resultsA,
-          ref resultsB,
-          out resultsC,
-          out resultsD
+          ref distFromStart,
+          ref distFromEnd,
+          out startParams,
+          out endParams
         );
       
     }

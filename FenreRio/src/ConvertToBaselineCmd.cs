@@ -48,16 +48,16 @@ namespace FenreRio
         {
             List<IxdeTo.PatternNode> selectedNodes = new List<IxdeTo.PatternNode>();
 
-            var option1 = new OptionToggle(Settings.GetBool(RebuildSettingKey, false), "No", "Yes");
-            var option2 = new OptionInteger(Settings.GetInteger(AngleSettingKey, 45));
-            var option3 = new OptionInteger(Settings.GetInteger(DegreeSettingKey, 3));
+            var rebuildOption = new OptionToggle(Settings.GetBool(RebuildSettingKey, false), "No", "Yes");
+            var angleOption = new OptionInteger(Settings.GetInteger(AngleSettingKey, 45));
+            var degreeOption = new OptionInteger(Settings.GetInteger(DegreeSettingKey, 3));
 
             using (var go = new IxdeTo.CustomGetObject(doc, mode))
             {
                 go.SetCommandPrompt(IxdeTo.I18n.Tr("Select the nodes to convert to a baseline"));
-                go.AddOptionToggle( "Rebuild", ref option1);
-                go.AddOptionInteger("Angle",   ref option2);
-                go.AddOptionInteger("Degree",  ref option3);
+                go.AddOptionToggle( "Rebuild", ref rebuildOption);
+                go.AddOptionInteger("Angle",   ref angleOption);
+                go.AddOptionInteger("Degree",  ref degreeOption);
 
                 // GetMultiple(1, 0) asks for at least one object with no upper limit; picking an
                 // option returns Option instead, so the loop keeps prompting until objects are
@@ -113,11 +113,11 @@ namespace FenreRio
                 return Result.Cancel;
             }
 
-            bool rebuild = option1.CurrentValue;
+            bool rebuild = rebuildOption.CurrentValue;
             Settings.SetBool(RebuildSettingKey, rebuild);
-            int angle = option2.CurrentValue;
+            int angle = angleOption.CurrentValue;
             Settings.SetInteger(AngleSettingKey, angle);
-            int degree = option3.CurrentValue;
+            int degree = degreeOption.CurrentValue;
             Settings.SetInteger(DegreeSettingKey, degree);
 
             // Breadth-first order puts parents before children; the replacement loop below walks

@@ -105,14 +105,14 @@ namespace FenreRio
 
       var data = tag as Tuple<GradeGroup, string, string>;
       var group = data.Item1;
-      var name1 = data.Item2;
-      var name2 = data.Item3;
+      var originalName = data.Item2;
+      var targetGroupName = data.Item3;
 
       uint docId = Utility.GetIdFromDoc(doc);
       if (!isRedo)
-        group.Rename(docId, name1);
+        group.Rename(docId, originalName);
       else
-        group.Rename(docId, name2);
+        group.Rename(docId, targetGroupName);
 
       GradeTablePanel.Refresh();
     }
