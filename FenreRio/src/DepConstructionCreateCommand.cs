@@ -309,9 +309,7 @@ namespace FenreRio
       var geoDepData = new ConstructionUtils.GeometryData(distDep, m_length, m_angle);
       geoDepData.NormalizedCache = ConstructionUtils.GetDistancePercentage(m_siblingCurve, distDep);
 
-      var tree = new ConnectedLinesData(geoData, geoDepData, pt, m_siblingCurve.PointAtLength(distDep));
-      
-      return tree;
+      return new ConnectedLinesData(geoData, geoDepData, pt, m_siblingCurve.PointAtLength(distDep));
     }
     
     /// <summary>
