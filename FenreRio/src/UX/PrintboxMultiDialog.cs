@@ -4,7 +4,6 @@ using IxdeTo;
 using Rhino;
 using Rhino.DocObjects;
 using System;
-using WinRhino = Rhino;
 
 
 namespace FenreRio.UX

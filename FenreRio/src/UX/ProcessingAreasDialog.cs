@@ -29,8 +29,6 @@ using EtoColor = Eto.Drawing.Color;
 using SysDraw = System.Drawing;
 using SysDrawCol = System.Drawing.Color;
 
-using RhinoIO = System.IO;
-
 namespace FenreRio.UX
 {
   /// <summary>
