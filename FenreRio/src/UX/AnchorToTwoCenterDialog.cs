@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Rhino.UI;
-using UIUtils = IxdeTo.Utility;
+using Utility = IxdeTo.Utility;
 
 namespace FenreRio.UX
 {
@@ -414,10 +414,10 @@ namespace FenreRio.UX
 
             // draw centers
             if (m_newFirstCenter != null)
-                e.Display.Draw2dText("1", System.Drawing.Color.White, m_newFirstCenter.Position + (-offset), false, UIUtils.ScalePixels(16), "Arial Black");
+                e.Display.Draw2dText("1", System.Drawing.Color.White, m_newFirstCenter.Position + (-offset), false, Utility.ScalePixels(16), "Arial Black");
 
             if (m_newSecondCenter != null)
-                e.Display.Draw2dText("2", System.Drawing.Color.White, m_newSecondCenter.Position + (-offset), false, UIUtils.ScalePixels(16), "Arial Black");
+                e.Display.Draw2dText("2", System.Drawing.Color.White, m_newSecondCenter.Position + (-offset), false, Utility.ScalePixels(16), "Arial Black");
 
             // draw anchors
 
@@ -431,7 +431,7 @@ namespace FenreRio.UX
             // Label format is "index | percent% | center name", for example "1 | 25% | Center".
             // The percent is read from the slider.
             string txt = "1" + " | " + m_scaleSlider1.Value.ToString() + "% | " + m_newFirstCenter?.LocalizedName;
-            e.Display.Draw2dText(txt, curveColor, fstAnchor + labelOffset, true, UIUtils.ScalePixels(16), "Arial Black");
+            e.Display.Draw2dText(txt, curveColor, fstAnchor + labelOffset, true, Utility.ScalePixels(16), "Arial Black");
 
             curveColor = GradeRuleVisualizer.SetColorFromAnchorMode(m_newSndPoint.Mode);
             
@@ -439,7 +439,7 @@ namespace FenreRio.UX
             e.Display.DrawPoint(sndAnchor, Rhino.Display.PointStyle.Simple, 5, curveColor);
 
             txt =  "2" + " | " + m_scaleSlider2.Value.ToString() + "% | " + m_newSecondCenter?.LocalizedName;
-            e.Display.Draw2dText(txt, curveColor, sndAnchor + labelOffset, true, UIUtils.ScalePixels(16), "Arial Black");
+            e.Display.Draw2dText(txt, curveColor, sndAnchor + labelOffset, true, Utility.ScalePixels(16), "Arial Black");
         }
 
         private void InitializeComponent()
