@@ -84,9 +84,9 @@ namespace FenreRio.UX
     protected override void FillForm()
     {
       // The warning label and icon are shown only when no curves are assigned to this center.
-      bool flag = this.m_proc.GetAssignedCurve(this.m_center.Name, false).Count == 0;
-      ((Control) this.m_warningLbl).Visible = flag;
-      ((Control) this.m_warningPicBox).Visible = flag;
+      bool noCurvesAssigned = this.m_proc.GetAssignedCurve(this.m_center.Name, false).Count == 0;
+      ((Control) this.m_warningLbl).Visible = noCurvesAssigned;
+      ((Control) this.m_warningPicBox).Visible = noCurvesAssigned;
       this.FillGradingTable();
       this.FillOverrideView();
       // The group list index matches the table's group order, so SelectedIndex can be set in the
@@ -166,8 +166,8 @@ namespace FenreRio.UX
     {
       this.PatternNodePushButton((EventHandler<EventArgs>) ((s, e) =>
       {
-        int num1 = 0;
-        int num2 = 0;
+        int notBaseCurveCount = 0;
+        int specificRuleCount = 0;
         RhinoDoc doc = this.m_doc;
         List<Guid> guidList = new List<Guid>();
         // The currently assigned visible curves are preselected so the user edits the existing
@@ -214,7 +214,7 @@ namespace FenreRio.UX
                   // assigned curves that were deselected remain there and get reset below.
                   guidList.Remove(rhinoObject.Id);
                   if (!(node.AnchorRule is SimpleAnchorRule))
-                    ++num2;
+                    ++specificRuleCount;
                 }
                 if (gradePointNode != null)
                 {
@@ -230,52 +230,52 @@ namespace FenreRio.UX
                 // Objects that are not pattern nodes are deselected and counted so the user is
                 // told how many were ignored.
                 doc.Objects.Select(rhinoObject.Id, false);
-                ++num1;
+                ++notBaseCurveCount;
               }
             }
           }
         }
-        if (num1 > 0)
-          RhinoApp.WriteLine(num1.ToString() + IxdeTo.I18n.Tr(" objects that were selected are not base curves."));
+        if (notBaseCurveCount > 0)
+          RhinoApp.WriteLine(notBaseCurveCount.ToString() + IxdeTo.I18n.Tr(" objects that were selected are not base curves."));
         DialogResult dialogResult = DialogResult.Yes;
-        if (num2 > 0)
+        if (specificRuleCount > 0)
           dialogResult = MessageBox.Show(IxdeTo.I18n.Tr("Some lines have specific rules assigned, you want to overwrite them?"), IxdeTo.I18n.Tr("Assign center"), MessageBoxButtons.YesNo, MessageBoxType.Warning, MessageBoxDefaultButton.Default);
         if (baseCurveNodeList.Count != 0)
         {
-          bool flag1 = true;
-          bool flag2 = false;
+          bool noneUpper = true;
+          bool assignFailed = false;
           foreach (BaseCurveNode baseCurveNode in baseCurveNodeList)
           {
             List<string> usedCenter = baseCurveNode.AnchorRule.GetUsedCenter();
             // A curve is assigned only if the user accepted overwriting specific rules, or no
             // curve had one, and it does not already use this center.
-            bool flag3 = dialogResult == DialogResult.Yes;
+            bool shouldAssign = dialogResult == DialogResult.Yes;
             foreach (string str in usedCenter)
             {
               if (this.m_center.Name == str)
-                flag3 = false;
+                shouldAssign = false;
             }
-            if (flag3)
+            if (shouldAssign)
             {
               if (!this.m_assignedCrv.ContainsKey(((PatternNode) baseCurveNode).RhinoId))
                 this.m_assignedCrv.Add(((PatternNode) baseCurveNode).RhinoId, Snapshot.Create((PatternNode) baseCurveNode));
               if (!baseCurveNode.AssignGradeAnchorRule(this.m_proc, (GradeAnchorRule) new SimpleAnchorRule(this.m_center, (List<GradeAnchorPoint>) null)))
               {
-                flag2 = true;
+                assignFailed = true;
                 // On failure the snapshot just taken is dropped, so AssignedCurvesSnapshots holds
                 // only curves actually assigned, and the curve is deselected.
                 this.m_assignedCrv.Remove(((PatternNode) baseCurveNode).RhinoId);
                 doc.Objects.Select(((PatternNode) baseCurveNode).RhinoId, false);
               }
             }
-            if (flag1 && ((PatternNode) baseCurveNode).IsUpper)
-              flag1 = false;
+            if (noneUpper && ((PatternNode) baseCurveNode).IsUpper)
+              noneUpper = false;
           }
           // If none of the chosen curves is upper, this center is made dependent on the sole
           // center, when there is exactly one.
-          if (flag1 && this.m_proc.SoleCenter != null)
+          if (noneUpper && this.m_proc.SoleCenter != null)
             this.m_center.SetMasterCenter(this.m_doc, this.m_proc.SoleCenter.Name);
-          if (flag2)
+          if (assignFailed)
             MessageBox.Show(IxdeTo.I18n.Tr("Couldn't assign some curves to this center"), IxdeTo.I18n.Tr("Error"), MessageBoxType.Error);
         }
         foreach (Guid guid in guidList)
@@ -288,9 +288,9 @@ namespace FenreRio.UX
         }
         // The no-curves warning is recomputed after assignment since the set may have become empty
         // or non-empty.
-        bool flag = this.m_proc.GetAssignedCurve(this.m_center.Name, false).Count == 0;
-        ((Control) this.m_warningLbl).Visible = flag;
-        ((Control) this.m_warningPicBox).Visible = flag;
+        bool noCurvesAssigned = this.m_proc.GetAssignedCurve(this.m_center.Name, false).Count == 0;
+        ((Control) this.m_warningLbl).Visible = noCurvesAssigned;
+        ((Control) this.m_warningPicBox).Visible = noCurvesAssigned;
         doc.Views.Redraw();
       }));
       this.Focus();
@@ -414,16 +414,16 @@ namespace FenreRio.UX
           return;
         point3d = getPoint.Point();
       }
-      double num = first.DistanceTo(point3d);
+      double distance = first.DistanceTo(point3d);
       // The shared handler uses the sender to decide which stepper receives the distance; any
       // other sender discards it.
       if (sender == this.m_pickLengthBtn)
-        this.m_lengthUpDown.Value = num;
+        this.m_lengthUpDown.Value = distance;
       else
       {
         if (sender != this.m_pickWidthBtn)
           return;
-        this.m_widthUpDown.Value = num;
+        this.m_widthUpDown.Value = distance;
       }
     }));
 
@@ -467,8 +467,8 @@ namespace FenreRio.UX
         PatternNode node1 = NodeRegistry.Get(this.m_doc, center.FirstObjectId);
         PatternNode node2 = NodeRegistry.Get(this.m_doc, center.SecondObjectId);
         // Non-short-circuit & makes both reparent calls run even if the first fails.
-        bool flag1 = gradeProcessor.ReparentIntersectionCenter(center, node1, patternNodeArray[0]) & gradeProcessor.ReparentIntersectionCenter(center, node2, patternNodeArray[1]);
-        if (!(flag & flag1))
+        bool reparented = gradeProcessor.ReparentIntersectionCenter(center, node1, patternNodeArray[0]) & gradeProcessor.ReparentIntersectionCenter(center, node2, patternNodeArray[1]);
+        if (!(flag & reparented))
           RhinoApp.WriteLine(IxdeTo.I18n.Tr("Could not correctly change grade center intersection."));
         else
           gradeProcessor.RefreshConnectedIntersectionCenters(doc, patternNodeArray[0]);
@@ -712,14 +712,14 @@ namespace FenreRio.UX
       public void SetDataStore(GradeTable table)
       {
         List<GradeCenterDialog.GradeCenterSizeGridItem> list = new List<GradeCenterDialog.GradeCenterSizeGridItem>();
-        int num = 0;
+        int sizeIndex = 0;
         foreach (SizeItem size in table.Sizes)
         {
           // The index is the size's position in the table, and the sample flag marks the table's
           // sample size.
-          GradeCenterDialog.GradeCenterSizeGridItem sizeGridItem = new GradeCenterDialog.GradeCenterSizeGridItem(size, this.m_center, num, size.Name == table.SampleSizeName);
+          GradeCenterDialog.GradeCenterSizeGridItem sizeGridItem = new GradeCenterDialog.GradeCenterSizeGridItem(size, this.m_center, sizeIndex, size.Name == table.SampleSizeName);
           list.Add(sizeGridItem);
-          ++num;
+          ++sizeIndex;
         }
         this.DataStore = (IEnumerable<object>) list;
       }
@@ -732,7 +732,7 @@ namespace FenreRio.UX
         if (this.m_isediting || this.IsEditing || ((Grid) this).SelectedRow < 0)
           return;
         // Column 1 is the length increment; any other edited column is treated as width.
-        bool flag1 = e.Column == 1;
+        bool isLengthColumn = e.Column == 1;
         if (!(e.Item is GradeCenterDialog.GradeCenterSizeGridItem source))
           return;
         this.m_isediting = true;
@@ -749,7 +749,7 @@ namespace FenreRio.UX
             return;
           if (target != source)
           {
-            if (flag1)
+            if (isLengthColumn)
               target.Length = source.Length;
             else
               target.Width = source.Width;
