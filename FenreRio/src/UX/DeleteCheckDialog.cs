@@ -731,7 +731,7 @@ namespace FenreRio.UX
             Padding = new Padding(8);
             MinimumSize = MinSize;
 
-            Height = 300;
+            Height = DialogHeight;
             m_mainLabel = new Label()
             {
                 Text = "Deleting the objects will affect other dependencies. Do you still want to delete them?",

@@ -517,16 +517,16 @@ namespace FenreRio.UX
       this.m_groupCombo = IxdeTo.EtoUtils.CreateDropDown(120, 21, (List<object>) null);
       ((Control) this.m_groupCombo).Height = 21;
       this.m_groupLbl = IxdeTo.EtoUtils.CreateLabel(IxdeTo.I18n.Tr("Group"), 21);
-      this.m_assignBtn = IxdeTo.EtoUtils.CreateSquareButton(30, (string) null);
+      this.m_assignBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
       this.m_assignBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_assign_curve_to_anchor_center", false);
       this.m_assignBtn.ImagePosition = ButtonImagePosition.Overlay;
-      this.m_changeMasterBtn = IxdeTo.EtoUtils.CreateSquareButton(30, (string) null);
+      this.m_changeMasterBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
       this.m_changeMasterBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_change_master_grade_center", false);
       this.m_changeMasterBtn.ImagePosition = ButtonImagePosition.Overlay;
-      this.m_gradeLikeMarginBtn = IxdeTo.EtoUtils.CreateSquareButton(30, (string) null);
+      this.m_gradeLikeMarginBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
       this.m_gradeLikeMarginBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_lock__distance__24", false);
       this.m_gradeLikeMarginBtn.ImagePosition = ButtonImagePosition.Overlay;
-      this.m_pickIntersectionBtn = IxdeTo.EtoUtils.CreateSquareButton(30, (string) null);
+      this.m_pickIntersectionBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
       this.m_pickIntersectionBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_pick-point_24", false);
       this.m_pickIntersectionBtn.ImagePosition = ButtonImagePosition.Overlay;
       TableLayout tableLayout1 = new TableLayout()
@@ -560,10 +560,10 @@ namespace FenreRio.UX
       this.m_pickWidthBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_pickon_curve_position_24", false);
       this.m_pickWidthBtn.ImagePosition = ButtonImagePosition.Overlay;
       this.m_lengthUpDown = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
-      ((Control) this.m_lengthUpDown).Width = 100;
+      ((Control) this.m_lengthUpDown).Width = m_numUpDownWidth;
       this.m_lengthLbl = IxdeTo.EtoUtils.CreateLabel(IxdeTo.I18n.Tr("Length"), 21);
       this.m_widthUpDown = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
-      ((Control) this.m_widthUpDown).Width = 100;
+      ((Control) this.m_widthUpDown).Width = m_numUpDownWidth;
       this.m_widthLbl = IxdeTo.EtoUtils.CreateLabel(IxdeTo.I18n.Tr("Width"), 21);
       this.m_lengthInc = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
       this.m_widthInc = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
@@ -682,28 +682,28 @@ namespace FenreRio.UX
       public SizeGrid(GradeCenter center)
       {
         this.m_center = center;
-        this.Height = 320;
+        this.Height = m_gridHeight;
         ((GridView) this).ShowHeader = true;
         ((Grid) this).Border = BorderType.Line;
         ((Grid) this).GridLines = GridLines.None;
         ((Grid) this).AllowMultipleSelection = true;
         ((Collection<GridColumn>) ((Grid) this).Columns).Add(new GridColumn()
         {
-          Width = 60,
+          Width = m_sizeColWidth,
           DataCell = (Cell) new IxdeTo.NonEditableSizeNameCell(),
           Editable = false
         });
         IxdeTo.IncrementCell incrementCell1 = new IxdeTo.IncrementCell("Length");
         ((Collection<GridColumn>) ((Grid) this).Columns).Add(new GridColumn()
         {
-          Width = 110,
+          Width = m_lenColWidth,
           DataCell = (Cell) incrementCell1,
           Editable = false
         });
         IxdeTo.IncrementCell incrementCell2 = new IxdeTo.IncrementCell("Width");
         ((Collection<GridColumn>) ((Grid) this).Columns).Add(new GridColumn()
         {
-          Width = 110,
+          Width = m_widthColWidth,
           DataCell = (Cell) incrementCell2,
           Editable = false
         });
