@@ -60,7 +60,7 @@ namespace FenreRio.UX
       // Snapshots of the initially assigned curves are taken before any edit, so callers can
       // restore or compare them.
       foreach (BaseCurveNode baseCurveNode in this.m_proc.GetAssignedCurve(c.Name, false))
-        this.m_assignedCrv.Add(((PatternNode) baseCurveNode).RhinoId, Snapshot.Create((PatternNode) baseCurveNode));
+        this.m_assignedCrv.Add(baseCurveNode.RhinoId, Snapshot.Create(baseCurveNode));
       this.InitializeComponent();
       this.LocalizeForm();
       this.FillForm();
@@ -69,15 +69,15 @@ namespace FenreRio.UX
       // changes are disabled; other centers hide the intersection pick.
       if (c is IntersectionGradeCenter)
       {
-        ((Control) this.m_gradeLikeMarginBtn).Enabled = false;
-        ((Control) this.m_changeMasterBtn).Enabled = false;
+        this.m_gradeLikeMarginBtn.Enabled = false;
+        this.m_changeMasterBtn.Enabled = false;
       }
       else
-        ((Control) this.m_pickIntersectionBtn).Visible = false;
+        this.m_pickIntersectionBtn.Visible = false;
       this.DrawMasterArrow();
     }
 
-    public override void SetDefaultButton() => this.DefaultButton = (Button) this.m_okBtn;
+    public override void SetDefaultButton() => this.DefaultButton = this.m_okBtn;
 
     protected override void SafeOnShown() => this.BringToFront();
 
@@ -85,8 +85,8 @@ namespace FenreRio.UX
     {
       // The warning label and icon are shown only when no curves are assigned to this center.
       bool noCurvesAssigned = this.m_proc.GetAssignedCurve(this.m_center.Name, false).Count == 0;
-      ((Control) this.m_warningLbl).Visible = noCurvesAssigned;
-      ((Control) this.m_warningPicBox).Visible = noCurvesAssigned;
+      this.m_warningLbl.Visible = noCurvesAssigned;
+      this.m_warningPicBox.Visible = noCurvesAssigned;
       this.FillGradingTable();
       this.FillOverrideView();
       // The group list index matches the table's group order, so SelectedIndex can be set in the
@@ -94,12 +94,12 @@ namespace FenreRio.UX
       for (int index = 0; index < this.m_proc.Table.Groups.Count; ++index)
       {
         GradeGroup group = this.m_proc.Table.Groups[index];
-        ((ListControl) this.m_groupCombo).Items.Add(group.Name);
+        this.m_groupCombo.Items.Add(group.Name);
         if (this.m_center.GradeLike == group.Name)
-          ((ListControl) this.m_groupCombo).SelectedIndex = index;
+          this.m_groupCombo.SelectedIndex = index;
       }
-      ((ListControl) this.m_groupCombo).Items.Add("");
-      ((Window) this).Title = IxdeTo.I18n.Tr("Edit") + ": " + this.m_center.Name;
+      this.m_groupCombo.Items.Add("");
+      this.Title = IxdeTo.I18n.Tr("Edit") + ": " + this.m_center.Name;
     }
 
     /// <summary>
@@ -135,8 +135,8 @@ namespace FenreRio.UX
       this.m_gradeLikeMarginBtn.Click += new EventHandler<EventArgs>(this.OnGradeLikeMarginClicked);
       this.m_overrideCheck.CheckedChanged += (EventHandler<EventArgs>) ((sender, e) =>
       {
-        ((Control) this.m_overrideBox).Enabled = Convert.ToBoolean((object) this.m_overrideCheck.Checked);
-        ((Control) this.m_overrideCheck).Enabled = true;
+        this.m_overrideBox.Enabled = Convert.ToBoolean((object) this.m_overrideCheck.Checked);
+        this.m_overrideCheck.Enabled = true;
       });
       this.m_pickLengthBtn.Click += new EventHandler<EventArgs>(this.PickDistanceOnModel);
       this.m_pickWidthBtn.Click += new EventHandler<EventArgs>(this.PickDistanceOnModel);
@@ -150,16 +150,16 @@ namespace FenreRio.UX
 
     private void LocalizeForm()
     {
-      ((Control) this.m_pickIntersectionBtn).ToolTip = IxdeTo.I18n.Tr("Change the base curves for this intersection center") + " (T)";
-      ((Control) this.m_assignBtn).ToolTip = IxdeTo.I18n.Tr("Assign the curves to the current grading center") + " (W)";
-      ((Control) this.m_changeMasterBtn).ToolTip = IxdeTo.I18n.Tr("Change the master grading center") + " (R)";
-      ((Control) this.m_pickLengthBtn).ToolTip = IxdeTo.I18n.Tr("Pick the sample length");
-      ((Control) this.m_pickWidthBtn).ToolTip = IxdeTo.I18n.Tr("Pick the sample width");
-      ((Control) this.m_lengthUpDown).ToolTip = IxdeTo.I18n.Tr("Set sample length");
-      ((Control) this.m_widthUpDown).ToolTip = IxdeTo.I18n.Tr("Set sample width");
-      ((Control) this.m_lengthInc).ToolTip = IxdeTo.I18n.Tr("Set length increment");
-      ((Control) this.m_widthInc).ToolTip = IxdeTo.I18n.Tr("Set width increment");
-      ((Control) this.m_gradeLikeMarginBtn).ToolTip = IxdeTo.I18n.Tr("Set grade like margin") + " (E)";
+      this.m_pickIntersectionBtn.ToolTip = IxdeTo.I18n.Tr("Change the base curves for this intersection center") + " (T)";
+      this.m_assignBtn.ToolTip = IxdeTo.I18n.Tr("Assign the curves to the current grading center") + " (W)";
+      this.m_changeMasterBtn.ToolTip = IxdeTo.I18n.Tr("Change the master grading center") + " (R)";
+      this.m_pickLengthBtn.ToolTip = IxdeTo.I18n.Tr("Pick the sample length");
+      this.m_pickWidthBtn.ToolTip = IxdeTo.I18n.Tr("Pick the sample width");
+      this.m_lengthUpDown.ToolTip = IxdeTo.I18n.Tr("Set sample length");
+      this.m_widthUpDown.ToolTip = IxdeTo.I18n.Tr("Set sample width");
+      this.m_lengthInc.ToolTip = IxdeTo.I18n.Tr("Set length increment");
+      this.m_widthInc.ToolTip = IxdeTo.I18n.Tr("Set width increment");
+      this.m_gradeLikeMarginBtn.ToolTip = IxdeTo.I18n.Tr("Set grade like margin") + " (E)";
     }
 
     private void OnAssignCenter(object sender, EventArgs args)
@@ -175,8 +175,8 @@ namespace FenreRio.UX
         doc.Objects.UnselectAll();
         foreach (BaseCurveNode baseCurveNode in this.m_proc.GetAssignedCurve(this.m_center.Name, false))
         {
-          if (((PatternNode) baseCurveNode).IsVisible)
-            guidList.Add(((PatternNode) baseCurveNode).RhinoId);
+          if (baseCurveNode.IsVisible)
+            guidList.Add(baseCurveNode.RhinoId);
         }
         doc.Objects.Select((IEnumerable<Guid>) guidList);
         doc.Views.Redraw();
@@ -257,18 +257,18 @@ namespace FenreRio.UX
             }
             if (shouldAssign)
             {
-              if (!this.m_assignedCrv.ContainsKey(((PatternNode) baseCurveNode).RhinoId))
-                this.m_assignedCrv.Add(((PatternNode) baseCurveNode).RhinoId, Snapshot.Create((PatternNode) baseCurveNode));
-              if (!baseCurveNode.AssignGradeAnchorRule(this.m_proc, (GradeAnchorRule) new SimpleAnchorRule(this.m_center, (List<GradeAnchorPoint>) null)))
+              if (!this.m_assignedCrv.ContainsKey(baseCurveNode.RhinoId))
+                this.m_assignedCrv.Add(baseCurveNode.RhinoId, Snapshot.Create(baseCurveNode));
+              if (!baseCurveNode.AssignGradeAnchorRule(this.m_proc, new SimpleAnchorRule(this.m_center, (List<GradeAnchorPoint>) null)))
               {
                 assignFailed = true;
                 // On failure the snapshot just taken is dropped, so AssignedCurvesSnapshots holds
                 // only curves actually assigned, and the curve is deselected.
-                this.m_assignedCrv.Remove(((PatternNode) baseCurveNode).RhinoId);
-                doc.Objects.Select(((PatternNode) baseCurveNode).RhinoId, false);
+                this.m_assignedCrv.Remove(baseCurveNode.RhinoId);
+                doc.Objects.Select(baseCurveNode.RhinoId, false);
               }
             }
-            if (noneUpper && ((PatternNode) baseCurveNode).IsUpper)
+            if (noneUpper && baseCurveNode.IsUpper)
               noneUpper = false;
           }
           // If none of the chosen curves is upper, this center is made dependent on the sole
@@ -283,14 +283,14 @@ namespace FenreRio.UX
           Rhino.DocObjects.RhinoObject obj = IxdeTo.Utility.FindObject(doc, guid);
           // Deselected curves that were simply anchored to this center and are visible get an
           // empty simple rule, detaching them.
-          if (IxdeTo.NodeRegistry.AcquireNode(doc, obj, false) is BaseCurveNode node && node.AnchorRule is SimpleAnchorRule && ((PatternNode) node).IsVisible)
-            node.AssignGradeAnchorRule(this.m_proc, (GradeAnchorRule) new SimpleAnchorRule());
+          if (IxdeTo.NodeRegistry.AcquireNode(doc, obj, false) is BaseCurveNode node && node.AnchorRule is SimpleAnchorRule && node.IsVisible)
+            node.AssignGradeAnchorRule(this.m_proc, new SimpleAnchorRule());
         }
         // The no-curves warning is recomputed after assignment since the set may have become empty
         // or non-empty.
         bool noCurvesAssigned = this.m_proc.GetAssignedCurve(this.m_center.Name, false).Count == 0;
-        ((Control) this.m_warningLbl).Visible = noCurvesAssigned;
-        ((Control) this.m_warningPicBox).Visible = noCurvesAssigned;
+        this.m_warningLbl.Visible = noCurvesAssigned;
+        this.m_warningPicBox.Visible = noCurvesAssigned;
         doc.Views.Redraw();
       }));
       this.Focus();
@@ -341,23 +341,23 @@ namespace FenreRio.UX
       this.m_table = this.m_proc.Table;
       if (this.m_table == null)
         return;
-      ((Collection<GridColumn>) ((Grid) this.m_overrideGrid).Columns)[0].HeaderText = IxdeTo.I18n.Tr("Size");
-      ((Collection<GridColumn>) ((Grid) this.m_overrideGrid).Columns)[1].HeaderText = IxdeTo.I18n.Tr("Length increment");
-      ((Collection<GridColumn>) ((Grid) this.m_overrideGrid).Columns)[2].HeaderText = IxdeTo.I18n.Tr("Width increment");
+      this.m_overrideGrid.Columns[0].HeaderText = IxdeTo.I18n.Tr("Size");
+      this.m_overrideGrid.Columns[1].HeaderText = IxdeTo.I18n.Tr("Length increment");
+      this.m_overrideGrid.Columns[2].HeaderText = IxdeTo.I18n.Tr("Width increment");
       // Columns are retitled before data is bound; nothing is bound when the table is null.
       this.m_overrideGrid.SetDataStore(this.m_table);
     }
 
     protected void OnOkClicked(object sender, EventArgs e)
     {
-      ((Window) this).Close();
+      this.Close();
       // The window is closed before the values are written back, so the center is updated from
       // control values that are still readable after Close; DialogResult is set last.
       this.m_center.IsOverride = Convert.ToBoolean((object) this.m_overrideCheck.Checked);
       if (this.m_center.IsOverride)
       {
-        this.m_center.SampleSizeDimension = new Point2d((double) this.m_lengthUpDown.Value, (double) this.m_widthUpDown.Value);
-        this.m_center.Increment = new Point2d((double) this.m_lengthInc.Value, (double) this.m_widthInc.Value);
+        this.m_center.SampleSizeDimension = new Point2d(this.m_lengthUpDown.Value, this.m_widthUpDown.Value);
+        this.m_center.Increment = new Point2d(this.m_lengthInc.Value, this.m_widthInc.Value);
       }
       else if (!this.m_center.SampleSizeDimension.IsValid)
       {
@@ -376,8 +376,8 @@ namespace FenreRio.UX
         if (incrementForSize.X != length || incrementForSize.Y != width)
           this.m_center.SetIncrementForSize(name, IxdeTo.TranslationExtensions.ToDouble((object) length, double.NaN), width);
       }
-      if (((ListControl) this.m_groupCombo).SelectedValue != null)
-        this.m_center.SetGradeLike(this.m_proc, ((ListControl) this.m_groupCombo).SelectedValue.ToString());
+      if (this.m_groupCombo.SelectedValue != null)
+        this.m_center.SetGradeLike(this.m_proc, this.m_groupCombo.SelectedValue.ToString());
       this.DialogResult = DialogResult.Ok;
     }
 
@@ -479,7 +479,7 @@ namespace FenreRio.UX
     private void FillOverrideView()
     {
       ((CheckBox) this.m_overrideCheck).Checked = new bool?(this.m_center.IsOverride);
-      ((Control) this.m_overrideBox).Enabled = this.m_center.IsOverride;
+      this.m_overrideBox.Enabled = this.m_center.IsOverride;
       // Stored override values are shown only when the override flag is on and the stored size is
       // valid; otherwise the table's sample size fills the steppers.
       if (this.m_center.IsOverride && this.m_center.SampleSizeDimension.IsValid)
@@ -515,19 +515,19 @@ namespace FenreRio.UX
     {
       this.Padding = (Padding) IxdeTo.EtoUtils.DialogPadding;
       this.m_groupCombo = IxdeTo.EtoUtils.CreateDropDown(120, 21, (List<object>) null);
-      ((Control) this.m_groupCombo).Height = 21;
+      this.m_groupCombo.Height = 21;
       this.m_groupLbl = IxdeTo.EtoUtils.CreateLabel(IxdeTo.I18n.Tr("Group"), 21);
       this.m_assignBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
-      this.m_assignBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_assign_curve_to_anchor_center", false);
+      this.m_assignBtn.Image = UXUtils.GetEtoBitmap("ic_assign_curve_to_anchor_center", false);
       this.m_assignBtn.ImagePosition = ButtonImagePosition.Overlay;
       this.m_changeMasterBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
-      this.m_changeMasterBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_change_master_grade_center", false);
+      this.m_changeMasterBtn.Image = UXUtils.GetEtoBitmap("ic_change_master_grade_center", false);
       this.m_changeMasterBtn.ImagePosition = ButtonImagePosition.Overlay;
       this.m_gradeLikeMarginBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
-      this.m_gradeLikeMarginBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_lock__distance__24", false);
+      this.m_gradeLikeMarginBtn.Image = UXUtils.GetEtoBitmap("ic_lock__distance__24", false);
       this.m_gradeLikeMarginBtn.ImagePosition = ButtonImagePosition.Overlay;
       this.m_pickIntersectionBtn = IxdeTo.EtoUtils.CreateSquareButton(m_squaredBtnSide, (string) null);
-      this.m_pickIntersectionBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_pick-point_24", false);
+      this.m_pickIntersectionBtn.Image = UXUtils.GetEtoBitmap("ic_pick-point_24", false);
       this.m_pickIntersectionBtn.ImagePosition = ButtonImagePosition.Overlay;
       TableLayout tableLayout1 = new TableLayout()
       {
@@ -538,7 +538,7 @@ namespace FenreRio.UX
           {
             ScaleHeight = false,
             Cells = {
-              (TableCell) IxdeTo.EtoUtils.NonStretchableInRow((Control) this.m_groupCombo),
+              (TableCell) IxdeTo.EtoUtils.NonStretchableInRow(this.m_groupCombo),
               (TableCell) this.m_groupLbl,
               (TableCell) null,
               (TableCell) this.m_pickIntersectionBtn,
@@ -551,19 +551,19 @@ namespace FenreRio.UX
       };
       this.m_overrideCheck = IxdeTo.EtoUtils.CreateCheckBox(21);
       this.m_overrideCheck.Checked = new bool?(true);
-      ((TextControl) this.m_overrideCheck).Text = IxdeTo.I18n.Tr("Override size table");
+      this.m_overrideCheck.Text = IxdeTo.I18n.Tr("Override size table");
       this.m_overrideBox = IxdeTo.EtoUtils.CreateGroupBox((Control) null, (string) null);
       this.m_pickLengthBtn = IxdeTo.EtoUtils.CreateSquareButton(22, (string) null);
-      this.m_pickLengthBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_pickon_curve_position_24", false);
+      this.m_pickLengthBtn.Image = UXUtils.GetEtoBitmap("ic_pickon_curve_position_24", false);
       this.m_pickLengthBtn.ImagePosition = ButtonImagePosition.Overlay;
       this.m_pickWidthBtn = IxdeTo.EtoUtils.CreateSquareButton(22, (string) null);
-      this.m_pickWidthBtn.Image = (Image) UXUtils.GetEtoBitmap("ic_pickon_curve_position_24", false);
+      this.m_pickWidthBtn.Image = UXUtils.GetEtoBitmap("ic_pickon_curve_position_24", false);
       this.m_pickWidthBtn.ImagePosition = ButtonImagePosition.Overlay;
       this.m_lengthUpDown = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
-      ((Control) this.m_lengthUpDown).Width = m_numUpDownWidth;
+      this.m_lengthUpDown.Width = m_numUpDownWidth;
       this.m_lengthLbl = IxdeTo.EtoUtils.CreateLabel(IxdeTo.I18n.Tr("Length"), 21);
       this.m_widthUpDown = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
-      ((Control) this.m_widthUpDown).Width = m_numUpDownWidth;
+      this.m_widthUpDown.Width = m_numUpDownWidth;
       this.m_widthLbl = IxdeTo.EtoUtils.CreateLabel(IxdeTo.I18n.Tr("Width"), 21);
       this.m_lengthInc = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
       this.m_widthInc = IxdeTo.EtoUtils.CreateNumericUpDown(2, 0.1);
@@ -604,7 +604,7 @@ namespace FenreRio.UX
           null
         }
       };
-      ((Panel) this.m_overrideBox).Content = (Control) tableLayout2;
+      this.m_overrideBox.Content = tableLayout2;
       TableLayout tableLayout3a = new TableLayout();
       tableLayout3a.Padding = (Padding) IxdeTo.EtoUtils.LayoutPadding;
       tableLayout3a.Rows.Add(new TableRow(new TableCell[1]
@@ -634,10 +634,10 @@ namespace FenreRio.UX
       };
       this.m_warningLbl = IxdeTo.EtoUtils.CreateLabel(IxdeTo.I18n.Tr("No curves assigned to this center"), 21);
       this.m_warningPicBox = new ImageView();
-      ((Control) this.m_warningPicBox).Size = new Size(24, 24);
-      this.m_warningPicBox.Image = (Image) UXUtils.GetEtoBitmap("ic_warning", false);
+      this.m_warningPicBox.Size = new Size(24, 24);
+      this.m_warningPicBox.Image = UXUtils.GetEtoBitmap("ic_warning", false);
       this.m_okBtn = IxdeTo.EtoUtils.CreateButton(75, 22);
-      ((TextControl) this.m_okBtn).Text = IxdeTo.I18n.Tr("OK");
+      this.m_okBtn.Text = IxdeTo.I18n.Tr("OK");
       TableLayout tableLayout5 = new TableLayout()
       {
         Padding = (Padding) IxdeTo.EtoUtils.LayoutPadding,
@@ -665,7 +665,7 @@ namespace FenreRio.UX
         ScaleHeight = true
       });
       tableLayout6.Rows.Add((TableRow) tableLayout5);
-      this.Content = (Control) tableLayout6;
+      this.Content = tableLayout6;
     }
 
     public class SizeGrid : GridView
@@ -683,28 +683,28 @@ namespace FenreRio.UX
       {
         this.m_center = center;
         this.Height = m_gridHeight;
-        ((GridView) this).ShowHeader = true;
-        ((Grid) this).Border = BorderType.Line;
-        ((Grid) this).GridLines = GridLines.None;
-        ((Grid) this).AllowMultipleSelection = true;
-        ((Collection<GridColumn>) ((Grid) this).Columns).Add(new GridColumn()
+        this.ShowHeader = true;
+        this.Border = BorderType.Line;
+        this.GridLines = GridLines.None;
+        this.AllowMultipleSelection = true;
+        this.Columns.Add(new GridColumn()
         {
           Width = m_sizeColWidth,
-          DataCell = (Cell) new IxdeTo.NonEditableSizeNameCell(),
+          DataCell = new IxdeTo.NonEditableSizeNameCell(),
           Editable = false
         });
         IxdeTo.IncrementCell incrementCell1 = new IxdeTo.IncrementCell("Length");
-        ((Collection<GridColumn>) ((Grid) this).Columns).Add(new GridColumn()
+        this.Columns.Add(new GridColumn()
         {
           Width = m_lenColWidth,
-          DataCell = (Cell) incrementCell1,
+          DataCell = incrementCell1,
           Editable = false
         });
         IxdeTo.IncrementCell incrementCell2 = new IxdeTo.IncrementCell("Width");
-        ((Collection<GridColumn>) ((Grid) this).Columns).Add(new GridColumn()
+        this.Columns.Add(new GridColumn()
         {
           Width = m_widthColWidth,
-          DataCell = (Cell) incrementCell2,
+          DataCell = incrementCell2,
           Editable = false
         });
       }
@@ -721,7 +721,7 @@ namespace FenreRio.UX
           list.Add(sizeGridItem);
           ++sizeIndex;
         }
-        this.DataStore = (IEnumerable<object>) list;
+        this.DataStore = list;
       }
 
       protected override void OnCellEdited(GridViewCellEventArgs e)
@@ -729,7 +729,7 @@ namespace FenreRio.UX
         base.OnCellEdited(e);
         // Re-entry guard: copying a value into other selected rows reloads them, which can raise
         // this event again; m_isediting stops the recursion.
-        if (this.m_isediting || this.IsEditing || ((Grid) this).SelectedRow < 0)
+        if (this.m_isediting || this.IsEditing || this.SelectedRow < 0)
           return;
         // Column 1 is the length increment; any other edited column is treated as width.
         bool isLengthColumn = e.Column == 1;
@@ -740,7 +740,7 @@ namespace FenreRio.UX
         // rowIndex counts positions within the selection and is passed to ReloadData as a row
         // index, so it matches grid rows only when the selection starts at row 0 and is
         // contiguous.
-        foreach (object selectedItem in (IEnumerable<object>) ((Grid) this).SelectedItems)
+        foreach (object selectedItem in this.SelectedItems)
         {
           ++rowIndex;
           // A non-item row ends the loop early, leaving m_isediting true, which then blocks all
