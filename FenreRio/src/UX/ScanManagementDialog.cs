@@ -468,7 +468,6 @@ namespace FenreRio.UX
                 Size = new Size(600, 300);
                 MinimumSize = new Size(600, 300);
                 Resizable = true;
-                ScanManagementDialog scanManagementDialog = this;
                 GridView<ScanItemData> gridView = new GridView<ScanItemData>();
                 gridView.Columns.Add(new GridColumn()
                 {
@@ -518,28 +517,22 @@ namespace FenreRio.UX
                     HeaderText = "",
                     ID = "AutoTrace"
                 });
-                scanManagementDialog.m_grid = gridView;
-                ScanManagementDialog scanManagementDialog1 = this;
-                Button button = new Button
+                m_grid = gridView;
+                m_purgeEmbeddedImagesBtn = new Button
                 {
                     Text = I18n.Tr("Purge embedded images"),
                     ID = "m_purgeEmbeddedImagesBtn"
                 };
-                scanManagementDialog1.m_purgeEmbeddedImagesBtn = button;
-                ScanManagementDialog scanManagementDialog2 = this;
-                Button button1 = new Button
+                m_addBtn = new Button
                 {
                     Text = I18n.Tr("Add..."),
                     ID = "m_addBtn"
                 };
-                scanManagementDialog2.m_addBtn = button1;
-                ScanManagementDialog scanManagementDialog3 = this;
-                Button button2 = new Button
+                m_closeBtn = new Button
                 {
                     Text = I18n.Tr("Close"),
                     ID = "m_closeBtn"
                 };
-                scanManagementDialog3.m_closeBtn = button2;
                 TableLayout tableLayout = new TableLayout();
                 tableLayout.Padding = EtoUtils.DialogPadding;
                 tableLayout.Spacing = new Size(EtoUtils.ControlSpacing, EtoUtils.ControlSpacing);
