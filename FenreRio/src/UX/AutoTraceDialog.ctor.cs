@@ -512,8 +512,7 @@ namespace FenreRio.UX
       ptA.Transform(remap.Transform);
       ptB.Transform(remap.Transform);
 
-      LineCurve lineCurve = new LineCurve(new Point2d(ptA), new Point2d(ptB));
-      return lineCurve;
+      return new LineCurve(new Point2d(ptA), new Point2d(ptB));
     }
     private List<Curve> ConvertToCurveList(Layer layer, ArrayList listOfCurveArrays, double resMulti, int originalBmpWidth, int originalBmpHeigth)
     {

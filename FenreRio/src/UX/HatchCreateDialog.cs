@@ -456,8 +456,7 @@ namespace FenreRio.UX
         private Color GetAlphaColor(Color color)
         {
             byte alpha = (byte)(Math.Round(m_alphaSlider.Value * 255 * 0.01));
-            var newColor = Color.FromArgb(color.Rb, color.Gb, color.Bb, alpha);
-            return newColor;
+            return Color.FromArgb(color.Rb, color.Gb, color.Bb, alpha);
         }
 
         private void OnOpacityChanged(object sender, EventArgs e)
