@@ -412,8 +412,8 @@ namespace FenreRio.UX
             {
                 ConstructionLineNode node = Nodes[0] as ConstructionLineNode;
                 node.BothSides = m_bothSidesCheck.Checked.GetValueOrDefault();
-                node.Length = (double)m_lengthValueUpDown.Value;
-                node.Angle = (double)m_angleValueUpDown.Value;
+                node.Length = m_lengthValueUpDown.Value;
+                node.Angle = m_angleValueUpDown.Value;
                 double len = m_targetCurve.GetLength();
                 if (m_intersectingObj == Guid.Empty)
                 {
@@ -454,8 +454,8 @@ namespace FenreRio.UX
                 foreach (IConstructionLike node in Nodes)
                 {
                     node.BothSides = m_bothSidesCheck.Checked.GetValueOrDefault();
-                    node.Length = (double)m_lengthValueUpDown.Value;
-                    node.Angle = (double)m_angleValueUpDown.Value;
+                    node.Length = m_lengthValueUpDown.Value;
+                    node.Angle = m_angleValueUpDown.Value;
                 }
             }
             else if (Nodes.Count == 0)
@@ -515,7 +515,7 @@ namespace FenreRio.UX
                     node0.IntersectingObject = Guid.Empty;
                     node0.IntersectionHint = 0;
                     if (dists.Count > 0)
-                        m_distanceUpDown.Value = dists[0] + (double)m_distanceUpDown.Value;
+                        m_distanceUpDown.Value = dists[0] + m_distanceUpDown.Value;
                     m_intersectingObj = Guid.Empty;
                     WriteBackNodes();
                     m_inhibitEvents = false;
@@ -555,8 +555,8 @@ namespace FenreRio.UX
                             Interval dom = new Interval(m_targetCurve.Domain.Min, par);
                             double vartlen = m_targetCurve.GetLength(dom);
                             ConstructionLineNode node = m_editing ? node0 : ConstructionLineNode.Create(m_parentNode, ConstructionLineNode.Sort.Distance);
-                            node.Length = (double)m_lengthValueUpDown.Value;
-                            node.Angle = (double)m_angleValueUpDown.Value;
+                            node.Length = m_lengthValueUpDown.Value;
+                            node.Angle = m_angleValueUpDown.Value;
                             node.DistanceFromStart = vartlen;
                             node.PercentageFromStart = vartlen * 100 / m_targetCurve.GetLength();
                             node.BothSides = m_bothSidesCheck.Checked.GetValueOrDefault();
@@ -709,8 +709,8 @@ namespace FenreRio.UX
                         m_intersectingObj = Guid.Empty;
                         WriteBackNodes();
                     }
-                    node.Length = (double)m_lengthValueUpDown.Value;
-                    node.Angle = (double)m_angleValueUpDown.Value;
+                    node.Length = m_lengthValueUpDown.Value;
+                    node.Angle = m_angleValueUpDown.Value;
                     node.DistanceFromStart = dist;
                     node.PercentageFromStart = dist * 100 / m_targetCurve.GetLength();
                     node.BothSides = m_bothSidesCheck.Checked.GetValueOrDefault();
@@ -778,8 +778,8 @@ namespace FenreRio.UX
                     double perc = ConstructionUtils.GetDistancePercentage(m_targetCurve, dist);
                     ConstructionUtils.GeometryData data = new ConstructionUtils.GeometryData(
                         dist,
-                        (double)m_lengthValueUpDown.Value,
-                        (double)m_angleValueUpDown.Value,
+                        m_lengthValueUpDown.Value,
+                        m_angleValueUpDown.Value,
                         m_bothSidesCheck.Checked.GetValueOrDefault(),
                         perc);
                     Rhino.Geometry.Curve crv = ConstructionUtils.CreatePercentageGeometryFromData(m_targetCurve, data);

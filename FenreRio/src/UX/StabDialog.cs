@@ -176,7 +176,7 @@ namespace FenreRio.UX
       m_numberOfStabStepper.Value = m_node.ObjectCount;
       m_distanceFromStartStepper.MaxValue = max;
       m_distanceFromStartStepper.Value = Math.Min(m_node.DistanceFromStart, length);
-      double startOffset = (double)m_distanceFromStartStepper.Value;
+      double startOffset = m_distanceFromStartStepper.Value;
       m_distanceFromEndStepper.MaxValue = max;
       m_distanceFromEndStepper.Value = Math.Min(m_node.DistanceFromEnd, length - startOffset);
       m_diameterStepper.Value = m_node.Radius * 2.0;
@@ -305,7 +305,7 @@ namespace FenreRio.UX
           // divided by count minus one: a span of 80 with 5 stabs also gives 20.
           if (m_halfStartEndChk.Checked == true)
           {
-            lengthBetweenTwo = curveLength / (double)m_numberOfStabStepper.Value;
+            lengthBetweenTwo = curveLength / m_numberOfStabStepper.Value;
           }
           else
           {
@@ -323,12 +323,12 @@ namespace FenreRio.UX
     }
     void WriteBackNode()
     {
-      m_node.DistanceBetweenObj = (double)m_distanceBetweenStabStepper.Value;
+      m_node.DistanceBetweenObj = m_distanceBetweenStabStepper.Value;
       m_node.ObjectCount = (int)m_numberOfStabStepper.Value;
-      m_node.DistanceFromStart = (double)m_distanceFromStartStepper.Value;
-      m_node.DistanceFromEnd = (double)m_distanceFromEndStepper.Value;
+      m_node.DistanceFromStart = m_distanceFromStartStepper.Value;
+      m_node.DistanceFromEnd = m_distanceFromEndStepper.Value;
       // The node stores a radius while the form shows a diameter.
-      m_node.Radius = (double)m_diameterStepper.Value * 0.5;
+      m_node.Radius = m_diameterStepper.Value * 0.5;
       m_node.OffsetValue = m_offsetStepper.Value;
       if (m_distanceRadio.Checked == true)
         m_node.Kind = IxdeTo.MultiObjectNode.Sort.Distance;
@@ -487,7 +487,7 @@ namespace FenreRio.UX
         if (m_halfStartEndChk.Checked == true)
         {
           double getlength = m_offsetCurve.GetLength();
-          getlength = getlength / ((double)m_numberOfStabStepper.Value);
+          getlength = getlength / m_numberOfStabStepper.Value;
           m_inhibitEvents = true;
           m_distanceFromStartStepper.Value = Math.Round(getlength / 2, 2);
           m_distanceFromEndStepper.Value = Math.Round(getlength / 2, 2);
