@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using RhinoUnitConversion = Rhino.UnitSystem;
+using Rhino;
 
 namespace IxdeTo
 {
@@ -13,7 +13,7 @@ namespace IxdeTo
             /// <summary>
             /// A null Unit marks the fallback entry for systems not in the list.
             /// </summary>
-            internal RhinoUnitConversion? Unit;
+            internal UnitSystem? Unit;
             internal string ShortName;
             internal double ScaleToMillimeters;
         }
@@ -31,27 +31,27 @@ namespace IxdeTo
         /// </summary>
         public static List<SystemData> AvailableUnits = new List<SystemData>
         {
-            new SystemData {Unit = RhinoUnitConversion.Meters, ShortName = "m", ScaleToMillimeters = 1000.0},
-            new SystemData {Unit = RhinoUnitConversion.Centimeters, ShortName = "cm", ScaleToMillimeters = 10.0},
-            new SystemData {Unit = RhinoUnitConversion.Millimeters, ShortName = "mm", ScaleToMillimeters = 1.0},
-            new SystemData {Unit = RhinoUnitConversion.Inches, ShortName = "in", ScaleToMillimeters = 25.4},
-            new SystemData {Unit = RhinoUnitConversion.Feet, ShortName = "ft", ScaleToMillimeters = 304.8},
-            new SystemData {Unit = RhinoUnitConversion.Yards, ShortName = "yd", ScaleToMillimeters = 914.4}
+            new SystemData {Unit = UnitSystem.Meters, ShortName = "m", ScaleToMillimeters = 1000.0},
+            new SystemData {Unit = UnitSystem.Centimeters, ShortName = "cm", ScaleToMillimeters = 10.0},
+            new SystemData {Unit = UnitSystem.Millimeters, ShortName = "mm", ScaleToMillimeters = 1.0},
+            new SystemData {Unit = UnitSystem.Inches, ShortName = "in", ScaleToMillimeters = 25.4},
+            new SystemData {Unit = UnitSystem.Feet, ShortName = "ft", ScaleToMillimeters = 304.8},
+            new SystemData {Unit = UnitSystem.Yards, ShortName = "yd", ScaleToMillimeters = 914.4}
         };
 
-        private static SystemData GetUnitData(this RhinoUnitConversion us)
+        private static SystemData GetUnitData(this UnitSystem us)
         {
             var idx = AvailableUnits.FindIndex(x => x.Unit == us);
             if (idx != -1) return AvailableUnits[idx];
             return NoUnit;
         }
 
-        internal static double GetUnitScale(this RhinoUnitConversion us)
+        internal static double GetUnitScale(this UnitSystem us)
         {
             return us.GetUnitData().ScaleToMillimeters;
         }
 
-        public static string GetShortName(this RhinoUnitConversion us)
+        public static string GetShortName(this UnitSystem us)
         {
             return us.GetUnitData().ShortName;
         }
