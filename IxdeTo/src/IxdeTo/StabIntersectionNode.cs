@@ -142,7 +142,6 @@ namespace IxdeTo
 
     /// <summary>
     /// Creates a free stab with the specified args.
-    /// (#159)
     /// </summary>
     /// <param name="doc">the passed rhino doc</param>
     /// <param name="center">the passed center point</param>
