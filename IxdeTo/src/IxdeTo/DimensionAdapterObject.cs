@@ -86,7 +86,7 @@ namespace IxdeTo
                     return null;
                 }
 
-                dxfDimension = new Angular3PointDimension(new netDxf.Vector2(center.X, center.Y), new netDxf.Vector2(defPoint1.X, defPoint1.Y), new netDxf.Vector2(defPoint2.X, defPoint2.Y), (float)radius);
+                dxfDimension = new Angular3PointDimension(new netDxf.Vector2(center.X, center.Y), new netDxf.Vector2(defPoint1.X, defPoint1.Y), new netDxf.Vector2(defPoint2.X, defPoint2.Y), radius);
             }
             else if (m_annotation is Rhino.Geometry.RadialDimension radialDimension)
             {

@@ -648,7 +648,7 @@ namespace IxdeTo
                         NodeSettings.PreviewColor, 
                         (line.From - new Vector3d(0, 10, 0)),
                         true,
-                        (int)Utility.ScalePixels(18));
+                        Utility.ScalePixels(18));
                 }
 
                 for (int i = 0; i < margins.Count; i++)
@@ -660,20 +660,20 @@ namespace IxdeTo
 
                     if (!(parent is null))
                     {
-                        e.Display.DrawCurve(parent, color, (int)Utility.ScalePixels(1));
+                        e.Display.DrawCurve(parent, color, Utility.ScalePixels(1));
                     }
 
                     var generatedCurve = margin.CreateGeometry(parent, "");
                     if (!(generatedCurve is null))
                     {
-                        e.Display.DrawCurve(generatedCurve, color, (int)Utility.ScalePixels(3));
+                        e.Display.DrawCurve(generatedCurve, color, Utility.ScalePixels(3));
                     }
 
                     // stop points
                     foreach (var marginPoint in margin.OffsetPoints)
                     {
                         var pt = marginPoint.GetPoint3d(parent);
-                        e.Display.DrawPoint(pt, Rhino.Display.PointStyle.RoundActivePoint, (int)Utility.ScalePixels(3), color);
+                        e.Display.DrawPoint(pt, Rhino.Display.PointStyle.RoundActivePoint, Utility.ScalePixels(3), color);
                     }
                 }
             }

@@ -208,7 +208,7 @@ namespace IxdeTo
         {
             // The row refresh and ItemChecked run even during a select-all pass; only the
             // select-all box update below is skipped.
-            ReloadData((int)e.ClickedRow);
+            ReloadData(e.ClickedRow);
             ItemChecked?.Invoke(sender, e);
 
             // If this was from a programmed check change (select all button), 
