@@ -321,7 +321,7 @@ namespace IxdeTo
         {
             var tan1 = curve.DerivativeAt(param, 1, CurveEvaluationSide.Above);
             var tan2 = curve.DerivativeAt(param, 1, CurveEvaluationSide.Below);
-            if (((Vector3d)tan1[1] - (Vector3d)tan2[1]).Length > tol)
+            if ((tan1[1] - tan2[1]).Length > tol)
                 return true;
             return false;
         }
