@@ -96,7 +96,7 @@ namespace IxdeTo
     }
 
     public int GetTotalIterations() =>
-      (int)Math.Min(10 * Math.Pow(AllowedRotations, m_polygons.Count), MaxIterations);
+      (int)Math.Min(Iterations * Math.Pow(AllowedRotations, m_polygons.Count), MaxIterations);
 
     public Dictionary<PatternPart, Transform> NestParts(out string err, int totalIterations, System.Threading.CancellationTokenSource tokenSource = null, ProgressBar bar = null)
     {
