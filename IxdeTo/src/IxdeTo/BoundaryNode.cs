@@ -905,12 +905,12 @@ namespace IxdeTo
     public void ToggleSizeCode(SizeCodeNode sc)
     {
       // Returns right after removing, so the collection changing during foreach does no harm.
-      foreach (var jh in m_upNodes)
+      foreach (var upNode in m_upNodes)
       {
-        if(jh.Get() == sc.RhinoId)
+        if(upNode.Get() == sc.RhinoId)
         {
-          jh.Set(Guid.Empty, this);
-          m_upNodes.Remove(jh);
+          upNode.Set(Guid.Empty, this);
+          m_upNodes.Remove(upNode);
           sc.RemoveDependent(this);
           return;
         }

@@ -141,8 +141,8 @@ namespace IxdeTo
             // Transforming a unit screen vector gives world length per pixel; e.g. 20 pixels at
             // 0.05 units per pixel gives a radius of 1.0.
             refVector.Transform(xf);
-            var ppp = refVector.Length;
-            m_brushRay = m_brushRayScreen * ppp;
+            var unitsPerPixel = refVector.Length;
+            m_brushRay = m_brushRayScreen * unitsPerPixel;
         }
 
         /// <summary>

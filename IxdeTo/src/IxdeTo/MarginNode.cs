@@ -86,13 +86,13 @@ namespace IxdeTo
             // The list is kept sorted by NormalParam by inserting before the first larger entry.
             for (int c = 0; c < OffsetPoints.Count; c++)
             {
-                var ttt = OffsetPoints[c];
-                if (RhinoMath.EpsilonEquals(ttt.NormalParam, normalParam, toll))
+                var existingPoint = OffsetPoints[c];
+                if (RhinoMath.EpsilonEquals(existingPoint.NormalParam, normalParam, toll))
                 {
-                    ttt.Offset = offset;
-                    return ttt;
+                    existingPoint.Offset = offset;
+                    return existingPoint;
                 }
-                else if (ttt.NormalParam > normalParam)
+                else if (existingPoint.NormalParam > normalParam)
                 {
                     OffsetPoints.Insert(c, op);
                     return op;

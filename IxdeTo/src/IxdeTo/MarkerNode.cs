@@ -257,9 +257,9 @@ namespace IxdeTo
                 // Cleared before filling so reading into a reused node does not duplicate sibling
                 // ids.
                 Siblings.Clear();
-                for (int gg = 0; gg < idArray.Length; gg++)
+                for (int i = 0; i < idArray.Length; i++)
                 {
-                    Siblings.Add(idArray[gg]);
+                    Siblings.Add(idArray[i]);
                 }
             }
             if (version >= Persistency.Version2018R2)

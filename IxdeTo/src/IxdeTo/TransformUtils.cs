@@ -600,9 +600,9 @@ public static class TransformUtils
             }
         };
 
-        var result2 = getTargetPoint.Get();
-        GetResult result3;
-        if (result2 == GetResult.Point)
+        var targetResult = getTargetPoint.Get();
+        GetResult finalResult;
+        if (targetResult == GetResult.Point)
         {
             var point = getTargetPoint.Point();
             // The final angle is taken between the reference direction and the picked direction,
@@ -611,26 +611,26 @@ public static class TransformUtils
                 GeometryUtility.VectorAngle(startLine.Direction,
                     point - data.RotationCenter);
 
-            result3 = GetResult.Angle;
+            finalResult = GetResult.Angle;
         }
-        else if (result2 == GetResult.Number)
+        else if (targetResult == GetResult.Number)
         {
             data.Rotation =
                 getTargetPoint.Number() * Math.PI / 180;
-            result3 = GetResult.Angle;
+            finalResult = GetResult.Angle;
         }
-        else if (result2 == GetResult.Nothing)
+        else if (targetResult == GetResult.Nothing)
         {
             data.Rotation = 0;
-            result3 = GetResult.Nothing;
+            finalResult = GetResult.Nothing;
         }
         else
         {
             data.Rotation = 0;
-            result3 = GetResult.Cancel;
+            finalResult = GetResult.Cancel;
         }
 
-        return result3;
+        return finalResult;
     }
 
     public static void DrawTranslatedCurve(PreviewConduit preview, Data data)
