@@ -683,21 +683,21 @@ namespace IxdeTo
 
                 if (xObject != null)
                 {
-                    var stream1 = xObject.Stream;
+                    var pdfStream = xObject.Stream;
 
-                    if (stream1 == null)
+                    if (pdfStream == null)
                     {
                         PdfItem val;
                         xObject.Elements.TryGetValue("/Length", out val);
-                        var val1 = val.ToDouble(double.NaN);
+                        var streamLength = val.ToDouble(double.NaN);
                         // A missing or negative /Length, or one larger than the whole file, skips
                         // this object; only a length that fits in the file gets a zero-filled
                         // stream for the checks below.
-                        if (double.IsNaN(val1) || val1 < 0 || val1 > stream.Length)
+                        if (double.IsNaN(streamLength) || streamLength < 0 || streamLength > stream.Length)
                             continue;
                         // Workaround for invalid files
-                        var v = new byte[(int)val1];
-                        stream1 = xObject.CreateStream(v);
+                        var zeroBytes = new byte[(int)streamLength];
+                        pdfStream = xObject.CreateStream(zeroBytes);
                     }
                     var filter = "";
 
@@ -706,7 +706,7 @@ namespace IxdeTo
 
                     if (filter == "/DCTDecode")
                     {
-                        array = stream1.Value;
+                        array = pdfStream.Value;
                         var jpegImage = Image.FromStream(new MemoryStream(array), true, true);
                         if (jpegImage != null)
                         {
@@ -722,14 +722,14 @@ namespace IxdeTo
                     }
                     else if (filter == "/FlateDecode")
                     {
-                        if (!stream1.TryUncompress())
+                        if (!pdfStream.TryUncompress())
                         {
                             PdfDictionary decodeParams = xObject.Elements.GetDictionary("/DecodeParms");
                             array = new FlateDecode().Decode(xObject.Stream.UnfilteredValue, decodeParams);
                         }
                         else
                         {
-                            array = stream1.Value;
+                            array = pdfStream.Value;
                         }
                         // Reversing the bytes also reverses the channel order inside each pixel,
                         // so PDF RGB data ends up in the BGR order that Format24bppRgb stores in
@@ -740,8 +740,8 @@ namespace IxdeTo
                     else if (filter == "/CCITTFaxDecode")
                     {
                         array = new byte[stream.Length];
-                        stream1 = page.Stream ?? page.CreateStream(array);
-                        var memoryStream = new MemoryStream(stream1.Value);
+                        pdfStream = page.Stream ?? page.CreateStream(array);
+                        var memoryStream = new MemoryStream(pdfStream.Value);
                         var image = XImage.FromStream(stream);
                         array = new PdfImage(document, image).Stream?.Value;
 
