@@ -1242,68 +1242,68 @@ namespace IxdeTo
                     case "distance_from_start":
                         // A NaN result is taken as the parse failure. The node's current value is
                         // then left unchanged, not reset.
-                        var double1 = valStr.ToDouble();
-                        if (double.IsNaN(double1))
+                        var distanceFromStart = valStr.ToDouble();
+                        if (double.IsNaN(distanceFromStart))
                         {
                             Logger.Error("[YAML] Error parsing marker distance from start");
                             break;
                         }
-                        else markerNode.DistanceFromStart = double1;
+                        else markerNode.DistanceFromStart = distanceFromStart;
                         break;
                     case "distance_from_end":
-                        var double2 = valStr.ToDouble();
-                        if (double.IsNaN(double2))
+                        var distanceFromEnd = valStr.ToDouble();
+                        if (double.IsNaN(distanceFromEnd))
                         {
                             Logger.Error("[YAML] Error parsing marker distance from end");
                             break;
                         }
-                        else markerNode.DistanceFromEnd = double2;
+                        else markerNode.DistanceFromEnd = distanceFromEnd;
                         break;
                     case "height":
-                        var double3 = valStr.ToDouble();
-                        if (double.IsNaN(double3))
+                        var markerHeight = valStr.ToDouble();
+                        if (double.IsNaN(markerHeight))
                         {
                             Logger.Error("[YAML] Error parsing marker height");
                             break;
                         }
-                        else markerNode.MarkerHeight = double3;
+                        else markerNode.MarkerHeight = markerHeight;
                         break;
                     case "offset":
-                        var double4 = valStr.ToDouble();
-                        if (double.IsNaN(double4))
+                        var baselineOffset = valStr.ToDouble();
+                        if (double.IsNaN(baselineOffset))
                         {
                             Logger.Error("[YAML] Error parsing marker offset");
                             break;
                         }
-                        else markerNode.BaselineOffset = double4;
+                        else markerNode.BaselineOffset = baselineOffset;
                         break;
                     case "cap_size":
-                        var double5 = valStr.ToDouble();
-                        if (double.IsNaN(double5))
+                        var capSize = valStr.ToDouble();
+                        if (double.IsNaN(capSize))
                         {
                             Logger.Error("[YAML] Error parsing marker cap size");
                             break;
                         }
-                        else markerNode.CapSize = double5;
+                        else markerNode.CapSize = capSize;
                         break;
                     case "flip":
                         // bool.TryParse accepts only "true" or "false", in any letter case and
                         // with surrounding whitespace. YAML spellings such as "yes" or "1" fail
                         // here and are logged.
-                        if (!bool.TryParse(valStr, out bool bool1))
+                        if (!bool.TryParse(valStr, out bool offsetFlip))
                         {
                             Logger.Error("[YAML] Error parsing marker offset flip");
                             break;
                         }
-                        else markerNode.OffsetFlip = bool1;
+                        else markerNode.OffsetFlip = offsetFlip;
                         break;
                     case "cap_flip":
-                        if (!bool.TryParse(valStr, out bool bool2))
+                        if (!bool.TryParse(valStr, out bool capFlip))
                         {
                             Logger.Error("[YAML] Error parsing marker cap flip");
                             break;
                         }
-                        else markerNode.CapFlip = bool2;
+                        else markerNode.CapFlip = capFlip;
                         break;
                     case "shape":
                         // Enum.TryParse matches member names case-sensitively. It also accepts a
@@ -1366,22 +1366,22 @@ namespace IxdeTo
                     case "start_percentage":
                         // The start and end percentages are stored exactly as read. This method
                         // neither orders them nor clamps them.
-                        var double1 = valStr.ToDouble();
-                        if (double.IsNaN(double1))
+                        var percentPartialStart = valStr.ToDouble();
+                        if (double.IsNaN(percentPartialStart))
                         {
                             Logger.Error("[YAML] Error parsing mirror start");
                             break;
                         }
-                        else mirrorNode.PercentPartialStart = double1;
+                        else mirrorNode.PercentPartialStart = percentPartialStart;
                         break;
                     case "end_percentage":
-                        var double2 = valStr.ToDouble();
-                        if (double.IsNaN(double2))
+                        var percentPartialEnd = valStr.ToDouble();
+                        if (double.IsNaN(percentPartialEnd))
                         {
                             Logger.Error("[YAML] Error parsing mirror end");
                             break;
                         }
-                        else mirrorNode.PercentPartialEnd = double2;
+                        else mirrorNode.PercentPartialEnd = percentPartialEnd;
                         break;
                     case "mirror_line":
                         // Only the id is restored here, not the curve itself. Guid.TryParse
@@ -1469,22 +1469,22 @@ namespace IxdeTo
                         else notchNode.Flip = flip;
                         break;
                     case "width":
-                        var double1 = valStr.ToDouble();
-                        if (double.IsNaN(double1))
+                        var width = valStr.ToDouble();
+                        if (double.IsNaN(width))
                         {
                             Logger.Error("[YAML] Error parsing notch width");
                             break;
                         }
-                        else notchNode.Width = double1;
+                        else notchNode.Width = width;
                         break;
                     case "height":
-                        var double2 = valStr.ToDouble();
-                        if (double.IsNaN(double2))
+                        var height = valStr.ToDouble();
+                        if (double.IsNaN(height))
                         {
                             Logger.Error("[YAML] Error parsing notch height");
                             break;
                         }
-                        else notchNode.Height = double2;
+                        else notchNode.Height = height;
                         break;
                     case "is_distance_from_start":
                         // This flag only records which end the distance is measured from. The
@@ -1497,13 +1497,13 @@ namespace IxdeTo
                         else notchNode.DistanceFromStart = isDistFomStart;
                         break;
                     case "distance":
-                        var double3 = valStr.ToDouble();
-                        if (double.IsNaN(double3))
+                        var actualDistance = valStr.ToDouble();
+                        if (double.IsNaN(actualDistance))
                         {
                             Logger.Error("[YAML] Error parsing notch distance");
                             break;
                         }
-                        else notchNode.ActualDistance = double3;
+                        else notchNode.ActualDistance = actualDistance;
                         break;
                     case "intersection_object":
                         if (!Guid.TryParse(valStr, out Guid intersectId))
@@ -1516,13 +1516,13 @@ namespace IxdeTo
                     case "intersection_hint":
                         // Stored as a plain number. No check is made here that it fits the
                         // intersecting object.
-                        var double4 = valStr.ToDouble();
-                        if (double.IsNaN(double4))
+                        var intersectionHint = valStr.ToDouble();
+                        if (double.IsNaN(intersectionHint))
                         {
                             Logger.Error("[YAML] Error parsing notch intersection hint");
                             break;
                         }
-                        else notchNode.IntersectionHint = double4;
+                        else notchNode.IntersectionHint = intersectionHint;
                         break;
                     case "is_normal":
                         if (!bool.TryParse(valStr, out bool isNormal))
@@ -1533,13 +1533,13 @@ namespace IxdeTo
                         else notchNode.IsNormal = isNormal;
                         break;
                     case "smooth_radius":
-                        var double5 = valStr.ToDouble();
-                        if (double.IsNaN(double5))
+                        var smoothRadius = valStr.ToDouble();
+                        if (double.IsNaN(smoothRadius))
                         {
                             Logger.Error("[YAML] Error parsing notch smooth radius");
                             break;
                         }
-                        else notchNode.SmoothRadius = double5;
+                        else notchNode.SmoothRadius = smoothRadius;
                         break;
                 }
             }
@@ -1589,35 +1589,35 @@ namespace IxdeTo
                     case "scale":
                         // Scale must be an integer string. A value such as "1.5" fails here and
                         // keeps the previous scale.
-                        if (!int.TryParse(valStr, out int int1))
+                        if (!int.TryParse(valStr, out int scaleFactor))
                         {
                             Logger.Error("[YAML] Error reading print box scale");
                             break;
                         }
-                        else printBoxNode.ScaleFactor = int1;
+                        else printBoxNode.ScaleFactor = scaleFactor;
                         break;
                     case "anchor_point_param":
-                        var double1 = valStr.ToDouble();
-                        if (double.IsNaN(double1))
+                        var anchorPointParam = valStr.ToDouble();
+                        if (double.IsNaN(anchorPointParam))
                         {
                             Logger.Error("[YAML] Error reading print box anchor point param");
                             break;
                         }
                         else 
                         {
-                            printBoxNode.AnchorPointParam = double1;
+                            printBoxNode.AnchorPointParam = anchorPointParam;
                         }
                         break;
                     case "rotation":
-                        var double2 = valStr.ToDouble();
-                        if (double.IsNaN(double2))
+                        var rotation = valStr.ToDouble();
+                        if (double.IsNaN(rotation))
                         {
                             Logger.Error("[YAML] Error reading print box rotation");
                             break;
                         }
                         else 
                         {
-                            printBoxNode.Rotation = double2;
+                            printBoxNode.Rotation = rotation;
                         }
                         break;
                     case "distance":
@@ -1751,15 +1751,15 @@ namespace IxdeTo
                 switch (entry.Key.ToString())
                 {
                     case "distance":
-                        var double1 = valStr.ToDouble();
-                        if (double.IsNaN(double1))
+                        var distance = valStr.ToDouble();
+                        if (double.IsNaN(distance))
                         {
                             Logger.Error("[YAML] Error reading size code distance");
                             break;
                         }
                         else 
                         {
-                            sizeCodeNode.Distance = double1;
+                            sizeCodeNode.Distance = distance;
                         }
                         break;
                     case "boundary_base":
@@ -1789,27 +1789,27 @@ namespace IxdeTo
                     case "height":
                         // The saved height and width go into ThisNewHeight and ThisNewWidth, which
                         // are separate from the scale factor read below.
-                        var double2 = valStr.ToDouble();
-                        if (double.IsNaN(double2))
+                        var thisNewHeight = valStr.ToDouble();
+                        if (double.IsNaN(thisNewHeight))
                         {
                             Logger.Error("[YAML] Error reading size code height");
                             break;
                         }
                         else 
                         { 
-                            sizeCodeNode.ThisNewHeight = double2;
+                            sizeCodeNode.ThisNewHeight = thisNewHeight;
                         }
                         break;
                     case "width":
-                        var double3 = valStr.ToDouble();
-                        if (double.IsNaN(double3))
+                        var thisNewWidth = valStr.ToDouble();
+                        if (double.IsNaN(thisNewWidth))
                         {
                             Logger.Error("[YAML] Error reading size code width");
                             break;
                         }
                         else 
                         { 
-                            sizeCodeNode.ThisNewWidth = double3;
+                            sizeCodeNode.ThisNewWidth = thisNewWidth;
                         }
                         break;
                     case "is_mirrored":
@@ -1826,15 +1826,15 @@ namespace IxdeTo
                     case "scale":
                         // Here the scale is read as a double, while the print box scale above has
                         // to be an integer.
-                        var double4 = valStr.ToDouble();
-                        if (double.IsNaN(double4))
+                        var scaleFactor = valStr.ToDouble();
+                        if (double.IsNaN(scaleFactor))
                         {
                             Logger.Error("[YAML] Error reading size code scale");
                             break;
                         }
                         else 
                         { 
-                            sizeCodeNode.ScaleFactor = double4;
+                            sizeCodeNode.ScaleFactor = scaleFactor;
                         }
                         break;
                 }
@@ -1904,22 +1904,22 @@ namespace IxdeTo
                     case "param_A":
                         // The parameter and the distance are separate keys. A failure in one
                         // leaves the other to be read normally.
-                        var double1 = valStr.ToDouble();
-                        if (double.IsNaN(double1))
+                        var curveAParam = valStr.ToDouble();
+                        if (double.IsNaN(curveAParam))
                         {
                             Logger.Error("[YAML] Error reading smooth curve A param");
                             break;
                         }
-                        else smoothNode.CurveAParam = double1;
+                        else smoothNode.CurveAParam = curveAParam;
                         break;
                     case "distance_A":
-                        var double2 = valStr.ToDouble();
-                        if (double.IsNaN(double2))
+                        var curveADistance = valStr.ToDouble();
+                        if (double.IsNaN(curveADistance))
                         {
                             Logger.Error("[YAML] Error reading smooth curve A distance");
                             break;
                         }
-                        else smoothNode.CurveADistance = double2;
+                        else smoothNode.CurveADistance = curveADistance;
                         break;
                     case "curve_B":
                         if (!Guid.TryParse(valStr, out Guid curveB))
@@ -1930,22 +1930,22 @@ namespace IxdeTo
                         else smoothNode.CurveBId = curveB;
                         break;
                     case "param_B":
-                        var double3 = valStr.ToDouble();
-                        if (double.IsNaN(double3))
+                        var curveBParam = valStr.ToDouble();
+                        if (double.IsNaN(curveBParam))
                         {
                             Logger.Error("[YAML] Error reading smooth curve B param");
                             break;
                         }
-                        else smoothNode.CurveBParam = double3;
+                        else smoothNode.CurveBParam = curveBParam;
                         break;
                     case "distance_B":
-                        var double4 = valStr.ToDouble();
-                        if (double.IsNaN(double4))
+                        var curveBDistance = valStr.ToDouble();
+                        if (double.IsNaN(curveBDistance))
                         {
                             Logger.Error("[YAML] Error reading smooth curve B distance");
                             break;
                         }
-                        else smoothNode.CurveBDistance = double4;
+                        else smoothNode.CurveBDistance = curveBDistance;
                         break;
                 }
             }
@@ -1993,50 +1993,50 @@ namespace IxdeTo
                         else multiNode.Kind = kind;
                         break;
                     case "distance_between_objects":
-                        var double1 = valStr.ToDouble();
-                        if (double.IsNaN(double1))
+                        var distanceBetweenObj = valStr.ToDouble();
+                        if (double.IsNaN(distanceBetweenObj))
                         {
                             Logger.Error("[YAML] Error parsing multi node distance between objs");
                             break;
                         }
-                        else multiNode.DistanceBetweenObj = double1;
+                        else multiNode.DistanceBetweenObj = distanceBetweenObj;
                         break;
                     case "object_count":
                         // Any integer string is accepted and stored as-is. A non-integer value is
                         // logged and the count is left unchanged.
-                        if (!int.TryParse(valStr, out int int1))
+                        if (!int.TryParse(valStr, out int objectCount))
                         {
                             Logger.Error("[YAML] Error parsing multi node object count");
                             break;
                         }
-                        else multiNode.ObjectCount = int1;
+                        else multiNode.ObjectCount = objectCount;
                         break;
                     case "distance_from_start":
-                        var double2 = valStr.ToDouble();
-                        if (double.IsNaN(double2))
+                        var distanceFromStart = valStr.ToDouble();
+                        if (double.IsNaN(distanceFromStart))
                         {
                             Logger.Error("[YAML] Error parsing multi node distance from start");
                             break;
                         }
-                        else multiNode.DistanceFromStart = double2;
+                        else multiNode.DistanceFromStart = distanceFromStart;
                         break;
                     case "distance_from_end":
-                        var double3 = valStr.ToDouble();
-                        if (double.IsNaN(double3))
+                        var distanceFromEnd = valStr.ToDouble();
+                        if (double.IsNaN(distanceFromEnd))
                         {
                             Logger.Error("[YAML] Error parsing multi node distance from end");
                             break;
                         }
-                        else multiNode.DistanceFromEnd = double3;
+                        else multiNode.DistanceFromEnd = distanceFromEnd;
                         break;
                     case "offset":
-                        var double4 = valStr.ToDouble();
-                        if (double.IsNaN(double4))
+                        var offsetValue = valStr.ToDouble();
+                        if (double.IsNaN(offsetValue))
                         {
                             Logger.Error("[YAML] Error parsing multi node offset");
                             break;
                         }
-                        else multiNode.OffsetValue = double4;
+                        else multiNode.OffsetValue = offsetValue;
                         break;
                     case "flip":
                         if (!bool.TryParse(valStr, out bool flip))
