@@ -911,9 +911,9 @@ namespace IxdeTo
             { 'P', "_Print" },
         };
 
-        static string ShortcutMacro(char letter, bool control, bool function1, bool inTextField)
+        static string ShortcutMacro(char letter, bool control, bool f1Pressed, bool inTextField)
         {
-            if (function1)
+            if (f1Pressed)
                 return "_Help";
             if (!control || !s_controlShortcuts.TryGetValue(letter, out string macro))
                 return null;
