@@ -127,8 +127,7 @@ namespace IxdeTo
 
     public static AnnotationNode Create (RhinoDoc doc)
     {
-      AnnotationNode node = new AnnotationNode (doc);
-      return node;
+      return new AnnotationNode (doc);
     }
 
     public void UpdateAnnotations ()

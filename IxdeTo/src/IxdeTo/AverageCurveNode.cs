@@ -69,8 +69,7 @@ namespace IxdeTo
 
       // Trimming applies when either bound is positive. Both bounds are -1 when trimming is off.
       if (m_percentagePartialStart > 0 || m_percentagePartialEnd > 0) {
-        Curve partialCurve = CreatePartializedGeometry (fullCurve, m_percentagePartialStart, m_percentagePartialEnd);
-        return partialCurve;
+        return CreatePartializedGeometry (fullCurve, m_percentagePartialStart, m_percentagePartialEnd);
       }
       else
         return fullCurve;
@@ -90,8 +89,7 @@ namespace IxdeTo
           secondNewCurve.Reverse ();
       }
 
-      var result = MathHelper.AverageCurve(firstCurve, secondNewCurve, tweenPerc);
-      return result;
+      return MathHelper.AverageCurve(firstCurve, secondNewCurve, tweenPerc);
     }
 
     public override bool EvaluateNode (string size = "")

@@ -238,9 +238,7 @@ namespace IxdeTo
 
         public override Curve GetFullCurve()
         {
-            Curve curve = GetCachedCurve();
-
-            return curve;
+            return GetCachedCurve();
         }
 
         protected override System.Drawing.Color ExtractNodeColor()

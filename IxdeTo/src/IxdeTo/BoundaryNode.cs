@@ -37,8 +37,7 @@ namespace IxdeTo
 
     public static BoundaryNode Create(RhinoDoc doc)
     {
-      var node = new BoundaryNode(doc);
-      return node;
+      return new BoundaryNode(doc);
     }
 
     #endregion

@@ -71,8 +71,7 @@ namespace IxdeTo
 
         public static ChainCurveNode Create(RhinoDoc doc)
         {
-            var node = new ChainCurveNode(doc);
-            return node;
+            return new ChainCurveNode(doc);
         }
 
         public static T FromChainCore<T>(RhinoDoc doc, ChainCore core, List<DependantNode> upNodes) where T : ChainCurveNode, new()

@@ -21,8 +21,7 @@ namespace IxdeTo
         }
         public static ConstrainedChainNode Create(RhinoDoc doc)
         {
-            ConstrainedChainNode chainNode = new ConstrainedChainNode(doc);
-            return chainNode;
+            return new ConstrainedChainNode(doc);
         }
         #region constraints getters/setters
         public Guid StartIsectObj { get { return m_startIsecObj.Get(); } }

@@ -255,8 +255,7 @@ namespace IxdeTo
             var mirrorVector = mirrorLine.PointAtEnd - mirrorLine.PointAtStart;
             mirrorVector = Vector3d.CrossProduct(mirrorVector, Vector3d.ZAxis);
             mirrorVector.Unitize();
-            var mirrorTransform = Transform.Mirror(mirrorLine.PointAtStart, mirrorVector);
-            return mirrorTransform;
+            return Transform.Mirror(mirrorLine.PointAtStart, mirrorVector);
         }
         
         public static Circle CreateMirroredCircle(Circle circleToMirror, Curve mirrorLine)
@@ -344,8 +343,7 @@ namespace IxdeTo
             var firstToStart = pointTo - center;
             var backTransfMatrix = Transform.Translation(firstToStart);
             var backMatrix = Transform.Translation(-firstToStart);
-            var transformation = backTransfMatrix * originalTransf * backMatrix;
-            return transformation;
+            return backTransfMatrix * originalTransf * backMatrix;
         }
 
         public static Point3d GetGeometryCenter(this GeometryBase geo)

@@ -182,8 +182,7 @@ namespace IxdeTo
             }
 
             SimpleCutData intersectData = SimpleCutData.CreateFromNode(this);
-            Curve crv = CreateGeometry(intersectData);
-            return crv;
+            return CreateGeometry(intersectData);
         }
 
         public override NodeSemantic GetNodeSemantic()
@@ -200,8 +199,7 @@ namespace IxdeTo
             }
 
             SimpleCutData intersectData = SimpleCutData.CreateFromNode(this);
-            var retVal = SimpleCutNode.Create(intersectData);
-            return retVal;
+            return SimpleCutNode.Create(intersectData);
         }
         protected override bool ExecuteReplacement(PatternNode oldAncestor, PatternNode newAncestor, ReplacementType type)
         {

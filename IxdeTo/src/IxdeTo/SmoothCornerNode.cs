@@ -448,8 +448,7 @@ namespace IxdeTo
           }
         }
 
-        var arcCrv = new ArcCurve(arc);
-        return arcCrv;
+        return new ArcCurve(arc);
       }
       else if (data.SmoothType == Sort.Chamfer)
       {
@@ -480,8 +479,7 @@ namespace IxdeTo
           return null;
         }
 
-        var arcCrv = new ArcCurve(arc);
-        return arcCrv;
+        return new ArcCurve(arc);
       }
 
       // Find the right segment to cut

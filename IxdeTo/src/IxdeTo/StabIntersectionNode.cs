@@ -642,8 +642,7 @@ namespace IxdeTo
 
     public override NodePropertyCollection GetNodeProperties()
     {
-      var result = new StabIsectNodeProperties();
-      return result;
+      return new StabIsectNodeProperties();
     }
 
     private class StabIsectNodeProperties : NodePropertyCollection

@@ -292,8 +292,7 @@ namespace IxdeTo
 
     public override NodePropertyCollection GetNodeProperties()
     {
-      var result = new StabNodeProperties();
-      return result;
+      return new StabNodeProperties();
     }
 
     public override NodeSemantic GetNodeSemantic()
