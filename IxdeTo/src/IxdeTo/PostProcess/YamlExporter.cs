@@ -230,7 +230,7 @@ namespace IxdeTo.PostProcess
             file.Append(indent2 + "parts: [");
             for (int i = 0; i < nodePartNames.Length; i++)
             {
-                // trim whitespaces - Issue #1
+                // trim whitespaces
                 string partName;
                 // The first trimmed form seen for a raw name is reused. When another raw name
                 // trims to the same text, a counter is appended, e.g. "Front " then " Front" give
@@ -242,7 +242,7 @@ namespace IxdeTo.PostProcess
                 else
                 {
                     partName = nodePartNames[i].Trim();
-                    // insure unique part names in YAML - Issue #1
+                    // insure unique part names in YAML
                     int index = 1;
                     while (trimmedPartNames.ContainsValue(partName))
                         partName = nodePartNames[i].Trim() + " (" + index++ + ")";
