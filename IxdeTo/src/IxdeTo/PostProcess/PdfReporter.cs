@@ -85,8 +85,8 @@ public class PdfReporter
             document.Info.Creator = "Zalmedex Pattern Tech";
             // Page count rounds up so a last, partly filled page is still produced; for example 7
             // parts at 2 per page give 4 pages.
-            int num1 = (int) Math.Ceiling((double) parts.Count / (double) options.PartsPerPage);
-            for (int index1 = 0; index1 < num1; ++index1)
+            int pageCount = (int) Math.Ceiling((double) parts.Count / (double) options.PartsPerPage);
+            for (int pageIndex = 0; pageIndex < pageCount; ++pageIndex)
             {
                 PdfPage page = document.AddPage();
                 page.Size = options.PaperSize;
@@ -102,15 +102,15 @@ public class PdfReporter
                 using (XGraphics gfx = XGraphics.FromPdfPage(page))
                 {
                     string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(fileName);
-                    XRect xrect1 = PdfReporter.WriteHeader(page, gfx, fileNameWithoutExtension, index1 + 1, num1);
-                    for (int index2 = 0; index2 < options.PartsPerPage; ++index2)
+                    XRect headerRect = PdfReporter.WriteHeader(page, gfx, fileNameWithoutExtension, pageIndex + 1, pageCount);
+                    for (int slotIndex = 0; slotIndex < options.PartsPerPage; ++slotIndex)
                     {
                         // Flat index into parts; the inner loop stops early on the last page once
                         // the list runs out.
-                        int index3 = index1 * options.PartsPerPage + index2;
-                        if (index3 >= parts.Count)
+                        int partIndex = pageIndex * options.PartsPerPage + slotIndex;
+                        if (partIndex >= parts.Count)
                             break;
-                        XRect xrect2 = XRect.Empty;
+                        XRect partRect = XRect.Empty;
                         if (options.ExportPortrait)
                         {
                             double height;
@@ -119,24 +119,24 @@ public class PdfReporter
                                 case 1:
                                     // One part fills everything below the header with a 4 pt gap,
                                     // keeping the margin at the bottom.
-                                    xrect2 = new XRect(xrect1.X, xrect1.Y + xrect1.Height + 4.0, xrect1.Width, page.Height.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - xrect1.Height - 4.0);
+                                    partRect = new XRect(headerRect.X, headerRect.Y + headerRect.Height + 4.0, headerRect.Width, page.Height.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - headerRect.Height - 4.0);
                                     break;
                                 case 2:
                                     // Two parts stack vertically, each taking half the height left
                                     // under the header, less the margin and the 4 pt gap.
-                                    height = (page.Height.Point - xrect1.Height) * 0.5 - (double) PdfReporter.s_defaultPageMargin - 4.0;
-                                    double num2 = height + 4.0;
-                                    xrect2 = new XRect(xrect1.X, xrect1.Y + xrect1.Height + 4.0 + num2 * (double) index2, xrect1.Width, height);
+                                    height = (page.Height.Point - headerRect.Height) * 0.5 - (double) PdfReporter.s_defaultPageMargin - 4.0;
+                                    double rowStep = height + 4.0;
+                                    partRect = new XRect(headerRect.X, headerRect.Y + headerRect.Height + 4.0 + rowStep * (double) slotIndex, headerRect.Width, height);
                                     break;
                                 case 6:
                                     // Six parts form a 2 by 3 grid; 12 pt accounts for the gaps
                                     // between and around the three rows.
-                                    double num3 = (page.Height.Point - xrect1.Height - 2.0 * (double) PdfReporter.s_defaultPageMargin - 12.0) / 3.0;
+                                    double rowHeight = (page.Height.Point - headerRect.Height - 2.0 * (double) PdfReporter.s_defaultPageMargin - 12.0) / 3.0;
                                     double width = (page.Width.Point - 4.0) * 0.5 - (double) PdfReporter.s_defaultPageMargin;
                                     // Two columns: even flat indices go left, odd go right, and
-                                    // index2 / 2 picks the row.
-                                    bool flag = index3 % 2 == 0;
-                                    xrect2 = new XRect(flag ? xrect1.X : xrect1.X + width + 4.0, xrect1.Y + xrect1.Height + 4.0 + (num3 + 4.0) * (double) (index2 / 2), width, num3);
+                                    // slotIndex / 2 picks the row.
+                                    bool inLeftColumn = partIndex % 2 == 0;
+                                    partRect = new XRect(inLeftColumn ? headerRect.X : headerRect.X + width + 4.0, headerRect.Y + headerRect.Height + 4.0 + (rowHeight + 4.0) * (double) (slotIndex / 2), width, rowHeight);
                                     break;
                             }
                         }
@@ -147,23 +147,23 @@ public class PdfReporter
                             switch (PdfReporter.s_options.PartsPerPage)
                             {
                                 case 1:
-                                    xrect2 = new XRect(xrect1.X, xrect1.Y + xrect1.Height + 4.0, xrect1.Width, page.Height.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - xrect1.Height - 4.0);
+                                    partRect = new XRect(headerRect.X, headerRect.Y + headerRect.Height + 4.0, headerRect.Width, page.Height.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - headerRect.Height - 4.0);
                                     break;
                                 case 2:
                                     double width1 = (page.Width.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - 4.0) * 0.5;
-                                    xrect2 = new XRect(xrect1.X + (double) index2 * (width1 + 4.0), xrect1.Y + xrect1.Height + 4.0, width1, page.Height.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - xrect1.Height - 4.0);
+                                    partRect = new XRect(headerRect.X + (double) slotIndex * (width1 + 4.0), headerRect.Y + headerRect.Height + 4.0, width1, page.Height.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - headerRect.Height - 4.0);
                                     break;
                                 case 4:
                                     double width2 = (page.Width.Point - 2.0 * (double) PdfReporter.s_defaultPageMargin - 4.0) * 0.5;
                                     // Four parts form a 2 by 2 grid under the header, with 4 pt
                                     // added to each margin for the gaps.
-                                    double height = (page.Height.Point - 2.0 * (double) (PdfReporter.s_defaultPageMargin + 4) - xrect1.Height) * 0.5;
-                                    bool flag = index3 % 2 == 0;
-                                    xrect2 = new XRect(flag ? xrect1.X : xrect1.X + width2 + 4.0, xrect1.Y + xrect1.Height + 4.0 + (height + 4.0) * (double) (index2 / 2), width2, height);
+                                    double height = (page.Height.Point - 2.0 * (double) (PdfReporter.s_defaultPageMargin + 4) - headerRect.Height) * 0.5;
+                                    bool inLeftColumn = partIndex % 2 == 0;
+                                    partRect = new XRect(inLeftColumn ? headerRect.X : headerRect.X + width2 + 4.0, headerRect.Y + headerRect.Height + 4.0 + (height + 4.0) * (double) (slotIndex / 2), width2, height);
                                     break;
                             }
                         }
-                        PdfReporter.WriteSingleSheet(gfx, parts[index3], xrect2, allPartsBbox);
+                        PdfReporter.WriteSingleSheet(gfx, parts[partIndex], partRect, allPartsBbox);
                     }
                 }
             }
@@ -203,38 +203,38 @@ public class PdfReporter
         int pageIndex,
         int pageCount)
     {
-        int num1 = 30;
-        double num2 = page.Width.Point - (double) (2 * PdfReporter.s_defaultPageMargin);
-        XRect xrect1 = new XRect((double) PdfReporter.s_defaultPageMargin, (double) PdfReporter.s_defaultPageMargin, num2, (double) num1);
-        double num3 = xrect1.Width * 0.8;
-        int num4 = 2;
-        double x1 = (double) (PdfReporter.s_defaultPageMargin + num4);
-        int num5 = PdfReporter.s_defaultPageMargin + num4;
+        int headerHeight = 30;
+        double headerWidth = page.Width.Point - (double) (2 * PdfReporter.s_defaultPageMargin);
+        XRect headerRect = new XRect((double) PdfReporter.s_defaultPageMargin, (double) PdfReporter.s_defaultPageMargin, headerWidth, (double) headerHeight);
+        double titleWidth = headerRect.Width * 0.8;
+        int inset = 2;
+        double titleX = (double) (PdfReporter.s_defaultPageMargin + inset);
+        int titleY = PdfReporter.s_defaultPageMargin + inset;
         // The inner boxes are inset by 2 pt on the outer sides and share the 2 pt gap between
         // them, hence 1.5 times the inset each.
-        double num6 = num3 - 1.5 * (double) num4;
-        int num7 = 2 * num4;
-        int num8 = num1 - num7;
-        XRect xrect2 = new XRect(x1, (double) num5, num6, (double) num8);
-        double x2 = (double) PdfReporter.s_defaultPageMargin + num3 + 0.5 * (double) num4;
-        int num9 = PdfReporter.s_defaultPageMargin + num4;
-        double num10 = num2 - 1.5 * (double) num4 - num3;
-        int num11 = 2 * num4;
-        int num12 = num1 - num11;
-        XRect xrect3 = new XRect(x2, (double) num9, num10, (double) num12);
+        double titleBoxWidth = titleWidth - 1.5 * (double) inset;
+        int titleInsets = 2 * inset;
+        int titleBoxHeight = headerHeight - titleInsets;
+        XRect titleRect = new XRect(titleX, (double) titleY, titleBoxWidth, (double) titleBoxHeight);
+        double dateX = (double) PdfReporter.s_defaultPageMargin + titleWidth + 0.5 * (double) inset;
+        int dateY = PdfReporter.s_defaultPageMargin + inset;
+        double dateBoxWidth = headerWidth - 1.5 * (double) inset - titleWidth;
+        int dateInsets = 2 * inset;
+        int dateBoxHeight = headerHeight - dateInsets;
+        XRect dateRect = new XRect(dateX, (double) dateY, dateBoxWidth, (double) dateBoxHeight);
         XTextFormatter xtextFormatter = new XTextFormatter(gfx);
         xtextFormatter.Alignment = XParagraphAlignment.Left;
         XFont xfont = new XFont(PdfReporter.s_options.FontFamilyName, 18.0, XFontStyleEx.Bold);
         XPen pen = new XPen(XColors.Black, 0.1);
-        gfx.DrawRectangle(pen, xrect1);
-        gfx.DrawRectangle(pen, xrect2);
-        xrect2.Inflate((double) -PdfReporter.s_defaultTextPadding, (double) -PdfReporter.s_defaultTextPadding);
-        xtextFormatter.DrawString($"{title} ({pageIndex}/{pageCount})", xfont, (XBrush) XBrushes.Black, xrect2);
-        gfx.DrawRectangle(pen, xrect3);
+        gfx.DrawRectangle(pen, headerRect);
+        gfx.DrawRectangle(pen, titleRect);
+        titleRect.Inflate((double) -PdfReporter.s_defaultTextPadding, (double) -PdfReporter.s_defaultTextPadding);
+        xtextFormatter.DrawString($"{title} ({pageIndex}/{pageCount})", xfont, (XBrush) XBrushes.Black, titleRect);
+        gfx.DrawRectangle(pen, dateRect);
         xtextFormatter.Alignment = XParagraphAlignment.Right;
-        xrect3.Inflate((double) -PdfReporter.s_defaultTextPadding, (double) -PdfReporter.s_defaultTextPadding);
-        xtextFormatter.DrawString(DateTime.Now.ToShortDateString(), xfont, (XBrush) XBrushes.Black, xrect3);
-        return xrect1;
+        dateRect.Inflate((double) -PdfReporter.s_defaultTextPadding, (double) -PdfReporter.s_defaultTextPadding);
+        xtextFormatter.DrawString(DateTime.Now.ToShortDateString(), xfont, (XBrush) XBrushes.Black, dateRect);
+        return headerRect;
     }
 
     /// <summary>
@@ -254,7 +254,7 @@ public class PdfReporter
             return;
         // Text scale for the current layout; for example landscape with 4 parts per page draws
         // text at 0.6 of FontSize.
-        double num1 = PdfReporter.s_textAdaptScales[PdfReporter.s_options.ExportPortrait ? PageOrientation.Portrait : PageOrientation.Landscape][PdfReporter.s_options.PartsPerPage];
+        double textScale = PdfReporter.s_textAdaptScales[PdfReporter.s_options.ExportPortrait ? PageOrientation.Portrait : PageOrientation.Landscape][PdfReporter.s_options.PartsPerPage];
         PdfReporter.s_pen = new XPen(XColors.Black, 0.1f);
         PdfReporter.s_textFormatter = new XTextFormatter(gfx);
         PdfReporter.s_textFormatter.Alignment = XParagraphAlignment.Left;
@@ -264,44 +264,44 @@ public class PdfReporter
         gfx.DrawRectangle(PdfReporter.s_pen, targetRect);
         int lineHeight = 20;
         double width = targetRect.Width * 0.6;
-        XRect rect1 = new XRect(targetRect.X, targetRect.Y, width, (double) lineHeight);
-        PdfReporter.DrawRectContent(gfx, rect1, true, PdfReporter.s_defaultTextPadding, patternPart.Name);
+        XRect nameRect = new XRect(targetRect.X, targetRect.Y, width, (double) lineHeight);
+        PdfReporter.DrawRectContent(gfx, nameRect, true, PdfReporter.s_defaultTextPadding, patternPart.Name);
         // The font is swapped after the name is drawn, so only the part name uses the bold
         // full-size font.
-        PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, PdfReporter.s_options.FontSize * num1, XFontStyleEx.Regular);
-        XRect rect2 = new XRect(targetRect.X + width, targetRect.Y, targetRect.Width * 0.3, (double) lineHeight);
-        string text1 = $"{I18n.Tr("Size")}: {(string.IsNullOrEmpty(size) ? I18n.Tr("Sample size") : size)}";
-        PdfReporter.DrawRectContent(gfx, rect2, true, PdfReporter.s_defaultTextPadding, text1);
+        PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, PdfReporter.s_options.FontSize * textScale, XFontStyleEx.Regular);
+        XRect sizeRect = new XRect(targetRect.X + width, targetRect.Y, targetRect.Width * 0.3, (double) lineHeight);
+        string sizeText = $"{I18n.Tr("Size")}: {(string.IsNullOrEmpty(size) ? I18n.Tr("Sample size") : size)}";
+        PdfReporter.DrawRectContent(gfx, sizeRect, true, PdfReporter.s_defaultTextPadding, sizeText);
         if (patternPart.Properties.HasProperty(PatternPart.PerPairPropName))
         {
-            XRect rect3 = new XRect(targetRect.X + width + rect2.Width, targetRect.Y, targetRect.Width * 0.1, (double) lineHeight);
-            string text2 = $"{I18n.Tr("Pcs")}: {patternPart.Properties[PatternPart.PerPairPropName]}";
-            PdfReporter.DrawRectContent(gfx, rect3, true, PdfReporter.s_defaultTextPadding, text2);
+            XRect piecesRect = new XRect(targetRect.X + width + sizeRect.Width, targetRect.Y, targetRect.Width * 0.1, (double) lineHeight);
+            string piecesText = $"{I18n.Tr("Pcs")}: {patternPart.Properties[PatternPart.PerPairPropName]}";
+            PdfReporter.DrawRectContent(gfx, piecesRect, true, PdfReporter.s_defaultTextPadding, piecesText);
         }
-        XRect rect4 = XRect.Empty;
+        XRect materialRect = XRect.Empty;
         Material material = patternPart.GetMaterial();
-        int num2 = 0;
+        int materialRowHeight = 0;
         if (material != null)
         {
             // The material row height shrinks with the text scale, e.g. 20 times 0.8 gives 16 pt.
-            num2 = (int) (20.0 * num1);
-            rect4 = new XRect(targetRect.X, targetRect.Y + (double) lineHeight, targetRect.Width, (double) num2);
+            materialRowHeight = (int) (20.0 * textScale);
+            materialRect = new XRect(targetRect.X, targetRect.Y + (double) lineHeight, targetRect.Width, (double) materialRowHeight);
             double maxEfficiency = patternPart.GetMaxEfficiency();
-            string text3;
+            string usageText;
             // Usage shows as N/A unless the current assessment is valid and the efficiency is
             // positive.
             if (patternPart.IsCurrentAssessValid() && maxEfficiency > 0.0)
-                text3 = $"{patternPart.GetMaxEfficiency().ToInvariantString("F3")}%";
+                usageText = $"{patternPart.GetMaxEfficiency().ToInvariantString("F3")}%";
             else
-                text3 = "N/A";
-            string stringToDraw = $"{I18n.Tr("Material")}: {material.Name}\t(Usage: {text3})";
-            PdfReporter.DrawRectContent(gfx, rect4, true, PdfReporter.s_defaultTextPadding, stringToDraw);
+                usageText = "N/A";
+            string stringToDraw = $"{I18n.Tr("Material")}: {material.Name}\t(Usage: {usageText})";
+            PdfReporter.DrawRectContent(gfx, materialRect, true, PdfReporter.s_defaultTextPadding, stringToDraw);
         }
-        int num3 = 0;
-        double num4 = targetRect.Y + targetRect.Height;
+        int notesHeight = 0;
+        double notesTop = targetRect.Y + targetRect.Height;
         if (PdfReporter.s_options.ExportProcessings)
         {
-            PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, 10.0 * num1, XFontStyleEx.Regular);
+            PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, 10.0 * textScale, XFontStyleEx.Regular);
             List<string> stringList = new List<string>();
             List<Eto.Drawing.Color> colorList = new List<Eto.Drawing.Color>();
             foreach (ProcessingApplication processingApplication in procApplications)
@@ -318,93 +318,93 @@ public class PdfReporter
             if (stringList.Count != 0)
             {
                 // The notes block sits at the bottom of the part box, one scaled line per note;
-                // num4 marks its top so the legend can sit just above it.
-                num3 = (int) (20.0 * num1) * stringList.Count;
-                XRect rect6 = new XRect(targetRect.X, targetRect.Y + targetRect.Height - (double) num3, targetRect.Width, (double) num3);
-                num4 = rect6.Y;
-                PdfReporter.DrawRectContent(gfx, rect6, true, PdfReporter.s_defaultTextPadding, "");
+                // notesTop marks its top so the legend can sit just above it.
+                notesHeight = (int) (20.0 * textScale) * stringList.Count;
+                XRect notesRect = new XRect(targetRect.X, targetRect.Y + targetRect.Height - (double) notesHeight, targetRect.Width, (double) notesHeight);
+                notesTop = notesRect.Y;
+                PdfReporter.DrawRectContent(gfx, notesRect, true, PdfReporter.s_defaultTextPadding, "");
                 for (int index = 0; index < stringList.Count; ++index)
                 {
                     PdfReporter.s_brush = (XBrush) new XSolidBrush(XColor.FromArgb(colorList[index].ToArgb()));
-                    PdfReporter.DrawRectContent(gfx, rect6, false, PdfReporter.s_defaultTextPadding, stringList[index]);
-                    rect6.Y += (double) (int) (20.0 * num1);
+                    PdfReporter.DrawRectContent(gfx, notesRect, false, PdfReporter.s_defaultTextPadding, stringList[index]);
+                    notesRect.Y += (double) (int) (20.0 * textScale);
                 }
             }
         }
-        XRect rect7 = XRect.Empty;
-        XRect empty2 = XRect.Empty;
+        XRect legendRect = XRect.Empty;
+        XRect pictureRect = XRect.Empty;
         if (PdfReporter.s_options.ExportProcessings)
         {
             // Horizontal legend only for the roomy layouts: portrait with one part, or landscape
             // with two. Otherwise the legend becomes a right-hand column using a quarter of the
             // width.
-            bool flag = PdfReporter.s_options.ExportPortrait && PdfReporter.s_options.PartsPerPage == 1 || !PdfReporter.s_options.ExportPortrait && PdfReporter.s_options.PartsPerPage == 2;
-            int num6 = 40;
-            if (flag)
+            bool horizontalLegend = PdfReporter.s_options.ExportPortrait && PdfReporter.s_options.PartsPerPage == 1 || !PdfReporter.s_options.ExportPortrait && PdfReporter.s_options.PartsPerPage == 2;
+            int legendHeight = 40;
+            if (horizontalLegend)
             {
                 if (PdfReporter.s_options.ExportProcessings)
-                    rect7 = new XRect(targetRect.X, num4 - (double) num6, targetRect.Width, (double) num6);
+                    legendRect = new XRect(targetRect.X, notesTop - (double) legendHeight, targetRect.Width, (double) legendHeight);
                 else
-                    rect7 = new XRect(targetRect.X, targetRect.Y + targetRect.Height - (double) num6, targetRect.Width, (double) num6);
+                    legendRect = new XRect(targetRect.X, targetRect.Y + targetRect.Height - (double) legendHeight, targetRect.Width, (double) legendHeight);
                 // Picture area is what remains between the top rows and the legend plus notes.
-                empty2 = new XRect(targetRect.X, targetRect.Y + (double) lineHeight + (double) num2, targetRect.Width, targetRect.Height - (double) lineHeight - (double) num2 - (double) num6 - (double) num3);
+                pictureRect = new XRect(targetRect.X, targetRect.Y + (double) lineHeight + (double) materialRowHeight, targetRect.Width, targetRect.Height - (double) lineHeight - (double) materialRowHeight - (double) legendHeight - (double) notesHeight);
             }
             else
             {
-                double num7 = targetRect.Width * 0.25;
-                rect7 = new XRect(targetRect.X + targetRect.Width * 0.75, rect4.IsEmpty ? targetRect.Y + (double) lineHeight : targetRect.Y + (double) lineHeight + rect4.Height, num7, targetRect.Height - (double) lineHeight - (double) num2 - (double) num3);
-                empty2 = new XRect(targetRect.X, targetRect.Y + (double) lineHeight + (double) num2, targetRect.Width - rect7.Width, targetRect.Height - (double) lineHeight - (double) num2 - (double) num3);
+                double legendWidth = targetRect.Width * 0.25;
+                legendRect = new XRect(targetRect.X + targetRect.Width * 0.75, materialRect.IsEmpty ? targetRect.Y + (double) lineHeight : targetRect.Y + (double) lineHeight + materialRect.Height, legendWidth, targetRect.Height - (double) lineHeight - (double) materialRowHeight - (double) notesHeight);
+                pictureRect = new XRect(targetRect.X, targetRect.Y + (double) lineHeight + (double) materialRowHeight, targetRect.Width - legendRect.Width, targetRect.Height - (double) lineHeight - (double) materialRowHeight - (double) notesHeight);
             }
-            PdfReporter.DrawRectContent(gfx, rect7, false, PdfReporter.s_defaultTextPadding, "");
-            PdfReporter.DrawLegend(gfx, rect7, flag, procApplications, num1);
+            PdfReporter.DrawRectContent(gfx, legendRect, false, PdfReporter.s_defaultTextPadding, "");
+            PdfReporter.DrawLegend(gfx, legendRect, horizontalLegend, procApplications, textScale);
         }
         else
-            empty2 = new XRect(targetRect.X, targetRect.Y + (double) lineHeight + (double) num2, targetRect.Width, targetRect.Height - (double) lineHeight - (double) num2 - (double) num3);
-        int num8 = 10;
-        empty2.Inflate((double) -num8, (double) -num8);
+            pictureRect = new XRect(targetRect.X, targetRect.Y + (double) lineHeight + (double) materialRowHeight, targetRect.Width, targetRect.Height - (double) lineHeight - (double) materialRowHeight - (double) notesHeight);
+        int pictureMargin = 10;
+        pictureRect.Inflate((double) -pictureMargin, (double) -pictureMargin);
         // Thumbnail pixel side is five times the shorter side of the picture area in points.
-        int num9 = (int) Math.Min(empty2.Width, empty2.Height) * 5;
+        int thumbnailSide = (int) Math.Min(pictureRect.Width, pictureRect.Height) * 5;
         BoundingBox boundingBox = patternPart.GetBoundingBox("", excludePrintBox: false, includeProc: true);
         if (PdfReporter.s_options.ViewOpt == PdfReporter.ViewMode.UniformScale)
             boundingBox = allPartsbbox;
         // Height to width ratio of the box being drawn; in UniformScale that box is the one around
         // all parts, so every part shares one scale.
-        double num10 = boundingBox.Diagonal.Y / boundingBox.Diagonal.X;
-        double millimeter = PdfSharp.Drawing.XUnit.FromPoint(Math.Min(empty2.Width, empty2.Height)).Millimeter;
+        double aspectRatio = boundingBox.Diagonal.Y / boundingBox.Diagonal.X;
+        double millimeter = PdfSharp.Drawing.XUnit.FromPoint(Math.Min(pictureRect.Width, pictureRect.Height)).Millimeter;
         // Available millimetres along the width: for a tall box the width must shrink by the ratio
         // so the height still fits.
-        double num11 = num10 <= 1.0 ? millimeter : millimeter / num10;
-        double num12 = Math.Max(boundingBox.Diagonal.X, boundingBox.Diagonal.Y);
-        double x = 1.0;
+        double availableWidth = aspectRatio <= 1.0 ? millimeter : millimeter / aspectRatio;
+        double modelSize = Math.Max(boundingBox.Diagonal.X, boundingBox.Diagonal.Y);
+        double scaleRatio = 1.0;
         // Scale is 1 : 1 only when the part fits at real size and the mode is not FitToPage;
         // otherwise it is model width over available width, e.g. 300 mm over 150 mm gives 1 :
         // 2.00.
-        if (millimeter < num12 || PdfReporter.s_options.ViewOpt == PdfReporter.ViewMode.FitToPage)
+        if (millimeter < modelSize || PdfReporter.s_options.ViewOpt == PdfReporter.ViewMode.FitToPage)
         {
-            x = boundingBox.Diagonal.X / num11;
+            scaleRatio = boundingBox.Diagonal.X / availableWidth;
         }
         else
         {
             // When drawn at real size, the area is shrunk by half the leftover millimetres on each
             // side so the image matches the part's physical size.
-            double point = PdfSharp.Drawing.XUnit.FromMillimeter((millimeter - num12) * 0.5).Point;
-            empty2.Inflate(-point, -point);
+            double point = PdfSharp.Drawing.XUnit.FromMillimeter((millimeter - modelSize) * 0.5).Point;
+            pictureRect.Inflate(-point, -point);
         }
         PdfReporter.s_textFormatter.Alignment = XParagraphAlignment.Left;
-        PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, PdfReporter.s_options.FontSize * num1, XFontStyleEx.Regular);
-        string str1 = I18n.Tr("Scale: ");
+        PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, PdfReporter.s_options.FontSize * textScale, XFontStyleEx.Regular);
+        string scaleText = I18n.Tr("Scale: ");
         // The scale text goes under the size cell in a row as tall as the material row, so it has
         // zero height when there is no material.
-        XRect rect8 = new XRect(targetRect.X + width, targetRect.Y + (double) lineHeight, rect2.Width, (double) num2);
+        XRect scaleRect = new XRect(targetRect.X + width, targetRect.Y + (double) lineHeight, sizeRect.Width, (double) materialRowHeight);
         // Scales within 0.001 of 1 are printed as an exact 1 : 1.
-        if (RhinoMath.EpsilonEquals(1.0, x, 1.0 / 1000.0))
-            str1 += "1 : 1";
+        if (RhinoMath.EpsilonEquals(1.0, scaleRatio, 1.0 / 1000.0))
+            scaleText += "1 : 1";
         else
-            str1 = $"{str1}1 : {x.ToInvariantString("F2")}";
-        PdfReporter.DrawRectContent(gfx, rect8, true, PdfReporter.s_defaultTextPadding, str1);
+            scaleText = $"{scaleText}1 : {scaleRatio.ToInvariantString("F2")}";
+        PdfReporter.DrawRectContent(gfx, scaleRect, true, PdfReporter.s_defaultTextPadding, scaleText);
         PartThumbnailOptions opt = new PartThumbnailOptions()
         {
-            Side = num9,
+            Side = thumbnailSide,
             Rotation = -1.0,
             Marks = PartThumbnailOptions.Mark.None,
             Monochrome = false,
@@ -417,18 +417,18 @@ public class PdfReporter
         if (PdfReporter.s_options.ViewOpt == PdfReporter.ViewMode.UniformScale)
             opt.OverrideBox = boundingBox;
         System.Drawing.Bitmap bitmapSmooth = patternPart.GetThumbnailSmooth(opt);
-        double xPoint = empty2.X;
-        double yPoint = empty2.Y;
+        double xPoint = pictureRect.X;
+        double yPoint = pictureRect.Y;
         // The image is square and centred along the longer side of the picture area.
-        double num13 = Math.Min(empty2.Width, empty2.Height);
-        if (empty2.Width < empty2.Height)
-            yPoint += (empty2.Height - empty2.Width) * 0.5 + (double) num8;
+        double imageSide = Math.Min(pictureRect.Width, pictureRect.Height);
+        if (pictureRect.Width < pictureRect.Height)
+            yPoint += (pictureRect.Height - pictureRect.Width) * 0.5 + (double) pictureMargin;
         else
-            xPoint += (empty2.Width - empty2.Height) * 0.5 + (double) num8;
+            xPoint += (pictureRect.Width - pictureRect.Height) * 0.5 + (double) pictureMargin;
         MemoryStream memoryStream = new MemoryStream();
         ((System.Drawing.Image) bitmapSmooth).Save((Stream) memoryStream, System.Drawing.Imaging.ImageFormat.Png);
         XImage ximage = PdfSharp.Drawing.XImage.FromStream(memoryStream);
-        gfx.DrawImage(ximage, xPoint, yPoint, num13, num13);
+        gfx.DrawImage(ximage, xPoint, yPoint, imageSide, imageSide);
     }
 
     private static void DrawRectContent(
@@ -457,7 +457,7 @@ public class PdfReporter
         // The legend lists each processing once, in order of first use, with a colour swatch.
         PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, 10.0 * fontScale, XFontStyleEx.Regular);
         PdfReporter.s_brush = XBrushes.Black;
-        int num1 = (int) (10.0 * fontScale);
+        int swatchSize = (int) (10.0 * fontScale);
         List<Processing> processingList = new List<Processing>();
         foreach (ProcessingApplication procAppl in procAppls)
         {
@@ -468,34 +468,34 @@ public class PdfReporter
         {
             // A horizontal legend divides the width evenly among processings, so an empty list
             // divides by zero; the loop does not run in that case.
-            double num2 = targetRect.Width / (double) processingList.Count;
+            double columnWidth = targetRect.Width / (double) processingList.Count;
             for (int index = 0; index < processingList.Count; ++index)
             {
-                XRect rect1 = new XRect(targetRect.X + (double) index * num2 + (double) (2 * num1), targetRect.Y, num2, targetRect.Height);
-                PdfReporter.DrawRectContent(gfx, rect1, false, 15, processingList[index].Name);
-                XRect rect2 = new XRect(rect1.X, targetRect.Y + (rect1.Height - (double) num1) * 0.5, (double) num1, (double) num1);
+                XRect cellRect = new XRect(targetRect.X + (double) index * columnWidth + (double) (2 * swatchSize), targetRect.Y, columnWidth, targetRect.Height);
+                PdfReporter.DrawRectContent(gfx, cellRect, false, 15, processingList[index].Name);
+                XRect swatchRect = new XRect(cellRect.X, targetRect.Y + (cellRect.Height - (double) swatchSize) * 0.5, (double) swatchSize, (double) swatchSize);
                 System.Drawing.Color color = processingList[index].Color;
                 // Swatches in the horizontal legend are half transparent (alpha 120), while the
                 // vertical legend uses the full colour.
-                Eto.Drawing.Color color1 = Eto.Drawing.Color.FromArgb((int) color.R, (int) color.G, (int) color.B, 120);
-                XSolidBrush xsolidBrush = new XSolidBrush(XColor.FromArgb(color1.ToArgb()));
-                gfx.DrawRectangle((XBrush) xsolidBrush, rect2);
+                Eto.Drawing.Color swatchColor = Eto.Drawing.Color.FromArgb((int) color.R, (int) color.G, (int) color.B, 120);
+                XSolidBrush xsolidBrush = new XSolidBrush(XColor.FromArgb(swatchColor.ToArgb()));
+                gfx.DrawRectangle((XBrush) xsolidBrush, swatchRect);
             }
         }
         else
         {
-            double num3 = 50.0 * fontScale;
+            double rowHeight = 50.0 * fontScale;
             // Vertical legend rows are right aligned with the swatch at the right edge; the
             // alignment stays set for later text until it is reset before the scale label.
             PdfReporter.s_textFormatter.Alignment = XParagraphAlignment.Right;
             for (int index = 0; index < processingList.Count; ++index)
             {
-                XRect rect3 = new XRect(targetRect.X, targetRect.Y + (double) (2 * num1) + (double) index * num3, targetRect.Width, num3);
-                PdfReporter.DrawRectContent(gfx, rect3, false, num1, processingList[index].Name);
-                XRect rect4 = new XRect(targetRect.X + targetRect.Width - (double) (2 * num1), targetRect.Y + (double) num1 + (double) index * num3, (double) num1, (double) num1);
+                XRect rowRect = new XRect(targetRect.X, targetRect.Y + (double) (2 * swatchSize) + (double) index * rowHeight, targetRect.Width, rowHeight);
+                PdfReporter.DrawRectContent(gfx, rowRect, false, swatchSize, processingList[index].Name);
+                XRect swatchRect = new XRect(targetRect.X + targetRect.Width - (double) (2 * swatchSize), targetRect.Y + (double) swatchSize + (double) index * rowHeight, (double) swatchSize, (double) swatchSize);
                 System.Drawing.Color color = processingList[index].Color;
                 XSolidBrush xsolidBrush = new XSolidBrush(XColor.FromArgb(color.ToArgb()));
-                gfx.DrawRectangle((XBrush) xsolidBrush, rect4);
+                gfx.DrawRectangle((XBrush) xsolidBrush, swatchRect);
             }
         }
     }
