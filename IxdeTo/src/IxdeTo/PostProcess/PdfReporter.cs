@@ -59,14 +59,12 @@ public class PdfReporter
         dictionary1[1] = 1.0;
         dictionary1[2] = 0.8;
         dictionary1[6] = 0.6;
-        Dictionary<int, double> dictionary2 = dictionary1;
-        PdfReporter.s_textAdaptScales.Add(PageOrientation.Portrait, dictionary2);
+        PdfReporter.s_textAdaptScales.Add(PageOrientation.Portrait, dictionary1);
         Dictionary<int, double> dictionary3 = new Dictionary<int, double>();
         dictionary3[1] = 1.0;
         dictionary3[2] = 0.8;
         dictionary3[4] = 0.6;
-        Dictionary<int, double> dictionary4 = dictionary3;
-        PdfReporter.s_textAdaptScales.Add(PageOrientation.Landscape, dictionary4);
+        PdfReporter.s_textAdaptScales.Add(PageOrientation.Landscape, dictionary3);
     }
 
     public static bool GenerateReport(
