@@ -55,16 +55,16 @@ public class PdfReporter
     private static void SetupTextScales()
     {
         PdfReporter.s_textAdaptScales.Clear();
-        Dictionary<int, double> dictionary1 = new Dictionary<int, double>();
-        dictionary1[1] = 1.0;
-        dictionary1[2] = 0.8;
-        dictionary1[6] = 0.6;
-        PdfReporter.s_textAdaptScales.Add(PageOrientation.Portrait, dictionary1);
-        Dictionary<int, double> dictionary3 = new Dictionary<int, double>();
-        dictionary3[1] = 1.0;
-        dictionary3[2] = 0.8;
-        dictionary3[4] = 0.6;
-        PdfReporter.s_textAdaptScales.Add(PageOrientation.Landscape, dictionary3);
+        Dictionary<int, double> portraitScales = new Dictionary<int, double>();
+        portraitScales[1] = 1.0;
+        portraitScales[2] = 0.8;
+        portraitScales[6] = 0.6;
+        PdfReporter.s_textAdaptScales.Add(PageOrientation.Portrait, portraitScales);
+        Dictionary<int, double> landscapeScales = new Dictionary<int, double>();
+        landscapeScales[1] = 1.0;
+        landscapeScales[2] = 0.8;
+        landscapeScales[4] = 0.6;
+        PdfReporter.s_textAdaptScales.Add(PageOrientation.Landscape, landscapeScales);
     }
 
     public static bool GenerateReport(
