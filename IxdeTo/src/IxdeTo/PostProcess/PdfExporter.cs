@@ -441,8 +441,8 @@ namespace IxdeTo.PostProcess
                 foreach (PrintBoxNode printNode in part.GetPrintBoxes())
                 {
                     // Label position: the anchor plus the node's offset for this size.
-                    Point3d txtPt = (Point3d)printNode.GetAnchorPoint(size, true) +
-                                    (Vector3d)printNode.GetDistance(size);
+                    Point3d txtPt = printNode.GetAnchorPoint(size, true) +
+                                    printNode.GetDistance(size);
                     XPoint trafoPt = pointTrafo(txtPt);
                     string[] lines = printNode.CreateText(part.Name, size);
                     WriteStrings(lines, gfx, trafoPt, defaultFont, m_txtBrush);

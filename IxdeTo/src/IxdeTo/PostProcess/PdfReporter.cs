@@ -227,11 +227,11 @@ public class PdfReporter
         gfx.DrawRectangle(pen, headerRect);
         gfx.DrawRectangle(pen, titleRect);
         titleRect.Inflate((double) -PdfReporter.s_defaultTextPadding, (double) -PdfReporter.s_defaultTextPadding);
-        xtextFormatter.DrawString($"{title} ({pageIndex}/{pageCount})", xfont, (XBrush) XBrushes.Black, titleRect);
+        xtextFormatter.DrawString($"{title} ({pageIndex}/{pageCount})", xfont, XBrushes.Black, titleRect);
         gfx.DrawRectangle(pen, dateRect);
         xtextFormatter.Alignment = XParagraphAlignment.Right;
         dateRect.Inflate((double) -PdfReporter.s_defaultTextPadding, (double) -PdfReporter.s_defaultTextPadding);
-        xtextFormatter.DrawString(DateTime.Now.ToShortDateString(), xfont, (XBrush) XBrushes.Black, dateRect);
+        xtextFormatter.DrawString(DateTime.Now.ToShortDateString(), xfont, XBrushes.Black, dateRect);
         return headerRect;
     }
 
@@ -256,7 +256,7 @@ public class PdfReporter
         PdfReporter.s_pen = new XPen(XColors.Black, 0.1f);
         PdfReporter.s_textFormatter = new XTextFormatter(gfx);
         PdfReporter.s_textFormatter.Alignment = XParagraphAlignment.Left;
-        PdfReporter.s_brush = (XBrush) new XSolidBrush(XColors.Black);
+        PdfReporter.s_brush = new XSolidBrush(XColors.Black);
         PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, PdfReporter.s_options.FontSize, XFontStyleEx.Bold);
         List<ProcessingApplication> procApplications = patternPart.GetProcApplications(ProcessingSemantic.Processing);
         gfx.DrawRectangle(PdfReporter.s_pen, targetRect);
@@ -323,7 +323,7 @@ public class PdfReporter
                 PdfReporter.DrawRectContent(gfx, notesRect, true, PdfReporter.s_defaultTextPadding, "");
                 for (int index = 0; index < stringList.Count; ++index)
                 {
-                    PdfReporter.s_brush = (XBrush) new XSolidBrush(XColor.FromArgb(colorList[index].ToArgb()));
+                    PdfReporter.s_brush = new XSolidBrush(XColor.FromArgb(colorList[index].ToArgb()));
                     PdfReporter.DrawRectContent(gfx, notesRect, false, PdfReporter.s_defaultTextPadding, stringList[index]);
                     notesRect.Y += (double) (int) (20.0 * textScale);
                 }
@@ -424,7 +424,7 @@ public class PdfReporter
         else
             xPoint += (pictureRect.Width - pictureRect.Height) * 0.5 + (double) pictureMargin;
         MemoryStream memoryStream = new MemoryStream();
-        ((System.Drawing.Image) bitmapSmooth).Save((Stream) memoryStream, System.Drawing.Imaging.ImageFormat.Png);
+        bitmapSmooth.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
         XImage ximage = PdfSharp.Drawing.XImage.FromStream(memoryStream);
         gfx.DrawImage(ximage, xPoint, yPoint, imageSide, imageSide);
     }
@@ -477,7 +477,7 @@ public class PdfReporter
                 // vertical legend uses the full colour.
                 Eto.Drawing.Color swatchColor = Eto.Drawing.Color.FromArgb((int) color.R, (int) color.G, (int) color.B, 120);
                 XSolidBrush xsolidBrush = new XSolidBrush(XColor.FromArgb(swatchColor.ToArgb()));
-                gfx.DrawRectangle((XBrush) xsolidBrush, swatchRect);
+                gfx.DrawRectangle(xsolidBrush, swatchRect);
             }
         }
         else
@@ -493,7 +493,7 @@ public class PdfReporter
                 XRect swatchRect = new XRect(targetRect.X + targetRect.Width - (double) (2 * swatchSize), targetRect.Y + (double) swatchSize + (double) index * rowHeight, (double) swatchSize, (double) swatchSize);
                 System.Drawing.Color color = processingList[index].Color;
                 XSolidBrush xsolidBrush = new XSolidBrush(XColor.FromArgb(color.ToArgb()));
-                gfx.DrawRectangle((XBrush) xsolidBrush, swatchRect);
+                gfx.DrawRectangle(xsolidBrush, swatchRect);
             }
         }
     }
