@@ -746,8 +746,7 @@ namespace JPatternImport
                 if (fromNode is BaseCurveNode &&
                         tempCurveForCheck != null && tempCurveForCheck.GetLength() < fromCurve.GetLength() * 0.1)
                 {
-                    var curve2 = tempCurveForCheck;
-                    var joinCrv = GeometryUtility.JoinCurves(new List<Curve>() { fromCurve, curve2 }, 0.01, false);
+                    var joinCrv = GeometryUtility.JoinCurves(new List<Curve>() { fromCurve, tempCurveForCheck }, 0.01, false);
                     Curve replaceCurve = joinCrv.Length == 1 ? joinCrv[0] : fromCurve;
                     if (!GeometryUtility.HaveCurvesSameDirection(fromCurve, replaceCurve, 0.5))
                     {

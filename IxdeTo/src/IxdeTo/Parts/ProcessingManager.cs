@@ -99,8 +99,7 @@ namespace IxdeTo.Parts
             get
             {
                 string userDataFolder = Utility.AcquireUserDataFolder();
-                string path = Path.Combine(userDataFolder, "processings.json");
-                return path;
+                return Path.Combine(userDataFolder, "processings.json");
             }
         }
 

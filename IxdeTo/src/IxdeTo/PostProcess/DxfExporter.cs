@@ -1057,8 +1057,7 @@ namespace IxdeTo.PostProcess
         protected virtual EntityObject GetEntityForStab(Point3d center, double radius, Vector3d layoutOffset)
         {
             // The stab circle is centred in 2D, so Z is dropped.
-            var crv = new Circle(new Vector2(center.X + layoutOffset.X, center.Y + layoutOffset.Y), radius);
-            return crv;
+            return new Circle(new Vector2(center.X + layoutOffset.X, center.Y + layoutOffset.Y), radius);
         }
 
         private static TextAlignment MoveTextReference(DxfDocument doc, PrintBoxNode printbox, double textHeight, string pbContent, ref Vector3 position, ref double charPos)
@@ -1358,8 +1357,7 @@ namespace IxdeTo.PostProcess
             // Return Polyline2D if possible
             if (degree == 1)
             {
-                var plyline = new Polyline2D(lwVertexes);
-                return plyline;
+                return new Polyline2D(lwVertexes);
             }
 
             // netDxf expects two more knots than a Rhino NURBS curve stores (points + degree + 1

@@ -281,8 +281,7 @@ namespace IxdeTo.PostProcess
 
             double canvasWidth = config.LayoutParts ? maxWidth * maxPerSize : maxWidth;
             double canvasHeight = config.LayoutSizes ? maxHeight * sizeCount : maxHeight;
-            BoundingBox bboxRibs = new BoundingBox(new Point3d(0, 0, 0), new Point3d(canvasWidth, canvasHeight, 0));
-            return bboxRibs;
+            return new BoundingBox(new Point3d(0, 0, 0), new Point3d(canvasWidth, canvasHeight, 0));
         }
 
         /// <summary>

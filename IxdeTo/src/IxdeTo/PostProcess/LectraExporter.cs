@@ -358,8 +358,7 @@ namespace IxdeTo.PostProcess
 		/// </summary>
 		protected override EntityObject GetEntityForStab(Point3d center, double radius, Vector3d layoutOffset)
 		{
-			var point = new netDxf.Entities.Point(center.X, center.Y, 0);
-			return point;
+			return new netDxf.Entities.Point(center.X, center.Y, 0);
 		}
 
 		protected override EntityObject CurveToEntity(Curve crv, ExportConfManager.DxfConfig cfg, Vector3d offset, int idx = -1)
