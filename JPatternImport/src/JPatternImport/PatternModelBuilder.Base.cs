@@ -1267,10 +1267,10 @@ namespace JPatternImport
                 else
                 {
                     GradeCenter gradeCenter;
-                    Guid? obj1 = m_patternModel.GetObjectId(graderCenter.LineRef);
-                    Guid? obj2 = m_patternModel.GetObjectId(graderCenter.Line2Ref);
+                    Guid? line1Id = m_patternModel.GetObjectId(graderCenter.LineRef);
+                    Guid? line2Id = m_patternModel.GetObjectId(graderCenter.Line2Ref);
 
-                    if (graderCenter.Line2Ref != 0 && obj1 != null && obj2 != null)
+                    if (graderCenter.Line2Ref != 0 && line1Id != null && line2Id != null)
                     {
                         int index = graderCenter.IntersectUsed - 1;
                         // with a reversed projection the intersection is counted from the END rather than from the START
@@ -1279,7 +1279,7 @@ namespace JPatternImport
                         {
                             index = graderCenter.NumIntersects - graderCenter.IntersectUsed;
                         }
-                        gradeCenter = IntersectionGradeCenter.Create(m_doc, grading, obj1.Value, obj2.Value, index, "GC_" + graderCenter.GradeCentreNumber);
+                        gradeCenter = IntersectionGradeCenter.Create(m_doc, grading, line1Id.Value, line2Id.Value, index, "GC_" + graderCenter.GradeCentreNumber);
                     }
                     else
                     {
@@ -1468,18 +1468,18 @@ namespace JPatternImport
         private bool IsMirrorCurve(PatternNode crvNode)
         {
             if (crvNode == null) return false;
-            bool flag = crvNode is MirrorNode;
+            bool isMirrored = crvNode is MirrorNode;
             var parentObj = crvNode.GetParentObject(m_doc);
             if (parentObj == null) return false;
             PatternNode node = NodeRegistry.AcquireNode(m_doc, parentObj);
             while (node != null)
             {
-                if (node is MirrorNode) flag = !flag;
+                if (node is MirrorNode) isMirrored = !isMirrored;
                 parentObj = node.GetParentObject(m_doc);
                 if (parentObj == null) break;
                 node = NodeRegistry.AcquireNode(m_doc, parentObj);
             }
-            return flag;
+            return isMirrored;
         }
 
         /// <summary>

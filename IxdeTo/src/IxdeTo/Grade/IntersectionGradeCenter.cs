@@ -170,22 +170,22 @@ namespace IxdeTo.Grade
             HashSet<BaseCurveNode> curveNodes = new HashSet<BaseCurveNode>();
             HashSet<PatternNode> parentsOfParents = new HashSet<PatternNode>();
 
-            var Obj = NodeRegistry.Get<PatternNode>(proc.DocId, FirstObjectId);
-            if (Obj is BaseCurveNode cpn)
+            var firstNode = NodeRegistry.Get<PatternNode>(proc.DocId, FirstObjectId);
+            if (firstNode is BaseCurveNode cpn)
             {
                 curveNodes.Add(cpn);
             }
-            else if (Obj is DependantNode dpn)
+            else if (firstNode is DependantNode dpn)
             {
                 parentsOfParents.UnionWith(dpn.GatherAncestors());
             }
 
-            var obj2 = NodeRegistry.Get<PatternNode>(proc.DocId, SecondObjectId);
-            if (obj2 is BaseCurveNode cpn2)
+            var secondNode = NodeRegistry.Get<PatternNode>(proc.DocId, SecondObjectId);
+            if (secondNode is BaseCurveNode cpn2)
             {
                 curveNodes.Add(cpn2);
             }
-            else if (obj2 is DependantNode dpn2)
+            else if (secondNode is DependantNode dpn2)
             {
                 parentsOfParents.UnionWith(dpn2.GatherAncestors());
             }

@@ -300,31 +300,31 @@ public class PdfReporter
         if (PdfReporter.s_options.ExportProcessings)
         {
             PdfReporter.s_font = new XFont(PdfReporter.s_options.FontFamilyName, 10.0 * textScale, XFontStyleEx.Regular);
-            List<string> stringList = new List<string>();
-            List<Eto.Drawing.Color> colorList = new List<Eto.Drawing.Color>();
+            List<string> noteLines = new List<string>();
+            List<Eto.Drawing.Color> noteColors = new List<Eto.Drawing.Color>();
             foreach (ProcessingApplication processingApplication in procApplications)
             {
                 // Only processings that carry notes are listed, each in its own processing colour.
                 if (!string.IsNullOrEmpty(processingApplication.Notes))
                 {
                     System.Drawing.Color color = processingApplication.Processing.Color;
-                    colorList.Add(EtoUtils.ToEto(color));
-                    string str = $"[{processingApplication.Processing.Name}] {processingApplication.Notes}";
-                    stringList.Add(str);
+                    noteColors.Add(EtoUtils.ToEto(color));
+                    string noteLine = $"[{processingApplication.Processing.Name}] {processingApplication.Notes}";
+                    noteLines.Add(noteLine);
                 }
             }
-            if (stringList.Count != 0)
+            if (noteLines.Count != 0)
             {
                 // The notes block sits at the bottom of the part box, one scaled line per note;
                 // notesTop marks its top so the legend can sit just above it.
-                notesHeight = (int) (20.0 * textScale) * stringList.Count;
+                notesHeight = (int) (20.0 * textScale) * noteLines.Count;
                 XRect notesRect = new XRect(targetRect.X, targetRect.Y + targetRect.Height - (double) notesHeight, targetRect.Width, (double) notesHeight);
                 notesTop = notesRect.Y;
                 PdfReporter.DrawRectContent(gfx, notesRect, true, PdfReporter.s_defaultTextPadding, "");
-                for (int index = 0; index < stringList.Count; ++index)
+                for (int index = 0; index < noteLines.Count; ++index)
                 {
-                    PdfReporter.s_brush = new XSolidBrush(XColor.FromArgb(colorList[index].ToArgb()));
-                    PdfReporter.DrawRectContent(gfx, notesRect, false, PdfReporter.s_defaultTextPadding, stringList[index]);
+                    PdfReporter.s_brush = new XSolidBrush(XColor.FromArgb(noteColors[index].ToArgb()));
+                    PdfReporter.DrawRectContent(gfx, notesRect, false, PdfReporter.s_defaultTextPadding, noteLines[index]);
                     notesRect.Y += (double) (int) (20.0 * textScale);
                 }
             }
