@@ -1734,7 +1734,7 @@ namespace JPatternImport
             {
                 // This IntersectUsed value picks the intersection at the far end in the travel
                 // direction, the opposite choice from the NumIntersect == 0 case.
-                if (isectLineFrom.IntersectUsed == -2000000)
+                if (isectLineFrom.IntersectUsed == IntersectLine.InvalidIsectUsed)
                 {
                     outputIdx = IsGoingForward(isectLineFrom) ? isectsOrdered.Length - 1 : 0;
                 }
