@@ -149,12 +149,12 @@ class PltExporter : IExporter
         builder.Append(numOfPoints + "\n");
 
         // shift the points by 10 units
-        const double shiftInMm = 10;
+        const double shiftInInches = 10;
         
         // The origin is the lower corner of the box minus 10. The 10 is in inches after scaling,
         // not millimetres.
-        var lowestX = boundingBox.Min.X * scale - shiftInMm;
-        var lowestY = boundingBox.Min.Y * scale - shiftInMm;
+        var lowestX = boundingBox.Min.X * scale - shiftInInches;
+        var lowestY = boundingBox.Min.Y * scale - shiftInInches;
         
         for (var i = 0; i < numOfPoints; i++)
         {
