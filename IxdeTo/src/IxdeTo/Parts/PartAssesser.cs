@@ -273,7 +273,7 @@ namespace IxdeTo.Parts
                     data.RetrieveFormerNFPs(placements, false, out var dic);
                     var first = dic[0];
                     var second = dic[1];
-                    if (!CostingPersistency.AssessmentUtils.UnifyPolygons(new List<NFP>() { first , second }, 10000000M, out var unions))
+                    if (!CostingPersistency.AssessmentUtils.UnifyPolygons(new List<NFP>() { first , second }, ClipperScale, out var unions))
                         return;
                     var intersections = NFP.FindIntersections(dic[0], dic[1], unions, 0.001);
                     if (intersections.Count == 0)
@@ -306,7 +306,7 @@ namespace IxdeTo.Parts
                         rotated = new NFP(data.RotatedPartToAssess.Duplicate()); 
                         rotated = CostingPersistency.AssessmentUtils.Translate(rotated, translated);
                         currPlacementNFP2.Add(rotated);
-                        var placements56 = CostingPersistency.AssessmentUtils.FindPlacements56CoupleAs24Near13(data, currPlacements2, 10000000M, 0.001);
+                        var placements56 = CostingPersistency.AssessmentUtils.FindPlacements56CoupleAs24Near13(data, currPlacements2, ClipperScale, 0.001);
                         if (placements56 != null && placements56.Count > 0)
                         {
                             for (int y = 0; y < placements56.Count; y++)
