@@ -90,7 +90,7 @@ public class Part: NestingShape, IEquatable<Part>
         missingMaterial = ReadFromJSON(node, loadedMaterials);
     }
 
-    public Part(string name, string size, NFPBase shape, string material, double allowance = 0, int rotations = int.MinValue, bool mirror = false)
+    public Part(string name, string size, NFPBase shape, string material, double allowance = k_defaultAllowance, int rotations = int.MinValue, bool mirror = false)
     {
         Name = name;
         Size = size;
@@ -101,8 +101,8 @@ public class Part: NestingShape, IEquatable<Part>
         Allowance = allowance;
         // int.MinValue is the sentinel for "use the current DefaultRotations".
         Rotations = rotations == int.MinValue ? DefaultRotations : rotations;
-        InitialRotation = 0;
-        QuantityPerPair = 2;
+        InitialRotation = k_defaultInitRotation;
+        QuantityPerPair = k_defaultQuantityPerPair;
     }
 
     public Part Duplicate(string newName = "")
@@ -167,7 +167,7 @@ public class Part: NestingShape, IEquatable<Part>
         // As legacy files read the percentage plainly.
         WastePercentage = node["matwaste"];
         // Missing key defaults to two per pair, matching the constructor.
-        QuantityPerPair = node["quantityPerPair"] == null ? 2 : node["quantityPerPair"].AsDouble;
+        QuantityPerPair = node["quantityPerPair"] == null ? k_defaultQuantityPerPair : node["quantityPerPair"].AsDouble;
         Size = node["size"]?.Value ?? "";
         // Replaced before Read so polygons from an earlier load are not appended to.
         LeatherContext = new LeatherContext(0,null, null);
