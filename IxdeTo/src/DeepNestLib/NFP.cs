@@ -548,12 +548,12 @@ namespace DeepNestLib {
 		public override JSONNode ToJSON(List<NFPBase> storedSources = null)
 		{
 			var jNode = base.ToJSON(storedSources);
-			var nnn = new JSONArray();
+			var renderingShapesJson = new JSONArray();
 			foreach(var child in RenderingShapes)
 			{
-				nnn.Add(child.ToJSON(storedSources));
+				renderingShapesJson.Add(child.ToJSON(storedSources));
 			}
-			jNode["ctxRenderingShapes"] = nnn;
+			jNode["ctxRenderingShapes"] = renderingShapesJson;
 			return jNode;
 		}
 

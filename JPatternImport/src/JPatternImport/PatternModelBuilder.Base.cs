@@ -1516,7 +1516,7 @@ namespace JPatternImport
                 EndExtenderNode.EExtremity guessedExtreme = EndExtenderNode.EExtremity.Invalid;
                 // IntersectUsed values -3 and -4 are treated like Extend1. They also make
                 // ExtendAndJoin look for the nearest points.
-                bool projTypeCamps1 = isectLine.IntersectUsed == -3 ||
+                bool nearestPtsExtend1 = isectLine.IntersectUsed == -3 ||
                                       isectLine.IntersectUsed == -4;
 
                 // Extend2 extends the next line back toward this one, so the extender starts at
@@ -1529,7 +1529,7 @@ namespace JPatternImport
                     intrsLine = otherIsectLine;
                     guessedExtreme = IsGoingForward(otherIsectLine) ? EndExtenderNode.EExtremity.Start : EndExtenderNode.EExtremity.End;
                 }
-                else if (projType == IntersectLine.EProjectionType.Extend1 || projTypeCamps1)
+                else if (projType == IntersectLine.EProjectionType.Extend1 || nearestPtsExtend1)
                 {
                     nodeToBeExtended = m_patternModel.GetNode(isectLine.LineRef);
                     targetNode = m_patternModel.GetNode(otherIsectLine.LineRef);
@@ -1538,7 +1538,7 @@ namespace JPatternImport
                 }
                 else continue;
                 if (nodeToBeExtended == null || targetNode == null) continue;
-                PatternNode extendedNode = ExtendAndJoin(nodeToBeExtended, targetNode, intrsLine.LineRef, projTypeCamps1, guessedExtreme);
+                PatternNode extendedNode = ExtendAndJoin(nodeToBeExtended, targetNode, intrsLine.LineRef, nearestPtsExtend1, guessedExtreme);
 
                 if (extendedNode is EndExtenderNode)
                 {
@@ -2312,7 +2312,7 @@ namespace JPatternImport
         /// </summary>
         private JIntersectionEvent GetCorrectNotchIntersection(IntersectLine prevIsectLine, IntersectLine notchIsect, IntersectLine nextIsectLine, Curve prevCurve, Curve nextCurve)
         {
-            JIntersectionEvent is1 = FindIsect(prevIsectLine, notchIsect);
+            JIntersectionEvent notchEvent = FindIsect(prevIsectLine, notchIsect);
             CurveIntersections nextIsects = Intersection.CurveCurve(prevCurve, nextCurve, 0.01, 0.01);
             if (nextIsects.Count == 0)
             {
@@ -2331,7 +2331,7 @@ namespace JPatternImport
                 {
                     IntersectionEvent current = nextIsects[j];
                     var currentParam = current.ParameterA;
-                    if (currentParam > is1.ParameterA)
+                    if (currentParam > notchEvent.ParameterA)
                     {
                         best = j;
                         ok = true;
@@ -2353,7 +2353,7 @@ namespace JPatternImport
                 {
                     IntersectionEvent current = nextIsects[j];
                     var currentParam = current.ParameterA;
-                    if (currentParam < is1.ParameterA)
+                    if (currentParam < notchEvent.ParameterA)
                     {
                         best = j;
                         ok = true;
@@ -2375,7 +2375,7 @@ namespace JPatternImport
             {
                 IntersectionEvent closestEvent =
                         FastIntersection.GetClosestIntersection(
-                            prevCurve, nextCurve, is1.ParameterA, 0.01);
+                            prevCurve, nextCurve, notchEvent.ParameterA, 0.01);
                 if (closestEvent != null)
                 {
                     targetEvent = closestEvent;
@@ -2389,9 +2389,9 @@ namespace JPatternImport
 
             if (targetEvent.IsOverlap)
             {
-                double output1 = goingForward ? targetEvent.OverlapA.Max : targetEvent.OverlapA.Min;
-                double output2 = IsGoingForward(nextIsectLine) ? targetEvent.OverlapB.Max : targetEvent.OverlapB.Min;
-                return new JIntersectionEvent(output1, output2);
+                double paramA = goingForward ? targetEvent.OverlapA.Max : targetEvent.OverlapA.Min;
+                double paramB = IsGoingForward(nextIsectLine) ? targetEvent.OverlapB.Max : targetEvent.OverlapB.Min;
+                return new JIntersectionEvent(paramA, paramB);
             }
             return new JIntersectionEvent(targetEvent);
         }

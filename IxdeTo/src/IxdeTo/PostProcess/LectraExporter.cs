@@ -298,13 +298,13 @@ namespace IxdeTo.PostProcess
 			// internal
 			List<BoundaryNode> internalBoundaries = part.GetInternalBoundaries();
 
-			Layer layer_1 = GetInternalBoundariesLayer(doc);
-			Layer layer_2 = GetInternalCutPathLayer(doc);
+			Layer internalBoundariesLayer = GetInternalBoundariesLayer(doc);
+			Layer internalCutPathLayer = GetInternalCutPathLayer(doc);
 			
 			foreach (var boundary in internalBoundaries)
 			{
-				AddSingleBoundary(block, cfg, layoutOffset, boundary, layer_1, actualSize);
-				AddCutPath(block, cfg, layoutOffset, boundary, layer_2, actualSize);
+				AddSingleBoundary(block, cfg, layoutOffset, boundary, internalBoundariesLayer, actualSize);
+				AddCutPath(block, cfg, layoutOffset, boundary, internalCutPathLayer, actualSize);
 			}
 
 			return true;

@@ -129,10 +129,10 @@ namespace IxdeTo.PostProcess
                 // once a closed curve switches it to Polygon it stays Polygon for the hatch lines
                 // that follow.
                 SvgShape shape = SvgShape.Polygon;
-                Hatch hatch2 = hatch.GetCachedHatch(size);
+                Hatch cachedHatch = hatch.GetCachedHatch(size);
                 Color fillcolor = hatch.Data.ObjectColor;
                 HatchPattern pattern = doc.HatchPatterns[hatch.Data.PatternIndex];
-                hatch2.CreateDisplayGeometry(pattern, hatch.Data.Scale * svgConfig.HatchRatioScale, out Curve[] bounds, out Line[] hl, out Brep solid);
+                cachedHatch.CreateDisplayGeometry(pattern, hatch.Data.Scale * svgConfig.HatchRatioScale, out Curve[] bounds, out Line[] hl, out Brep solid);
                 // A hatch counts as solid only when it yields no pattern lines and a solid brep
                 // exists; patterned hatches are written as separate strokes instead of a fill.
                 bool isSolid = hl.Length == 0 && solid is not null;
