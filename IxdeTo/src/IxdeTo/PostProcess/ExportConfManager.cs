@@ -168,7 +168,7 @@ namespace IxdeTo.PostProcess
                 result.StabColor = netDxf.AciColor.FromCadIndex(index);
             }
 
-            value = reader[DxfConfig.MakerColorKey];
+            value = reader[DxfConfig.MarkerColorKey];
             if (short.TryParse(value, out index))
             {
                 result.MarkerColor = netDxf.AciColor.FromCadIndex(index);
@@ -887,7 +887,7 @@ namespace IxdeTo.PostProcess
             // back.
             writer.WriteAttributeString(DxfConfig.BaseColorKey, configuration.BaseColor.Index.ToString());
             writer.WriteAttributeString(DxfConfig.StabColorKey, configuration.StabColor.Index.ToString());
-            writer.WriteAttributeString(DxfConfig.MakerColorKey, configuration.MarkerColor.Index.ToString());
+            writer.WriteAttributeString(DxfConfig.MarkerColorKey, configuration.MarkerColor.Index.ToString());
             writer.WriteAttributeString(DxfConfig.UseLayersKey, configuration.UseLayers.ToString());
             writer.WriteAttributeString(DxfConfig.OneFilePerSizeKey, configuration.OneSizePerFile.ToString());
             writer.WriteAttributeString(DxfConfig.OneFilePerCategoryKey, configuration.OneCategoryPerFile.ToString());
@@ -1083,7 +1083,7 @@ namespace IxdeTo.PostProcess
             internal const string WriteAttributesKey = "write-attributes";
             internal const string BaseColorKey = "base-color";
             internal const string StabColorKey = "stab-color";
-            internal const string MakerColorKey = "marker-color";
+            internal const string MarkerColorKey = "marker-color";
         }
 
         /// <summary>
