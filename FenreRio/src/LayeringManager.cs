@@ -308,7 +308,7 @@ namespace FenreRio
             // flat axis is expected and two or more are rejected.
             if (visibleBB.IsDegenerate(1.0) > 1 || !visibleBB.Diagonal.IsValid)
             {
-                Logger.Error("Visible bounding box is degenerate", "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/Custom/LayeringManager.cs", 264);
+                Logger.Error("Visible bounding box is degenerate");
                 return;
             }
             #endregion
@@ -1095,7 +1095,7 @@ namespace FenreRio
                                 }
                                 break;
                             default:
-                                Logger.Warning("Reading materialways, unknown element: " + xml.Name, "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/Custom/LayeringManager.cs", 922);
+                                Logger.Warning("Reading materialways, unknown element: " + xml.Name);
                                 break;
                         }
                     }

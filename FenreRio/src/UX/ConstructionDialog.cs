@@ -623,7 +623,7 @@ namespace FenreRio.UX
                         RhinoObject obj = customGetObject.Obj;
                         if (obj.Id == m_parentNode.RhinoId)
                         {
-                            Logger.Error("Cannot use self intersection for construction line", "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/UX/Nodes/ConstructionDialog.cs", 525);
+                            Logger.Error("Cannot use self intersection for construction line");
                             return;
                         }
                         // When the picked object is the node itself, an error is logged and the
@@ -633,7 +633,7 @@ namespace FenreRio.UX
                             ConstructionLineNode toBeIntersected = Nodes[0] as ConstructionLineNode;
                             if (obj.Id == toBeIntersected.RhinoId)
                             {
-                                Logger.Error("Cannot use itself for intersection", "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/FenreRio/UX/Nodes/ConstructionDialog.cs", 533);
+                                Logger.Error("Cannot use itself for intersection");
                                 return;
                             }
                         }

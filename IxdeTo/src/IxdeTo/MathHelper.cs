@@ -407,8 +407,7 @@ namespace IxdeTo
         {
             if (pts.Count < 2)
             {
-                Logger.Error("Trying to create a curve with less than two points",
-                    "/Users/builder/jenkins/workspace/ZalmedexRhino8_macOS/Sources/JPattern/Utils/MathHelper.cs", 389);
+                Logger.Error("Trying to create a curve with less than two points");
                 return null;
             }
 
