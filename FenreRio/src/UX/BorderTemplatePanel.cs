@@ -126,8 +126,7 @@ namespace FenreRio.UX
 			for (int num = list.Count - 1; num >= 0; num--)
 			{
 				int index = list[num];
-				string text2 = m_gridCollection.Items[index].Text;
-				text = text + text2 + ",";
+				text = text + m_gridCollection.Items[index].Text + ",";
 			}
 			// Drops the trailing comma, and the list above is non-empty, so the length is at least
 			// 1.
