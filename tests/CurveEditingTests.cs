@@ -105,6 +105,18 @@ namespace Tests
 			Assert.NotEqual(before, Geometry(margin).GetBoundingBox(true));
 		}
 
+		// A single-segment open curve keeps its end tangents when rebuilt with few points.
+		[Fact]
+		public void AdaptiveRebuildKeepsTheEndTangentsOfAnOpenCurve()
+		{
+			var pts = new[] { new Point3d(0, 0, 0), new Point3d(10, 10, 0), new Point3d(20, -10, 0), new Point3d(30, 0, 0), new Point3d(40, 15, 0), new Point3d(50, -5, 0), new Point3d(60, 0, 0) };
+			var original = Curve.CreateInterpolatedCurve(pts, 3);
+			var id = m_doc.Objects.AddCurve(original);
+			Run("-J_AdaptiveRebuildCurve Refit=No RebuildPoints=6 RebuildDegree=3 " + id + " \"\"");
+			Assert.True(Vector3d.VectorAngle(original.TangentAtStart, Geometry(id).TangentAtStart) < 1e-6);
+			Assert.True(Vector3d.VectorAngle(original.TangentAtEnd, Geometry(id).TangentAtEnd) < 1e-6);
+		}
+
 		// One side grows the end nearest the pick up to the point (a typed length goes on past
 		// it); both sides grow or shrink every picked curve by the amount; a dependant curve is refused.
 		[Fact]

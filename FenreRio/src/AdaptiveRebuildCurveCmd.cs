@@ -198,7 +198,7 @@ namespace FenreRio
         }
         else
         {
-          var rebuiltCurve = Rebuild(curve, pointCount, curveDegree, curve.IsClosed);
+          var rebuiltCurve = Rebuild(curve, pointCount, curveDegree, !curve.IsClosed);
           if (rebuiltCurve != null)
             rebuiltCurves.Add(rebuiltCurve);
           else
