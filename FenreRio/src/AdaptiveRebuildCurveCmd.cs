@@ -126,9 +126,9 @@ namespace FenreRio
         {
           for (int i = 0; i < curvesToRebuild.Count; i++)
           {
-            // Refit keeps the degree and uses a fixed fitting tolerance of 0.01; curves that fail
-            // to fit are dropped, so count covers only the successful ones.
-            var newCurve = curvesToRebuild[i].Fit(curveDegree, 0.01, RhinoMath.ToRadians(angle));
+            // Refit keeps the degree and uses a fixed fitting tolerance of 0.01; a curve that fails
+            // to fit is kept as it was, so each original stays matched with its own result.
+            var newCurve = curvesToRebuild[i].Fit(curveDegree, 0.01, RhinoMath.ToRadians(angle)) ?? curvesToRebuild[i];
             if (newCurve != null)
             {
               rebuiltCurves.Add(newCurve);
