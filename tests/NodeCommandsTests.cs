@@ -340,6 +340,16 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SmoothCornerEditCancelledLeavesTheRadius()
+		{
+			Run($"J_SmoothCornerCreate SmoothingType=Radius Radius=5 {Line(0, 0, 50, 0)}@{P(20, 0)} {Line(0, 0, 0, 50)}@{P(0, 20)}");
+			var smooth = Made<SmoothCornerNode>("");
+			var output = Run($"J_SmoothCornerEdit {smooth.RhinoId} Radius=10 Escape");
+			Assert.True(smooth.CurveADistance == 5, output);
+			Assert.Equal(5, CurveOf(smooth).GetBoundingBox(true).Max.X, 1);
+		}
+
+		[Fact]
 		public void SmoothAutoCreateSmoothsEveryCornerOfABoundary()
 		{
 			var a = Line(0, 0, 20, 0); var b = Line(20, 0, 20, 10); var c = Line(20, 10, 0, 10); var d = Line(0, 10, 0, 0);

@@ -86,6 +86,8 @@ namespace FenreRio
                             go.AddOptionDouble("SecondCurveDistance", ref OffsetB);
                         }
 
+                        go.AcceptNothing(true);
+
                         // Each option click rebuilds the option list, because switching the
                         // smoothing type changes which distances apply: Radius uses only the first
                         // value, the other types use both.
@@ -117,8 +119,11 @@ namespace FenreRio
                             doc.Views.Redraw();
                         }
 
-                        // Pressing Enter and cancelling both leave the loop, so the last option
-                        // values are applied either way.
+                        // Cancelling leaves the node unchanged; pressing Enter applies the last
+                        // option values.
+                        if (go.Result() == GetResult.Cancel)
+                            return Result.Cancel;
+
                         node.CurveADistance = OffsetA.CurrentValue;
                         node.CurveBDistance = OffsetB.CurrentValue;
                         node.SmoothType = currentSort;
