@@ -175,15 +175,16 @@ public class PivotDrawable : CanvasDrawable
     }
 
     /// <summary>
-    /// A given trans permanently moves Origin, not only the drawn position.
+    /// A given trans moves only the drawn position, not Origin.
     /// </summary>
     public override void Draw(Graphics g, Color selectionColor, Transform? trans = null, float? scaledLineWidth = null)
     {
+        var origin = Origin;
         if (trans != null)
         {
             Point2d loc = new Point2d(Origin.X, Origin.Y);
             loc.Transform(trans.Value);
-            Origin = new PointF((float)loc.X, (float)loc.Y);
+            origin = new PointF((float)loc.X, (float)loc.Y);
         }
 
         var size = Utility.ScalePixels(8);
@@ -196,7 +197,7 @@ public class PivotDrawable : CanvasDrawable
         SolidBrush brush = new SolidBrush(GetFillColor(selectionColor));
 
         // Create the rectangle
-        Rectangle r = new Rectangle((int)Origin.X - hsize, (int)Origin.Y - hsize, size, size);
+        Rectangle r = new Rectangle((int)origin.X - hsize, (int)origin.Y - hsize, size, size);
 
         // Create the pen
         Pen pen = new Pen(Colors.White, 0.2f * shade);
@@ -439,22 +440,25 @@ public class RectDrawable : EditableDrawable
         var fillColor = GetFillColor(color);
         var path = GraphicsPath.Create();
         path.FillMode = FillMode.Alternate;
+        var corners = (PointF[])Corners.Clone();
         for (int i = 0; i < 4; i++)
         {
-            // With a transform, the transformed corners are written back into Corners, so
-            // every Draw call with a transform moves the stored shape for good. Calling it
-            // twice applies the transform twice.
+            // With a transform, the transformed corners go into a copy, so the stored shape
+            // stays where it is.
             if (trans != null)
             {
                 var transformed = new Point2d(Corners[i].X, Corners[i].Y);
                 transformed.Transform(trans.Value);
-                Corners[i] = new PointF((float)transformed.X, (float)transformed.Y);
+                corners[i] = new PointF((float)transformed.X, (float)transformed.Y);
             }
+        }
+        for (int i = 0; i < 4; i++)
+        {
             var cornerIndex = i;
             // The modulo closes the outline: when i is 3 the edge runs from corner 3 back to
             // corner 0.
             var nextIndex = (i + 1) % 4;
-            path.AddLine(Corners[cornerIndex], Corners[nextIndex]);
+            path.AddLine(corners[cornerIndex], corners[nextIndex]);
         }
         g.FillPath(fillColor, path);
         var strokeColor = GetStrokeColor(color);
@@ -462,13 +466,7 @@ public class RectDrawable : EditableDrawable
         g.AntiAlias = true;
         // The outline is stroked with the colour only, so it uses the default pen width; the
         // 0.2 pen and scaledLineWidth do not affect the rectangle's edge.
-        g.DrawPolygon(strokeColor, new PointF[]
-        {
-            Corners[0],
-            Corners[1],
-            Corners[2],
-            Corners[3],
-        });
+        g.DrawPolygon(strokeColor, corners);
 
         if (Selected)
         {
@@ -518,18 +516,22 @@ public class RectDrawable : EditableDrawable
         Color color = Color.FromArgb(Id);
         var path = GraphicsPath.Create();
         path.FillMode = FillMode.Alternate;
+        var corners = (PointF[])Corners.Clone();
         for (int i = 0; i < 4; i++)
         {
-            // As in Draw, a transform given here is written back into Corners permanently.
+            // As in Draw, a transform given here goes into a copy, not into Corners.
             if (trans != null)
             {
                 var transformed = new Point2d(Corners[i].X, Corners[i].Y);
                 transformed.Transform(trans.Value);
-                Corners[i] = new PointF((float)transformed.X, (float)transformed.Y);
+                corners[i] = new PointF((float)transformed.X, (float)transformed.Y);
             }
+        }
+        for (int i = 0; i < 4; i++)
+        {
             var cornerIndex = i;
             var nextIndex = (i + 1) % 4;
-            path.AddLine(Corners[cornerIndex], Corners[nextIndex]);
+            path.AddLine(corners[cornerIndex], corners[nextIndex]);
         }
         g.FillPath(color, path);
 
@@ -717,7 +719,7 @@ public class PolylineDrawable : EditableDrawable
         var pen = new Pen(strokeColor, scaledLineWidth ?? LineWidth);
         pen.LineCap = PenLineCap.Round;
         pen.LineJoin = PenLineJoin.Round;
-        // Points are copied so that, unlike the rectangle, a transform never changes the
+        // Points are copied so that, as in the rectangle, a transform never changes the
         // stored points.
         var pointsCopy = new List<PointF>(m_points);
         if (trans != null)
