@@ -388,8 +388,8 @@ class ExportDataDialog : BaseExportDialog
       m_sizeListBox.ItemChecked += OnSizeItemCheck;
     }
 
-    // CapsLock and the alternate mouse button both act as OK.
-    MapKey(Keys.CapsLock, () =>
+    // Enter and the alternate mouse button both act as OK.
+    MapKey(Keys.Enter, () =>
     {
       m_okBtn.PerformClick();
     });
