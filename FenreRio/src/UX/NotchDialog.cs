@@ -327,9 +327,9 @@ namespace FenreRio.UX
 						m_intersectingObj = obj.Id;
 						m_node.IntersectionHint = selParam;
 						OnPreview();
+						m_node.Kind = NotchNode.Sort.Intersection;
 					}
 				}
-				m_node.Kind = NotchNode.Sort.Intersection;
 			});
 		}
 
