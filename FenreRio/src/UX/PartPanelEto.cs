@@ -247,22 +247,21 @@ public class PartPanelEto : Panel, IPartPanel
 		}
 
 		// Ignores wheel events while a button is held or with no movement on either axis.
-		if (e.Buttons != MouseButtons.None || e.Delta.Width == 0 || e.Delta.Height == 0)
+		if (e.Buttons != MouseButtons.None || (e.Delta.Width == 0 && e.Delta.Height == 0))
 		{
 			return;
 		}
 
 		int iconSize = NodeSettings.PartIconSize;
 
-		// Each wheel notch changes the size by 3 pixels, because Height divided by the system
-		// scroll delta gives the number of notches. Example: a delta of 240 with a scroll delta of
-		// 120 gives +6.
-		float increaseSpeed = 3 * e.Delta.Height / System.Windows.Forms.SystemInformation.MouseWheelScrollDelta;
+		// Each wheel notch changes the size by 3 pixels, because Eto gives Height as the number of
+		// notches (the system delta already divided by 120). Example: two notches give +6.
+		float increaseSpeed = 3 * e.Delta.Height;
 
 		// The icon size stays within 16 to 255 pixels.
 		double newIconSize = RhinoMath.Clamp(iconSize + increaseSpeed, 16, 255);
 
-		NodeSettings.SetNumber(NodeSettings.PartIconSizeKey, newIconSize);
+		NodeSettings.SetNumber(NodeSettings.PartIconSizeKey, (int)newIconSize);
 
 		// Restarting the timer debounces wheel ticks, so the grid rebuilds once, 0.08 s after the
 		// last tick, instead of on every notch.
