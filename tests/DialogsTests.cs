@@ -317,6 +317,28 @@ namespace Tests
 			Assert.DoesNotContain("Error showing a dialog", text.ToString());
 		}
 
+		/// <summary>Runs the command as typed with <paramref name="picks"/> selected, <paramref name="user"/> acting in its dialogs.</summary>
+		string Interactive(string script, Guid[] picks, Action<Eto.Forms.Window> user)
+		{
+			Doc.Objects.UnselectAll();
+			foreach (var pick in picks) Doc.Objects.Select(pick);
+			try { return PlugInHost.Run("_" + script, user); }
+			finally { Doc.Objects.UnselectAll(); }
+		}
+
+		/// <summary>A cancelled pick of an intersecting object leaves the notch on its distance, so Flip then reverses it.</summary>
+		[Fact]
+		public void NotchEditFlipAfterACancelledIntersectingPickReversesTheNotch()
+		{
+			Scripted($"J_NotchCreate {Line(0, 0, 100, 0)} Sort=Distance Shape=V Width=2 Height=3 \"\" Distance=5 Hook=FromStart \"\"");
+			var notch = New<NotchNode>().Single();
+			var flip = notch.Flip;
+			var output = Interactive("J_NotchEdit", new[] { notch.RhinoId }, w => { Click(w, "m_intersectionBtn"); Click(w, "m_flipBtn"); Click(w, "m_okBtn"); });
+			Assert.Equal(NotchNode.Sort.Distance, notch.Kind);
+			Assert.NotEqual(flip, notch.Flip);
+			Assert.DoesNotContain("error", output, StringComparison.OrdinalIgnoreCase);
+		}
+
 		/// <summary>The report options take the page size chosen and, for a stored layout the orientation lacks, its first layout.</summary>
 		[Fact]
 		public void PdfOptionsTakeThePageSizeChosenAndALayoutOfTheOrientation()
