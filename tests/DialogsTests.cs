@@ -339,6 +339,32 @@ namespace Tests
 			Assert.DoesNotContain("error", output, StringComparison.OrdinalIgnoreCase);
 		}
 
+		/// <summary>The scale chosen in J_PrintBoxMultiCreate, even the smallest offered, is kept for the next run and is the print box's scale.</summary>
+		[Fact]
+		public void PrintBoxMultiCreateGivesTheBoxTheSmallestScaleOffered()
+		{
+			var outline = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(0, 0, 0) }));
+			Scripted($"J_BoundaryCreate {outline} \"\"");
+			Doc.Objects.Select(New<BoundaryNode>().Single().RhinoId);
+			PlugInHost.Run("J_PartCreate Boxed");
+			var settings = FenreRio.PrintBoxMultiCreateCmd.Instance.Settings;
+			var scale = settings.GetInteger("scale", 2);
+			double chosen = 0;
+			try
+			{
+				Interactive($"J_PrintBoxMultiCreate {P(50, 10)} {P(60, 10)}", new Guid[0], w =>
+				{
+					var stepper = PlugInHost.Field<CustomEtoNumericStepper>(w, "m_scaleStepper");
+					stepper.Value = chosen = stepper.MinValue;
+					Click(w, "m_okBtn");
+				});
+				Assert.Equal(chosen, settings.GetInteger("scale", -1));
+			}
+			finally { settings.SetInteger("scale", scale); }
+			Assert.NotEmpty(New<PrintBoxNode>());
+			Assert.All(New<PrintBoxNode>(), box => Assert.Equal(chosen, box.ScaleFactor));
+		}
+
 		/// <summary>The report options take the page size chosen and, for a stored layout the orientation lacks, its first layout.</summary>
 		[Fact]
 		public void PdfOptionsTakeThePageSizeChosenAndALayoutOfTheOrientation()

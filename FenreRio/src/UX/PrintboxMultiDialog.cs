@@ -185,8 +185,8 @@ namespace FenreRio.UX
         /// <param name="e">e</param>
         private void OnOk(object sender, EventArgs e)
         {
-            // The cast truncates toward zero, so a stepper value of 2.5 is stored as 2 and 0.5 as
-            // 0.
+            // The print box scale is a whole number, and the stepper offers whole numbers only, so
+            // the cast loses nothing.
             m_printBoxInfo.ScaleFactor = (int)m_scaleStepper.Value;
             // Checked is a nullable bool; FillForm always assigns it from a bool, so Value has
             // something to read here.
@@ -218,9 +218,9 @@ namespace FenreRio.UX
 
             m_scaleStepper = new CustomEtoNumericStepper
             {
-                MinValue = 0.5,
-                DecimalPlaces = 2,
-                Increment = 0.5
+                MinValue = 1,
+                DecimalPlaces = 0,
+                Increment = 1
             };
 
             m_scaleLbl = new Label
