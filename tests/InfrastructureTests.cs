@@ -342,6 +342,22 @@ namespace Tests
 			Assert.Equal(before, Rhino.UI.Panels.IsPanelVisible(id));
 		}
 
+		/// <summary>Control and one notch of the wheel over the parts grid (as Eto gives it: no horizontal movement) make the part icons 3 pixels larger.</summary>
+		[Fact]
+		public void ControlWheelOverThePartsGridEnlargesThePartIcons()
+		{
+			Rhino.UI.Panels.OpenPanel(typeof(FenreRio.UX.PartPanelEto));
+			var grid = PlugInHost.Field<Eto.Forms.Control>(Rhino.UI.Panels.GetPanel<FenreRio.UX.PartPanelEto>(RhinoDoc.ActiveDoc), "m_partGridCollection");
+			var size = NodeSettings.PartIconSize;
+			try
+			{
+				typeof(Eto.Forms.Control).GetMethod("OnMouseWheel", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+					.Invoke(grid, new object[] { new Eto.Forms.MouseEventArgs(Eto.Forms.MouseButtons.None, Eto.Forms.Keys.Control, Eto.Drawing.PointF.Empty, new Eto.Drawing.SizeF(0, 1)) });
+				Assert.Equal(size + 3, NodeSettings.PartIconSize);
+			}
+			finally { NodeSettings.SetNumber(NodeSettings.PartIconSizeKey, size); }
+		}
+
 		[Fact]
 		public void FlushLoggerClosesTheLogSoTheNextMessageStartsANewFile()
 		{
