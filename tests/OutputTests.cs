@@ -292,6 +292,23 @@ namespace Tests
 				|| boxes[0].Max.Y <= boxes[1].Min.Y + 0.01 || boxes[1].Max.Y <= boxes[0].Min.Y + 0.01);
 		}
 
+		// A round part nests on an outline close to its own: simplified at a hundredth of its 314 perimeter.
+		[Fact]
+		public void NestingManagerOutlinesARoundPartCloseToItsArea()
+		{
+			var circle = NewObjects(() => m_doc.Objects.AddCurve(new ArcCurve(new Circle(new Point3d(50, 50, 0), 50))));
+			var boundary = NewObjects(() => PlugInHost.Run($"J_BoundaryCreate {circle[0]} \"\""));
+			m_doc.Objects.UnselectAll();
+			m_doc.Objects.Select(boundary[0]);
+			PlugInHost.Run("J_PartCreate Type Upper J43Round");
+			m_doc.Objects.UnselectAll();
+			m_parts.Add("J43Round");
+			var manager = new NestingManager(PartManager.AcquireFromDoc(m_doc), new List<string> { "J43Round" }, "", new Eto.Drawing.Size(300, 200));
+			var outline = Assert.Single(PlugInHost.Field<List<DeepNestLib.NFP>>(manager, "m_polygons"));
+			// simplified at 3.14 the outline exceeds the circle by 0.03%; at the 10.5 that 30 rotations gave, by 0.3%
+			Assert.InRange(Math.Abs(outline.GetArea()), Math.PI * 2500, Math.PI * 2500 * 1.001);
+		}
+
 		// Parts larger than the sheet are refused before nesting.
 		[Fact]
 		public void NestingManagerRefusesASheetTooSmallForTheParts()

@@ -48,7 +48,7 @@ namespace IxdeTo
           Curve curve = NestingUtils.GetNestCurve(partManager, partName, size, out var trans);
           if (curve != null)
           {
-            NFP nfp = NestingUtils.GetNFPFromCurve(curve, AllowedRotations);
+            NFP nfp = NestingUtils.GetNFPFromCurve(curve);
             // Source is the part index plus one, so the key is never 0. It is the key of
             // m_partCurves.
             nfp.Source = i + 1;
