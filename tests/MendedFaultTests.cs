@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>Faults mended: options read and never applied, a guide list emptied per guide.</summary>
+	/// <summary>Faults mended: options read and never applied, a guide list emptied per guide, a change not reported.</summary>
 	public class MendedFaultTests : IDisposable
 	{
 		readonly RhinoDoc Doc = PlugInHost.Begin();
@@ -91,6 +91,23 @@ namespace Tests
 			Assert.True(guides.Count == 2, output);
 			Near(25, 0, guides[0].PointAtStart);
 			Near(25, 10, guides[1].PointAtStart);
+		}
+
+		// A checkbox click on a row of a multi-row selection toggles the selection and tells the subscribers (it told them only of clicks outside it).
+		[Fact]
+		public void CheckBoxGridReportsAClickInsideItsSelection()
+		{
+			var grid = new CheckBoxGrid { Items = new List<CheckBoxGridItem> { new CheckBoxGridItem(false, "a"), new CheckBoxGridItem(false, "b") } };
+			grid.SelectRow(0);
+			grid.SelectRow(1);
+			ItemsCheckedChangedEventArgs raised = null;
+			grid.CheckedItemsChanged += (s, e) => raised = e;
+			// rows are 20 high: the click is on the checkbox of the second row
+			typeof(Eto.Forms.Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+				.Invoke(grid, new object[] { new Eto.Forms.MouseEventArgs(Eto.Forms.MouseButtons.Primary, Eto.Forms.Keys.None, new Eto.Drawing.PointF(5, 25)) });
+			Assert.Equal(new[] { true, true }, grid.Items.Select(i => i.Checked));
+			Assert.NotNull(raised);
+			Assert.Equal(new bool?[] { true, true }, new[] { raised.GetNewValue(0), raised.GetNewValue(1) });
 		}
 	}
 }

@@ -162,16 +162,15 @@ namespace IxdeTo
                 }
                 
             }
-            // The event is raised only when the clicked row was not among the selected rows. When
-            // the click lands inside the selection, those rows change without CheckedItemsChanged
-            // being raised.
+            // The clicked row toggles too when it was not among the selected rows. The event
+            // reports every changed row, whether the click landed inside the selection or not.
             if (!changedItems.ContainsKey(c.RowIndex))
             {
                 Items[c.RowIndex].Checked = !newValue;
                 changedItems.Add(c.RowIndex, Items[c.RowIndex].Checked);
-                CheckedItemsChanged?.Invoke(this, new ItemsCheckedChangedEventArgs(this, c.RowIndex, changedItems));
                 ReloadData(c.RowIndex);
             }
+            CheckedItemsChanged?.Invoke(this, new ItemsCheckedChangedEventArgs(this, c.RowIndex, changedItems));
             ReloadData(SelectedRows);
             // The selection is cleared so the next checkbox click does not toggle the same rows
             // again.
