@@ -97,6 +97,30 @@ namespace Tests
 			Assert.Single(NodeRegistry.GetAllActive<MarginNode>(opened));
 		}
 
+		/// <summary>A hatch that searches its part's inner boundaries for holes (as after the hatch dialog's cancel, or from an older file) still does after save and open.</summary>
+		[Fact]
+		public void AHatchSearchingItsHolesKeepsThemThroughSaveAndOpen()
+		{
+			var doc = RhinoDoc.ActiveDoc;
+			RectangleWithBoundary(doc, 100, 50);
+			var hole = doc.Objects.AddCurve(new Polyline(new[] { new Point3d(40, 20, 0), new Point3d(60, 20, 0), new Point3d(60, 30, 0), new Point3d(40, 30, 0), new Point3d(40, 20, 0) }).ToPolylineCurve());
+			NodeRegistry.AcquireNode(doc, doc.Objects.FindId(hole));
+			PlugInHost.Run("J_BoundaryCreate " + hole + " \"\"");
+			foreach (var boundary in NodeRegistry.GetAllActive<BoundaryNode>(doc)) doc.Objects.Select(boundary.RhinoId);
+			PlugInHost.Run("J_PartCreate T7Hatched");
+			PlugInHost.Run("J_HatchCreate Pattern Grid SelectHoles InternalBoundaries=Yes \"\" T7Hatched FF00FF00");
+			// the hatch dialog's cancel puts back a copy of the hatch data, which searches the holes
+			PlugInHost.Run("_J_HatchCreate", w => PlugInHost.Field<Eto.Forms.Button>(w, "m_cancelBtn").PerformClick());
+			Assert.Null(Assert.Single(NodeRegistry.GetAllActiveCastTo<HatchNode>(doc)).Data.InternalBoundaries);
+			var path = Path.Combine(m_dir, "hatched.3dm");
+			var output = PlugInHost.Run("_SaveAs " + path);
+			PlugInHost.Run("_Open " + path);
+			var hatch = Assert.Single(NodeRegistry.GetAllActiveCastTo<HatchNode>(RhinoDoc.ActiveDoc));
+			Assert.True(hatch.Data.InternalBoundaries == null, output);
+			Assert.True(hatch.EvaluateNode());
+			Assert.Single(((Hatch)RhinoDoc.ActiveDoc.Objects.FindId(hatch.RhinoId).Geometry).Get3dCurves(false));
+		}
+
 		/// <summary>A part keeps its processing area through save and open after that processing was deleted from the palette.</summary>
 		[Fact]
 		public void AProcessingAreaWhoseProcessingWasDeletedIsSavedWithItsPart()

@@ -488,7 +488,7 @@ public class HatchNode : DependantNode
 
         /// <summary>
         /// Null means boundaries are searched at every evaluation; an empty list means none are
-        /// cut.
+        /// cut until it is saved, as it is read back as null.
         /// </summary>
         public List<Guid> InternalBoundaries { get; set; } // if initialized as null, will search dynamically at each grading
 
@@ -519,10 +519,12 @@ public class HatchNode : DependantNode
             Rotation = archive.ReadDouble();
             IncludeHoles = (EHoleCurves)archive.ReadInt();
 
-            // Older files have no list, leaving it null, which selects the dynamic search.
+            // Older files have no list, leaving it null, which selects the dynamic search. An empty
+            // list is read as null too: Write stores the dynamic search as an empty list.
             if (version >= Persistency.Version2025R2)
             {
-                InternalBoundaries = new List<Guid>(archive.ReadGuidArray());
+                Guid[] ids = archive.ReadGuidArray();
+                InternalBoundaries = ids.Length > 0 ? new List<Guid>(ids) : null;
             }
         }
 
@@ -537,7 +539,7 @@ public class HatchNode : DependantNode
             archive.WriteDouble(Scale);
             archive.WriteDouble(Rotation);
             archive.WriteInt((int)IncludeHoles);
-            archive.WriteGuidArray(InternalBoundaries);
+            archive.WriteGuidArray(InternalBoundaries ?? new List<Guid>());
         }
 
         public HatchData Duplicate()
