@@ -397,6 +397,38 @@ namespace Tests
 			Assert.InRange(box.Diagonal.Y, 0.9 * side, 1.1 * side);
 		}
 
+		// The scan dialog's trace, brushed over the left side of the traced square: the brushed curve is fitted and replaces it.
+		[Fact]
+		public void BrushingATracedCurveReplacesItByItsFittedCurve()
+		{
+			var scans = ImageScanManagerBase.AcquireFromDoc<ImageScanManagerMacOS>(m_doc);
+			var layer = scans.CreateOrReplaceLayer();
+			var mesh = scans.CreateMeshFromImage(ScanPng(), layer, out var material);
+			scans.ImageScanRemappings.Add(layer, new ImageScanRemappingData(new Vector3d(100, 0, 0)));
+			scans.FinalizeAndAddMeshImage(layer, material, mesh);
+			double left = 100 - 0.2 * mesh.GetBoundingBox(true).Diagonal.X;
+			List<Curve> traced = null, brushed = null;
+			Action<Eto.Forms.Window> user = w =>
+			{
+				if (w is FenreRio.UX.ScanManagementDialog)
+				{
+					var row = PlugInHost.Field<System.Collections.IList>(w, "m_scanItems")[0];
+					w.GetType().GetMethod("OnAutoTraceItemClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+						.Invoke(w, new object[] { null, new Eto.Forms.GridCellMouseEventArgs(null, 0, 0, row, Eto.Forms.MouseButtons.Primary, Eto.Forms.Keys.None, Eto.Drawing.PointF.Empty) });
+					return;
+				}
+				for (int i = 0; i < 200 && PlugInHost.Field<List<Curve>>(w, "CurveList").Count == 0; i++) System.Threading.Thread.Sleep(100);
+				traced = new List<Curve>(PlugInHost.Field<List<Curve>>(w, "CurveList"));
+				w.GetType().GetMethod("OnBrushBtnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(w, new object[] { null, EventArgs.Empty });
+				brushed = new List<Curve>(PlugInHost.Field<List<Curve>>(w, "CurveList"));
+				PlugInHost.Field<Eto.Forms.Button>(w, "m_cancelBtn").PerformClick();
+			};
+			// Enter opens the scan dialog; the brush is dragged down the square's left side, and Enter ends it
+			PlugInHost.Run($"_J_ImportScan \"\" {left},1,0 {left},0,0 {left},-1,0 \"\"", user);
+			Assert.NotEmpty(traced);
+			Assert.True(traced.Except(brushed).Any(), traced.Count + " traced, " + brushed.Count + " after the brush");
+		}
+
 		[Fact]
 		public void ScriptedImportScanAddsTheImageOnANewLayerAndDeleteTakesItAway()
 		{

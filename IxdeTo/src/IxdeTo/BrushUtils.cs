@@ -43,7 +43,7 @@ namespace IxdeTo
         }
         /// <summary>
         /// Runs the interactive brush over the given curves. Returns false only when the user
-        /// cancels; curves left with no brushed interval after merging are queued in NodesToFit and
+        /// cancels; curves left with a brushed interval after merging are queued in NodesToFit and
         /// DictFitList.
         /// </summary>
         public bool GetClosedCurvesSelected(RhinoDoc doc, List<Curve> curves, List<Guid> curvesId)
@@ -116,9 +116,8 @@ namespace IxdeTo
 
                 PartializeUtils.MergeIntervals(ref nodeMemo.Intervals);
 
-                // Only curves whose merged interval list is empty are queued for fitting; brushed
-                // curves are skipped.
-                if (nodeMemo.Intervals.Count != 0)
+                // Only brushed curves, those left with a merged interval, are queued for fitting.
+                if (nodeMemo.Intervals.Count == 0)
                 {
                     continue;
                 }
