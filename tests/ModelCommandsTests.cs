@@ -144,6 +144,28 @@ namespace Tests
 			PlugInHost.Run("J_HatchToggle");
 			Assert.Equal(shown, Doc.Objects.FindId(hatch.RhinoId).Visible);
 		}
+
+		// A hatch copied to another boundary of the part by J_TransferDependants fills that boundary (its copy had no hatch data).
+		[Fact]
+		public void TransferDependantsCopiesAHatchToTheOtherBoundary()
+		{
+			var a = Boundary(0, 0, 100, 50);
+			var b = Boundary(200, 0, 100, 50);
+			Doc.Objects.Select(a.RhinoId);
+			Doc.Objects.Select(b.RhinoId);
+			PlugInHost.Run("J_PartCreate Front");
+			PlugInHost.Run("J_HatchCreate Pattern Grid Front FF00FF00");
+			Doc.Objects.UnselectAll();
+			PlugInHost.Run($"J_TransferDependants {a.RhinoId} {b.RhinoId}", w =>
+			{
+				PlugInHost.Field<Eto.Forms.GridView>(w, "m_leftListBox").SelectRow(0);
+				PlugInHost.Field<Button>(w, "m_toRightCopyBtn").PerformClick();
+				PlugInHost.Field<Button>(w, "m_okButton").PerformClick();
+			});
+			var onB = New<HatchNode>().Where(h => h.ParentObjectId == b.RhinoId).Select(h => Doc.Objects.FindId(h.RhinoId).Geometry.GetBoundingBox(true)).ToList();
+			Assert.Equal(2, onB.Count);
+			Assert.All(onB, box => Assert.True(Math.Abs(box.Min.X - 200) < 0.1 && Math.Abs(box.Max.X - 300) < 0.1, box.ToString()));
+		}
 	}
 
 	/// <summary>Hatches need a named part and toggling needs hatches.</summary>

@@ -165,6 +165,7 @@ public class HatchNode : DependantNode
         {
             return null;
         }
+        node.Data = Data?.Duplicate();
 
         var obj = Utility.FindObject(parentNode.GetDoc(), RhinoId);
         if (obj != null)
