@@ -540,7 +540,7 @@ public class HatchNode : DependantNode
             archive.WriteDouble(Scale);
             archive.WriteDouble(Rotation);
             archive.WriteInt((int)IncludeHoles);
-            archive.WriteGuidArray(InternalBoundaries ?? new List<Guid>());
+            if (version >= Persistency.Version2025R2) archive.WriteGuidArray(InternalBoundaries ?? new List<Guid>());
         }
 
         public HatchData Duplicate()
