@@ -320,6 +320,27 @@ namespace Tests
 			Assert.Equal(P(25, 5), curve.PointAtEnd);
 		}
 
+		[Fact]
+		public void YamlKeepsTheStartAndEndDistancesOfStabsAndConstructionLines()
+		{
+			var line = m_doc.Objects.AddCurve(new LineCurve(P(0, 0), P(100, 0)));
+			var stabLine = m_doc.Objects.AddCurve(new LineCurve(P(0, 50), P(100, 50)));
+			var nodes = new List<PatternNode> { NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(line)), NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(stabLine)) };
+			PlugInHost.Run($"J_ConstructionLineCreate {line} Sort=Distance Length=20 Angle=90 \"\" Distance=30 \"\"");
+			PlugInHost.Run($"J_StabCreate {stabLine} Method=Number \"\" numberOfStabs=4 distanceFromStart=10 distanceFromEnd=20 diameter=2 offsetValue=0 \"\"");
+			nodes.Add(Assert.Single(NodeRegistry.GetAllActiveCastTo<ConstructionLineNode>(m_doc)));
+			nodes.Add(Assert.Single(NodeRegistry.GetAllActiveCastTo<StabNode>(m_doc)));
+			var path = Path.Combine(m_dir, "distances.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, m_doc, null, nodes));
+
+			PlugInHost.Run("_New");
+			var output = PlugInHost.Run("J_ImportYaml " + path);
+			Assert.True(Assert.Single(NodeRegistry.GetAllActiveCastTo<ConstructionLineNode>(RhinoDoc.ActiveDoc)).DistanceFromStart == 30, output);
+			var stab = Assert.Single(NodeRegistry.GetAllActiveCastTo<StabNode>(RhinoDoc.ActiveDoc));
+			Assert.Equal(10, stab.DistanceFromStart, 6);
+			Assert.Equal(20, stab.DistanceFromEnd, 6);
+		}
+
 		// ---- scan import and tracing ----
 
 		[Fact]

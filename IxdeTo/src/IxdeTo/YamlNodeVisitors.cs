@@ -800,7 +800,7 @@ namespace IxdeTo
               }
               break;
             }
-          case "smooth_corners":
+          case "distance_from_start":
             {
               var val = value.ToDouble(double.NaN);
               if (double.IsNaN(val))

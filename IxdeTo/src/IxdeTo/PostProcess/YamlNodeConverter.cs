@@ -367,11 +367,8 @@ namespace IxdeTo.PostProcess
             WriteNodeField(sb, KindKey,                 node.Kind);
             WriteNodeField(sb, DistanceBetweenObjectsKey,  node.DistanceBetweenObj);
             WriteNodeField(sb, ObjectCountKey,          node.ObjectCount);
-            // Start and end distances are written under swapped keys here: DistanceFromEnd goes to
-            // the start key and DistanceFromStart to the end key. Any reader of this output
-            // depends on that pairing.
-            WriteNodeField(sb, DistanceFromStartKey,    node.DistanceFromEnd);
-            WriteNodeField(sb, DistanceFromEndKey,      node.DistanceFromStart);
+            WriteNodeField(sb, DistanceFromStartKey,    node.DistanceFromStart);
+            WriteNodeField(sb, DistanceFromEndKey,      node.DistanceFromEnd);
             WriteNodeField(sb, OffsetKey,               node.OffsetValue);
             WriteNodeField(sb, FlipKey,                 node.Flip);
             WriteNodeField(sb, IsectObjKey,             node.IntersectionId);
