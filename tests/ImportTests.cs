@@ -341,6 +341,22 @@ namespace Tests
 			Assert.Equal(20, stab.DistanceFromEnd, 6);
 		}
 
+		[Fact]
+		public void YamlKeepsAnArcThatCrossesTheHalfTurn()
+		{
+			var arc = new ArcCurve(new Arc(new Circle(P(0, 0), 10), new Interval(3.0, 3.3)));
+			var id = m_doc.Objects.AddCurve(arc);
+			var node = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			var path = Path.Combine(m_dir, "arc.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, m_doc, null, new List<PatternNode> { node }));
+
+			PlugInHost.Run("_New");
+			var output = PlugInHost.Run("J_ImportYaml " + path);
+			var curve = Assert.Single(NewCurves());
+			Assert.True(curve.GetLength() < 4, output + curve.GetLength());
+			Assert.True(NewCurveThrough(arc.PointAtStart, arc.PointAtNormalizedLength(0.5), arc.PointAtEnd), output);
+		}
+
 		// ---- scan import and tracing ----
 
 		[Fact]

@@ -2694,12 +2694,12 @@ namespace IxdeTo
             }
 
             // Atan2 gives angles in (-π, π]. When the raw difference does not match the saved
-            // sweep within 0.01, the start is moved one full turn, e.g. start 3.0, end -3.0, sweep
-            // 0.283: |−6.0| misses, so the start becomes 9.283.
+            // sweep within 0.01, the end is moved one full turn, e.g. start 3.0, end -3.0, sweep
+            // 0.283: |−6.0| misses, so the end becomes 3.283.
             var startAngle = Math.Atan2(start.Y - center.Y, start.X - center.X);
             var endAngle = Math.Atan2(end.Y - center.Y, end.X - center.X);
             if (!RhinoMath.EpsilonEquals(Math.Abs(endAngle - startAngle), angle, 0.01))
-                startAngle += 2 * Math.PI;
+                endAngle += 2 * Math.PI;
             // The radius comes from the start point only; the end point only sets the end angle.
             var radius = start.DistanceTo(center);
 
