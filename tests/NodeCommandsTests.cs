@@ -612,6 +612,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SimpleCutFollowsAReplacedConstraintOrMainCurveInItsOwnRole()
+		{
+			var start = Node(Line(20, -10, 20, 10));
+			var main = Node(Line(0, 0, 100, 0));
+			var end = Node(Line(70, -10, 70, 10));
+			var cut = Made<SimpleCutNode>(Run($"J_SimpleCutCreate {start} Param=10 {main} Param=50 {end} Param=10 \"\""));
+			var newEnd = NodeRegistry.Get(Doc, Node(Line(60, -10, 60, 10)));
+			Assert.True(cut.ReplaceAncestorNode(NodeRegistry.Get(Doc, end), newEnd));
+			Assert.Equal(main, cut.ParentObjectId);
+			Assert.Equal(newEnd.RhinoId, cut.EndConstraintId);
+			Assert.Equal(40, CurveOf(cut).GetLength(), 2);
+			var newMain = NodeRegistry.Get(Doc, Node(Line(0, 5, 100, 5)));
+			Assert.True(cut.ReplaceAncestorNode(NodeRegistry.Get(Doc, main), newMain));
+			Assert.Equal(newMain.RhinoId, cut.ParentObjectId);
+			Assert.Equal(5, CurveOf(cut).PointAtStart.Y, 2);
+			Assert.Equal(40, CurveOf(cut).GetLength(), 2);
+		}
+
+		[Fact]
 		public void EndExtenderExtendsThePickedEndUpToTheSecondCurve()
 		{
 			var first = Line(0, 0, 20, 0);

@@ -211,6 +211,18 @@ namespace IxdeTo
                 return false;
             }
 
+            // A replaced constraint keeps its role: its id follows the new node and the parent
+            // stays as it was.
+            if (StartConstraintId == oldAncestor.RhinoId)
+                StartConstraintId = newAncestor.RhinoId;
+            if (EndConstraintId == oldAncestor.RhinoId)
+                EndConstraintId = newAncestor.RhinoId;
+            if (ParentObjectId != oldAncestor.RhinoId)
+            {
+                newAncestor.AddDependent(this);
+                return true;
+            }
+
             newAncestor.AddChild(this);
 
             // Keep ParentObjectId in step with the new ancestor, since evaluation and
