@@ -154,8 +154,8 @@ class RhinoExporter : IExporter
             ColorSource = ObjectColorSource.ColorFromObject
         };
 
-        // This adds to part.Nodes itself, so generating lines may build up on the part if it is
-        // exported more than once, for example once per size.
+        // part.Nodes is a new list on each call, so the generating lines added here leave the part
+        // as it is, however often it is exported.
         var nodes = part.Nodes;
         if (conf!.ExportGeneratingLines)
             nodes.AddRange(part.GetGeneratingLines(false));
