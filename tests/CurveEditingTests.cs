@@ -181,6 +181,27 @@ namespace Tests
 			Assert.Contains(average, NodeRegistry.Get(m_doc, a).Dependant);
 		}
 
+		// A stab set with a mirror of it becomes one base curve per stab; the mirror becomes a
+		// mirror of each new curve in its part, with nothing left on the deleted stabs.
+		[Fact]
+		public void ConvertToBaselineOfAMirroredStabSetMirrorsEachNewBaseCurve()
+		{
+			Run($"J_StabCreate {Line(0, 50, 100, 50)} Method=Number \"\" numberOfStabs=4 distanceFromStart=10 distanceFromEnd=10 diameter=2 offsetValue=0 \"\"");
+			var stab = Assert.Single(New<StabNode>());
+			Run($"J_MirrorMulti {stab.ObjectIdList[1]} \"\" {Line(0, 0, 100, 0)}");
+			var parts = IxdeTo.Parts.PartManager.AcquireFromDoc(m_doc);
+			parts.Acquire("T19Mirror").AddNode(Assert.Single(New<MultiObjectMirrorNode>()));
+			Run("J_ConvertToBaseline " + stab.ObjectIdList[1] + " \"\"");
+			Assert.Empty(New<StabNode>());
+			Assert.Empty(New<MultiObjectMirrorNode>());
+			var mirrors = New<MirrorNode>();
+			Assert.Equal(4, mirrors.Count);
+			Assert.All(mirrors, m => Assert.IsType<BaseCurveNode>(NodeRegistry.Get(m_doc, m.ParentObjectId)));
+			Assert.All(mirrors, m => Assert.Equal(-50, Geometry(m.RhinoId).GetBoundingBox(true).Center.Y, 3));
+			Assert.Equal(4, parts.Get("T19Mirror").Nodes.Count);
+			parts.Remove("T19Mirror");
+		}
+
 		// J_CurveEditWithPreview turns grips on (not on a dependant curve); converting the corner
 		// grip merges the two segments into one smooth curve; merging end grips of two curves moves
 		// both ends to the picked point.

@@ -362,14 +362,34 @@ namespace IxdeTo
       all.AddRange(nodeToReplace.GatherAncestors());
       foreach (PatternNode node in all)
       {
-        // Dependants are only relinked when exactly one base curve replaces the node; with several
-        // curves the dependant keeps its link to the old node.
+        // Dependants are relinked when exactly one base curve replaces the node. With several
+        // curves a multi-object dependant that can be split (a mirror or transform of the whole
+        // set) becomes one node per curve, added to its parts, and its own objects are deleted like
+        // the replaced node's; other dependants keep their link to the old node.
         if (nodeToReplace.Dependant.Contains(node.RhinoId))
         {
           // A simple replacement won't work if this is an ancestor through a link, as the link must be changed
           if (breplaceWith.Count == 1)
           {
             (node as DependantNode).ReplaceAncestorNode(nodeToReplace, breplaceWith[0], DependantNode.ReplacementType.Simple);
+          }
+          else if (node is MultiObjectNode multiDependant)
+          {
+            List<DependantNode> splitNodes = multiDependant.GenerateForParentList(new List<PatternNode>(breplaceWith));
+            if (splitNodes.Count > 0)
+            {
+              foreach (string part in multiDependant.GetPartNames())
+              {
+                foreach (DependantNode split in splitNodes)
+                {
+                  (manager.Get(part) as Parts.PatternPart).AddNode(split);
+                }
+              }
+              for (int i = multiDependant.ObjectIdList.Count - 1; i >= 0; --i)
+              {
+                Utility.DeleteRhinoObject(doc, multiDependant.ObjectIdList[i]);
+              }
+            }
           }
 
           continue;
