@@ -231,6 +231,10 @@ public static class XLSTechPackWriter
     };
 
     var bmp = part.GetThumbnailSmooth(opt);
+    // Under Mono (libgdiplus) a new bitmap has a resolution of 0, from which EPPlus cannot size the
+    // picture (it loops for ever); it gets the screen's 96 dpi that Windows gives it.
+    if (bmp.HorizontalResolution == 0)
+      bmp.SetResolution(96, 96);
     // Adding the current drawing count keeps picture names unique when parts share a name.
     var drw = cells.Worksheet.Drawings.AddPicture(part.Name + cells.Worksheet.Drawings.Count, bmp);
     // SetPosition takes a zero-based row, hence rowIdx - 1. The 2 px offsets keep the picture
