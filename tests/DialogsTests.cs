@@ -365,6 +365,27 @@ namespace Tests
 			Assert.All(New<PrintBoxNode>(), box => Assert.Equal(chosen, box.ScaleFactor));
 		}
 
+		/// <summary>The smallest scale J_PrintBoxEdit's dialog offers is the print box's scale.</summary>
+		[Fact]
+		public void PrintBoxEditGivesTheBoxTheSmallestScaleOffered()
+		{
+			var outline = Doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(0, 0, 0) }));
+			Scripted($"J_BoundaryCreate {outline} \"\"");
+			var boundary = New<BoundaryNode>().Single().RhinoId;
+			Doc.Objects.Select(boundary);
+			PlugInHost.Run("J_PartCreate Boxed");
+			Scripted($"J_PrintBoxCreate {boundary} {P(50, 10)} {P(60, 10)} \"\"");
+			var box = New<PrintBoxNode>().Single();
+			double chosen = 0;
+			Interactive("J_PrintBoxEdit", new[] { box.RhinoId }, w =>
+			{
+				var stepper = PlugInHost.Field<CustomEtoNumericStepper>(w, "m_scaleFactorUpDown");
+				stepper.Value = chosen = stepper.MinValue;
+				Click(w, "m_okBtn");
+			});
+			Assert.Equal(chosen, box.ScaleFactor);
+		}
+
 		/// <summary>The report options take the page size chosen and, for a stored layout the orientation lacks, its first layout.</summary>
 		[Fact]
 		public void PdfOptionsTakeThePageSizeChosenAndALayoutOfTheOrientation()

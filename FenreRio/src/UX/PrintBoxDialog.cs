@@ -321,8 +321,8 @@ namespace FenreRio.UX
 
     private void WriteBackNode()
     {
-      // The stepper allows two decimals in steps of 0.5, but the cast truncates toward zero, so
-      // 1.5 is written back as 1.
+      // The print box scale is a whole number, and the stepper offers whole numbers only, so the
+      // cast loses nothing.
       m_node.ScaleFactor     = (int)m_scaleFactorUpDown.Value;
       m_node.AnchorPointParam = m_anchorPtParam;
       m_node.Rotation        = m_rotation;
@@ -369,9 +369,9 @@ namespace FenreRio.UX
       m_scaleLbl = new Label() { Text = "Scale factor" };
       m_scaleFactorUpDown = new CustomEtoNumericStepper()
       {
-        DecimalPlaces = 2,
-        Increment     = 0.5,
-        MinValue      = 0.5
+        DecimalPlaces = 0,
+        Increment     = 1,
+        MinValue      = 2
       };
       m_pickBtn = new Button() {Style = "dflt-dlg-sq-btn"};
       m_pickBtn.Image = Icons.ic_pickon_curve_position_24.ToEto();

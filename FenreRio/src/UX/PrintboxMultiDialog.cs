@@ -218,7 +218,7 @@ namespace FenreRio.UX
 
             m_scaleStepper = new CustomEtoNumericStepper
             {
-                MinValue = 1,
+                MinValue = 2,
                 DecimalPlaces = 0,
                 Increment = 1
             };
