@@ -128,13 +128,8 @@ namespace FenreRio
           {
             // Refit keeps the degree and uses a fixed fitting tolerance of 0.01; a curve that fails
             // to fit is kept as it was, so each original stays matched with its own result.
-            var newCurve = curvesToRebuild[i].Fit(curveDegree, 0.01, RhinoMath.ToRadians(angle)) ?? curvesToRebuild[i];
-            if (newCurve != null)
-            {
-              rebuiltCurves.Add(newCurve);
-              count++;
-            }
-
+            rebuiltCurves.Add(curvesToRebuild[i].Fit(curveDegree, 0.01, RhinoMath.ToRadians(angle)) ?? curvesToRebuild[i]);
+            count++;
           }
         }
         else
