@@ -120,6 +120,18 @@ namespace Tests
 			Assert.Equal("Kids", Node(Line).GradeLikeGroup);
 		}
 
+		// The first centre's anchor sorts second: each anchor keeps its own centre in use and through a write and read.
+		[Fact]
+		public void TwoCenterRuleWithTheFirstCentersAnchorLastKeepsItsPairsThroughWriteAndRead()
+		{
+			PlugInHost.Run($"J_AnchorTwoCenter {Line} {Upper} 230,10,0 0,0,0 20,10,0 \"\"");
+			Assert.Equal(new[] { "GC_1", GradeCenter.UpperCenterName }, Node(Line).AnchorRule.GetUsedCenter());
+
+			Snapshot.Create(Node(Line)).Restore();
+			var rule = Assert.IsType<AnchorToTwoCenterRule>(Node(Line).AnchorRule);
+			Assert.Equal(new[] { "GC_1", GradeCenter.UpperCenterName }, rule.AnchorCenterPairs.Values);
+		}
+
 		// Anchors to several centres, each with its scale amount; one anchor alone makes a simple rule.
 		[Fact]
 		public void MultipleCentersBlendScaledAnchorsAndOneCenterGivesASimpleRule()

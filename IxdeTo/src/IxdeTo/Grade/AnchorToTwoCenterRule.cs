@@ -55,9 +55,9 @@ namespace IxdeTo.Grade
             };
 
             // SortedList reorders the two anchors by the GradeAnchorPoint comparison, so index 0
-            // may not be fstAnchorPoint.
+            // may not be fstAnchorPoint; the rule's center is the one paired with index 0.
             m_anchorWithCenter = new SortedList<GradeAnchorPoint, string>(anchorWitCenter);
-            m_center = center.Name;
+            m_center = m_anchorWithCenter.Values[0];
             m_anchorPoints = new List<GradeAnchorPoint>();
 
             for(int i = 0; i < m_anchorWithCenter.Count; i++)
