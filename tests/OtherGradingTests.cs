@@ -277,6 +277,17 @@ namespace Tests
 			Assert.Equal(98, size.Y, 0);
 		}
 
+		// Turned horizontal, the two separators would share x = 125: the area keeps its orientation and both separators.
+		[Fact]
+		public void AnAreaWhoseSeparatorsShareTheOtherCoordinateKeepsItsOrientation()
+		{
+			var output = PlugInHost.Run("J_GradeAreaCreate " + Outline + " \"\" 0.5 125,-2,0 0.5 125,97,0 Orientation=Horizontal \"\"");
+
+			var area = Assert.IsType<AoEGradeCenter>(Proc.GetCenter(OutlineNode.AnchorRule.Center));
+			Assert.True(area.IsVertical, output);
+			Assert.Equal(2, area.GetSeparatorCenters().Count);
+		}
+
 		[Fact]
 		public void ManagingCentersSelectsTheCurvesOfTheChosenCenter()
 		{

@@ -64,11 +64,15 @@ namespace IxdeTo.Grade
             else
                 comparer = new HorizontalComparer();
             // A SortedList cannot change its comparer, so the entries are copied into a new list
-            // ordered along the other axis. If two separators share the new coordinate, Add
-            // throws.
+            // ordered along the other axis. If two separators share the new coordinate, the
+            // orientation is kept, as AddSeparator refuses such a separator.
             SortedList<GradeCenter, double> newList = new SortedList<GradeCenter, double>(m_separatorCenters.Count, comparer);
             foreach (var kv in m_separatorCenters)
+            {
+                if (newList.ContainsKey(kv.Key))
+                    return;
                 newList.Add(kv.Key, kv.Value);
+            }
             m_separatorCenters = newList;
 
             IsVertical = vertical;
