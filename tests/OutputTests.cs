@@ -271,6 +271,15 @@ namespace Tests
 			Assert.Contains("Couldn't find costing tool", PlugInHost.Run("J_RunCosting"));
 		}
 
+		// A costing part from a file without unit names (a legacy file) keeps millimetres, so its size is not scaled.
+		[Fact]
+		public void ACostingPartWithoutUnitNamesReadsItsSizeInMillimetres()
+		{
+			var part = new WelroNor.Part(SimpleJSON.JSONNode.Parse("{\"name\":\"J43Old\",\"width\":120,\"height\":40}"), new List<string>(), out _);
+			Assert.Equal(WelroNor.Units.System.Millimeters, part.WidthUnit);
+			Assert.Equal(new[] { 120.0, 40.0 }, new[] { part.Width, part.Height });
+		}
+
 		[Fact]
 		public void NestingManagerPlacesThePartsInsideTheSheetApart()
 		{

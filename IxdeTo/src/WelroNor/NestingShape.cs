@@ -67,10 +67,11 @@ public class NestingShape
                 m_shapePath = new ();
                 m_shapePath.ReadFromJSON(pathNode);
             }
-            // A missing or unknown unit name leaves the default enum value, Meters, not
-            // Millimeters.
-            Enum.TryParse(node["widthUnit"], out Units.System widthUnit);
-            Enum.TryParse(node["heightUnit"], out Units.System heightUnit);
+            // A missing or unknown unit name gives Millimeters, the unit a new shape has.
+            if (!Enum.TryParse(node["widthUnit"], out Units.System widthUnit))
+                widthUnit = Units.System.Millimeters;
+            if (!Enum.TryParse(node["heightUnit"], out Units.System heightUnit))
+                heightUnit = Units.System.Millimeters;
             HeightUnit = heightUnit;
             WidthUnit  = widthUnit;
             if (node.HasKey("widthInMillimeters"))
