@@ -275,6 +275,15 @@ namespace Tests
 			Assert.True(decoration.ObjectIdList.Count == 5, output);
 		}
 
+		// A pattern source no longer registered leaves the decoration without geometry instead of failing.
+		[Fact]
+		public void DecorationWhosePatternIsNotRegisteredMakesNoGeometry()
+		{
+			var line = NodeRegistry.AcquireNode(Doc, Doc.Objects.FindId(Line(0, 0, 100, 0)));
+			var decoration = DecorationNode.Create(line, MultiObjectNode.Sort.Number, new List<Guid> { Guid.NewGuid() });
+			Assert.Empty(decoration.CreateGeometry());
+		}
+
 		[Fact]
 		public void GimpLineEditScalesThePattern()
 		{

@@ -157,8 +157,11 @@ namespace IxdeTo
             foreach (var dependency in m_patternGeometries)
             {
                 PatternNode node = NodeRegistry.Get(DocId, dependency.Get());
-                // Every pattern id must resolve to a registered node. A missing one makes node
-                // null and throws here.
+                if (node == null)
+                {
+                    Logger.Error("Cannot retrieve pattern node for decoration");
+                    return new List<Curve>();
+                }
                 patterns.Add(node.GetPureCachedCurve(size));
             }
             return CreateGeometry(targetCurve, patterns, size);
