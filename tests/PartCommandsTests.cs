@@ -425,20 +425,24 @@ namespace Tests
 			finally { System.IO.File.Delete(pdf); }
 		}
 
-		/// <summary>The area rectangle drawn on the dialog's canvas through a transform stays where it is stored.</summary>
+		/// <summary>The area rectangle and a grip drawn on the dialog's canvas through a transform stay where they are stored.</summary>
 		[Fact]
 		public void ProcessingAreaRectangleDrawnThroughATransformKeepsItsCorners()
 		{
 			var rect = new FenreRio.UX.RectDrawable { Origin = new Eto.Drawing.PointF(10, 10) };
 			rect.SetTopRightCorner(20, 30);
 			var corners = (Eto.Drawing.PointF[])rect.Corners.Clone();
+			var grip = new FenreRio.UX.GripDrawable { Origin = new Eto.Drawing.PointF(40, 40) };
 			using (var bmp = new Eto.Drawing.Bitmap(100, 100, Eto.Drawing.PixelFormat.Format32bppRgba))
 			using (var g = new Eto.Drawing.Graphics(bmp))
 			{
 				rect.Draw(g, Eto.Drawing.Colors.Red, Transform.Translation(5, 0, 0));
 				rect.DrawMask(g, Transform.Translation(5, 0, 0));
+				grip.Draw(g, Eto.Drawing.Colors.Red, Transform.Translation(5, 0, 0));
+				grip.DrawMask(g, Transform.Translation(5, 0, 0));
 			}
 			Assert.Equal(corners, rect.Corners);
+			Assert.Equal(new Eto.Drawing.PointF(40, 40), grip.Origin);
 		}
 
 		/// <summary>The seam moves to the picked point, the curve turns when the direction point lies back along it; undo takes both back.</summary>

@@ -281,11 +281,13 @@ public class GripDrawable : CanvasDrawable
         Color fillColor = Selected ? GetFillColor(selectionColor) : Colors.White;
         Color drawColor = Selected ? Colors.White : Colors.Black;
 
+        // As in the pivot, a given trans moves only the drawn position, not Origin.
+        var origin = Origin;
         if (trans != null)
         {
             Point2d loc = new Point2d(Origin.X, Origin.Y);
             loc.Transform(trans.Value);
-            Origin = new PointF((float)loc.X, (float)loc.Y);
+            origin = new PointF((float)loc.X, (float)loc.Y);
         }
 
         // Do all the scaling junk
@@ -295,7 +297,7 @@ public class GripDrawable : CanvasDrawable
         var shade = size / 8;
 
         // Create the rectangle
-        Rectangle r = new Rectangle((int)Origin.X - hsize, (int)Origin.Y - hsize, size, size);
+        Rectangle r = new Rectangle((int)origin.X - hsize, (int)origin.Y - hsize, size, size);
 
         // Create the pen
         Pen pen = new Pen(drawColor, 0.2f * shade);
@@ -314,11 +316,12 @@ public class GripDrawable : CanvasDrawable
         // fully opaque to read back intact.
         Color colorOrder = Color.FromArgb(Id);
 
+        var origin = Origin;
         if (trans != null)
         {
             Point2d loc = new Point2d(Origin.X, Origin.Y);
             loc.Transform(trans.Value);
-            Origin = new PointF((float)loc.X, (float)loc.Y);
+            origin = new PointF((float)loc.X, (float)loc.Y);
         }
 
         // Create a brush for the fill
@@ -328,7 +331,7 @@ public class GripDrawable : CanvasDrawable
         //scale to pixels and to add a 2 pixel border around the r (8x8) * scaleFactor
         var size = Utility.ScalePixels(8);
         var hsize = (int)(size * 0.5);
-        Rectangle r = new Rectangle((int)Origin.X - hsize, (int)Origin.Y - hsize, size, size);
+        Rectangle r = new Rectangle((int)origin.X - hsize, (int)origin.Y - hsize, size, size);
 
         // Draw solid design shape
         g.FillRectangle(brush, r);
