@@ -445,6 +445,23 @@ namespace Tests
 			Assert.Equal(new Eto.Drawing.PointF(40, 40), grip.Origin);
 		}
 
+		/// <summary>An area outline given a point, or losing one, after its grips were made has one grip per point.</summary>
+		[Fact]
+		public void ProcessingAreaOutlineKeepsOneGripPerPoint()
+		{
+			var outline = new FenreRio.UX.PolylineDrawable();
+			outline.AddPoint(0, 0);
+			outline.AddPoint(10, 0);
+			outline.UpdateGrips();
+			outline.AddPoint(10, 10);
+			outline.UpdateGrips();
+			Assert.Equal(new Eto.Drawing.PointF(10, 10), outline.Grips[2].Origin);
+			outline.RemovePointAt(0);
+			outline.RemovePointAt(0);
+			outline.UpdateGrips();
+			Assert.Equal(new[] { 0 }, outline.Grips.Keys);
+		}
+
 		/// <summary>The seam moves to the picked point, the curve turns when the direction point lies back along it; undo takes both back.</summary>
 		[Fact]
 		public void StartCuttingPointMovesTheSeamOfTheBoundaryCurve()

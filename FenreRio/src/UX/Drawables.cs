@@ -871,9 +871,8 @@ public class PolylineDrawable : EditableDrawable
     }
     public override void UpdateGrips()
     {
-        // Grips are created only while the dictionary is empty. The update branch indexes
-        // Grips[i] directly, so a point added after the grips exist throws, and grips for
-        // removed points stay behind.
+        // Grips are created while the dictionary is empty. The update branch drops the grips of
+        // removed points and gives a point added after the grips exist a grip of its own.
         if (Grips.Count == 0)
         {
             for (int i = 0; i < m_points.Count; i++)
@@ -890,8 +889,12 @@ public class PolylineDrawable : EditableDrawable
         }
         else
         {
+            foreach (var key in new List<int>(Grips.Keys))
+                if (key >= m_points.Count) Grips.Remove(key);
             for (int i = 0; i < m_points.Count; i++)
             {
+                if (!Grips.ContainsKey(i))
+                    Grips.Add(i, new GripDrawable { Owner = this, OwnerPointIndex = i });
                 Grips[i].Origin = m_points[i];
                 Grips[i].Active = true;
             }
@@ -1169,15 +1172,16 @@ public class CurveDrawable : EditableDrawable
         }
         else
         {
-            // Unlike the polyline, missing keys are skipped, so points added after the grips
-            // were made get no grip until Grips is emptied.
+            // As in the polyline, grips of removed points are dropped and points added after
+            // the grips were made get a grip of their own.
+            foreach (var key in new List<int>(Grips.Keys))
+                if (key >= m_interpolationPoints.Count) Grips.Remove(key);
             for (int i = 0; i < m_interpolationPoints.Count; i++)
             {
-                if (Grips.ContainsKey(i))
-                {
-                    Grips[i].Origin = m_interpolationPoints[i];
-                    Grips[i].Active = true;
-                }
+                if (!Grips.ContainsKey(i))
+                    Grips.Add(i, new GripDrawable { Owner = this, OwnerPointIndex = i });
+                Grips[i].Origin = m_interpolationPoints[i];
+                Grips[i].Active = true;
             }
         }
     }
