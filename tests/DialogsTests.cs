@@ -339,6 +339,19 @@ namespace Tests
 			Assert.DoesNotContain("error", output, StringComparison.OrdinalIgnoreCase);
 		}
 
+		/// <summary>Marker groups put back from a snapshot, as J_MarkerEdit does on cancel, still lie on their curve.</summary>
+		[Fact]
+		public void MarkerGroupsRestoredFromASnapshotKeepTheirCurve()
+		{
+			Scripted($"J_MarkerMulti {Line(0, 0, 100, 0)} {P(10, 0)} {P(20, 0)} \"\" Count=4 LengthPercentage=50 DistancePercentage=50 Connect=Yes \"\"");
+			var groups = new FenreRio.UX.MarkerGroupsManager();
+			groups.AddGroup(new FenreRio.UX.MarkerGroupHelper(Doc, New<MarkerNode>().First(m => m.IsMultiMarker)));
+			var snapshot = groups.CreateSnapshot();
+			groups.AllGroups[0].RemoveAt(0);
+			groups.RestoreSnapshot(snapshot);
+			Assert.Equal(4, groups.AllGroups[0].GetGeometries().Count);
+		}
+
 		/// <summary>The scale chosen in J_PrintBoxMultiCreate, even the smallest offered, is kept for the next run and is the print box's scale.</summary>
 		[Fact]
 		public void PrintBoxMultiCreateGivesTheBoxTheSmallestScaleOffered()

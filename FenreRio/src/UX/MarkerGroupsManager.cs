@@ -87,14 +87,15 @@ namespace FenreRio.UX
 
         private void Read(IInputArchive archive, uint version)
         {
+            var heldGroups = new Dictionary<int, MarkerGroupHelper>(m_markerGroups);
             m_markerGroups.Clear();
             int groupsCount = archive.ReadInt();
             for (int i = 0; i < groupsCount; i++)
             {
                 int key = archive.ReadInt();
-                // Groups restored here have no reference node or parent curve, so members that
-                // read the curve will fail until one is set.
-                MarkerGroupHelper group = new MarkerGroupHelper(RhinoDoc.ActiveDoc);
+                // A group still held under its key reads back only its markers, keeping its
+                // reference node and parent curve; a new group has neither until one is set.
+                MarkerGroupHelper group = heldGroups.TryGetValue(key, out var held) ? held : new MarkerGroupHelper(RhinoDoc.ActiveDoc);
                 group.Read(archive, version);
                 m_markerGroups.Add(key, group);
             }
