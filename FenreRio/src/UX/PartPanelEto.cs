@@ -812,21 +812,27 @@ public class PartPanelEto : Panel, IPartPanel
 			return;
 		}
 
-		// This is the point we dragged to.
+		// This is the point we dragged to, and the row under it; a drop on no row moves nothing.
 		var loc = e.Location;
+		int dropIdx = m_partGridCollection.GetItemAtLocation(new Point((int)loc.X, (int)loc.Y), out _, out var dropRow);
+		if (dropIdx == -1)
+		{
+			return;
+		}
 
 		int toIdx = -1;
-		var loc1 = draggedRow.Bounds;
+		var loc1 = dropRow.Bounds;
 
-		// The drop target is decided against the dragged row's own bounds: the upper half keeps
-		// the index and the lower half means one past it.
-		if (loc.Y < loc1.Top + loc1.Height / 2)
+		// The drop target is decided against the bounds of the row under the drop, which are in
+		// the scrolled content's coordinates: the upper half means that row's index and the lower
+		// half one past it.
+		if (loc.Y + m_partGridCollection.ScrollPosition.Y < loc1.Top + loc1.Height / 2)
 		{
-			toIdx = fromIdx;
+			toIdx = dropIdx;
 		}
 		else
 		{
-			toIdx = fromIdx + 1;
+			toIdx = dropIdx + 1;
 		}
 
 		// Dropping below the original position counts the dragged row itself, so the target shifts
