@@ -845,7 +845,7 @@ public class PartPanelEto : Panel, IPartPanel
 		m_partGridCollection.SuspendLayout();
 
 		var checkedItems = new List<int>();
-		foreach (int i in m_partGridCollection.SelectedIndices)
+		foreach (int i in m_partGridCollection.SelectedIndices.OrderBy(x => x))
 		{
 			checkedItems.Add(i);
 		}
