@@ -622,9 +622,10 @@ namespace IxdeTo
                         // We've previously done at least one get...
                         RhinoObject removedObject = rhinoObjectStack.Pop();
                         double selection = selectionStack.Pop();
-                        // Undo pushes the popped hint again rather than removing it; the true flag
-                        // passed to CreateGeometry on the next line differs from the false used on
-                        // a normal pick.
+                        // PushHint toggles: pushing the popped hint with its own parameter takes it
+                        // back out of the chain (the hint too, when that was its last parameter).
+                        // The true flag passed to CreateGeometry below differs from the false used
+                        // on a normal pick.
                         chainNode.PushHint(removedObject.Id, selection);
 
                         if (preview != null)
