@@ -102,7 +102,8 @@ public class ChainMultiReplaceCmd : NodeEditCommand
     // After the replace, ownership is reassigned so that the new links belong to this chain.
     core.ResetOwnership(node);
 
-    if(!node.EvaluateNode())
+    // A chain that does not evaluate after the replace goes back to its state before the command.
+    if(!Utility.EvaluateEdit(doc, node, UndoSnapshot[0]))
       return Result.Failure;
 
     FillRedoSnapshot(node);
