@@ -193,6 +193,18 @@ namespace Tests
 			Assert.Equal(new BoundingBox(0, -5, 0, 10, 8, 0), curve.GetBoundingBox(true));
 		}
 
+		// A replacement that reaches only one neighbour is refused and leaves the chain's links as they were.
+		[Fact]
+		public void ChainReplaceSubRefusedKeepsTheChainLinks()
+		{
+			Run("J_ChainCreate " + Picks(out _, out var h, out _) + "\"\"");
+			var chain = New<ChainCurveNode>().Single();
+			var h3 = Line(-5, 8, 15, 8);
+			Assert.Contains("Impossible to edit", Run($"J_ChainReplaceSub {chain.RhinoId} {h}@5,10,0 Escape {h3}@5,8,0 \"\""));
+			Assert.True(chain.EvaluateNode());
+			Assert.Equal(50, Geometry(chain.RhinoId).GetLength(), 3);
+		}
+
 		[Fact]
 		public void ConstrainedChainCreateLegacyConstrainsTheChainByTheLeftOutCurves()
 		{

@@ -96,6 +96,8 @@ public class ChainMultiReplaceCmd : NodeEditCommand
     if(!core.ReplaceLinks(doc, node, sourceSequence, targetSequence))
     {
       RhinoApp.WriteLine(I18n.Tr("Impossible to edit the chain"));
+      // The replace can fail after it has already relinked the neighbours, so the chain is put back.
+      Utility.RestoreAndEvaluate(UndoSnapshot[0], node, doc);
       return Result.Failure;
     }
 
