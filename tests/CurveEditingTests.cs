@@ -139,6 +139,10 @@ namespace Tests
 			var margin = Assert.Single(New<MarginNode>()).RhinoId;
 			Assert.Contains("cannot extend a dependant", Run("J_ExtendBaseCurve Sides=OneSide " + margin + " 20,12,0"));
 			Assert.Equal(8, Geometry(margin).GetLength(), 3);
+			// Enter at the side prompt keeps one side
+			var c = Line(0, 20, 10, 20);
+			Run("J_ExtendBaseCurve \"\" " + c + "@9,20,0 12,20,0");
+			Near(new Point3d(12, 20, 0), Geometry(c).PointAtEnd);
 		}
 
 		// The target takes the source's shape and keeps its own domain; the same object as

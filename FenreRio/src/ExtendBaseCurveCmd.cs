@@ -33,8 +33,8 @@ namespace FenreRio
         protected override string CommandContextHelpUrl => Utility.DocPath + "\\" + "Utility" + "\\" + "extendcrv.html";
 
         /// <summary>
-        /// The side choice is asked first, and only a toggle click counts as an answer. Pressing
-        /// Enter without choosing returns Failure.
+        /// The side choice is asked first: Enter keeps one side, a toggle click (or Sides=value)
+        /// sets the sides. Anything else returns Failure.
         /// </summary>
         protected override Result SafeRun(RhinoDoc doc, RunMode mode)
         {
@@ -42,7 +42,9 @@ namespace FenreRio
             using (var go = new GetOption())
             {
                 go.AddOptionToggle("Sides", ref bothSides);
-                if (go.Get() != Rhino.Input.GetResult.Option)
+                go.AcceptNothing(true);
+                var sidesRes = go.Get();
+                if (sidesRes != Rhino.Input.GetResult.Option && sidesRes != Rhino.Input.GetResult.Nothing)
                     return Result.Failure;
             }
 
