@@ -143,6 +143,11 @@ namespace Tests
 			var c = Line(0, 20, 10, 20);
 			Run("J_ExtendBaseCurve \"\" " + c + "@9,20,0 12,20,0");
 			Near(new Point3d(12, 20, 0), Geometry(c).PointAtEnd);
+			// on a curve that is not a line the typed length goes on past the point too
+			var bent = m_doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 40, 0), new Point3d(0, 30, 0), new Point3d(10, 30, 0) }));
+			NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(bent), true);
+			Run("J_ExtendBaseCurve Sides=OneSide " + bent + "@9,30,0 2 15,30,0");
+			Near(new Point3d(17, 30, 0), Geometry(bent).PointAtEnd, 1e-3);
 		}
 
 		// The target takes the source's shape and keeps its own domain; the same object as

@@ -292,26 +292,15 @@ namespace FenreRio
 
             if (distanceFromEnd.HasValue)
             {
-                var oldLength = geometry.GetLength();
-                var newLength = newGeometry.GetLength();
-                var diff = newLength - oldLength;
-
-                // diff is the length the extension added. If it is short of the requested length,
-                // the target point is pushed further along the tangent. If it is too long, the
-                // extra is trimmed off the same end.
-                if (diff < distanceFromEnd.Value)
-                {
-                    // We need to add segment
-                    newGeometry.ClosestPoint(point, out var param);
-                    var dir = newGeometry.TangentAt(param);
-                    dir.Unitize();
-                    if (end == CurveEnd.Start)
-                        dir *= -1;
-                    point += dir * (distanceFromEnd.Value - diff);
-                    newGeometry = geometry.Extend(end, CurveExtensionStyle.Smooth, point);
-                }
-                else
-                    newGeometry = newGeometry.Trim(end, newLength - oldLength - distanceFromEnd.Value);
+                // As for lines, the length goes on past the point: the target point is pushed that
+                // much further along the tangent at the point.
+                newGeometry.ClosestPoint(point, out var param);
+                var dir = newGeometry.TangentAt(param);
+                dir.Unitize();
+                if (end == CurveEnd.Start)
+                    dir *= -1;
+                point += dir * distanceFromEnd.Value;
+                newGeometry = geometry.Extend(end, CurveExtensionStyle.Smooth, point);
             }
 
             return newGeometry;
