@@ -285,10 +285,10 @@ namespace FenreRio
             }
 
             var newGeometry = geometry.Extend(end, CurveExtensionStyle.Smooth, point);
-            // When the smooth extension fails, a straight line from the start point to the pick is
-            // used.
+            // When the smooth extension fails, a straight line from the picked end to the pick is
+            // joined to the curve.
             if (newGeometry is null)
-                newGeometry = new LineCurve(geometry.PointAtStart, point);
+                newGeometry = Curve.JoinCurves(new[] { geometry, new LineCurve(end == CurveEnd.Start ? geometry.PointAtStart : geometry.PointAtEnd, point) })[0];
 
             if (distanceFromEnd.HasValue)
             {
