@@ -102,6 +102,19 @@ namespace Tests
 			Assert.Equal(svg.Attribute("viewBox").Value.Split(',')[2] + "mm", svg.Attribute("width").Value);
 		}
 
+		// A part text lower than one unit (as in an inch or metre document) keeps its height as the SVG font size.
+		[Fact]
+		public void ExportDataSvgKeepsATextHeightBelowOneUnit()
+		{
+			var part = MakePart("J40SmallText", 100, 50);
+			var text = m_doc.Objects.AddText("Toe", new Plane(new Point3d(10, 10, 0), Vector3d.ZAxis), 0.25, "Arial", false, false);
+			m_added.Add(text);
+			part.AddAnnotationObj(text);
+			PlugInHost.Run($"J_ExportData SVG.svg \"{FileFor("small.svg")}\"");
+			var svgText = System.Xml.Linq.XDocument.Load(FileFor("small.svg")).Descendants().Single(e => e.Name.LocalName == "text" && e.Value == "Toe");
+			Assert.Equal("0.25px", svgText.Attribute("font-size").Value);
+		}
+
 		// With LayoutParts the parts, drawn on one another, are set side by side in the file.
 		[Fact]
 		public void ExportDataLayoutPartsSetsThePartsSideBySide()

@@ -366,9 +366,7 @@ namespace IxdeTo.PostProcess
                     {
                         Point3d pos = annotation1.Plane.Origin;
                         string txt = Utility.GetTextString(annotation1);
-                        // The text height is cut to a whole number, so a height below 1 becomes
-                        // font size 0.
-                        int h = (int)annotation1.TextHeight;
+                        double h = annotation1.TextHeight;
                         double rot = annotation1.TextRotationRadians;
                         WriteText(file, txt, pos, rot, h, svgConfig.LineColor);
                     }
@@ -398,7 +396,7 @@ namespace IxdeTo.PostProcess
                     string[] lines = pb.CreateText(part.Name, size);
                     double rot = pb.Rotation;
                     // Print box lines are joined with newlines inside a single text element.
-                    WriteText(file, string.Join("\n", lines), corner, rot, (int)fsize, svgConfig.LineColor);
+                    WriteText(file, string.Join("\n", lines), corner, rot, fsize, svgConfig.LineColor);
                 }
             }
 
@@ -506,7 +504,7 @@ namespace IxdeTo.PostProcess
             }
         }
 
-        private void WriteText(StreamWriter file, string text, Point3d position, double rotation, int height, Color color)
+        private void WriteText(StreamWriter file, string text, Point3d position, double rotation, double height, Color color)
         {
             string fill = "#" + Utility.HexColor(color);
             var pos = m_transform.TransformList(new Point3d[] { position })[0];
