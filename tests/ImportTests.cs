@@ -284,6 +284,21 @@ namespace Tests
 			Assert.Contains(part.Nodes, n => n is BoundaryNode);
 		}
 
+		// YAML read back into the document it came from sets the margin's offset points again, not adds them twice.
+		[Fact]
+		public void YamlReadOverItsOwnMarginKeepsItsOffsetPoints()
+		{
+			var id = m_doc.Objects.AddCurve(new LineCurve(P(0, 0), P(50, 0)));
+			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PlugInHost.Run($"J_MarginCreate {id} Offset=2 Flip=No \"\"");
+			var margin = Assert.Single(NodeRegistry.GetAllActiveCastTo<MarginNode>(m_doc));
+			var path = Path.Combine(m_dir, "margin.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, m_doc, null, new List<PatternNode> { baseNode, margin }));
+
+			var output = PlugInHost.Run("J_ImportYaml " + path);
+			Assert.True(margin.OffsetPoints.Count == 2, output + margin.OffsetPoints.Count);
+		}
+
 		[Fact]
 		public void UndoOfAFreshImportTakesItsCurvesAndNodesAway()
 		{

@@ -1101,8 +1101,7 @@ namespace IxdeTo
         return null;
       }
 
-      // The existing OffsetPoints are not cleared, so the points read here are appended to any
-      // already on the node.
+      // The offset points read here replace any already on the node.
       var snapshot = Snapshot.Create(node);
 
       // Get the parameters
@@ -1133,6 +1132,7 @@ namespace IxdeTo
 
             // A value that is not a sequence becomes null here, and the foreach would then throw.
             var offSeq = kvp.Value as YamlSequenceNode;
+            margin.OffsetPoints.Clear();
             foreach (var offNode in offSeq)
             {
               // A sequence item that is not a mapping is passed on as null.
