@@ -299,6 +299,25 @@ namespace Tests
 			Assert.True(margin.OffsetPoints.Count == 2, output + margin.OffsetPoints.Count);
 		}
 
+		// The boundary's cut start is set again from the YAML read back into its document, once however often it is read.
+		[Fact]
+		public void YamlReadOverItsOwnBoundarySetsItsCutStartOnce()
+		{
+			var id = m_doc.Objects.AddCurve(new Polyline(new[] { P(0, 0), P(80, 0), P(80, 40), P(0, 40), P(0, 0) }).ToPolylineCurve());
+			var baseNode = NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id));
+			PlugInHost.Run("J_BoundaryCreate " + id + " \"\"");
+			var boundary = Assert.Single(NodeRegistry.GetAllActiveCastTo<BoundaryNode>(m_doc));
+			boundary.SetCuttingInfo(P(40, 0), P(50, 0));
+			Assert.Single(boundary.CuttingStarts);
+			var path = Path.Combine(m_dir, "cut.yaml");
+			Assert.True(new IxdeTo.PostProcess.YAMLExporter().ExportSelected(path, m_doc, null, new List<PatternNode> { baseNode, boundary }));
+
+			boundary.RemoveCuttingStartAt(0);
+			PlugInHost.Run("J_ImportYaml " + path);
+			var output = PlugInHost.Run("J_ImportYaml " + path);
+			Assert.True(boundary.CuttingStarts.Count == 1, output + boundary.CuttingStarts.Count);
+		}
+
 		[Fact]
 		public void UndoOfAFreshImportTakesItsCurvesAndNodesAway()
 		{

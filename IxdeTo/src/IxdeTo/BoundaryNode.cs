@@ -51,6 +51,8 @@ namespace IxdeTo
     /// </summary>
     public List<CutStartData> CuttingStarts =>
       new List<CutStartData>(m_cuttingStarts);
+    internal void ClearCuttingStarts() => m_cuttingStarts.Clear();
+    internal void AddCuttingStart(CutStartData cut) => m_cuttingStarts.Add(cut);
     public class CutStartData
     {
       Guid m_startCurveA,  m_startCurveB;

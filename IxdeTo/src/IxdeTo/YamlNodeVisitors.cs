@@ -655,7 +655,10 @@ namespace IxdeTo
       // Read the base
       var snapshot = base.ReadNodeData(yamlMap, node);
 
-      // At first, parse it to all parameters
+      // At first, parse it to all parameters. The cut starts read replace the node's; the single
+      // cut of the top-level keys is kept only when there is no "cut_starts" list, which holds it
+      // again as its first entry.
+      boundary.ClearCuttingStarts();
       ReadCutData(yamlMap, boundary);
       foreach (var kvp in yamlMap.Children)
       {
@@ -669,6 +672,7 @@ namespace IxdeTo
               // A "cut_starts" value that is not a sequence is ignored without any log.
               if (cutDataSeq != null)
               {
+                boundary.ClearCuttingStarts();
                 foreach (var cutData in cutDataSeq)
                 {
                   var cutDataMap = cutData as YamlMappingNode;
@@ -684,8 +688,7 @@ namespace IxdeTo
     }
 
     /// <summary>
-    /// Appends one cut start to boundary. Entries already on the boundary are kept, so a repeated
-    /// restore adds duplicates.
+    /// Appends one cut start to boundary; the caller clears the boundary's cut starts first.
     /// </summary>
     private void ReadCutData(YamlMappingNode map, BoundaryNode boundary)
     {
@@ -734,7 +737,7 @@ namespace IxdeTo
 
       // The same values are passed for both halves of the constructor's arguments.
       var cutData = new BoundaryNode.CutStartData(startId, endId, isectIndex, startId, endId, isectIndex);
-      boundary.CuttingStarts.Add(cutData);
+      boundary.AddCuttingStart(cutData);
     }
   }
 
