@@ -739,10 +739,8 @@ namespace IxdeTo
                     }
                     else if (filter == "/CCITTFaxDecode")
                     {
-                        array = new byte[stream.Length];
-                        pdfStream = page.Stream ?? page.CreateStream(array);
                         var memoryStream = new MemoryStream(pdfStream.Value);
-                        var image = XImage.FromStream(stream);
+                        var image = XImage.FromStream(memoryStream);
                         array = new PdfImage(document, image).Stream?.Value;
 
                     }
