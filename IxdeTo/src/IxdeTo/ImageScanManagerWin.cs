@@ -396,9 +396,7 @@ namespace IxdeTo
                 }
                 else if (filter == "/CCITTFaxDecode")
                 {
-                    data = new byte[fileStream.Length];
-                    stream = page.Stream ?? page.CreateStream(data);
-                    XImage faxImage = XImage.FromStream(fileStream);
+                    XImage faxImage = XImage.FromStream(new MemoryStream(stream.Value));
                     data = new PdfImage(document, faxImage).Stream?.Value;
                 }
 
