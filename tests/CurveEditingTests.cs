@@ -240,6 +240,30 @@ namespace Tests
 			Near(new Point3d(10, 10, 0), Geometry(d).PointAtEnd);
 		}
 
+		// Deleting two control point grips at once drops the knot of each deleted point, so the
+		// remaining points keep their own knots (the knots were copied by the old indices).
+		[Fact]
+		public void DeletingTwoControlPointGripsDropsTheirKnots()
+		{
+			var style = NodeSettings.EditCurveStyle;
+			try
+			{
+				var nc = NurbsCurve.Create(false, 3, Enumerable.Range(0, 7).Select(i => new Point3d(10 * i, i % 2 * 10, 0)));
+				double[] knots = { 0, 0, 0, 1, 3, 6, 10, 10, 10 };
+				for (int i = 0; i < knots.Length; i++) nc.Knots[i] = knots[i];
+				var id = m_doc.Objects.AddCurve(nc);
+				NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id), true);
+				Run($"J_CurveEditWithPreview EditStyle=ControlPoints {id} \"\"");
+				var grips = m_doc.Objects.FindId(id).GetGrips();
+				grips[1].Select(true);
+				grips[2].Select(true);
+				var container = FenreRio.BaseCurveGripContainer.GetContainer(id);
+				container.GetType().GetMethod("OnDelete", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(container, new object[] { m_doc, id });
+				Assert.Equal(new double[] { 0, 0, 0, 6, 10, 10, 10 }, Geometry(id).ToNurbsCurve().Knots);
+			}
+			finally { NodeSettings.SetNumber(NodeSettings.EditCurveStyleKey, (int)style); }
+		}
+
 		// The curve is copied (scripted answer Yes) and its unlocked grips turn about each centre
 		// by the angle between the two picked points, one turn after the other; the locked grip and the
 		// original stay; an undo at the centre prompt takes back the last turn; a cancel drops the copy.

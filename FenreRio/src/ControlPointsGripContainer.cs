@@ -180,7 +180,6 @@ namespace FenreRio
 			{
 				var segment = m_originalSegments[segGrips.Key];
 				int ptsDelActive = 0;
-				int deletedSplit = -1;
 				int pointOffset = 0;
 
 				// Deleting a split grip joins this segment onto the previous point list, so the
@@ -237,9 +236,9 @@ namespace FenreRio
 						}
 						else
 						{
-							// This is the knot index tied to the deleted point, adjusted for
-							// earlier deletions. It is removed after the knot vector is rebuilt.
-							deletedSplit = grip.ControlPointIdx + m_originalDegree - 1 - ptsDelActive;
+							// The knot tied to the deleted point goes with it, at the same shifted
+							// index plus degree - 1, so the knots copied by index below stay aligned.
+							listKnots.RemoveAt(grip.ControlPointIdx + pointOffset + segment.Degree - 1 - ptsDelActive);
 							ptsDelActive += 1;	
 						}						
 					}
@@ -274,11 +273,6 @@ namespace FenreRio
 								newCurve.Knots[i] = listKnots[listKnots.Count - 1];
 							else
 								newCurve.Knots[i] = listKnots[i];
-						}
-
-						if (deletedSplit != -1)
-						{
-							newCurve.Knots.RemoveKnots(deletedSplit, deletedSplit);
 						}
 
 						listCurve.Add(newCurve);
