@@ -264,6 +264,29 @@ namespace Tests
 			finally { NodeSettings.SetNumber(NodeSettings.EditCurveStyleKey, (int)style); }
 		}
 
+		// Converting both corner control point grips at once merges all three segments (only the
+		// first joint was merged), and a later rebuild of the same grips gives the same curve.
+		[Fact]
+		public void ConvertingTwoCornerControlPointGripsMergesBothJoints()
+		{
+			var style = NodeSettings.EditCurveStyle;
+			try
+			{
+				PlugInHost.Run("J_BaseCurveCreate 0,0,0 10,5,0 Corner 20,0,0 30,5,0 Corner 40,0,0 50,5,0 60,0,0 \"\"");
+				var c = Assert.Single(Added()).Id;
+				Run($"J_CurveEditWithPreview EditStyle=ControlPoints {c} \"\"");
+				var container = FenreRio.BaseCurveGripContainer.GetContainer(c);
+				var corners = m_doc.Objects.FindId(c).GetGrips().Where(g => g.CurrentLocation.Y == 0 && g.CurrentLocation.X % 60 != 0).ToList();
+				Run($"J_ConvertBaseCurveGrip {corners[0].Id} {corners[1].Id} \"\"");
+				Assert.Single(Geometry(c).DuplicateSegments());
+				Near(new Point3d(60, 0, 0), Geometry(c).PointAtEnd);
+				var rebuilt = (Curve)typeof(FenreRio.BaseCurveGripContainer).GetMethod("NewCurve", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(container, null);
+				Assert.Single(rebuilt.DuplicateSegments());
+				Near(new Point3d(60, 0, 0), rebuilt.PointAtEnd);
+			}
+			finally { NodeSettings.SetNumber(NodeSettings.EditCurveStyleKey, (int)style); }
+		}
+
 		// The curve is copied (scripted answer Yes) and its unlocked grips turn about each centre
 		// by the angle between the two picked points, one turn after the other; the locked grip and the
 		// original stay; an undo at the centre prompt takes back the last turn; a cancel drops the copy.

@@ -77,8 +77,8 @@ namespace FenreRio
 
 		/// <summary>
 		/// Writes each moved grip into its segment's control points and returns the edited
-		/// segments. Edits are made in place on m_originalSegments, so they carry over to later
-		/// rebuilds.
+		/// segments, merged at smooth joints. Edits are made in place on m_originalSegments, so
+		/// they carry over to later rebuilds.
 		/// </summary>
 		protected override List<Curve> RebuildFromEdit()
 		{
@@ -90,15 +90,6 @@ namespace FenreRio
 
 				var crv = m_originalSegments[crvIdx];
 				var cp = crv.Points[cpIdx];
-
-				// If an interpolating grip comes right before a segment's second control point,
-				// the joint between the two segments is smooth. In that case the two segments are
-				// merged and the rebuild stops early.
-				if (cpIdx == 1 && crvIdx != 0 && i > 0 && (m_grips[i - 1].Style == GripStyle.Interpolate))
-				{
-					MergeSegments(crvIdx);
-					return new List<Curve>(m_originalSegments);
-				}
 
 				if (grip.CurrentLocation != cp.Location)
 				{
@@ -138,17 +129,24 @@ namespace FenreRio
 					}
 				}
 			}
-			return new List<Curve>(m_originalSegments);
+			// If an interpolating grip comes right before a segment's second control point, the
+			// joint between the two segments is smooth, and the two segments are merged. Merges are
+			// made on a copy, the last joint first, so the segments the grips index stay as they are.
+			var segments = new List<NurbsCurve>(m_originalSegments);
+			for (int i = m_grips.Count - 1; i > 0; i--)
+				if (m_grips[i].ControlPointIdx == 1 && m_grips[i].CurveIndex != 0 && m_grips[i - 1].Style == GripStyle.Interpolate)
+					MergeSegments(segments, m_grips[i].CurveIndex);
+			return new List<Curve>(segments);
 		}
 
 		/// <summary>
-		/// Replaces segments mergedIdx-1 and mergedIdx with one curve that interpolates their
-		/// Greville points. If interpolation fails, the list stays unchanged.
+		/// Replaces segments mergedIdx-1 and mergedIdx of the list with one curve that interpolates
+		/// their Greville points. If interpolation fails, the list stays unchanged.
 		/// </summary>
-		private void MergeSegments(int mergedIdx)
+		private void MergeSegments(List<NurbsCurve> segments, int mergedIdx)
 		{
-			var crv1 = m_originalSegments[mergedIdx - 1];
-			var crv2 = m_originalSegments[mergedIdx];
+			var crv1 = segments[mergedIdx - 1];
+			var crv2 = segments[mergedIdx];
 			var inputPts = crv1.GrevillePoints();
 
 			// Replace last point of crv1 with all of crv2
@@ -158,9 +156,9 @@ namespace FenreRio
 			var newCrv = Curve.CreateInterpolatedCurve(inputPts, crv1.Degree)?.ToNurbsCurve();
 			if (newCrv == null) return;
 
-			m_originalSegments.RemoveAt(mergedIdx);
-			m_originalSegments.RemoveAt(mergedIdx - 1);
-			m_originalSegments.Insert(mergedIdx - 1, newCrv);
+			segments.RemoveAt(mergedIdx);
+			segments.RemoveAt(mergedIdx - 1);
+			segments.Insert(mergedIdx - 1, newCrv);
 		}
 
 		/// <summary>
