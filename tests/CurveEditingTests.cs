@@ -48,6 +48,14 @@ namespace Tests
 			return id;
 		}
 
+		/// <summary>A base polyline of seven points 5 apart along x, at the given y.</summary>
+		Guid Polyline(double y)
+		{
+			var id = m_doc.Objects.AddPolyline(Enumerable.Range(0, 7).Select(i => new Point3d(5 * i, y, 0)));
+			NodeRegistry.AcquireNode(m_doc, m_doc.Objects.FindId(id), true);
+			return id;
+		}
+
 		static void Near(Point3d expected, Point3d actual, double tolerance = 1e-6) =>
 			Assert.True(expected.DistanceTo(actual) < tolerance, "expected " + expected + ", got " + actual);
 
@@ -354,6 +362,20 @@ namespace Tests
 			var ends = new[] { spring.PointAtStart, spring.PointAtEnd };
 			Assert.Contains(ends, p => p.DistanceTo(new Point3d(0, 0, 0)) < 1e-3);
 			Assert.Contains(ends, p => p.DistanceTo(new Point3d(20, 10, 0)) < 1e-3);
+		}
+
+		// Typed "No": an undo at the rotation centre and another at the first split point start the
+		// pick again, so the curve picked before is left alone and the one picked after is the one
+		// bent in place (the first one's id was kept, out of step with the picked curves).
+		[Fact]
+		public void SpringCurvesStartsAgainAfterUndoingTheFirstStep()
+		{
+			var guide = Line(20, -5, 20, 5);
+			var first = Polyline(30);
+			var second = Polyline(0);
+			Run($"_J_SpringCurves No {guide} \"\" {first} 15,30,0 10,30,0 \"\" Undo Undo {second} 15,0,0 10,0,0 \"\" 20,0,0 30,0,0 20,10,0 \"\"");
+			Near(new Point3d(30, 30, 0), Geometry(first).PointAtEnd);
+			Assert.Contains(new[] { Geometry(second).PointAtStart, Geometry(second).PointAtEnd }, p => p.DistanceTo(new Point3d(20, 10, 0)) < 1e-3);
 		}
 
 		// The curve is chained with its turned copy; a click picks the forward result over the

@@ -401,6 +401,8 @@ namespace FenreRio
                         }
                         else
                         {
+                            // With no step left the curves picked so far are gone, and so are their ids.
+                            originalCurvesIds.Clear();
                             preview.StepCurves.Clear();
                             crvIdx = 0;
                         }
