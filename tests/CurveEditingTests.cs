@@ -364,6 +364,20 @@ namespace Tests
 			Assert.Contains(ends, p => p.DistanceTo(new Point3d(20, 10, 0)) < 1e-3);
 		}
 
+		// After a turn, ending the split prompt before the second curve has new split points keeps
+		// the turned step (it went on to the next turn with that curve's split points unset).
+		[Fact]
+		public void SpringCurvesKeepsTheTurnWhenTheResplitEndsEarly()
+		{
+			var guide = Line(20, -5, 20, 5);
+			var first = Polyline(0);
+			var second = Polyline(-10);
+			var output = Run($"J_SpringCurves {guide} \"\" {first} 15,0,0 10,0,0 {second} 15,-10,0 10,-10,0 \"\" 20,0,0 30,0,0 20,10,0 2,0,0 4,0,0 \"\" 20,0,0 30,0,0 20,10,0 \"\"");
+			var added = Added().Where(o => o.Id != guide && o.Id != first && o.Id != second).ToList();
+			Assert.True(added.Count == 3, output);
+			Near(new Point3d(25, 0, 0), ((Curve)added.Single(o => o.Geometry is LineCurve).Geometry).PointAtStart);
+		}
+
 		// Typed "No": an undo at the rotation centre and another at the first split point start the
 		// pick again, so the curve picked before is left alone and the one picked after is the one
 		// bent in place (the first one's id was kept, out of step with the picked curves).

@@ -154,8 +154,10 @@ namespace FenreRio
                     }
                     // An empty pick (Enter) with all curves already split and the index at zero
                     // means no new split was made, so the outer loop ends and the current top step
-                    // is committed.
-                    if (springSteps.First().SpringCurves.Count == originalCurvesIds.Count && crvIdx == 0)
+                    // is committed. The step is committed too when the prompt ends before every curve
+                    // of the step has new split points, since a curve still at -1 cannot be turned.
+                    if ((springSteps.First().SpringCurves.Count == originalCurvesIds.Count && crvIdx == 0) ||
+                        springSteps.First().SpringCurves.Any(c => c.RotatingParam == -1))
                         break;
                 }
                 #endregion
