@@ -82,6 +82,7 @@ namespace FenreRio
 		/// </summary>
 		protected override List<Curve> RebuildFromEdit()
 		{
+			var mergedIdxs = new List<int>();
 			for (int i = 0; i < m_grips.Count; i++)
 			{
 				var grip = m_grips[i];
@@ -90,6 +91,12 @@ namespace FenreRio
 
 				var crv = m_originalSegments[crvIdx];
 				var cp = crv.Points[cpIdx];
+
+				// If an interpolating grip comes right before a segment's second control point,
+				// the joint between the two segments is smooth. In that case the two segments are
+				// merged once every grip is written.
+				if (cpIdx == 1 && crvIdx != 0 && i > 0 && (m_grips[i - 1].Style == GripStyle.Interpolate))
+					mergedIdxs.Add(crvIdx);
 
 				if (grip.CurrentLocation != cp.Location)
 				{
@@ -129,13 +136,11 @@ namespace FenreRio
 					}
 				}
 			}
-			// If an interpolating grip comes right before a segment's second control point, the
-			// joint between the two segments is smooth, and the two segments are merged. Merges are
-			// made on a copy, the last joint first, so the segments the grips index stay as they are.
+			// Merges are made on a copy, the last joint first, so the segments the grips index stay
+			// as they are.
 			var segments = new List<NurbsCurve>(m_originalSegments);
-			for (int i = m_grips.Count - 1; i > 0; i--)
-				if (m_grips[i].ControlPointIdx == 1 && m_grips[i].CurveIndex != 0 && m_grips[i - 1].Style == GripStyle.Interpolate)
-					MergeSegments(segments, m_grips[i].CurveIndex);
+			for (int i = mergedIdxs.Count - 1; i >= 0; i--)
+				MergeSegments(segments, mergedIdxs[i]);
 			return new List<Curve>(segments);
 		}
 
