@@ -115,17 +115,23 @@ namespace Tests
 			Assert.Equal("0.25px", svgText.Attribute("font-size").Value);
 		}
 
-		// With LayoutParts the parts, drawn on one another, are set side by side in the file.
+		// With LayoutParts the parts, drawn on one another, are set side by side in the file, each dimension with its part.
 		[Fact]
 		public void ExportDataLayoutPartsSetsThePartsSideBySide()
 		{
 			MakePart("J40LayA", 100, 50);
-			MakePart("J40LayB", 60, 40);
+			var partB = MakePart("J40LayB", 60, 40);
+			var dimension = m_doc.Objects.Add(new LinearDimension(Plane.WorldXY, new Point2d(0, 0), new Point2d(60, 0), new Point2d(30, -5)));
+			m_added.Add(dimension);
+			partB.AddAnnotationObj(dimension);
 			PlugInHost.Run($"J_ExportData DXF.dxf LayoutParts \"{FileFor("layout.dxf")}\"");
 			var outlines = netDxf.DxfDocument.Load(FileFor("layout.dxf")).Entities.Polylines3D.Where(p => p.Layer.Name.StartsWith("J40Lay"))
 				.Select(p => (min: p.Vertexes.Min(v => v.X), max: p.Vertexes.Max(v => v.X))).OrderBy(x => x.min).ToList();
 			Assert.Equal(2, outlines.Count);
 			Assert.True(outlines[0].max <= outlines[1].min, string.Join(" ", outlines));
+			// The dimension's first point (codes 13, 23) is the moved part's lower left corner.
+			var firstPoint = Regex.Match(File.ReadAllText(FileFor("layout.dxf")).Replace("\r\n", "\n"), @"\nDIMENSION\n(?:.*\n)*? 13\n(.*)\n");
+			Assert.Equal(outlines[1].min, double.Parse(firstPoint.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 6);
 		}
 
 		// The batch export writes only the parts named, and leaves out Lectra; an unknown format exports nothing.

@@ -902,9 +902,10 @@ namespace IxdeTo.PostProcess
                 var annotation = obj.Geometry.Duplicate() as AnnotationBase;
                  
                 annotation.Transform(nestingTrans);
-                var dim = DimensionAdapter.GetDimensionAdapterObject(obj);
+                var dim = DimensionAdapter.GetDimensionAdapterObject(obj) != null ? new DimensionAdapterObject(annotation) : null;
                 if (dim != null)
                 {
+                    annotation.Transform(Transform.Translation(layoutOffset));
                     // Only writes the definition we are going to use
                     if (!hasDimensionHasStyleForDocSet)
                     {
