@@ -231,7 +231,7 @@ public class PartPanelEto : Panel, IPartPanel
 		m_partGridCollection.AllowDrop = true;
 		m_partGridCollection.DragDrop += OnDragEnd;
 		m_partGridCollection.DragOver += OnDuringDrag;
-		m_partGridCollection.DragEnter += OnDragStart;
+		m_partGridCollection.MouseMove += OnDragStart;
 
 		m_partGridCollection.MouseDoubleClick += OnItemDoubleClick;
 		m_partGridCollection.ItemClicked += OnPartListItemClick;
@@ -755,11 +755,16 @@ public class PartPanelEto : Panel, IPartPanel
 
 	#region Drag-drop within list
 
-	void OnDragStart(object sender, DragEventArgs e)
+	void OnDragStart(object sender, MouseEventArgs e)
 	{
+		if (e.Buttons != MouseButtons.Primary)
+		{
+			return;
+		}
+
 		var info = m_partGridCollection.GetItemAtLocation(new Point((int)e.Location.X, (int)e.Location.Y), out var item, out var control);
 
-		var d = e.Data;
+		var d = new DataObject();
 		// The index, item and control are stored under fixed keys, which OnDuringDrag and
 		// OnDragEnd read back.
 		d.SetObject(info, "index");
