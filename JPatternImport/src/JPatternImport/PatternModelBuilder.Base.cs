@@ -1342,7 +1342,7 @@ namespace JPatternImport
                     bool isMultiCenter = false;
                     // baseLineIdx is 0-based while object keys are 1-based, hence the + 1.
                     Guid? rhinoId = m_patternModel.GetObjectId(baseLineIdx + 1);
-                    BaseCurveNode baseCurveNode = NodeRegistry.Get<BaseCurveNode>(m_doc, rhinoId.Value);
+                    BaseCurveNode baseCurveNode = NodeRegistry.Get<BaseCurveNode>(m_doc, rhinoId.GetValueOrDefault());
                     if (baseCurveNode == null)
                     {
                         Logger.Warning("[GRADING IMPORT] Null BaseCurveNode to be assigned to center");
